@@ -10,7 +10,6 @@ namespace CalvoTix
 {
     public partial class CalvoTixPlugin : BaseUnityPlugin
     {
-        static Mesh _plOwnUnit;
 
         void PlanterLookTick()
         {

@@ -6,9 +6,6 @@ using UnityEngine;
 
 namespace CalvoTix
 {
-    [BepInPlugin("com.alsatra.sailwind.farming", "Merchant Landholdings", "0.37.9")]
-    [BepInDependency("com.alsatra.sailwind.vittles", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.alsatra.sailwind.martellotower", BepInDependency.DependencyFlags.SoftDependency)]
     public partial class CalvoTixPlugin : BaseUnityPlugin
     {
         /// <summary>

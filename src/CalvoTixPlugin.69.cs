@@ -10,8 +10,6 @@ namespace CalvoTix
 {
     public partial class CalvoTixPlugin : BaseUnityPlugin
     {
-        ConfigEntry<bool> _pocketGuard;
-        static int _pocketNotes;
 
         /// <summary>
         /// Harmony postfix on EnterInventorySlot. A thing whose saved parent is a house gets parent

@@ -282,8 +282,6 @@ namespace CalvoTix
 
         // A held bundle of logs touching nothing but the farm's saws loses the game's red outline. It reads
         // PickupableItemCollisionChecker's private fields rather than copying the game's own rule.
-        static AccessTools.FieldRef<PickupableItemCollisionChecker, ShipItem> _touchItem;
-        static AccessTools.FieldRef<PickupableItemCollisionChecker, List<Collider>> _touchCols;
         static void AfterHeldTouchCheck(PickupableItemCollisionChecker __instance)
         {
             try

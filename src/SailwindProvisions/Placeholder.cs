@@ -1,0 +1,1 @@
+namespace SailwindProvisions { internal class _P {} }

@@ -1,0 +1,2 @@
+namespace TamarackIsland { internal class _P {} }
+namespace Tamarack { internal class _P {} }
