@@ -818,6 +818,7 @@ namespace CalvoTix
         {
             internal Action click;
             internal bool off;
+            internal bool unclickable;
             private int _fired = -1;
             public override void OnActivate()
             {

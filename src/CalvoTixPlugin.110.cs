@@ -248,7 +248,7 @@ namespace CalvoTix
       public Mb(float tileMetres, bool turned = false) { _tile = tileMetres; _tileV = tileMetres; _turned = turned; }
       // <summary>An anisotropic texture unit, for the few mesh builders whose
       // texture is not square in world metres - one unit on each axis aside.</summary>
-      public Mb(float tileU, float tileV, bool turned) { _tile = tileU; _tileV = tileV; _turned = turned; }
+      public Mb(float tileU, float tileV, bool turned = false) { _tile = tileU; _tileV = tileV; _turned = turned; }
 
       private Vector2 Uv(Vector3 p, Vector3 u, Vector3 v)
       {
@@ -341,6 +341,9 @@ namespace CalvoTix
       {
         Quad(p0, p1, p2, p3, normal, u, v);
       }
+
+      /// <summary>As above with UVs projected top-down on x and z.</summary>
+      public void Face(Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, Vector3 normal) => Quad(p0, p1, p2, p3, normal, Vector3.right, Vector3.forward);
 
       /// <summary>A quad with its own UVs instead of the world-aligned derivation</summary>
       public void FaceUV(Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, Vector3 normal,

@@ -120,6 +120,10 @@ namespace CalvoTix
         }
         private sealed partial class mh
         {
+            public Transform n;
+            public Color ink;
+            public Font font;
+
             public void Write(string txt, float y, float size)
             {
                 GameObject go = new GameObject("ink");

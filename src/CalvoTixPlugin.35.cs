@@ -289,7 +289,7 @@ namespace CalvoTix
         float picnicV = (islY + 1.4f - to.y) / size.y;
         float houseV = (islY + 1.5f - 0.16f - to.y) / size.y;
         float tentV = (islY + 1.5f - 0.05f - to.y) / size.y;
-        Vector2[] yard = CalvoTixPlugin.CourtyardOutline();
+        Vector2[] yard = this.CourtyardOutline();
         int picnicPts = 0;
         int floorPts = 0;
         int yardPts = 0;
@@ -345,11 +345,11 @@ namespace CalvoTix
                 }
                 // The courtyard step runs last, so it overrides the house and garden cuts at the
                 // same point. It sets the height both up and down, unlike the cuts above.
-                if (!this.PathZone(flE))
+                if (!CalvoTixPlugin.PathZone(flE))
                 {
                     if (CalvoTixPlugin.Inside(yard, flE))
                     {
-                        h[i, k] = (islY + this.TopYDrawn(flE) - 0.14f - to.y) / size.y;
+                        h[i, k] = (islY + CalvoTixPlugin.TopYDrawn(flE) - 0.14f - to.y) / size.y;
                         yardPts++;
                     }
                     else
@@ -357,14 +357,14 @@ namespace CalvoTix
                         float yd = CalvoTixPlugin.QuadDistance(yard, flE);
                         if (yd < 1.5f)
                         {
-                            h[i, k] = Mathf.Lerp((islY + this.TopYDrawn(flE) - 0.14f - to.y) / size.y, h[i, k], CalvoTixPlugin.Smooth(0f, 1.5f, yd));
+                            h[i, k] = Mathf.Lerp((islY + CalvoTixPlugin.TopYDrawn(flE) - 0.14f - to.y) / size.y, h[i, k], CalvoTixPlugin.Smooth(0f, 1.5f, yd));
                             yardPts++;
                         }
                     }
                 }
             }
         }
-        this.SetHeightsKeeping(terr, c0, r0, h, "the Fort's ground (house 203, its garden, the courtyard)");
+        CalvoTixPlugin.SetHeightsKeeping(terr, c0, r0, h, "the Fort's ground (house 203, its garden, the courtyard)");
         base.Logger.LogInfo("CalvoTix: the Fort's ground - " + floorPts + " point(s) in and round house 203's ground floor cut under it (the most by " + deepest.ToString("F2") + " m), " + picnicPts + " point(s) of the new garden laid level at " + 1.4f.ToString("F2") + " m, " + yardPts + " point(s) under and round the courtyard's slabs brought to " + 1.9799999f.ToString("F2") + " m. In memory only.");
         try
         {

@@ -523,7 +523,7 @@ namespace CalvoTix
                 float num4 = plot.rect[3];
                 // The earth strip sits 2 cm inside the bed. The edging boards extend 5 cm outside
                 // it.
-                Strip(mb, ground, num + 0.02f, num2 + 0.02f, num3 - 0.02f, num4 - 0.02f, 0.012f);
+                Strip(mb, ground, num + 0.02f, num2 + 0.02f, num3 - 0.02f, num4 - 0.02f, 0.012f, null);
                 // One height, sampled at the bed's centre, sets all four boards: 8 cm below it to
                 // 14 cm above.
                 float num5 = ground((num + num3) * 0.5f, (num2 + num4) * 0.5f);

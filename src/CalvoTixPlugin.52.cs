@@ -441,7 +441,7 @@ namespace CalvoTix
             // While the saw is Working, KiciaSawTake refuses any further bundle.
             saw.Work(8f);
             // A sound from the game's own set; if it cannot play, none.
-            try { UISoundPlayer.UISounds pick = UISoundPlayer.UISounds.rudderOn; UISoundPlayer.instance.PlayUISound(pick, 0.6f, 0.6f); } catch (Exception) { }
+            try { UISounds pick = UISounds.rudderOn; UISoundPlayer.instance.PlayUISound(pick, 0.6f, 0.6f); } catch (Exception) { }
             Note((wanted == 2 ? "Two bundles" : wanted == 1 ? "A bundle" : wanted + " bundles") + " of lumber set out on the stacking ground south of the awnings."
                 + (fee > 0 ? "\nPaid " + fee + " " + coin + " to saw bought logs." : owns ? "\nYour own logs: no fee." : ""));
             Logger.LogInfo("CalvoTix: Kicia Bay's saw took a " + (owns ? "grown" : "bought") + " bundle of logs and set out " + wanted + " bundle(s) of lumber" + (fee > 0 ? ", paid " + fee + " " + coin + "." : ", no fee."));

@@ -128,7 +128,7 @@ namespace CalvoTix
             gameObject3.transform.SetParent(gameObject2.transform, worldPositionStays: false);
             gameObject3.layer = WorldButtonLayer();
             float num11 = 0.96f;
-            Mb mb7 = new Mb(3.2f, 1.6f, cut: true);
+            Mb mb7 = new Mb(3.2f, 1.6f, turned: true);
             mb7.Box(V(-0.025f, 0f, 0f), V(0.025f, 2.03f, num11));
             gameObject3.AddComponent<MeshFilter>().sharedMesh = mb7.Mesh("lion's fang door leaf");
             ((Renderer)gameObject3.AddComponent<MeshRenderer>()).sharedMaterial = material7;
@@ -365,7 +365,7 @@ namespace CalvoTix
             catch (Exception)
             {
             }
-            GameObject gameObject5 = BuildDockAt(fr, "Sailwind Farming (Lion's Fang dock)", 131.5f, 1.6f, -62.5f, 0f, 14.5f, terr, (transform != null) ? transform.parent : null, shader, _farmTimber, FeyWood("fir_floor.jpg") ?? _farmBoards, material9, null, ends: true, transform5, 0, 0f, docked: true, plankIce: false, 9f, 11f, 4.5f, originsClose: true);
+            GameObject gameObject5 = BuildDockAt(fr, "Sailwind Farming (Lion's Fang dock)", 131.5f, 1.6f, -62.5f, 0f, 14.5f, terr, (transform != null) ? transform.parent : null, shader, _farmTimber, FeyWood("fir_floor.jpg") ?? _farmBoards, material9, null, reachDry: true, transform5, 0, 0f, beachSteps: true, headOnly: false, 9f, 11f, 4.5f, endCleats: true);
             string text = "no lamp";
             try
             {

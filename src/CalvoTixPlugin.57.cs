@@ -135,8 +135,8 @@ namespace CalvoTix
                 var b = kv.Value;
                 if (doorParts.Contains(kv.Key)) continue;
                 bool outside = Mathf.Abs(b.center.z + hd) < 0.5f && b.size.z < 0.5f;
-                bool inside = Mathf.Abs(b.center.z - hd) < 0.5f && b.size.z < 0.5f;
-                if ((!outside && !inside) || b.size.x < SageLine || b.size.x > 1.45f || b.size.y < 0.9f || b.size.y > SnStairRi) continue;
+                bool atBack = Mathf.Abs(b.center.z - hd) < 0.5f && b.size.z < 0.5f;
+                if ((!outside && !atBack) || b.size.x < SageLine || b.size.x > 1.45f || b.size.y < 0.9f || b.size.y > SnStairRi) continue;
                 windows.Add(new Win { wall = outside ? 0 : 1, s0 = b.min.x, s1 = b.max.x, y0 = b.min.y, y1 = b.max.y, frame = kv.Key, box = b });
             }
             // Ordered by wall, then sill height, then left edge.

@@ -210,7 +210,7 @@ namespace CalvoTix
             var norms = new List<Vector3>();
             var uvs = new List<Vector2>();
             var tri = new List<int>();
-            var polyV = new List<Vector3>(4), polyN = new List<Vector3>(4);
+            List<Vector3> polyV = new List<Vector3>(4), polyN = new List<Vector3>(4);
             var polyU = new List<Vector2>(4);
             for (int i = 0; i + 2 < tris.Length; i += 3)
             {

@@ -389,7 +389,7 @@ namespace CalvoTix
         /// A prefixPriority below 0 leaves Harmony's default. Returns false and logs a warning when
         /// the method is missing or the patch fails.
         /// </summary>
-        bool Patch(Harmony harmony, Type t, string method, string prefix, string postfix, int prefixPriority = -1)
+        bool Patch(Harmony harmony, Type t, string method, string prefix, string postfix = null, int prefixPriority = -1)
         {
             var m = AccessTools.Method(t, method);
             if (m == null) { Logger.LogWarning("CalvoTix: " + t.Name + "." + method + " not found - " + (prefix ?? postfix) + " is not hooked."); return false; }

@@ -305,7 +305,7 @@ namespace CalvoTix
         }
 
         // list pages of one `_bList` of rows each: the planner and the chooser run straight
-        // through, otherwise the births lead on a page of their own
+        // through, otherwise the guides lead on a page of their own
         private List<List<int>> BookPages(List<Entry> es)
         {
             int per = Mathf.Max(1, _bList.Count);
@@ -321,10 +321,10 @@ namespace CalvoTix
                 return pages;
             }
             for (int i = 0; i < es.Count; i++)
-                if (es[i].kind == EntryKind.Birth && def.Count < per) def.Add(i); // the birth lead
+                if (es[i].kind == EntryKind.Guide && def.Count < per) def.Add(i); // the guides lead
             pages.Add(def);
             for (int i = 0; i < es.Count; i++)
-                if (es[i].kind != EntryKind.Birth)
+                if (es[i].kind != EntryKind.Guide)
                 { hat.Add(i); if (hat.Count == per) { pages.Add(hat); hat = new List<int>(); } }
             if (hat.Count > 0) pages.Add(hat);
             return pages;

@@ -12,7 +12,7 @@ namespace CalvoTix
 {
     public partial class CalvoTixPlugin : BaseUnityPlugin
     {
-        private static Texture2D IvyTex(int size, int seed, Color32 dark, Color32 light, int leaves, float rMin, float rMax)
+        private static Texture2D IvyTex(int size, int seed, Color32 dark, Color32 light, int leaves = 14, float rMin = 0.1f, float rMax = 0.16f)
         {
             var rng = new System.Random(seed);
             var pixels = new Color32[size * size];

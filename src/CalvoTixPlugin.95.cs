@@ -476,7 +476,7 @@ namespace CalvoTix
         // from a0 to a1 and across from s0 to s1 at height y. Only what lies in a keep region
         // stays, and the cut regions are carved out of that.
         private Mesh SnPlankFloor(string name, Vector2 origin, Vector2 along, float a0, float a1, float s0, float s1,
-                                  float y, SnReg[] keep, SnReg[] cut)
+                                  float y, SnReg[] keep, SnReg[] cut = null)
         {
             Vector2 side = new Vector2(along.y, -along.x);
             SnSoup soup = new SnSoup();

@@ -516,7 +516,7 @@ namespace CalvoTix
             D.arch = SnProfile(D.o, D.n, D.tan, SnPointedShape(0.5f, D.fl + SnPostSpring, D.fl + SnPostApex, D.fl), -0.1f, 0.1f, D.fl, D.fl + 2f, 0.5f);
             return D;
         }
-        private static UnityEngine.Vector3 SnDp(SnDoorX d, float s, float dd, float h)
+        private static UnityEngine.Vector3 SnDp(SnDoorX d, float s, float dd, float h = 0f)
         {
             Vector2 q = d.o + d.tan * s + d.n * dd;
             return new UnityEngine.Vector3(q.x, d.fl + h, q.y);
