@@ -159,8 +159,8 @@ namespace CalvoTix
 
     private void FortDock(UnityEngine.Transform isl, UnityEngine.Transform fr, Terrain terr)
     {
-        Material tile = this.Mat(this._farmSh, CalvoTixPlugin.Mottled(64, new Color32(128, 118, 104, byte.MaxValue), 10f, 6, 223, 0.02f));
-        CalvoTixPlugin.BuildDockAt(fr, "Sailwind Farming (Fort small dock)", CalvoTixPlugin.FortDockAt[0], 1.2f, CalvoTixPlugin.FortDockAt[1], CalvoTixPlugin.FortDockAt[2], CalvoTixPlugin.FortDockAt[3], terr, isl.parent, this._farmSh, this._farmTimber, this._farmBoards, tile, null, false, isl, -1, 9f, true, false, 11f, 0f, 0f, false);
+        Material tile = CalvoTixPlugin.Mat(this._farmSh, CalvoTixPlugin.Mottled(64, new Color32(128, 118, 104, byte.MaxValue), 10f, 6, 223, 0.02f));
+        this.BuildDockAt(fr, "Sailwind Farming (Fort small dock)", CalvoTixPlugin.FortDockAt[0], 1.2f, CalvoTixPlugin.FortDockAt[1], CalvoTixPlugin.FortDockAt[2], CalvoTixPlugin.FortDockAt[3], terr, isl.parent, this._farmSh, this._farmTimber, this._farmBoards, tile, null, false, isl, -1, 9f, true, false, 11f, 0f, 0f, false);
     }
 
     /// <summary>
