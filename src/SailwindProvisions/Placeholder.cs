@@ -1,1 +1,0 @@
-namespace SailwindProvisions { internal class _P {} }
