@@ -251,7 +251,7 @@ namespace CalvoTix
                 _chHomeTry = Time.time + 20f;
                 try
                 {
-                    string what = ChOpenHouse(scen.transform);
+                    string what = ChTake(scen.transform);
                     _chCutFor = scen;
                     Logger.LogInfo("Sailwind Farming: the Chronos house opened - " + what);
                 }
@@ -267,7 +267,7 @@ namespace CalvoTix
             {
                 try
                 {
-                    Logger.LogInfo("Sailwind Farming: the Chronos house built - " + ChBuildHouse());
+                    Logger.LogInfo("Sailwind Farming: the Chronos house built - " + ChOwnParts());
                 }
                 catch (Exception ex)
                 {
