@@ -448,6 +448,10 @@ namespace CalvoTix
             }
             // The rooms inside: with every wall mapped, their faces take the
             // outside's texture too.
+            // span: how far the paint's U runs a metre along x (front and back) and z (the sides),
+            // as the back and east walls, facing +z and +x, read it; a2b: each wall's span.
+            var span = spanned ? new[] { new { u = Vector3.right * (wallUV[1](1f, 0f).x - wallUV[1](0f, 0f).x) }, new { u = Vector3.forward * (wallUV[3](1f, 0f).x - wallUV[3](0f, 0f).x) } } : null;
+            int[] a2b = { 0, 0, 1, 1 };
             Func<Vector3, Vector3, Vector2> inside = null;
             if (spanned)
                 inside = (p, n) => {
