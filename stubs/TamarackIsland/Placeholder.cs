@@ -1,2 +1,0 @@
-namespace TamarackIsland { internal class _P {} }
-namespace Tamarack { internal class _P {} }
