@@ -42,7 +42,7 @@ namespace CalvoTix
             {
                 name = "Sailwind Farming (Sage Hills house)", what = "the house", place = "Sage Hills", sale = _sageSale,
                 price = Config.Bind("Sage Hills farm", "House price in gold", 400, new ConfigDescription("What the board on the house's door asks, in gold.", new AcceptableValueRange<int>(1, 100000))),
-                number = SaveBlock.Adopted(Config, "Sage Hills farm", "House save number", 237, "house", "the Sage Hills house"),
+                number = SaveBlock.Adopted(Config, "Sage Hills farm", "House save number", 225, "house", "the Sage Hills house"),
                 // From under the deck to above the roof's ridge.
                 y0 = SageHouseFloor - 2f, y1 = SageHouseFloor + 6f
             };
