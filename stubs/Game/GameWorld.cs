@@ -25,9 +25,11 @@ public static class GameWorld
         // height of its top over the sea and the width of its shore (over which it falls to the
         // sea); six numbers a box.
         public float[] land;
-        // Boxes (east0, east1, north0, north1) where the game's wheat and its tea grow.
+        // Boxes (east0, east1, north0, north1) where the game's wheat and its tea (or coffee) grow.
         public float[] wheat = new float[0];
         public float[] tea = new float[0];
+        // Other plants of the ground, a few tufts here and there over its land.
+        public string[] wild = new string[0];
         // Where the player is brought, in the island's own metres.
         public Vector2 stand;
         // The ground's corner in the island's own metres, as the plug-in surveyed it; null: round
@@ -35,6 +37,14 @@ public static class GameWorld
         public Vector2? corner;
         // The town's objects, put in the scenery root.
         public Action<Transform> town;
+
+        // What the loader shows and hides: the island's horizon, its scenery and its landmarks;
+        // and the performance switcher's lists, the pieces shown as far as the landmarks and
+        // those shown with the island's load.
+        public IslandHorizon horizon;
+        public GameObject sceneryRoot;
+        public GameObject landmarks;
+        public List<GameObject> full, partial;
     }
 
     // The islands the plug-in's sites stand on. The land is laid where the sites' own numbers put
@@ -49,12 +59,14 @@ public static class GameWorld
             region = PortRegion.emerald, land = new float[] { -215f, 195f, -115f, 160f, 8f, 30f, -240f, -170f, -40f, 15f, 42.6f, 25f },
             tea = new float[] { 0f, 190f, -108f, 150f }, stand = new Vector2(-20f, 25f), corner = new Vector2(-482.5f, -328.5f), town = SageHills },
         new Isle { index = 15, name = "island 15 M (Fort)", scenery = "island 15 M (Fort) scenery",
-            region = PortRegion.aestrin, land = new float[] { -40f, 100f, -60f, 80f, 2f, 15f }, stand = new Vector2(40f, 35f), town = Fort },
+            region = PortRegion.aestrin, land = new float[] { -40f, 100f, -60f, 80f, 2f, 15f }, stand = new Vector2(40f, 35f), town = Fort,
+            wild = new[] { "LGW_d44", "LGW_d34", "LGW_d31", "LGW_d29", "LGW_d33", "LGW_d42", "LGW_d46", "LGW_d47", "LGW_d25" } },
         new Isle { index = 17, name = "island 17 M (Mount Malefic)", scenery = "island 17 M (mount malefic) scenery",
             region = PortRegion.aestrin, land = new float[] { -512f, -338f, 140f, 366f, 3f, 12f, -445f, -338f, 300f, 386f, 3f, 12f },
             wheat = new float[] { -502f, -445f, 149f, 291f, -501f, -453f, 295f, 349f }, stand = new Vector2(-420f, 300f), town = Malefic },
         new Isle { index = 20, name = "island 20 A (Oasis)", scenery = "island 20 A (oasis) scenery",
-            region = PortRegion.alankh, land = new float[] { -180f, 35f, -150f, 110f, 4f, 20f }, stand = new Vector2(-20f, 30f),
+            region = PortRegion.alankh, land = new float[] { -180f, 35f, -170f, 300f, 4f, 20f, 90f, 240f, 250f, 330f, 4f, 20f },
+            wheat = new float[] { -125f, -20f, 150f, 255f, -117f, -28f, 40f, 139f, -134f, -35f, -77f, 27f, -118f, -14f, -160f, -65f }, stand = new Vector2(-20f, 30f),
             corner = new Vector2(-361.3f, -363.4f), town = Oasis },
         new Isle { index = 25, name = "island 25 chronos", scenery = "island 25 chronos scenery",
             region = PortRegion.aestrin, land = new float[] { 480f, 1040f, 300f, 800f, 6f, 30f }, stand = new Vector2(600f, 500f), town = Chronos },
@@ -65,7 +77,7 @@ public static class GameWorld
         new Isle { index = 27, name = "island 27 Lagoon Shipyard", scenery = "island scenery Lagoon Shipyard",
             region = PortRegion.emerald, land = new float[] { -125f, 165f, -215f, 124f, 2f, 8f, -215f, 125f, 150f, 295f, 4f, 10f,
                 -190f, -134f, 40f, 94f, 2f, 8f },
-            stand = new Vector2(-50f, 110f), corner = new Vector2(-253f, -353f), town = Kicia },
+            wild = new[] { "LGW_d43" }, stand = new Vector2(-50f, 110f), corner = new Vector2(-253f, -353f), town = Kicia },
         new Isle { index = 28, name = "island 28 Lagoon Senna", scenery = "island scenery Lagoon Senna",
             region = PortRegion.emerald, land = new float[] { -160f, -15f, -195f, 90f, 1.2f, 15f }, stand = new Vector2(-120f, -70f), town = Senna },
         new Isle { index = 34, name = "island 34 M monastery", scenery = "island 34 M monastery scenery",
@@ -74,22 +86,26 @@ public static class GameWorld
             region = PortRegion.aestrin, land = new float[] { -60f, 180f, 140f, 340f, 10f, 30f, -150f, -60f, 120f, 200f, 56.4f, 30f },
             stand = new Vector2(30f, 250f), corner = new Vector2(-279f, -75f), town = FeyValley },
         new Isle { index = 40, name = "island 40 (coffee)", scenery = "_island 40 scenery",
-            region = PortRegion.alankh, land = new float[] { -250f, 0f, -60f, 90f, 10f, 30f }, stand = new Vector2(-40f, -20f), town = OldAnkh },
+            region = PortRegion.alankh, land = new float[] { -250f, 0f, -60f, 90f, 10f, 30f }, tea = new float[] { -240f, -55f, -40f, 75f },
+            stand = new Vector2(-40f, -20f), town = OldAnkh },
         new Isle { index = 42, name = "island 42", scenery = "island 42 scenery",
             region = PortRegion.alankh, land = new float[] { 70f, 235f, 35f, 315f, 8f, 30f }, stand = new Vector2(180f, 120f), town = Saffron },
     };
 
     private const float Spacing = 6000f;
+    private const float Sight = 3000f;
     private const float SeaFloor = -30f;
     private const float Margin = 80f;
     private const int HeightRes = 257;
     private const int PaintRes = 256;
     private const int PlantRes = 256;
     private static readonly string[] GroundPaints = { "Sand", "Grass Leaves", "Grass Leaves Med", "Grass", "Grass Brown", "Grass Tea", "Dirt", "Sand Path", "Sand Cracked", "Field 1", "Field 2" };
-    // The ground's plants: grass everywhere on the land, wheat and tea where they grow.
+    // The ground's plants: grass everywhere on the land, wheat and tea where they grow (and an
+    // island's other plants among the grass).
     private static readonly string[] Plants = { "LGW_d07", "LGW_d35", "LGW_d36" };
 
     private static Isle _isle;
+    private static readonly List<Isle> Built = new List<Isle>();
 
     // The player's body (Refs.charController's), which the host moves.
     public static Transform Player;
@@ -106,6 +122,7 @@ public static class GameWorld
 
     public static void Build()
     {
+        Built.Clear();
         Managers();
         Transform world = new GameObject("_shifting world").transform;
         world.gameObject.AddComponent<FloatingOriginManager>();
@@ -123,6 +140,34 @@ public static class GameWorld
         Lighthouse();
         PlayerObjects();
         Directory();
+        new GameObject("_scenery loader").AddComponent<SceneryLoader>();
+    }
+
+    // The game loads an island's scenery while the player is within its load distance and lets
+    // it go when he leaves; and, as its performance switcher does, shows the island's pieces with
+    // its load and its landmarks (the tall terrain) within sight, hiding them again as he goes.
+    private sealed class SceneryLoader : MonoBehaviour
+    {
+        private void Update()
+        {
+            foreach (Isle isle in Built)
+            {
+                float d = isle.horizon.currentDistance;
+                bool near = d < isle.horizon.islandLoadDistance, seen = d < Sight;
+                if (isle.sceneryRoot.activeSelf != near)
+                {
+                    isle.sceneryRoot.SetActive(near);
+                    Show(isle.partial, near);
+                }
+                if (isle.landmarks.activeSelf != seen) Show(isle.full, seen);
+            }
+        }
+
+        private static void Show(List<GameObject> pieces, bool on)
+        {
+            foreach (GameObject piece in pieces)
+                if (piece != null) piece.SetActive(on);
+        }
     }
 
     // Where the player stands on the island: on its ground, in the world.
@@ -135,9 +180,11 @@ public static class GameWorld
         return at;
     }
 
+    // Brings the player there, his feet (the foot of his walking capsule) just over the ground.
     public static void MovePlayerNear(int island)
     {
-        Player.position = IslandPosition(island) + Vector3.up * 0.05f;
+        CharacterController body = Refs.charController;
+        Player.position = IslandPosition(island) + Vector3.up * (body.height * 0.5f - body.center.y + 0.05f);
     }
 
     private static Isle Find(int island)
@@ -185,7 +232,7 @@ public static class GameWorld
         island.SetParent(world, false);
         island.localPosition = at;
         Refs.islands[isle.index] = island;
-        Terrain ground = Ground(isle, island);
+        Ground(isle, island);
 
         // The island's market and port.
         GameObject economy = new GameObject(isle.name + " economy");
@@ -203,14 +250,17 @@ public static class GameWorld
         horizon.economy = economy;
         // The sites stand up to a kilometre from their island's own place.
         horizon.islandLoadDistance = 1500f;
+        Transform tall = Child(island, "tall terrain", Vector3.zero);
         IslandPerformanceSwitcher switcher = island.gameObject.AddComponent<IslandPerformanceSwitcher>();
-        switcher.tallTerrain = new[] { ground.transform };
-        Serialized(switcher, "fullHideObjects", new List<GameObject>());
-        Serialized(switcher, "partialHideObjects", new List<GameObject>());
+        switcher.tallTerrain = new[] { tall };
         // A mooring of the town's dock.
         Transform mooring = Put(island, "dock_mooring", isle.stand.x, isle.stand.y);
         mooring.gameObject.AddComponent<BoxCollider>();
         mooring.gameObject.AddComponent<GPButtonDockMooring>();
+        isle.full = new List<GameObject> { tall.gameObject };
+        isle.partial = new List<GameObject> { mooring.gameObject };
+        Serialized(switcher, "fullHideObjects", isle.full);
+        Serialized(switcher, "partialHideObjects", isle.partial);
 
         // The scenery is a scene of its own, its root at the island's place.
         GameObject scenery = new GameObject(isle.scenery);
@@ -219,11 +269,20 @@ public static class GameWorld
         Keeper(scenery.transform, isle.stand.x + 4f, isle.stand.y + 4f);
         isle.town(scenery.transform);
         EngineHost.AddScene(isle.scene ?? isle.scenery, 100 + isle.index, scenery);
+        // Not loaded or seen till the player comes near.
+        horizon.currentDistance = float.MaxValue;
+        scenery.SetActive(false);
+        tall.gameObject.SetActive(false);
+        mooring.gameObject.SetActive(false);
+        isle.horizon = horizon;
+        isle.sceneryRoot = scenery;
+        isle.landmarks = tall.gameObject;
+        Built.Add(isle);
         return market;
     }
 
     // The ground: the land's hills over the sea floor, sand on the shore and grass above it.
-    private static Terrain Ground(Isle isle, Transform island)
+    private static void Ground(Isle isle, Transform island)
     {
         float e0 = float.MaxValue, e1 = float.MinValue, n0 = float.MaxValue, n1 = float.MinValue, top = 0f;
         for (int b = 0; b < isle.land.Length; b += 6)
@@ -251,21 +310,29 @@ public static class GameWorld
         float[,,] weights = new float[PaintRes, PaintRes, paints.Length];
         for (int z = 0; z < PaintRes; z++)
             for (int x = 0; x < PaintRes; x++)
-                weights[z, x, Over(isle, corner, size, x / (PaintRes - 1f), z / (PaintRes - 1f)) < 1.5f ? 0 : 1] = 1f;
+                weights[z, x, LandHeight(isle, corner.x + x * size / (PaintRes - 1), corner.y + z * size / (PaintRes - 1)) < 1.5f ? 0 : 1] = 1f;
         data.SetAlphamaps(0, 0, weights);
 
         data.SetDetailResolution(PlantRes, 16);
-        DetailPrototype[] plants = new DetailPrototype[Plants.Length];
-        for (int i = 0; i < plants.Length; i++)
-            plants[i] = new DetailPrototype { prototypeTexture = Picture(Plants[i]) };
+        string[] kinds = new string[Plants.Length + isle.wild.Length];
+        Plants.CopyTo(kinds, 0);
+        isle.wild.CopyTo(kinds, Plants.Length);
+        DetailPrototype[] plants = new DetailPrototype[kinds.Length];
+        int[][,] tufts = new int[kinds.Length][,];
+        for (int i = 0; i < kinds.Length; i++)
+        {
+            plants[i] = new DetailPrototype { prototypeTexture = Picture(kinds[i]) };
+            tufts[i] = new int[PlantRes, PlantRes];
+        }
         data.detailPrototypes = plants;
-        int[][,] tufts = { new int[PlantRes, PlantRes], new int[PlantRes, PlantRes], new int[PlantRes, PlantRes] };
         for (int z = 0; z < PlantRes; z++)
             for (int x = 0; x < PlantRes; x++)
             {
                 float e = corner.x + x * size / (PlantRes - 1), n = corner.y + z * size / (PlantRes - 1);
                 if (LandHeight(isle, e, n) < 2f) continue;
+                // Grass, wheat or tea; every seventh cell one of the other plants in turn.
                 int kind = In(isle.wheat, e, n) ? 1 : In(isle.tea, e, n) ? 2 : 0;
+                if (kind == 0 && isle.wild.Length > 0 && (x + z) % 7 == 0) kind = Plants.Length + (x / 7) % isle.wild.Length;
                 tufts[kind][z, x] = 4;
             }
         for (int i = 0; i < tufts.Length; i++) data.SetDetailLayer(0, 0, i, tufts[i]);
@@ -273,14 +340,8 @@ public static class GameWorld
         GameObject go = new GameObject(isle.name + " terrain");
         go.transform.SetParent(island, false);
         go.transform.localPosition = new Vector3(corner.x, SeaFloor, corner.y);
-        Terrain terrain = go.AddComponent<Terrain>();
-        terrain.terrainData = data;
-        return terrain;
-    }
-
-    private static float Over(Isle isle, Vector2 corner, float size, float u, float v)
-    {
-        return LandHeight(isle, corner.x + u * size, corner.y + v * size);
+        go.AddComponent<Terrain>().terrainData = data;
+        go.AddComponent<TerrainCollider>().terrainData = data;
     }
 
     private static bool In(float[] boxes, float e, float n)
@@ -315,11 +376,13 @@ public static class GameWorld
 
     private static void GoldRock(Transform scen)
     {
-        House(scen, 201, 1, 0f, 0f, 0f);
+        House(201, 1, new Vector3(0f, 14f, 0f));
     }
 
     private static void LionsFang(Transform scen)
     {
+        // The island's old ground model (its art missing).
+        Put(Refs.islands[6], "island_terrain_original", 80f, -30f).gameObject.AddComponent<MeshRenderer>();
         // The palms round the house.
         Put(scen, "palm_tree_1", 83.3f, 12f);
         Put(scen, "palm_tree_2", 90.6f, 18.9f);
@@ -338,7 +401,7 @@ public static class GameWorld
     private static void Fort(Transform scen)
     {
         // House 203, the garden's walls, the market tent and the courtyard's bushes and lamp.
-        House(scen, 203, 15, 32.4f, 49.2f, 8.5f);
+        House(203, 15, new Vector3(35.66f, 4.15f, 49.29f));
         Put(scen, "ita garden wall (36)", 20f, 40f);
         Put(scen, "ita garden wall post (15)", 22f, 38f);
         Put(scen, "ita garden wall post (16)", 18f, 42f);
@@ -360,8 +423,8 @@ public static class GameWorld
 
     private static void Oasis(Transform scen)
     {
-        // The Oasis house (205), its room marked by its trigger.
-        House(scen, 205, 20, -20f, 60f, 0f);
+        // The Oasis house (205).
+        House(205, 20, new Vector3(-20f, 6.5f, 60f));
         Put(scen, "building_arab_well", -34.6f, 30.9f);
         Put(scen, "palm_tree_3", -60f, 20f);
     }
@@ -383,7 +446,6 @@ public static class GameWorld
         // The pagoda by the shrine (its solid walls a box), the house beside it, the paddies'
         // water sheets, the islet's trees and the town's lamp post.
         Transform pagoda = Put(scen, "buildings E pagoda", -61.09f, -3.83f, 0f, -20.8f);
-        pagoda.localPosition = new Vector3(-61.09f, 7.66f, -3.83f);
         Child(pagoda, "Cube", Vector3.zero).gameObject.AddComponent<BoxCollider>();
         Transform house = Put(scen, "east_house_1 (14)", -55f, -10f);
         Child(house, "east_house_door", Vector3.zero);
@@ -475,30 +537,31 @@ public static class GameWorld
         Child(keeper, "Chr_head", new Vector3(0f, 1.5f, 0f)).gameObject.AddComponent<SkinnedMeshRenderer>();
     }
 
-    // One of the game's houses for sale: its saved state (scene index), its sale board, and the
-    // trigger of its room, whose things it keeps.
-    private static void House(Transform scen, int index, int island, float e, float n, float yaw)
+    // One of the game's houses for sale, in the island's main scene (its look is the town's):
+    // the trigger of its room, which keeps its saved state (scene index), its sale and the things
+    // left in it, and its sale board.
+    private static void House(int index, int island, Vector3 at)
     {
-        Transform house = Put(scen, "house " + index, e, n, 0f, yaw);
-        house.gameObject.tag = "House";
-        house.gameObject.SetActive(false);
-        SaveableObject saved = house.gameObject.AddComponent<SaveableObject>();
+        Transform trigger = Child(Refs.islands[island], "house trigger (" + index + ")", at);
+        GameObject go = trigger.gameObject;
+        go.tag = "House";
+        go.SetActive(false);
+        BoxCollider room = go.AddComponent<BoxCollider>();
+        room.isTrigger = true;
+        room.size = new Vector3(7.9f, 5f, 9.6f);
+        SaveableObject saved = go.AddComponent<SaveableObject>();
         saved.sceneIndex = index;
-        PurchasableBoat sale = house.gameObject.AddComponent<PurchasableBoat>();
+        PurchasableBoat sale = go.AddComponent<PurchasableBoat>();
         sale.isHouse = true;
         sale.price = 1000;
-        Transform trigger = Child(house, "house trigger (" + index + ")", new Vector3(0f, 1.5f, 0f));
-        BoxCollider room = trigger.gameObject.AddComponent<BoxCollider>();
-        room.isTrigger = true;
-        room.size = new Vector3(7f, 3f, 9f);
-        BoatLocalItems items = trigger.gameObject.AddComponent<BoatLocalItems>();
+        BoatLocalItems items = go.AddComponent<BoatLocalItems>();
         items.houseParentIsland = island;
         saved.localItems = items;
-        Transform board = Child(house, "sale board", new Vector3(0f, 1.6f, 4.6f));
+        Transform board = Child(trigger, "sale board", new Vector3(0f, -1f, 4.9f));
         GPButtonPurchaseBoat button = board.gameObject.AddComponent<GPButtonPurchaseBoat>();
         button.boat = sale;
         button.priceText = Child(board, "price", Vector3.zero).gameObject.AddComponent<TextMesh>();
-        house.gameObject.SetActive(true);
+        go.SetActive(true);
         sale.RegisterUI(board.gameObject);
     }
 
