@@ -543,10 +543,9 @@ namespace CalvoTix
         // is there. A refused number marks the estate dead for this game.
         internal void EnsureMaleficEstates()
         {
-            if (_mHouse == null || SaveLoadManager.instance == null) return;
-            foreach (MaleficEstate e in new MaleficEstate[] { _mHouse, _mBarn })
+            if (_mHouse == null) return;
+            EnsureEstateEntries(new MaleficEstate[] { _mHouse, _mBarn }, () =>
             {
-                if (e == null || e.go != null || e.dead) continue;
                 Transform isl = null;
                 try { if (Refs.islands != null && MaleficIsland < Refs.islands.Length) isl = Refs.islands[MaleficIsland]; }
                 catch (Exception) { }
@@ -555,11 +554,24 @@ namespace CalvoTix
                     GameObject f = GameObject.Find(MaleficIslandPath);
                     if (f != null) isl = f.transform;
                 }
+                return isl;
+            }, "on Mount Malefic", "Mount Malefic farm");
+        }
+
+        // The save entries of a site's houses for sale, each under its own save number, once the
+        // site's island is there (where: "on Mount Malefic"; section: the settings' F1 section).
+        private void EnsureEstateEntries(MaleficEstate[] estates, Func<Transform> island, string where, string section)
+        {
+            if (SaveLoadManager.instance == null) return;
+            foreach (MaleficEstate e in estates)
+            {
+                if (e == null || e.go != null || e.dead) continue;
+                Transform isl = island();
                 // With no island neither can be made; a later call tries again.
                 if (isl == null) return;
                 SaveableObject[] table = SaveLoadManager.instance.GetCurrentObjects();
                 int n = e.number.Value;
-                string label = e.what + " on Mount Malefic";
+                string label = e.what + " " + where;
                 if (table == null || n <= 0 || n >= table.Length)
                 {
                     Logger.LogWarning("CalvoTix: the save table has " + (table == null ? 0 : table.Length) + " places; number " + n + " is outside it - " + label + " cannot be saved.");
@@ -568,20 +580,20 @@ namespace CalvoTix
                 }
                 if (n >= 241 && n <= 246)
                 {
-                    Logger.LogWarning("CalvoTix: save number " + n + " is one of 241 to 246, kept for ships' parts moved off the game's houses' numbers - " + label + " is NOT for sale. Choose a number outside them in F1 > Mount Malefic farm and restart.");
+                    Logger.LogWarning("CalvoTix: save number " + n + " is one of 241 to 246, kept for ships' parts moved off the game's houses' numbers - " + label + " is NOT for sale. Choose a number outside them in F1 > " + section + " and restart.");
                     e.dead = true;
                     continue;
                 }
                 string set = NumberSetFor(n, e);
                 if (set != null)
                 {
-                    Logger.LogWarning("CalvoTix: save number " + n + " is " + set + " - " + label + " is NOT for sale. Give it its own number in F1 > Mount Malefic farm and restart.");
+                    Logger.LogWarning("CalvoTix: save number " + n + " is " + set + " - " + label + " is NOT for sale. Give it its own number in F1 > " + section + " and restart.");
                     e.dead = true;
                     continue;
                 }
                 if (table[n] != null)
                 {
-                    Logger.LogWarning("CalvoTix: save number " + n + " is already held by '" + table[n].name + "' - " + label + " is NOT for sale. Choose another number in F1 > Mount Malefic farm and restart.");
+                    Logger.LogWarning("CalvoTix: save number " + n + " is already held by '" + table[n].name + "' - " + label + " is NOT for sale. Choose another number in F1 > " + section + " and restart.");
                     e.dead = true;
                     continue;
                 }

@@ -77,81 +77,8 @@ namespace CalvoTix
         // number marks that estate dead for this game.
         internal void EnsureSageEstates()
         {
-            if (_sHouse == null || SaveLoadManager.instance == null) return;
-            foreach (MaleficEstate e in SageEstates)
-            {
-                if (e == null || e.go != null || e.dead) continue;
-                Transform isl = SageIslandObject();
-                // No island, no entry; nothing is marked, so a later call tries again.
-                if (isl == null) return;
-                SaveableObject[] table = SaveLoadManager.instance.GetCurrentObjects();
-                int n = e.number.Value;
-                string label = e.what + " at Sage Hills";
-                if (table == null || n <= 0 || n >= table.Length)
-                {
-                    Logger.LogWarning("CalvoTix: the save table has " + (table == null ? 0 : table.Length) + " places; number " + n + " is outside it - " + label + " cannot be saved.");
-                    e.dead = true;
-                    continue;
-                }
-                if (n >= 241 && n <= 246)
-                {
-                    Logger.LogWarning("CalvoTix: save number " + n + " is one of 241 to 246, kept for ships' parts moved off the game's houses' numbers - " + label + " is NOT for sale. Choose a number outside them in F1 > Sage Hills farm and restart.");
-                    e.dead = true;
-                    continue;
-                }
-                string set = NumberSetFor(n, e);
-                if (set != null)
-                {
-                    Logger.LogWarning("CalvoTix: save number " + n + " is " + set + " - " + label + " is NOT for sale. Give it its own number in F1 > Sage Hills farm and restart.");
-                    e.dead = true;
-                    continue;
-                }
-                if (table[n] != null)
-                {
-                    Logger.LogWarning("CalvoTix: save number " + n + " is already held by '" + table[n].name + "' - " + label + " is NOT for sale. Choose another number in F1 > Sage Hills farm and restart.");
-                    e.dead = true;
-                    continue;
-                }
-                GameObject go = null;
-                try
-                {
-                    // Inactive until every part is set, so none of them wakes half set up.
-                    go = new GameObject(e.name);
-                    go.SetActive(false);
-                    go.transform.SetParent(isl, false);
-                    Vector3 ls = isl.lossyScale;
-                    // Cancels the island's scale, so the entry's metres are the farm frame's.
-                    go.transform.localScale = new Vector3(1f / Mathf.Max(0.001f, ls.x), 1f / Mathf.Max(0.001f, ls.y), 1f / Mathf.Max(0.001f, ls.z));
-                    go.transform.rotation = Quaternion.identity;
-                    go.transform.position = isl.position;
-                    try { go.tag = "House"; }
-                    catch (Exception te) { Logger.LogWarning("CalvoTix: the 'House' tag - " + te.Message + " (things left in " + label + " will not be kept)."); }
-                    SaveableObject so = go.AddComponent<SaveableObject>();
-                    so.sceneIndex = n;
-                    so.dontLoadPosition = true;
-                    PurchasableBoat pb = go.AddComponent<PurchasableBoat>();
-                    pb.price = e.price.Value;
-                    pb.isHouse = true;
-                    GameObject ui = new GameObject(e.what + " sale");
-                    ui.transform.SetParent(go.transform, false);
-                    ui.SetActive(false);
-                    pb.RegisterUI(ui);
-                    BoatLocalItems li = go.AddComponent<BoatLocalItems>();
-                    li.debugDisableAutoCache = true;
-                    li.houseParentIsland = -1;
-                    HouseVolume(go, e.what + " volume", e.volume, e.y0, e.y1);
-                    go.SetActive(true);
-                    e.go = go; e.so = so; e.pb = pb; e.li = li;
-                    Logger.LogInfo("CalvoTix: " + label + " holds save number " + n + " (price " + pb.price + " gold)" + (table[n] == so ? "." : " - but the table shows '" + (table[n] == null ? "nothing" : table[n].name) + "' there."));
-                }
-                catch (Exception ex)
-                {
-                    e.dead = true;
-                    // Unparented first, as Destroy only takes effect at the end of the frame.
-                    if (go != null) { go.transform.SetParent(null, false); Destroy(go); }
-                    Logger.LogWarning("CalvoTix: making the save entry of " + label + " - " + ex.Message + " - it is not for sale this game.\n" + ex.StackTrace);
-                }
-            }
+            if (_sHouse == null) return;
+            EnsureEstateEntries(SageEstates, SageIslandObject, "at Sage Hills", "Sage Hills farm");
         }
 
         // The island's object by its scene path, else the game's island list.
