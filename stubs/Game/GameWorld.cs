@@ -202,7 +202,8 @@ public static class GameWorld
         managers.AddComponent<NotificationUi>();
         managers.AddComponent<MissionListUI>();
         managers.AddComponent<PlayerNeedsUI>();
-        managers.AddComponent<EconomyUI>();
+        // The trader's book's pages, which the farm book is copied from.
+        TradingBook(managers.AddComponent<EconomyUI>());
         managers.AddComponent<AudioMixers>();
         managers.AddComponent<LightHaloManager>();
         managers.AddComponent<CurrencyMarket>();
@@ -427,6 +428,10 @@ public static class GameWorld
         House(205, 20, new Vector3(-20f, 6.5f, 60f));
         Put(scen, "building_arab_well", -34.6f, 30.9f);
         Put(scen, "palm_tree_3", -60f, 20f);
+        // The Oasis house's building round house 205's room, in the house's timber (the Oasis barn is built in it).
+        Transform home = Put(scen, "building_arab_house", -20f, 60f);
+        home.gameObject.AddComponent<MeshFilter>().sharedMesh = Box("building_arab_house", new Vector3(9f, 14f, 11f));
+        home.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "arab wood" };
     }
 
     private static void Chronos(Transform scen)
@@ -563,6 +568,47 @@ public static class GameWorld
         button.priceText = Child(board, "price", Vector3.zero).gameObject.AddComponent<TextMesh>();
         go.SetActive(true);
         sale.RegisterUI(board.gameObject);
+    }
+
+    // The trader's book's pages (EconomyUI's ui, shut): its goods list, the buy, sell and receipt
+    // buttons, the page arrows and close, its texts and its buttons' materials.
+    private static void TradingBook(EconomyUI eco)
+    {
+        GameObject ui = Child(eco.transform, "economy ui", Vector3.zero).gameObject;
+        ui.SetActive(false);
+        Material[] mats = new Material[4];
+        for (int i = 0; i < mats.Length; i++) mats[i] = new Material(Shader.Find("Standard")) { name = "economy button " + i };
+        EconomyUIButton[] goods = new EconomyUIButton[10];
+        for (int i = 0; i < goods.Length; i++) goods[i] = BookButton(ui.transform, "good " + i, new Vector3(-0.3f, 0.25f - 0.05f * i, 0f), mats[0], EconomyUIButton.ButtonFunction.other);
+        Serialized(eco, "ui", ui);
+        Serialized(eco, "buttonMaterials", mats);
+        Serialized(eco, "goodsListButtons", goods);
+        Serialized(eco, "textGoodName", Child(ui.transform, "good name", new Vector3(0.2f, 0.3f, 0f)).gameObject.AddComponent<TextMesh>());
+        Serialized(eco, "textIslandNames", Child(ui.transform, "island names", new Vector3(0.05f, 0.25f, 0f)).gameObject.AddComponent<TextMesh>());
+        Serialized(eco, "textPageNumber", Child(ui.transform, "page number", new Vector3(-0.3f, -0.3f, 0f)).gameObject.AddComponent<TextMesh>());
+        Serialized(eco, "textCurrency", Child(ui.transform, "currency", new Vector3(0.3f, -0.35f, 0f)).gameObject.AddComponent<TextMesh>());
+        Serialized(eco, "buyButton", BookButton(ui.transform, "buy", new Vector3(0.1f, -0.25f, 0f), mats[0], EconomyUIButton.ButtonFunction.other));
+        Serialized(eco, "sellButton", BookButton(ui.transform, "sell", new Vector3(0.2f, -0.25f, 0f), mats[0], EconomyUIButton.ButtonFunction.other));
+        Serialized(eco, "requestReceiptButton", BookButton(ui.transform, "receipt", new Vector3(0.3f, -0.25f, 0f), mats[0], EconomyUIButton.ButtonFunction.other));
+        Serialized(eco, "islandHighlightBar", Child(ui.transform, "island highlight", Vector3.zero));
+        BookButton(ui.transform, "page left", new Vector3(-0.35f, -0.3f, 0f), mats[0], EconomyUIButton.ButtonFunction.pageLeft);
+        BookButton(ui.transform, "page right", new Vector3(-0.25f, -0.3f, 0f), mats[0], EconomyUIButton.ButtonFunction.pageRight);
+        BookButton(ui.transform, "close", new Vector3(0.35f, 0.35f, 0f), mats[0], EconomyUIButton.ButtonFunction.closeUI);
+    }
+
+    // A button of the trader's book: its board, its label and what it does.
+    private static EconomyUIButton BookButton(Transform ui, string name, Vector3 at, Material mat, EconomyUIButton.ButtonFunction function)
+    {
+        Transform t = Child(ui, name, at);
+        t.gameObject.AddComponent<MeshFilter>().sharedMesh = Box(name, new Vector3(0.08f, 0.04f, 0.01f));
+        t.gameObject.AddComponent<MeshRenderer>().sharedMaterial = mat;
+        t.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.08f, 0.04f, 0.01f);
+        EconomyUIButton button = t.gameObject.AddComponent<EconomyUIButton>();
+        Serialized(button, "buttonFunction", function);
+        TextMesh label = Child(t, "text", new Vector3(0f, 0f, -0.01f)).gameObject.AddComponent<TextMesh>();
+        label.text = "";
+        Serialized(button, "text", label);
+        return button;
     }
 
     // A lamp post's light.

@@ -136,8 +136,19 @@ public class ShopItemSpawner : MonoBehaviour
         if (item == null) return;
         item.sold = false;
         item.value = Mathf.Max(1, Mathf.RoundToInt(item.value * priceMult));
-        ShopArea area = GetComponentInParent<ShopArea>();
+        ShopArea area = GetComponentInParent<ShopArea>() ?? AreaAround(go);
         if (area != null) area.itemsForSale.Add(item);
+    }
+
+    // The shop whose trigger box the item touches: the game's shop takes what is set out there.
+    private static ShopArea AreaAround(GameObject go)
+    {
+        Bounds b = new Bounds(go.transform.position, Vector3.zero);
+        foreach (Collider c in go.GetComponentsInChildren<Collider>()) b.Encapsulate(c.bounds);
+        foreach (ShopArea a in FindObjectsOfType<ShopArea>())
+            foreach (BoxCollider box in a.GetComponents<BoxCollider>())
+                if (box.isTrigger && box.bounds.Intersects(b)) return a;
+        return null;
     }
 }
 
