@@ -1,4 +1,4 @@
-// Stands in for the Tamarack Island & Dalkey Reef mod: the camp it builds on its island, Dalkey
+// Stands in for the Tamarack mod: the camp it builds on its island, Dalkey
 // Island, under the game's shifting world - a plain plateau of ground, the camp's office, its
 // stacking ground for logs and the wheel pit of its old stream, and the camp's materials.
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stands in for the Tamarack Island & Dalkey Reef mod: its plug-in, loaded by the loader. Once
+// Stands in for the Tamarack mod: its plug-in, loaded by the loader. Once
 // the game's shifting world is there it builds its island's camp (TamarackApi.CampBuilt); when
 // the camp is gone it says the island was taken down (TamarackApi.IslandTakenDown) and builds
 // it again when it can.
@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Tamarack
 {
-    [BepInPlugin(Guid, "Tamarack Island & Dalkey Reef", "0.18.0")]
+    [BepInPlugin(Guid, "Tamarack", "0.18.0")]
     public class MartelloTowerPlugin : BaseUnityPlugin
     {
         public const string Guid = "com.alsatra.sailwind.martellotower";

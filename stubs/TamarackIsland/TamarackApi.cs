@@ -1,4 +1,4 @@
-// Stands in for the Tamarack Island & Dalkey Reef mod's API, written from the plug-in's calls:
+// Stands in for the Tamarack mod's API, written from the plug-in's calls:
 // its camp on Dalkey Island, the events it raises when the camp is built and when the island is
 // taken down, and what it lends to other mods (the ground's height, its materials and tiles,
 // its wheel pit, and its tricorn hat).
