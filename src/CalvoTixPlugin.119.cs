@@ -661,22 +661,7 @@ namespace CalvoTix
                 t.SetActive(true);
                 if (group[k] == 0) { barn++; continue; }
                 if (group[k] > 0) one++; else two++;
-                // The coconuts hang under the crown: the mean of every renderer's middle but the
-                // trunk's, no higher than the trunk's top.
-                Renderer tr = t.GetComponent<Renderer>();
-                Vector3 centre = Vector3.zero; int rn = 0;
-                foreach (Renderer x in t.GetComponentsInChildren<Renderer>()) if (x != tr) { centre += x.bounds.center; rn++; }
-                if (tr == null || rn == 0) continue;
-                centre /= rn;
-                float crown = Mathf.Min(tr.bounds.max.y, centre.y);
-                int n = 4 + rng.Next(3);
-                for (int b = 0; b < n; b++)
-                {
-                    float ang = b * Mathf.PI * 2f / n + (float)rng.NextDouble() * 0.5f;
-                    float rad = 0.22f + 0.1f * (float)rng.NextDouble();
-                    Vector3 hp = fr.InverseTransformPoint(new Vector3(centre.x + Mathf.Cos(ang) * rad, crown - 0.35f - 0.2f * (float)rng.NextDouble(), centre.z + Mathf.Sin(ang) * rad));
-                    nuts.Log(hp + Vector3.up * 0.13f, hp - Vector3.up * 0.13f, 0.13f, 7);
-                }
+                HangCoconuts(t, fr, nuts, rng);
             }
             nuts.Make(grove, "Sailwind Farming coconuts (Oasis)", Mat(_farmSh, Mottled(PeaLine, new Color32(96, 70, 40, 255), 8f, 2, 313, 0.03f)));
             Logger.LogInfo("CalvoTix: Oasis's coconut plantations - " + one + " palms in plantation one and " + two + " in plantation two, in rows "

@@ -287,34 +287,39 @@ namespace CalvoTix
                 foreach (Renderer r in t.GetComponentsInChildren<Renderer>(true)) r.enabled = true;
                 t.SetActive(true);
                 done++;
-                // coconuts under the crown
-                Renderer tr = t.GetComponent<Renderer>();
-                Vector3 centre = Vector3.zero; int rn = 0;
-                // The centre is the mean of the bounds of every renderer except the trunk's own.
-                // It stands in for the crown. A palm with no trunk renderer or no other renderer
-                // gets no coconuts.
-                foreach (Renderer x in t.GetComponentsInChildren<Renderer>()) if (x != tr) { centre += x.bounds.center; rn++; }
-                if (tr == null || rn == 0) continue;
-                centre /= rn;
-                // The lower of the trunk top and the crown centre is used.
-                float crown = Mathf.Min(tr.bounds.max.y, centre.y);
-                // This places 4 to 6 nuts, since Next(3) gives 0 to 2.
-                int nuts = 4 + rng.Next(3);
-                for (int b = 0; b < nuts; b++)
-                {
-                    // The nuts are evenly spaced around the crown with up to 0.5 rad of jitter.
-                    // They sit 0.22 to 0.32 m out and 0.35 to 0.55 m under the crown.
-                    float ang = b * Mathf.PI * 2f / nuts + (float)rng.NextDouble() * 0.5f;
-                    float rad = 0.22f + 0.1f * (float)rng.NextDouble();
-                    // The point is converted into frame space because the mesh is made under the
-                    // frame.
-                    Vector3 hp = parent.InverseTransformPoint(new Vector3(centre.x + Mathf.Cos(ang) * rad, crown - 0.35f - 0.2f * (float)rng.NextDouble(), centre.z + Mathf.Sin(ang) * rad));
-                    trunks.Log(hp + Vector3.up * 0.13f, hp - Vector3.up * 0.13f, 0.13f, 7);
-                }
+                HangCoconuts(t, parent, trunks, rng);
             }
             trunks.Make(parent, "Sailwind Farming coconuts (Lion's Fang)", Mat(_farmSh, Mottled(PeaLine, new Color32(96, 70, 40, 255), 8f, 2, 311, 0.03f)));
             Logger.LogInfo("Sailwind Farming: Lion's Fang's coconut grove - " + done + " of the island's palms copied to Tam's dots (" + kinds.Count + " kinds), coconuts under their crowns" +
                 (buried > 0 ? ", " + buried + " dot(s) on beach or sea left out" : "") + ".");
+        }
+
+        // Coconuts under a copied palm's crown, laid into trunks in the space of parent.
+        private static void HangCoconuts(GameObject t, Transform parent, Mb trunks, System.Random rng)
+        {
+            Renderer tr = t.GetComponent<Renderer>();
+            Vector3 centre = Vector3.zero; int rn = 0;
+            // The centre is the mean of the bounds of every renderer except the trunk's own.
+            // It stands in for the crown. A palm with no trunk renderer or no other renderer
+            // gets no coconuts.
+            foreach (Renderer x in t.GetComponentsInChildren<Renderer>()) if (x != tr) { centre += x.bounds.center; rn++; }
+            if (tr == null || rn == 0) return;
+            centre /= rn;
+            // The lower of the trunk top and the crown centre is used.
+            float crown = Mathf.Min(tr.bounds.max.y, centre.y);
+            // This places 4 to 6 nuts, since Next(3) gives 0 to 2.
+            int nuts = 4 + rng.Next(3);
+            for (int b = 0; b < nuts; b++)
+            {
+                // The nuts are evenly spaced around the crown with up to 0.5 rad of jitter.
+                // They sit 0.22 to 0.32 m out and 0.35 to 0.55 m under the crown.
+                float ang = b * Mathf.PI * 2f / nuts + (float)rng.NextDouble() * 0.5f;
+                float rad = 0.22f + 0.1f * (float)rng.NextDouble();
+                // The point is converted into frame space because the mesh is made under the
+                // frame.
+                Vector3 hp = parent.InverseTransformPoint(new Vector3(centre.x + Mathf.Cos(ang) * rad, crown - 0.35f - 0.2f * (float)rng.NextDouble(), centre.z + Mathf.Sin(ang) * rad));
+                trunks.Log(hp + Vector3.up * 0.13f, hp - Vector3.up * 0.13f, 0.13f, 7);
+            }
         }
     } // class CalvoTixPlugin
 } // namespace CalvoTix
