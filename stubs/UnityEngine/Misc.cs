@@ -1,5 +1,5 @@
 // Stand-in of the Unity engine, written from the plug-in's calls: Resources, asset bundles, text
-// assets, keyboard input, render settings and Debug.
+// assets, keyboard input, render settings, Debug and the sound mixer's snapshots.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -78,5 +78,19 @@ namespace UnityEngine
     // Only named by a using alias in the plug-in.
     public static class Debug
     {
+    }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixerSnapshot : Object
+    {
+        // The snapshot the mix goes to last.
+        internal static AudioMixerSnapshot current;
+
+        public void TransitionTo(float timeToReach)
+        {
+            current = this;
+        }
     }
 }
