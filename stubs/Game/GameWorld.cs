@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 
-public static class GameWorld
+public static partial class GameWorld
 {
     private sealed class Isle
     {
