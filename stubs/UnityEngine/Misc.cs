@@ -55,18 +55,47 @@ namespace UnityEngine
 
     public sealed class AssetBundle : Object
     {
+        // The assets the bundle holds by name: their kind, and each asset once it is loaded.
+        private readonly Dictionary<string, string> kinds = new Dictionary<string, string>();
+        private readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
+
         private AssetBundle()
         {
         }
 
-        // The stand-in reads no bundle files: it answers as Unity does for a file it cannot load.
+        // The stand-in reads a placeholder bundle: a text file listing the assets it holds, a name
+        // and a kind a line ("abbey GameObject"; a line starting with # is a note). A file that is
+        // not there is answered as Unity answers for a file it cannot load.
         public static AssetBundle LoadFromFile(string path)
         {
-            Console.Error.WriteLine("Unable to open archive file: " + path);
-            return null;
+            if (!System.IO.File.Exists(path))
+            {
+                Console.Error.WriteLine("Unable to open archive file: " + path);
+                return null;
+            }
+            AssetBundle bundle = new AssetBundle();
+            bundle.name = System.IO.Path.GetFileName(path);
+            foreach (string line in System.IO.File.ReadAllLines(path))
+            {
+                string[] f = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (f.Length == 2 && !f[0].StartsWith("#")) bundle.kinds[f[0]] = f[1];
+            }
+            return bundle;
         }
 
-        public T LoadAsset<T>(string name) where T : Object => null;
+        // The placeholder's assets are blank: a GameObject is an empty object outside every scene,
+        // a TextAsset holds no text. Any other kind, or a name the bundle does not hold, is null.
+        public T LoadAsset<T>(string name) where T : Object
+        {
+            if (!kinds.TryGetValue(name, out string kind) || kind != typeof(T).Name) return null;
+            if (!assets.TryGetValue(name, out Object asset))
+            {
+                if (kind == nameof(GameObject)) asset = EngineHost.NewPrefab(name);
+                else if (kind == nameof(TextAsset)) asset = new TextAsset("") { name = name };
+                assets[name] = asset;
+            }
+            return asset as T;
+        }
     }
 
     public static class RenderSettings
