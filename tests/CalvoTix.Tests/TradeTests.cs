@@ -67,6 +67,44 @@ namespace CalvoTix.Tests
             }
         }
 
+        // The old church at Aestra Abbey (its model a blank placeholder, without doors) has its board
+        // on a post; its plots come with it after ten seconds of play, their first crops planted free.
+        [Fact]
+        public void TheOldChurchsBoardSellsItOnlyForItsPriceThenItsPlotsComeWithItAndTheSaveKeepsThem()
+        {
+            GoPointerButton board = _game.Visit(34, () => Active(34, "MaleficSaleSign", "board"));
+            Assert.NotNull(board);
+            GameObject sign = board.transform.parent.gameObject;
+            int price = int.Parse(board.GetComponentInChildren<TextMesh>().text.Split('\n')[1].Split(' ')[0]);
+            SaveLoadManager.instance.SaveGame(Before);
+            try
+            {
+                PlayerGold.currency[Gold] = price - 1;
+                Assert.Equal("Not enough gold", Click(board));
+                Assert.True(sign.activeInHierarchy, "the board came down unpaid");
+                PlayerGold.currency[Gold] = price + 7;
+                Click(board);
+                Assert.Equal(7, PlayerGold.currency[Gold]);
+                Assert.False(sign.activeInHierarchy, "the board still hangs on a bought church");
+                _game.Frames(330);
+                SaveLoadManager.instance.SaveGame(After);
+                SaveLoadManager.instance.LoadGame(Before);
+                _game.Frames(2);
+                Assert.True(sign.activeInHierarchy, "the board is not back after loading a save from before the purchase");
+                SaveLoadManager.instance.LoadGame(After);
+                _game.Frames(2);
+                Assert.False(sign.activeInHierarchy, "the save made after the purchase does not keep the church bought");
+                OpenAtPlot(34, "Aestra Abbey", "3. West garden bed");
+                Assert.Contains("Growing: Carrots", BookText());
+                Assert.Contains("Owner: you, with the church", BookText());
+            }
+            finally
+            {
+                CloseBook();
+                SaveLoadManager.instance.LoadGame(Before);
+            }
+        }
+
         [Fact]
         public void MaleficsSaleSwitchedOffTakesTheBoardDownAndOpensTheDoorsFreeAndSwitchedOnPutsThemBack()
         {
