@@ -200,8 +200,8 @@ public static partial class GameWorld
         managers.AddComponent<SaveLoadManager>();
         managers.AddComponent<UISoundPlayer>();
         managers.AddComponent<NotificationUi>();
-        managers.AddComponent<MissionListUI>();
-        managers.AddComponent<PlayerNeedsUI>();
+        LogBookmarks(managers.AddComponent<MissionListUI>());
+        NeedsPanel();
         // The trader's book's pages, which the farm book is copied from.
         TradingBook(managers.AddComponent<EconomyUI>());
         managers.AddComponent<AudioMixers>();

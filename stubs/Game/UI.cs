@@ -132,18 +132,34 @@ public class GPButtonExtraMenus : GoPointerButton
     public Material offMat;
 }
 
+// The Tab panel: the player's needs and the tabs to the Log book, the inventory and the menu.
 public class PlayerNeedsUI : MonoBehaviour
 {
     public static PlayerNeedsUI instance;
+
+    // The panel, shown while it is open.
+    private GameObject ui;
 
     private void Awake()
     {
         instance = this;
     }
 
+    // Tab opens the panel (out of any book or menu) and shuts it again.
+    private void Update()
+    {
+        if (!Input.GetKeyDown(KeyCode.Tab) || ui == null) return;
+        if (ui.activeSelf) CloseNeedsUI();
+        else if (!GameState.inCursorMenu)
+        {
+            ui.SetActive(true);
+            MouseLook.ToggleMouseLookAndCursor(false);
+        }
+    }
+
     public void CloseNeedsUI()
     {
-        gameObject.SetActive(false);
+        if (ui != null) ui.SetActive(false);
         MouseLook.ToggleMouseLookAndCursor(true);
     }
 }
