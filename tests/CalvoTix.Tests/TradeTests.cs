@@ -187,6 +187,30 @@ namespace CalvoTix.Tests
             }
         }
 
+        // ---- the Land Planner -------------------------------------------------------------------
+
+        [Fact]
+        public void TheLandPlannerOpenedFromItsTabListsThePlotsBoughtOnEachFarmAndOpensAPlotsPage()
+        {
+            SaveLoadManager.instance.SaveGame(Before);
+            try
+            {
+                Assert.Contains("none yet", OpenPlanner());
+                CloseBook();
+                PlayerGold.currency = new[] { 0, 0, 0, 200 };
+                Click(_game.Visit(42, () => Active(42, "OutpostButton", "board", "Buy the north field for ")));
+                Click(_game.Visit(17, () => Active(17, "OutpostButton", "board", "Buy the south field for ")));
+                Assert.Contains("2 plots on 2 farms", OpenPlanner());
+                Click(BookButton("Saffron 1"));
+                Assert.Contains("Plot: 1. North field", BookText());
+            }
+            finally
+            {
+                CloseBook();
+                SaveLoadManager.instance.LoadGame(Before);
+            }
+        }
+
         // ---- Sen'na's clay pots and tree planters ----------------------------------------------
 
         [Theory]
@@ -362,6 +386,16 @@ namespace CalvoTix.Tests
             Click(Active(island, "OutpostButton", "open", "Open the " + site + " farm book"));
             for (int page = 0; page < 6 && BookButton(plot) == null; page++) Click(BookPage("page right"));
             Click(BookButton(plot));
+        }
+
+        // Tab opens the Tab panel, and its Land Planner tab the planner (the farm book under the
+        // game's managers): the planner's first page.
+        private string OpenPlanner()
+        {
+            EngineHost.PressKey(KeyCode.Tab);
+            _game.Frames(1);
+            Click(Object.FindObjectsOfType<GoPointerButton>().FirstOrDefault(b => b.name == "Land Planner tab"));
+            return BookText();
         }
 
         private void CloseBook()
