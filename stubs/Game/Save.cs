@@ -309,6 +309,10 @@ public class SaveableObject : MonoBehaviour
         extraValue = data.extraValue;
         extraValue1 = data.extraValue1;
         extraValue2 = data.extraValue2;
+        PurchasableBoat sale = GetComponent<PurchasableBoat>();
+        if (sale != null) sale.Loaded();
+        PlayerControllerMirror player = GetComponent<PlayerControllerMirror>();
+        if (player != null) player.PutBack();
     }
 }
 

@@ -202,7 +202,8 @@ public class Shopkeeper : GoPointerButton
 }
 
 // A house or boat for sale. It is bought for its price in gold; the purchase is kept in its
-// SaveableObject's extraSetting, so the save carries it.
+// SaveableObject's extraSetting, so the save carries it, and a save loaded from before the
+// purchase puts its sign up again.
 public class PurchasableBoat : MonoBehaviour
 {
     public int price;
@@ -210,6 +211,7 @@ public class PurchasableBoat : MonoBehaviour
 
     private bool purchased;
     private GameObject saleUI;
+    private bool uiTakenDown;
 
     public bool isPurchased()
     {
@@ -236,7 +238,20 @@ public class PurchasableBoat : MonoBehaviour
         purchased = true;
         SaveableObject so = GetComponent<SaveableObject>();
         if (so != null) so.extraSetting = true;
-        if (saleUI != null) saleUI.SetActive(false);
+        if (saleUI != null && saleUI.activeSelf)
+        {
+            saleUI.SetActive(false);
+            uiTakenDown = true;
+        }
+    }
+
+    // Its sale as the loaded save has it: the sign the purchase took down goes up again while it
+    // is not bought.
+    internal void Loaded()
+    {
+        if (!uiTakenDown || isPurchased()) return;
+        saleUI.SetActive(true);
+        uiTakenDown = false;
     }
 }
 

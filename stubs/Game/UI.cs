@@ -202,8 +202,19 @@ public static class PlayerClimb
     }
 }
 
-// The player's own saveable object (scene index 0) carries this: the player's controller.
+// The player's own saveable object (scene index 0) carries this: the player's controller. It
+// follows him, so that a save keeps his place, and a loaded save puts him back there.
 public class PlayerControllerMirror : MonoBehaviour
 {
     public Transform controller;
+
+    private void LateUpdate()
+    {
+        if (controller != null) transform.position = controller.position;
+    }
+
+    internal void PutBack()
+    {
+        if (controller != null) controller.position = transform.position;
+    }
 }
