@@ -401,7 +401,8 @@ public static partial class GameWorld
 
     private static void Fort(Transform scen)
     {
-        // House 203, the garden's walls, the market tent and the courtyard's bushes and lamp.
+        // House 203, the garden's walls, the market tent and the courtyard's bushes and lamp, and
+        // the things by the house's south wall.
         House(203, 15, new Vector3(35.66f, 4.15f, 49.29f));
         Put(scen, "ita garden wall (36)", 20f, 40f);
         Put(scen, "ita garden wall post (15)", 22f, 38f);
@@ -413,6 +414,7 @@ public static partial class GameWorld
         Put(scen, "bush_02 (4)", 38f, 58f);
         Put(scen, "bush_04 (10)", 44f, 58f);
         Put(scen, "bush_04 (11)", 46f, 60f);
+        FortHouseSide(scen);
     }
 
     private static void Malefic(Transform scen)
