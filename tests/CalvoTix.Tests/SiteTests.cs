@@ -116,6 +116,58 @@ namespace CalvoTix.Tests
             Assert.All(PlayerGold.currency, c => Assert.Equal(9000, c));
         }
 
+        [Fact]
+        public void TheLighthouseIsLitAtNightByTheGamesClockDarkByDayAndTheFireKindRebuildsItWithFire()
+        {
+            Assert.True(_game.Plugin.Config.TryGetEntry("Fittings", "Lantern kind", out ConfigEntry<CalvoTixPlugin.LanternKind> kind));
+            GameObject fort = Visit(42, "CalvoTix (fort)");
+            Assert.NotNull(fort);
+            Light light = Part(fort, "lighthouse light").GetComponent<Light>();
+            GameObject beams = Part(fort, "lighthouse beams").gameObject;
+            try
+            {
+                Sun.sun.localTime = 23f;
+                _game.Frames(1);
+                Assert.True(light.enabled && light.intensity > 0f, "the lamp is dark at night");
+                Assert.True(beams.activeSelf, "the beams are not shown at night");
+                Sun.sun.localTime = 12f;
+                _game.Frames(1);
+                Assert.False(light.enabled, "the lamp is lit by day");
+                Assert.False(beams.activeSelf, "the beams are shown by day");
+                kind.Value = CalvoTixPlugin.LanternKind.Fire;
+                GameObject fire = _game.Visit(42, () => { GameObject f = GameObject.Find("CalvoTix (fort)"); return f != null && f != fort && Game.Vertices(f) > 0 ? f : null; });
+                Assert.NotNull(fire);
+                Assert.NotNull(Part(fire, "coals"));
+                Assert.NotNull(Part(fire, "lighthouse flame (Oasis)"));
+                Assert.Null(Part(fire, "lamp"));
+                Assert.Null(Part(fire, "lighthouse beams"));
+            }
+            finally
+            {
+                Sun.sun.localTime = 12f;
+                kind.Value = CalvoTixPlugin.LanternKind.Lamp;
+            }
+            Assert.NotNull(_game.Visit(42, () => GameObject.Find("CalvoTix (fort)") is GameObject f && Part(f, "lamp") != null ? f : null));
+        }
+
+        [Fact]
+        public void AThingOfTheGameOnGroundTheFortReshapesStandsOnTheNewGroundAndOneHungOverItStays()
+        {
+            Assert.NotNull(Visit(15, "Sailwind Farming (Fort courtyard)"));
+            // The ground's change reaches the town's things on the next tick.
+            _game.Frames(70);
+            Transform barrel = GameObject.Find("water barrel").transform, lantern = GameObject.Find("wall lantern").transform;
+            // Both by house 203's south wall, where the world lays the Fort's ground flat, 2 m over
+            // the island's place; the lantern hung 2.6 m over it.
+            float was = Refs.islands[15].position.y + 2f;
+            Terrain terrain = Refs.islands[15].GetComponentInChildren<Terrain>();
+            float now = terrain.SampleHeight(barrel.position) + terrain.transform.position.y;
+            Assert.True(now < was - 0.1f, "the ground under the barrel was not reshaped");
+            float foot = barrel.position.y + barrel.GetComponent<MeshFilter>().sharedMesh.bounds.min.y;
+            Assert.True(Mathf.Abs(foot - now) < 0.02f, "the barrel stands at " + foot + ", the ground is at " + now);
+            Assert.True(Mathf.Abs(lantern.position.y - (was + 2.6f)) < 0.001f, "the hung lantern moved to " + lantern.position.y);
+        }
+
         // Brings the player to the island (on Dalkey Island: to its camp) and runs frames until the
         // named object stands there with meshes; null if it never does.
         private GameObject Visit(int island, string name)
@@ -142,6 +194,12 @@ namespace CalvoTix.Tests
             GameObject go = Visit(island, mill);
             Assert.NotNull(go);
             return go.GetComponentsInChildren<GoPointerButton>().Single(b => b.name == "saw frame");
+        }
+
+        // The part of the building of that name; null if it has none.
+        private static Transform Part(GameObject building, string name)
+        {
+            return building.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
         }
 
         private static GoPointer Pointer()

@@ -96,6 +96,121 @@ namespace CalvoTix.Tests
             }
         }
 
+        [Theory]
+        [InlineData(1, 201, "Gold Rock City house")]
+        [InlineData(15, 203, "Fort garden")]
+        public void AGameHousesBoardAndPriceFollowItsPriceSetting(int island, int house, string section)
+        {
+            ConfigEntry<int> price = Setting<int>(section, "House price in gold");
+            int was = price.Value;
+            GPButtonPurchaseBoat board = _game.Visit(island, () => GameBoard(house, was));
+            Assert.NotNull(board);
+            try
+            {
+                price.Value = was - 111;
+                _game.Frames(1);
+                Assert.Equal("FOR SALE\n\n" + (was - 111) + " gold", board.priceText.text);
+                Assert.Equal(was - 111, board.boat.price);
+            }
+            finally
+            {
+                price.Value = was;
+            }
+            Assert.NotNull(_game.Visit(island, () => GameBoard(house, was)));
+        }
+
+        [Fact]
+        public void FortAestrinsHouseIsBoughtForItsSettingsPriceAndThenItsGardenPlotIsTheOwnersToPlant()
+        {
+            int price = Setting<int>("Fort garden", "House price in gold").Value;
+            GPButtonPurchaseBoat board = _game.Visit(15, () => GameBoard(203, price));
+            Assert.NotNull(board);
+            Assert.NotNull(_game.Visit(15, () => Active(15, "OutpostButton", "open", "Open the garden book")));
+            SaveLoadManager.instance.SaveGame(Before);
+            try
+            {
+                PlayerGold.currency = new[] { 0, 0, 100, price + 7 };
+                OpenGardenPlot();
+                Assert.Contains("Comes with the house", BookText());
+                CloseBook();
+                Click(board);
+                Assert.Equal(7, PlayerGold.currency[Gold]);
+                // The garden's tick runs every two seconds.
+                _game.Frames(70);
+                OpenGardenPlot();
+                Assert.Contains("Owner: you, with the house", BookText());
+                Assert.StartsWith("Plot 1 planted for 50 ", Click(BookButton("Plant (50 ")));
+                Assert.Equal(50, PlayerGold.currency[2]);
+            }
+            finally
+            {
+                CloseBook();
+                SaveLoadManager.instance.LoadGame(Before);
+            }
+        }
+
+        [Fact]
+        public void ACrateSetDownInABoughtHouseIsKeptByItAndComesBackToItsPlaceAfterASaveAndLoad()
+        {
+            GoPointerButton board = _game.Visit(17, () => Active(17, "MaleficSaleSign", "board"));
+            Assert.NotNull(board);
+            PurchasableBoat[] forSale = Object.FindObjectsOfType<PurchasableBoat>().Where(p => !p.isPurchased()).ToArray();
+            SaveLoadManager.instance.SaveGame(Before);
+            try
+            {
+                PlayerGold.currency[Gold] = 100000;
+                Click(board);
+                PurchasableBoat house = forSale.Single(p => p.isPurchased());
+                int index = house.GetComponent<SaveableObject>().sceneIndex;
+                // Set down on the floor in the middle of its room (under the roof, at the board's
+                // height).
+                Vector3 middle = house.GetComponents<Collider>().First(c => c.isTrigger).bounds.center;
+                Assert.True(Physics.Raycast(new Vector3(middle.x, board.transform.position.y, middle.z), Vector3.down, out RaycastHit floor, 5f, ~0, QueryTriggerInteraction.Ignore));
+                Vector3 at = floor.point + Vector3.up * 0.225f;
+                GameObject crate = Object.Instantiate(PrefabsDirectory.instance.directory[29], at, Quaternion.identity);
+                crate.SetActive(true);
+                crate.GetComponent<ShipItem>().sold = true;
+                crate.GetComponent<SaveablePrefab>().RegisterToSave();
+                // The house looks at its things once a second.
+                _game.Frames(40);
+                SaveLoadManager.instance.SaveGame(After);
+                SaveLoadManager.instance.LoadGame(After);
+                SaveablePrefab back = _game.Visit(17, () => SaveLoadManager.instance.GetCurrentPrefabs().FirstOrDefault(p => p.prefabIndex == 29 && p.GetParentObject() == index));
+                Assert.NotNull(back);
+                Assert.True(Vector3.Distance(at, back.transform.position) < 0.01f, "the crate came back at " + back.transform.position + ", not " + at);
+            }
+            finally
+            {
+                SaveLoadManager.instance.LoadGame(Before);
+            }
+        }
+
+        [Fact]
+        public void APlayerLoadedOverOpenWaterStandsOnTheLoadGuardsPadForAMinuteOfPlay()
+        {
+            SaveLoadManager.instance.SaveGame(Before);
+            try
+            {
+                // Out at sea, half way between two islands.
+                GameWorld.Player.position = Vector3.Lerp(Refs.islands[1].position, Refs.islands[6].position, 0.5f) + Vector3.up * 3f;
+                _game.Frames(1);
+                SaveLoadManager.instance.SaveGame(After);
+                SaveLoadManager.instance.LoadGame(After);
+                _game.Frames(30);
+                GameObject pad = GameObject.Find("Sailwind load guard pad");
+                Assert.NotNull(pad);
+                CharacterController body = Refs.charController;
+                Vector3 feet = body.transform.TransformPoint(body.center) - Vector3.up * body.height * 0.5f;
+                Assert.True(Vector3.Distance(pad.transform.position + Vector3.up * 0.2f, feet) < 0.01f, "the pad is not under the player's feet");
+                _game.Frames(1800);
+                Assert.True(pad == null, "the pad is still there after a minute of play");
+            }
+            finally
+            {
+                SaveLoadManager.instance.LoadGame(Before);
+            }
+        }
+
         // ---- the new foods and grog ---------------------------------------------------------
 
         [Fact]
@@ -253,6 +368,33 @@ namespace CalvoTix.Tests
             }
         }
 
+        // ---- the farmers' market at Saffron ----------------------------------------------------
+
+        [Fact]
+        public void SaffronsMarketStallSellsAFoodForItsPriceAndRefusesAPlayerShortOfIt()
+        {
+            Shopkeeper keeper = _game.Visit(42, () => Object.FindObjectsOfType<Shopkeeper>().FirstOrDefault(k => k.name == "the farmers' market stallholder"));
+            Assert.NotNull(keeper);
+            ShipItem carrot = _game.Visit(42, () => keeper.shopArea.itemsForSale.FirstOrDefault(i => i != null && i.name.StartsWith("carrot")));
+            Assert.NotNull(carrot);
+            int price = PrefabsDirectory.instance.directory[150].GetComponent<ShipItem>().value;
+            SaveLoadManager.instance.SaveGame(Before);
+            try
+            {
+                PlayerGold.currency[Gold] = price - 1;
+                Assert.Equal(0, Hand(carrot, keeper));
+                Assert.False(carrot.sold, "the carrot was sold to a player short of its price");
+                Assert.Equal("Not enough money", NotificationUi.instance.shown.Last());
+                PlayerGold.currency[Gold] = price + 5;
+                Assert.Equal(-price, Hand(carrot, keeper));
+                Assert.True(carrot.sold, "the carrot was not sold");
+            }
+            finally
+            {
+                SaveLoadManager.instance.LoadGame(Before);
+            }
+        }
+
         // ---- little helpers -------------------------------------------------------------------
 
         private static string Path(Transform t)
@@ -266,6 +408,13 @@ namespace CalvoTix.Tests
         {
             return Object.FindObjectsOfType<GoPointerButton>().FirstOrDefault(b => b.GetType().Name == kind && b.name == name
                 && b.gameObject.activeInHierarchy && b.transform.IsChildOf(Refs.islands[island]) && (b.description ?? "").StartsWith(says));
+        }
+
+        // The game's own sale board of the house of that save number, showing that price.
+        private static GPButtonPurchaseBoat GameBoard(int house, int price)
+        {
+            return Object.FindObjectsOfType<GPButtonPurchaseBoat>().FirstOrDefault(b => b.boat.GetComponent<SaveableObject>().sceneIndex == house
+                && b.priceText.text == "FOR SALE\n\n" + price + " gold");
         }
 
         private ConfigEntry<T> Setting<T>(string section, string key)
@@ -362,6 +511,14 @@ namespace CalvoTix.Tests
             Click(Active(island, "OutpostButton", "open", "Open the " + site + " farm book"));
             for (int page = 0; page < 6 && BookButton(plot) == null; page++) Click(BookPage("page right"));
             Click(BookButton(plot));
+        }
+
+        // Opens the Fort Aestrin garden's book at its first plot.
+        private void OpenGardenPlot()
+        {
+            Click(Active(15, "OutpostButton", "open", "Open the garden book"));
+            Click(BookPage("page right"));
+            Click(BookButton("Plot 1"));
         }
 
         private void CloseBook()
