@@ -6,7 +6,8 @@ namespace AlveLia
 {
     // The game's own window glass in a mod's houses. The houses are built with the mod's own
     // glass; once the game's glass of the chosen name is loaded, a copy of it takes the place of
-    // the mod's glass in every window, and windows built after that get it straight away.
+    // the mod's glass in every window, and windows built after that get a copy of their own
+    // straight away.
     internal static class GameGlass
     {
         private static string _want;
@@ -33,12 +34,13 @@ namespace AlveLia
             host.AddComponent<GlassWatch>();
         }
 
-        // The glass a window is to have: the game's once it is found, else the mod's own, which
-        // is then changed for the game's when that comes.
+        // The glass a window is to have: a copy of the game's once it is found (the caller's own,
+        // to rename or tint), else the mod's own, which is then changed for the game's when that
+        // comes.
         internal static Material Follow(Material own)
         {
             if (own == null || _want == null) return own;
-            if (_glass != null) return _glass;
+            if (_glass != null) return new Material(_glass);
             if (!_own.Contains(own)) _own.Add(own);
             return own;
         }

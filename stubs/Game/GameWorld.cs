@@ -511,6 +511,7 @@ public static partial class GameWorld
     private static void OldAnkh(Transform scen)
     {
         Put(scen, "mtns", -60f, -40f);
+        TavernGlass(scen);
     }
 
     private static void Saffron(Transform scen)

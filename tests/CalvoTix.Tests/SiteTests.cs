@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
@@ -70,6 +71,32 @@ namespace CalvoTix.Tests
         }
 
         [Theory]
+        [InlineData("old ankh", "glass window transparent")]
+        [InlineData("plain", "calvotix glass")]
+        public void TheFortsWindowsTakeACopyOfTheGamesGlassWhenItIsChosen(string choice, string glass)
+        {
+            Assert.True(_game.Plugin.Config.TryGetEntry("General", "Window glass", out ConfigEntry<string> setting));
+            Assert.True(_game.Plugin.Config.TryGetEntry("Fittings", "Gun placements on the fortress roof", out ConfigEntry<bool> guns));
+            Material game = Resources.FindObjectsOfTypeAll<Material>().Single(m => m.name == "glass window transparent");
+            try
+            {
+                setting.Value = choice;
+                StartGlass(choice);
+                guns.Value = false;
+                Material panes = FortGlass();
+                Assert.StartsWith(glass, panes.name);
+                Assert.NotSame(game, panes);
+            }
+            finally
+            {
+                setting.Value = Game.KeptValue;
+                StartGlass(Game.KeptValue);
+                guns.Value = true;
+                FortGlass();
+            }
+        }
+
+        [Theory]
         [InlineData(25, "Sailwind Farming (Chronos saw)", 2, 500)]
         [InlineData(27, "Sailwind Farming (Kicia Bay sawmill)", 1, 2500)]
         [InlineData(Dalkey, "sawmill (Kicia Bay's saw, copied)", 2, 250)]
@@ -118,17 +145,35 @@ namespace CalvoTix.Tests
 
         // Brings the player to the island (on Dalkey Island: to its camp) and runs frames until the
         // named object stands there with meshes; null if it never does.
-        private GameObject Visit(int island, string name)
+        private GameObject Visit(int island, string name, Transform before = null)
         {
             Func<GameObject> built = () =>
             {
                 GameObject go = GameObject.Find(name);
-                return go != null && Game.Vertices(go) > 0 ? go : null;
+                return go != null && go.transform != before && Game.Vertices(go) > 0 ? go : null;
             };
             if (island != Dalkey) return _game.Visit(island, built);
             GameWorld.Player.position = Island(Dalkey).position + Vector3.up * 20.05f;
             for (int i = 0; i < 900 && built() == null; i++) _game.Frames(1);
             return built();
+        }
+
+        // The plug-in reads its window glass once, at the game's start: here the start again, as
+        // the choice asks (the game's Tavern glass, or none for plain).
+        private void StartGlass(string choice)
+        {
+            Type glass = typeof(CalvoTixPlugin).Assembly.GetType("AlveLia.GameGlass");
+            BindingFlags own = BindingFlags.NonPublic | BindingFlags.Static;
+            glass.GetMethod("Want", own).Invoke(null, new object[] { choice == "plain" ? null : "glass window transparent" });
+            glass.GetMethod("Ensure", own).Invoke(null, new[] { _game.Plugin.gameObject, glass.GetField("_log", own).GetValue(null) });
+        }
+
+        // The fort's window glass once it stands again.
+        private Material FortGlass()
+        {
+            Transform old = Island(42).Find("CalvoTix (fort)");
+            GameObject fort = Visit(42, "CalvoTix (fort)", old);
+            return fort.transform.Find("glass").GetComponent<Renderer>().sharedMaterial;
         }
 
         private static Transform Island(int island)
