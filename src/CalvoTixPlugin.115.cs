@@ -1215,6 +1215,10 @@ namespace CalvoTix
             return st;
         }
 
+        // The boxes the Fort house gave to the rain, taken back when they are no longer its rain
+        // stop or the house is out of reach.
+        private readonly List<Component> _rainGiven = new List<Component>();
+
         /// <summary>Keeps the game's falling rain out of the Fort house: a kill box over the
         /// house's floor, given to each rain system of the game while the house is near.</summary>
         private void FortRainStop()
@@ -1244,7 +1248,8 @@ namespace CalvoTix
                 _rainSystems = 0;
             }
             Camera cam = Camera.main;
-            if (cam == null || (cam.transform.position - _rainStop.transform.position).sqrMagnitude > 400f * 400f) return;
+            bool near = cam != null && (cam.transform.position - _rainStop.transform.position).sqrMagnitude <= 400f * 400f;
+            if (!near && _rainGiven.Count == 0) return;
             // The game's rain systems are looked up again at most every 30 s.
             if (_rainList == null || Time.time > _rainListAt + 30f)
             {
@@ -1263,6 +1268,12 @@ namespace CalvoTix
                 {
                     if (ps == null) continue;
                     ParticleSystem.TriggerModule trigger = ps.trigger;
+                    for (int i = 0; i < trigger.maxColliderCount; i++)
+                    {
+                        Component c = trigger.GetCollider(i);
+                        if (c != null && _rainGiven.Contains(c) && (!near || c != _rainStop)) trigger.SetCollider(i, null);
+                    }
+                    if (!near) continue;
                     bool listed = false;
                     int free = -1;
                     for (int i = 0; i < trigger.maxColliderCount; i++)
@@ -1282,10 +1293,12 @@ namespace CalvoTix
                         trigger.outside = ParticleSystemOverlapAction.Ignore;
                         trigger.enter = ParticleSystemOverlapAction.Kill;
                         trigger.exit = ParticleSystemOverlapAction.Ignore;
+                        if (!_rainGiven.Contains(_rainStop)) _rainGiven.Add(_rainStop);
                         given++;
                     }
                 }
             }
+            _rainGiven.RemoveAll(c => !near || c != _rainStop);
             if (given > 0)
             {
                 _rainSystems += given;

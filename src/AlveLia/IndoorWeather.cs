@@ -12,6 +12,8 @@ namespace AlveLia
         private const float Reach = 400f;
 
         private static readonly List<Component> _rooms = new List<Component>();
+        // The room boxes given to the rain, taken back when their room is no longer near.
+        private static readonly List<Collider> _given = new List<Collider>();
         private static Action<string> _log;
         private static int _notes;
 
@@ -36,7 +38,7 @@ namespace AlveLia
         internal static void Tick()
         {
             _rooms.RemoveAll(r => r == null);
-            if (_rooms.Count == 0) return;
+            if (_rooms.Count == 0 && _given.Count == 0) return;
             Camera cam = Camera.main;
             if (cam == null) return;
             List<Collider> near = new List<Collider>();
@@ -47,7 +49,7 @@ namespace AlveLia
                 foreach (Collider c in room.GetComponents<Collider>())
                     if (c != null && c.enabled && c.isTrigger) near.Add(c);
             }
-            if (near.Count == 0) return;
+            if (near.Count == 0 && _given.Count == 0) return;
             int given = 0;
             foreach (Rain rain in UnityEngine.Object.FindObjectsOfType<Rain>())
             {
@@ -59,6 +61,12 @@ namespace AlveLia
                 {
                     if (ps == null) continue;
                     ParticleSystem.TriggerModule trigger = ps.trigger;
+                    // The slots of rooms that are gone, off or out of reach are given back first.
+                    for (int i = 0; i < trigger.maxColliderCount; i++)
+                    {
+                        Collider c = trigger.GetCollider(i) as Collider;
+                        if (c != null && _given.Contains(c) && !near.Contains(c)) trigger.SetCollider(i, null);
+                    }
                     foreach (Collider box in near)
                     {
                         bool listed = false;
@@ -84,10 +92,12 @@ namespace AlveLia
                         trigger.outside = ParticleSystemOverlapAction.Ignore;
                         trigger.enter = ParticleSystemOverlapAction.Kill;
                         trigger.exit = ParticleSystemOverlapAction.Ignore;
+                        if (!_given.Contains(box)) _given.Add(box);
                         given++;
                     }
                 }
             }
+            _given.RemoveAll(c => !near.Contains(c));
             if (given > 0 && _log != null && _notes++ < 6) _log("the rain kept out of " + given + " room box(es) near you.");
         }
     }

@@ -70,6 +70,21 @@ namespace CalvoTix.Tests
             Assert.NotNull(Visit(42, "CalvoTix (fort)"));
         }
 
+        [Fact]
+        public void TheRainDiesInEachHouseThePlayerStandsInOneAfterAnother()
+        {
+            foreach ((int island, string room) in new[] { (15, "house 203 indoors"), (35, "Fey Valley barn indoors"), (17, "Mount Malefic barn indoors"), (13, "Sage Hills west barn indoors") })
+            {
+                Collider box = _game.Visit(island, () => GameObject.Find(room)?.GetComponent<BoxCollider>());
+                Assert.NotNull(box);
+                GameWorld.Player.position = box.transform.position;
+                _game.Frames(70);
+                ParticleSystem.TriggerModule rain = GameObject.Find("rain drops").GetComponent<ParticleSystem>().trigger;
+                Assert.Contains(box, Enumerable.Range(0, rain.maxColliderCount).Select(rain.GetCollider));
+                Assert.Equal(ParticleSystemOverlapAction.Kill, rain.inside);
+            }
+        }
+
         [Theory]
         [InlineData("old ankh", "glass window transparent")]
         [InlineData("plain", "calvotix glass")]
