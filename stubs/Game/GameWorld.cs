@@ -378,6 +378,7 @@ public static partial class GameWorld
     private static void GoldRock(Transform scen)
     {
         House(201, 1, new Vector3(0f, 14f, 0f));
+        GoldRockHouses(scen);
     }
 
     private static void LionsFang(Transform scen)
@@ -437,13 +438,12 @@ public static partial class GameWorld
     private static void Chronos(Transform scen)
     {
         // The inn, its inside and its door, and the house it stands against.
-        Transform inn = Put(scen, "ita_building_3 (3) (inn)", 631.33f, 520.16f);
-        Child(inn, "ita_building_3 (3) (inn) (1)", Vector3.zero);
-        Child(inn, "ita_building_3 (3) (inn) (3)", Vector3.zero);
-        Child(inn, "ita_building_3", Vector3.zero);
-        Put(scen, "ita_building_1", 620f, 540f);
-        Put(scen, "market stall medi 3", 600f, 520f);
-        Put(scen, "bush_04", 610f, 530f);
+        ChronosHouses(scen);
+        // The market tent (copied into the house's yard), and the tree and the bush where the
+        // yard is laid (moved out of it).
+        TownPiece(Put(scen, "market stall medi 3", 600f, 520f), new PlainMesh().Box(-1.5f, 0f, -1.2f, 1.5f, 2.6f, 1.2f).Mesh("market stall medi"), "market stall");
+        TownPiece(Put(scen, "bush_04", 631.8f, 527.6f), new PlainMesh().Box(-0.6f, 0f, -0.6f, 0.6f, 1f, 0.6f).Mesh("bush"), "bushes atlas");
+        TownPiece(Put(scen, "tree_fat", 636.7f, 516.3f), new PlainMesh().Box(-0.3f, 0f, -0.3f, 0.3f, 6f, 0.3f).Mesh("tree_fat"), "tree wood");
     }
 
     private static void FireFish(Transform scen)
@@ -479,12 +479,7 @@ public static partial class GameWorld
     private static void Senna(Transform scen)
     {
         // The pond pair of huts (the second under the first), the barn hut and the two-storey hut.
-        Transform a = Put(scen, "senna_house (11)", -95f, -60f);
-        Child(a, "senna_house (12)", new Vector3(6f, 0f, 0f));
-        Child(a, "senna_door", new Vector3(0f, 0.8f, 2f));
-        Child(a, "senna_door (1)", new Vector3(6f, 0.8f, 2f));
-        Child(Put(scen, "senna_house (15)", -110f, -80f), "senna_door", new Vector3(0f, 0.8f, 2f));
-        Child(Put(scen, "senna_house (4)", -80f, -40f), "senna_house (18)", new Vector3(0f, 3f, 0f));
+        SennaHuts(scen);
     }
 
     private static void Abbey(Transform scen)
@@ -511,6 +506,7 @@ public static partial class GameWorld
     private static void OldAnkh(Transform scen)
     {
         Put(scen, "mtns", -60f, -40f);
+        AnkhDoors(scen);
     }
 
     private static void Saffron(Transform scen)
