@@ -24,6 +24,7 @@ namespace CalvoTix.Tests
         }
 
         [Theory]
+        [InlineData(1, "Sailwind Farming (Gold Rock City house)")]
         [InlineData(6, "Sailwind Farming (Lion's Fang house) building")]
         [InlineData(13, "Sailwind Farming (Sage Hills farm)")]
         [InlineData(15, "Sailwind Farming (Fort courtyard)")]
@@ -42,7 +43,8 @@ namespace CalvoTix.Tests
         {
             GameObject site = Visit(island, name);
             Assert.NotNull(site);
-            Assert.True(site.transform.IsChildOf(Island(island)), name + " stands on another island");
+            Assert.True(site.transform.IsChildOf(Island(island)) || site.GetComponentInParent<IslandSceneryScene>()?.parentIslandIndex == island,
+                name + " stands on another island");
         }
 
         [Fact]

@@ -29,37 +29,43 @@ namespace CalvoTix.Tests
         // ---- houses for sale ----------------------------------------------------------------
 
         [Theory]
-        [InlineData(17, "MaleficSaleSign")]
-        [InlineData(20, "BarnSaleSign")]
-        [InlineData(42, "OutpostSaleSign")]
-        public void ABoardSellsItsHouseOnlyForItsPriceThenTheDoorOpensAndTheSaveKeepsItBought(int island, string kind)
+        [InlineData(17, "MaleficSaleSign", "board", "")]
+        [InlineData(20, "BarnSaleSign", "board", "")]
+        [InlineData(42, "OutpostSaleSign", "board", "")]
+        [InlineData(25, "MaleficSaleSign", "board", "")]
+        [InlineData(28, "MaleficSaleSign", "board", "Buy the hut house")]
+        [InlineData(28, "MaleficSaleSign", "board", "Buy the storage hut")]
+        [InlineData(40, "MaleficSaleSign", "board", "")]
+        [InlineData(1, "GPButtonPurchaseBoat", "sale board", "")]
+        public void ABoardSellsItsHouseOnlyForItsPriceThenTheDoorOpensAndTheSaveKeepsItBought(int island, string kind, string name, string says)
         {
-            GoPointerButton board = _game.Visit(island, () => Active(island, kind, "board"));
+            GoPointerButton board = _game.Visit(island, () => Active(island, kind, name, says));
             Assert.NotNull(board);
-            GameObject sign = board.transform.parent.gameObject;
-            GoPointerButton door = board.transform.parent.parent.GetComponent<GoPointerButton>();
-            int price = int.Parse(board.GetComponentInChildren<TextMesh>().text.Split('\n')[1].Split(' ')[0]);
+            // The door the board hangs on (or beside it, on the door's hinge); the game's own board
+            // sells a house of the game's (Gold Rock City's 201), which has no door of the plug-in's.
+            GoPointerButton door = board is GPButtonPurchaseBoat ? null : board.transform.parent.parent.GetComponentInChildren<GoPointerButton>();
+            int price = int.Parse(board.GetComponentInChildren<TextMesh>().text.Split('\n').Last().Split(' ')[0]);
             SaveLoadManager.instance.SaveGame(Before);
             try
             {
                 PlayerGold.currency[Gold] = price - 1;
                 Assert.Equal("Not enough gold", Click(board));
                 Assert.Equal(price - 1, PlayerGold.currency[Gold]);
-                Assert.True(sign.activeInHierarchy, "the board came down unpaid");
-                Assert.False(Turns(door), "the door opened while the house is for sale");
+                Assert.True(board.gameObject.activeInHierarchy, "the board came down unpaid");
+                Assert.False(door != null && Turns(door), "the door opened while the house is for sale");
                 PlayerGold.currency[Gold] = price + 7;
                 Click(board);
                 Assert.Equal(7, PlayerGold.currency[Gold]);
-                Assert.False(sign.activeInHierarchy, "the board still hangs on a bought house");
-                Assert.True(Turns(door), "the door of a bought house stays shut");
-                Assert.True(Turns(door), "the door did not shut again");
+                Assert.False(board.gameObject.activeInHierarchy, "the board still hangs on a bought house");
+                Assert.True(door == null || Turns(door), "the door of a bought house stays shut");
+                Assert.True(door == null || Turns(door), "the door did not shut again");
                 SaveLoadManager.instance.SaveGame(After);
                 SaveLoadManager.instance.LoadGame(Before);
                 _game.Frames(2);
-                Assert.False(Turns(door), "the door opens after loading a save from before the purchase");
+                Assert.False(door != null ? Turns(door) : Bought(board), "the house is open after loading a save from before the purchase");
                 SaveLoadManager.instance.LoadGame(After);
                 _game.Frames(2);
-                Assert.True(Turns(door), "the save made after the purchase does not keep the house bought");
+                Assert.True(door != null ? Turns(door) : Bought(board), "the save made after the purchase does not keep the house bought");
             }
             finally
             {
@@ -265,7 +271,14 @@ namespace CalvoTix.Tests
         private static GoPointerButton Active(int island, string kind, string name, string says = "")
         {
             return Object.FindObjectsOfType<GoPointerButton>().FirstOrDefault(b => b.GetType().Name == kind && b.name == name
-                && b.gameObject.activeInHierarchy && b.transform.IsChildOf(Refs.islands[island]) && (b.description ?? "").StartsWith(says));
+                && b.gameObject.activeInHierarchy && (b.transform.IsChildOf(Refs.islands[island]) || b.GetComponentInParent<IslandSceneryScene>()?.parentIslandIndex == island)
+                && (b.description ?? "").StartsWith(says));
+        }
+
+        // The game's own house sold at its board is bought, as the game keeps it.
+        private static bool Bought(GoPointerButton board)
+        {
+            return ((GPButtonPurchaseBoat)board).boat.isPurchased();
         }
 
         private ConfigEntry<T> Setting<T>(string section, string key)
