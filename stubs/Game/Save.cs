@@ -53,6 +53,8 @@ public class SavePrefabData
     public int inventorySlot = -1;
     public float itemAmount;
     public float itemHealth;
+    // Nailed down with a hammer.
+    public bool itemNailed;
     public float extraValue0;
     public float extraValue1;
     public float extraValue2;
@@ -361,6 +363,7 @@ public class SaveablePrefab : MonoBehaviour
         {
             data.itemAmount = item.amount;
             data.itemHealth = item.health;
+            data.itemNailed = item.nailed;
         }
         return data;
     }
@@ -382,6 +385,7 @@ public class SaveablePrefab : MonoBehaviour
             item.sold = true;
             item.amount = data.itemAmount;
             item.health = data.itemHealth;
+            item.nailed = data.itemNailed;
             item.OnLoad();
             // A thing saved in a pocket goes back into that pocket.
             if (data.inventorySlot >= 0)
