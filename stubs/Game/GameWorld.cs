@@ -666,8 +666,9 @@ public static partial class GameWorld
     }
 
     // The game's items that the plug-in sells, copies or looks up by name, at their save numbers:
-    // number, name, kind (f food, c crate, g trade good in a crate, b trade good, p plain thing),
-    // the number of what a crate holds (-1: none), and the size of its box.
+    // number, name, kind (f food, c crate, g trade good in a crate, b trade good, p plain thing,
+    // w a bottle of fresh water), the number of what a crate holds (-1: none), and the size of its
+    // box.
     private static readonly object[][] Items =
     {
         new object[] { 2, "crate of dates", 'g', 163 },
@@ -677,7 +678,7 @@ public static partial class GameWorld
         new object[] { 25, "crate of grain", 'g', -1 },
         new object[] { 29, "crate", 'c', -1 },
         new object[] { 42, "food 42", 'f', -1 },
-        new object[] { 43, "food 43", 'f', -1 },
+        new object[] { 43, "bottle of water", 'w', -1 },
         new object[] { 44, "food 44", 'f', -1 },
         new object[] { 47, "food 47", 'f', -1 },
         new object[] { 52, "food 52", 'f', -1 },
@@ -701,9 +702,9 @@ public static partial class GameWorld
         new object[] { 167, "cave mushroom", 'f', -1 },
         new object[] { 168, "brining jar", 'p', -1 },
         new object[] { 205, "logs", 'b', -1 },
-        new object[] { 208, "crate of green tobacco", 'g', -1 },
-        new object[] { 210, "crate of brown tobacco", 'g', -1 },
-        new object[] { 211, "crate of blue tobacco", 'g', -1 },
+        new object[] { 208, "crate of green tobacco", 'g', 390 },
+        new object[] { 210, "crate of brown tobacco", 'g', 391 },
+        new object[] { 211, "crate of blue tobacco", 'g', 392 },
         new object[] { 212, "crate of rice", 'g', -1 },
         new object[] { 213, "crate of oranges", 'g', 161 },
         new object[] { 217, "lumber", 'b', -1 },
@@ -714,6 +715,9 @@ public static partial class GameWorld
         new object[] { 387, "white tea", 'f', -1 },
         new object[] { 388, "black tea", 'f', -1 },
         new object[] { 389, "green tea", 'f', -1 },
+        new object[] { 390, "green tobacco", 'p', -1 },
+        new object[] { 391, "brown tobacco", 'p', -1 },
+        new object[] { 392, "blue tobacco", 'p', -1 },
     };
 
     private static void Directory()
@@ -731,19 +735,21 @@ public static partial class GameWorld
     }
 
     // One of the game's items, outside the scene: its box (a bundle of logs and of lumber at
-    // the sizes the plug-in measured them), the thing it is, and its save number.
+    // the sizes the plug-in measured them), the thing it is (a bottle of water holds five units
+    // of it), and its save number.
     private static GameObject Item(int index, string name, char kind)
     {
         GameObject go = EngineHost.NewPrefab(name);
         Vector3 size = name == "logs" ? new Vector3(1.05f, 0.75f, 5.1f) : name == "lumber" ? new Vector3(0.68f, 0.42f, 3.49f)
-            : kind == 'f' ? new Vector3(0.12f, 0.12f, 0.12f) : new Vector3(0.6f, 0.45f, 0.6f);
+            : kind == 'f' || kind == 'w' ? new Vector3(0.12f, 0.12f, 0.12f) : new Vector3(0.6f, 0.45f, 0.6f);
         go.AddComponent<MeshFilter>().sharedMesh = Box(kind == 'c' || kind == 'g' ? "crate" : name, size);
         go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
         go.AddComponent<BoxCollider>().size = size;
-        ShipItem ship = kind == 'f' ? go.AddComponent<ShipItemFood>() : kind == 'c' || kind == 'g' ? go.AddComponent<ShipItemCrate>() : go.AddComponent<ShipItem>();
+        ShipItem ship = kind == 'f' ? go.AddComponent<ShipItemFood>() : kind == 'c' || kind == 'g' ? go.AddComponent<ShipItemCrate>()
+            : kind == 'w' ? go.AddComponent<ShipItemBottle>() : go.AddComponent<ShipItem>();
         ship.value = kind == 'f' ? 2 : 40;
         ship.amount = kind == 'c' || kind == 'g' ? 12f : 1f;
-        ship.health = 1f;
+        ship.health = kind == 'w' ? 5f : 1f;
         if (kind == 'g' || kind == 'b') go.AddComponent<Good>();
         go.AddComponent<SaveablePrefab>().prefabIndex = index;
         return go;
