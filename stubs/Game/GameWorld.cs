@@ -254,8 +254,8 @@ public static partial class GameWorld
         Transform tall = Child(island, "tall terrain", Vector3.zero);
         IslandPerformanceSwitcher switcher = island.gameObject.AddComponent<IslandPerformanceSwitcher>();
         switcher.tallTerrain = new[] { tall };
-        // A mooring of the town's dock.
-        Transform mooring = Put(island, "dock_mooring", isle.stand.x, isle.stand.y);
+        // A mooring of the town's dock, standing on the dock.
+        Transform mooring = Child(Dock(island, isle.stand.x, isle.stand.y), "dock_mooring", Vector3.zero);
         mooring.gameObject.AddComponent<BoxCollider>();
         mooring.gameObject.AddComponent<GPButtonDockMooring>();
         isle.full = new List<GameObject> { tall.gameObject };
@@ -384,10 +384,11 @@ public static partial class GameWorld
     {
         // The island's old ground model (its art missing).
         Put(Refs.islands[6], "island_terrain_original", 80f, -30f).gameObject.AddComponent<MeshRenderer>();
-        // The palms round the house.
-        Put(scen, "palm_tree_1", 83.3f, 12f);
-        Put(scen, "palm_tree_2", 90.6f, 18.9f);
-        Put(scen, "palm_tree_small_2", 77.3f, -5.1f);
+        // The palms round the house, and a flowering shrub among them.
+        Tree(scen, "palm_tree_1", 83.3f, 12f);
+        Tree(scen, "palm_tree_2", 90.6f, 18.9f);
+        Tree(scen, "palm_tree_small_2", 77.3f, -5.1f);
+        Tree(scen, "trop_shrub_05", 95f, 5f);
     }
 
     private static void SageHills(Transform scen)
@@ -427,7 +428,7 @@ public static partial class GameWorld
         // The Oasis house (205).
         House(205, 20, new Vector3(-20f, 6.5f, 60f));
         Put(scen, "building_arab_well", -34.6f, 30.9f);
-        Put(scen, "palm_tree_3", -60f, 20f);
+        Tree(scen, "palm_tree_3", -60f, 20f);
         // The Oasis house's building round house 205's room, in the house's timber (the Oasis barn is built in it).
         Transform home = Put(scen, "building_arab_house", -20f, 60f);
         home.gameObject.AddComponent<MeshFilter>().sharedMesh = Box("building_arab_house", new Vector3(9f, 14f, 11f));
@@ -459,21 +460,24 @@ public static partial class GameWorld
         Put(scen, "water levle (2)", 148.46f, 80.34f, 0.2f);
         string[] islet = { "tree_swamp (8)", "tree_fat_002 (20)", "bush (20)", "tree_east 2 (8)", "tree_fat_002 (21)", "tree_east 2 (9)", "bush (19)" };
         for (int i = 0; i < islet.Length; i++)
-            Put(scen, islet[i], 228f + 12f * Mathf.Cos(i), -137f + 12f * Mathf.Sin(i));
+            if (islet[i].StartsWith("tree")) Tree(scen, islet[i], 228f + 12f * Mathf.Cos(i), -137f + 12f * Mathf.Sin(i));
+            else Put(scen, islet[i], 228f + 12f * Mathf.Cos(i), -137f + 12f * Mathf.Sin(i));
         Lamp(Put(scen, "lagoon lightpole", 12f, -18f));
     }
 
     private static void Kicia(Transform scen)
     {
         // The lumber stacks under the awning, the fence panel by the saw, the small house under
-        // the barn, the swamp tree and its vines by the house islet, and a lamp post.
+        // the barn, the swamp tree and its vines by the house islet, a lamp post and a clump of
+        // bamboo on the south shore.
         Put(scen, "lumber", -53.67f, 116.39f);
         Put(scen, "lumber (1)", -52.6f, 117.2f);
         Put(scen, "fence planks (3)", -53.28f, 122.85f);
         Put(scen, "east_house_small (22)", -82.09f, 236.96f);
-        Put(scen, "tree_swamp (11)", -150f, 60f);
+        Tree(scen, "tree_swamp (11)", -150f, 60f);
         Put(scen, "hanging vines (2)", -150f, 60f, 6f);
         Lamp(Put(scen, "lagoon lightpole (1)", -45f, 112f));
+        Tree(scen, "bamboo", 60f, -150f);
     }
 
     private static void Senna(Transform scen)
@@ -490,8 +494,8 @@ public static partial class GameWorld
     private static void Abbey(Transform scen)
     {
         // The two cypresses and the bush by the church's door, and the tavern's lit lamppost.
-        Put(scen, "tree_cypress (1)", 749.47f, 749.23f);
-        Put(scen, "tree_cypress", 752.91f, 745.13f);
+        Tree(scen, "tree_cypress (1)", 749.47f, 749.23f);
+        Tree(scen, "tree_cypress", 752.91f, 745.13f);
         Put(scen, "bush_04", 756.21f, 743.88f);
         Lamp(Put(scen, "lamppost A (9)", 760f, 790f));
     }
@@ -515,13 +519,14 @@ public static partial class GameWorld
 
     private static void Saffron(Transform scen)
     {
-        // The two cypresses by the fort's porch, one in the apple rows and one by the road, and
-        // the village well.
-        Put(scen, "tree_cypress", 226.5f, 63.5f);
-        Put(scen, "tree_cypress (1)", 221.5f, 66.5f);
-        Put(scen, "tree_cypress (2)", 125.2f, 176.5f);
-        Put(scen, "tree_cypress (3)", 150f, 150f);
+        // The two cypresses by the fort's porch, one in the apple rows and one by the road, the
+        // village well and a piece of the fields' fence beside it.
+        Tree(scen, "tree_cypress", 226.5f, 63.5f);
+        Tree(scen, "tree_cypress (1)", 221.5f, 66.5f);
+        Tree(scen, "tree_cypress (2)", 125.2f, 176.5f);
+        Tree(scen, "tree_cypress (3)", 150f, 150f);
         Put(scen, "building_arab_well", 174.5f, 91f);
+        Fence(scen, "fence_wood (4)", 181f, 96f, 30f);
     }
 
     // The Oasis lighthouse's turning flash, under its island.
