@@ -213,13 +213,67 @@ namespace CalvoTix.Tests
         }
 
         [Fact]
-        public void AClayPotTakesACrateOfPotSeedFromTheCatalogueOnceAndKeepsItsCropThroughASave()
+        public void ATreePlanterSetDownOnNoOnesLandIsRefusedAndByAHouseOfThePlayersTakesTheGamesPalmNailedThroughASave()
         {
-            GoPointerButton catalogue = _game.Visit(28, () => Active(28, "OutpostButton", "open", "Open the Sailwind Seed Catalogue"));
-            Assert.NotNull(catalogue);
+            Shopkeeper gardener = _game.Visit(28, () => Object.FindObjectsOfType<Shopkeeper>().FirstOrDefault(k => k.name == "Sen'na farm manager"));
+            ShipItem planter = _game.Visit(28, () => Object.FindObjectsOfType<ShipItem>().FirstOrDefault(i => i.name.StartsWith("tree planter") && !i.sold));
+            Assert.NotNull(planter);
             SaveLoadManager.instance.SaveGame(Before);
+            Transform head = Camera.main.transform;
+            Quaternion ahead = head.localRotation;
             try
             {
+                PlayerGold.currency[(int)gardener.currency] = 100000;
+                Hand(planter, gardener);
+                // Carried to Lion's Fang, by the house for sale there.
+                Hold(planter);
+                GoPointerButton board = _game.Visit(6, () => Active(6, "MaleficSaleSign", "board"));
+                Assert.NotNull(board);
+                // A few steps east of the town's mooring, looking at the ground before him.
+                GameWorld.Player.position += Vector3.right * 4f;
+                head.localRotation = Quaternion.Euler(60f, 0f, 0f);
+                Assert.StartsWith("Not your property", SetDown());
+                PlayerGold.currency[Gold] = int.Parse(board.GetComponentInChildren<TextMesh>().text.Split('\n')[1].Split(' ')[0]);
+                Click(board);
+                Hold(planter);
+                Assert.Null(SetDown());
+                // Let go, the planter asks for its tree.
+                _game.Frames(60);
+                for (int page = 0; page < 6 && BookButton("Coconut palm") == null; page++) Click(BookPage("page right"));
+                Click(BookButton("Coconut palm"));
+                Assert.StartsWith("A coconut palm is planted", Click(BookButton("Plant here")));
+                Assert.True(planter.nailed, "a planter planted out of doors is not nailed");
+                SaveLoadManager.instance.SaveGame(After);
+                SaveLoadManager.instance.LoadGame(After);
+                _game.Frames(40);
+                ShipItem back = Object.FindObjectsOfType<ShipItem>().Single(i => i.name.StartsWith("tree planter") && i.sold);
+                Assert.Contains("coconut palm", back.description);
+                Assert.True(back.nailed, "the planter came back from the save un-nailed");
+            }
+            finally
+            {
+                head.localRotation = ahead;
+                CloseBook();
+                SaveLoadManager.instance.LoadGame(Before);
+            }
+        }
+
+        [Fact]
+        public void AClayPotTakesACrateOfPotSeedFromTheCatalogueOnceIsWateredFromABottleGivesItsTobaccoAndKeepsItsCropThroughASave()
+        {
+            // A bottle of water from the Saffron market's tables, carried to Sen'na.
+            Shopkeeper stallholder = _game.Visit(42, () => Object.FindObjectsOfType<Shopkeeper>().FirstOrDefault(k => k.shopArea != null && k.shopArea.itemsForSale.OfType<ShipItemBottle>().Any()));
+            Assert.NotNull(stallholder);
+            ShipItemBottle bottle = stallholder.shopArea.itemsForSale.OfType<ShipItemBottle>().First();
+            SaveLoadManager.instance.SaveGame(Before);
+            float timescale = Sun.sun.timescale;
+            try
+            {
+                PlayerGold.currency[(int)stallholder.currency] = 1000;
+                Assert.True(Hand(bottle, stallholder) < 0, "the bottle was not bought");
+                Hold(bottle);
+                GoPointerButton catalogue = _game.Visit(28, () => Active(28, "OutpostButton", "open", "Open the Sailwind Seed Catalogue"));
+                Assert.NotNull(catalogue);
                 // A pot of the player's, kept in his save.
                 Vector3 at = GameWorld.Player.position + Vector3.forward;
                 GameObject pot = Object.Instantiate(PrefabsDirectory.instance.directory.Last(g => g != null && g.name == "clay pot of earth"), at, Quaternion.identity);
@@ -229,6 +283,7 @@ namespace CalvoTix.Tests
                 SaveLoadManager.instance.LoadGame(After);
                 ShipItem mine = PotAt(at);
                 _game.Frames(20);
+                ShipItemBottle water = Object.FindObjectsOfType<ShipItemBottle>().First(b => b.sold);
                 Assert.Contains("Empty", mine.description);
                 PlayerGold.currency = new[] { 0, 100000, 0, 0 };
                 ShipItemCrate blue = BuySeed("Blue tobacco");
@@ -239,6 +294,17 @@ namespace CalvoTix.Tests
                 Assert.True(blue == null, "the crate of seed was not used up");
                 ShipItemCrate more = BuySeed("Blue tobacco");
                 Assert.StartsWith("Something grows there already", UseOn(more, mine));
+                UseOn(water, mine);
+                Assert.StartsWith("Water: 5 / 15", mine.description);
+                // Time runs a day a second: four watered days grow the tobacco full and ready.
+                Sun.sun.timescale = 24f;
+                _game.Frames(150);
+                Sun.sun.timescale = timescale;
+                Hold(mine);
+                Pointer().AltClick();
+                Pointer().DropItem();
+                Assert.Equal("You pick a box of blue tobacco.", NotificationUi.instance.shown.Last());
+                Assert.Contains(Object.FindObjectsOfType<ShipItem>(), i => i.sold && i.name.StartsWith("blue tobacco"));
                 _game.Frames(20);
                 Assert.Contains("blue tobacco", mine.description, StringComparison.OrdinalIgnoreCase);
                 SaveLoadManager.instance.SaveGame(After);
@@ -248,6 +314,7 @@ namespace CalvoTix.Tests
             }
             finally
             {
+                Sun.sun.timescale = timescale;
                 CloseBook();
                 SaveLoadManager.instance.LoadGame(Before);
             }
@@ -311,6 +378,19 @@ namespace CalvoTix.Tests
             Hold(held);
             Pointer().Click(on);
             Pointer().DropItem();
+            _game.Frames(1);
+            return NotificationUi.instance.shown.Count > seen ? NotificationUi.instance.shown.Last() : null;
+        }
+
+        // The held planter set down where the player looks, with the use key pressed twice (to
+        // choose its place, then to set it down); the note it brought up.
+        private string SetDown()
+        {
+            int seen = NotificationUi.instance.shown.Count;
+            _game.Frames(2);
+            Pointer().AltClick();
+            _game.Frames(2);
+            Pointer().AltClick();
             _game.Frames(1);
             return NotificationUi.instance.shown.Count > seen ? NotificationUi.instance.shown.Last() : null;
         }
