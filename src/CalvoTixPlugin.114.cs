@@ -77,8 +77,8 @@ namespace CalvoTix
             {
                 if (p == null) continue;
                 ShipItem it = p.GetComponent<ShipItem>();
-                // Only crates that lie loose count: not one in a hand, nor one kept by another house.
-                if (it == null || it.GetComponent<ShipItemCrate>() == null || it.held != null) continue;
+                // Only crates that lie loose count: not one in a hand or a pocket, nor one kept by another house.
+                if (it == null || it.GetComponent<ShipItemCrate>() == null || it.held != null || it.GetCurrentInventorySlot() >= 0) continue;
                 int home = p.GetParentObject();
                 if (home == index)
                 {

@@ -139,6 +139,8 @@ public static partial class GameWorld
         }
         Lighthouse();
         PlayerObjects();
+        Pockets();
+        Boats();
         Directory();
         new GameObject("_scenery loader").AddComponent<SceneryLoader>();
     }
@@ -731,7 +733,7 @@ public static partial class GameWorld
     }
 
     // One of the game's items, outside the scene: its box (a bundle of logs and of lumber at
-    // the sizes the plug-in measured them), the thing it is, and its save number.
+    // the sizes the plug-in measured them), the thing it is, its body and its save number.
     private static GameObject Item(int index, string name, char kind)
     {
         GameObject go = EngineHost.NewPrefab(name);
@@ -745,6 +747,9 @@ public static partial class GameWorld
         ship.amount = kind == 'c' || kind == 'g' ? 12f : 1f;
         ship.health = 1f;
         if (kind == 'g' || kind == 'b') go.AddComponent<Good>();
+        // Its body, which carries its physics.
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<ItemRigidbody>();
         go.AddComponent<SaveablePrefab>().prefabIndex = index;
         return go;
     }

@@ -407,9 +407,15 @@ public class ItemRigidbody : MonoBehaviour
         currentSlot = slot;
         if (shipItem != null) shipItem.inventorySlot = slot;
     }
+
+    internal void ExitInventorySlot()
+    {
+        currentSlot = null;
+    }
 }
 
-// One of the player's pocket circles.
+// One of the player's pocket circles. A thing in hand clicked on an empty one goes into it; an
+// empty hand clicked on a full one takes its thing out. The thing in it is carried at the circle.
 public class GPButtonInventorySlot : GoPointerButton
 {
     public int slotIndex;
@@ -421,6 +427,73 @@ public class GPButtonInventorySlot : GoPointerButton
         currentItem = item;
         item.inventorySlot = this;
         if (item.itemRigidbodyC != null) item.itemRigidbodyC.EnterInventorySlot(this);
+    }
+
+    public override bool OnItemClick(PickupableItem heldItem)
+    {
+        ShipItem item = heldItem as ShipItem;
+        if (item == null || currentItem != null) return false;
+        item.held.DropItem();
+        InsertItem(item);
+        return true;
+    }
+
+    public override void OnActivate(GoPointer activatingPointer)
+    {
+        ShipItem item = currentItem;
+        if (item == null) return;
+        currentItem = null;
+        item.inventorySlot = null;
+        if (item.itemRigidbodyC != null) item.itemRigidbodyC.ExitInventorySlot();
+        activatingPointer.PickUpItem(item);
+    }
+
+    private void LateUpdate()
+    {
+        if (currentItem != null) currentItem.transform.position = transform.position;
+    }
+}
+
+// A boat's mooring rope. The player takes it up and ties it at a dock's mooring (clicks the
+// mooring with it in hand). While it is tied and the mooring stands, it draws the boat in till
+// its cleat aboard lies within the rope's length of the mooring; a boat held still (kinematic)
+// is not drawn.
+public class MooringRope : PickupableItem
+{
+    public float length = 2f;
+    // The mooring it is tied to, by its path in the scene (null: loose); the boat's save keeps it.
+    public string mooredTo;
+
+    private Rigidbody boat;
+    private Vector3 cleat;
+
+    private void Awake()
+    {
+        boat = GetComponentInParent<Rigidbody>();
+        cleat = transform.localPosition;
+    }
+
+    public void TieTo(GPButtonDockMooring mooring)
+    {
+        if (held != null) held.DropItem();
+        string path = mooring.name;
+        for (Transform p = mooring.transform.parent; p != null; p = p.parent) path = p.name + "/" + path;
+        mooredTo = path;
+    }
+
+    private void Update()
+    {
+        if (held != null) return;
+        GameObject at = mooredTo != null ? GameObject.Find(mooredTo) : null;
+        if (at == null)
+        {
+            transform.localPosition = cleat;
+            return;
+        }
+        transform.position = at.transform.position;
+        if (boat == null || boat.isKinematic) return;
+        Vector3 off = at.transform.position - boat.transform.TransformPoint(cleat);
+        if (off.magnitude > length) boat.position += off - off.normalized * length;
     }
 }
 

@@ -36,6 +36,8 @@ public class SaveObjectData
     public float extraValue;
     public float extraValue1;
     public float extraValue2;
+    // A boat's: the mooring its rope is tied to (null: none).
+    public string mooredTo;
 
     internal SaveObjectData Copy() { return (SaveObjectData)MemberwiseClone(); }
 }
@@ -182,6 +184,9 @@ public class SaveLoadManager : MonoBehaviour
             foreach (SaveablePrefab p in currentPrefabs.ToArray())
                 if (p != null) Destroy(p.gameObject);
             currentPrefabs.Clear();
+            // The pockets are emptied with them.
+            foreach (GPButtonInventorySlot pocket in FindObjectsOfType<GPButtonInventorySlot>())
+                pocket.currentItem = null;
             foreach (SaveableObject o in currentObjects)
             {
                 BoatLocalItems li = o != null ? o.GetComponent<BoatLocalItems>() : null;
@@ -294,6 +299,8 @@ public class SaveableObject : MonoBehaviour
         data.extraValue = extraValue;
         data.extraValue1 = extraValue1;
         data.extraValue2 = extraValue2;
+        MooringRope rope = GetComponentInChildren<MooringRope>();
+        if (rope != null) data.mooredTo = rope.mooredTo;
         return data;
     }
 
@@ -309,6 +316,8 @@ public class SaveableObject : MonoBehaviour
         extraValue = data.extraValue;
         extraValue1 = data.extraValue1;
         extraValue2 = data.extraValue2;
+        MooringRope rope = GetComponentInChildren<MooringRope>();
+        if (rope != null) rope.mooredTo = data.mooredTo;
     }
 }
 

@@ -257,9 +257,16 @@ public class GPButtonPurchaseBoat : GoPointerButton
     }
 }
 
-// A dock's mooring bollard.
+// A dock's mooring bollard: a boat's mooring rope in hand is tied at it.
 public class GPButtonDockMooring : GoPointerButton
 {
+    public override bool OnItemClick(PickupableItem heldItem)
+    {
+        MooringRope rope = heldItem as MooringRope;
+        if (rope == null) return false;
+        rope.TieTo(this);
+        return true;
+    }
 }
 
 // The trader's book.

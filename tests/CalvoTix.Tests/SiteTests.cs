@@ -8,13 +8,16 @@ using Object = UnityEngine.Object;
 namespace CalvoTix.Tests
 {
     // The sites the plug-in builds on the islands as the player comes near, the Saffron outpost
-    // and its master switch, and the three saws that turn a bundle of logs into lumber.
+    // and its master switch, a boat moored at its dock, and the three saws that turn a bundle of
+    // logs into lumber.
     [Collection("game")]
     public sealed class SiteTests
     {
         // Dalkey Island, the Tamarack mod's, has no island number in the game: 0 stands for it.
         private const int Dalkey = 0;
         private const string DalkeyName = "Dalkey Island (Martello Tower)";
+        // Save slots of these tests' own.
+        private const int Before = 21, After = 22;
 
         private readonly Game _game;
 
@@ -67,6 +70,37 @@ namespace CalvoTix.Tests
                 enabled.Value = true;
             }
             Assert.NotNull(Visit(42, "CalvoTix (fort)"));
+        }
+
+        [Fact]
+        public void ABoatMooredAtTheOutpostsDockIsHeldStillAfterALoadTillTheDockStandsAgain()
+        {
+            Func<GPButtonDockMooring> bollard = () => Object.FindObjectsOfType<GPButtonDockMooring>()
+                .FirstOrDefault(m => m.name == "dock_mooring (outpost)" && m.transform.IsChildOf(Island(42)));
+            GPButtonDockMooring at = _game.Visit(42, bollard);
+            Assert.NotNull(at);
+            MooringRope rope = Object.FindObjectOfType<MooringRope>();
+            Rigidbody boat = rope.GetComponentInParent<Rigidbody>();
+            SaveLoadManager.instance.SaveGame(Before);
+            try
+            {
+                // The player takes up the boat's rope and ties it at the dock.
+                Pointer().PickUpItem(rope);
+                Pointer().Click(at);
+                _game.Frames(1);
+                SaveLoadManager.instance.SaveGame(After);
+                // The save is loaded away from Saffron, where the dock does not stand.
+                _game.Visit(1, () => bollard() == null ? boat : null);
+                SaveLoadManager.instance.LoadGame(After);
+                _game.Frames(2);
+                Assert.True(boat.isKinematic, "the moored boat is not held still after the load");
+                Assert.NotNull(_game.Visit(42, () => boat.isKinematic ? null : boat));
+                Assert.NotNull(bollard());
+            }
+            finally
+            {
+                SaveLoadManager.instance.LoadGame(Before);
+            }
         }
 
         [Theory]

@@ -187,6 +187,52 @@ namespace CalvoTix.Tests
             }
         }
 
+        // ---- the pockets ------------------------------------------------------------------------
+
+        [Fact]
+        public void ACrateKeptInAHouseIsLetGoInAPocketAndOneComingBackToAFullPocketIsSetDown()
+        {
+            GoPointerButton sign = _game.Visit(42, () => Active(42, "OutpostButton", "board", "Buy the north field for "));
+            ConfigEntry<bool> guard = Setting<bool>("Houses", "Pocket things let go from houses");
+            SaveLoadManager.instance.SaveGame(Before);
+            try
+            {
+                // The harvest set out in the estate is kept by it; the player walks up to it.
+                List<ShipItemCrate> crates = CucumberCrates(sign);
+                _game.Frames(40);
+                int house = crates[0].Getsaveable().GetParentObject();
+                Assert.True(house > 0, "the claimed crate is not kept by the estate");
+                GameWorld.Player.position = crates[0].transform.position + new Vector3(1.5f, 0.8f, 0f);
+                Pocket(crates[0], 0);
+                _game.Frames(40);
+                Assert.Equal(-1, crates[0].Getsaveable().GetParentObject());
+                // Without the guard a crate stays its house's in a pocket, and on a load it comes
+                // back to that pocket when the house puts its things back - after the player
+                // filled it.
+                guard.Value = false;
+                Pocket(crates[1], 1);
+                guard.Value = true;
+                Assert.Equal(house, crates[1].Getsaveable().GetParentObject());
+                SaveLoadManager.instance.SaveGame(After);
+                SaveLoadManager.instance.LoadGame(After);
+                ShipItem mine = Pocket(0).currentItem;
+                Pointer().Click(Pocket(0));
+                Pocket(mine, 1);
+                Func<ShipItemCrate[]> kept = () => Object.FindObjectsOfType<ShipItemCrate>().Where(c => c.Getsaveable().GetParentObject() == house).ToArray();
+                // The present game's crates go at the end of the frame.
+                _game.Frames(1);
+                for (int i = 0; i < 300 && kept().Length < 2; i++) _game.Frames(1);
+                Assert.Equal(2, kept().Length);
+                Assert.Same(mine, Pocket(1).currentItem);
+                Assert.All(kept(), c => Assert.Equal(-1, c.GetCurrentInventorySlot()));
+            }
+            finally
+            {
+                guard.Value = true;
+                SaveLoadManager.instance.LoadGame(Before);
+            }
+        }
+
         // ---- Sen'na's clay pots and tree planters ----------------------------------------------
 
         [Theory]
@@ -302,6 +348,18 @@ namespace CalvoTix.Tests
         private static void Hold(ShipItem item)
         {
             Pointer().PickUpItem(item);
+        }
+
+        private static GPButtonInventorySlot Pocket(int index)
+        {
+            return Object.FindObjectsOfType<GPButtonInventorySlot>().Single(p => p.slotIndex == index);
+        }
+
+        // The item taken in hand and put in the pocket.
+        private static void Pocket(ShipItem item, int index)
+        {
+            Hold(item);
+            Pointer().Click(Pocket(index));
         }
 
         // The held item used on a thing; the note it brought up.
