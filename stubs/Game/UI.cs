@@ -219,7 +219,7 @@ public static class PlayerClimb
 }
 
 // The player's own saveable object (scene index 0) carries this: the player's controller. It
-// follows him, so that a save keeps his place, and a loaded save puts him back there.
+// follows him, so that a save keeps his place.
 public class PlayerControllerMirror : MonoBehaviour
 {
     public Transform controller;
@@ -227,10 +227,5 @@ public class PlayerControllerMirror : MonoBehaviour
     private void LateUpdate()
     {
         if (controller != null) transform.position = controller.position;
-    }
-
-    internal void PutBack()
-    {
-        if (controller != null) controller.position = transform.position;
     }
 }
