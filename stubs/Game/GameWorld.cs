@@ -394,8 +394,7 @@ public static partial class GameWorld
     {
         // The house on the west hill, the trade house in the town (both lie on their backs, as
         // the game's models do) and the tree by the east barn.
-        Put(scen, "east_house_1 (8)", -205.55f, -12.61f, 0f, 0f, -90f);
-        Put(scen, "east_house_1 (3)", -19.7f, 24.95f, 0f, 0f, -90f);
+        SageHouses(scen);
         Put(scen, "tree_fat_002 (4)", -11.1f, 38.2f);
     }
 
@@ -403,12 +402,8 @@ public static partial class GameWorld
     {
         // House 203, the garden's walls, the market tent and the courtyard's bushes and lamp.
         House(203, 15, new Vector3(35.66f, 4.15f, 49.29f));
-        Put(scen, "ita garden wall (36)", 20f, 40f);
-        Put(scen, "ita garden wall post (15)", 22f, 38f);
-        Put(scen, "ita garden wall post (16)", 18f, 42f);
-        foreach (string wall in new[] { "ita garden wall (30)", "ita garden wall (33)", "ita garden wall post (12)", "ita garden wall (34)" })
-            Put(scen, wall, 45f, 45f);
         Put(scen, "market stall medi 3 (11)", 40f, 60f);
+        YardWalls(scen);
         Put(scen, "streetlamp medi (26)", 42f, 62f);
         Put(scen, "bush_02 (4)", 38f, 58f);
         Put(scen, "bush_04 (10)", 44f, 58f);
@@ -417,7 +412,7 @@ public static partial class GameWorld
 
     private static void Malefic(Transform scen)
     {
-        Put(scen, "ita_building_5", -440f, 340f);
+        MaleficHouseA(scen);
         Put(scen, "tree_fat", -400.3f, 333.6f);
         Put(scen, "tree_fat_002 (5)", -470f, 362f);
     }
@@ -500,9 +495,7 @@ public static partial class GameWorld
     {
         // The big house, its wing and the wing's door, the apple tree, the big tree behind the
         // house and the laundry line.
-        Put(scen, "ita_building_1", -104.6f, 156.25f);
-        Put(scen, "ita_building_4 (1)", -104f, 167.18f);
-        Put(scen, "ita extra door", -105.3f, 168.6f);
+        FeyHouse(scen);
         Put(scen, "tree_east_orange", 70f, 290f);
         Put(scen, "tree_fat_002 (9)", -95.2f, 174.6f);
         Put(scen, "clothesline", -97.9f, 171.1f);
@@ -510,7 +503,7 @@ public static partial class GameWorld
 
     private static void OldAnkh(Transform scen)
     {
-        Put(scen, "mtns", -60f, -40f);
+        Hill(Refs.islands[_isle.index].Find("tall terrain"));
     }
 
     private static void Saffron(Transform scen)
