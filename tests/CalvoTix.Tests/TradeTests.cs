@@ -29,12 +29,15 @@ namespace CalvoTix.Tests
         // ---- houses for sale ----------------------------------------------------------------
 
         [Theory]
-        [InlineData(17, "MaleficSaleSign")]
-        [InlineData(20, "BarnSaleSign")]
-        [InlineData(42, "OutpostSaleSign")]
-        public void ABoardSellsItsHouseOnlyForItsPriceThenTheDoorOpensAndTheSaveKeepsItBought(int island, string kind)
+        [InlineData(17, "MaleficSaleSign", "Buy the barn")]
+        [InlineData(17, "MaleficSaleSign", "Buy the house")]
+        [InlineData(35, "MaleficSaleSign", "Buy the house")]
+        [InlineData(13, "MaleficSaleSign", "Buy the house")]
+        [InlineData(20, "BarnSaleSign", "")]
+        [InlineData(42, "OutpostSaleSign", "")]
+        public void ABoardSellsItsHouseOnlyForItsPriceThenTheDoorOpensAndTheSaveKeepsItBought(int island, string kind, string says)
         {
-            GoPointerButton board = _game.Visit(island, () => Active(island, kind, "board"));
+            GoPointerButton board = _game.Visit(island, () => Active(island, kind, "board", says));
             Assert.NotNull(board);
             GameObject sign = board.transform.parent.gameObject;
             GoPointerButton door = board.transform.parent.parent.GetComponent<GoPointerButton>();
