@@ -332,13 +332,13 @@ public static partial class GameWorld
     }
 
     // Old Ankh's hill that the cliff home is cut into ('mtns'): a plain block of rock over the
-    // home's room, hallway and back room, solid to the player; with the island's tall terrain,
-    // shown as far as its landmarks.
+    // home's room, hallway and back room, its face where the home's front is cut into it, solid to
+    // the player; with the island's tall terrain, shown as far as its landmarks.
     private static void Hill(Transform tall)
     {
         Transform hill = Child(tall, "mtns", Vector3.zero);
         Plain rock = new Plain();
-        rock.Block(new Vector3(0f, 0f, -24f), new Vector3(32f, 30f, 14f));
+        rock.Block(new Vector3(0f, 0f, -22f), new Vector3(32f, 30f, 14f));
         Mesh mesh = rock.Mesh("mtns", Matrix4x4.identity);
         Model(hill, mesh, new Material(Shader.Find("Standard")) { name = "mtns rock" });
         hill.gameObject.AddComponent<MeshCollider>().sharedMesh = mesh;
