@@ -29,7 +29,10 @@ namespace CalvoTix.Tests
         // ---- houses for sale ----------------------------------------------------------------
 
         [Theory]
-        [InlineData(17, "MaleficSaleSign", "board", "")]
+        [InlineData(17, "MaleficSaleSign", "board", "Buy the barn")]
+        [InlineData(17, "MaleficSaleSign", "board", "Buy the house")]
+        [InlineData(35, "MaleficSaleSign", "board", "Buy the house")]
+        [InlineData(13, "MaleficSaleSign", "board", "Buy the house")]
         [InlineData(20, "BarnSaleSign", "board", "")]
         [InlineData(42, "OutpostSaleSign", "board", "")]
         [InlineData(25, "MaleficSaleSign", "board", "")]
