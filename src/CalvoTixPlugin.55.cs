@@ -272,7 +272,6 @@ namespace CalvoTix
             _maleficHouseTried = false;
             _maleficHouseTry = 0f;
             _maleficHouseGo = null;
-            _rainBoxes.Clear();
             if (_mBarn != null) _mBarn.building = null;
             if (_mHouse != null) _mHouse.building = null;
             Farm(_maleficFarm, fr, terr, _farmSh, _farmTimber, _farmBoards);

@@ -418,6 +418,8 @@ namespace CalvoTix
                     ParticleSystem.TriggerModule trigger = ps.trigger;
                     foreach (BoxCollider box in _rainBoxes)
                     {
+                        // A box out of reach gives its slot back to the rooms near the camera.
+                        bool far = (box.transform.position - cam.transform.position).sqrMagnitude >= 160000f;
                         bool listed = false;
                         int free = -1;
                         // A box already listed is skipped, so repeated ticks never add it twice.
@@ -427,6 +429,7 @@ namespace CalvoTix
                             if (c == box)
                             {
                                 listed = true;
+                                if (far) trigger.SetCollider(i, null);
                                 break;
                             }
                             if (c == null && free < 0)
@@ -434,7 +437,7 @@ namespace CalvoTix
                                 free = i;
                             }
                         }
-                        if (listed)
+                        if (listed || far)
                         {
                             continue;
                         }

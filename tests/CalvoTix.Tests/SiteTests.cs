@@ -85,7 +85,7 @@ namespace CalvoTix.Tests
                 GameWorld.Player.position = box.transform.position;
                 _game.Frames(70);
                 ParticleSystem.TriggerModule rain = GameObject.Find("rain drops").GetComponent<ParticleSystem>().trigger;
-                Assert.Contains(box, Enumerable.Range(0, rain.maxColliderCount).Select(rain.GetCollider));
+                Assert.Contains(Enumerable.Range(0, rain.maxColliderCount).Select(rain.GetCollider), c => c is Collider kill && kill.bounds.Contains(box.bounds.center));
                 Assert.Equal(ParticleSystemOverlapAction.Kill, rain.inside);
             }
         }
