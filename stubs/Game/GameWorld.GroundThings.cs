@@ -9,14 +9,8 @@ public static partial class GameWorld
     // house's floor: a water barrel standing on the ground and a lantern hung on the wall over it.
     private static void FortHouseSide(Transform scen)
     {
-        Solid(Put(scen, "water barrel", 31.64f, 43.88f, 0.45f), new Vector3(0.6f, 0.9f, 0.6f));
-        Solid(Put(scen, "wall lantern", 31.64f, 43.88f, 2.6f), new Vector3(0.25f, 0.4f, 0.25f));
+        Model(Put(scen, "water barrel", 31.64f, 43.88f, 0.45f), Box("water barrel", new Vector3(0.6f, 0.9f, 0.6f)), new Material(Shader.Find("Standard")) { name = "water barrel" });
+        Model(Put(scen, "wall lantern", 31.64f, 43.88f, 2.6f), Box("wall lantern", new Vector3(0.25f, 0.4f, 0.25f)), new Material(Shader.Find("Standard")) { name = "wall lantern" });
     }
 
-    // A box of that size round the thing's place, in a material of its name.
-    private static void Solid(Transform t, Vector3 size)
-    {
-        t.gameObject.AddComponent<MeshFilter>().sharedMesh = Box(t.name, size);
-        t.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = t.name };
-    }
 }

@@ -43,14 +43,13 @@ public static partial class GameWorld
                 new Vector3(0f, y - w, -w), new Vector3(b, y + w, w), new Vector3(-b, y - w, -w), new Vector3(0f, y + w, w),
                 new Vector3(-w, y - w, 0f), new Vector3(w, y + w, b), new Vector3(-w, y - w, -b), new Vector3(w, y + w, 0f) };
         }
-        t.gameObject.AddComponent<MeshFilter>().sharedMesh = Boxes(id, trunk);
-        t.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = id + " bark" };
+        Model(t, Boxes(id, trunk), new Material(Shader.Find("Standard")) { name = id + " bark" });
         BoxCollider hit = t.gameObject.AddComponent<BoxCollider>();
         hit.center = new Vector3(0f, tall * 0.5f, 0f);
         hit.size = new Vector3(2f * r, tall, 2f * r);
         Transform leaves = Child(t, "crown", Vector3.zero);
-        leaves.gameObject.AddComponent<MeshFilter>().sharedMesh = Boxes(id + " leaves", new Vector3(-crown, from, -crown), new Vector3(crown, tall, crown));
-        leaves.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = id + " leaves" };
+        Model(leaves, Boxes(id + " leaves", new Vector3(-crown, from, -crown), new Vector3(crown, tall, crown)),
+            new Material(Shader.Find("Standard")) { name = id + " leaves" });
         return t;
     }
 
@@ -81,11 +80,10 @@ public static partial class GameWorld
     private static Transform Fence(Transform parent, string name, float e, float n, float yaw)
     {
         Transform t = Put(parent, name, e, n, 0f, yaw);
-        t.gameObject.AddComponent<MeshFilter>().sharedMesh = Boxes("fence_wood",
+        Model(t, Boxes("fence_wood",
             new Vector3(-2f, 0f, -0.06f), new Vector3(-1.9f, 1.1f, 0.06f), new Vector3(-0.05f, 0f, -0.06f), new Vector3(0.05f, 1.1f, 0.06f),
             new Vector3(1.9f, 0f, -0.06f), new Vector3(2f, 1.1f, 0.06f), new Vector3(-2f, 0.45f, -0.03f), new Vector3(2f, 0.55f, 0.03f),
-            new Vector3(-2f, 0.85f, -0.03f), new Vector3(2f, 0.95f, 0.03f));
-        t.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "fence wood" };
+            new Vector3(-2f, 0.85f, -0.03f), new Vector3(2f, 0.95f, 0.03f)), new Material(Shader.Find("Standard")) { name = "fence wood" });
         BoxCollider hit = t.gameObject.AddComponent<BoxCollider>();
         hit.center = new Vector3(0f, 0.55f, 0f);
         hit.size = new Vector3(4f, 1.1f, 0.12f);
@@ -108,10 +106,8 @@ public static partial class GameWorld
             uv[i] = new Vector2(r.x + r.width * (i % 2 == 0 ? 0.25f : 0.75f), r.y + r.height * (i < 4 ? 0.25f : 0.75f));
         }
         deck.uv = uv;
-        t.gameObject.AddComponent<MeshFilter>().sharedMesh = deck;
         Material wood = new Material(Shader.Find("Standard")) { name = "dock wood" };
         wood.mainTexture = Picture("dock wood");
-        t.gameObject.AddComponent<MeshRenderer>().sharedMaterial = wood;
-        return t;
+        return Model(t, deck, wood);
     }
 }

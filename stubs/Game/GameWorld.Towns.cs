@@ -4,93 +4,10 @@
 // on Old Ankh Town's road. Each is a plain mesh (boxes, or the few faces that the builder
 // measures: a door's leaf, a hut's rings) with the name, place, turn and scale that the builder
 // looks for, and the town's merged meshes over them, in the material that the builder reads.
-using System.Collections.Generic;
 using UnityEngine;
 
 public static partial class GameWorld
 {
-    // ---- the town's meshes: plain faces, and the game's mesh combiner over them ----
-
-    // A mesh of plain faces: each face its own corners, with its normal (the way its corners
-    // turn) and its picture's corners.
-    private sealed class PlainMesh
-    {
-        private readonly List<Vector3> v = new List<Vector3>(), n = new List<Vector3>();
-        private readonly List<Vector2> uv = new List<Vector2>();
-        private readonly List<int> t = new List<int>();
-
-        public PlainMesh Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d)
-        {
-            Vector3 up = Vector3.Cross(b - a, c - a).normalized;
-            int i = v.Count;
-            v.AddRange(new[] { a, b, c, d });
-            n.AddRange(new[] { up, up, up, up });
-            uv.AddRange(new[] { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f) });
-            t.AddRange(new[] { i, i + 1, i + 2, i, i + 2, i + 3 });
-            return this;
-        }
-
-        // A box between two corners, its six faces turned out.
-        public PlainMesh Box(float x0, float y0, float z0, float x1, float y1, float z1)
-        {
-            Vector3 mid = new Vector3(x0 + x1, y0 + y1, z0 + z1) * 0.5f;
-            Vector3[] c =
-            {
-                new Vector3(x0, y0, z0), new Vector3(x1, y0, z0), new Vector3(x1, y1, z0), new Vector3(x0, y1, z0),
-                new Vector3(x0, y0, z1), new Vector3(x1, y0, z1), new Vector3(x1, y1, z1), new Vector3(x0, y1, z1)
-            };
-            int[][] sides = { new[] { 0, 1, 2, 3 }, new[] { 4, 5, 6, 7 }, new[] { 0, 1, 5, 4 }, new[] { 3, 2, 6, 7 }, new[] { 0, 3, 7, 4 }, new[] { 1, 2, 6, 5 } };
-            foreach (int[] s in sides)
-            {
-                Vector3 a = c[s[0]], b = c[s[1]], e = c[s[2]], d = c[s[3]];
-                if (Vector3.Dot(Vector3.Cross(b - a, e - a), (a + e) * 0.5f - mid) < 0f) Quad(d, e, b, a);
-                else Quad(a, b, e, d);
-            }
-            return this;
-        }
-
-        // A round piece's faces about its own z axis: the bands between rings, each ring a radius
-        // and a height (pairs), turned away from the axis, in sides steps round.
-        public PlainMesh Rings(int sides, params float[] rings)
-        {
-            for (int j = 0; j + 3 < rings.Length; j += 2)
-                for (int k = 0; k < sides; k++)
-                {
-                    float a0 = k * 2f * Mathf.PI / sides, a1 = (k + 1) * 2f * Mathf.PI / sides;
-                    Vector3 p = Ring(rings[j], rings[j + 1], a0), q = Ring(rings[j], rings[j + 1], a1);
-                    Vector3 r = Ring(rings[j + 2], rings[j + 3], a1), s = Ring(rings[j + 2], rings[j + 3], a0);
-                    Vector3 out0 = new Vector3(Mathf.Cos((a0 + a1) * 0.5f), Mathf.Sin((a0 + a1) * 0.5f), 0f);
-                    if (Vector3.Dot(Vector3.Cross(q - p, r - p), out0) < 0f) Quad(s, r, q, p);
-                    else Quad(p, q, r, s);
-                }
-            return this;
-        }
-
-        private static Vector3 Ring(float radius, float z, float a)
-        {
-            return new Vector3(radius * Mathf.Cos(a), radius * Mathf.Sin(a), z);
-        }
-
-        public Mesh Mesh(string name)
-        {
-            Mesh mesh = new Mesh { name = name };
-            mesh.SetVertices(v);
-            mesh.SetNormals(n);
-            mesh.SetUVs(0, uv);
-            mesh.SetTriangles(t, 0);
-            mesh.RecalculateBounds();
-            return mesh;
-        }
-    }
-
-    // A town piece with its own model (drawn by the town's merged mesh, when it is merged).
-    private static Transform TownPiece(Transform t, Mesh mesh, string material)
-    {
-        t.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
-        t.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = material };
-        return t;
-    }
-
     // A town object at its place and turn in the scenery (its height given, not its ground's).
     private static Transform TownAt(Transform parent, string name, Vector3 at, Quaternion turn, float scale = 1f)
     {
@@ -98,40 +15,6 @@ public static partial class GameWorld
         t.localRotation = turn;
         t.localScale = Vector3.one * scale;
         return t;
-    }
-
-    // The game's mesh combiner: the pieces' models merged into one mesh in one material, under a
-    // "_mesh combiner" object, in the order of its list of the merged objects (each piece's
-    // corners one after the other); the pieces themselves are then drawn by it.
-    private static void TownMergedMesh(Transform scen, string material, params Transform[] pieces)
-    {
-        Transform holder = Child(scen, "_mesh combiner (" + material + ")", Vector3.zero);
-        Transform merged = Child(holder, material + " (merged)", Vector3.zero);
-        List<Vector3> v = new List<Vector3>(), n = new List<Vector3>();
-        List<Vector2> uv = new List<Vector2>();
-        List<int> t = new List<int>();
-        GameObject[] listed = new GameObject[pieces.Length];
-        for (int p = 0; p < pieces.Length; p++)
-        {
-            listed[p] = pieces[p].gameObject;
-            Mesh mesh = pieces[p].GetComponent<MeshFilter>().sharedMesh;
-            Matrix4x4 to = merged.worldToLocalMatrix * pieces[p].localToWorldMatrix;
-            int first = v.Count;
-            foreach (Vector3 c in mesh.vertices) v.Add(to.MultiplyPoint3x4(c));
-            foreach (Vector3 c in mesh.normals) n.Add(to.MultiplyVector(c).normalized);
-            uv.AddRange(mesh.uv);
-            foreach (int i in mesh.triangles) t.Add(first + i);
-            pieces[p].GetComponent<MeshRenderer>().enabled = false;
-        }
-        Mesh all = new Mesh { name = material + " (merged)" };
-        all.SetVertices(v);
-        all.SetNormals(n);
-        all.SetUVs(0, uv);
-        all.SetTriangles(t, 0);
-        all.RecalculateBounds();
-        merged.gameObject.AddComponent<MeshFilter>().sharedMesh = all;
-        merged.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = material };
-        Serialized(holder.gameObject.AddComponent<MeshCombiner>(), "combinedObjects", listed);
     }
 
     // ---- Chronos: the inn and the house it is taken from ----
@@ -143,32 +26,34 @@ public static partial class GameWorld
     // model standing in the town, its own door leaf in its front wall, with its plants.
     private static void ChronosHouses(Transform scen)
     {
+        Material paint = new Material(Shader.Find("Standard")) { name = "buildings_M_paint" };
+        Material planter = new Material(Shader.Find("Standard")) { name = "planter plants 1" };
         Quaternion inTown = Quaternion.Euler(0f, -32.5f, 0f);
         Transform inn = Put(scen, "ita_building_3 (3) (inn)", 633.65f, 515.08f);
         inn.localRotation = inTown * new Quaternion(-0.0517f, -0.7052f, -0.7052f, 0.0517f);
-        TownPiece(inn, new PlainMesh().Box(-3.97f, -1.25f, 0f, -3.82f, 8.64f, 5.4f)
+        Model(inn, new Plain().Box(-3.97f, -1.25f, 0f, -3.82f, 8.64f, 5.4f)
             .Box(3.82f, -1.25f, 0f, 3.97f, 2.99f, 5.4f).Box(3.82f, 4.27f, 0f, 3.97f, 8.64f, 5.4f).Box(3.82f, 2.99f, 2.2f, 3.97f, 4.27f, 5.4f)
             .Box(-3.82f, -1.25f, 0f, -0.8f, -1.1f, 5.4f).Box(0.8f, -1.25f, 0f, 3.82f, -1.1f, 5.4f).Box(-0.8f, -1.25f, 2.35f, 0.8f, -1.1f, 5.4f)
-            .Box(-3.97f, -1.25f, 5.4f, 3.97f, 8.79f, 5.55f).Mesh("ita_building_3"), "buildings_M_paint");
-        Transform inside = TownPiece(Child(inn, "ita_building_3 (3) (inn) (1)", Vector3.zero), new PlainMesh()
+            .Box(-3.97f, -1.25f, 5.4f, 3.97f, 8.79f, 5.55f).Mesh("ita_building_3"), paint);
+        Transform inside = Model(Child(inn, "ita_building_3 (3) (inn) (1)", Vector3.zero), new Plain()
             .Box(-3.82f, -1.1f, 0f, -3.8f, 8.64f, 5.4f).Box(3.8f, -1.1f, 0f, 3.82f, 2.99f, 5.4f).Box(3.8f, 4.27f, 0f, 3.82f, 8.64f, 5.4f)
             .Box(-3.8f, -1.1f, 0f, -0.8f, -1.08f, 5.4f).Box(0.8f, -1.1f, 0f, 3.8f, -1.08f, 5.4f)
-            .Box(-3.97f, 8.64f, 0f, 3.97f, 8.79f, 5.4f).Box(-3.8f, -1.08f, 2.62f, 3.8f, 8.64f, 2.72f).Mesh("ita_building_3 (1)"), "buildings_M_paint");
-        Transform door = TownPiece(Child(inn, "ita_building_3 (3) (inn) (3)", Vector3.zero), new PlainMesh()
+            .Box(-3.97f, 8.64f, 0f, 3.97f, 8.79f, 5.4f).Box(-3.8f, -1.08f, 2.62f, 3.8f, 8.64f, 2.72f).Mesh("ita_building_3 (1)"), paint);
+        Transform door = Model(Child(inn, "ita_building_3 (3) (inn) (3)", Vector3.zero), new Plain()
             .Box(-0.65f, -1.238f, 0.05f, 0.625f, -1.16f, 2.16f).Box(-0.45f, -1.33f, 0.8f, -0.32f, -1.238f, 0.9f)
             .Box(-0.8f, -1.25f, 0f, -0.66f, -1.1f, 2.2f).Box(0.65f, -1.25f, 0f, 0.8f, -1.1f, 2.2f).Box(-0.8f, -1.25f, 2.2f, 0.8f, -1.1f, 2.35f)
-            .Mesh("ita_building_3 (3)"), "buildings_M_paint");
-        Transform plants = TownPiece(Child(inn, "ita_building_3", Vector3.zero), new PlainMesh()
-            .Box(3.97f, 0f, 0f, 4.3f, 2.5f, 0.6f).Box(-4.3f, 1f, 0f, -3.97f, 5f, 0.6f).Mesh("planter"), "planter plants 1");
+            .Mesh("ita_building_3 (3)"), paint);
+        Transform plants = Model(Child(inn, "ita_building_3", Vector3.zero), new Plain()
+            .Box(3.97f, 0f, 0f, 4.3f, 2.5f, 0.6f).Box(-4.3f, 1f, 0f, -3.97f, 5f, 0.6f).Mesh("planter"), planter);
 
         Transform fort = Put(scen, "ita_building_1", 620f, 540f, 0f, -32.5f, -90f);
-        TownPiece(fort, new PlainMesh().Box(-3.68f, -1.015f, 0f, 3.68f, -0.72f, 5.5f).Box(-3.68f, 12.72f, 0f, 3.68f, 13.02f, 6.4f)
+        Model(fort, new Plain().Box(-3.68f, -1.015f, 0f, 3.68f, -0.72f, 5.5f).Box(-3.68f, 12.72f, 0f, 3.68f, 13.02f, 6.4f)
             .Box(-3.68f, -0.72f, 0f, -3.53f, 12.72f, 5.5f).Box(3.53f, -0.72f, 0f, 3.68f, 12.72f, 5.5f)
-            .Box(-0.645f, -1.015f, 0.05f, 0.63f, -0.934f, 2.16f).Box(-0.45f, -1.1f, 0.8f, -0.32f, -1.015f, 0.9f).Mesh("ita_building_1"), "buildings_M_paint");
-        TownPiece(Child(fort, "ita_building_1", Vector3.zero), new PlainMesh().Box(-4f, 2f, 0f, -3.68f, 10f, 0.6f).Mesh("planter"), "planter plants 1");
+            .Box(-0.645f, -1.015f, 0.05f, 0.63f, -0.934f, 2.16f).Box(-0.45f, -1.1f, 0.8f, -0.32f, -1.015f, 0.9f).Mesh("ita_building_1"), paint);
+        Model(Child(fort, "ita_building_1", Vector3.zero), new Plain().Box(-4f, 2f, 0f, -3.68f, 10f, 0.6f).Mesh("planter"), planter);
 
-        TownMergedMesh(scen, "buildings_M_paint", inn, inside, door, fort);
-        TownMergedMesh(scen, "planter plants 1", plants);
+        Combined(scen, "buildings_M_paint", inn, inside, door, fort);
+        Combined(scen, "planter plants 1", plants);
     }
 
     // ---- Sen'na: the round huts ----
@@ -177,18 +62,18 @@ public static partial class GameWorld
     // wall between its foot ring and its top ring, the ring under its eaves and its roof's rings.
     private static Mesh SennaHut(string name)
     {
-        return new PlainMesh().Rings(24, 2.96f, 0f, 2.93f, 2f).Rings(24, 2.68f, 1.819f, 3f, 1.819f, 3.46f, 1.903f, 3.51f, 2f)
+        return new Plain().Rings(24, 2.96f, 0f, 2.93f, 2f).Rings(24, 2.68f, 1.819f, 3f, 1.819f, 3.46f, 1.903f, 3.51f, 2f)
             .Rings(24, 3.22f, 1.983f, 3.613f, 1.983f, 3.652f, 2.017f, 3.681f, 2.212f, 3.651f, 2.266f, 2.842f, 2.6f, 0.804f, 3.167f, 0.718f, 4.247f)
             .Mesh(name);
     }
 
     // A hut's door: the model stands at its hut's middle, its leaf out beyond the wall (3.31 m
     // along its own -y), from a hand over the floor to the door's head.
-    private static Transform SennaDoor(Transform hut, string name, Vector3 at, float turn)
+    private static Transform SennaDoor(Transform hut, string name, Vector3 at, float turn, Material paint)
     {
         Transform door = TownAt(hut, name, at, Quaternion.Euler(0f, 0f, turn));
-        return TownPiece(door, new PlainMesh().Quad(new Vector3(0.5f, -3.3051f, 0.1f), new Vector3(-0.5f, -3.3051f, 0.1f),
-            new Vector3(-0.5f, -3.3051f, 1.73f), new Vector3(0.5f, -3.3051f, 1.73f)).Mesh("senna_door"), "senna_paint");
+        return Model(door, new Plain().Quad(new Vector3(0.5f, -3.3051f, 0.1f), new Vector3(-0.5f, -3.3051f, 0.1f),
+            new Vector3(-0.5f, -3.3051f, 1.73f), new Vector3(0.5f, -3.3051f, 1.73f)).Mesh("senna_door"), paint);
     }
 
     // The pond pair of huts (the second under the first) on the pond's round deck, their floors at
@@ -197,16 +82,17 @@ public static partial class GameWorld
     // town's merged mesh in the huts' paint.
     private static void SennaHuts(Transform scen)
     {
+        Material paint = new Material(Shader.Find("Standard")) { name = "senna_paint" };
         Quaternion back = Quaternion.Euler(-90f, 0f, 0f);
-        Transform a = TownPiece(TownAt(scen, "senna_house (11)", new Vector3(-121.629f, 0.82f, -114.897f), back), SennaHut("senna_house"), "senna_paint");
-        Transform b = TownPiece(Child(a, "senna_house (12)", new Vector3(-0.707f, -9.975f, 0f)), SennaHut("senna_house"), "senna_paint");
-        Transform da = SennaDoor(a, "senna_door", Vector3.zero, 180f);
-        Transform db = SennaDoor(a, "senna_door (1)", new Vector3(-0.707f, -9.975f, 0f), 0f);
-        Transform s = TownPiece(TownAt(scen, "senna_house (15)", new Vector3(-121.389f, 0.82f, -147.018f), back), SennaHut("senna_house"), "senna_paint");
-        Transform ds = SennaDoor(s, "senna_door", Vector3.zero, 0f);
-        Transform four = TownPiece(TownAt(scen, "senna_house (4)", new Vector3(-80f, 1.225f, -40f), back), new PlainMesh().Rings(24, 2.96f, 0f, 2.93f, 2f).Mesh("senna_house"), "senna_paint");
-        Transform upper = TownPiece(Child(four, "senna_house (18)", new Vector3(0f, 0f, 2.33f)), SennaHut("senna_house"), "senna_paint");
-        TownMergedMesh(scen, "senna_paint", a, b, da, db, s, ds, four, upper);
+        Transform a = Model(TownAt(scen, "senna_house (11)", new Vector3(-121.629f, 0.82f, -114.897f), back), SennaHut("senna_house"), paint);
+        Transform b = Model(Child(a, "senna_house (12)", new Vector3(-0.707f, -9.975f, 0f)), SennaHut("senna_house"), paint);
+        Transform da = SennaDoor(a, "senna_door", Vector3.zero, 180f, paint);
+        Transform db = SennaDoor(a, "senna_door (1)", new Vector3(-0.707f, -9.975f, 0f), 0f, paint);
+        Transform s = Model(TownAt(scen, "senna_house (15)", new Vector3(-121.389f, 0.82f, -147.018f), back), SennaHut("senna_house"), paint);
+        Transform ds = SennaDoor(s, "senna_door", Vector3.zero, 0f, paint);
+        Transform four = Model(TownAt(scen, "senna_house (4)", new Vector3(-80f, 1.225f, -40f), back), new Plain().Rings(24, 2.96f, 0f, 2.93f, 2f).Mesh("senna_house"), paint);
+        Transform upper = Model(Child(four, "senna_house (18)", new Vector3(0f, 0f, 2.33f)), SennaHut("senna_house"), paint);
+        Combined(scen, "senna_paint", a, b, da, db, s, ds, four, upper);
     }
 
     // ---- Gold Rock City: house 201 and the buildings either side of it ----
@@ -219,7 +105,7 @@ public static partial class GameWorld
     private static Mesh GoldRockBuilding(string name, float pu, float pn, float scale, float u0, float u1, float n0, float n1, float top, bool roof, float d0, float d1, float head)
     {
         const float w = 0.25f, y0 = 2.73f, pivot = 3.205f;
-        PlainMesh f = new PlainMesh();
+        Plain f = new Plain();
         System.Action<float, float, float, float, float, float> box = (a0, b0, c0, a1, b1, c1) =>
             f.Box((a0 - pu) / scale, (b0 - pivot) / scale, (pn - c1) / scale, (a1 - pu) / scale, (b1 - pivot) / scale, (pn - c0) / scale);
         box(u0 - w, y0, n0 - w, u0, top, n1 + w);
@@ -241,14 +127,15 @@ public static partial class GameWorld
     // measured them, with their street doors; all three drawn by the town's merged mesh.
     private static void GoldRockHouses(Transform scen)
     {
+        Material paint = new Material(Shader.Find("Standard")) { name = "buildings_A_paint" };
         float street = LandHeight(_isle, 0f, 0f) + 3.205f - 3.03f;
-        Transform mid = TownPiece(TownAt(scen, "gold rock house (middle)", new Vector3(0f, street, 0f), Quaternion.identity, 0.618f),
-            GoldRockBuilding("gold rock house (middle)", 0f, 0f, 0.618f, -2.9f, 3.25f, -2.46f, 2.78f, 6f, false, 0f, 0f, 0f), "buildings_A_paint");
-        Transform left = TownPiece(TownAt(scen, "gold rock house (left)", new Vector3(-7.935f, street, -1.045f), Quaternion.identity),
-            GoldRockBuilding("gold rock house (left)", -7.935f, 1.045f, 1f, -12f, -3.87f, -1.68f, 3.77f, 8.95f, true, -8.71f, -7.26f, 5.24f), "buildings_A_paint");
-        Transform right = TownPiece(TownAt(scen, "gold rock house (right)", new Vector3(6.01f, street, -0.255f), Quaternion.identity),
-            GoldRockBuilding("gold rock house (right)", 6.01f, 0.255f, 1f, 3.79f, 8.23f, -2.47f, 2.98f, 8.4f, true, 5.573f, 6.393f, 4.96f), "buildings_A_paint");
-        TownMergedMesh(scen, "buildings_A_paint", mid, left, right);
+        Transform mid = Model(TownAt(scen, "gold rock house (middle)", new Vector3(0f, street, 0f), Quaternion.identity, 0.618f),
+            GoldRockBuilding("gold rock house (middle)", 0f, 0f, 0.618f, -2.9f, 3.25f, -2.46f, 2.78f, 6f, false, 0f, 0f, 0f), paint);
+        Transform left = Model(TownAt(scen, "gold rock house (left)", new Vector3(-7.935f, street, -1.045f), Quaternion.identity),
+            GoldRockBuilding("gold rock house (left)", -7.935f, 1.045f, 1f, -12f, -3.87f, -1.68f, 3.77f, 8.95f, true, -8.71f, -7.26f, 5.24f), paint);
+        Transform right = Model(TownAt(scen, "gold rock house (right)", new Vector3(6.01f, street, -0.255f), Quaternion.identity),
+            GoldRockBuilding("gold rock house (right)", 6.01f, 0.255f, 1f, 3.79f, 8.23f, -2.47f, 2.98f, 8.4f, true, 5.573f, 6.393f, 4.96f), paint);
+        Combined(scen, "buildings_A_paint", mid, left, right);
     }
 
     // ---- Old Ankh Town: the closed door D4 and the Tavern's arch ----
@@ -259,7 +146,8 @@ public static partial class GameWorld
     // on a sill, and the wall over it facing the room; and the Tavern's door arch.
     private static void AnkhDoors(Transform scen)
     {
-        PlainMesh door = new PlainMesh();
+        Material paint = new Material(Shader.Find("Standard")) { name = "buildings_A_paint" };
+        Plain door = new Plain();
         for (int row = 0; row < 10; row++)
             for (int col = 0; col < 3; col++)
             {
@@ -269,8 +157,8 @@ public static partial class GameWorld
         door.Box(-0.76f, 0f, 0f, 0.76f, 0.3f, 0.3f).Box(-0.76f, 0.3f, 0f, -0.5225f, 2.5f, 0.3f).Box(0.5225f, 0.3f, 0f, 0.76f, 2.5f, 0.3f)
             .Box(-0.76f, 2.5f, 0f, 0.76f, 2.8f, 0.3f)
             .Quad(new Vector3(-0.76f, 2.8f, 0.3f), new Vector3(0.76f, 2.8f, 0.3f), new Vector3(0.76f, 3.6f, 0.3f), new Vector3(-0.76f, 3.6f, 0.3f));
-        TownPiece(Child(scen, "building_arab_door_good", new Vector3(9.2735f, 21.669f - 1.8f, -18.075f - 0.15f)), door.Mesh("building_arab_door_good"), "buildings_A_paint");
-        TownPiece(Child(scen, "building_arab_door_arch", new Vector3(-11.16f, 20.34f, -14.61f)),
-            new PlainMesh().Box(-1f, -0.3f, -0.15f, 1f, 0.3f, 0.15f).Mesh("building_arab_door_arch"), "buildings_A_paint");
+        Model(Child(scen, "building_arab_door_good", new Vector3(9.2735f, 21.669f - 1.8f, -18.075f - 0.15f)), door.Mesh("building_arab_door_good"), paint);
+        Model(Child(scen, "building_arab_door_arch", new Vector3(-11.16f, 20.34f, -14.61f)),
+            new Plain().Box(-1f, -0.3f, -0.15f, 1f, 0.3f, 0.15f).Mesh("building_arab_door_arch"), paint);
     }
 }

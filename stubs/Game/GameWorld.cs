@@ -441,9 +441,9 @@ public static partial class GameWorld
         ChronosHouses(scen);
         // The market tent (copied into the house's yard), and the tree and the bush where the
         // yard is laid (moved out of it).
-        TownPiece(Put(scen, "market stall medi 3", 600f, 520f), new PlainMesh().Box(-1.5f, 0f, -1.2f, 1.5f, 2.6f, 1.2f).Mesh("market stall medi"), "market stall");
-        TownPiece(Put(scen, "bush_04", 631.8f, 527.6f), new PlainMesh().Box(-0.6f, 0f, -0.6f, 0.6f, 1f, 0.6f).Mesh("bush"), "bushes atlas");
-        TownPiece(Put(scen, "tree_fat", 636.7f, 516.3f), new PlainMesh().Box(-0.3f, 0f, -0.3f, 0.3f, 6f, 0.3f).Mesh("tree_fat"), "tree wood");
+        Model(Put(scen, "market stall medi 3", 600f, 520f), new Plain().Box(-1.5f, 0f, -1.2f, 1.5f, 2.6f, 1.2f).Mesh("market stall medi"), new Material(Shader.Find("Standard")) { name = "market stall" });
+        Model(Put(scen, "bush_04", 631.8f, 527.6f), new Plain().Box(-0.6f, 0f, -0.6f, 0.6f, 1f, 0.6f).Mesh("bush"), new Material(Shader.Find("Standard")) { name = "bushes atlas" });
+        Model(Put(scen, "tree_fat", 636.7f, 516.3f), new Plain().Box(-0.3f, 0f, -0.3f, 0.3f, 6f, 0.3f).Mesh("tree_fat"), new Material(Shader.Find("Standard")) { name = "tree wood" });
     }
 
     private static void FireFish(Transform scen)
@@ -757,18 +757,10 @@ public static partial class GameWorld
         return go;
     }
 
+    // A box of that size round its middle.
     private static Mesh Box(string name, Vector3 size)
     {
-        Vector3 h = size * 0.5f;
-        Mesh mesh = new Mesh { name = name };
-        mesh.vertices = new[]
-        {
-            new Vector3(-h.x, -h.y, -h.z), new Vector3(h.x, -h.y, -h.z), new Vector3(h.x, h.y, -h.z), new Vector3(-h.x, h.y, -h.z),
-            new Vector3(-h.x, -h.y, h.z), new Vector3(h.x, -h.y, h.z), new Vector3(h.x, h.y, h.z), new Vector3(-h.x, h.y, h.z)
-        };
-        mesh.triangles = new[] { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 3, 6, 2, 3, 7, 6, 0, 4, 7, 0, 7, 3, 1, 2, 6, 1, 6, 5 };
-        mesh.RecalculateBounds();
-        return mesh;
+        return Boxes(name, size * -0.5f, size * 0.5f);
     }
 
     // A small picture named as the game's.
