@@ -3,9 +3,10 @@
 // land rising from the sea where the plug-in's sites stand, at the heights it measured), its
 // market and port, its scenery root in a scene of its own holding the town's objects that the
 // sites look up by name (at the places the plug-in measured them); the game's houses, managers,
-// the player and the game's items (PrefabsDirectory). The objects are named and empty: art that
-// is missing (meshes, pictures, bundles) stays missing. Not the game's API: Build is how the
-// example host and the tests make the world.
+// the player and the game's items (PrefabsDirectory). Where the plug-in measures an object, it is
+// a plain mesh (boxes, or the few faces measured; the other GameWorld.*.cs files); the rest are
+// named and empty, and pictures stay missing. Not the game's API: Build is how the example host
+// and the tests make the world.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
