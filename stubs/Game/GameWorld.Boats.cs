@@ -28,8 +28,7 @@ public static partial class GameWorld
         saved.localItems = go.AddComponent<BoatLocalItems>();
         Vector3 size = new Vector3(2.5f, 2f, 9f);
         Transform hull = Child(go.transform, "hull", new Vector3(0f, 0.5f, 0f));
-        hull.gameObject.AddComponent<MeshFilter>().sharedMesh = Box("hull", size);
-        hull.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "boat wood" };
+        Model(hull, Box("hull", size), new Material(Shader.Find("Standard")) { name = "boat wood" });
         hull.gameObject.AddComponent<BoxCollider>().size = size;
         BoxCollider embark = Child(hull, "embark trigger", new Vector3(0f, 1.5f, 0f)).gameObject.AddComponent<BoxCollider>();
         embark.size = new Vector3(size.x, 3f, size.z);

@@ -55,9 +55,7 @@ public static partial class GameWorld
     // A board of the size, in its look, with its words on its face.
     private static Transform Strip(Transform parent, string name, Vector3 at, Vector3 size, string words, Material look)
     {
-        Transform t = Child(parent, name, at);
-        t.gameObject.AddComponent<MeshFilter>().sharedMesh = Box(name, size);
-        t.gameObject.AddComponent<MeshRenderer>().sharedMaterial = look;
+        Transform t = Model(Child(parent, name, at), Box(name, size), look);
         t.gameObject.AddComponent<BoxCollider>().size = size;
         TextMesh label = Child(t, "text", new Vector3(0f, 0f, -size.z)).gameObject.AddComponent<TextMesh>();
         label.text = words;

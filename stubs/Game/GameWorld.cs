@@ -431,9 +431,8 @@ public static partial class GameWorld
         Put(scen, "building_arab_well", -34.6f, 30.9f);
         Tree(scen, "palm_tree_3", -60f, 20f);
         // The Oasis house's building round house 205's room, in the house's timber (the Oasis barn is built in it).
-        Transform home = Put(scen, "building_arab_house", -20f, 60f);
-        home.gameObject.AddComponent<MeshFilter>().sharedMesh = Box("building_arab_house", new Vector3(9f, 14f, 11f));
-        home.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "arab wood" };
+        Model(Put(scen, "building_arab_house", -20f, 60f), Box("building_arab_house", new Vector3(9f, 14f, 11f)),
+            new Material(Shader.Find("Standard")) { name = "arab wood" });
     }
 
     private static void Chronos(Transform scen)
@@ -599,9 +598,7 @@ public static partial class GameWorld
     // A button of the trader's book: its board, its label and what it does.
     private static EconomyUIButton BookButton(Transform ui, string name, Vector3 at, Material mat, EconomyUIButton.ButtonFunction function)
     {
-        Transform t = Child(ui, name, at);
-        t.gameObject.AddComponent<MeshFilter>().sharedMesh = Box(name, new Vector3(0.08f, 0.04f, 0.01f));
-        t.gameObject.AddComponent<MeshRenderer>().sharedMaterial = mat;
+        Transform t = Model(Child(ui, name, at), Box(name, new Vector3(0.08f, 0.04f, 0.01f)), mat);
         t.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.08f, 0.04f, 0.01f);
         EconomyUIButton button = t.gameObject.AddComponent<EconomyUIButton>();
         Serialized(button, "buttonFunction", function);
@@ -742,8 +739,7 @@ public static partial class GameWorld
         GameObject go = EngineHost.NewPrefab(name);
         Vector3 size = name == "logs" ? new Vector3(1.05f, 0.75f, 5.1f) : name == "lumber" ? new Vector3(0.68f, 0.42f, 3.49f)
             : kind == 'f' || kind == 'w' ? new Vector3(0.12f, 0.12f, 0.12f) : new Vector3(0.6f, 0.45f, 0.6f);
-        go.AddComponent<MeshFilter>().sharedMesh = Box(kind == 'c' || kind == 'g' ? "crate" : name, size);
-        go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
+        Model(go.transform, Box(kind == 'c' || kind == 'g' ? "crate" : name, size), new Material(Shader.Find("Standard")) { name = name });
         go.AddComponent<BoxCollider>().size = size;
         ShipItem ship = kind == 'f' ? go.AddComponent<ShipItemFood>() : kind == 'c' || kind == 'g' ? go.AddComponent<ShipItemCrate>()
             : kind == 'w' ? go.AddComponent<ShipItemBottle>() : go.AddComponent<ShipItem>();
