@@ -102,6 +102,7 @@ namespace AlveLia
         private bool _haveSafe, _followSaid;
         private int _caught;
         private float _safeCheck;
+        private float _holdUntil = HoldFor;
 
         internal void Begin(Transform ctrl)
         {
@@ -272,9 +273,9 @@ namespace AlveLia
                         return;
                     }
 
-                    // Play time is counted from the first playing frame, so remaking the pad never
-                    // extends the minute.
-                    if (played > HoldFor) DropPad("a minute of play has passed");
+                    // Play time is counted from the first playing frame, so a pad that only follows
+                    // him never extends the minute; a pad laid after a drop gets its own minute.
+                    if (played > _holdUntil) DropPad("a minute of play has passed");
                     return;
                 }
 
@@ -293,6 +294,7 @@ namespace AlveLia
                          new Vector2(feet.x - World(_safe).x, feet.z - World(_safe).z).magnitude < 1.0f)
                 {
                     _caught++;
+                    _holdUntil = played + HoldFor;
                     var spot = World(_safe);
                     Move(spot + Vector3.up * 0.05f);
                     MakePad(spot);
