@@ -83,6 +83,9 @@ namespace CalvoTix
         /// </summary>
         float TsGround(float E, float N, float fallback) { float g = TkApi.Ground(E, N); return float.IsNaN(g) ? fallback : g; }
 
+        /// <summary>The same at (x, z) of the camp's own space, which the camp's ground query does not take as it is.</summary>
+        float TsCampGround(Transform camp, float x, float z, float fallback) { Vector3 r = _tsRoot.InverseTransformPoint(camp.TransformPoint(new Vector3(x, 0f, z))); return TsGround(r.x, r.z, fallback); }
+
         // ─── The saw: built once, on the turn the camp it was handed stands ───
         string BuildTamarackSaw(Transform camp, Transform root)
         {
@@ -116,7 +119,7 @@ namespace CalvoTix
             try
             {
                 // Ground under the mill's centre, or 21 m where the camp gives none.
-                float g = TsGround(TsMillBox[0], TsMillBox[1], 21f);
+                float g = TsCampGround(camp, TsMillBox[0], TsMillBox[1], 21f);
                 step("log pavilion", () => TsBuildPavilion(camp, g));
                 step("saw", () => TsBuildSaw(camp));
                 step("clear ground", () => TsBuildPad(camp));

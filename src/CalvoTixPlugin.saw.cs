@@ -17,7 +17,7 @@ namespace CalvoTix
             so.SetParent(camp, false);
             Func<TsMb> mb = () => new TsMb(0.5f, 2f, true);       // oak
             Func<TsMb> mw = () => new TsMb(ChStoreWinX, RowOff, true);   // fir
-            float yf = TsGround(TsSawE, TsSawN, KiGrassFar);
+            float yf = TsCampGround(camp, TsSawE, TsSawN, KiGrassFar);
             GameObject saw = new GameObject("saw");
             Transform st = saw.transform;
             st.SetParent(so, false);
@@ -174,7 +174,7 @@ namespace CalvoTix
             Action<Vector3, float> bear = (Vector3 c, float r) =>
             {
                 // Where no ground is found, it is taken 1 m under the bearing.
-                float gr = TsGround(c.x, c.z, c.y - 1f);
+                float gr = TsCampGround(camp, c.x, c.z, c.y - 1f);
                 foreach (float xs in new float[]{-1f, 1f})
                 {
                     // Posts stand either side of the shaft, clear of it by FhPartT, and sink
@@ -211,7 +211,7 @@ namespace CalvoTix
                 {
                     float wz = hub.z + yd * 0.62f;
                     // A race wall's top is never lower than 0.25 m over the race's water.
-                    float wt2 = Mathf.Max(TsGround(hub.x, wz + yd * 0.25f, _tsPit.y + 0.3f), _tsPit.y + 0.25f);
+                    float wt2 = Mathf.Max(TsCampGround(camp, hub.x, wz + yd * 0.25f, _tsPit.y + 0.3f), _tsPit.y + 0.25f);
                     mbPit.Timber(V(hub.x - wallTop, pitDepth, wz - 0.03f), V(hub.x + wallTop, wt2, wz + 0.03f));
                     foreach (float xw in new float[]{-wallTop + 0.1f, 0f, wallTop - 0.1f})
                     {
@@ -252,7 +252,7 @@ namespace CalvoTix
         private string TsBuildPad(Transform camp)
         {
             Vector2 c = TsClearSpot.center;
-            float y = TsGround(c.x, c.y, KiGrassFar);
+            float y = TsCampGround(camp, c.x, c.y, KiGrassFar);
             _tsPad = TsFrame(camp, "the saw's lumber ground (kept clear)", c.x, y, c.y, 90f);
             return "the ground kept clear for the saw's lumber: " + TsClearSpot.width.ToString("F1") + " x " + TsClearSpot.height.ToString("F1") + " m at the saw's west end";
         }
