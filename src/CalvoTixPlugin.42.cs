@@ -53,14 +53,14 @@ namespace CalvoTix
                     var wv = new Vector3[v.Length];
                     var inRoom = new bool[v.Length];
                     var inRoomS = new bool[v.Length];
-                    bool any = false;
+                    // A face can cross a room with no corner inside it, so every mesh near the
+                    // rooms has its triangles looked at.
                     for (int i = 0; i < v.Length; i++)
                     {
                         wv[i] = m.MultiplyPoint3x4(v[i]);
-                        if (GrcIn(set, wv[i])) { inRoom[i] = true; any = true; }
-                        if (GrcIn(setS, wv[i])) { inRoomS[i] = true; any = true; }
+                        inRoom[i] = GrcIn(set, wv[i]);
+                        inRoomS[i] = GrcIn(setS, wv[i]);
                     }
-                    if (!any) continue;
                     // The original vertices stay where they are, so untouched triangles keep their
                     // indices. Every clipped corner is appended as a fresh vertex, and each
                     // attribute list that is present must grow by one with every vertex added.
@@ -96,9 +96,9 @@ namespace CalvoTix
                         for (int i = 0; i + 2 < idx.Length; i += 3)
                         {
                             int a = idx[i], b = idx[i + 1], c = idx[i + 2];
-                            // Only triangles with at least one corner inside a room are clipped. A
-                            // triangle whose three corners all lie outside is kept whole.
-                            if (!gate[a] && !gate[b] && !gate[c]) { keep.Add(a); keep.Add(b); keep.Add(c); continue; }
+                            // Only triangles with a corner inside a room, or whose extent overlaps a
+                            // room's box, are clipped. Any other triangle is kept whole.
+                            if (!gate[a] && !gate[b] && !gate[c] && !GrcMeets(rooms, wv[a], wv[b], wv[c])) { keep.Add(a); keep.Add(b); keep.Add(c); continue; }
                             cutTris++;
                             // the part of the triangle outside every room, each corner with its weights in the triangle
                             var poly = new List<List<KeyValuePair<Vector3, Vector3>>>
@@ -146,8 +146,7 @@ namespace CalvoTix
                         }
                         newTris.Add(keep);
                     }
-                    // If no triangle had a corner in a room, the filter keeps its shared mesh,
-                    // even though some vertices did fall inside.
+                    // If no triangle reached a room, the filter keeps its shared mesh.
                     if (cutTris == 0) continue;
                     // the cut piece as a mesh of its own, replacing the shared one on this filter
                     var rc = UnityEngine.Object.Instantiate(mm);
@@ -227,6 +226,18 @@ namespace CalvoTix
                 }
             }
             return outs;
+        }
+
+        // whether the triangle's extent overlaps any of the boxes
+        static bool GrcMeets(IEnumerable<Vector3[]> rooms, Vector3 a, Vector3 b, Vector3 c)
+        {
+            var lo = Vector3.Min(a, Vector3.Min(b, c)); var hi = Vector3.Max(a, Vector3.Max(b, c));
+            foreach (var rm in rooms)
+            {
+                var rl = Vector3.Min(rm[0], rm[1]); var rh = Vector3.Max(rm[0], rm[1]);
+                if (hi.x > rl.x && lo.x < rh.x && hi.y > rl.y && lo.y < rh.y && hi.z > rl.z && lo.z < rh.z) return true;
+            }
+            return false;
         }
 
         static List<KeyValuePair<Vector3, Vector3>> GrcClip(List<KeyValuePair<Vector3, Vector3>> poly, int axis, float val, bool below)
