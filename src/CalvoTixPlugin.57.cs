@@ -218,12 +218,13 @@ namespace CalvoTix
             var zone = new Bounds(new Vector3(doorWin.center.x, 0.6f, -hd - KiGrassHi), new Vector3(doorWin.size.x + 1.4f, 4.4f, 2.8f));
             foreach (var kv in boxes)
                 if (!doorHouse.Contains(kv.Key) && zone.Contains(kv.Value.min) && zone.Contains(kv.Value.max)) porchParts.Add(kv.Key);
-            // K mirrors x about pivot, which always carries the door's centre onto x = 1.6, where
+            // K turns the porch half round about x = pivot, z = 0, mirroring x about pivot and
+            // z about the house's middle, which always carries the door's centre onto x = 1.6, where
             // the back door, back doorway and back porch are placed; e.g. a door centred at -0.4
             // gives pivot 0.6 and lands at 1.6.
             float pivot = (doorWin.center.x + 1.6f) * 0.5f;
             var h = Quaternion.Euler(0f, 180f, 0f);
-            Func<Vector3, Vector3> K = p => new Vector3(2f * pivot - p.x, p.y, p.z);
+            Func<Vector3, Vector3> K = p => new Vector3(2f * pivot - p.x, p.y, -p.z);
             var moved = new List<HTri>();
             foreach (var t in made)
             {
