@@ -183,7 +183,7 @@ namespace CalvoTix {
         string AkRoomSolids() {
             Transform grp = new GameObject("room solids").transform; grp.SetParent(_akS, false);
             BoxCol(grp, "floor", V(1.4f, 20.500f, -17f), V(10.250f, AkFloor, -7.400f));
-            BoxCol(grp, "ceiling", V(1.4f, AkCeil2, -17f), V(10.250f, AbDockLen, -7.400f));
+            BoxCol(grp, "ceiling", V(1.4f, AkCeil2, -17f), V(10.250f, AkCeil2 + .300f, -7.400f));
             BoxCol(grp, "west wall", V(1.100f, AkFloor, -17f), V(AkRW, AkCeil2, -7.400f));
             BoxCol(grp, "east wall", V(AkRE, AkFloor, -17f), V(10.450f, AkCeil2, -7.400f));
             // the back wall, in three parts around the back door
