@@ -155,6 +155,8 @@ namespace CalvoTix
         private int _sageHoldFrame = -1;
         private readonly Dictionary<int, GameObject> _snFieldGo = new Dictionary<int, GameObject>();
         private readonly List<Mesh> _snCut = new List<Mesh>();
+        // The town's meshes that SnOpenHuts swapped for cut copies, by the filter that held them.
+        private readonly Dictionary<MeshFilter, Mesh> _snOrig = new Dictionary<MeshFilter, Mesh>();
         private readonly List<GameObject> _snDoorBoards = new List<GameObject>();
         private readonly List<UnityEngine.Object> _tkOwn = new List<UnityEngine.Object>();
         private int _tsLogItem = 205;

@@ -9,6 +9,14 @@ namespace CalvoTix {
     public partial class CalvoTixPlugin : BaseUnityPlugin {
         private string SnOpenHuts(Transform scen) {
             Transform frame = _snFrame;
+            // The town's own meshes go back on the filters an earlier call cut, so a second call
+            // cuts them afresh and not its own cut copies.
+            foreach (KeyValuePair<MeshFilter, Mesh> pair in _snOrig) {
+                if (pair.Key != null) {
+                    pair.Key.sharedMesh = pair.Value;
+                }
+            }
+            _snOrig.Clear();
             // Meshes made by an earlier call are destroyed before their list is cleared, because
             // Unity does not reclaim meshes created at runtime on its own.
             foreach (Mesh old in _snCut) {
@@ -605,6 +613,7 @@ namespace CalvoTix {
                     }
                 }
                 if (cut != null) {
+                    _snOrig[filter] = mesh;
                     filter.sharedMesh = cut;
                     meshesCut++;
                 }
