@@ -52,6 +52,16 @@ namespace CalvoTix.Tests
         }
 
         [Fact]
+        public void MaleficsFarmHouseHasItsPorchKerbBeforeTheFrontDoorAndItsCopyBehindTheBackDoor()
+        {
+            GameObject house = Visit(17, "Sailwind Farming (Mount Malefic farm house) building");
+            Assert.NotNull(house);
+            float[] kerbs = house.GetComponentsInChildren<BoxCollider>(true).Where(c => c.name == "porch kerb").Select(c => c.transform.localPosition.z).ToArray();
+            Assert.Contains(kerbs, z => z < 0f);
+            Assert.Contains(kerbs, z => z > 0f);
+        }
+
+        [Fact]
         public void TheOutpostStandsWithItsLighthouseAndGoesAtOnceWhenSwitchedOff()
         {
             Assert.True(_game.Plugin.Config.TryGetEntry("General", "Enabled", out ConfigEntry<bool> enabled));

@@ -258,6 +258,45 @@ namespace CalvoTix.Tests
             }
         }
 
+        [Fact]
+        public void APlayerWhoDropsStraightDownAfterTheFirstMinuteIsPutBackAndHeldOnAPadOfItsOwn()
+        {
+            SaveLoadManager.instance.SaveGame(Before);
+            GameObject floor = null;
+            try
+            {
+                // Out at sea, on a floor that is taken away after the first minute of play.
+                GameWorld.Player.position = Vector3.Lerp(Refs.islands[1].position, Refs.islands[6].position, 0.5f) + Vector3.up * 3f;
+                _game.Frames(1);
+                Vector3 feet = Feet();
+                floor = new GameObject("floor");
+                floor.transform.position = feet - Vector3.up * 0.2f;
+                floor.AddComponent<BoxCollider>().size = new Vector3(2f, 0.4f, 2f);
+                SaveLoadManager.instance.SaveGame(After);
+                SaveLoadManager.instance.LoadGame(After);
+                _game.Frames(1950);
+                Object.Destroy(floor);
+                GameWorld.Player.position += Vector3.down * 3f;
+                _game.Frames(10);
+                GameObject pad = GameObject.Find("Sailwind load guard pad");
+                Assert.NotNull(pad);
+                _game.Frames(60);
+                Assert.True(pad != null, "the pad laid after the drop is taken away at once, as the first minute is over");
+                Assert.True(Vector3.Distance(feet, Feet()) < 0.1f, "the player is not held where he stood");
+            }
+            finally
+            {
+                if (floor != null) Object.Destroy(floor);
+                SaveLoadManager.instance.LoadGame(Before);
+            }
+        }
+
+        private static Vector3 Feet()
+        {
+            CharacterController body = Refs.charController;
+            return body.transform.TransformPoint(body.center) - Vector3.up * body.height * 0.5f;
+        }
+
         // ---- the new foods and grog ---------------------------------------------------------
 
         [Fact]
