@@ -54,7 +54,7 @@ namespace CalvoTix
                 new Plot { name = "the east garden bed", crop = 15, signs = new float[] { 751f, 783.5f, 238.5f } },
                 new Plot { name = "the long garden bed", crop = 3, signs = new float[] { 742.3f, 782.2f, 90f } }
             };
-            AbBookAt = new float[] { -17.85f, AkRW };
+            AbBookAt = new float[] { -17.85f, 1.55f };
             // Eight pairs in two columns at -22 and -23.2, four steps of 0.9 from 4.1 to 6.8.
             AbCrateAt = new float[] { -22f, 4.1f, -22f, 5f, -22f, 5.9f, -22f, 6.8f, -23.2f, 4.1f, -23.2f, 5f, -23.2f, 5.9f, -23.2f, 6.8f };
 
@@ -62,20 +62,18 @@ namespace CalvoTix
             ChYard = new float[] { 542.77f, 390.29f, 284f };
             ChSawAt = new float[] { 558f, 388f, 15f };
             ChPad = new float[] { 551f, 393.5f, 45f };
-            // Ties the Chronos pad to TkPadHalfLong, which KiMoss also uses, so changing that
-            // member resizes this pad as well.
-            ChPadHalfLong = TkPadHalfLong;
+            ChPadHalfLong = 6.7f;
             ChPadHalfWide = 2.05f;
             ChL1 = new float[] { 502.6f, 772.6f, 545.7f, 789.7f, 573.7f, 709.9f, 511.6f, 689f, 501.1f, 704f };
             ChL2 = new float[] { 521.5f, 586.1f, 563.1f, 636.8f, 610f, 635.3f, 638.7f, 598f, 621.3f, 542.9f, 563f, 521.5f, 555.5f, 537.5f, 550.5f, 552.5f, 538.5f, 565.5f };
             ChL3 = new float[] { 780.2f, 661.4f, 833.1f, 662.9f, 874.7f, 648f, 825.6f, 586.1f, 802.9f, 610.7f };
-            ChL4 = new float[] { 999.5f, 441.5f, 1026f, 422f, 980.6f, 327.4f, 935.3f, CiDockHeadE, 901.2f, 317.7f, 939f, 394.5f };
+            ChL4 = new float[] { 999.5f, 441.5f, 1026f, 422f, 980.6f, 327.4f, 935.3f, 290f, 901.2f, 317.7f, 939f, 394.5f };
             ChG1 = new float[] { 582.1f, 523.6f, 586.6f, 526.1f, 592.6f, 516.4f, 588f, 513.8f };
             ChG2 = new float[] { 589.4f, 528.4f, 593.7f, 530.7f, 599.8f, 521f, 595.4f, 518.4f };
             ChG3 = new float[] { 609.4f, 521f, 630.3f, 544.3f, 633.7f, 541.1f, 612.8f, 517.8f };
             ChPlots = new Plot[]
             {
-                new Plot { name = "lumber plot one", tree = true, crop = LogLine, size = 2, signs = new float[] { 512f, AbGrassE0, 180f }, poly = ChL1 },
+                new Plot { name = "lumber plot one", tree = true, crop = LogLine, size = 2, signs = new float[] { 512f, 688f, 180f }, poly = ChL1 },
                 new Plot { name = "lumber plot two", tree = true, crop = LogLine, size = 2, signs = new float[] { 552f, 544.7f, 250f }, poly = ChL2 },
                 new Plot { name = "lumber plot three", tree = true, crop = LogLine, size = 2, signs = new float[] { 806f, 607f, 225f }, poly = ChL3 },
                 new Plot { name = "lumber plot four", tree = true, crop = LogLine, size = 2, signs = new float[] { 935f, 287f, 200f }, poly = ChL4 },
@@ -120,21 +118,17 @@ namespace CalvoTix
             ChDoorSx = new float[] { ChLeafHalf, ChLeafHalf, 0.6085f, 0.4905f, 0.3725f, 0.1865f, 0f, -0.1865f, -0.3725f, -0.4905f, -0.6085f, -0.6365f, -0.6365f };
             ChDoorSz = new float[] { 0f, 1.577f, 1.807f, 1.972f, 2.053f, 2.118f, 2.133f, 2.118f, 2.053f, 1.972f, 1.807f, 1.577f, 0f };
             ChRoomDoorN = new float[] { 3.2f, 10f };
-            ChRoomDoorS = new float[] { 5f, ShDoorTop };
+            ChRoomDoorS = new float[] { 5f, 10.3f };
             PlannerTitles = new string[] { "Land Planner", "Tree planters", "Planter trees", "Planter fruit", "Potted plants" };
 
             // ---------------- Fey Valley ----------------
             FeyYard = new float[] { 32.5f, 256.5f, 0f };
-            // Differs from FeyBarnWas only in the first value (8.5 against CiHeadLen). Like every
+            // Differs from FeyBarnWas only in the first value (8.5 against 17). Like every
             // barn array in this file, five floats ending 6, 4.6; only OasisBarnAt ends 8, 6.
             FeyBarnAt = new float[] { 8.5f, 253.5f, 0f, 6f, 4.6f };
-            FeyBarnWas = new float[] { CiHeadLen, 253.5f, 0f, 6f, 4.6f };
-            // Some outline points come from members used elsewhere for unrelated things: AbZ1,
-            // cNX1, ChBedNV1, AkHallTop and SageHouseYaw (twice) in the potato field,
-            // GrcRightCeil, FfTerraceRockN and KiTreeX in the carrot field, and SnStairSweep along
-            // the grain fields' west edge. AkHallTop is also a row value in AkLineNW, AkLineSE and
-            // FireFishR2, and SnStairSweep a point of RoadPts. A quad is not always the poly's
-            // corners. The south-west grain quad drops the 118, 214 vertex. The south-east grain
+            FeyBarnWas = new float[] { 17f, 253.5f, 0f, 6f, 4.6f };
+            // A quad is not always the poly's corners. The south-west grain quad drops the
+            // 118, 214 vertex. The south-east grain
             // quad uses four points that are not in its poly at all.
             FeyPlots = new Plot[]
             {
@@ -151,26 +145,26 @@ namespace CalvoTix
                 new Plot
                 {
                     name = "the potato field", crop = 3, signs = new float[] { 36.8f, 264.6f, 110f },
-                    poly = new float[] { AbZ1, 284.2f, cNX1, 263.1f, ChBedNV1, 260.6f, AkHallTop, 258.4f, 33.3f, 261.9f, SageHouseYaw, 264.3f, SageHouseYaw, 273.6f, 34.5f, 292.4f, 31.6f, 298f, 20.4f, 297.1f, 13.4f, 291.2f },
-                    quad = new float[] { 16.2f, 262.6f, 34.8f, 264f, 33f, 294.5f, CiDockRun, 289.5f }
+                    poly = new float[] { 12.2f, 284.2f, 14.6f, 263.1f, 17.9f, 260.6f, 23.4f, 258.4f, 33.3f, 261.9f, 35.6f, 264.3f, 35.6f, 273.6f, 34.5f, 292.4f, 31.6f, 298f, 20.4f, 297.1f, 13.4f, 291.2f },
+                    quad = new float[] { 16.2f, 262.6f, 34.8f, 264f, 33f, 294.5f, 14f, 289.5f }
                 },
                 new Plot
                 {
                     name = "the carrot field", crop = 2, signs = new float[] { 13.4f, 218.8f, 315f },
-                    poly = new float[] { GrcRightCeil, FfTerraceRockN, 13.5f, 201.8f, 18.1f, 199.8f, 23.9f, 198.6f, 27.4f, 201f, 30.4f, 205.7f, 32.7f, 210f, 35.3f, 216.5f, 36f, 219f, 33.6f, 223.6f, 31.6f, 223.2f, 27.8f, 216.4f, 25.6f, 215.7f, 15f, 217.2f, KiTreeX, 213f, 9f, 209f },
-                    quad = new float[] { 11.5f, FfTerraceRockN, 15.5f, 216f, 31.5f, 214.5f, 27.5f, 202.5f }
+                    poly = new float[] { 8.4f, 205f, 13.5f, 201.8f, 18.1f, 199.8f, 23.9f, 198.6f, 27.4f, 201f, 30.4f, 205.7f, 32.7f, 210f, 35.3f, 216.5f, 36f, 219f, 33.6f, 223.6f, 31.6f, 223.2f, 27.8f, 216.4f, 25.6f, 215.7f, 15f, 217.2f, 11.6f, 213f, 9f, 209f },
+                    quad = new float[] { 11.5f, 205f, 15.5f, 216f, 31.5f, 214.5f, 27.5f, 202.5f }
                 },
                 new Plot
                 {
-                    name = "the north-west grain field", crop = 13, signs = new float[] { 117.4f, 267.6f, KiciaHouseYaw },
-                    poly = new float[] { SnStairSweep, 267f, 118f, 267f, 118f, 329f, SnStairSweep, 329f },
-                    quad = new float[] { SnStairSweep, 267f, 118f, 267f, 118f, 329f, SnStairSweep, 329f }
+                    name = "the north-west grain field", crop = 13, signs = new float[] { 117.4f, 267.6f, 135f },
+                    poly = new float[] { 85f, 267f, 118f, 267f, 118f, 329f, 85f, 329f },
+                    quad = new float[] { 85f, 267f, 118f, 267f, 118f, 329f, 85f, 329f }
                 },
                 new Plot
                 {
                     name = "the south-west grain field", crop = 13, signs = new float[] { 117.4f, 261.4f, 45f },
-                    poly = new float[] { SnStairSweep, 199f, 106f, 200f, 118f, 214f, 118f, 262f, SnStairSweep, 262f },
-                    quad = new float[] { SnStairSweep, 199f, 106f, 200f, 118f, 262f, SnStairSweep, 262f }
+                    poly = new float[] { 85f, 199f, 106f, 200f, 118f, 214f, 118f, 262f, 85f, 262f },
+                    quad = new float[] { 85f, 199f, 106f, 200f, 118f, 262f, 85f, 262f }
                 },
                 new Plot
                 {
@@ -184,8 +178,8 @@ namespace CalvoTix
                     poly = new float[] { 122f, 262f, 150f, 262f, 144f, 249f, 134f, 237f, 125f, 224f, 122f, 216f },
                     quad = new float[] { 122.3f, 220.5f, 133f, 237.5f, 148.5f, 261.5f, 122.3f, 261.5f }
                 },
-                new Plot { name = "the top orchard", tree = true, crop = 5, signs = new float[] { 53.2f, 274f, YardYaw } },
-                new Plot { name = "the middle orchard", tree = true, crop = 5, signs = new float[] { 52.2f, 250f, YardYaw } },
+                new Plot { name = "the top orchard", tree = true, crop = 5, signs = new float[] { 53.2f, 274f, 270f } },
+                new Plot { name = "the middle orchard", tree = true, crop = 5, signs = new float[] { 52.2f, 250f, 270f } },
                 new Plot { name = "the new orchard", tree = true, crop = 5, signs = new float[] { 60.6f, 196.2f, 225f } }
             };
             // Every value is a valid position in FeyPlots, which has ten entries. 0 is the house
@@ -198,10 +192,9 @@ namespace CalvoTix
             FeyMidEast = new float[] { 56.4f, 65.4f, 74.4f };
             // Rows 10, 10 and then 11 apart; all within 230.6 to 268.6.
             FeyMidNorth = new float[] { 234.1f, 244.1f, 254.1f, 265.1f };
-            // The middle column comes from LfHouseX, a member also used in the Kicia Bay, Tamarack
-            // and fort outlines. With FeyNewNorth this grid must stay inside the new orchard's box
+            // With FeyNewNorth this grid must stay inside the new orchard's box
             // of 60.5 to 81.5 by 197.5 to 225.5.
-            FeyNewEast = new float[] { 64f, LfHouseX, 78f };
+            FeyNewEast = new float[] { 64f, 71f, 78f };
             // Rows are 7 apart, 201 to 222, all within 197.5 to 225.5.
             FeyNewNorth = new float[] { 201f, 208f, 215f, 222f };
             // Both this and FeyGardenTreeAt lie inside the house garden's outline in FeyPlots.
@@ -224,7 +217,7 @@ namespace CalvoTix
             FeyBeds = new float[][]
             {
                 new float[] { -3.2f, -1.6f, 9f, 15.8f },
-                new float[] { GrcTableN, 0.65f, 9f, 15.8f },
+                new float[] { -0.95f, 0.65f, 9f, 15.8f },
                 new float[] { 1.3f, 2.9f, 9f, 15.8f }
             };
             FeyHouseC = new float[] { -102.175f, 161.183f };
@@ -232,12 +225,12 @@ namespace CalvoTix
             FeyWingAt = new float[] { -104f, 167.18f };
             FeyXDoorAt = new float[] { -105.3f, 168.6f };
             FeyGroundTops = new float[] { -0.1f, -0.1f };
-            FeyGardenH = new float[] { -3.9f, 3.6f, GrcRightCeil, 16.4f };
+            FeyGardenH = new float[] { -3.9f, 3.6f, 8.4f, 16.4f };
             _feyWoods = new Dictionary<string, Material>();
             FeyEastWins = new float[] { -3.35f, -1.15f };
             TwAt = new Vector3(-4.282f, 3.16f, 6.46f);
-            CiBarnAt = new float[] { 252.7f, -140.55f, YardYaw, 6f, 4.6f };
-            Coffee3Pier = new float[] { 250f, 172.5f, YardYaw, 8f };
+            CiBarnAt = new float[] { 252.7f, -140.55f, 270f, 6f, 4.6f };
+            Coffee3Pier = new float[] { 250f, 172.5f, 270f, 8f };
 
             // ---------------- Fire Fish ----------------
             FireFishYard = new float[] { 5f, -21.5f, 90f };
@@ -251,12 +244,12 @@ namespace CalvoTix
                 new Vector2(-1.7f, -6.4f), new Vector2(-0.1f, -6.4f), new Vector2(1.5f, -6.4f), new Vector2(3.1f, -6.4f)
             };
             FireFishR1 = new float[] { 66.6f, -26.5f, 73.1f, -27.3f, 78.8f, -24.6f, 80f, -2.7f, 68f, 2.6f, 64f, -0.6f };
-            FireFishR2 = new float[] { 69.8f, ChNLy1, 75f, 7.6f, 98.3f, 16.6f, 107.8f, 27.7f, 102f, 36.9f, 98.9f, 45.6f, 78.8f, 76f, 68.9f, 74.3f, 55.2f, 65.9f, 66.6f, 27.6f, 68.8f, AkHallTop, 68.9f, 19.4f };
+            FireFishR2 = new float[] { 69.8f, 12.9f, 75f, 7.6f, 98.3f, 16.6f, 107.8f, 27.7f, 102f, 36.9f, 98.9f, 45.6f, 78.8f, 76f, 68.9f, 74.3f, 55.2f, 65.9f, 66.6f, 27.6f, 68.8f, 23.4f, 68.9f, 19.4f };
             FireFishR3 = new float[] { 94.1f, 61.9f, 105.6f, 59.4f, 119.7f, 61f, 123f, 85.2f, 96f, 86f, 92.1f, 83f };
-            FireFishR4 = new float[] { LfDockX, 72.7f, 135.7f, 66.1f, 163.6f, 77.7f, 166.2f, 88.3f, 158.7f, 94.8f, 130.8f, 80.8f };
+            FireFishR4 = new float[] { 131.5f, 72.7f, 135.7f, 66.1f, 163.6f, 77.7f, 166.2f, 88.3f, 158.7f, 94.8f, 130.8f, 80.8f };
             FireFishO1 = new float[] { 23.6f, -35.9f, 24.7f, -15.9f, 40.7f, -16.4f, 42.6f, -19.9f, 45.1f, -23.5f, 47f, -27f, 47f, -30.6f, 41.8f, -30.5f, 41.4f, -36.4f };
             FireFishO2 = new float[] { 51.7f, -31.5f, 52.3f, -45.8f, 69.9f, -45.6f, 69.9f, -27.8f, 59.1f, -27.9f, 56.2f, -25.9f };
-            FireFishO3 = new float[] { 50.3f, 29f, 48.8f, 34.4f, 49.7f, 39.2f, 51.6f, 45f, 51f, 46.4f, 45.6f, 48.3f, 43f, 45f, 39.6f, 40.7f, 33.2f, 44.6f, 35f, 49.4f, 37.6f, 53.4f, 40.8f, 56.8f, 44.9f, 62.1f, 51.1f, 59.8f, OZ, 52.6f, 53.9f, 50f, 55.4f, 39f, 56.4f, 34f, 54.5f, 29f };
+            FireFishO3 = new float[] { 50.3f, 29f, 48.8f, 34.4f, 49.7f, 39.2f, 51.6f, 45f, 51f, 46.4f, 45.6f, 48.3f, 43f, 45f, 39.6f, 40.7f, 33.2f, 44.6f, 35f, 49.4f, 37.6f, 53.4f, 40.8f, 56.8f, 44.9f, 62.1f, 51.1f, 59.8f, 53.6f, 52.6f, 53.9f, 50f, 55.4f, 39f, 56.4f, 34f, 54.5f, 29f };
             // Paddy two is the only paddy with size 2 and stuck set, and the only one without a
             // quad. The other paddies' quads lie a little inside their outlines. The labels
             // "Coffee 1" to "Coffee 3" also appear on the Old Ankh plots, and names such as
@@ -265,11 +258,11 @@ namespace CalvoTix
             // reordering them breaks that pairing.
             FireFishPlots = new Plot[]
             {
-                new Plot { name = "rice paddy one", crop = RiceLine, signs = new float[] { 62.2f, -8.5f, YardYaw }, poly = FireFishR1, quad = new float[] { 66.8f, -25.5f, 78.2f, -24.2f, 79.2f, -3.2f, 64.8f, cTZ0 } },
-                new Plot { name = "rice paddy two", crop = RiceLine, size = 2, stuck = FireFishFlooded, signs = new float[] { 63.5f, 27.8f, YardYaw }, poly = FireFishR2 },
+                new Plot { name = "rice paddy one", crop = RiceLine, signs = new float[] { 62.2f, -8.5f, 270f }, poly = FireFishR1, quad = new float[] { 66.8f, -25.5f, 78.2f, -24.2f, 79.2f, -3.2f, 64.8f, -0.8f } },
+                new Plot { name = "rice paddy two", crop = RiceLine, size = 2, stuck = FireFishFlooded, signs = new float[] { 63.5f, 27.8f, 270f }, poly = FireFishR2 },
                 new Plot { name = "rice paddy three", crop = RiceLine, signs = new float[] { 92.7f, 59.4f, 225f }, poly = FireFishR3, quad = new float[] { 94.6f, 62.6f, 119.2f, 61.8f, 122.2f, 84.6f, 93.2f, 83.4f } },
-                new Plot { name = "rice paddy four", crop = RiceLine, signs = new float[] { 129.5f, 76.5f, YardYaw }, poly = FireFishR4, quad = new float[] { 136f, 67.5f, 163.2f, 78.6f, 158.6f, 93.4f, 131.8f, 80.2f } },
-                new Plot { name = "orange orchard one", tree = true, crop = 6, signs = new float[] { DockHeading, -20f, 45f }, poly = FireFishO1 },
+                new Plot { name = "rice paddy four", crop = RiceLine, signs = new float[] { 129.5f, 76.5f, 270f }, poly = FireFishR4, quad = new float[] { 136f, 67.5f, 163.2f, 78.6f, 158.6f, 93.4f, 131.8f, 80.2f } },
+                new Plot { name = "orange orchard one", tree = true, crop = 6, signs = new float[] { 46f, -20f, 45f }, poly = FireFishO1 },
                 new Plot { name = "orange orchard two", tree = true, crop = 6, signs = new float[] { 59.4f, -24.4f, 0f }, poly = FireFishO2 },
                 new Plot { name = "orange orchard three", tree = true, crop = 6, signs = new float[] { 43.6f, 47f, 225f }, poly = FireFishO3 },
                 new Plot { name = "coffee field one", label = "Coffee 1", tree = true, size = 2, crop = CoffeeLine, signs = new float[] { 229.2f, -120.6f, 180f }, poly = Coffee1Poly() },
@@ -301,7 +294,7 @@ namespace CalvoTix
             // 107.54, 74.28 inside FireFishR3 and 148.46, 80.34 inside FireFishR4. The null
             // entries carry 0, 0.
             FireFishSheetAt = new float[] { 70.72f, -12.61f, 0f, 0f, 107.54f, 74.28f, 148.46f, 80.34f, 0f, 0f, 0f, 0f, 0f, 0f };
-            FfIsletBox = new float[] { 128f, CiDockHeadE, -182f, -92f };
+            FfIsletBox = new float[] { 128f, 290f, -182f, -92f };
             FfIsletTreesOut = new string[] { "tree_swamp (8)", "tree_fat_002 (20)", "bush (20)", "tree_east 2 (8)" };
             // Three names, in the same order as the three rows of FfIsletMoveTo.
             FfIsletMoveNames = new string[] { "tree_fat_002 (21)", "tree_east 2 (9)", "bush (19)" };
@@ -327,27 +320,27 @@ namespace CalvoTix
             {
                 new Vector2(7.8f, 62.3f), new Vector2(8.05f, 60.7f), new Vector2(12.4f, 59.2f), new Vector2(16.98f, 57.02f),
                 new Vector2(17.4f, 57.9f), new Vector2(16.1f, 58.7f), new Vector2(16.4f, 60.5f), new Vector2(17.2f, 62.55f),
-                new Vector2(18.7f, 65.65f), new Vector2(19.1f, 66.4f), new Vector2(AkCutTop, 64.6f), new Vector2(25.4f, 64.4f),
+                new Vector2(18.7f, 65.65f), new Vector2(19.1f, 66.4f), new Vector2(24.4f, 64.6f), new Vector2(25.4f, 64.4f),
                 new Vector2(29.9f, 68f), new Vector2(31.7f, 75f), new Vector2(32.2f, 78f), new Vector2(29.4f, 78.5f),
                 new Vector2(29.2f, 77f), new Vector2(27.5f, 73.2f), new Vector2(25.75f, 69.4f), new Vector2(24.6f, 68.2f),
-                new Vector2(23.2f, 68.5f), new Vector2(21.2f, 69.4f), new Vector2(18.1f, 71.1f), new Vector2(TsSawN, 71.3f),
+                new Vector2(23.2f, 68.5f), new Vector2(21.2f, 69.4f), new Vector2(18.1f, 71.1f), new Vector2(17.5f, 71.3f),
                 new Vector2(13.4f, 72.75f), new Vector2(12f, 74.85f), new Vector2(10.65f, 75.85f), new Vector2(9.1f, 76.3f),
-                new Vector2(ChCrossN, 75.5f), new Vector2(6f, 73.3f), new Vector2(3.2f, 75f), new Vector2(2.4f, 77.8f),
-                new Vector2(3.5f, 79.2f), new Vector2(3.35f, 79.6f), new Vector2(6.85f, 87.05f), new Vector2(ChCrossN, 88.6f),
+                new Vector2(7.3f, 75.5f), new Vector2(6f, 73.3f), new Vector2(3.2f, 75f), new Vector2(2.4f, 77.8f),
+                new Vector2(3.5f, 79.2f), new Vector2(3.35f, 79.6f), new Vector2(6.85f, 87.05f), new Vector2(7.3f, 88.6f),
                 new Vector2(4.3f, 90f), new Vector2(4.15f, 88.1f), new Vector2(2.65f, 84.85f), new Vector2(1.1f, 81.6f),
-                new Vector2(KhNotchX, 80.85f), new Vector2(-7.6f, 83.85f), new Vector2(-10.35f, 85.15f), new Vector2(-12.5f, 86.5f),
+                new Vector2(-1.3f, 80.85f), new Vector2(-7.6f, 83.85f), new Vector2(-10.35f, 85.15f), new Vector2(-12.5f, 86.5f),
                 new Vector2(-16.7f, 87.8f), new Vector2(-20.4f, 89.5f), new Vector2(-20.2f, 88.3f), new Vector2(-18.8f, 85.6f),
                 new Vector2(-11.4f, 82.2f), new Vector2(-9.3f, 82.6f), new Vector2(-7.8f, 81.4f), new Vector2(-7.5f, 79.4f),
-                new Vector2(AkStairNose0, 77.9f), new Vector2(-6.4f, 76.9f), new Vector2(-1.85f, 74.75f), new Vector2(0f, 72.3f),
-                new Vector2(WellFloor, 68.65f), new Vector2(-2.3f, 68f), new Vector2(-6f, 62.55f), new Vector2(FhS1X1, 60.65f),
+                new Vector2(-8.3f, 77.9f), new Vector2(-6.4f, 76.9f), new Vector2(-1.85f, 74.75f), new Vector2(0f, 72.3f),
+                new Vector2(-1.9f, 68.65f), new Vector2(-2.3f, 68f), new Vector2(-6f, 62.55f), new Vector2(-2.85f, 60.65f),
                 new Vector2(-0.75f, 64.95f)
             };
             LaneEnds = new LaneEnd[]
             {
-                new LaneEnd { a = 14, b = 15, dir = new Vector2(PlCellB, GardenTentScale), name = "north-east to the quay" },
-                new LaneEnd { a = FeyIsland, b = 36, dir = new Vector2(GateHalfPost, 0.91f), name = "north to the quay" },
-                new LaneEnd { a = 45, b = 46, dir = new Vector2(-0.9f, ChWinHalf), name = "north-west to the quay" },
-                new LaneEnd { a = 58, b = 59, dir = new Vector2(MudX1, -0.86f), name = "south-west to the merchants' courtyard" }
+                new LaneEnd { a = 14, b = 15, dir = new Vector2(0.26f, 0.97f), name = "north-east to the quay" },
+                new LaneEnd { a = FeyIsland, b = 36, dir = new Vector2(0.42f, 0.91f), name = "north to the quay" },
+                new LaneEnd { a = 45, b = 46, dir = new Vector2(-0.9f, 0.43f), name = "north-west to the quay" },
+                new LaneEnd { a = 58, b = 59, dir = new Vector2(-0.52f, -0.86f), name = "south-west to the merchants' courtyard" }
             };
             // SlabV is SlabU turned a quarter turn. Both are unit length to three places (0.906² +
             // 0.423² ≈ 0.9997) and their dot product is 0. Change them as a pair.
@@ -363,20 +356,20 @@ namespace CalvoTix
             // Moving one corner alone skews it.
             HouseFloor = new Vector2[] { new Vector2(27.818f, 45.045f), new Vector2(35.64f, 43.891f), new Vector2(37.043f, 53.406f), new Vector2(29.222f, 54.56f) };
             // Three beds 2.8 wide, 1 to 3.8, 4.6 to 7.4 and 8.2 to 11, with 0.8 between them. All
-            // share ChBedV1 as their far edge.
+            // share 9.5 as their far edge.
             GardenPlots = new Plot[]
             {
-                new Plot { name = "plot 1", rect = new float[] { 1f, 1.1f, 3.8f, ChBedV1 }, crop = 2, signs = new float[0] },
-                new Plot { name = "plot 2", rect = new float[] { 4.6f, 1.1f, 7.4f, ChBedV1 }, crop = 3, signs = new float[0] },
-                new Plot { name = "plot 3", rect = new float[] { 8.2f, 1.1f, 11f, ChBedV1 }, crop = 15, signs = new float[0] }
+                new Plot { name = "plot 1", rect = new float[] { 1f, 1.1f, 3.8f, 9.5f }, crop = 2, signs = new float[0] },
+                new Plot { name = "plot 2", rect = new float[] { 4.6f, 1.1f, 7.4f, 9.5f }, crop = 3, signs = new float[0] },
+                new Plot { name = "plot 3", rect = new float[] { 8.2f, 1.1f, 11f, 9.5f }, crop = 15, signs = new float[0] }
             };
-            GardenTentAt = new float[] { -1.455f, HF2 };
+            GardenTentAt = new float[] { -1.455f, 2.95f };
             // A 3 by 3 grid 1.2 apart, plus two places at -3.2.
             GardenSlots = new Vector2[]
             {
                 new Vector2(-2.4f, 1.3f), new Vector2(-1.2f, 1.3f), new Vector2(0f, 1.3f),
                 new Vector2(-2.4f, 2.5f), new Vector2(-1.2f, 2.5f), new Vector2(0f, 2.5f),
-                new Vector2(-2.4f, LuN1), new Vector2(-1.2f, LuN1), new Vector2(0f, LuN1),
+                new Vector2(-2.4f, 3.7f), new Vector2(-1.2f, 3.7f), new Vector2(0f, 3.7f),
                 new Vector2(-3.2f, 1.3f), new Vector2(-3.2f, 2.5f)
             };
             // The fourth line's half width of 0.65000004f is the next float above 0.65f, so it is
@@ -386,17 +379,17 @@ namespace CalvoTix
             // 61.6, one unit short of FortDockAt's 54, 61.6 on the first axis.
             FortPaths = new PathLine[]
             {
-                new PathLine { pts = new float[] { 25.4f, 49.45f, SageTile, 49.6f, 23.2f, 51f, 22.6f, 54f, 19.5f, 55.9f, 16.5f, 57.4f, CiDockRun, 60f, 12.5f, 63f }, half = 0.7f },
+                new PathLine { pts = new float[] { 25.4f, 49.45f, 24f, 49.6f, 23.2f, 51f, 22.6f, 54f, 19.5f, 55.9f, 16.5f, 57.4f, 14f, 60f, 12.5f, 63f }, half = 0.7f },
                 new PathLine { pts = new float[] { 25.4f, 49.45f, 26.4f, 49.05f, 26.2f, 46.3f, 26.4f, 44.5f, 28.4f, 43.75f, 32f, 43.2f, 35.2f, 42.75f, 36.2f, 42.94f }, half = 0.65f },
                 new PathLine { pts = new float[] { 28.3f, 48.93f, 26.4f, 49.05f }, half = 0.65f },
                 new PathLine { pts = GravelLinePts(), half = 0.65000004f },
                 new PathLine { pts = new float[] { -4.45f, 1.7f, -4.45f, 10.2f }, g = true, half = 0.65f },
                 new PathLine { pts = new float[] { -4.45f, 10.2f, 11.35f, 10.2f }, g = true, half = 0.65f },
-                new PathLine { pts = new float[] { KhNotchX, 10.2f, KhNotchX, 13.5f, -1.6f, 16.5f }, g = true, half = 0.65f },
+                new PathLine { pts = new float[] { -1.3f, 10.2f, -1.3f, 13.5f, -1.6f, 16.5f }, g = true, half = 0.65f },
                 new PathLine { pts = new float[] { 40.93f, 57.25f, 44f, 59.8f, 49f, 61f, 53f, 61.6f }, half = 0.75f },
-                new PathLine { pts = new float[] { 15.5f, 66f, 19f, 67.3f, TsSawE, 67.4f, 25.5f, 66.6f, ShRoofTop, 65f, KeptGiveUp, 64.3f, 38f, 63f, 44f, 62.2f, 49f, 61f }, half = GravelOut }
+                new PathLine { pts = new float[] { 15.5f, 66f, 19f, 67.3f, 22f, 67.4f, 25.5f, 66.6f, 28.5f, 65f, 30f, 64.3f, 38f, 63f, 44f, 62.2f, 49f, 61f }, half = 0.85f }
             };
-            StoneRows = new float[] { RoadSandBelow, 7.8f, 11.36f };
+            StoneRows = new float[] { 4.2f, 7.8f, 11.36f };
             FortDockAt = new float[] { 54f, 61.6f, 70f, 14.3f };
             // The second point, 40.39, 40.68, repeats the first two values of GardenAt. Moving the
             // garden without it splits them.
@@ -407,8 +400,8 @@ namespace CalvoTix
             };
             FortCourtyard = new Vector2[]
             {
-                new Vector2(1f, 58f), new Vector2(CiDockRun, 57.5f), new Vector2(20f, 59.5f), new Vector2(TsSawE, 64f),
-                new Vector2(20f, LfHouseX), new Vector2(CiDockRun, 76f), new Vector2(6f, 77f), new Vector2(0f, 72f)
+                new Vector2(1f, 58f), new Vector2(14f, 57.5f), new Vector2(20f, 59.5f), new Vector2(22f, 64f),
+                new Vector2(20f, 71f), new Vector2(14f, 76f), new Vector2(6f, 77f), new Vector2(0f, 72f)
             };
             GrassStrip = new float[] { -0.2f, 10.85f, 11.7f, 12.56f };
             FortWallsOut = new string[] { "ita garden wall (30)", "ita garden wall (33)", "ita garden wall post (12)", "ita garden wall (34)" };
@@ -420,8 +413,8 @@ namespace CalvoTix
             // ---------------- the garden houses ----------------
             GrcLeftAt = new Vector3(-7.9416f, 1.0464f, 3.015f);
             GrcRightAt = new Vector3(6.015f, 0.2579f, 2.9148f);
-            MainDoorArch = new Vector2[] { new Vector2(0.6f, 4.72f), new Vector2(KiGrassHi, 4.98f), new Vector2(0f, 5.24f) };
-            SideDoorArch = new Vector2[] { new Vector2(0.33f, FfTerraceEase), new Vector2(0.22f, 4.74f), new Vector2(0f, 4.96f) };
+            MainDoorArch = new Vector2[] { new Vector2(0.6f, 4.72f), new Vector2(0.4f, 4.98f), new Vector2(0f, 5.24f) };
+            SideDoorArch = new Vector2[] { new Vector2(0.33f, 4.5f), new Vector2(0.22f, 4.74f), new Vector2(0f, 4.96f) };
             // Nine pairs mirrored about 0 on the first axis, peaking at 0, 1.887. Keep each change
             // mirrored.
             MidWinRing = new float[] { 0.333f, 0f, 0.302f, 0.752f, 0.2745f, 1.515f, 0.184f, 1.703f, 0f, 1.887f, -0.184f, 1.703f, -0.2745f, 1.515f, -0.302f, 0.752f, -0.333f, 0f };
@@ -440,7 +433,7 @@ namespace CalvoTix
             GrcSrcDrop = new bool[] { true, true, true, true, true, true, true, true };
             // Each row is a lead value followed by nine pairs, 19 floats. The pairs rise from the
             // first pair's second value to 8.796 and back. Lead values step 1.111 in rows 0 to 4,
-            // 1.262 in rows 5 to 9, and about 1.054 in rows 10 to 12, which use ChRidgeIn as the
+            // 1.262 in rows 5 to 9, and about 1.054 in rows 10 to 12, which use 6.38 as the
             // second value of their end pairs.
             GrcWinRings = new float[][]
             {
@@ -454,9 +447,9 @@ namespace CalvoTix
                 new float[] { -8.018f, 0.398f, 6.758f, 0.349f, 7.561f, 0.316f, 8.396f, 0.196f, 8.605f, -0.026f, 8.796f, -0.244f, 8.588f, -0.341f, 8.392f, -0.358f, 7.578f, -0.399f, 6.758f },
                 new float[] { -6.756f, 0.398f, 6.758f, 0.349f, 7.561f, 0.316f, 8.396f, 0.196f, 8.605f, -0.026f, 8.796f, -0.244f, 8.588f, -0.341f, 8.392f, -0.359f, 7.578f, -0.399f, 6.758f },
                 new float[] { -5.494f, 0.398f, 6.758f, 0.357f, 7.561f, 0.316f, 8.396f, 0.196f, 8.605f, -0.026f, 8.796f, -0.244f, 8.588f, -0.341f, 8.392f, -0.367f, 7.578f, -0.399f, 6.758f },
-                new float[] { 4.865f, 0.333f, ChRidgeIn, 0.306f, 7.139f, 0.285f, 7.893f, 0.204f, 8.075f, 0.021f, 8.267f, -0.164f, 8.09f, -0.264f, 7.897f, -0.299f, 7.124f, -0.333f, ChRidgeIn },
-                new float[] { 5.92f, 0.333f, ChRidgeIn, 0.299f, 7.139f, 0.284f, 7.893f, 0.203f, 8.075f, 0.021f, 8.267f, -0.165f, 8.09f, -0.265f, 7.897f, -0.293f, 7.124f, -0.333f, ChRidgeIn },
-                new float[] { 6.974f, 0.333f, ChRidgeIn, 0.299f, 7.139f, 0.285f, 7.893f, 0.204f, 8.075f, 0.022f, 8.267f, -0.164f, 8.09f, -0.264f, 7.897f, -0.291f, 7.124f, -0.333f, ChRidgeIn }
+                new float[] { 4.865f, 0.333f, 6.38f, 0.306f, 7.139f, 0.285f, 7.893f, 0.204f, 8.075f, 0.021f, 8.267f, -0.164f, 8.09f, -0.264f, 7.897f, -0.299f, 7.124f, -0.333f, 6.38f },
+                new float[] { 5.92f, 0.333f, 6.38f, 0.299f, 7.139f, 0.284f, 7.893f, 0.203f, 8.075f, 0.021f, 8.267f, -0.165f, 8.09f, -0.265f, 7.897f, -0.293f, 7.124f, -0.333f, 6.38f },
+                new float[] { 6.974f, 0.333f, 6.38f, 0.299f, 7.139f, 0.285f, 7.893f, 0.204f, 8.075f, 0.022f, 8.267f, -0.164f, 8.09f, -0.264f, 7.897f, -0.291f, 7.124f, -0.333f, 6.38f }
             };
             // Steps of 2.33, -3.2, -0.87, 1.46.
             GrcBedU = new float[] { -3.2f, -0.87f, 1.46f };
@@ -485,25 +478,20 @@ namespace CalvoTix
             KiciaBarnHouseAt = new Vector2(-82.09f, 236.96f);
             KiciaYard = new float[] { -47.2f, 115.5f, 295f };
             KiciaPad = new float[] { -56.8f, 110.7f, 114.3f };
-            // Several coordinates here come from shared members: CiDockHeadE twice, YardYaw three
-            // times, and KiTreeTurn and KeptGiveUp once each. YardYaw is also the third value of
-            // many signs and yard arrays, and CiDockHeadE also sits in ChL4, KiciaO1 and
-            // FfIsletBox. Editing such a member to turn a sign or move a box reshapes this wood as
-            // well.
-            KiciaL1 = new float[] { -180f, CiDockHeadE, -150f, CiDockHeadE, -140f, 280f, -120f, YardYaw, -80f, 230f, -70f, 230f, -30f, 210f, 0f, 210f, 40f, 190f, 70f, 190f, 90f, 170f, 100f, 150f, 110f, KiTreeTurn, 110f, 130f, 120f, 110f, 110f, 100f, 90f, 100f, 90f, 110f, 50f, 150f, KeptGiveUp, 150f, 20f, 160f, -10f, 160f, -40f, 190f, -60f, 200f, -70f, 210f, -90f, 210f, -120f, 230f, -150f, 230f, -160f, 240f, -190f, 240f, -200f, 260f, -200f, YardYaw, -190f, YardYaw };
-            KiciaL2 = new float[] { 100f, KeptGiveUp, 110f, KeptGiveUp, 130f, 10f, 151f, -63f, 160f, -80f, 150f, -150f, 130f, -200f, 10f, -70f, 10f, -30f, 10f, -20f, 20f, -20f, 20f, -10f, KeptGiveUp, 0f, KeptGiveUp, 10f, 40f, 10f, 50f, 20f, 80f, 20f, 90f, KeptGiveUp };
+            KiciaL1 = new float[] { -180f, 290f, -150f, 290f, -140f, 280f, -120f, 270f, -80f, 230f, -70f, 230f, -30f, 210f, 0f, 210f, 40f, 190f, 70f, 190f, 90f, 170f, 100f, 150f, 110f, 140f, 110f, 130f, 120f, 110f, 110f, 100f, 90f, 100f, 90f, 110f, 50f, 150f, 30f, 150f, 20f, 160f, -10f, 160f, -40f, 190f, -60f, 200f, -70f, 210f, -90f, 210f, -120f, 230f, -150f, 230f, -160f, 240f, -190f, 240f, -200f, 260f, -200f, 270f, -190f, 270f };
+            KiciaL2 = new float[] { 100f, 30f, 110f, 30f, 130f, 10f, 151f, -63f, 160f, -80f, 150f, -150f, 130f, -200f, 10f, -70f, 10f, -30f, 10f, -20f, 20f, -20f, 20f, -10f, 30f, 0f, 30f, 10f, 40f, 10f, 50f, 20f, 80f, 20f, 90f, 30f };
             KiciaL3 = new float[] { -70f, -50f, -20f, -70f, 10f, -70f, 130f, -200f, 130f, -210f, 40f, -210f, 10f, -200f, -10f, -190f, -20f, -190f, -50f, -160f, -50f, -110f, -70f, -90f, -70f, -80f, -80f, -70f, -80f, -50f };
-            // A rectangle, -210 to -188 by CiDockHeadE to 275. The orchard's sign at -189, 274
+            // A rectangle, -210 to -188 by 290 to 275. The orchard's sign at -189, 274
             // stands at its inner corner.
-            KiciaO1 = new float[] { -210f, CiDockHeadE, -188f, CiDockHeadE, -188f, 275f, -210f, 275f };
+            KiciaO1 = new float[] { -210f, 290f, -188f, 290f, -188f, 275f, -210f, 275f };
             KiciaO2 = new float[] { -75f, 248f, -19f, 221f, -25f, 211f, -80f, 238f };
             KiciaPlots = new Plot[]
             {
                 new Plot { name = "lumber plot one", tree = true, crop = LogLine, size = 2, signs = new float[] { -5f, 159.4f, 180f }, poly = KiciaL1 },
                 new Plot { name = "lumber plot two", tree = true, crop = LogLine, size = 2, signs = new float[] { 56f, 18f, 0f }, poly = KiciaL2 },
                 new Plot { name = "lumber plot three", tree = true, crop = LogLine, size = 2, signs = new float[] { 2f, -68f, 0f }, poly = KiciaL3 },
-                new Plot { name = "orange orchard one", tree = true, crop = 6, signs = new float[] { -189f, 274f, KiciaHouseYaw }, poly = KiciaO1 },
-                new Plot { name = "orange orchard two", tree = true, crop = 6, signs = new float[] { -52f, 223f, FfTerraceRockN }, poly = KiciaO2 },
+                new Plot { name = "orange orchard one", tree = true, crop = 6, signs = new float[] { -189f, 274f, 135f }, poly = KiciaO1 },
+                new Plot { name = "orange orchard two", tree = true, crop = 6, signs = new float[] { -52f, 223f, 205f }, poly = KiciaO2 },
                 new Plot { name = "the house garden", crop = 0, signs = KiciaGardenSign(), poly = KiciaGardenPoly(), quad = KiciaGardenPoly() }
             };
             // Counts three lumber plots and two orchards, matching KiciaPlots apart from the house
@@ -525,7 +513,7 @@ namespace CalvoTix
             // Three strips 1.5 wide, sharing 12.6 to 17.1.
             KiciaBeds = new float[][]
             {
-                new float[] { FhS1X1, PassLN0, 12.6f, 17.1f },
+                new float[] { -2.85f, -1.35f, 12.6f, 17.1f },
                 new float[] { -0.75f, 0.75f, 12.6f, 17.1f },
                 new float[] { 1.35f, 2.85f, 12.6f, 17.1f }
             };
@@ -533,13 +521,13 @@ namespace CalvoTix
             KhBackPosts = new float[] { -2.495f, KhNotchX, 1.2f };
             KhSidePosts = new float[] { KhNotchZ, 0.6f };
             KhSquareWin = new float[] { 1.78f, 2.73f, 1f, 1.95f };
-            KhVent = new float[] { 0.8f, SnStairRi, 0.25f, 1.15f };
+            KhVent = new float[] { 0.8f, 1.85f, 0.25f, 1.15f };
             KiMoss = new float[][]
             {
                 new float[] { 40f, 2.2f, 7.4f },
-                new float[] { 130f, 2.8f, TkPadHalfLong },
+                new float[] { 130f, 2.8f, 6.7f },
                 new float[] { 215f, 2.4f, 7.8f },
-                new float[] { 300f, 3f, GrcTurn }
+                new float[] { 300f, 3f, 6.9f }
             };
             KiIsletBox = new float[] { -190f, -134f, 40f, 94f };
             KSawAt = new float[] { -53.25f, 115.3f };
@@ -550,7 +538,7 @@ namespace CalvoTix
             KFencePanel = new Vector2(-53.28f, 122.85f);
 
             // ---------------- the coconut grove ----------------
-            LfPalms = new float[] { 83.3f, TsSawN, 90.6f, 18.9f, 77.3f, -5.1f, 68.6f, -8.6f, 74.4f, cNZ0, 83.4f, -6.9f, 84.6f, -11.9f, 68.6f, -13.6f, 62.1f, -12.8f, LfHouseX, -18.2f, 74.4f, -24.2f, 114.7f, -17.9f, 121.3f, -17.5f, 122.4f, -31.2f, 125.7f, -36.3f, 78.3f, -47.3f, 85.5f, -50.8f, 98.9f, -50.6f };
+            LfPalms = new float[] { 83.3f, 17.5f, 90.6f, 18.9f, 77.3f, -5.1f, 68.6f, -8.6f, 74.4f, -8.8f, 83.4f, -6.9f, 84.6f, -11.9f, 68.6f, -13.6f, 62.1f, -12.8f, 71f, -18.2f, 74.4f, -24.2f, 114.7f, -17.9f, 121.3f, -17.5f, 122.4f, -31.2f, 125.7f, -36.3f, 78.3f, -47.3f, 85.5f, -50.8f, 98.9f, -50.6f };
             LfPathPts = new float[] { 74.6f, -36.6f, 79f, -40.5f, 87f, -44f, 95f, -46.5f, 100f, -52f, 104f, -59f, 110f, -62.8f, 120f, -63.2f, 130f, -62.6f };
             // The grove's trees array is LfPalms, 36 floats, 18 palms, an even count of first and
             // second values.
@@ -631,7 +619,7 @@ namespace CalvoTix
             // MeadowGreens and MeadowGreenShare are parallel, three entries each.
             MeadowFlowers = new string[] { "LGW_d44", "LGW_d34", "LGW_d31", "LGW_d29", "LGW_d33", "LGW_d42" };
             MeadowGreens = new string[] { "LGW_d46", "LGW_d47", "LGW_d25" };
-            MeadowGreenShare = new float[] { 0.5f, FhPartT, 0.35f };
+            MeadowGreenShare = new float[] { 0.5f, 0.15f, 0.35f };
             // Three boxes of four floats: from and to on the first axis, then from and to on the
             // second. The order is the top, middle and new orchard of FeyPlots. Each orchard's
             // sign stands just outside its box: the middle orchard's 52.2, 250 sits west of the
@@ -640,8 +628,8 @@ namespace CalvoTix
 
             // ---------------- Oasis ----------------
             OasisBarnAt = new float[] { -6.4f, 66.5f, 36.5f, 8f, 6f };
-            OasisYard = new float[] { LfHouseZ, 33f, YardYaw };
-            OasisPad = new float[] { -19.8f, 32.2f, YardYaw };
+            OasisYard = new float[] { -36f, 33f, 270f };
+            OasisPad = new float[] { -19.8f, 32.2f, 270f };
             OasisWell = new float[] { -34.6f, 30.9f, -35.7f, 24.6f };
             // Begins at 116, 282, the last point of OasisRoads[3]. Plantation one's sign, 121,
             // 286.6, has a positive cross product against the direction 114, 18.5 from that start;
@@ -653,7 +641,7 @@ namespace CalvoTix
             // -159.5, five at -149.5 and two at -140.
             OasisPlots = new Plot[]
             {
-                new Plot { name = "the far north field", quad = new float[] { -98.9f, 162.4f, -20.4f, 154.8f, -35.3f, 254.5f, -123.5f, 238f }, crop = 13, size = 2, signs = new float[] { -19.7f, 149.8f, KiciaHouseYaw } },
+                new Plot { name = "the far north field", quad = new float[] { -98.9f, 162.4f, -20.4f, 154.8f, -35.3f, 254.5f, -123.5f, 238f }, crop = 13, size = 2, signs = new float[] { -19.7f, 149.8f, 135f } },
                 new Plot { name = "the north field", quad = new float[] { -116.9f, 42f, -29.9f, 40.2f, -28.6f, 134.3f, -94.8f, 139f }, crop = 13, size = 2, signs = new float[] { -34.5f, 39.6f, 180f } },
                 new Plot { name = "the house field", quad = new float[] { -125f, -76.6f, -35.8f, -50.2f, -41.8f, 26.8f, -134.4f, 20.3f }, crop = 13, size = 2, signs = new float[] { -39.4f, 16.5f, 90f } },
                 new Plot { name = "the south field", quad = new float[] { -95.6f, -159.7f, -14.6f, -131.8f, -29.1f, -65f, -117.6f, -88.7f }, crop = 13, size = 2, signs = new float[] { -27.4f, -63.3f, 40f } },
@@ -662,8 +650,8 @@ namespace CalvoTix
                     name = "the west lime orchard", tree = true, crop = 17, signs = new float[] { -131.7f, -80.7f, 90f },
                     trees = new float[] { -159.5f, 1.7f, -159.5f, -19f, -159.5f, -41f, -159.5f, -61.7f, -159.5f, -80f, -159.5f, -100.7f, -149.5f, -10f, -149.5f, -32f, -149.5f, -51.7f, -149.5f, -89f, -149.5f, -110f, -140f, -80.7f, -140f, -100.7f }
                 },
-                new Plot { name = "plantation one", tree = true, crop = 14, size = 2, side = 1, signs = new float[] { 121f, 286.6f, YardYaw } },
-                new Plot { name = "plantation two", tree = true, crop = 14, size = 2, side = -1, signs = new float[] { 121.7f, 275.6f, YardYaw } }
+                new Plot { name = "plantation one", tree = true, crop = 14, size = 2, side = 1, signs = new float[] { 121f, 286.6f, 270f } },
+                new Plot { name = "plantation two", tree = true, crop = 14, size = 2, side = -1, signs = new float[] { 121.7f, 275.6f, 270f } }
             };
             OasisBlurbs = new string[]
             {
@@ -678,29 +666,29 @@ namespace CalvoTix
                 "A crop from another island needs its seed. Bring me a crate from that island's farm, Saffron say, and each one gives you two field changes here.",
                 "The seed on my table is Oasis seed, for farms on other islands. The barn on the road to the dock is for sale, if you need room for your crates."
             };
-            FlatZone = new float[] { -26f, CiHeadLen, -3f, 48f };
+            FlatZone = new float[] { -26f, 17f, -3f, 48f };
             SmoothZone = new float[] { 2f, 40f, 48f, 64f };
-            JunctionAt = new float[] { -31f, KeptGiveUp };
+            JunctionAt = new float[] { -31f, 30f };
             OasisDockAt = new float[] { 30.5f, 102.5f, 17.2f, 45f };
-            // Roads meet by repeating exact points. Rows 1 and 2 both end at ChYardU0, 145.4,
+            // Roads meet by repeating exact points. Rows 1 and 2 both end at -16.6, 145.4,
             // where row 3 starts. Rows 6 and 8 start at -26.3, -60.8. Row 9 ends at 1.1, 61, a
             // point of row 0. Row 3 ends at 116, 282, where PlantRoad starts. Moving a junction
             // means moving every copy of it.
             OasisRoads = new float[][]
             {
                 new float[] { -33f, 34f, -30f, 36f, -20.9f, 45.9f, -9.8f, 46.1f, 1.1f, 61f, 30.5f, 101f },
-                new float[] { -33.5f, 35.5f, -30.9f, 39.8f, -12.4f, 89.2f, ChYardU0, 145.4f },
-                new float[] { -96.4f, 153.9f, ChYardU0, 145.4f },
-                new float[] { ChYardU0, 145.4f, cNZ0, 175.5f, -23.8f, 228.1f, -17.6f, 261.6f, 40f, 268f, 116f, 282f },
+                new float[] { -33.5f, 35.5f, -30.9f, 39.8f, -12.4f, 89.2f, -16.6f, 145.4f },
+                new float[] { -96.4f, 153.9f, -16.6f, 145.4f },
+                new float[] { -16.6f, 145.4f, -8.8f, 175.5f, -23.8f, 228.1f, -17.6f, 261.6f, 40f, 268f, 116f, 282f },
                 new float[] { -125f, 31.6f, -38f, 33.4f },
-                new float[] { -121f, -82.6f, ChPhi, -57.6f },
+                new float[] { -121f, -82.6f, -32.5f, -57.6f },
                 new float[] { -26.3f, -60.8f, -5.3f, -123.7f },
-                new float[] { ChPhi, 27.5f, -33.5f, KiGrassFar, -37f, 18.7f, -29.2f, -55f },
+                new float[] { -32.5f, 27.5f, -33.5f, 21f, -37f, 18.7f, -29.2f, -55f },
                 new float[] { -26.3f, -60.8f, -6.4f, -40.7f, 10.5f, -26.8f },
                 new float[] { -3.2f, 64.1f, 1.1f, 61f },
                 new float[] { -31f, 32.5f, -22f, 32.3f }
             };
-            YardPad = new float[] { -35.5f, 32.5f, KdDockRun };
+            YardPad = new float[] { -35.5f, 32.5f, 6.5f };
             CratePad = new float[] { -17f, 32.1f, 5.5f };
             Meadow = new float[] { -170f, -110f, -140f, -80f };
 
@@ -855,10 +843,10 @@ namespace CalvoTix
                 0.99947f, -0.03269f, -0.7181f, 0.7494284f, 0.2823884f, 0.0019095f, -0.0019973f, -0.0018676f, -0.0017097f, 0.0005477f, 0.0003084f,
                 0.99849f, -0.05496f, -0.6909f, 0.7494284f, 0.2823884f, 0.0019095f, -0.0019973f, -0.0018676f, -0.0017097f, 0.0005477f, 0.0003084f
             };
-            AnkhYard = new float[] { -33f, -27f, YardYaw };
+            AnkhYard = new float[] { -33f, -27f, 270f };
             AnkhCoffee1 = new float[] { -238.6f, 73.8f, -229.1f, 67.2f, -225.7f, 65.3f, -208.9f, 58.7f, -208f, 58.8f, -205.4f, 62f, -201.2f, 67.9f, -201.2f, 69.5f, -206.7f, 75.5f, -210.1f, 78.5f, -222.7f, 85.3f, -227.7f, 87.1f, -228.6f, 87.1f, -238.6f, 74.3f };
-            AnkhCoffee2 = new float[] { -191.6f, 47.4f, -185.4f, 41.5f, -182.2f, 38.5f, -165.9f, 23f, -154.1f, cNX1, -150.5f, 12.6f, -125f, 7.7f, -120.2f, ChCrossN, -116.2f, 7.4f, -115.4f, GrcRightCeil, -113.8f, KdDockLen, -112.2f, 18.1f, -112.2f, 19.6f, -120.7f, 24.7f, -127f, 27.8f, -130.1f, 29.4f, -182.8f, 51.6f, -186.7f, 53f, -187.5f, 53f, -191.6f, 47.9f };
-            AnkhCoffee3 = new float[] { -101f, -4.6f, -98.7f, -7.7f, -84.5f, -24f, -69.3f, -34.7f, -59.6f, -36.4f, -58.8f, -36.4f, -58f, -35.9f, -56.3f, -34.4f, -47.4f, AbX0, -47.4f, -21.1f, -66.2f, -3.3f, -76.6f, ChFloorY, -80.1f, ChCrossN, -88.4f, ShCeil, -91.7f, 11.5f, -93.4f, 11.4f, -95.9f, ChCrossN, -96.8f, ChFloorY, -97.6f, 4.3f, -100.2f, -1f, -101f, -3f };
+            AnkhCoffee2 = new float[] { -191.6f, 47.4f, -185.4f, 41.5f, -182.2f, 38.5f, -165.9f, 23f, -154.1f, 14.6f, -150.5f, 12.6f, -125f, 7.7f, -120.2f, 7.3f, -116.2f, 7.4f, -115.4f, 8.4f, -113.8f, 13f, -112.2f, 18.1f, -112.2f, 19.6f, -120.7f, 24.7f, -127f, 27.8f, -130.1f, 29.4f, -182.8f, 51.6f, -186.7f, 53f, -187.5f, 53f, -191.6f, 47.9f };
+            AnkhCoffee3 = new float[] { -101f, -4.6f, -98.7f, -7.7f, -84.5f, -24f, -69.3f, -34.7f, -59.6f, -36.4f, -58.8f, -36.4f, -58f, -35.9f, -56.3f, -34.4f, -47.4f, -23.1f, -47.4f, -21.1f, -66.2f, -3.3f, -76.6f, 5.8f, -80.1f, 7.3f, -88.4f, 10.6f, -91.7f, 11.5f, -93.4f, 11.4f, -95.9f, 7.3f, -96.8f, 5.8f, -97.6f, 4.3f, -100.2f, -1f, -101f, -3f };
             // Coffee two and three have size 2 and coffee one has none. The second Old Ankh blurb
             // tells players the two big fields cost twice as much and give twice the crates, so
             // size and that sentence change together.
@@ -891,41 +879,41 @@ namespace CalvoTix
                 new float[] { 7.827f, 8.166f, -16.626f, -16.618f }
             };
             AkC0 = new Vector2(-10.075f, -10.165f);
-            AkMove = new Vector3(15.9f, KiLampZ, -2.04f);
+            AkMove = new Vector3(15.9f, 1.75f, -2.04f);
             AkCopyNames = new string[] { "Cube_011", "Cube_010", "Cube_030", "windows_004", "windows_inner_001" };
             AkHideNames = new string[] { "Cube_032", "windows_001", "Cube_002", "windows_002", "Cube_005", "Cube_024 (2)" };
             // AkBR − AkB is 3.536, 3.536, equal components, so the offset runs along the 45°
             // diagonal with length 3.536 × √2 ≈ 5.00.
             AkB = new Vector2(21.104f, 9.604f);
             AkBR = new Vector2(24.64f, 13.14f);
-            AkWindows = new float[] { PatU0, WellFloor, 1.9f, PatU1 };
-            AkLeafBox = new float[] { 0.225f, 1.3f, ChStGo, ChStoreWinX, 0.1f, 0.225f };
+            AkWindows = new float[] { -3.4f, -1.9f, 1.9f, 3.4f };
+            AkLeafBox = new float[] { 0.225f, 1.3f, 0.27f, 2.56f, 0.1f, 0.225f };
             AkD4Door = new Vector3(9.2735f, 21.669f, -18.075f);
             AkBarrel = new Vector3(5.95f, 21.3f, -18.4f);
-            AkLampPost = new Vector3(ShLine, 21.2f, -18.4f);
+            AkLampPost = new Vector3(7.85f, 21.2f, -18.4f);
             AkTavernArch = new Vector3(-11.16f, 20.34f, -14.61f);
             // Ends at 9.05 on the first axis, where AkCutF2 begins.
-            AkCutF1 = new float[] { 3.3f, 9.05f, 20.7f, AbDockLen, -22f, -16.86f };
+            AkCutF1 = new float[] { 3.3f, 9.05f, 20.7f, 27f, -22f, -16.86f };
             AkCutF2 = new float[] { 9.05f, 10.65f, 20.7f, 23.3f, -22f, -17.1f };
-            AkSlotBack = new float[] { 10.05f, ShCeil, KiGrassFar, 23.8f, -17.05f, -16.8f };
+            AkSlotBack = new float[] { 10.05f, 10.6f, 21f, 23.8f, -17.05f, -16.8f };
             AkCutR1 = new float[] { 1.67f, 10.2f, 20.7f, 26.8f, -16.9f, -7.62f };
             AkStep = new float[] { 3.3f, 10.45f, -18.17f, -16.8f, 19f };
-            AkCutPilaster = new float[] { 2f, ChStoreWinHallY, CiHeadLen, 29f, -21f, -14.5f };
+            AkCutPilaster = new float[] { 2f, 6.6f, 17f, 29f, -21f, -14.5f };
             // Six floats per box as from-to pairs on three axes. Boxes stack in pairs: rows 0 and
             // 1 meet at 21.2, rows 2 and 3 at 21.2, rows 4 and 5 at 21.5. Changing one box's top
             // needs the box above changed too.
             AkSolids = new float[][]
             {
-                new float[] { 0.72f, KhGableWinY, -18.2f, -14.84f, 18.98f, 21.2f },
+                new float[] { 0.72f, 3.9f, -18.2f, -14.84f, 18.98f, 21.2f },
                 new float[] { 1.34f, 3.33f, -17.75f, -15.24f, 21.2f, 27.9f },
                 new float[] { 7.73f, 10.91f, -17.71f, -14.36f, 18.98f, 21.2f },
                 new float[] { 8.35f, 10.34f, -17.27f, -14.75f, 21.2f, 27.9f },
                 new float[] { 9.73f, 13.17f, -19.82f, -16.18f, 18.8f, 21.5f },
                 new float[] { 10.42f, 12.41f, -19.26f, -16.74f, 21.5f, 27.7f }
             };
-            AkWallP = new AkPatch { o = new Vector2(0.8582f, LeafHingeIn), s = new Vector2(0f, 0.1435f), t = new Vector2(-0.0445f, 0f), ls = 8.6f, lt = 2.9f };
+            AkWallP = new AkPatch { o = new Vector2(0.8582f, 0.003f), s = new Vector2(0f, 0.1435f), t = new Vector2(-0.0445f, 0f), ls = 8.6f, lt = 2.9f };
             AkFloorP = new AkPatch { o = new Vector2(0.5231f, 0.3684f), s = new Vector2(0f, 0.1436f), t = new Vector2(0.0671f, 0f), ls = 8.6f, lt = 4f };
-            AkCeilP = new AkPatch { o = new Vector2(0.2985f, 0.4523f), s = new Vector2(0f, 0.1404f), t = new Vector2(0.0666f, 0f), ls = GrcRightCeil, lt = 4f };
+            AkCeilP = new AkPatch { o = new Vector2(0.2985f, 0.4523f), s = new Vector2(0f, 0.1404f), t = new Vector2(0.0666f, 0f), ls = 8.4f, lt = 4f };
             // Seven floats per row, AkCutTop in the second column of every row. The rows from 2.05
             // to 4.05 have zeros in their last five values; the rows on either side do not.
             AkLineSoffit = new float[]
@@ -940,25 +928,25 @@ namespace CalvoTix
                 -3.7f, AkCutTop, 0.609f, 0.70066f, 0.24805f, 0.7008f, 0.24859f,
                 -3.45f, AkCutTop, 0.56f, 0.70109f, 0.24761f, 0.70122f, 0.24811f,
                 -3.2f, AkCutTop, 0.511f, 0.70151f, 0.24717f, 0.70163f, 0.24763f,
-                GrcTableU, AkCutTop, 0.468f, 0.70198f, 0.2468f, 0.70206f, 0.24714f,
-                -2.7f, AkCutTop, ChWinHalf, 0.70244f, 0.24636f, 0.70251f, 0.24667f,
+                -2.95f, AkCutTop, 0.468f, 0.70198f, 0.2468f, 0.70206f, 0.24714f,
+                -2.7f, AkCutTop, 0.43f, 0.70244f, 0.24636f, 0.70251f, 0.24667f,
                 -2.45f, AkCutTop, 0.391f, 0.70289f, 0.24591f, 0.70296f, 0.24619f,
-                PassRN0, AkCutTop, 0.353f, 0.70335f, 0.24546f, 0.70341f, 0.24572f,
+                -2.2f, AkCutTop, 0.353f, 0.70335f, 0.24546f, 0.70341f, 0.24572f,
                 -1.95f, AkCutTop, 0.325f, 0.70382f, 0.24503f, 0.7039f, 0.24524f,
                 -1.7f, AkCutTop, 0.299f, 0.70432f, 0.24456f, 0.70439f, 0.24476f,
-                Pd2N0, AkCutTop, 0.272f, 0.70482f, 0.2441f, 0.70489f, 0.24428f,
+                -1.45f, AkCutTop, 0.272f, 0.70482f, 0.2441f, 0.70489f, 0.24428f,
                 -1.2f, AkCutTop, 0.247f, 0.70531f, 0.24366f, 0.70538f, 0.2438f,
-                GrcTableN, AkCutTop, 0.223f, 0.70581f, 0.24322f, 0.70586f, 0.24335f,
+                -0.95f, AkCutTop, 0.223f, 0.70581f, 0.24322f, 0.70586f, 0.24335f,
                 -0.7f, AkCutTop, 0.199f, 0.70631f, 0.24278f, 0.70635f, 0.24289f,
                 -0.45f, AkCutTop, 0.174f, 0.7068f, 0.24233f, 0.70684f, 0.24243f,
-                -0.2f, AkCutTop, FhPartT, 0.70729f, 0.24189f, 0.70733f, 0.24198f,
+                -0.2f, AkCutTop, 0.15f, 0.70729f, 0.24189f, 0.70733f, 0.24198f,
                 0.05f, AkCutTop, 0.126f, 0.70779f, 0.24145f, 0.70782f, 0.24152f,
                 0.3f, AkCutTop, 0.105f, 0.70822f, 0.24098f, 0.70825f, 0.24104f,
-                0.55f, AkCutTop, SnLift, 0.70865f, 0.2405f, 0.70867f, 0.24054f,
+                0.55f, AkCutTop, 0.085f, 0.70865f, 0.2405f, 0.70867f, 0.24054f,
                 0.8f, AkCutTop, 0.066f, 0.70909f, 0.24004f, 0.70911f, 0.24007f,
-                SageLine, AkCutTop, 0.047f, 0.70954f, 0.23959f, 0.70955f, 0.23961f,
+                1.05f, AkCutTop, 0.047f, 0.70954f, 0.23959f, 0.70955f, 0.23961f,
                 1.3f, AkCutTop, 0.029f, 0.70998f, 0.23914f, 0.70999f, 0.23915f,
-                AkRW, AkCutTop, 0.017f, 0.71045f, 0.23868f, 0.71045f, 0.23869f,
+                1.55f, AkCutTop, 0.017f, 0.71045f, 0.23868f, 0.71045f, 0.23869f,
                 1.8f, AkCutTop, 0.01f, 0.71093f, 0.23822f, 0.71093f, 0.23822f,
                 2.05f, AkCutTop, 0f, 0f, 0f, 0f, 0f,
                 2.3f, AkCutTop, 0f, 0f, 0f, 0f, 0f,
@@ -970,13 +958,13 @@ namespace CalvoTix
                 3.8f, AkCutTop, 0f, 0f, 0f, 0f, 0f,
                 4.05f, AkCutTop, 0f, 0f, 0f, 0f, 0f,
                 4.3f, AkCutTop, 0.011f, 0.7152f, 0.23357f, 0.7152f, 0.23358f,
-                TableV, AkCutTop, 0.013f, 0.7156f, 0.23312f, 0.7156f, 0.23312f,
-                RowOff, AkCutTop, 0.013f, 0.71598f, 0.23267f, 0.71599f, 0.23268f,
+                4.55f, AkCutTop, 0.013f, 0.7156f, 0.23312f, 0.7156f, 0.23312f,
+                4.8f, AkCutTop, 0.013f, 0.71598f, 0.23267f, 0.71599f, 0.23268f,
                 5.05f, AkCutTop, 0.013f, 0.71637f, 0.23222f, 0.71637f, 0.23223f,
-                PassLTop, AkCutTop, 0.017f, 0.71677f, 0.23176f, 0.71678f, 0.23177f
+                5.3f, AkCutTop, 0.017f, 0.71677f, 0.23176f, 0.71678f, 0.23177f
             };
             // Seven floats per row. The first column is -5.45 throughout and the second steps by
-            // 0.1 from 20.7 up to AkCutTop, with shared members standing in on some rows. The last
+            // 0.1 from 20.7 up to AkCutTop. The last
             // row is identical to the first row of AkLineSoffit, so the two lists meet at that
             // point and an edit to it belongs in both.
             AkLineNW = new float[]
@@ -984,7 +972,7 @@ namespace CalvoTix
                 -5.45f, 20.7f, 2.391f, 0.70459f, 0.25684f, 0.70455f, 0.26021f,
                 -5.45f, 20.8f, 2.351f, 0.70439f, 0.25667f, 0.70436f, 0.25999f,
                 -5.45f, 20.9f, 2.31f, 0.70404f, 0.25658f, 0.70416f, 0.25976f,
-                -5.45f, KiGrassFar, 2.268f, 0.70384f, 0.2564f, 0.70397f, 0.25952f,
+                -5.45f, 21f, 2.268f, 0.70384f, 0.2564f, 0.70397f, 0.25952f,
                 -5.45f, 21.1f, 2.226f, 0.70365f, 0.25623f, 0.70377f, 0.25928f,
                 -5.45f, 21.2f, 2.184f, 0.70346f, 0.25605f, 0.70358f, 0.25905f,
                 -5.45f, 21.3f, 2.142f, 0.70388f, 0.25611f, 0.70339f, 0.25882f,
@@ -994,7 +982,7 @@ namespace CalvoTix
                 -5.45f, 21.7f, 1.984f, 0.70236f, 0.25543f, 0.70262f, 0.25791f,
                 -5.45f, 21.8f, 1.945f, 0.70217f, 0.25525f, 0.70242f, 0.25768f,
                 -5.45f, 21.9f, 1.906f, 0.70198f, 0.25507f, 0.70223f, 0.25746f,
-                -5.45f, TsSawE, 1.866f, 0.70179f, 0.25489f, 0.70203f, 0.25723f,
+                -5.45f, 22f, 1.866f, 0.70179f, 0.25489f, 0.70203f, 0.25723f,
                 -5.45f, 22.1f, 1.827f, 0.7016f, 0.25472f, 0.70183f, 0.257f,
                 -5.45f, 22.2f, 1.788f, 0.70141f, 0.25454f, 0.70164f, 0.25678f,
                 -5.45f, 22.3f, 1.748f, 0.70122f, 0.25436f, 0.70144f, 0.25655f,
@@ -1008,13 +996,13 @@ namespace CalvoTix
                 -5.45f, 23.1f, 1.444f, 0.69951f, 0.2529f, 0.69986f, 0.25476f,
                 -5.45f, 23.2f, 1.407f, 0.69931f, 0.25271f, 0.69965f, 0.25452f,
                 -5.45f, 23.3f, 1.37f, 0.69911f, 0.25252f, 0.69944f, 0.25428f,
-                -5.45f, AkHallTop, 1.333f, 0.69891f, 0.25233f, 0.69923f, 0.25405f,
+                -5.45f, 23.4f, 1.333f, 0.69891f, 0.25233f, 0.69923f, 0.25405f,
                 -5.45f, 23.5f, 1.297f, 0.69871f, 0.25214f, 0.69903f, 0.25381f,
                 -5.45f, 23.6f, 1.261f, 0.69877f, 0.25222f, 0.69883f, 0.25358f,
-                -5.45f, AkLoftUnder, 1.227f, 0.69859f, 0.25204f, 0.69866f, 0.25336f,
+                -5.45f, 23.7f, 1.227f, 0.69859f, 0.25204f, 0.69866f, 0.25336f,
                 -5.45f, 23.8f, 1.194f, 0.69842f, 0.25185f, 0.69848f, 0.25314f,
                 -5.45f, 23.9f, 1.16f, 0.69817f, 0.25181f, 0.69831f, 0.25292f,
-                -5.45f, SageTile, 1.126f, 0.69799f, 0.25164f, 0.69812f, 0.25272f,
+                -5.45f, 24f, 1.126f, 0.69799f, 0.25164f, 0.69812f, 0.25272f,
                 -5.45f, 24.1f, 1.093f, 0.69781f, 0.25147f, 0.69794f, 0.25252f,
                 -5.45f, 24.2f, 1.06f, 0.69763f, 0.2513f, 0.69776f, 0.25231f,
                 -5.45f, 24.3f, 1.026f, 0.69745f, 0.25113f, 0.69757f, 0.25211f,
@@ -1027,7 +1015,7 @@ namespace CalvoTix
                 AkCutT, 20.7f, 0.929f, 0.72408f, 0.23775f, 0.72459f, 0.23803f,
                 AkCutT, 20.8f, 0.905f, 0.72389f, 0.23758f, 0.72439f, 0.23785f,
                 AkCutT, 20.9f, 0.881f, 0.7237f, 0.2374f, 0.72419f, 0.23768f,
-                AkCutT, KiGrassFar, 0.857f, 0.72352f, 0.23723f, 0.72399f, 0.2375f,
+                AkCutT, 21f, 0.857f, 0.72352f, 0.23723f, 0.72399f, 0.2375f,
                 AkCutT, 21.1f, 0.833f, 0.72333f, 0.23706f, 0.72379f, 0.23732f,
                 AkCutT, 21.2f, 0.809f, 0.72314f, 0.23689f, 0.72359f, 0.23714f,
                 AkCutT, 21.3f, 0.785f, 0.72296f, 0.23672f, 0.72339f, 0.23696f,
@@ -1037,7 +1025,7 @@ namespace CalvoTix
                 AkCutT, 21.7f, 0.689f, 0.72221f, 0.23604f, 0.72259f, 0.23625f,
                 AkCutT, 21.8f, 0.664f, 0.72202f, 0.23587f, 0.72239f, 0.23607f,
                 AkCutT, 21.9f, 0.64f, 0.72184f, 0.23569f, 0.72219f, 0.23589f,
-                AkCutT, TsSawE, 0.616f, 0.72165f, 0.23552f, 0.72199f, 0.23571f,
+                AkCutT, 22f, 0.616f, 0.72165f, 0.23552f, 0.72199f, 0.23571f,
                 AkCutT, 22.1f, 0.592f, 0.72146f, 0.23535f, 0.72179f, 0.23554f,
                 AkCutT, 22.2f, 0.568f, 0.7213f, 0.23513f, 0.72158f, 0.23536f,
                 AkCutT, 22.3f, 0.543f, 0.7211f, 0.23497f, 0.72138f, 0.23518f,
@@ -1051,20 +1039,20 @@ namespace CalvoTix
                 AkCutT, 23.1f, 0.342f, 0.71954f, 0.23364f, 0.71972f, 0.23377f,
                 AkCutT, 23.2f, 0.317f, 0.71935f, 0.23347f, 0.71951f, 0.23359f,
                 AkCutT, 23.3f, 0.293f, 0.71914f, 0.23332f, 0.7193f, 0.23342f,
-                AkCutT, AkHallTop, 0.268f, 0.71895f, 0.23316f, 0.7191f, 0.23324f,
+                AkCutT, 23.4f, 0.268f, 0.71895f, 0.23316f, 0.7191f, 0.23324f,
                 AkCutT, 23.5f, 0.244f, 0.71875f, 0.23299f, 0.71889f, 0.23307f,
                 AkCutT, 23.6f, 0.219f, 0.71856f, 0.23282f, 0.71868f, 0.23289f,
-                AkCutT, AkLoftUnder, 0.195f, 0.71837f, 0.23266f, 0.71847f, 0.23272f,
+                AkCutT, 23.7f, 0.195f, 0.71837f, 0.23266f, 0.71847f, 0.23272f,
                 AkCutT, 23.8f, 0.17f, 0.71817f, 0.23249f, 0.71827f, 0.23254f,
                 AkCutT, 23.9f, 0.145f, 0.71799f, 0.23231f, 0.71806f, 0.23237f,
-                AkCutT, SageTile, 0.12f, 0.7178f, 0.23214f, 0.71786f, 0.23219f,
+                AkCutT, 24f, 0.12f, 0.7178f, 0.23214f, 0.71786f, 0.23219f,
                 AkCutT, 24.1f, 0.095f, 0.71761f, 0.23198f, 0.71765f, 0.23202f,
                 AkCutT, 24.2f, 0.069f, 0.71741f, 0.23181f, 0.71745f, 0.23184f,
                 AkCutT, 24.3f, 0.044f, 0.71722f, 0.23165f, 0.71724f, 0.23167f,
                 AkCutT, AkCutTop, 0.018f, 0.71703f, 0.23148f, 0.71704f, 0.23149f
             };
-            // Five pairs whose first values step 2.65 from -5.3, with PassLTop in the last place.
-            AkPostGround = new float[] { -5.3f, 19.45f, -2.65f, 16.68f, 0f, 14.22f, 2.65f, 13.59f, PassLTop, 14.11f };
+            // Five pairs whose first values step 2.65 from -5.3, with 5.3 in the last place.
+            AkPostGround = new float[] { -5.3f, 19.45f, -2.65f, 16.68f, 0f, 14.22f, 2.65f, 13.59f, 5.3f, 14.11f };
             // 0.7853982 rad is 45°, so both components are about 0.7071. With AkT this gives two
             // unit vectors at right angles: their dot product is sin·cos − cos·sin = 0.
             AkU = new Vector2(Mathf.Sin(0.7853982f), Mathf.Cos(0.7853982f));
@@ -1089,10 +1077,7 @@ namespace CalvoTix
 
             // ---------------- Saffron ----------------
             YardAt = new float[] { 151f, 153f };
-            // Three signs take their third value from KeptGiveUp, a member that this file also
-            // uses as an outline coordinate in KiciaL1, KiciaL2, TkL1 to TkL3, SageF2 to SageF4,
-            // JunctionAt and the last fort path. Changing it turns these signs and moves all of
-            // those outlines. The banana grove's signs array has six values, two triples where the
+            // The banana grove's signs array has six values, two triples where the
             // others have one. The vineyard has an empty signs array. Crops run 4 (Saffron) on
             // four fields, 0, 1 and 2 on the three parts of the big field, and 9, 10, 11 (the
             // three tobaccos) on the farmyard, north-west and hill fields.
@@ -1101,11 +1086,11 @@ namespace CalvoTix
                 new Plot { name = "the north field", signs = new float[] { 170f, 226.5f, 180f }, crop = 4 },
                 new Plot { name = "the far field", signs = new float[] { 169.5f, 192f, 180f }, crop = 4 },
                 new Plot { name = "the west field", signs = new float[] { 155.3f, 162.5f, 150f }, crop = 4 },
-                new Plot { name = "the upper field", signs = new float[] { 163.9f, 157.5f, YardYaw }, crop = 4 },
-                new Plot { name = "the big field, west end", signs = new float[] { 165.9f, 138.3f, KeptGiveUp }, crop = 0 },
-                new Plot { name = "the big field, middle", signs = new float[] { 178.7f, LfDockX, KeptGiveUp }, crop = 1 },
-                new Plot { name = "the big field, east end", signs = new float[] { 189.5f, 125.5f, KeptGiveUp }, crop = 2 },
-                new Plot { name = "the lower field", signs = new float[] { 192f, 130.7f, FfTerraceRockN }, crop = 3 },
+                new Plot { name = "the upper field", signs = new float[] { 163.9f, 157.5f, 270f }, crop = 4 },
+                new Plot { name = "the big field, west end", signs = new float[] { 165.9f, 138.3f, 30f }, crop = 0 },
+                new Plot { name = "the big field, middle", signs = new float[] { 178.7f, 131.5f, 30f }, crop = 1 },
+                new Plot { name = "the big field, east end", signs = new float[] { 189.5f, 125.5f, 30f }, crop = 2 },
+                new Plot { name = "the lower field", signs = new float[] { 192f, 130.7f, 205f }, crop = 3 },
                 new Plot { name = "the farmyard field", signs = new float[] { 120.5f, 157.8f, 150f }, crop = 9 },
                 new Plot { name = "the north-west field", signs = new float[] { 111.3f, 215f, 60f }, crop = 10 },
                 new Plot { name = "the hill field", signs = new float[] { 156.3f, 224f, 120f }, crop = 11 },
@@ -1176,11 +1161,11 @@ namespace CalvoTix
             // reset static fields when a scene changes.
             _foodOf = new Dictionary<int, int>();
             CandleLabel = new float[] { -0.155f, 0.157f, -0.181f, 0.183f, 0.127f };
-            CandleLabelUV = new float[] { 0.303f, 0.258f, 0.207f, PlCellB };
+            CandleLabelUV = new float[] { 0.303f, 0.258f, 0.207f, 0.26f };
             _tableSeeds = new HashSet<int>();
             // The end point 198.5, 122.5 is also the first point of GapPts and EastPts, and the
             // start 208, 70 is the last point of WestPathPts. Shared ends must move together.
-            RoadPts = new float[] { 208f, 70f, 205.5f, 70.5f, 199.5f, 74f, 194.5f, 79f, 190.5f, SnStairSweep, 189.5f, 92f, 190f, 97f, 188.8f, 102.5f, 190.5f, 107.5f, 193.5f, 113.5f, 196.8f, 119.5f, 198.5f, 122.5f };
+            RoadPts = new float[] { 208f, 70f, 205.5f, 70.5f, 199.5f, 74f, 194.5f, 79f, 190.5f, 85f, 189.5f, 92f, 190f, 97f, 188.8f, 102.5f, 190.5f, 107.5f, 193.5f, 113.5f, 196.8f, 119.5f, 198.5f, 122.5f };
             // Starts where RoadPts ends. Ends at 168.5, 174.5, level on the second axis with
             // EastPts' end at 186, 174.5.
             GapPts = new float[] { 198.5f, 122.5f, 193.8f, 124.8f, 162.3f, 142.4f, 159.4f, 147f, 159.4f, 149.7f, 165.4f, 166.4f, 167f, 172f, 168.5f, 174.5f };
@@ -1188,12 +1173,12 @@ namespace CalvoTix
             EastPts = new float[] { 198.5f, 122.5f, 203.1f, 127.4f, 214.2f, 155.2f, 214.8f, 157f, 213f, 158.8f, 195.7f, 165f, 190f, 171f, 186f, 174.5f };
             // Ends at 187.5, 219.5, which is also the last point of PortPts.
             NorthPts = new float[] { 170f, 174f, 164f, 172.5f, 160.5f, 176f, 158.5f, 182f, 157.5f, 190f, 157.5f, 203f, 157.5f, 216f, 158.5f, 224f, 165f, 224.8f, 183f, 221.5f, 187.5f, 219.5f };
-            PortPts = new float[] { 187f, 180f, 192f, 186f, 194.5f, 193f, FfTerraceMidN, 200f, 191.5f, 208f, 189f, 215f, 187.5f, 219.5f };
+            PortPts = new float[] { 187f, 180f, 192f, 186f, 194.5f, 193f, 194f, 200f, 191.5f, 208f, 189f, 215f, 187.5f, 219.5f };
             ShorePts = new float[] { 186f, 176f, 195f, 176f, 201f, 178.5f, 205.5f, 181f };
             // The point 118.3, 216.7 is the first point of FigLanePts.
-            WestLanePts = new float[] { 157.7f, 217.5f, 150f, 217.3f, KiTreeTurn, 217f, 128f, 216.6f, 118.3f, 216.7f, 111f, 216.3f };
-            FigLanePts = new float[] { 118.3f, 216.7f, 118.7f, 210f, 118.3f, 204f, 117.5f, 199f, 116.3f, FfTerraceMidN, 114f, 190.5f, 111.3f, 186.7f, 108f, 182.5f, 105f, 179.5f, 102.8f, 177.6f };
-            YardLanePts = new float[] { 163.5f, 162.3f, 158f, 160.5f, 150f, 159f, KiTreeTurn, 157.5f, 130f, 156.2f, 119.5f, 155.2f };
+            WestLanePts = new float[] { 157.7f, 217.5f, 150f, 217.3f, 140f, 217f, 128f, 216.6f, 118.3f, 216.7f, 111f, 216.3f };
+            FigLanePts = new float[] { 118.3f, 216.7f, 118.7f, 210f, 118.3f, 204f, 117.5f, 199f, 116.3f, 194f, 114f, 190.5f, 111.3f, 186.7f, 108f, 182.5f, 105f, 179.5f, 102.8f, 177.6f };
+            YardLanePts = new float[] { 163.5f, 162.3f, 158f, 160.5f, 150f, 159f, 140f, 157.5f, 130f, 156.2f, 119.5f, 155.2f };
             PlazaLanePts = new float[] { 157.5f, 189.5f, 161f, 188.3f, 166f, 188f, 172f, 186.5f, 178f, 184.5f, 181f, 183f };
             Plaza = new float[] { 185f, 177f, 8.5f };
             RoadTrees = new float[] { 213.1f, 66.5f, 208.4f, 57.7f };
@@ -1375,10 +1360,10 @@ namespace CalvoTix
             // SageF2 repeats the first seven points of this outline in reverse, from -55, 132 back
             // to -203, -2. The two fields share that border, so an edit to one of those points
             // belongs in both arrays.
-            SageF1 = new float[] { -203f, -2f, -185f, 12f, -165f, Yaw, -148f, 40f, -128f, 44f, -104f, 52f, -55f, 132f, -62f, 138f, -100f, 137f, -150f, 132f, -200f, 128f, -245f, 118f, -275f, 100f, -298f, 75f, -308f, 40f, -310f, 0f, -306f, -32f, -225f, -30f, -212f, -8f };
-            SageF2 = new float[] { -55f, 132f, -104f, 52f, -128f, 44f, -148f, 40f, -165f, Yaw, -185f, 12f, -203f, -2f, -198f, -14f, -190f, -35f, -172f, -60f, -150f, -78f, -120f, -62f, -88f, -27f, -75f, 0f, -60f, KeptGiveUp, -47f, 60f, -47f, 125f };
-            SageF3 = new float[] { LgU0, 8f, -14f, -40f, LgU0, -80f, 0f, -104f, 20f, -108f, 35f, -95f, 45f, -70f, 52f, -45f, 58f, -20f, 56f, 6f, KeptGiveUp, 10f, 5f, 12f };
-            SageF4 = new float[] { 3f, TsSawE, 0f, 60f, 10f, 100f, 35f, 130f, 70f, 148f, 110f, 152f, 150f, KiTreeTurn, 175f, 115f, 188f, 80f, 190f, 40f, 186f, 18f, 150f, CiDockRun, 118f, 12f, 100f, 20f, 60f, CiDockRun, KeptGiveUp, 12f };
+            SageF1 = new float[] { -203f, -2f, -185f, 12f, -165f, 28f, -148f, 40f, -128f, 44f, -104f, 52f, -55f, 132f, -62f, 138f, -100f, 137f, -150f, 132f, -200f, 128f, -245f, 118f, -275f, 100f, -298f, 75f, -308f, 40f, -310f, 0f, -306f, -32f, -225f, -30f, -212f, -8f };
+            SageF2 = new float[] { -55f, 132f, -104f, 52f, -128f, 44f, -148f, 40f, -165f, 28f, -185f, 12f, -203f, -2f, -198f, -14f, -190f, -35f, -172f, -60f, -150f, -78f, -120f, -62f, -88f, -27f, -75f, 0f, -60f, 30f, -47f, 60f, -47f, 125f };
+            SageF3 = new float[] { -12f, 8f, -14f, -40f, -12f, -80f, 0f, -104f, 20f, -108f, 35f, -95f, 45f, -70f, 52f, -45f, 58f, -20f, 56f, 6f, 30f, 10f, 5f, 12f };
+            SageF4 = new float[] { 3f, 22f, 0f, 60f, 10f, 100f, 35f, 130f, 70f, 148f, 110f, 152f, 150f, 140f, 175f, 115f, 188f, 80f, 190f, 40f, 186f, 18f, 150f, 14f, 118f, 12f, 100f, 20f, 60f, 14f, 30f, 12f };
             // Each quad is the axis-aligned bounding box of its poly. SageF1 spans -310 to -55 on
             // the first axis and -32 to 138 on the second, exactly the first quad. Moving an
             // outermost poly point needs the matching quad edge moved too. Both west-hill fields
@@ -1386,10 +1371,10 @@ namespace CalvoTix
             // blurbs describe.
             SagePlots = new Plot[]
             {
-                new Plot { name = "the west hill's north field", crop = 9, size = 3, signs = new float[] { -201.5f, 1f, KiciaHouseYaw }, poly = SageF1, quad = new float[] { -310f, -32f, -55f, -32f, -55f, 138f, -310f, 138f } },
-                new Plot { name = "the west hill's south field", crop = 9, size = 2, signs = new float[] { -192.7f, -2.4f, YardYaw }, poly = SageF2, quad = new float[] { -203f, -78f, -47f, -78f, -47f, 132f, -203f, 132f } },
+                new Plot { name = "the west hill's north field", crop = 9, size = 3, signs = new float[] { -201.5f, 1f, 135f }, poly = SageF1, quad = new float[] { -310f, -32f, -55f, -32f, -55f, 138f, -310f, 138f } },
+                new Plot { name = "the west hill's south field", crop = 9, size = 2, signs = new float[] { -192.7f, -2.4f, 270f }, poly = SageF2, quad = new float[] { -203f, -78f, -47f, -78f, -47f, 132f, -203f, 132f } },
                 new Plot { name = "the east hill's south field", crop = 18, size = 1, signs = new float[] { 11.9f, 17.4f, 300f }, poly = SageF3, quad = new float[] { -14f, -108f, 58f, -108f, 58f, 12f, -14f, 12f } },
-                new Plot { name = "the east hill's north field", crop = 18, size = 3, signs = new float[] { 12f, SageTile, 260f }, poly = SageF4, quad = new float[] { 0f, 12f, 190f, 12f, 190f, 152f, 0f, 152f } }
+                new Plot { name = "the east hill's north field", crop = 18, size = 3, signs = new float[] { 12f, 24f, 260f }, poly = SageF4, quad = new float[] { 0f, 12f, 190f, 12f, 190f, 152f, 0f, 152f } }
             };
             SageBlurbs = new string[]
             {
@@ -1408,14 +1393,13 @@ namespace CalvoTix
             // negative values on the first axis.
             SageCratePlaces = new Vector2[]
             {
-                new Vector2(-0.1f, -1f), new Vector2(-1.7f, -1f), new Vector2(-3.3f, -1f), new Vector2(-4.9f, -1f), new Vector2(FhZ0, -1f),
-                new Vector2(-1.7f, -2.8f), new Vector2(-3.3f, -2.8f), new Vector2(-4.9f, -2.8f), new Vector2(FhZ0, -2.8f), new Vector2(-8.1f, -2.8f),
-                new Vector2(-3.3f, -4.6f), new Vector2(-4.9f, -4.6f), new Vector2(FhZ0, -4.6f), new Vector2(-8.1f, -4.6f), new Vector2(-9.7f, -4.6f)
+                new Vector2(-0.1f, -1f), new Vector2(-1.7f, -1f), new Vector2(-3.3f, -1f), new Vector2(-4.9f, -1f), new Vector2(-6.5f, -1f),
+                new Vector2(-1.7f, -2.8f), new Vector2(-3.3f, -2.8f), new Vector2(-4.9f, -2.8f), new Vector2(-6.5f, -2.8f), new Vector2(-8.1f, -2.8f),
+                new Vector2(-3.3f, -4.6f), new Vector2(-4.9f, -4.6f), new Vector2(-6.5f, -4.6f), new Vector2(-8.1f, -4.6f), new Vector2(-9.7f, -4.6f)
             };
             SageTradeHouseAt = new float[] { -19.7f, 24.95f };
-            // Repeats the sign positions of the two tea fields in SagePlots, south then north. The
-            // second value is the shared SageTile, as it is there.
-            SageTeaSigns = new float[] { 11.9f, 17.4f, 12f, SageTile };
+            // Repeats the sign positions of the two tea fields in SagePlots, south then north.
+            SageTeaSigns = new float[] { 11.9f, 17.4f, 12f, 24f };
             SageHouseAt = new float[] { -205.55f, -12.61f };
 
             // ---------------- Sen'na ----------------
@@ -1452,21 +1436,21 @@ namespace CalvoTix
             SnH9 = new Vector2(-122.336f, -104.922f);
             SnH15 = new Vector2(-121.389f, -147.018f);
             SnShell = new float[] { 3.22f, 1.983f, 3.613f, 1.983f, 3.652f, 2.017f, 3.681f, 2.212f, 3.651f, 2.266f, 2.842f, 2.6f, 0.804f, 3.167f, 0.718f, 4.247f };
-            SnSoffit = new float[] { KhStairZ0, 1.819f, 2.68f, 1.819f, 2.99f, 1.819f, 3f, 1.819f, 3.46f, 1.903f, 3.51f, 2f, SdX1, 2f, GrcFloor, 2.041f, 3.05f, 2.041f };
+            SnSoffit = new float[] { 2.66f, 1.819f, 2.68f, 1.819f, 2.99f, 1.819f, 3f, 1.819f, 3.46f, 1.903f, 3.51f, 2f, 3.52f, 2f, 3.03f, 2.041f, 3.05f, 2.041f };
             SnWallRings = new float[] { 2.96f, 0f, 2.93f, 2f };
             SnDiscRings = new float[] { 0f, -0.025f, 2.9f, -0.025f };
 
             // ---------------- Tamarack ----------------
-            TkPadAt = new float[] { 45.5f, TsSawN, 90f };
-            // Every point here sits on a 10-unit grid, and edges run only along the axes, except
-            // where KeptGiveUp or KiTreeTurn stand in. Stretches of this outline and TkL2 retrace
-            // the same zigzag between 20 and KeptGiveUp. TkL2 begins at -10, -60, which is also a
+            TkPadAt = new float[] { 45.5f, 17.5f, 90f };
+            // Every point here sits on a 10-unit grid, and edges run only along the axes. Stretches
+            // of this outline and TkL2 retrace
+            // the same zigzag between 20 and 30. TkL2 begins at -10, -60, which is also a
             // TkL3 point. Move shared points in every wood that holds them.
-            TkL1 = new float[] { -20f, 150f, -20f, 130f, -50f, 130f, -50f, 120f, -90f, 120f, -90f, 110f, -110f, 110f, -110f, 100f, -120f, 100f, -120f, 80f, -100f, 80f, -100f, 50f, -110f, 50f, -110f, 40f, -120f, 40f, -120f, KeptGiveUp, -90f, KeptGiveUp, -90f, 20f, -80f, 20f, -80f, KeptGiveUp, -60f, KeptGiveUp, -60f, 20f, -50f, 20f, -50f, KeptGiveUp, -40f, KeptGiveUp, -40f, 20f, -30f, 20f, -30f, KeptGiveUp, -10f, KeptGiveUp, -10f, 50f, 0f, 50f, 0f, 40f, 10f, 40f, 10f, 50f, 20f, 50f, 20f, 60f, 60f, 60f, 60f, 70f, 70f, 70f, 70f, 180f, KeptGiveUp, 180f, KeptGiveUp, 170f, -40f, 170f, -40f, 150f, -50f, 150f, -50f, KiTreeTurn, -30f, KiTreeTurn, -30f, 150f };
-            TkL2 = new float[] { -10f, -60f, -10f, -50f, -20f, -50f, -20f, -40f, -10f, -40f, -10f, -20f, -20f, -20f, -20f, -10f, -30f, -10f, -30f, 10f, -20f, 10f, -20f, KeptGiveUp, -30f, KeptGiveUp, -30f, 20f, -40f, 20f, -40f, KeptGiveUp, -50f, KeptGiveUp, -50f, 20f, -60f, 20f, -60f, KeptGiveUp, -80f, KeptGiveUp, -80f, 20f, -90f, 20f, -90f, KeptGiveUp, -100f, KeptGiveUp, -100f, 20f, -110f, 20f, -110f, 0f, -120f, 0f, -120f, -10f, -130f, -10f, -130f, -20f, -140f, -20f, -140f, -30f, -160f, -30f, -160f, -40f, -170f, -40f, -170f, -60f };
+            TkL1 = new float[] { -20f, 150f, -20f, 130f, -50f, 130f, -50f, 120f, -90f, 120f, -90f, 110f, -110f, 110f, -110f, 100f, -120f, 100f, -120f, 80f, -100f, 80f, -100f, 50f, -110f, 50f, -110f, 40f, -120f, 40f, -120f, 30f, -90f, 30f, -90f, 20f, -80f, 20f, -80f, 30f, -60f, 30f, -60f, 20f, -50f, 20f, -50f, 30f, -40f, 30f, -40f, 20f, -30f, 20f, -30f, 30f, -10f, 30f, -10f, 50f, 0f, 50f, 0f, 40f, 10f, 40f, 10f, 50f, 20f, 50f, 20f, 60f, 60f, 60f, 60f, 70f, 70f, 70f, 70f, 180f, 30f, 180f, 30f, 170f, -40f, 170f, -40f, 150f, -50f, 150f, -50f, 140f, -30f, 140f, -30f, 150f };
+            TkL2 = new float[] { -10f, -60f, -10f, -50f, -20f, -50f, -20f, -40f, -10f, -40f, -10f, -20f, -20f, -20f, -20f, -10f, -30f, -10f, -30f, 10f, -20f, 10f, -20f, 30f, -30f, 30f, -30f, 20f, -40f, 20f, -40f, 30f, -50f, 30f, -50f, 20f, -60f, 20f, -60f, 30f, -80f, 30f, -80f, 20f, -90f, 20f, -90f, 30f, -100f, 30f, -100f, 20f, -110f, 20f, -110f, 0f, -120f, 0f, -120f, -10f, -130f, -10f, -130f, -20f, -140f, -20f, -140f, -30f, -160f, -30f, -160f, -40f, -170f, -40f, -170f, -60f };
             // Starts at -10, -120, a point TkL4 also holds, and passes through -10, -60 where TkL2
             // starts. These woods share those borders.
-            TkL3 = new float[] { -10f, -120f, -10f, -80f, -20f, -80f, -20f, -70f, -10f, -70f, -10f, -60f, -180f, -60f, -180f, -100f, -170f, -100f, -170f, -90f, -160f, -90f, -160f, -80f, -150f, -80f, -150f, -90f, -130f, -90f, -130f, -110f, -110f, -110f, -110f, -130f, -90f, -130f, -90f, -140f, -80f, -140f, -80f, -160f, -70f, -160f, -70f, -180f, -80f, -180f, -80f, -190f, -90f, -190f, -90f, -200f, -100f, -200f, -100f, -210f, -90f, -210f, -90f, -220f, -80f, -220f, -80f, -210f, -70f, -210f, -70f, -220f, -80f, -220f, -80f, -250f, -70f, -250f, -70f, -240f, -50f, -240f, -50f, -200f, -60f, -200f, -60f, -190f, -50f, -190f, -50f, -200f, -40f, -200f, -40f, -190f, -30f, -190f, -30f, -180f, -10f, -180f, -10f, -170f, 10f, -170f, 10f, -160f, KeptGiveUp, -160f, KeptGiveUp, -150f, 40f, -150f, 40f, -140f, 50f, -140f, 50f, -130f, 60f, -130f, 60f, -120f };
+            TkL3 = new float[] { -10f, -120f, -10f, -80f, -20f, -80f, -20f, -70f, -10f, -70f, -10f, -60f, -180f, -60f, -180f, -100f, -170f, -100f, -170f, -90f, -160f, -90f, -160f, -80f, -150f, -80f, -150f, -90f, -130f, -90f, -130f, -110f, -110f, -110f, -110f, -130f, -90f, -130f, -90f, -140f, -80f, -140f, -80f, -160f, -70f, -160f, -70f, -180f, -80f, -180f, -80f, -190f, -90f, -190f, -90f, -200f, -100f, -200f, -100f, -210f, -90f, -210f, -90f, -220f, -80f, -220f, -80f, -210f, -70f, -210f, -70f, -220f, -80f, -220f, -80f, -250f, -70f, -250f, -70f, -240f, -50f, -240f, -50f, -200f, -60f, -200f, -60f, -190f, -50f, -190f, -50f, -200f, -40f, -200f, -40f, -190f, -30f, -190f, -30f, -180f, -10f, -180f, -10f, -170f, 10f, -170f, 10f, -160f, 30f, -160f, 30f, -150f, 40f, -150f, 40f, -140f, 50f, -140f, 50f, -130f, 60f, -130f, 60f, -120f };
             TkL4 = new float[] { 40f, -40f, 10f, -40f, 10f, -30f, -10f, -30f, -10f, -120f, 70f, -120f, 70f, -70f, 60f, -70f, 60f, -60f, 40f, -60f };
             TkL5 = new float[] { 130f, 160f, 130f, 180f, 110f, 180f, 110f, 170f, 70f, 170f, 70f, 70f, 80f, 70f, 80f, 80f, 100f, 80f, 100f, 70f, 110f, 70f, 110f, 80f, 120f, 80f, 120f, 100f, 110f, 100f, 110f, 130f, 100f, 130f, 100f, 150f, 110f, 150f, 110f, 160f };
             TkPlots = new Plot[]
@@ -1475,7 +1459,7 @@ namespace CalvoTix
                 new Plot { name = "the west wood", tree = true, crop = LogLine, size = 2, signs = new float[] { -11f, -22.5f, 130f }, poly = TkL2 },
                 new Plot { name = "the south-west wood", tree = true, crop = LogLine, size = 2, signs = new float[] { -21f, -61f, 86f }, poly = TkL3 },
                 new Plot { name = "the south-east wood", tree = true, crop = LogLine, size = 2, signs = new float[] { -9f, -104f, 253f }, poly = TkL4 },
-                new Plot { name = "the north-east wood", tree = true, crop = LogLine, size = 2, signs = new float[] { 71.5f, LfHouseX, 210f }, poly = TkL5 }
+                new Plot { name = "the north-east wood", tree = true, crop = LogLine, size = 2, signs = new float[] { 71.5f, 71f, 210f }, poly = TkL5 }
             };
             TkBlurbs = new string[]
             {
@@ -1488,7 +1472,7 @@ namespace CalvoTix
                 "Carry a bundle of logs to the saw under the log pavilion, hold it and use it on the saw. The wheel turns, and lumber is set out at its west end. Logs from your own plots are sawn free. Bought logs cost a fee in Crowns."
             };
             TkApiMin = new System.Version(0, 18, 0);
-            TsMillBox = new float[] { SageTile, TsSawN, 12f, 7f, 0f };
+            TsMillBox = new float[] { 24f, TsSawN, 12f, 7f, 0f };
             // Spans 13.6 to 17.6 on x and 15.3 to 19.7 on y, since Rect takes a corner and a size.
             TsClearSpot = new Rect(13.6f, 15.3f, 4f, 4.4f);
             // Identical to KFlyS except that the last value has the opposite sign.
@@ -1504,10 +1488,10 @@ namespace CalvoTix
                 new PlKind { id = 7, line = 7, name = "Banana plant", small = true, about = "A fibrous stem, long paddle leaves arching out, hands of bananas on a hanging stalk." },
                 new PlKind { id = 6, line = 6, name = "Orange tree", small = true, about = "A dense round head of dark leaves; indoors a little tangerine with white blossoms." },
                 new PlKind { id = 5, line = 5, name = "Apple tree", about = "An open spreading crown on long boughs, small red apples along them." },
-                new PlKind { id = 14, line = 14, name = "Coconut palm", game = "palm_tree_3", tall = KdDockRun, about = "The game's own palm - the one Gold Rock City plants in these planters - with coconuts under its crown." },
-                new PlKind { id = 101, name = "Leaning palm", game = "palm_tree_1", tall = KdDockRun, about = "The game's own leaning palm. For show: no fruit, no water." },
+                new PlKind { id = 14, line = 14, name = "Coconut palm", game = "palm_tree_3", tall = 6.5f, about = "The game's own palm - the one Gold Rock City plants in these planters - with coconuts under its crown." },
+                new PlKind { id = 101, name = "Leaning palm", game = "palm_tree_1", tall = 6.5f, about = "The game's own leaning palm. For show: no fruit, no water." },
                 new PlKind { id = 102, name = "Tall palm", game = "palm_tree_2", tall = 7.5f, about = "The game's own tall slender palm. For show: no fruit, no water." },
-                new PlKind { id = 103, name = "Young palm", game = "palm_tree_small_2", tall = PatU1, about = "The game's own young palm, low and bushy. For show: no fruit, no water." },
+                new PlKind { id = 103, name = "Young palm", game = "palm_tree_small_2", tall = 3.4f, about = "The game's own young palm, low and bushy. For show: no fruit, no water." },
                 new PlKind { id = AbGrassCols, name = "Swamp tree", game = "tree_swamp", tall = 6f, about = "The game's own swamp tree of the lagoons. For show: no fruit, no water." },
                 new PlKind { id = 105, name = "Cypress", game = "tree_cypress", tall = 6f, about = "The game's own cypress of the Aestrin seas. For show: no fruit, no water." },
                 new PlKind { id = 106, name = "Bamboo", game = "bamboo", tall = 4f, about = "The game's own bamboo. For show: no fruit, no water." },
@@ -1516,10 +1500,9 @@ namespace CalvoTix
             _plGame = new Dictionary<string, PlGame>();
             // Time.frameCount is never negative, so -10 is below every real frame number.
             _plHeldFrame = -10;
-            // The green channel comes from ChWinZ0 and the alpha, shared with PlRedCol, from
-            // GateHalfPost; Unity Color channels run 0 to 1.
-            PlGreenCol = new Color(0.6f, ChWinZ0, 0.58f, GateHalfPost);
-            PlRedCol = new Color(0.84f, 0.56f, 0.52f, GateHalfPost);
+            // The alpha is shared with PlRedCol; Unity Color channels run 0 to 1.
+            PlGreenCol = new Color(0.6f, 0.78f, 0.58f, 0.42f);
+            PlRedCol = new Color(0.84f, 0.56f, 0.52f, 0.42f);
         }
     }
 }
