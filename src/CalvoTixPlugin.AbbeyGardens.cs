@@ -214,7 +214,7 @@ namespace CalvoTix
                 ++rows; MulchBed(mb, ground, center, along, across, L, W, rnd); mulch += L * W;
             }
             var wireMat = Mat(sh, Mottled(16, new Color32(44, 42, 40, 255), 4f, 2, 5, 0f));
-            var vineMat = Mat(sh, Mottled(64, new Color32(74, 54, 38, 255), CiDockRun, 6, 61, 0.05f));
+            var vineMat = Mat(sh, Mottled(64, new Color32(74, 54, 38, 255), 14f, 6, 61, 0.05f));
             pm.Make(vnd, "vine posts", timber);
             wm.Make(vnd, "vine wires", wireMat);
             tm.Make(vnd, "vine trunks", vineMat);
@@ -382,8 +382,8 @@ namespace CalvoTix
             go.transform.SetParent(t, false);
             _abBedCropGo[k] = go;
             var corners = new[] {
-                new Vector2(-width * 0.5f + PlOld, -depth * 0.5f + PlOld), new Vector2(width * 0.5f - PlOld, -depth * 0.5f + PlOld),
-                new Vector2(width * 0.5f - PlOld, depth * 0.5f - PlOld), new Vector2(-width * 0.5f + PlOld, depth * 0.5f - PlOld) };
+                new Vector2(-width * 0.5f + 0.18f, -depth * 0.5f + 0.18f), new Vector2(width * 0.5f - 0.18f, -depth * 0.5f + 0.18f),
+                new Vector2(width * 0.5f - 0.18f, depth * 0.5f - 0.18f), new Vector2(-width * 0.5f + 0.18f, depth * 0.5f - 0.18f) };
             Func<float, float, float> top1 = (lx, lz) => top;
             int n = 0;
             if (bare)

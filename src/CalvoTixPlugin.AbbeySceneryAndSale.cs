@@ -389,10 +389,10 @@ namespace CalvoTix
                     post.transform.SetParent(_abChurch.transform, false);
                     post.transform.localPosition = new Vector3(10.23f, 0f, 12.3f);
                     Mb m = new Mb(3.6f, 0.9f, false);
-                    m.Timber(V(-0.045f, -0.4f, -0.045f), V(KhDeck, 1.62f, KhDeck));
+                    m.Timber(V(-0.045f, -0.4f, -0.045f), V(0.045f, 1.62f, 0.045f));
                     m.Make(post.transform, "post", timber);
                     BoxCol(post.transform, "for sale post", V(-0.05f, 0f, -0.05f), V(0.05f, 1.6f, 0.05f));
-                    h.sign = MaleficSaleBoard(post.transform, h, V(0f, ChClX1, 0.062f), Quaternion.Euler(0f, 180f, 0f), timber);
+                    h.sign = MaleficSaleBoard(post.transform, h, V(0f, 1.38f, 0.062f), Quaternion.Euler(0f, 180f, 0f), timber);
                     _abSalePost = post;
                     Logger.LogInfo("Sailwind Farming: the old church is for sale for " + h.pb.price
                         + " gold - the board on a post by the main door's steps; both church doors are shut until it is bought.");
@@ -505,7 +505,7 @@ namespace CalvoTix
                     _seedArea.openAtNight = false;
                     // An empty list: the brother's shop sells nothing.
                     _seedArea.itemsForSale = new List<ShipItem>();
-                    _speechText = MakeBubble(lot.transform, V(0.7f, SnStairRi, 0f), sh);
+                    _speechText = MakeBubble(lot.transform, V(0.7f, 1.85f, 0f), sh);
                     if (_speech != null) _speech.SetActive(false);
                 }
                 _managerAt = _abMonkSpot;
@@ -526,7 +526,7 @@ namespace CalvoTix
                 GameObject o = shop.gameObject;
                 GameObject say = new GameObject("ask the brother");
                 say.transform.SetParent(o.transform, false);
-                say.transform.localPosition = new Vector3(0f, StairW, 0f);
+                say.transform.localPosition = new Vector3(0f, 0.95f, 0f);
                 say.AddComponent<MeshFilter>();
                 MeshRenderer sr = say.AddComponent<MeshRenderer>();
                 // The renderer stays off: the button is an unseen box on the world-button layer.
