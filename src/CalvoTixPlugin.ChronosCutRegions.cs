@@ -59,9 +59,9 @@ namespace CalvoTix
                 float len = Mathf.Sqrt(nx * nx + nz * nz);
                 nx /= len;
                 nz /= len;
-                // Each segment's start is raised to at least KdTop before adding z0. Subtracting
+                // Each segment's start is raised to at least -0.02 before adding z0. Subtracting
                 // grow moves every plane outward by grow along its unit normal.
-                float w = -(nx * sx[s] + nz * (Mathf.Max(sz[s], KdTop) + z0)) - grow;
+                float w = -(nx * sx[s] + nz * (Mathf.Max(sz[s], -0.02f) + z0)) - grow;
                 planes.Add(new Vector4(nx * along.x, nx * along.y, nx * along.z + nz, w - nx * cAlong));
             }
             // With the box sign rule, the floor lies 0.02 below z0 and the opening spans d0 to d1
@@ -182,7 +182,7 @@ namespace CalvoTix
             // either side of it.
             float shift = xHigh - ChLeafHalf;
             float[] archX = new float[] { 0.6385f, 0.6385f, 0.606f, 0.4325f, 0f, -0.4325f, -0.606f, -0.6385f, -0.6385f };
-            float[] archZ = new float[] { 0.04f, 1.615f, ChClTop, 2.063f, 2.17f, 2.063f, ChClTop, 1.615f, 0.04f };
+            float[] archZ = new float[] { 0.04f, 1.615f, 1.82f, 2.063f, 2.17f, 2.063f, 1.82f, 1.615f, 0.04f };
             List<List<SnPv>> kept = new List<List<SnPv>>();
             Vector2 faceUv = Vector2.zero;
             bool haveFace = false;
@@ -321,7 +321,7 @@ namespace CalvoTix
             leafGo.AddComponent<MeshRenderer>().sharedMaterial = _chPaint;
             BoxCollider box = leafGo.AddComponent<BoxCollider>();
             box.center = new Vector3(ChLeafHalf, 1.11f, (frontZ + backZ) * 0.5f);
-            box.size = new Vector3(1.273f, PaveY, depth);
+            box.size = new Vector3(1.273f, 2.12f, depth);
             MaleficDoor door = leafGo.AddComponent<MaleficDoor>();
             door.hinge = hingeGo.transform;
             // Multiplying by side makes a flipped leaf swing the mirrored way.

@@ -284,7 +284,7 @@ namespace CalvoTix
         /// One piece's own faces out of the merged meshes, as triangles in the piece's own space:
         /// those whose corners came from the piece, or, where the merged meshes do not tell, those
         /// whose corners no other piece claims and that lie inside the piece's mesh box grown by
-        /// TkFloor. paint takes the first material met when it is still null. A piece not found
+        /// 0.06. paint takes the first material met when it is still null. A piece not found
         /// gives null and its reason in wary; a count other than the measured one is noted there.
         /// </summary>
         private List<List<SnPv>> ChRun(List<ChMerged> merged, Transform piece, int measured, ref Material paint, List<string> wary)
@@ -311,7 +311,7 @@ namespace CalvoTix
                 }
             }
             Bounds box = own.sharedMesh.bounds;
-            box.Expand(TkFloor);
+            box.Expand(0.06f);
             Matrix4x4 toPiece = piece.worldToLocalMatrix;
             List<List<SnPv>> faces = new List<List<SnPv>>();
             Material found = null;
@@ -847,7 +847,7 @@ namespace CalvoTix
             List<HTri> backTris = backLeaf >= 0 ? FeyTake(shell, FeyWith(pb, backLeaf)) : null;
             // The wall behind a leaf goes with it, so the doorway stands open when the door does.
             foreach (Bounds b in backLeaf >= 0 ? new[] { frontB, backB } : new[] { frontB })
-                shell = work.Cut(shell, new Vector3(b.min.x, Mathf.Max(0.02f, b.min.y), b.center.z - 0.35f), new Vector3(b.max.x, b.max.y, b.center.z + 0.35f), t => Mathf.Abs(t.n.z) > StairW);
+                shell = work.Cut(shell, new Vector3(b.min.x, Mathf.Max(0.02f, b.min.y), b.center.z - 0.35f), new Vector3(b.max.x, b.max.y, b.center.z + 0.35f), t => Mathf.Abs(t.n.z) > 0.95f);
 
             // The wing's door leaf, looked for in the wall nearest the game's door piece.
             Parts(tower);
@@ -862,7 +862,7 @@ namespace CalvoTix
             List<HTri> wingTris = wingLeaf >= 0 ? FeyTake(tower, FeyWith(pw, wingLeaf)) : null;
             bool wingFront = wingLeaf >= 0 && Mathf.Abs(wingB.center.z - TwZ0) < Mathf.Abs(wingB.center.z - TwZ1);
             if (wingLeaf >= 0)
-                tower = work.Cut(tower, new Vector3(wingB.min.x, Mathf.Max(0.02f, wingB.min.y), wingB.center.z - 0.35f), new Vector3(wingB.max.x, wingB.max.y, wingB.center.z + 0.35f), t => Mathf.Abs(t.n.z) > StairW);
+                tower = work.Cut(tower, new Vector3(wingB.min.x, Mathf.Max(0.02f, wingB.min.y), wingB.center.z - 0.35f), new Vector3(wingB.max.x, wingB.max.y, wingB.center.z + 0.35f), t => Mathf.Abs(t.n.z) > 0.95f);
 
             // What the wing's box took of the big house: its roof where the wing rises through it,
             // and its west wall over the upper floor inside the wing.
@@ -877,14 +877,14 @@ namespace CalvoTix
             shell = work.Cut(shell, new Vector3(-FhX - 0.3f, FhUp - 0.1f, TwAt.z + TwZ0), new Vector3(-FhX + 0.3f, ridge, TwAt.z + TwZ1), OnWall(0, -1f, -FhX - 0.3f, -FhX + 0.3f));
             shell = work.Cut(shell, new Vector3(-FhX - 0.1f, FhUp, FhZ1 - 0.3f), new Vector3(TwAt.x + TwX, ridge, FhZ1 + 0.3f), OnWall(2, 1f, FhZ1 - 0.3f, FhZ1 + 0.3f));
             // the cellar's door through the big house's west wall
-            shell = work.Cut(shell, new Vector3(-FhX - 0.3f, 0.02f, work.cellarDoor.xMin), new Vector3(-FhX + 0.3f, work.cellarDoor.yMax, work.cellarDoor.xMax), t => Mathf.Abs(t.n.x) > StairW);
+            shell = work.Cut(shell, new Vector3(-FhX - 0.3f, 0.02f, work.cellarDoor.xMin), new Vector3(-FhX + 0.3f, work.cellarDoor.yMax, work.cellarDoor.xMax), t => Mathf.Abs(t.n.x) > 0.95f);
             made.Add("the big house's front door" + (backLeaf >= 0 ? " and back door" : "") + " taken off to be hung again, "
                 + fromBig + " of its faces the wing's box had taken dropped, its roof and west wall cut where the wing stands in it");
 
             // The way in from the big house's upper floor, through the wing's east wall (in the wing:
             // z from -3.6, 2.05 high).
             Rect eastWay = new Rect(-3.6f, 0f, 1f, 2.05f);
-            tower = work.Cut(tower, new Vector3(FwIx1 - 0.05f, 0.02f, eastWay.xMin), new Vector3(FwX + 0.3f, eastWay.yMax, eastWay.xMax), t => Mathf.Abs(t.n.x) > StairW);
+            tower = work.Cut(tower, new Vector3(FwIx1 - 0.05f, 0.02f, eastWay.xMin), new Vector3(FwX + 0.3f, eastWay.yMax, eastWay.xMax), t => Mathf.Abs(t.n.x) > 0.95f);
 
             // The wing's foundations under its floor go (the cellar is dug there), and its walls
             // above TwCut are drawn out, raising its upper floor to TwBed.
@@ -901,7 +901,7 @@ namespace CalvoTix
             // A row of windows in the raised upper storey's front wall.
             List<Rect> upWins = work.WindowRects(FwIx0 + 0.3f, FwIx1 - 0.3f);
             foreach (Rect r in upWins)
-                tower = work.Cut(tower, new Vector3(r.xMin, r.yMin, TwZ0 - 0.3f), new Vector3(r.xMax, r.yMax, FwIz0 + 0.05f), t => Mathf.Abs(t.n.z) > StairW);
+                tower = work.Cut(tower, new Vector3(r.xMin, r.yMin, TwZ0 - 0.3f), new Vector3(r.xMax, r.yMax, FwIz0 + 0.05f), t => Mathf.Abs(t.n.z) > 0.95f);
 
             // The plaster follows the tower's own paint where the paint can be read off its wall.
             Material alongX, alongZ;

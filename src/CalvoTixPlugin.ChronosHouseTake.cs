@@ -177,7 +177,7 @@ namespace CalvoTix
                 ChHang(house, floor < 1f ? "door to the common room" : "door to the store rooms", new Vector3(-3.4534998f, 8.672f, floor - ChFrameDrop), Vector3.down, leaf, ChLeafFront, ChLeafBack, ChLeafHigh, true, _chHouse, floor < 1f ? "door to the common room" : "door to the store rooms", true, 0.023f);
             }
             // The back door, in the second house
-            ChHang(fortHouseT, "Chronos house back door", new Vector3(0.567f, -0.934f, 0f), Vector3.down, etLeaf, -1.015f, -0.934f, ChWinHole, false, _chHouse, "back door", false, 0.008f);
+            ChHang(fortHouseT, "Chronos house back door", new Vector3(0.567f, -0.934f, 0f), Vector3.down, etLeaf, -1.015f, -0.934f, 0.63f, false, _chHouse, "back door", false, 0.008f);
             // This path relies on ChHang naming the leaf child "leaf". If it is not found, the
             // back leaf silently stays full width.
             var etLeafT = fortHouseT.Find("Chronos house back door/leaf");
@@ -264,7 +264,7 @@ namespace CalvoTix
             // u is the height of the mesh middle above the ground at the tent's first spot. It is
             // scaled with the tent so the smaller copy sits as low as the original did.
             float u = c0.y - FrameGround(_chFarm.terr, frame, c0.x, c0.z);
-            Vector2 at = ChGd(-1.455f, HF2);
+            Vector2 at = ChGd(-1.455f, 2.95f);
             Vector3 c1 = frame.TransformPoint(new Vector3(at.x, FrameGround(_chFarm.terr, frame, at.x, at.y) + u * GardenTentScale, at.y));
             // This runs after the rotation and scale are set, since TransformPoint uses them. It
             // lands the bounds middle exactly on c1.
@@ -404,7 +404,7 @@ namespace CalvoTix
         {
             // This reuses ChUvN's mapping with h as z. PingPong folds a back and forth over 7.8,
             // so the spread wraps round the gable.
-            return new Vector2(0.75489f + 0.015794f * Mathf.Clamp(h, 0.03f, 4.97f), 0.06414f - 0.015999f * (Mathf.PingPong(a + KhGableWinY, 7.8f) - KhGableWinY));
+            return new Vector2(0.75489f + 0.015794f * Mathf.Clamp(h, 0.03f, 4.97f), 0.06414f - 0.015999f * (Mathf.PingPong(a + 3.9f, 7.8f) - 3.9f));
         }
         private static Vector2 ChUvLong(float t, float h)
         {

@@ -49,8 +49,8 @@ namespace CalvoTix
 
             // First house: upper floor with its stairwell.
             var upperBoards = new List<List<SnPv>>();
-            ChBoards(upperBoards, new Vector3(LuU1, -0.94f, ChUp), up, right, 9.62f, 7.91f, fwd, 8811);
-            ChBoards(upperBoards, new Vector3(LuU1, -0.94f, KhHatchZ0), up, right, 9.62f, 7.91f, -fwd, 8813);
+            ChBoards(upperBoards, new Vector3(-3.96f, -0.94f, ChUp), up, right, 9.62f, 7.91f, fwd, 8811);
+            ChBoards(upperBoards, new Vector3(-3.96f, -0.94f, 2.63f), up, right, 9.62f, 7.91f, -fwd, 8813);
             // The stairwell is cut from the new boards before they join firstFir.
             SnCarveAll(upperBoards, ChBoxReg(new Vector3(-1.8f, 7.62f, 2.22f), new Vector3(ChStX1, 8.780001f, 3.22f)), null);
             firstFir.AddRange(upperBoards);
@@ -59,8 +59,8 @@ namespace CalvoTix
             firstOak.Timber(new Vector3(ChStX1, 7.5899997f, 2.52f), new Vector3(1.5200002f, ChPartY, 2.719f));
             ChJoists(firstOak, 1f, -0.94f, ChPartY, new Vector4(-1.8f, 7.62f, ChStX1, 8.780001f));
             ChRoofBeams(firstBeams, 1f, -0.94f, ChPartY, new float[] { -0.87f, 0.83f, 2.83f, 4.83f, 6.83f, 8.61f }, false);
-            Col(hT, "upper floor", new Vector3(LuU1, -0.94f, 2.52f), new Vector3(3.95f, 7.62f, ChUp));
-            Col(hT, "upper floor", new Vector3(LuU1, 7.62f, 2.52f), new Vector3(-1.8f, ChPartY, ChUp));
+            Col(hT, "upper floor", new Vector3(-3.96f, -0.94f, 2.52f), new Vector3(3.95f, 7.62f, ChUp));
+            Col(hT, "upper floor", new Vector3(-3.96f, 7.62f, 2.52f), new Vector3(-1.8f, ChPartY, ChUp));
             Col(hT, "upper floor", new Vector3(ChStX1, 7.62f, 2.52f), new Vector3(3.95f, ChPartY, ChUp));
 
             // Window reveals in the first house's gable walls, downstairs and upstairs.
@@ -70,12 +70,12 @@ namespace CalvoTix
                 {
                     float wx = win[0];
                     float wy = win[1];
-                    // The sign of wx picks the wall (3.95 or LuU1) and sets the normal. The face
+                    // The sign of wx picks the wall (3.95 or -3.96) and sets the normal. The face
                     // sits 0.0012 × wx inside the wall, 1.2 mm when wx is ±1.
-                    float wallX = (wx > 0f ? 3.95f : LuU1) - wx * 0.0012f;
+                    float wallX = (wx > 0f ? 3.95f : -3.96f) - wx * 0.0012f;
                     // The reveal runs 5 mm past the floor and ceiling heights so no seam opens
                     // where it meets them.
-                    float zLo = (upper ? SdX1 : 0.52f) - 0.005f;
+                    float zLo = (upper ? 3.52f : 0.52f) - 0.005f;
                     float zHi = (upper ? 4.67f : 2.17f) + 0.005f;
                     float sill = upper ? ChWinUpZ0 : ChWinZ0;
                     float head = upper ? ChWinUpZ1 : 1.99f;
@@ -96,15 +96,15 @@ namespace CalvoTix
             {
                 float x0 = ChStX0 + step * ChStGo;
                 float x1 = x0 + ChStGo;
-                // This is the underside of the tread; the tread itself runs from here to KhDeck
+                // This is the underside of the tread; the tread itself runs from here to 0.045
                 // above.
-                float top = (step + 1) * ChStRise - KhDeck;
+                float top = (step + 1) * ChStRise - 0.045f;
                 ChFace(stairBody, -up, stairUv, new[] { new Vector3(x0, ChStY0, 0f), new Vector3(x1, ChStY0, 0f), new Vector3(x1, ChStY0, top), new Vector3(x0, ChStY0, top) });
                 ChFace(stairBody, up, stairUv, new[] { new Vector3(x0, 7.7f, 0f), new Vector3(x1, 7.7f, 0f), new Vector3(x1, 7.7f, top - 0.02f), new Vector3(x0, 7.7f, top - 0.02f) });
                 ChFace(firstOwn, -right, stairUv, new[] { new Vector3(x0, ChStY0, step * ChStRise), new Vector3(x0, ChPartY, step * ChStRise), new Vector3(x0, ChPartY, top), new Vector3(x0, ChStY0, top) });
                 // This is clamped so the first riser starts on the floor; step 0 would otherwise
-                // give −KhDeck − 0.02.
-                float rise0 = Mathf.Max(0f, step * ChStRise - KhDeck - 0.02f);
+                // give −0.045 − 0.02.
+                float rise0 = Mathf.Max(0f, step * ChStRise - 0.045f - 0.02f);
                 ChFace(firstOwn, right, stairUv, new[] { new Vector3(x0 + 0.02f, 7.7f, rise0), new Vector3(x0 + 0.02f, ChPartY, rise0), new Vector3(x0 + 0.02f, ChPartY, top - 0.02f), new Vector3(x0 + 0.02f, 7.7f, top - 0.02f) });
                 ChFace(firstOwn, -fwd, stairUv, new[] { new Vector3(x0, 7.7f, top - 0.02f), new Vector3(x1 + 0.02f, 7.7f, top - 0.02f), new Vector3(x1 + 0.02f, ChPartY, top - 0.02f), new Vector3(x0, ChPartY, top - 0.02f) });
                 // Each tread takes one of eight board columns of the texture: col = (3·step + 1)
@@ -116,19 +116,19 @@ namespace CalvoTix
                 float py0 = 7.625f;
                 // The tread overhangs its riser by 2 cm (px0). Its UVs stay inside column col,
                 // with v running along the board.
-                ChBoxP(firstFir, new Vector3(px0, py0, top), new Vector3(x1, ChPartY, top + KhDeck), q => new Vector2((col + 0.04f + SnArchC * Mathf.Clamp01((q.x - px0) / (x1 - px0))) / 8f, (off + q.y - py0) / 2.4f));
+                ChBoxP(firstFir, new Vector3(px0, py0, top), new Vector3(x1, ChPartY, top + 0.045f), q => new Vector2((col + 0.04f + 0.92f * Mathf.Clamp01((q.x - px0) / (x1 - px0))) / 8f, (off + q.y - py0) / 2.4f));
             }
             float stairX = ChStX1;
-            float hatch = KhHatchZ0;
+            float hatch = 2.63f;
             ChFace(firstOwn, -right, stairUv, new[] { new Vector3(stairX, ChStY0, 2.5107691f), new Vector3(stairX, ChPartY, 2.5107691f), new Vector3(stairX, ChPartY, 2.719f), new Vector3(stairX, ChStY0, 2.719f) });
-            ChFace(firstOwn, right, stairUv, new[] { new Vector3(stairX + TkFloor, ChStY0, 0f), new Vector3(stairX + TkFloor, ChPartY, 0f), new Vector3(stairX + TkFloor, ChPartY, hatch), new Vector3(stairX + TkFloor, ChStY0, hatch) });
-            ChFace(firstOwn, -up, stairUv, new[] { new Vector3(stairX, ChStY0, 0f), new Vector3(stairX + TkFloor, ChStY0, 0f), new Vector3(stairX + TkFloor, ChStY0, hatch), new Vector3(stairX, ChStY0, hatch) });
+            ChFace(firstOwn, right, stairUv, new[] { new Vector3(stairX + 0.06f, ChStY0, 0f), new Vector3(stairX + 0.06f, ChPartY, 0f), new Vector3(stairX + 0.06f, ChPartY, hatch), new Vector3(stairX + 0.06f, ChStY0, hatch) });
+            ChFace(firstOwn, -up, stairUv, new[] { new Vector3(stairX, ChStY0, 0f), new Vector3(stairX + 0.06f, ChStY0, 0f), new Vector3(stairX + 0.06f, ChStY0, hatch), new Vector3(stairX, ChStY0, hatch) });
             ChFace(firstOwn, -right, stairUv, new[] { new Vector3(stairX, 7.7f, 0f), new Vector3(stairX, ChPartY, 0f), new Vector3(stairX, ChPartY, 2.445769f), new Vector3(stairX, 7.7f, 2.445769f) });
             // The hole is carved from stairBody before it joins firstOwn, so only the stair body's
             // faces get the closet door's opening.
             SnCarveAll(stairBody, ChBoxReg(new Vector3(ChClX0, 7.54f, -0.1f), new Vector3(ChClX1, 7.7999997f, ChClTop)), null);
             firstOwn.AddRange(stairBody);
-            firstOak.Timber(new Vector3(KhDado, 7.615f, 0f), new Vector3(ChClX0, 7.71f, 1.88f));
+            firstOak.Timber(new Vector3(0.68f, 7.615f, 0f), new Vector3(ChClX0, 7.71f, 1.88f));
             firstOak.Timber(new Vector3(ChClX1, 7.615f, 0f), new Vector3(1.4399999f, 7.71f, 1.88f));
             firstOak.Timber(new Vector3(ChClX0, 7.615f, ChClTop), new Vector3(ChClX1, 7.71f, 1.88f));
 
@@ -156,7 +156,7 @@ namespace CalvoTix
             {
                 leafMb.Timber(new Vector3(0.03f, ledgeY, -0.05f), new Vector3(leafW - 0.03f, ledgeY + 0.09f, -0.032f));
             }
-            leafMb.Box(new Vector3(leafW - 0.09f, SnArchC, 0f), new Vector3(leafW - TkFloor, 1.04f, 0.03f));
+            leafMb.Box(new Vector3(leafW - 0.09f, 0.92f, 0f), new Vector3(leafW - 0.06f, 1.04f, 0.03f));
             closetLeaf.AddComponent<MeshFilter>().sharedMesh = leafMb.Mesh("chronos closet door");
             closetLeaf.AddComponent<MeshRenderer>().sharedMaterial = oak;
             BoxCollider leafCol = closetLeaf.AddComponent<BoxCollider>();
@@ -171,17 +171,17 @@ namespace CalvoTix
             // Closet shelves on the stair's wall.
             foreach (float shelfZ in new[] { 0.45f, 0.9f, 1.35f })
             {
-                float shelfX = shelfZ > 1.2f ? 0.55f : FhPartT;
+                float shelfX = shelfZ > 1.2f ? 0.55f : 0.15f;
                 firstOak.Timber(new Vector3(shelfX, 8.360001f, shelfZ), new Vector3(1.4700003f, 8.675f, shelfZ + 0.03f));
                 firstOak.Timber(new Vector3(shelfX, 8.38f, shelfZ - 0.07f), new Vector3(shelfX + 0.03f, 8.675f, shelfZ));
                 Col(hT, "closet shelf", new Vector3(shelfX, 8.360001f, shelfZ), new Vector3(1.4700003f, ChPartY, shelfZ + 0.03f));
             }
-            firstOak.Timber(new Vector3(ChStX0, 7.6219997f, 0f), new Vector3(KhDado, ChStY0, 0.1f));
-            firstOak.Timber(new Vector3(1.4399999f, 7.6219997f, 0f), new Vector3(stairX + TkFloor, ChStY0, 0.1f));
-            firstOak.Timber(new Vector3(stairX + TkFloor, 7.6219997f, 0f), new Vector3(stairX + TkFloor + 0.018f, ChPartY, 0.1f));
+            firstOak.Timber(new Vector3(ChStX0, 7.6219997f, 0f), new Vector3(0.68f, ChStY0, 0.1f));
+            firstOak.Timber(new Vector3(1.4399999f, 7.6219997f, 0f), new Vector3(stairX + 0.06f, ChStY0, 0.1f));
+            firstOak.Timber(new Vector3(stairX + 0.06f, 7.6219997f, 0f), new Vector3(stairX + 0.06f + 0.018f, ChPartY, 0.1f));
 
             // Hand rail with balusters, and the rail round the stairwell.
-            Vector3 railLo = new Vector3(GrcBackN1, 7.67f, 1.1292307f);
+            Vector3 railLo = new Vector3(-1.65f, 7.67f, 1.1292307f);
             Vector3 railHi = new Vector3(stairX, 7.67f, 3.64f);
             firstOak.Log(railLo, railHi, 0.03f, 8);
             for (int bal = 0; bal < 12; bal += 2)
@@ -213,7 +213,7 @@ namespace CalvoTix
             {
                 float x0 = ChStX0 + step * ChStGo;
                 float x1 = x0 + ChStGo;
-                float top = (step + 1) * ChStRise + StairW;
+                float top = (step + 1) * ChStRise + 0.95f;
                 // Each stair-side solid is split round the closet door's x range, and slivers
                 // under 5 mm are dropped. The part over the door starts at ChClTop so the doorway
                 // stays open.
@@ -231,20 +231,20 @@ namespace CalvoTix
                     Col(hT, "stair side (over the closet's door)", new Vector3(overX0, ChStY0, ChClTop), new Vector3(overX1, 7.7f, top));
                 }
             }
-            Col(hT, "stair end", new Vector3(stairX, ChStY0, 0f), new Vector3(stairX + TkFloor, ChPartY, KhHatchZ0));
-            Interior(hT, "first house", new Vector3(-3.9f, -0.9f, 0f), new Vector3(KhGableWinY, ChPartY, 6.2f));
+            Col(hT, "stair end", new Vector3(stairX, ChStY0, 0f), new Vector3(stairX + 0.06f, ChPartY, 2.63f));
+            Interior(hT, "first house", new Vector3(-3.9f, -0.9f, 0f), new Vector3(3.9f, ChPartY, 6.2f));
 
             // The two ways through the party wall, lined and with stone thresholds.
             Vector4 lining = secondInv.transpose * new Vector4(1f, 0f, 0f, -3.56f);
             float[] doorSx = new float[ChDoorSx.Length];
             float[] doorSz = new float[ChDoorSz.Length];
-            // The outline is narrowed by 0.9952867 and lowered by LeafHingeIn. Points within 0.01
+            // The outline is narrowed by 0.9952867 and lowered by 0.003. Points within 0.01
             // of the floor are pinned to 0 so each reveal still starts on the floor; for example
-            // 0.005 becomes 0, while 2.1 becomes 2.1 − LeafHingeIn.
+            // 0.005 becomes 0, while 2.1 becomes 2.1 − 0.003.
             for (int di = 0; di < doorSx.Length; di++)
             {
                 doorSx[di] = ChDoorSx[di] * 0.9952867f;
-                doorSz[di] = ChDoorSz[di] > 0.01f ? ChDoorSz[di] - LeafHingeIn : 0f;
+                doorSz[di] = ChDoorSz[di] > 0.01f ? ChDoorSz[di] - 0.003f : 0f;
             }
             float wayY = 8.594999f;
             var thresholds = new List<List<SnPv>>();
@@ -287,7 +287,7 @@ namespace CalvoTix
                     {
                         revealN = -revealN;
                     }
-                    ChFace(reveal, revealN, p => ChUvPl(p.y - 6f + p.x * 0.3f, p.z - z0 + KiGrassHi), new[] { a0, a1, a1 + up * 1f, a0 + up * 1f });
+                    ChFace(reveal, revealN, p => ChUvPl(p.y - 6f + p.x * 0.3f, p.z - z0 + 0.4f), new[] { a0, a1, a1 + up * 1f, a0 + up * 1f });
                 }
                 var stoneFaces = new List<List<SnPv>>();
                 float sillZ = z0 + 0.02f;
@@ -320,13 +320,13 @@ namespace CalvoTix
                 Vector3 liningN = -new Vector3(lining.x, lining.y, 0f).normalized;
                 ChFace(thresholds, liningN, stone, new[] { new Vector3(sillX0, liningY(sillX0), z0 - 0.01f), new Vector3(sillX1, liningY(sillX1), z0 - 0.01f), new Vector3(sillX1, liningY(sillX1), sillZ), new Vector3(sillX0, liningY(sillX0), sillZ) });
                 ChFace(thresholds, -up, stone, new[] { new Vector3(sillX0, wayY - 0.004f, z0 - 0.01f), new Vector3(sillX1, wayY - 0.004f, z0 - 0.01f), new Vector3(sillX1, wayY - 0.004f, sillZ), new Vector3(sillX0, wayY - 0.004f, sillZ) });
-                Col(hT, "way through (floor)", new Vector3(-3.517f, 8.58f, z0 - 0.2f), new Vector3(-2.1169999f, 9.2300005f, z0 + LeafHingeIn));
+                Col(hT, "way through (floor)", new Vector3(-3.517f, 8.58f, z0 - 0.2f), new Vector3(-2.1169999f, 9.2300005f, z0 + 0.003f));
                 Col(hT, "way through (stone threshold)", new Vector3(-3.4505f, wayY, z0), new Vector3(-2.1834998f, 9.08f, z0 + 0.02f));
                 foreach (float side in new[] { -1f, 1f })
                 {
                     Col(hT, "way through (side)", new Vector3(ChDoorX + side * ChLeafHalf, ChPartY, z0), new Vector3(ChDoorX + side * 0.8f, 9.18f, z0 + 2.3f));
                 }
-                Col(hT, "way through (head)", new Vector3(-3.517f, ChPartY, z0 + 2.15f), new Vector3(-2.1169999f, 9.18f, z0 + ChLobbyY));
+                Col(hT, "way through (head)", new Vector3(-3.517f, ChPartY, z0 + 2.15f), new Vector3(-2.1169999f, 9.18f, z0 + 2.45f));
             }
 
             // Second house: the four plastered walls.
@@ -362,7 +362,7 @@ namespace CalvoTix
                 }
                 // The back door's reveal is 0.068 deep, laid on the outline squeezed to 0.9 like
                 // the wall.
-                ChFace(secondOwn, bN, p => ChUvPl(p.x + p.y, p.z + KiGrassHi), new[] { b0, b1, b1 - up * 0.06799998f, b0 - up * 0.06799998f });
+                ChFace(secondOwn, bN, p => ChUvPl(p.x + p.y, p.z + 0.4f), new[] { b0, b1, b1 - up * 0.06799998f, b0 - up * 0.06799998f });
             }
 
             // Windows in the long walls.
@@ -430,7 +430,7 @@ namespace CalvoTix
                 // higher, and its magnitude is the slope's length. For the first house's slopeH,
                 // sqrt(3.95² + 1.38²) ≈ 4.18 m.
                 Vector3 slopeN = new Vector3(-side * ChNLx, 0f, 1.3800001f);
-                ChHullBoards(secondHull, new Vector3(side * ChNLx, ChNLy0, 5f), up, slopeN.normalized, 13.82f, slopeN.magnitude, new Vector3(-side * OasisFlameScale, 0f, -0.93f), side > 0f ? 8851 : 8853);
+                ChHullBoards(secondHull, new Vector3(side * ChNLx, ChNLy0, 5f), up, slopeN.normalized, 13.82f, slopeN.magnitude, new Vector3(-side * 0.36f, 0f, -0.93f), side > 0f ? 8851 : 8853);
                 float eaveX = side > 0f ? 3.95f : 3.96f;
                 Vector3 slopeH = new Vector3(-side * eaveX, 0f, 1.3800001f);
                 ChHullBoards(firstHull, new Vector3(side * eaveX, -0.94f, 4.994f), up, slopeH.normalized, 9.62f, slopeH.magnitude, new Vector3(-side * 0.33f, 0f, -0.94f), side > 0f ? 8855 : 8857);
@@ -449,10 +449,10 @@ namespace CalvoTix
             commonTiles.Face(new Vector3(backDoorMid - backDoorHalf, -1.03f, 0f), new Vector3(backDoorMid + backDoorHalf, -1.03f, 0f), new Vector3(backDoorMid + backDoorHalf, ChNLy0, 0f), new Vector3(backDoorMid - backDoorHalf, ChNLy0, 0f), fwd, right, up);
             commonTiles.Face(new Vector3(-3.56f, ChNLy0, 0f), new Vector3(ChNLx, ChNLy0, 0f), new Vector3(ChNLx, ChNLy1, 0f), new Vector3(-3.56f, ChNLy1, 0f), fwd, right, up);
             ChBoards(secondFir, new Vector3(-3.56f, ChNLy0, ChUp), up, right, 13.82f, 7.12f, fwd, 8831);
-            ChBoards(secondFir, new Vector3(-3.56f, ChNLy0, KhHatchZ0), up, right, 13.82f, 7.12f, -fwd, 8833);
+            ChBoards(secondFir, new Vector3(-3.56f, ChNLy0, 2.63f), up, right, 13.82f, 7.12f, -fwd, 8833);
             var firstTiles = new Mb(darkScale, false);
             // The tiles are laid 6 mm above z 0, clear of the faces that start at that height.
-            firstTiles.Face(new Vector3(LuU1, -0.94f, 0.006f), new Vector3(3.95f, -0.94f, 0.006f), new Vector3(3.95f, ChPartY, 0.006f), new Vector3(LuU1, ChPartY, 0.006f), fwd, right, up);
+            firstTiles.Face(new Vector3(-3.96f, -0.94f, 0.006f), new Vector3(3.95f, -0.94f, 0.006f), new Vector3(3.95f, ChPartY, 0.006f), new Vector3(-3.96f, ChPartY, 0.006f), fwd, right, up);
             ChJoists(secondOak, 0.9f, ChNLy0, ChNLy1, Vector4.zero);
             ChRoofBeams(secondBeams, 0.9f, ChNLy0, ChNLy1, new float[] { -0.87f, 1.13f, 3.13f, 5.13f, 7.13f, 9.13f, 11.13f, 12.83f }, true);
 
@@ -463,9 +463,9 @@ namespace CalvoTix
             {
                 foreach (float c in new[] { -1f, 1f })
                 {
-                    // TkFloor is half the partition's thickness, so there is one face each side of
+                    // 0.06 is half the partition's thickness, so there is one face each side of
                     // the centre line.
-                    float fx = xw + c * TkFloor;
+                    float fx = xw + c * 0.06f;
                     // A partition stops at the roof underside at its own x. A wall along y has one
                     // x and so one height; walls along x slope.
                     float roofZ = ChRoofIn(fx, ChNLx);
@@ -476,16 +476,16 @@ namespace CalvoTix
             {
                 foreach (float c in new[] { -1f, 1f })
                 {
-                    float fy = yw + c * TkFloor;
+                    float fy = yw + c * 0.06f;
                     ChFace(partitions, new Vector3(0f, c, 0f), plaster, new[] { new Vector3(xa, fy, ChUp), new Vector3(xb, fy, ChUp), new Vector3(xb, fy, ChRoofIn(xb, ChNLx)), new Vector3(xa, fy, ChRoofIn(xa, ChNLx)) });
                 }
             };
-            wallAlongY(KhNotchZ, ChNLy0, ChNLy1);
+            wallAlongY(-1.5f, ChNLy0, ChNLy1);
             wallAlongY(1.5f, 2.39f, ChNLy1);
-            wallAlongX(ChLobbyY, PlHE, ChNLx);
+            wallAlongX(ChLobbyY, 1.44f, ChNLx);
             wallAlongX(ChCrossN, -3.56f, -1.44f);
-            wallAlongX(ChCrossS, PlHE, ChNLx);
-            ChFace(partitions, -up, plaster, new[] { new Vector3(PlHE, 2.39f, ChUp), new Vector3(1.56f, 2.39f, ChUp), new Vector3(1.56f, 2.39f, ChRoofIn(1.56f, ChNLx)), new Vector3(PlHE, 2.39f, ChRoofIn(PlHE, ChNLx)) });
+            wallAlongX(ChCrossS, 1.44f, ChNLx);
+            ChFace(partitions, -up, plaster, new[] { new Vector3(1.44f, 2.39f, ChUp), new Vector3(1.56f, 2.39f, ChUp), new Vector3(1.56f, 2.39f, ChRoofIn(1.56f, ChNLx)), new Vector3(1.44f, 2.39f, ChRoofIn(1.44f, ChNLx)) });
 
             // Store room doors: carved openings, lined reveals, frames and hung leaves.
             int storeDoors = 0;
@@ -493,14 +493,14 @@ namespace CalvoTix
             {
                 foreach (float doorY in north ? ChRoomDoorN : ChRoomDoorS)
                 {
-                    float partX = north ? KhNotchZ : 1.5f;
+                    float partX = north ? -1.5f : 1.5f;
                     float dir = north ? 1f : -1f;
                     Vector3 swing = new Vector3(dir, 0f, 0f);
                     SnReg doorReg = ChDoorReg(new Vector3(0f, doorY, 0f), up, right, 2.683f, partX - 0.3f, partX + 0.3f, -0.003f);
                     SnCarveAll(partitions, doorReg, null);
                     for (int seg = 0; seg + 1 < doorSx.Length; seg++)
                     {
-                        float faceX = partX - dir * TkFloor;
+                        float faceX = partX - dir * 0.06f;
                         Vector3 d0 = new Vector3(faceX, doorY + doorSx[seg], 2.683f + doorSz[seg]);
                         Vector3 d1 = new Vector3(faceX, doorY + doorSx[seg + 1], 2.683f + doorSz[seg + 1]);
                         Vector3 dIn = new Vector3(faceX, doorY, 3.72f);
@@ -534,7 +534,7 @@ namespace CalvoTix
                     storeDoors++;
                     // The counter goes up before hanging, so the names run from "store room door
                     // 1".
-                    ChHang(nT, "store room door " + storeDoors, new Vector3(partX - dir * ChDoorZ0, doorY + dir * ChLeafHalf, 2.683f), swing, _chLeafL, ChLeafFront, ChLeafBack, ChLeafHigh, false, _chHouse, "store room door", false, 0.023f);
+                    ChHang(nT, "store room door " + storeDoors, new Vector3(partX - dir * 0.052f, doorY + dir * ChLeafHalf, 2.683f), swing, _chLeafL, ChLeafFront, ChLeafBack, ChLeafHigh, false, _chHouse, "store room door", false, 0.023f);
                 }
             }
 
@@ -542,16 +542,16 @@ namespace CalvoTix
             float hallX = 1.5f;
             float hallY = ChStoreWinHallY;
             SnCarveAll(partitions, ChBoxReg(new Vector3(hallX - 0.3f, hallY - 0.3f, 3.85f), new Vector3(hallX + 0.3f, hallY + 0.3f, ChStoreWinZ1)), null);
-            ChWindowWood(secondOak, new Vector3(hallX + TkFloor, hallY, 0f), up, right, 0.3f, 3.85f, ChStoreWinZ1, TkFloor);
-            ChWindowWood(secondOak, new Vector3(hallX - TkFloor, hallY, 0f), up, -right, 0.3f, 3.85f, ChStoreWinZ1, TkFloor);
-            storePane(new Vector3(hallX + TkFloor, hallY, 0f), up, right, TkFloor);
+            ChWindowWood(secondOak, new Vector3(hallX + 0.06f, hallY, 0f), up, right, 0.3f, 3.85f, ChStoreWinZ1, 0.06f);
+            ChWindowWood(secondOak, new Vector3(hallX - 0.06f, hallY, 0f), up, -right, 0.3f, 3.85f, ChStoreWinZ1, 0.06f);
+            storePane(new Vector3(hallX + 0.06f, hallY, 0f), up, right, 0.06f);
             windows++;
             secondOwn.AddRange(partitions);
 
             // Chimney breast with its arched firebox opening.
             var breast = new List<List<SnPv>>();
             ChUv breastUv = p => ChUvPl(p.y + 1.5f, p.z + 0.3f);
-            ChFace(breast, right, breastUv, new[] { new Vector3(ChBreastX, 5.05f, 0f), new Vector3(ChBreastX, 6.95f, 0f), new Vector3(ChBreastX, 6.95f, KhHatchZ0), new Vector3(ChBreastX, 5.05f, KhHatchZ0) });
+            ChFace(breast, right, breastUv, new[] { new Vector3(ChBreastX, 5.05f, 0f), new Vector3(ChBreastX, 6.95f, 0f), new Vector3(ChBreastX, 6.95f, 2.63f), new Vector3(ChBreastX, 5.05f, 2.63f) });
             float archR = 0.85625f;
             float archCz = 1.25f - archR;
             // This is half the arch's angle, from a half-width of 0.55 at the springing: asin(0.55
@@ -561,7 +561,7 @@ namespace CalvoTix
             var opening = new List<Vector4>
             {
                 new Vector4(0f, 1f, 0f, -6.55f),
-                new Vector4(0f, -1f, 0f, AkCutT),
+                new Vector4(0f, -1f, 0f, 5.45f),
                 new Vector4(0f, 0f, -1f, 0.1f),
                 new Vector4(-1f, 0f, 0f, -2.96f),
                 new Vector4(1f, 0f, 0f, 2.3600001f)
@@ -577,17 +577,17 @@ namespace CalvoTix
             }
             SnCarveAll(breast, ChReg(opening.ToArray()), null);
             secondOwn.AddRange(breast);
-            ChFace(secondOwn, -up, breastUv, new[] { new Vector3(-3.56f, 5.05f, 0f), new Vector3(ChBreastX, 5.05f, 0f), new Vector3(ChBreastX, 5.05f, KhHatchZ0), new Vector3(-3.56f, 5.05f, KhHatchZ0) });
-            ChFace(secondOwn, up, breastUv, new[] { new Vector3(-3.56f, 6.95f, 0f), new Vector3(ChBreastX, 6.95f, 0f), new Vector3(ChBreastX, 6.95f, KhHatchZ0), new Vector3(-3.56f, 6.95f, KhHatchZ0) });
-            ChBoxP(secondOwn, new Vector3(-3.56f, 5.4f, ChUp), new Vector3(-2.94f, ChStoreWinHallY, ChRoofIn(-2.94f, ChNLx) + 0.3f), breastUv);
+            ChFace(secondOwn, -up, breastUv, new[] { new Vector3(-3.56f, 5.05f, 0f), new Vector3(ChBreastX, 5.05f, 0f), new Vector3(ChBreastX, 5.05f, 2.63f), new Vector3(-3.56f, 5.05f, 2.63f) });
+            ChFace(secondOwn, up, breastUv, new[] { new Vector3(-3.56f, 6.95f, 0f), new Vector3(ChBreastX, 6.95f, 0f), new Vector3(ChBreastX, 6.95f, 2.63f), new Vector3(-3.56f, 6.95f, 2.63f) });
+            ChBoxP(secondOwn, new Vector3(-3.56f, 5.4f, ChUp), new Vector3(-2.94f, 6.6f, ChRoofIn(-2.94f, ChNLx) + 0.3f), breastUv);
 
             // Firebox, hearth and mantel.
             var firebox = new Mb(0.8f, false);
             var hearth = new Mb(0.9f, false);
             var mantel = new Mb(3.6f, 0.9f, false);
-            float boxY0 = AkCutT;
+            float boxY0 = 5.45f;
             float boxY1 = 6.55f;
-            float boxZ1 = ChClX1;
+            float boxZ1 = 1.38f;
             firebox.Face(new Vector3(-3.51f, boxY0, 0.1f), new Vector3(-3.51f, boxY1, 0.1f), new Vector3(-3.51f, boxY1, boxZ1), new Vector3(-3.51f, boxY0, boxZ1), right, up, fwd);
             firebox.Face(new Vector3(-3.51f, boxY0, 0.1f), new Vector3(ChBreastX, boxY0, 0.1f), new Vector3(ChBreastX, boxY0, boxZ1), new Vector3(-3.51f, boxY0, boxZ1), up, right, fwd);
             firebox.Face(new Vector3(-3.51f, boxY1, 0.1f), new Vector3(ChBreastX, boxY1, 0.1f), new Vector3(ChBreastX, boxY1, boxZ1), new Vector3(-3.51f, boxY1, boxZ1), -up, right, fwd);
@@ -600,19 +600,19 @@ namespace CalvoTix
                 float angMid = (angA + angB) * 0.5f;
                 Vector3 archA = new Vector3(ChBreastX, 6f + Mathf.Sin(angA) * archR, archCz + Mathf.Cos(angA) * archR);
                 Vector3 archB = new Vector3(ChBreastX, 6f + Mathf.Sin(angB) * archR, archCz + Mathf.Cos(angB) * archR);
-                Vector3 archDepth = new Vector3(KhSillHi, 0f, 0f);
+                Vector3 archDepth = new Vector3(-0.16f, 0f, 0f);
                 firebox.Face(archA, archB, archB + archDepth, archA + archDepth, new Vector3(0f, -Mathf.Sin(angMid), -Mathf.Cos(angMid)), up, right);
             }
-            firebox.Face(new Vector3(-2.8200002f, boxY0, SageLine), new Vector3(-2.8200002f, boxY1, SageLine), new Vector3(-2.8200002f, boxY1, boxZ1), new Vector3(-2.8200002f, boxY0, boxZ1), -right, up, fwd);
+            firebox.Face(new Vector3(-2.8200002f, boxY0, 1.05f), new Vector3(-2.8200002f, boxY1, 1.05f), new Vector3(-2.8200002f, boxY1, boxZ1), new Vector3(-2.8200002f, boxY0, boxZ1), -right, up, fwd);
             hearth.Box(new Vector3(-3.51f, 5.2f, 0f), new Vector3(-2.16f, 6.8f, 0.1f));
             foreach (float side in new[] { -1f, 1f })
             {
                 for (int course = 0; course < 6; course++)
                 {
-                    // Six courses share StairW, with 8 mm joints (4 mm off each side). The bottom
+                    // Six courses share 0.95, with 8 mm joints (4 mm off each side). The bottom
                     // course sits flush on the hearth at 0.1.
-                    float cz0 = 0.1f + course * StairW / 6f + (course == 0 ? 0f : 0.004f);
-                    float cz1 = 0.1f + (course + 1) * StairW / 6f - 0.004f;
+                    float cz0 = 0.1f + course * 0.95f / 6f + (course == 0 ? 0f : 0.004f);
+                    float cz1 = 0.1f + (course + 1) * 0.95f / 6f - 0.004f;
                     hearth.Box(new Vector3(ChBreastX, 6f + side * 0.55f, cz0), new Vector3(-2.625f, 6f + side * 0.71f, cz1));
                 }
                 Vector3 s0 = new Vector3(-2.625f, 6f + side * 0.555f, 1.055f);
@@ -657,9 +657,9 @@ namespace CalvoTix
             }
             foreach (float upright in new[] { -0.33f, 0.33f })
             {
-                grate.Box(new Vector3(grateX + 0.2f, 6f + upright - 0.009f, grateZ), new Vector3(grateX + 0.218f, 6f + upright + 0.009f, grateZ + KhPostHalf));
+                grate.Box(new Vector3(grateX + 0.2f, 6f + upright - 0.009f, grateZ), new Vector3(grateX + 0.218f, 6f + upright + 0.009f, grateZ + 0.075f));
             }
-            grate.Box(new Vector3(grateX + 0.2f, 5.66f, grateZ + 0.057f), new Vector3(grateX + 0.218f, 6.34f, grateZ + KhPostHalf));
+            grate.Box(new Vector3(grateX + 0.2f, 5.66f, grateZ + 0.057f), new Vector3(grateX + 0.218f, 6.34f, grateZ + 0.075f));
             grate.Make(nT, "fireplace grate (iron)", Mat(shader, Mottled(32, new Color32(46, 44, 43, 255), 6f, 3, 8847, 0.02f)));
 
             // Arch stones round the opening.
@@ -675,10 +675,10 @@ namespace CalvoTix
                 Vector3 vB = new Vector3(-2.6425002f, 6f + Mathf.Sin(angB - gap) * voussoirR, archCz + Mathf.Cos(angB - gap) * voussoirR);
                 ChBar(hearth, vA, vB, right, 0.0175f, 0.08f);
             }
-            mantel.Timber(new Vector3(ChBreastX, 4.9900002f, SwY1), new Vector3(MidWB, 7.0099998f, 1.7f));
+            mantel.Timber(new Vector3(ChBreastX, 4.9900002f, 1.58f), new Vector3(-2.46f, 7.0099998f, 1.7f));
             foreach (float side in new[] { -1f, 1f })
             {
-                mantel.Timber(new Vector3(ChBreastX, 6f + side * 0.8f - 0.05f, PlHE), new Vector3(-2.52f, 6f + side * 0.8f + 0.05f, SwY1));
+                mantel.Timber(new Vector3(ChBreastX, 6f + side * 0.8f - 0.05f, 1.44f), new Vector3(-2.52f, 6f + side * 0.8f + 0.05f, 1.58f));
             }
 
             // Chimney over the roof with its cap and pots.
@@ -687,14 +687,14 @@ namespace CalvoTix
             float stackY0 = 5.55f;
             float stackY1 = 6.45f;
             float stackTop = 7.05f;
-            ChBoxP(secondOwn, new Vector3(stackX0, stackY0, 4.9f), new Vector3(stackX1, stackY1, stackTop), p => ChUvPl(p.y + p.x, p.z - RoadSandBelow));
+            ChBoxP(secondOwn, new Vector3(stackX0, stackY0, 4.9f), new Vector3(stackX1, stackY1, stackTop), p => ChUvPl(p.y + p.x, p.z - 4.2f));
             var cap = new Mb(0.7f, false);
-            cap.Box(new Vector3(stackX0 - 0.07f, stackY0 - 0.07f, stackTop), new Vector3(stackX1 + 0.07f, stackY1 + 0.07f, stackTop + TkFloor));
+            cap.Box(new Vector3(stackX0 - 0.07f, stackY0 - 0.07f, stackTop), new Vector3(stackX1 + 0.07f, stackY1 + 0.07f, stackTop + 0.06f));
             foreach (float potX in new[] { stackX0 + 0.02f, stackX1 - 0.14f })
             {
                 foreach (float potY in new[] { stackY0 + 0.02f, stackY1 - 0.14f })
                 {
-                    cap.Box(new Vector3(potX, potY, stackTop + TkFloor), new Vector3(potX + 0.12f, potY + 0.12f, stackTop + 0.24f));
+                    cap.Box(new Vector3(potX, potY, stackTop + 0.06f), new Vector3(potX + 0.12f, potY + 0.12f, stackTop + 0.24f));
                 }
             }
             cap.Box(new Vector3(stackX0 - 0.1f, stackY0 - 0.1f, stackTop + 0.24f), new Vector3(stackX1 + 0.1f, stackY1 + 0.1f, stackTop + 0.3f));
@@ -705,8 +705,8 @@ namespace CalvoTix
             fireplace.transform.localRotation = Quaternion.LookRotation(right, fwd);
             var chimneyTop = new GameObject("chimney top");
             chimneyTop.transform.SetParent(nT, false);
-            // This sits over the stack's middle (x −3.25, y 6), FhPartT above its top.
-            chimneyTop.transform.localPosition = new Vector3((stackX0 + stackX1) * 0.5f, 6f, stackTop + FhPartT);
+            // This sits over the stack's middle (x −3.25, y 6), 0.15 above its top.
+            chimneyTop.transform.localPosition = new Vector3((stackX0 + stackX1) * 0.5f, 6f, stackTop + 0.15f);
             chimneyTop.transform.localRotation = Quaternion.LookRotation(up, fwd);
             // A failure in the fire is logged and reported in the summary; it does not stop the
             // rest of the build.
@@ -734,14 +734,14 @@ namespace CalvoTix
             float wayInY = secondInv.MultiplyPoint3x4(new Vector3(ChDoorX, 9.08f, 0f)).y;
             Col(nT, "second house wall", new Vector3(ChNLx, ChNLy0, 0f), new Vector3(3.6799998f, wayInY - 0.64f, 6.4f));
             Col(nT, "second house wall", new Vector3(ChNLx, wayInY + 0.64f, 0f), new Vector3(3.6799998f, ChNLy1, 6.4f));
-            Col(nT, "second house wall (over the way)", new Vector3(ChNLx, wayInY - 0.62f, BackDoorH), new Vector3(3.6799998f, wayInY + 0.62f, ChUp));
+            Col(nT, "second house wall (over the way)", new Vector3(ChNLx, wayInY - 0.62f, 2.14f), new Vector3(3.6799998f, wayInY + 0.62f, ChUp));
             Col(nT, "second house wall (over the way)", new Vector3(ChNLx, wayInY - 0.62f, 4.86f), new Vector3(3.6799998f, wayInY + 0.62f, 6.4f));
             Col(nT, "chimney breast", new Vector3(-3.56f, 5.05f, 0f), new Vector3(ChBreastX, boxY0, ChUp));
             Col(nT, "chimney breast", new Vector3(-3.56f, boxY1, 0f), new Vector3(ChBreastX, 6.95f, ChUp));
             Col(nT, "chimney breast", new Vector3(-3.56f, boxY0, 1.25f), new Vector3(ChBreastX, boxY1, ChUp));
             Col(nT, "chimney breast (back)", new Vector3(-3.56f, boxY0, 0f), new Vector3(-3.51f, boxY1, 1.25f));
             Col(nT, "hearth floor", new Vector3(-3.51f, 5.2f, 0f), new Vector3(-2.16f, 6.8f, 0.1f));
-            Col(nT, "chimney stack", new Vector3(-3.56f, 5.4f, ChUp), new Vector3(-2.94f, ChStoreWinHallY, 6f));
+            Col(nT, "chimney stack", new Vector3(-3.56f, 5.4f, ChUp), new Vector3(-2.94f, 6.6f, 6f));
             Col(nT, "chimney", new Vector3(stackX0, stackY0, 4.9f), new Vector3(stackX1, stackY1, stackTop + 0.3f));
 
             // This splits a partition's solid round its doors. Each door centre c leaves a gap
@@ -754,16 +754,16 @@ namespace CalvoTix
                 sorted.Sort();
                 foreach (float c in sorted)
                 {
-                    Col(nT, "store room wall", new Vector3(xw - TkFloor, start, ChUp), new Vector3(xw + TkFloor, c - 0.62f, 5.9f));
-                    Col(nT, "store room wall (over a door)", new Vector3(xw - TkFloor, c - 0.62f, 4.86f), new Vector3(xw + TkFloor, c + 0.62f, 5.9f));
+                    Col(nT, "store room wall", new Vector3(xw - 0.06f, start, ChUp), new Vector3(xw + 0.06f, c - 0.62f, 5.9f));
+                    Col(nT, "store room wall (over a door)", new Vector3(xw - 0.06f, c - 0.62f, 4.86f), new Vector3(xw + 0.06f, c + 0.62f, 5.9f));
                     start = c + 0.62f;
                 }
-                Col(nT, "store room wall", new Vector3(xw - TkFloor, start, ChUp), new Vector3(xw + TkFloor, yb, 5.9f));
+                Col(nT, "store room wall", new Vector3(xw - 0.06f, start, ChUp), new Vector3(xw + 0.06f, yb, 5.9f));
             };
-            storeWall(KhNotchZ, ChNLy0, ChNLy1, ChRoomDoorN);
+            storeWall(-1.5f, ChNLy0, ChNLy1, ChRoomDoorN);
             storeWall(1.5f, ChLobbyY, ChNLy1, ChRoomDoorS);
             Col(nT, "store room wall", new Vector3(1.5f, 2.39f, ChUp), new Vector3(ChNLx, 2.51f, 5.9f));
-            Col(nT, "store room wall", new Vector3(-3.56f, 7.2400002f, ChUp), new Vector3(KhNotchZ, 7.36f, 5.9f));
+            Col(nT, "store room wall", new Vector3(-3.56f, 7.2400002f, ChUp), new Vector3(-1.5f, 7.36f, 5.9f));
             Col(nT, "store room wall", new Vector3(1.5f, 7.59f, ChUp), new Vector3(ChNLx, 7.71f, 5.9f));
             Interior(nT, "second house", new Vector3(-3.56f, ChNLy0, 0f), new Vector3(ChNLx, ChNLy1, 6.2f));
 
@@ -773,7 +773,7 @@ namespace CalvoTix
                 // A lampZ below ChUp marks the downstairs lamp, which is also the dimmer one.
                 var lampGo = new GameObject(lampZ < ChUp ? "common room lamp" : "hall lamp");
                 lampGo.transform.SetParent(nT, false);
-                lampGo.transform.localPosition = new Vector3(0.6f, GrcTurn, lampZ);
+                lampGo.transform.localPosition = new Vector3(0.6f, 6.9f, lampZ);
                 Light lamp = lampGo.AddComponent<Light>();
                 lamp.type = LightType.Point;
                 lamp.color = new Color(1f, 0.83f, 0.64f);

@@ -49,8 +49,8 @@ public partial class CalvoTixPlugin : BaseUnityPlugin {
         h.Add(new KeyValuePair<Vector2[], float>(mapPts(new float[] { 28.3f, 48.93f, 26.4f, 49.05f }), 0.3f));
         h.Add(new KeyValuePair<Vector2[], float>(gdPts(new float[] { -4.45f, 1.7f, -4.45f, 10.2f }), 0.3f));
         h.Add(new KeyValuePair<Vector2[], float>(gdPts(new float[] { -4.45f, 10.2f, 11.35f, 10.2f }), 0.3f));
-        h.Add(new KeyValuePair<Vector2[], float>(gdPts(new float[] { PassRN0, 10.2f, PassRN0, 15.6f, -2.9f, 16.05f }), 0.3f));
-        h.Add(new KeyValuePair<Vector2[], float>(gdPts(new float[] { PassRN0, 15.6f, KhNotchX, 17.2f, KhNotchX, 20.25f, -1.6f, 22.95f }), 0.3f));
+        h.Add(new KeyValuePair<Vector2[], float>(gdPts(new float[] { -2.2f, 10.2f, -2.2f, 15.6f, -2.9f, 16.05f }), 0.3f));
+        h.Add(new KeyValuePair<Vector2[], float>(gdPts(new float[] { -2.2f, 15.6f, -1.3f, 17.2f, -1.3f, 20.25f, -1.6f, 22.95f }), 0.3f));
         // The 3-unit margin covers the widest half-width plus feather, 1.6 + 0.8 = 2.4, while
         // cells are small enough to keep those floors from growing.
         float minU = float.MaxValue, maxU = float.MinValue, minV = float.MaxValue, maxV = float.MinValue;

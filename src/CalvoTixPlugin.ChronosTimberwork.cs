@@ -40,7 +40,7 @@ namespace CalvoTix
         {
             // A fixed seed gives the same layout on every build.
             var r = new System.Random(seed);
-            int cols = Mathf.Max(1, Mathf.RoundToInt(lb / FhPartT));
+            int cols = Mathf.Max(1, Mathf.RoundToInt(lb / 0.15f));
             float sw = lb / cols;
             int prev = -1;
             for (int i = 0; i < cols; i++)
@@ -131,17 +131,17 @@ namespace CalvoTix
             m.Timber(P(-hw, -back, z1), P(hw, 0.025f, z1 + 0.028f));
             m.Timber(P(-hw, -back, z0 - 0.028f), P(hw, 0.025f, z0));
             // the jambs
-            m.Timber(P(-hw - 0.028f - KhPostHalf, 0f, z0 - 0.028f), P(-hw - 0.028f, 0.020f, z1 + 0.028f));
-            m.Timber(P(hw + 0.028f, 0f, z0 - 0.028f), P(hw + 0.028f + KhPostHalf, 0.020f, z1 + 0.028f));
+            m.Timber(P(-hw - 0.028f - 0.075f, 0f, z0 - 0.028f), P(-hw - 0.028f, 0.020f, z1 + 0.028f));
+            m.Timber(P(hw + 0.028f, 0f, z0 - 0.028f), P(hw + 0.028f + 0.075f, 0.020f, z1 + 0.028f));
             // the apron: a proud head piece along the top of the casing
-            m.Timber(P(-hw - 0.028f - KhPostHalf - 0.03f, 0f, z1 + 0.028f),
-                     P(hw + 0.028f + KhPostHalf + 0.03f, 0.026f, z1 + 0.028f + KhPostHalf));
+            m.Timber(P(-hw - 0.028f - 0.075f - 0.03f, 0f, z1 + 0.028f),
+                     P(hw + 0.028f + 0.075f + 0.03f, 0.026f, z1 + 0.028f + 0.075f));
             // the sill under the casing
-            m.Timber(P(-hw - 0.028f - KhPostHalf - 0.05f, 0f, z0 - 0.028f - KhDoorT),
-                     P(hw + 0.028f + KhPostHalf + 0.05f, 0.07f, z0 - 0.028f));
+            m.Timber(P(-hw - 0.028f - 0.075f - 0.05f, 0f, z0 - 0.028f - 0.035f),
+                     P(hw + 0.028f + 0.075f + 0.05f, 0.07f, z0 - 0.028f));
             // the plinth below the sill
-            m.Timber(P(-hw - 0.028f - KhPostHalf, 0f, z0 - 0.028f - 0.12f),
-                     P(hw + 0.028f + KhPostHalf, 0.018f, z0 - 0.028f - KhDoorT));
+            m.Timber(P(-hw - 0.028f - 0.075f, 0f, z0 - 0.028f - 0.12f),
+                     P(hw + 0.028f + 0.075f, 0.018f, z0 - 0.028f - 0.035f));
         }
 
         // A gangplank collider: one box spanning low→high, `width` wide and `thick` thick.
@@ -176,7 +176,7 @@ namespace CalvoTix
                 m.Box(new Vector3(sx * 3.83f * k, y0, 4.68f), new Vector3(sx * 3.97f * k, y1, 5.05f));
             // the ridge beam
             m.Box(new Vector3(-0.07f, y0, 6.09f), new Vector3(0.07f, y1, 6.44f));
-            if (!upperOnly) m.Box(new Vector3(-0.07f, y0, PassLTop), new Vector3(0.07f, y1, 5.52f));
+            if (!upperOnly) m.Box(new Vector3(-0.07f, y0, 5.3f), new Vector3(0.07f, y1, 5.52f));
             for (int bIx = 0; bIx < truss.Length; bIx++)
             {
                 float t = truss[bIx];
@@ -212,7 +212,7 @@ namespace CalvoTix
                 // Only the well's mid-line is tested. A cut joist ends at the well's near edge,
                 // and no piece is built past the far side.
                 if (Cut(sx, (well.y + well.w) * 0.5f)) jy1 = Mathf.Min(jy1, well.y);
-                m.Timber(new Vector3(sx - SnTread, jy0, 2.38f), new Vector3(sx + SnTread, jy1, KhHatchZ0));
+                m.Timber(new Vector3(sx - 0.055f, jy0, 2.38f), new Vector3(sx + 0.055f, jy1, 2.63f));
             }
             // cross joists every metre; those over the well are split on either side of it
             for (float bz = y0 + 0.745f; bz < y1 - 0.1f; bz++)
@@ -222,13 +222,13 @@ namespace CalvoTix
                 if (well.z > well.x && bz + 0.065f > well.y && bz - 0.065f < well.w)
                 {
                     // Each side piece is built only if more than 5 cm of it would remain.
-                    if (well.x > LuU1 * k + 0.05f)
-                        m.Timber(new Vector3(LuU1 * k, bz - 0.065f, ChLobbyY), new Vector3(well.x, bz + 0.065f, KhHatchZ0));
+                    if (well.x > -3.96f * k + 0.05f)
+                        m.Timber(new Vector3(-3.96f * k, bz - 0.065f, 2.45f), new Vector3(well.x, bz + 0.065f, 2.63f));
                     if (well.z < 3.95f * k - 0.05f)
-                        m.Timber(new Vector3(well.z, bz - 0.065f, ChLobbyY), new Vector3(3.95f * k, bz + 0.065f, KhHatchZ0));
+                        m.Timber(new Vector3(well.z, bz - 0.065f, 2.45f), new Vector3(3.95f * k, bz + 0.065f, 2.63f));
                 }
                 else
-                    m.Timber(new Vector3(LuU1 * k, bz - 0.065f, ChLobbyY), new Vector3(3.95f * k, bz + 0.065f, KhHatchZ0));
+                    m.Timber(new Vector3(-3.96f * k, bz - 0.065f, 2.45f), new Vector3(3.95f * k, bz + 0.065f, 2.63f));
             }
         }
     }
