@@ -75,7 +75,7 @@ namespace CalvoTix
         }
 
         // The garden's raised beds: two courses of planks, four corner posts, a soil face
-        // at ChStGo over the bed's foot, and the crop planted on that face.
+        // at 0.27 over the bed's foot, and the crop planted on that face.
         private int FeyGardenBeds(Transform field, Terrain terr, int crop, int plot)
         {
             Transform beds = new GameObject("raised beds").transform;
@@ -133,9 +133,9 @@ namespace CalvoTix
                         timber.Timber(V(px, foot - 0.05f, pz), V(px + 0.07f, foot + 0.32f + 0.03f, pz + 0.07f));
                     }
                 }
-                earth.Face(V(x0 + 0.04f, foot + ChStGo, z0 + 0.04f), V(x0 + 0.04f, foot + ChStGo, z1 - 0.04f), V(x1 - 0.04f, foot + ChStGo, z1 - 0.04f), V(x1 - 0.04f, foot + ChStGo, z0 + 0.04f), Vector3.up, Vector3.right, Vector3.forward);
+                earth.Face(V(x0 + 0.04f, foot + 0.27f, z0 + 0.04f), V(x0 + 0.04f, foot + 0.27f, z1 - 0.04f), V(x1 - 0.04f, foot + 0.27f, z1 - 0.04f), V(x1 - 0.04f, foot + 0.27f, z0 + 0.04f), Vector3.up, Vector3.right, Vector3.forward);
                 // The collider covers the whole bed from 0.2 below the foot up to the soil face.
-                BoxCol(beds, "garden bed", V(x0, foot - 0.2f, z0), V(x1, foot + ChStGo, z1));
+                BoxCol(beds, "garden bed", V(x0, foot - 0.2f, z0), V(x1, foot + 0.27f, z1));
                 if (crop >= 0)
                 {
                     Transform fr = _feyFrame;
@@ -151,7 +151,7 @@ namespace CalvoTix
                     Vector2[] inner = new Vector2[] { toFrame(x0 + 0.14f, z0 + 0.14f), toFrame(x0 + 0.14f, z1 - 0.14f), toFrame(x1 - 0.14f, z1 - 0.14f), toFrame(x1 - 0.14f, z0 + 0.14f) };
                     // The soil level is moved into the farm frame and returned for every point, so
                     // the rows sit flat on the soil rather than on the terrain.
-                    float soilTop = foot + ChStGo + beds.position.y - fr.position.y;
+                    float soilTop = foot + 0.27f + beds.position.y - fr.position.y;
                     int rows;
                     // Adding bed * 101 gives each bed its own layout while staying repeatable.
                     plants += CropRows(field, inner, crop, (x, z) => soilTop, new System.Random(2300 + plot * 31 + crop * 7 + bed * 101), out rows, null);

@@ -241,7 +241,7 @@ namespace CalvoTix
             {
             }
             _feyRockFrom = rock != null ? rock.name : "our own grey-brown stone";
-            return Mat(_farmSh, rock != null ? rock : Mottled(128, new Color32(150, 136, 118, 255), CiDockRun, 5, 907, 0.03f));
+            return Mat(_farmSh, rock != null ? rock : Mottled(128, new Color32(150, 136, 118, 255), 14f, 5, 907, 0.03f));
         }
 
         private static void FeyRock(Mb m, Vector3 o, Vector3 along, Vector3 inward, float len, float hgt, int seed)
@@ -259,15 +259,15 @@ namespace CalvoTix
                 {
                     float dist = len * x / cols;
                     float height = hgt * y / rows;
-                    float wave = Mathf.PerlinNoise(seed + dist * GateHalfPost, seed * 0.61f);
-                    float ripple = Mathf.PerlinNoise(seed * 1.3f + dist * 1.1f, RoadSandBelow + height * 0.25f);
+                    float wave = Mathf.PerlinNoise(seed + dist * 0.42f, seed * 0.61f);
+                    float ripple = Mathf.PerlinNoise(seed * 1.3f + dist * 1.1f, 4.2f + height * 0.25f);
                     float rise = Mathf.Clamp01(height / Mathf.Max(0.5f, hgt));
                     // The skirt swells the base and fades to nothing 1.4 units up.
                     float skirt = Mathf.Pow(Mathf.Clamp01(1f - height / 1.4f), 1.6f) * (0.25f + 0.45f * Mathf.PerlinNoise(seed * 0.7f + dist * 0.5f, 2.9f));
-                    float depth = 0.07f + wave * (0.2f + 0.35f * (1f - rise)) + PlOld * ripple + skirt + FeyBoulders(seed, dist, height, len, hgt)
+                    float depth = 0.07f + wave * (0.2f + 0.35f * (1f - rise)) + 0.18f * ripple + skirt + FeyBoulders(seed, dist, height, len, hgt)
                         + 0.12f * Mathf.PerlinNoise(seed * 1.7f + dist * 1.7f, height * 1.7f + 3.1f)
                         + 0.05f * Mathf.PerlinNoise(dist * 4.3f + seed, height * 4.3f + 9.7f)
-                        + 0.05f * Mathf.Sin(height * PEave + 4f * Mathf.PerlinNoise(seed + dist * 0.25f, 5.5f));
+                        + 0.05f * Mathf.Sin(height * 2.7f + 4f * Mathf.PerlinNoise(seed + dist * 0.25f, 5.5f));
                     // This pulls the top edge back toward the base line. At height = hgt the
                     // factor is 0.35 + 0.65 × 0.22 ≈ 0.49, reaching full depth from 0.35 below the
                     // top.
@@ -322,11 +322,11 @@ namespace CalvoTix
             int count = Mathf.Max(2, Mathf.RoundToInt(len / 1.5f));
             for (int i = 0; i < count; i++)
             {
-                float n1 = Mathf.PerlinNoise(seed * LuN1 + i * ChNLy1, 0.37f);
+                float n1 = Mathf.PerlinNoise(seed * 3.7f + i * 12.9f, 0.37f);
                 float n2 = Mathf.PerlinNoise(seed * 1.9f + i * 7.7f, 5.11f);
-                float n3 = Mathf.PerlinNoise(seed * PassLTop + i * 3.3f, 9.73f);
+                float n3 = Mathf.PerlinNoise(seed * 5.3f + i * 3.3f, 9.73f);
                 float n4 = Mathf.PerlinNoise(seed * 0.7f + i * 17.1f, 2.29f);
-                float centreS = (i + FhPartT + 0.7f * n1) * len / count;
+                float centreS = (i + 0.15f + 0.7f * n1) * len / count;
                 float centreY = hgt * (0.1f + 0.7f * n2);
                 float radius = 0.75f + 0.8f * n3;
                 float height = 0.38f + 0.6f * n4;
@@ -358,7 +358,7 @@ namespace CalvoTix
             for (int i = 0; i < posts; i++)
             {
                 Vector3 at = Vector3.Lerp(a, b, (float)i / (float)(posts - 1));
-                m.Timber(V(at.x - KhDoorT, at.y, at.z - KhDoorT), V(at.x + KhDoorT, at.y + 1f, at.z + KhDoorT));
+                m.Timber(V(at.x - 0.035f, at.y, at.z - 0.035f), V(at.x + 0.035f, at.y + 1f, at.z + 0.035f));
             }
             // Stairs get only the top rail at 1. Level runs also get a mid rail at 0.5.
             foreach (float railHeight in stair ? new float[] { 1f } : new float[] { 1f, 0.5f })
@@ -367,10 +367,10 @@ namespace CalvoTix
                 Vector3 to = b + Vector3.up * railHeight;
                 Vector3 dir = (to - from).normalized;
                 Vector3 side = Vector3.Cross(Vector3.up, dir).normalized * 0.03f;
-                // up is square to the rail, so a sloping stair rail keeps its 0.06 by 2×KhDoorT
+                // up is square to the rail, so a sloping stair rail keeps its 0.06 by 2×0.035
                 // section along the slope. Only the four long faces are built, and the ends stay
                 // open.
-                Vector3 up = Vector3.Cross(dir, side).normalized * KhDoorT;
+                Vector3 up = Vector3.Cross(dir, side).normalized * 0.035f;
                 m.Face(from - side + up, to - side + up, to + side + up, from + side + up, Vector3.up, dir, side.normalized);
                 m.Face(from - side - up, to - side - up, to - side + up, from - side + up, -side.normalized, dir, Vector3.up);
                 m.Face(from + side - up, to + side - up, to + side + up, from + side + up, side.normalized, dir, Vector3.up);
@@ -502,7 +502,7 @@ namespace CalvoTix
             }
             List<Transform> cutters = new List<Transform>();
             List<Vector3> spots = new List<Vector3>();
-            float[] heights = new float[] { 0.9f, KhGableWinY };
+            float[] heights = new float[] { 0.9f, 3.9f };
             for (int i = 0; i < heights.Length; i++)
             {
                 float y = heights[i];

@@ -214,7 +214,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
     private static Func<HTri, bool> OnWall(int axis, float sign, float lo, float hi)
     {
         return t =>
-            t.n[axis] * sign > StairW &&
+            t.n[axis] * sign > 0.95f &&
             t.a[axis] >= lo && t.a[axis] <= hi &&
             t.b[axis] >= lo && t.b[axis] <= hi &&
             t.c[axis] >= lo && t.c[axis] <= hi;
@@ -247,8 +247,8 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
         {
             var b = kv.Value;
             if (b.size.y > 1.9f && b.size.y < 2.35f &&
-                b.size.x > StairW && b.size.x < AkRW &&
-                b.size.z < KiGrassHi &&
+                b.size.x > 0.95f && b.size.x < 1.55f &&
+                b.size.z < 0.4f &&
                 Mathf.Abs(b.center.z - zc) < 0.45f)
                 return kv.Key;
         }

@@ -195,11 +195,11 @@ namespace CalvoTix
             {
                 // On the edges V follows the thickness, while on the top and underside it runs
                 // across the width. Both are scaled by wide and clamped into the strip from 0.915
-                // to AkFrontLeafSx. U advances one unit per 3.6 m of grain.
+                // to 0.99. U advances one unit per 3.6 m of grain.
                 float along = Mathf.Abs(Vector3.Dot(nn, n)) < 0.5f ? Vector3.Dot(p - org, n) / wide
                     : (Vector3.Dot(p, across) - lo) / wide;
                 return new Vector2(u0 + Vector3.Dot(p - org, g) / 3.6f,
-                                   0.915f + (AkFrontLeafSx - 0.915f) * Mathf.Clamp01(along));
+                                   0.915f + (0.99f - 0.915f) * Mathf.Clamp01(along));
             });
         }
 
@@ -217,8 +217,8 @@ namespace CalvoTix
             for (int k = 0; k < posts; k++)
             {
                 Vector3 at = Vector3.Lerp(a, b, (float)k / (posts - 1));
-                m.Plank(V(at.x - KhDoorT, at.y, at.z - KhDoorT), V(at.x + KhDoorT, at.y + 1f, at.z + KhDoorT),
-                        3.6f, 0.07f + 0.13f * k, 0.915f, AkFrontLeafSx);
+                m.Plank(V(at.x - 0.035f, at.y, at.z - 0.035f), V(at.x + 0.035f, at.y + 1f, at.z + 0.035f),
+                        3.6f, 0.07f + 0.13f * k, 0.915f, 0.99f);
             }
             Vector3 mn = Vector3.Min(a, b), mx = Vector3.Max(a, b);
             // Rails run straight along whichever horizontal axis the run covers more of, at a's
@@ -227,11 +227,11 @@ namespace CalvoTix
             foreach (float y in new[] { 1f, 0.5f })
             {
                 if (alongX)
-                    m.Plank(V(mn.x, a.y + y - KhDoorT, a.z - 0.03f), V(mx.x, a.y + y + KhDoorT, a.z + 0.03f),
-                            4.4f, 0.02f + 0.1f * y, 0.915f, AkFrontLeafSx);
+                    m.Plank(V(mn.x, a.y + y - 0.035f, a.z - 0.03f), V(mx.x, a.y + y + 0.035f, a.z + 0.03f),
+                            4.4f, 0.02f + 0.1f * y, 0.915f, 0.99f);
                 else
-                    m.Plank(V(a.x - 0.03f, a.y + y - KhDoorT, mn.z), V(a.x + 0.03f, a.y + y + KhDoorT, mx.z),
-                            4.4f, 0.02f + 0.1f * y, 0.915f, AkFrontLeafSx);
+                    m.Plank(V(a.x - 0.03f, a.y + y - 0.035f, mn.z), V(a.x + 0.03f, a.y + y + 0.035f, mx.z),
+                            4.4f, 0.02f + 0.1f * y, 0.915f, 0.99f);
             }
             // One box covers the whole run, 0.04 wider on each side and 1 m taller than the ends.
             BoxCol(h, "rail", mn - new Vector3(0.04f, 0f, 0.04f), mx + new Vector3(0.04f, 1f, 0.04f));
@@ -252,7 +252,7 @@ namespace CalvoTix
             int upRisers = 13;
             // This divides by upRisers - 1 because the top riser gets no tread of its own.
             float tread = (zHead - ZL) / (upRisers - 1);
-            float pitchM = rise / tread, pitchL = rise / OasisFlameScale;
+            float pitchM = rise / tread, pitchL = rise / 0.36f;
             float xR0 = xE + 0.72f;
             float Rc = 1f - rise;
             // N gives the tread top at each riser face of the long flight, with N(ZL) = YL + rise
@@ -266,17 +266,17 @@ namespace CalvoTix
             Action<Vector3, Vector3> board = (lo, hi) =>
             {
                 int br = bn % pick.Length;
-                // % binds before +, so only the growing offset bn * 0.071 wraps at PlOld, and
+                // % binds before +, so only the growing offset bn * 0.071 wraps at 0.18, and
                 // vmin[br] is added after. Cycling through pick keeps neighbouring boards on
                 // different plank columns.
-                FeyFloorBoard(bd, lo, hi, pick[br], vmin[br] + bn * 0.071f % PlOld);
+                FeyFloorBoard(bd, lo, hi, pick[br], vmin[br] + bn * 0.071f % 0.18f);
                 bn++;
             };
 
             // the short flight along the front wall
             for (int i = 0; i < 3; i++)
             {
-                float face = xR0 - i * OasisFlameScale, back = face - OasisFlameScale, top = (i + 1) * rise;
+                float face = xR0 - i * 0.36f, back = face - 0.36f, top = (i + 1) * rise;
                 board(V(face, top - rise, z0), V(face + 0.02f, top - 0.04f, ZL));
                 // The third riser has no tread, because the landing boards take its place.
                 if (i == 2) break;
@@ -308,7 +308,7 @@ namespace CalvoTix
             Vector3 slopeL = new Vector3(-1f, pitchL, 0f).normalized;
 
             // closed strings and plaster under the long flight
-            float zStr0 = ZL + TkFloor;
+            float zStr0 = ZL + 0.06f;
             // This is where N(z) + 0.05 reaches 2.785. From there the string's top edge runs level
             // to the head.
             float zStrFlat = ZL + (2.735f - YL - rise) / pitchM;
@@ -317,7 +317,7 @@ namespace CalvoTix
                                     V(xE, N(zHead) + 0.05f - 0.3f, zHead) },
                         Vector3.right * 0.04f, slopeM, 0.05f);
             inM.Poly(new[] { V(xE + 0.012f, 0f, ZL + 0.02f), V(xE + 0.012f, N(ZL + 0.02f) - 0.19f, ZL + 0.02f),
-                             V(xE + 0.012f, Mathf.Min(N(zHead) - 0.19f, MidWF), zHead), V(xE + 0.012f, 0f, zHead) },
+                             V(xE + 0.012f, Mathf.Min(N(zHead) - 0.19f, 2.78f), zHead), V(xE + 0.012f, 0f, zHead) },
                      Vector3.right, Vector3.forward, Vector3.up);
 
             // and under the short one
@@ -332,33 +332,33 @@ namespace CalvoTix
 
             // newel posts
             float cornerPostTop = N(ZL) + Rc + 0.135f, footPostTop = NL(xR0) + Rc + 0.115f;
-            tr.Plank(V(xE - 0.03f, 0f, ZL - 0.03f), V(xE + 0.07f, cornerPostTop, ZL + 0.07f), 3.6f, 0.11f, 0.915f, AkFrontLeafSx);
-            tr.Plank(V(xR0 - TkFloor, 0f, ZL - 0.025f), V(xR0 + 0.03f, footPostTop, ZL + 0.065f), 3.6f, ChWinHalf, 0.915f, AkFrontLeafSx);
+            tr.Plank(V(xE - 0.03f, 0f, ZL - 0.03f), V(xE + 0.07f, cornerPostTop, ZL + 0.07f), 3.6f, 0.11f, 0.915f, 0.99f);
+            tr.Plank(V(xR0 - 0.06f, 0f, ZL - 0.025f), V(xR0 + 0.03f, footPostTop, ZL + 0.065f), 3.6f, 0.43f, 0.915f, 0.99f);
 
             // the handrail over the short flight
-            float xRail0 = xR0 - TkFloor, xRail1 = xE + 0.07f;
+            float xRail0 = xR0 - 0.06f, xRail1 = xE + 0.07f;
             Func<float, float> railL = x => NL(x) + Rc;
-            FeyTrimSlab(tr, new[] { V(xRail0, railL(xRail0) - KhDoorT, ZL - 0.01f), V(xRail1, railL(xRail1) - KhDoorT, ZL - 0.01f),
-                                    V(xRail1, railL(xRail1) + KhDoorT, ZL - 0.01f), V(xRail0, railL(xRail0) + KhDoorT, ZL - 0.01f) },
-                        Vector3.forward * TkFloor, slopeL, 0.62f);
+            FeyTrimSlab(tr, new[] { V(xRail0, railL(xRail0) - 0.035f, ZL - 0.01f), V(xRail1, railL(xRail1) - 0.035f, ZL - 0.01f),
+                                    V(xRail1, railL(xRail1) + 0.035f, ZL - 0.01f), V(xRail0, railL(xRail0) + 0.035f, ZL - 0.01f) },
+                        Vector3.forward * 0.06f, slopeL, 0.62f);
 
             // the handrail over the long flight, ending at a post under the edge beam
-            float zEndPost = ZL + (KhPlateHi - Rc - YL - rise) / pitchM;
-            float zRail0 = ZL + 0.07f, zRail1 = zEndPost - KhDeck, zBaluster = (zRail0 + zRail1) * 0.5f;
+            float zEndPost = ZL + (2.74f - Rc - YL - rise) / pitchM;
+            float zRail0 = ZL + 0.07f, zRail1 = zEndPost - 0.045f, zBaluster = (zRail0 + zRail1) * 0.5f;
             Func<float, float> railM = z => N(z) + Rc;
-            FeyTrimSlab(tr, new[] { V(xE - 0.01f, railM(zRail0) - KhDoorT, zRail0), V(xE - 0.01f, railM(zRail1) - KhDoorT, zRail1),
-                                    V(xE - 0.01f, railM(zRail1) + KhDoorT, zRail1), V(xE - 0.01f, railM(zRail0) + KhDoorT, zRail0) },
-                        Vector3.right * TkFloor, slopeM, 0.21f);
-            tr.Plank(V(xE - StripUp, N(zBaluster) + 0.03f, zBaluster - KhDoorT), V(xE + SnTread, railM(zBaluster) - 0.03f, zBaluster + KhDoorT),
-                     3.6f, 0.71f, 0.915f, AkFrontLeafSx);
-            tr.Plank(V(xE - 0.025f, N(zEndPost) + 0.03f, zEndPost - KhDeck), V(xE + 0.065f, 2.79f, zEndPost + KhDeck),
-                     3.6f, ChStGo, 0.915f, AkFrontLeafSx);
+            FeyTrimSlab(tr, new[] { V(xE - 0.01f, railM(zRail0) - 0.035f, zRail0), V(xE - 0.01f, railM(zRail1) - 0.035f, zRail1),
+                                    V(xE - 0.01f, railM(zRail1) + 0.035f, zRail1), V(xE - 0.01f, railM(zRail0) + 0.035f, zRail0) },
+                        Vector3.right * 0.06f, slopeM, 0.21f);
+            tr.Plank(V(xE - 0.015f, N(zBaluster) + 0.03f, zBaluster - 0.035f), V(xE + 0.055f, railM(zBaluster) - 0.03f, zBaluster + 0.035f),
+                     3.6f, 0.71f, 0.915f, 0.99f);
+            tr.Plank(V(xE - 0.025f, N(zEndPost) + 0.03f, zEndPost - 0.045f), V(xE + 0.065f, 2.79f, zEndPost + 0.045f),
+                     3.6f, 0.27f, 0.915f, 0.99f);
 
             // TrimStart('-') drops the sign, so the distance reads the same either side of the
             // head.
             return "rebuilt as an L: the landing " + (xE - xW).ToString("F2") + " m square in the front-west corner, "
                 + YL.ToString("F4") + " m up; 3 risers of " + rise.ToString("F4") + " along the front wall (treads "
-                + OasisFlameScale.ToString("F2") + " deep, its foot at x " + xR0.ToString("F2")
+                + 0.36f.ToString("F2") + " deep, its foot at x " + xR0.ToString("F2")
                 + ", the highest tread under the window " + (2f * rise).ToString("F3")
                 + " up - the sill's underside is 0.73); " + upRisers.ToString() + " risers up the west wall (treads "
                 + tread.ToString("F3") + " deep) to the old head; " + bn.ToString()
@@ -386,11 +386,11 @@ namespace CalvoTix
             int boards = Mathf.Max(3, Mathf.RoundToInt(width / 0.2f));
             float boardW = width / boards;
             for (int i = 0; i < boards; i++)
-                leafMesh.Timber(V(i * boardW, 0.01f, KdTop), V((i + 1) * boardW, height, 0.02f));
+                leafMesh.Timber(V(i * boardW, 0.01f, -0.02f), V((i + 1) * boardW, height, 0.02f));
             foreach (float y in new[] { 0.3f, height - 0.3f })
             {
-                leafMesh.Timber(V(0.04f, y - TkFloor, 0.02f), V(width - 0.04f, y + TkFloor, KhDeck));
-                leafMesh.Timber(V(0.04f, y - TkFloor, -0.045f), V(width - 0.04f, y + TkFloor, KdTop));
+                leafMesh.Timber(V(0.04f, y - 0.06f, 0.02f), V(width - 0.04f, y + 0.06f, 0.045f));
+                leafMesh.Timber(V(0.04f, y - 0.06f, -0.045f), V(width - 0.04f, y + 0.06f, -0.02f));
             }
             GameObject leaf = new GameObject(name + " leaf");
             leaf.transform.SetParent(hinge.transform, false);

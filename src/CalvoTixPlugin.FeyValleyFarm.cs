@@ -452,8 +452,8 @@ namespace CalvoTix
             Vector2[] oldShape = TurnedRect(FeyBarnWas[0], FeyBarnWas[1], FeyBarnWas[2], -FeyBarnWas[3] * 0.5f - 0.5f, FeyBarnWas[3] * 0.5f + 1.2f, -FeyBarnWas[4] * 0.5f - 0.5f, FeyBarnWas[4] * 0.5f + 0.5f);
             bool known = !Single.IsNaN(_feyBarnWasFloor);
             // The new building's height minus the old floor's height; if the old floor is NaN (not
-            // known), FhPartT is used instead.
-            float liftY = known ? (barn.building.transform.localPosition.y - _feyBarnWasFloor) : FhPartT;
+            // known), 0.15 is used instead.
+            float liftY = known ? (barn.building.transform.localPosition.y - _feyBarnWasFloor) : 0.15f;
             // For example, an old barn at east 10 moved to east 4 gives move.x = -6, which the log
             // reports as 6.0 m west.
             Vector3 move = new Vector3(FeyBarnAt[0] - FeyBarnWas[0], liftY, FeyBarnAt[1] - FeyBarnWas[1]);
@@ -604,7 +604,7 @@ namespace CalvoTix
                         newT++;
                     }
                 }
-                else if (child.name.StartsWith("clothesline") && Vector2.Distance(x, FeyLaundryAt) < FfTerraceEase)
+                else if (child.name.StartsWith("clothesline") && Vector2.Distance(x, FeyLaundryAt) < 4.5f)
                 {
                     removed.Add(child);
                     lau++;

@@ -107,8 +107,8 @@ namespace CalvoTix
                 float bottom = Mathf.Max(y0, hole.yMin);
                 float lintel = Mathf.Min(y1, hole.yMax);
                 // An opening counts as a door if it starts within 10 cm of y0 or is taller than
-                // SnStairRi. Doors get no sill face and no glass.
-                bool isDoor = hole.yMin <= y0 + 0.1f || hole.height > SnStairRi;
+                // 1.85 m. Doors get no sill face and no glass.
+                bool isDoor = hole.yMin <= y0 + 0.1f || hole.height > 1.85f;
 
                 if (depth > 0.01f)
                 {
@@ -137,7 +137,7 @@ namespace CalvoTix
             // The same quad is added with opposite normals so the glass shows from both sides.
             glassM.Face(pos(s0, y0, 0f), pos(s0, y1, 0f), pos(s1, y1, 0f), pos(s1, y0, 0f), normal, along, Vector3.up);
             glassM.Face(pos(s0, y0, 0f), pos(s0, y1, 0f), pos(s1, y1, 0f), pos(s1, y0, 0f), -normal, along, Vector3.up);
-            BoxCol(parent, "window glass", pos(s0, y0, SdTop), pos(s1, y1, 0.012f));
+            BoxCol(parent, "window glass", pos(s0, y0, -0.012f), pos(s1, y1, 0.012f));
         }
 
         /// <summary>
@@ -186,8 +186,8 @@ namespace CalvoTix
             leaf.layer = layer;
             BoxCollider col = leaf.AddComponent<BoxCollider>();
             col.center = b.center - hinge;
-            // The collider depth is never less than TkFloor, so a flat leaf still has a solid box.
-            col.size = new Vector3(b.size.x, b.size.y, Mathf.Max(TkFloor, b.size.z));
+            // The collider depth is never less than 0.06 m, so a flat leaf still has a solid box.
+            col.size = new Vector3(b.size.x, b.size.y, Mathf.Max(0.06f, b.size.z));
 
             MaleficDoor door = leaf.AddComponent<MaleficDoor>();
             door.hinge = pivot.transform;
@@ -208,12 +208,12 @@ namespace CalvoTix
             float cellX = size.x / (res - 1);
             float cellZ = size.z / (res - 1);
 
-            // The window is TsSawE around the house, clamped to the map. It needs at least 2×2
+            // The window is 22 m around the house, clamped to the map. It needs at least 2×2
             // samples.
-            int x0 = Mathf.Clamp(Mathf.FloorToInt((h.position.x - TsSawE - origin.x) / cellX), 0, res - 2);
-            int x1 = Mathf.Clamp(Mathf.CeilToInt((h.position.x + TsSawE - origin.x) / cellX), 1, res - 1);
-            int z0 = Mathf.Clamp(Mathf.FloorToInt((h.position.z - TsSawE - origin.z) / cellZ), 0, res - 2);
-            int z1 = Mathf.Clamp(Mathf.CeilToInt((h.position.z + TsSawE - origin.z) / cellZ), 1, res - 1);
+            int x0 = Mathf.Clamp(Mathf.FloorToInt((h.position.x - 22f - origin.x) / cellX), 0, res - 2);
+            int x1 = Mathf.Clamp(Mathf.CeilToInt((h.position.x + 22f - origin.x) / cellX), 1, res - 1);
+            int z0 = Mathf.Clamp(Mathf.FloorToInt((h.position.z - 22f - origin.z) / cellZ), 0, res - 2);
+            int z1 = Mathf.Clamp(Mathf.CeilToInt((h.position.z + 22f - origin.z) / cellZ), 1, res - 1);
             int cols = x1 - x0 + 1;
             int rows = z1 - z0 + 1;
             if (cols < 2 || rows < 2)
