@@ -1566,7 +1566,7 @@ namespace CalvoTix
             shell = GrcPrism(shell, GrcOutline(balcony), LuN0 - balcony.depth - 0.4f, LuN0 + 0.01f, ref took);
             // The middle house's front from its old doorway out past the painted arch; it is made
             // plain again below.
-            shell = GrcPrism(shell, rect(-1.2f, 2.52f, GrcFloor - 0.05f, ChFloorY), MidWF + 0.01f, MidWF + 1.2f, ref took);
+            shell = GrcPrism(shell, rect(-1.2f, 2.52f, GrcFloor - 0.05f, 5.8f), MidWF + 0.01f, MidWF + 1.2f, ref took);
 
             // The town: the three's paint and their loose parts hidden (the copy stands in their
             // place), and what is left of it cut back to the rooms' faces. The meshes cut on an

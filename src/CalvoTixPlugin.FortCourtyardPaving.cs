@@ -14,8 +14,8 @@ namespace CalvoTix
             // Pixels per metre. The texture spans exactly one PeriodM in each direction, so it
             // tiles in step with PerDist and LineDist.
             float texPerM = size / PeriodM;
-            float[] stones = { 0f, RoadSandBelow, ChStoreWinHallY, 9.6f, 12f };
-            float[] lift = { 0f, 2.4f, 6f, GrcRightCeil, 11.4f };
+            float[] stones = { 0f, 4.2f, 6.6f, 9.6f, 12f };
+            float[] lift = { 0f, 2.4f, 6f, 8.4f, 11.4f };
             System.Random rng = new System.Random(seed + 2);
             float[] blotch = Blotch(size, 7, seed), slab = Blotch(size, PlainCrate, seed + 1);
             // One tone offset per stone cell, a stones × lift grid, read at gLine * stones.Length
@@ -269,9 +269,9 @@ namespace CalvoTix
                         lum -= 6f * (1f - edge / 40f);
                     }
                     if (rng.NextDouble() < 0.004) {
-                        lum -= CiDockRun;
+                        lum -= 14f;
                     }
-                    cols[t * size + s] = new UnityEngine.Color32(B(stone.r + lum), B(stone.g + lum * StairW), B(stone.b + lum * 0.88f), 255);
+                    cols[t * size + s] = new UnityEngine.Color32(B(stone.r + lum), B(stone.g + lum * 0.95f), B(stone.b + lum * 0.88f), 255);
                 }
             }
             return Finish(new UnityEngine.Texture2D(size, size, UnityEngine.TextureFormat.RGB24, true) { name = "calvotix slabs" }, cols);
@@ -297,9 +297,9 @@ namespace CalvoTix
                     continue;
                 }
                 UnityEngine.Vector3 lp = fr.InverseTransformPoint(ch.position);
-                // Only props at or under MidWinSill in fr's space and over filled courtyard are
+                // Only props at or under 3.62 in fr's space and over filled courtyard are
                 // lifted.
-                if (lp.y > MidWinSill || !CourtFilled(new UnityEngine.Vector2(lp.x, lp.z))) {
+                if (lp.y > 3.62f || !CourtFilled(new UnityEngine.Vector2(lp.x, lp.z))) {
                     continue;
                 }
                 lifted.Add(ch);

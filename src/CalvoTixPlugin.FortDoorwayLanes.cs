@@ -509,11 +509,11 @@ namespace CalvoTix
                     }
                     drawn.Add(corner);
                     // An edge passing within the trunk plus 10 cm is split into pieces about
-                    // FhPartT long, at least 2 of them. Split points inside the room are pushed
+                    // 0.15 long, at least 2 of them. Split points inside the room are pushed
                     // out as well.
                     if (SegDist(centre, outline[k], next) < trunk + 0.1f)
                     {
-                        int steps = Mathf.Max(2, Mathf.CeilToInt((next - outline[k]).magnitude / FhPartT));
+                        int steps = Mathf.Max(2, Mathf.CeilToInt((next - outline[k]).magnitude / 0.15f));
                         for (int s = 1; s < steps; s++)
                         {
                             Vector2 along = Vector2.Lerp(outline[k], next, (float)s / (float)steps);
@@ -572,7 +572,7 @@ namespace CalvoTix
                             foreach (Collider col in cols)
                             {
                                 RaycastHit hit;
-                                if (col != null && col.enabled && !col.isTrigger && col.Raycast(ray, out hit, RoadSandBelow))
+                                if (col != null && col.enabled && !col.isTrigger && col.Raycast(ray, out hit, 4.2f))
                                 {
                                     Vector3 hitLocal = fr.InverseTransformPoint(hit.point);
                                     reach[s] = Mathf.Max(reach[s], Vector2.Distance(new Vector2(hitLocal.x, hitLocal.z), place));
@@ -619,7 +619,7 @@ namespace CalvoTix
                     GameObject prefab = prototypes != null && inst.prototypeIndex >= 0 && inst.prototypeIndex < prototypes.Length ? prototypes[inst.prototypeIndex].prefab : null;
                     CapsuleCollider capsule = prefab != null ? prefab.GetComponentInChildren<CapsuleCollider>() : null;
                     // The width scale is floored at 0.2, so a tiny instance still gets some room.
-                    float width = (capsule != null ? capsule.radius : KiGrassHi) * Mathf.Max(0.2f, inst.widthScale);
+                    float width = (capsule != null ? capsule.radius : 0.4f) * Mathf.Max(0.2f, inst.widthScale);
                     float[] reach = new float[PeaLine];
                     for (int k = 0; k < reach.Length; k++)
                         reach[k] = width;
@@ -669,7 +669,7 @@ namespace CalvoTix
                 if (found && step > dist + 3f || !found && step > maxLen)
                     break;
                 Vector2 at = from + dir * step;
-                foreach (RaycastHit hit in Physics.RaycastAll(fr.TransformPoint(new Vector3(at.x, MidWinSill, at.y)), Vector3.down, 3.5f, -1, QueryTriggerInteraction.Ignore))
+                foreach (RaycastHit hit in Physics.RaycastAll(fr.TransformPoint(new Vector3(at.x, 3.62f, at.y)), Vector3.down, 3.5f, -1, QueryTriggerInteraction.Ignore))
                 {
                     // Terrain, surfaces steeper than about 37 degrees, anything under fr and
                     // ShipItem parts are not taken as paving.
@@ -678,7 +678,7 @@ namespace CalvoTix
                         continue;
                     float h = fr.InverseTransformPoint(hit.point).y;
                     // The first floor too high for the slabs is kept for the log.
-                    if (h > PaveY + 0.12f && h < LfLand && seen == null)
+                    if (h > PaveY + 0.12f && h < 3.32f && seen == null)
                         seen = "'" + hit.collider.name + "' at " + h.ToString("F2") + " m, " + step.ToString("F1") + " m on";
                     if (h < 1.2f || h > PaveY + 0.12f)
                         continue;

@@ -27,7 +27,7 @@ namespace CalvoTix
                 for(int side=0;side<2;side++)
                 {
                     float m=x/Cx;
-                    Edge[x*2+side]=0.55f+(Mathf.PerlinNoise(m*1.7f+KdDockLen+side*40f,side*9f+2f)-.5f)*.22f+(Mathf.PerlinNoise(m*6f+3f+side*CiHeadLen,5f)-.5f)*.08f;
+                    Edge[x*2+side]=0.55f+(Mathf.PerlinNoise(m*1.7f+13f+side*40f,side*9f+2f)-.5f)*.22f+(Mathf.PerlinNoise(m*6f+3f+side*17f,5f)-.5f)*.08f;
                 }
             for(int z=0;z<h;z++)
                 for(int x=0;x<w;x++)
@@ -35,9 +35,9 @@ namespace CalvoTix
                     float m=x/Cx;
                     float row=z/Cz-Hw;
                     int side=row<0?0:1;
-                    float vn=(Mathf.PerlinNoise(m*DoorH+7f,row*DoorH+3f)*.6f+Mathf.PerlinNoise(m*9f+1f,row*9f+11f)*KiGrassHi-.5f)*TsSawE+((float)R.NextDouble()-.5f)*10f;
+                    float vn=(Mathf.PerlinNoise(m*2.1f+7f,row*2.1f+3f)*.6f+Mathf.PerlinNoise(m*9f+1f,row*9f+11f)*0.4f-.5f)*22f+((float)R.NextDouble()-.5f)*10f;
                     Px[z*w+x]=Mathf.Abs(row)<Edge[x*2+side]
-                        ?new Color32(B(122f+vn),B(113f+vn*StairW),B(98f+vn*GravelOut),255)
+                        ?new Color32(B(122f+vn),B(113f+vn*0.95f),B(98f+vn*0.85f),255)
                         :Blend;
                 }
             // its flints - each a darkened shadow first, then the stone itself,
@@ -63,7 +63,7 @@ namespace CalvoTix
                     if(R.NextDouble()>keep*keep*.55f)continue;
                 }
                 float rau=(.006f+.011f*(float)R.NextDouble())*Cx;
-                float rbv=rau*(.6f+KiGrassHi*(float)R.NextDouble());
+                float rbv=rau*(.6f+0.4f*(float)R.NextDouble());
                 // Half a turn is enough because an ellipse looks the same after a 180° rotation.
                 float theta=(float)R.NextDouble()*3.1415927f;
                 float ctt=Mathf.Cos(theta),stt=Mathf.Sin(theta);
@@ -100,7 +100,7 @@ namespace CalvoTix
                     }
                     else
                     {
-                        float t=shade*(1.1f-PlCellB*Mathf.Sqrt(dd))
+                        float t=shade*(1.1f-0.26f*Mathf.Sqrt(dd))
                             +.08f*(-dx+dz)/ext;
                         Px[idx]=new Color32(B(col.r*t),B(col.g*t),B(col.b*t),255);
                     }

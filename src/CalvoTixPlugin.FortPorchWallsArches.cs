@@ -31,7 +31,7 @@ namespace CalvoTix
             foreach (var sg in segs)
             {
                 // Half already out at each end, so fenced meeting fenced still overlaps at the corners
-                Vector3 a = V(Mathf.Min(sg[0], sg[2]) - FhPartT, 0f, Mathf.Min(sg[1], sg[3]) - FhPartT), b = V(Mathf.Max(sg[0], sg[2]) + FhPartT, 0.5f, Mathf.Max(sg[1], sg[3]) + FhPartT);
+                Vector3 a = V(Mathf.Min(sg[0], sg[2]) - 0.15f, 0f, Mathf.Min(sg[1], sg[3]) - 0.15f), b = V(Mathf.Max(sg[0], sg[2]) + 0.15f, 0.5f, Mathf.Max(sg[1], sg[3]) + 0.15f);
                 st.Box(a, b);
                 BoxCol(g, "patio wall", a, b);
                 Bounds wallBounds = new Bounds();
@@ -71,15 +71,15 @@ namespace CalvoTix
                 BoxCol(g, "floor", V(TX1, f - 0.12f, TZ0), V(AX - 0.55f, f, NZ1 - 0.55f));
             }
             // Joists are placed every 2.4 m from 1.2 m in. Those short of TX1 stop at TZ0; the
-            // rest run on to NZ1 - 0.55, following the L. Each reaches from f - GateHalfPost up to
+            // rest run on to NZ1 - 0.55, following the L. Each reaches from f - 0.42 up to
             // the underside of the boards.
             for (float p = NX0 + 0.55f + 1.2f; p < NX1; p += 2.4f)
             {
-                lg.Box(V(p - 0.12f, f - GateHalfPost, NZ0 + 0.55f), V(p + 0.12f, f - 0.12f, p < TX1 ? TZ0 : NZ1 - 0.55f));
+                lg.Box(V(p - 0.12f, f - 0.42f, NZ0 + 0.55f), V(p + 0.12f, f - 0.12f, p < TX1 ? TZ0 : NZ1 - 0.55f));
             }
             // These are edge beams 0.2 deep under the two outer edges of the L.
-            lg.Box(V(NX0 + 0.55f, f - GateHalfPost, NZ0 + 0.55f), V(NX1, f - 0.12f, NZ0 + 0.55f + 0.2f));
-            lg.Box(V(TX1, f - GateHalfPost, NZ1 - 0.55f - 0.2f), V(NX1, f - 0.12f, NZ1 - 0.55f));
+            lg.Box(V(NX0 + 0.55f, f - 0.42f, NZ0 + 0.55f), V(NX1, f - 0.12f, NZ0 + 0.55f + 0.2f));
+            lg.Box(V(TX1, f - 0.42f, NZ1 - 0.55f - 0.2f), V(NX1, f - 0.12f, NZ1 - 0.55f));
         }
         /// <summary>
         /// The footprint is four rectangles in the root's local coordinates, each grown by margin
@@ -496,18 +496,18 @@ namespace CalvoTix
         // A semicircular arch over the carriage bay, on two piers
         private static void Arch(Mb pl, Mb st, Transform g, float cx, float half, float yBase, float springH, float zA, float zB)
         {
-            // r0 sits 0.025 inside the opening and r1 sits PlOld outside it. At the springing the
-            // ring therefore covers exactly the pier's width, from xL - PlOld to xL + 0.025.
-            float ys = yBase + springH, r0 = half - 0.025f, r1 = half + PlOld;
+            // r0 sits 0.025 inside the opening and r1 sits 0.18 outside it. At the springing the
+            // ring therefore covers exactly the pier's width, from xL - 0.18 to xL + 0.025.
+            float ys = yBase + springH, r0 = half - 0.025f, r1 = half + 0.18f;
             float apex = ys + r1;
             // Piers up to the springing plane
             float xL = cx - half, xR = cx + half;
-            // Piers and ring stand TkFloor proud of zA and zB on both sides. The spandrels below
+            // Piers and ring stand 0.06 proud of zA and zB on both sides. The spandrels below
             // sit flush at zA and zB.
-            st.Box(V(xL - PlOld, yBase, zA - TkFloor), V(xL + 0.025f, ys, zB + TkFloor));
-            st.Box(V(xR - 0.025f, yBase, zA - TkFloor), V(xR + PlOld, ys, zB + TkFloor));
-            BoxCol(g, "arch", V(xL - PlOld, yBase, zA - TkFloor), V(xL + 0.025f, ys, zB + TkFloor));
-            BoxCol(g, "arch", V(xR - 0.025f, yBase, zA - TkFloor), V(xR + PlOld, ys, zB + TkFloor));
+            st.Box(V(xL - 0.18f, yBase, zA - 0.06f), V(xL + 0.025f, ys, zB + 0.06f));
+            st.Box(V(xR - 0.025f, yBase, zA - 0.06f), V(xR + 0.18f, ys, zB + 0.06f));
+            BoxCol(g, "arch", V(xL - 0.18f, yBase, zA - 0.06f), V(xL + 0.025f, ys, zB + 0.06f));
+            BoxCol(g, "arch", V(xR - 0.025f, yBase, zA - 0.06f), V(xR + 0.18f, ys, zB + 0.06f));
 
             const int n = 24;
             for (int i = 0; i < n; i++)
@@ -521,12 +521,12 @@ namespace CalvoTix
                 Vector2 o0 = new Vector2(cx + r1 * Mathf.Cos(a), ys + r1 * Mathf.Sin(a));
                 Vector2 o1 = new Vector2(cx + r1 * Mathf.Cos(a2), ys + r1 * Mathf.Sin(a2));
                 // The ring's front and back faces
-                st.Face(V(i0.x, i0.y, zA - TkFloor), V(o0.x, o0.y, zA - TkFloor), V(o1.x, o1.y, zA - TkFloor), V(i1.x, i1.y, zA - TkFloor), Vector3.back, Vector3.right, Vector3.up);
-                st.Face(V(i0.x, i0.y, zB + TkFloor), V(i1.x, i1.y, zB + TkFloor), V(o1.x, o1.y, zB + TkFloor), V(o0.x, o0.y, zB + TkFloor), Vector3.forward, Vector3.right, Vector3.up);
+                st.Face(V(i0.x, i0.y, zA - 0.06f), V(o0.x, o0.y, zA - 0.06f), V(o1.x, o1.y, zA - 0.06f), V(i1.x, i1.y, zA - 0.06f), Vector3.back, Vector3.right, Vector3.up);
+                st.Face(V(i0.x, i0.y, zB + 0.06f), V(i1.x, i1.y, zB + 0.06f), V(o1.x, o1.y, zB + 0.06f), V(o0.x, o0.y, zB + 0.06f), Vector3.forward, Vector3.right, Vector3.up);
                 // The inner and outer curved faces
                 Vector3 outward = V(-(Mathf.Cos(a) + Mathf.Cos(a2)) * 0.5f, -(Mathf.Sin(a) + Mathf.Sin(a2)) * 0.5f, 0f).normalized;
-                st.Face(V(i0.x, i0.y, zA - TkFloor), V(i1.x, i1.y, zA - TkFloor), V(i1.x, i1.y, zB + TkFloor), V(i0.x, i0.y, zB + TkFloor), outward, Vector3.right, Vector3.forward);
-                st.Face(V(o0.x, o0.y, zA - TkFloor), V(o0.x, o0.y, zB + TkFloor), V(o1.x, o1.y, zB + TkFloor), V(o1.x, o1.y, zA - TkFloor), -outward, Vector3.right, Vector3.forward);
+                st.Face(V(i0.x, i0.y, zA - 0.06f), V(i1.x, i1.y, zA - 0.06f), V(i1.x, i1.y, zB + 0.06f), V(i0.x, i0.y, zB + 0.06f), outward, Vector3.right, Vector3.forward);
+                st.Face(V(o0.x, o0.y, zA - 0.06f), V(o0.x, o0.y, zB + 0.06f), V(o1.x, o1.y, zB + 0.06f), V(o1.x, o1.y, zA - 0.06f), -outward, Vector3.right, Vector3.forward);
             }
             // The spandrels above the ring on either side, up to the apex
             foreach (float side in new[] { -1f, 1f })
@@ -565,20 +565,20 @@ namespace CalvoTix
             // With a sill, the jambs start 0.025 above the opening's bottom, resting on the sill.
             // The head begins 0.025 below the top.
             float s = sill ? o[2] + 0.025f : o[2], t = o[3] - 0.025f;
-            // Jambs reach 0.025 into the opening and PlOld out past it. Every piece stands TkFloor
+            // Jambs reach 0.025 into the opening and 0.18 out past it. Every piece stands 0.06
             // proud of both faces.
-            st.Box(V(l - PlOld, s, zA - TkFloor), V(l + 0.025f, t, zB + TkFloor));
-            st.Box(V(r - 0.025f, s, zA - TkFloor), V(r + PlOld, t, zB + TkFloor));
-            st.Box(V(l - PlOld, t, zA - TkFloor), V(r + PlOld, o[3] + PlCellB, zB + TkFloor));
-            BoxCol(g, "frame", V(l - PlOld, s, zA - TkFloor), V(l + 0.025f, t, zB + TkFloor));
-            BoxCol(g, "frame", V(r - 0.025f, s, zA - TkFloor), V(r + PlOld, t, zB + TkFloor));
-            BoxCol(g, "frame", V(l - PlOld, t, zA - TkFloor), V(r + PlOld, o[3] + PlCellB, zB + TkFloor));
+            st.Box(V(l - 0.18f, s, zA - 0.06f), V(l + 0.025f, t, zB + 0.06f));
+            st.Box(V(r - 0.025f, s, zA - 0.06f), V(r + 0.18f, t, zB + 0.06f));
+            st.Box(V(l - 0.18f, t, zA - 0.06f), V(r + 0.18f, o[3] + 0.26f, zB + 0.06f));
+            BoxCol(g, "frame", V(l - 0.18f, s, zA - 0.06f), V(l + 0.025f, t, zB + 0.06f));
+            BoxCol(g, "frame", V(r - 0.025f, s, zA - 0.06f), V(r + 0.18f, t, zB + 0.06f));
+            BoxCol(g, "frame", V(l - 0.18f, t, zA - 0.06f), V(r + 0.18f, o[3] + 0.26f, zB + 0.06f));
             if (sill)
             {
                 // The sill runs from 0.12 below the bottom to 0.025 above it, across the full
                 // frame width.
-                st.Box(V(l - PlOld, o[2] - 0.12f, zA - TkFloor), V(r + PlOld, o[2] + 0.025f, zB + TkFloor));
-                BoxCol(g, "frame", V(l - PlOld, o[2] - 0.12f, zA - TkFloor), V(r + PlOld, o[2] + 0.025f, zB + TkFloor));
+                st.Box(V(l - 0.18f, o[2] - 0.12f, zA - 0.06f), V(r + 0.18f, o[2] + 0.025f, zB + 0.06f));
+                BoxCol(g, "frame", V(l - 0.18f, o[2] - 0.12f, zA - 0.06f), V(r + 0.18f, o[2] + 0.025f, zB + 0.06f));
             }
         }
 
@@ -589,16 +589,16 @@ namespace CalvoTix
         {
             float l = o[0] - o[1] * 0.5f, r = o[0] + o[1] * 0.5f;
             float s = sill ? o[2] + 0.025f : o[2], t = o[3] - 0.025f;
-            st.Box(V(xA - TkFloor, s, l - PlOld), V(xB + TkFloor, t, l + 0.025f));
-            st.Box(V(xA - TkFloor, s, r - 0.025f), V(xB + TkFloor, t, r + PlOld));
-            st.Box(V(xA - TkFloor, t, l - PlOld), V(xB + TkFloor, o[3] + PlCellB, r + PlOld));
-            BoxCol(g, "frame", V(xA - TkFloor, s, l - PlOld), V(xB + TkFloor, t, l + 0.025f));
-            BoxCol(g, "frame", V(xA - TkFloor, s, r - 0.025f), V(xB + TkFloor, t, r + PlOld));
-            BoxCol(g, "frame", V(xA - TkFloor, t, l - PlOld), V(xB + TkFloor, o[3] + PlCellB, r + PlOld));
+            st.Box(V(xA - 0.06f, s, l - 0.18f), V(xB + 0.06f, t, l + 0.025f));
+            st.Box(V(xA - 0.06f, s, r - 0.025f), V(xB + 0.06f, t, r + 0.18f));
+            st.Box(V(xA - 0.06f, t, l - 0.18f), V(xB + 0.06f, o[3] + 0.26f, r + 0.18f));
+            BoxCol(g, "frame", V(xA - 0.06f, s, l - 0.18f), V(xB + 0.06f, t, l + 0.025f));
+            BoxCol(g, "frame", V(xA - 0.06f, s, r - 0.025f), V(xB + 0.06f, t, r + 0.18f));
+            BoxCol(g, "frame", V(xA - 0.06f, t, l - 0.18f), V(xB + 0.06f, o[3] + 0.26f, r + 0.18f));
             if (sill)
             {
-                st.Box(V(xA - TkFloor, o[2] - 0.12f, l - PlOld), V(xB + TkFloor, o[2] + 0.025f, r + PlOld));
-                BoxCol(g, "frame", V(xA - TkFloor, o[2] - 0.12f, l - PlOld), V(xB + TkFloor, o[2] + 0.025f, r + PlOld));
+                st.Box(V(xA - 0.06f, o[2] - 0.12f, l - 0.18f), V(xB + 0.06f, o[2] + 0.025f, r + 0.18f));
+                BoxCol(g, "frame", V(xA - 0.06f, o[2] - 0.12f, l - 0.18f), V(xB + 0.06f, o[2] + 0.025f, r + 0.18f));
             }
         }
     }

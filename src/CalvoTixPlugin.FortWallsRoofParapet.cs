@@ -202,8 +202,8 @@ namespace CalvoTix
                     // shows from below.
                     rf.Face(a - t, d0 - t, cc - t, b - t, -nrm, Vector3.right, Vector3.forward);
                 }
-            lg.Box(V(x0 - TkFloor, KhPlateHi - 0.26f, z1 - TkFloor), V(x1 + TkFloor, KhPlateHi, z1 + TkFloor));
-            lg.Box(V(x0 - TkFloor, KhPlateHi - 0.26f, z0 - TkFloor), V(x0 + TkFloor, KhPlateHi, z1 + TkFloor));
+            lg.Box(V(x0 - 0.06f, 2.74f - 0.26f, z1 - 0.06f), V(x1 + 0.06f, 2.74f, z1 + 0.06f));
+            lg.Box(V(x0 - 0.06f, 2.74f - 0.26f, z0 - 0.06f), V(x0 + 0.06f, 2.74f, z1 + 0.06f));
             RoofCol(g, "porch roof", V(TX1, PRidge, NZ1), V(TX1, PEave, z1), x1 - TX1, 0.12f, true);
             RoofCol(g, "porch roof", V(NX0, H(NX0, TZ1), TZ1), V(NX0, PEave, z1), TX1 - NX0, 0.12f, true);
             RoofCol(g, "porch roof", V(NX0, PRidge, z0), V(x0, PEave, z0), TZ0 - z0, 0.12f, false);
@@ -369,12 +369,12 @@ namespace CalvoTix
                     // Ten equal steps from 0 to π sweep from +d through o to -d.
                     float a0 = Mathf.PI * si / 10f, a1 = Mathf.PI * (si + 1) / 10f;
                     Vector2 e0 = d * Mathf.Cos(a0) + o * Mathf.Sin(a0), e1 = d * Mathf.Cos(a1) + o * Mathf.Sin(a1);
-                    Vector3 p0 = V(cen.x + ri * e0.x, RF + TkFloor, cen.y + ri * e0.y);
-                    Vector3 a = V(cen.x + ro * e0.x, RF + TkFloor, cen.y + ro * e0.y);
-                    Vector3 b = V(cen.x + ro * e1.x, RF + TkFloor, cen.y + ro * e1.y);
-                    Vector3 p1 = V(cen.x + ri * e1.x, RF + TkFloor, cen.y + ri * e1.y);
+                    Vector3 p0 = V(cen.x + ri * e0.x, RF + 0.06f, cen.y + ri * e0.y);
+                    Vector3 a = V(cen.x + ro * e0.x, RF + 0.06f, cen.y + ro * e0.y);
+                    Vector3 b = V(cen.x + ro * e1.x, RF + 0.06f, cen.y + ro * e1.y);
+                    Vector3 p1 = V(cen.x + ri * e1.x, RF + 0.06f, cen.y + ri * e1.y);
                     st.Face(p0, p1, b, a, Vector3.up, Vector3.right, Vector3.forward);
-                    Vector3 tt = Vector3.up * TkFloor;
+                    Vector3 tt = Vector3.up * 0.06f;
                     st.Face(a, b, b - tt, a - tt, V(e0.x, 0, e0.y), Vector3.right, Vector3.up);
                     st.Face(p1, p0, p0 - tt, p1 - tt, V(-e0.x, 0, -e0.y), Vector3.right, Vector3.up);
                 }

@@ -38,15 +38,15 @@ namespace CalvoTix
         float plane = -w.plane;                                // casing plane
         // ---- casing: an open frame ----
         Mb frame = new Mb(3.6f, 0.9f, false);
-        float fm = plane - KhDoorT, fn = plane + KhDoorT;
-        frame.Timber(V(fp - 0.01f, fi - 0.01f, fm), V(fp + TkFloor, fj + 0.01f, fn));  // left jamb
-        frame.Timber(V(fq - TkFloor, fi - 0.01f, fm), V(fq + 0.01f, fj + 0.01f, fn));  // right jamb
-        frame.Timber(V(fp + TkFloor, fj - TkFloor, fm), V(fq - TkFloor, fj + 0.01f, fn)); // lintel
-        frame.Timber(V(fp + TkFloor, fi - 0.01f, fm), V(fq - TkFloor, fi + TkFloor, fn)); // sill
+        float fm = plane - 0.035f, fn = plane + 0.035f;
+        frame.Timber(V(fp - 0.01f, fi - 0.01f, fm), V(fp + 0.06f, fj + 0.01f, fn));  // left jamb
+        frame.Timber(V(fq - 0.06f, fi - 0.01f, fm), V(fq + 0.01f, fj + 0.01f, fn));  // right jamb
+        frame.Timber(V(fp + 0.06f, fj - 0.06f, fm), V(fq - 0.06f, fj + 0.01f, fn)); // lintel
+        frame.Timber(V(fp + 0.06f, fi - 0.01f, fm), V(fq - 0.06f, fi + 0.06f, fn)); // sill
         AkMake(root, "window frame", frame, wood, false);
         // ---- casements: two glazed leaves, hung at the jambs ----
-        float insL = fp + TkFloor, insR = fq - TkFloor;        // leaf body room, jamb faces to jamb faces
-        float topL = fi + TkFloor + LeafHingeIn, botL = fj - TkFloor - LeafHingeIn;
+        float insL = fp + 0.06f, insR = fq - 0.06f;        // leaf body room, jamb faces to jamb faces
+        float topL = fi + 0.06f + LeafHingeIn, botL = fj - 0.06f - LeafHingeIn;
         List<FortCasement> pairC = new List<FortCasement>();
         for (int s = 0; s < 2; s++)
         {
@@ -62,19 +62,19 @@ namespace CalvoTix
             // pairs keep each box's lower corner first whichever way it flips.
             Func<float, float> cyc = t => ws * t;
             Mb body = new Mb(3.6f, 0.9f, false);
-            body.Timber(V(Mathf.Min(cyc(0f), cyc(KhDeck)), topL, 0f), V(Mathf.Max(cyc(0f), cyc(KhDeck)), botL, 0.04f));
-            body.Timber(V(Mathf.Min(cyc(w2 - KhDeck), cyc(w2)), topL, 0f), V(Mathf.Max(cyc(w2 - KhDeck), cyc(w2)), botL, 0.04f));
-            body.Timber(V(Mathf.Min(cyc(KhDeck), cyc(w2 - KhDeck)), botL - KhDeck, 0f), V(Mathf.Max(cyc(KhDeck), cyc(w2 - KhDeck)), botL, 0.04f));
-            body.Timber(V(Mathf.Min(cyc(KhDeck), cyc(w2 - KhDeck)), topL, 0f), V(Mathf.Max(cyc(KhDeck), cyc(w2 - KhDeck)), topL + KhDeck, 0.04f));
+            body.Timber(V(Mathf.Min(cyc(0f), cyc(0.045f)), topL, 0f), V(Mathf.Max(cyc(0f), cyc(0.045f)), botL, 0.04f));
+            body.Timber(V(Mathf.Min(cyc(w2 - 0.045f), cyc(w2)), topL, 0f), V(Mathf.Max(cyc(w2 - 0.045f), cyc(w2)), botL, 0.04f));
+            body.Timber(V(Mathf.Min(cyc(0.045f), cyc(w2 - 0.045f)), botL - 0.045f, 0f), V(Mathf.Max(cyc(0.045f), cyc(w2 - 0.045f)), botL, 0.04f));
+            body.Timber(V(Mathf.Min(cyc(0.045f), cyc(w2 - 0.045f)), topL, 0f), V(Mathf.Max(cyc(0.045f), cyc(w2 - 0.045f)), topL + 0.045f, 0.04f));
             leaf.AddComponent<MeshFilter>().sharedMesh = body.Mesh("casement frame");
             leaf.AddComponent<MeshRenderer>().sharedMaterial = wood;
             BoxCollider bc0 = leaf.AddComponent<BoxCollider>();
             bc0.center = V(cyc(w2 * 0.5f), (topL + botL) * 0.5f, 0.02f);
             bc0.size = V(w2, botL - topL, 0.04f);
             // glass pane, casting no shadow
-            float col0 = Mathf.Min(cyc(0.035f), cyc(w2 - KhDeck + 0.01f));
-            float col1 = Mathf.Max(cyc(0.035f), cyc(w2 - KhDeck + 0.01f));
-            float row0 = topL + KhDeck - 0.01f, row1 = botL - KhDeck + 0.01f;
+            float col0 = Mathf.Min(cyc(0.035f), cyc(w2 - 0.045f + 0.01f));
+            float col1 = Mathf.Max(cyc(0.035f), cyc(w2 - 0.045f + 0.01f));
+            float row0 = topL + 0.045f - 0.01f, row1 = botL - 0.045f + 0.01f;
             Mb pane = new Mb(1f, false);
             pane.FaceUV(V(col0, row0, 0.02f), V(col1, row0, 0.02f), V(col1, row1, 0.02f), V(col0, row1, 0.02f),
                 Vector3.forward, new Vector2(0, 0), new Vector2(1, 0), new Vector2(1, 1), new Vector2(0, 1));
@@ -92,7 +92,7 @@ namespace CalvoTix
             pairC.Add(fc);
         }
         // ---- inside shutters: the closed-plank assembly ---------------------
-        float fe = ha + PlOld + 0.005f;
+        float fe = ha + 0.18f + 0.005f;
         float su = e[3] + 0.1f, sd = 0.072f;
         // The ground floor gets a second shutter bottom, 0.125 higher. It is tried only when no
         // angle clears at the first, and _lastFootRaised reports that it was used.
@@ -124,12 +124,12 @@ namespace CalvoTix
                     // 2 mm comes off each side of every strip, leaving 4 mm joints between
                     // neighbours.
                     float c0 = zs * (k * w3 / bands + 0.002f), c1 = zs * ((k + 1) * w3 / bands - 0.002f);
-                    slabM.Timber(V(Mathf.Min(c0, c1), sT, StripUp), V(Mathf.Max(c0, c1), su, 0.043f));
+                    slabM.Timber(V(Mathf.Min(c0, c1), sT, 0.015f), V(Mathf.Max(c0, c1), su, 0.043f));
                 }
-                foreach (float yy in new[] { sT + PlOld, su - PlOld })
+                foreach (float yy in new[] { sT + 0.18f, su - 0.18f })
                 {
                     float p = zs * 0.03f, q = zs * (w3 - 0.03f);
-                    slabM.Timber(V(Mathf.Min(p, q), yy - 0.04f, 0f), V(Mathf.Max(p, q), yy + 0.04f, StripUp));
+                    slabM.Timber(V(Mathf.Min(p, q), yy - 0.04f, 0f), V(Mathf.Max(p, q), yy + 0.04f, 0.015f));
                 }
                 leaf.gameObject.AddComponent<MeshFilter>().sharedMesh = slabM.Mesh("shutter boards");
                 BoxCollider bx = leaf.gameObject.AddComponent<BoxCollider>();

@@ -38,7 +38,7 @@ using TamarackIsland;
             // Only vertices added by this call are mapped. U runs 1 per 3.6 units along the brace,
             // from 0.05, so a 1.8-long brace spans 0.05 to 0.55.
             m.MapUVFrom(first, new Func<Vector3, Vector3, Vector2>((Vector3 p, Vector3 n) =>
-                new Vector2(0.05f + Vector3.Dot(p - a, along) / 3.6f, KiGrassHi + Vector3.Dot(p - a, Vector3.Cross(n, along)) / 0.9f)));
+                new Vector2(0.05f + Vector3.Dot(p - a, along) / 3.6f, 0.4f + Vector3.Dot(p - a, Vector3.Cross(n, along)) / 0.9f)));
         }
 
         /// <summary>
@@ -183,12 +183,12 @@ using TamarackIsland;
             }
             Func<float, float, float> NAt = GrcNPlane(face);
             Mb mesh = new Mb(1f, false);
-            int pieces = GrcPanel(mesh, -1.2f, 2.52f, GrcFloor, ChFloorY, GrcMidWindows(),
+            int pieces = GrcPanel(mesh, -1.2f, 2.52f, GrcFloor, 5.8f, GrcMidWindows(),
                 new Func<float, float, Vector3>((float u, float y) => GP(u, y, NAt(u, y) + 0.004f)),
-                new Func<float, float, Vector2>((float u, float y) => UV(FwS2Top + (u - -1.2f) * 3.37f / 3.72f, y)),
+                new Func<float, float, Vector2>((float u, float y) => UV(-3.25f + (u - -1.2f) * 3.37f / 3.72f, y)),
                 face.n.normalized, 0f, 0f);
             mesh.Make(f, "the middle house's front, plain (its old doorway and the paint round it)", paint);
-            BoxCol(f, "the middle house's old doorway", GP(0.57f, GrcFloor, 3.13f), GP(PaveY, 3.61f, 2.84f));
+            BoxCol(f, "the middle house's old doorway", GP(0.57f, GrcFloor, 3.13f), GP(2.12f, 3.61f, 2.84f));
             return "the middle house's old door gone: its jambs, threshold and head out of the copy, its front plain from " + (-1.2f).ToString("F2") + " to " + 2.52f.ToString("F2") + " (past the painted arch) in a clean stretch of the same wall's paint (" + pieces.ToString() + " pieces round the new windows)";
         }
 
@@ -231,9 +231,9 @@ using TamarackIsland;
                         reveals.Face(GP(p0.x, p0.y, MidWF), GP(p1.x, p1.y, MidWF), GP(p1.x, p1.y, nAt(p1.x, p1.y) + 0.006f), GP(p0.x, p0.y, nAt(p0.x, p0.y) + 0.006f), new Vector3(inward.x, inward.y, 0f).normalized, new Vector3(dir.x, dir.y, 0f), Vector3.forward);
                     }
                     GrcBand(casings, GrcPath(centred, hole.y0 + 0.004f), 0.01f, 0.065f, 0.006f, 0.026f, origin, along, Vector3.up, outward);
-                    GrcOBox(casings, origin, along, Vector3.up, outward, -hole.hw - SnLift, hole.hw + SnLift, hole.y0 - 0.05f, hole.y0 + 0.004f, -0.03f, 0.05f);
+                    GrcOBox(casings, origin, along, Vector3.up, outward, -hole.hw - 0.085f, hole.hw + 0.085f, hole.y0 - 0.05f, hole.y0 + 0.004f, -0.03f, 0.05f);
                     GrcBand(casings, GrcPath(centred, hole.y0 + 0.004f), 0.01f, 0.065f, 0.002f, 0.022f, GP(hole.c, 0f, MidWF), Vector3.right, Vector3.up, Vector3.forward);
-                    casings.Timber(GP(hole.c - hole.hw - SnLift, hole.y0 - 0.04f, 2.8999999f), GP(hole.c + hole.hw + SnLift, hole.y0 + 0.004f, 2.71f));
+                    casings.Timber(GP(hole.c - hole.hw - 0.085f, hole.y0 - 0.04f, 2.8999999f), GP(hole.c + hole.hw + 0.085f, hole.y0 + 0.004f, 2.71f));
                     GrcBand(casings, GrcPath(centred, hole.y0), -0.025f, 0.025f, -0.065f, -0.035f, origin, along, Vector3.up, outward);
                     GrcOBox(casings, origin, along, Vector3.up, outward, -hole.hw + 0.002f, hole.hw - 0.002f, hole.y0, hole.y0 + 0.025f, -0.065f, -0.035f);
                     List<Vector3> pane = new List<Vector3>();
@@ -246,7 +246,7 @@ using TamarackIsland;
                     GrcFill(panes, pane.ToArray(), outward, along, Vector3.up);
                     pane.Reverse();
                     GrcFill(panes, pane.ToArray(), -outward, along, Vector3.up);
-                    BoxCol(f, "middle house window glass", GP(hole.c - hole.hw, hole.y0, nAt(hole.c, hole.y0) - 0.065f), GP(hole.c + hole.hw, top, nAt(hole.c, hole.y0) - KhDoorT));
+                    BoxCol(f, "middle house window glass", GP(hole.c - hole.hw, hole.y0, nAt(hole.c, hole.y0) - 0.065f), GP(hole.c + hole.hw, top, nAt(hole.c, hole.y0) - 0.035f));
                     Transform frame = new GameObject("window " + (14 + q).ToString() + " (the middle house)").transform;
                     frame.SetParent(f, false);
                     frame.localPosition = GP(hole.c, 0f, MidWF);
@@ -300,9 +300,9 @@ using TamarackIsland;
             Action<string, int, float, float, float, float, float, float, float, List<GrcHole>> cover =
                 (string what, int part, float u0, float u1, float y0, float y1, float nLo, float nHi, float toward, List<GrcHole> holes) => {
                 try {
-                    // The face search is widened by 0.6 on each side of the panel and by KiGrassHi
+                    // The face search is widened by 0.6 on each side of the panel and by 0.4
                     // below and 3 above it.
-                    HTri face = GrcBestFace(shell, part, u0 - 0.6f, u1 + 0.6f, y0 - KiGrassHi, y1 + 3f, nLo, nHi, toward);
+                    HTri face = GrcBestFace(shell, part, u0 - 0.6f, u1 + 0.6f, y0 - 0.4f, y1 + 3f, nLo, nHi, toward);
                     if (face == null) {
                         said.Add(what + " NOT covered (its face not found)");
                         return;
@@ -319,14 +319,14 @@ using TamarackIsland;
                     said.Add(what + " NOT covered (" + ex.Message + ")");
                 }
             };
-            cover("the right front's", 7002, 4.43f, 7.41f, 5.65f, 6.17f, LuN1, 3.76f, 1f, null);
-            cover("the left front's", 7001, -10.65f, -5.29f, PlY1, 6.52f, ChWinUpZ1, 4.54f, 1f, null);
+            cover("the right front's", 7002, 4.43f, 7.41f, 5.65f, 6.17f, 3.7f, 3.76f, 1f, null);
+            cover("the left front's", 7001, -10.65f, -5.29f, 5.62f, 6.52f, 4.49f, 4.54f, 1f, null);
             GrcHole door = GrcBalconyDoorHole();
             // The back panel leaves a gap for the balcony door, 0.004 wider on each side than the
             // door.
-            cover("the back's", 7001, -11.007f, -5.023f, 5.7f, 6.52f, -2.4f, -2.34f, -1f, new List<GrcHole> { new GrcHole { c = door.c, hw = door.hw + 0.004f, y0 = 5.6899996f, y1 = ChStoreWinHallY } });
+            cover("the back's", 7001, -11.007f, -5.023f, 5.7f, 6.52f, -2.4f, -2.34f, -1f, new List<GrcHole> { new GrcHole { c = door.c, hw = door.hw + 0.004f, y0 = 5.6899996f, y1 = 6.6f } });
             try {
-                HTri wall = GrcBestFace(shell, 7001, -11.6f, -4.4f, PassLTop, ChBedV1, -2.4f, -2.34f, -1f);
+                HTri wall = GrcBestFace(shell, 7001, -11.6f, -4.4f, 5.3f, 9.5f, -2.4f, -2.34f, -1f);
                 if (wall != null) {
                     Func<float, float, float> wallN = GrcNPlane(wall);
                     foreach (float side in new float[] { -1f, 1f }) {
@@ -336,7 +336,7 @@ using TamarackIsland;
                         float faceN = wallN(atU, 6f) - 0.006f;
                         // Outline in (depth, height), with the inner end held 0.006 short of the
                         // wall face.
-                        Vector2[] outline = new Vector2[] { new Vector2(-2.149f, 5.704f), new Vector2(-2.149f, 6.776f), new Vector2(-2.28f, 6.776f), new Vector2(faceN, TkPadHalfLong), new Vector2(faceN, 5.704f) };
+                        Vector2[] outline = new Vector2[] { new Vector2(-2.149f, 5.704f), new Vector2(-2.149f, 6.776f), new Vector2(-2.28f, 6.776f), new Vector2(faceN, 6.7f), new Vector2(faceN, 5.704f) };
                         Vector3[] verts = new Vector3[outline.Length];
                         Vector2[] uvs = new Vector2[outline.Length];
                         for (int i = 0; i < outline.Length; i++) {

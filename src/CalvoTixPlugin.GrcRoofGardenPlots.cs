@@ -181,14 +181,14 @@ namespace CalvoTix
                         {
                             Mb rg = new Mb(1.3f, false);
                             int rows = Mathf.Max(1, Mathf.FloorToInt(
-                                Vector2.Distance(corners[0], corners[1]) / OasisFlameScale));
+                                Vector2.Distance(corners[0], corners[1]) / 0.36f));
                             for (int r = 0; r < rows; r++)
                             {
                                 // Rows sit at cell centers: with 4 rows, t is 0.125, 0.375, 0.625,
                                 // 0.875.
                                 float t = (r + 0.5f) / rows;
                                 Ridge(rg, soil, Vector2.Lerp(corners[0], corners[1], t),
-                                    Vector2.Lerp(corners[3], corners[2], t), 0.30f, TkFloor);
+                                    Vector2.Lerp(corners[3], corners[2], t), 0.30f, 0.06f);
                             }
                             rg.Make(bed, "dug rows", CropMat("ridges"));
                         }
@@ -233,8 +233,8 @@ namespace CalvoTix
                 // Jitter is at most 0.3 of a cell either way, so a plant stays in its own cell.
                 Vector2 at = q[0] + c * ((r + .5f + ((float)rnd.NextDouble() - .5f) * 0.6f) / rows)
                              + a * ((i + .5f + ((float)rnd.NextDouble() - .5f) * 0.6f) / per);
-                float h = 0.8f + KiGrassHi * (float)rnd.NextDouble();
-                float w = SnWinR * h, stem = 0.30f * h;
+                float h = 0.8f + 0.4f * (float)rnd.NextDouble();
+                float w = 0.34f * h, stem = 0.30f * h;
                 float sp = (float)rnd.NextDouble() * Mathf.PI;
                 // Three cards 60° apart span a half turn, so a start angle in 0..π covers every
                 // heading.
@@ -266,7 +266,7 @@ namespace CalvoTix
                 bool busy = false;
                 // Trigger colliders are ignored; an occupied spot is not added to used, so it is
                 // checked again on the next call.
-                foreach (Collider c in Physics.OverlapBox(at, new Vector3(0.5f, KiGrassHi, 0.5f),
+                foreach (Collider c in Physics.OverlapBox(at, new Vector3(0.5f, 0.4f, 0.5f),
                     _grcF.rotation, ~0, QueryTriggerInteraction.Ignore))
                     if (c != null && (c.GetComponentInParent<ShipItem>() != null
                         || c.GetComponent<ItemRigidbody>() != null)) { busy = true; break; }

@@ -14,7 +14,7 @@ namespace CalvoTix
         string GrcClipTown(Transform scen, Transform f, List<UnityEngine.Mesh> made)
         {
             var set = GrcRooms(0.004f);                 // the rooms, at their blueprints
-            var setS = GrcRooms(SdTop);                 // the same rooms reaching up
+            var setS = GrcRooms(-0.012f);                 // the same rooms reaching up
             setS.Add(new Vector3[] { GP(-12.45f, 5f, 4.29f), GP(-3.45f, 9.2f, -2.3f) });
             setS.Add(new Vector3[] { GP(3.25f, 5f, 3.73f), GP(8.8f, 8.65f, -3.1f) });
             // GrcOutside reads [0] as the low corner and [1] as the high corner on every axis, so

@@ -168,9 +168,9 @@ namespace CalvoTix
                     Transform tableT = new GameObject("garden table").transform; tableT.SetParent(f, false);
                     tableT.localPosition = GP(GrcTableU, GrcDeck, GrcTableN); tableT.localRotation = Quaternion.identity;
                     Mb tableParts = new Mb(1.6f, false), tableTop = new Mb(1.6f, true);
-                    tableTop.Box(V(-0.28f, 0.82f, -ChWinHalf), V(0.28f, 0.87f, ChWinHalf));
+                    tableTop.Box(V(-0.28f, 0.82f, -0.43f), V(0.28f, 0.87f, 0.43f));
                     // The collider runs from the floor to the tabletop, legs included.
-                    BoxCol(tableT, "garden table", V(-0.28f, 0f, -ChWinHalf), V(0.28f, 0.87f, ChWinHalf));
+                    BoxCol(tableT, "garden table", V(-0.28f, 0f, -0.43f), V(0.28f, 0.87f, 0.43f));
                     foreach (float x in new[] { -0.22f, 0.22f })
                         foreach (float z in new[] { -0.36f, 0.36f })
                             tableParts.Box(V(x - 0.035f, 0f, z - 0.035f), V(x + 0.035f, 0.82f, z + 0.035f));
