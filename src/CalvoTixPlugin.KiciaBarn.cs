@@ -14,7 +14,7 @@ namespace CalvoTix
             on = null;
             // The half-size never drops below 0.02 m, so even a very thin thing casts a box with
             // some width.
-            Vector3 h = new Vector3(Mathf.Max(0.02f, b.extents.x * GravelOut), 0.005f, Mathf.Max(0.02f, b.extents.z * GravelOut));
+            Vector3 h = new Vector3(Mathf.Max(0.02f, b.extents.x * 0.85f), 0.005f, Mathf.Max(0.02f, b.extents.z * 0.85f));
             Vector3 o = new Vector3(at.x, baseY + from, at.z);
             float d = float.MaxValue; Collider c = null;
             // The cast runs 0.03 past baseY so a surface level with baseY is still reached.
@@ -108,9 +108,9 @@ namespace CalvoTix
         }
         private static bool SurelyUnder(ShipItem it, float under, bool exact, float surface) {
             // Sinking of 0.025 m or less never counts. A box from exact colliders counts past
-            // that. A rougher box needs more than FhPartT, or the item's pivot below the surface.
+            // that. A rougher box needs more than 0.15, or the item's pivot below the surface.
             if (under <= 0.025f) return false;
-            return exact || under > FhPartT || it.transform.position.y < surface;
+            return exact || under > 0.15f || it.transform.position.y < surface;
         }
         private static void Corners(Transform t, Bounds lb, ref Bounds b, ref bool any) {
             for (int i = 0; i < 8; i++) {

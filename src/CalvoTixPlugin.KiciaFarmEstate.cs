@@ -321,9 +321,9 @@ namespace CalvoTix
             lay = Quaternion.Inverse(Quaternion.LookRotation(axes[longest], axes[thin]));
             size = new Vector3(2f * half[middle], 2f * half[thin], 2f * half[longest]);
             // With the pivot set at ground plus this lift, the bottom of the laid mesh sits
-            // FhPartT above the ground. For a bundle 0.75 high with its centre on the pivot, that
-            // is FhPartT + 0.375.
-            lift = FhPartT + half[thin] - (lay * centre).y;
+            // 0.15 above the ground. For a bundle 0.75 high with its centre on the pivot, that
+            // is 0.15 + 0.375.
+            lift = 0.15f + half[thin] - (lay * centre).y;
             return true;
         }
 
@@ -397,12 +397,12 @@ namespace CalvoTix
         }
 
         private static float[] KiciaGardenPoly() {
-            Vector2[] corners = TurnedRect(KiciaHouseX, KiciaHouseZ, KiciaHouseYaw, FhS1X1, 2.85f, 12.6f, 17.1f);
+            Vector2[] corners = TurnedRect(KiciaHouseX, KiciaHouseZ, KiciaHouseYaw, -2.85f, 2.85f, 12.6f, 17.1f);
             return new float[] { corners[0].x, corners[0].y, corners[1].x, corners[1].y, corners[2].x, corners[2].y, corners[3].x, corners[3].y };
         }
 
         private static float[] KiciaGardenSign() {
-            Vector2[] corners = TurnedRect(KiciaHouseX, KiciaHouseZ, KiciaHouseYaw, 3.3f, 3.3f, AbZ1, AbZ1);
+            Vector2[] corners = TurnedRect(KiciaHouseX, KiciaHouseZ, KiciaHouseYaw, 3.3f, 3.3f, 12.2f, 12.2f);
             return new float[] { corners[0].x, corners[0].y, 315f };
         }
 
@@ -429,7 +429,7 @@ namespace CalvoTix
                 number = AlveLia.SaveBlock.Adopted(base.Config, "Kicia Bay farm", "House save number", 236, "house", "the Kicia Bay house", null)
             };
             // The house volume is a turned rectangle around the house; y0 and y1 bound its height.
-            _kHouse.volume = TurnedRect(KiciaHouseX, KiciaHouseZ, KiciaHouseYaw, -5.65f, 5.65f, cAZ0, 5.5f);
+            _kHouse.volume = TurnedRect(KiciaHouseX, KiciaHouseZ, KiciaHouseYaw, -5.65f, 5.65f, -5.5f, 5.5f);
         }
 
         // Gives the house its save entry so it can be bought and keeps what is left in it.

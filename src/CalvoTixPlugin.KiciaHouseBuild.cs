@@ -63,7 +63,7 @@ namespace CalvoTix
             var ridge = new Mb(1f, false);                 // ridge logs and the vent cover
             var mats = new Mb(1f, false);                  // the tatami
             Vector3 up = Vector3.up;
-            float t4 = TkFloor;
+            float t4 = 0.06f;
 
             const int PlainDado = 0, Plain = 1, Slatted = 2, SlattedDado = 3, ShojiPair = 4, Doorway = 5, RoundWin = 6, SquareWin = 7;
 
@@ -78,7 +78,7 @@ namespace CalvoTix
             // the negative sides and subtracted on the positive ones.
             float frontIn = -3.75f + t4, rearIn = KhHX - t4, backIn = 3.6f - t4, flankIn = -3.6f + t4;
             float notchZ = KhNotchZ + t4, notchX = KhNotchX + t4, porchMid = (frontIn + notchX) * 0.5f;
-            float inX0 = -3.63f, inX1 = ChDoorY1, inZ1 = 3.48f, inZ0 = -3.48f, porchZ = -1.38f, leanX = -1.18f;
+            float inX0 = -3.63f, inX1 = 3.63f, inZ1 = 3.48f, inZ0 = -3.48f, porchZ = -1.38f, leanX = -1.18f;
 
             // HELPERS
             // Both faces of a wall between two positions along it, from y0 to y1.
@@ -134,7 +134,7 @@ namespace CalvoTix
                 Skin(w, plaster, za, zb, 2.06f, w.top);
                 if (kind == Doorway)
                 {
-                    trim.Timber(w.P(za, -0.035f, SdTop), w.P(zb, 0.004f, 0.12f));
+                    trim.Timber(w.P(za, -0.035f, -0.012f), w.P(zb, 0.004f, 0.12f));
                     // A doorway's collider starts at 2, leaving the opening free; the sliding door
                     // is what closes it.
                     BoxCol(t, "house wall", w.P(ca, 2f, 0f), w.P(cb, w.solidTop, 0.12f));
@@ -162,11 +162,11 @@ namespace CalvoTix
                 }
                 if (kind == Slatted || kind == SlattedDado)
                 {
-                    Skin(w, plaster, za, zb, floor - 0.01f, StairW);
-                    Rail(w, za, zb, 0.94f, 1f, SnLift);
+                    Skin(w, plaster, za, zb, floor - 0.01f, 0.95f);
+                    Rail(w, za, zb, 0.94f, 1f, 0.085f);
                     // At least three slats, even in narrow bays. The slats are centred in n equal
                     // parts of the bay.
-                    int n = Mathf.Max(3, Mathf.RoundToInt((zb - za) / FhPartT));
+                    int n = Mathf.Max(3, Mathf.RoundToInt((zb - za) / 0.15f));
                     float zf = t4 - 0.02f;
                     for (int e = 0; e < n; e++)
                     {
@@ -212,7 +212,7 @@ namespace CalvoTix
                     plaster.Face(w.P(wx0, wy1, 0f), w.P(wx1, wy1, 0f), w.P(wx1, wy1, 0.12f), w.P(wx0, wy1, 0.12f),
                         Vector3.down, w.Along, w.Out);
                     // The sill.
-                    trim.Timber(w.P(wx0 - 0.03f, wy0 - 0.04f, KdTop), w.P(wx1 + 0.03f, wy0 + 0.002f, 0.17f));
+                    trim.Timber(w.P(wx0 - 0.03f, wy0 - 0.04f, -0.02f), w.P(wx1 + 0.03f, wy0 + 0.002f, 0.17f));
                     // Five bars each way, dividing the opening into six.
                     for (int k = 1; k <= 5; k++)
                     {
@@ -252,16 +252,16 @@ namespace CalvoTix
             };
             foreach (var p in posts)
             {
-                // A flag of 1 runs a post to ChStoreWinX; 0 runs it to 2.51, the height of the two
+                // A flag of 1 runs a post to 2.56; 0 runs it to 2.51, the height of the two
                 // short posts by the porch.
                 trim.Timber(V(p.x - KhPostHalf, -0.17f, p.z - KhPostHalf), V(p.x + KhPostHalf,
-                    p.y > 0.5f ? ChStoreWinX : 2.51f, p.z + KhPostHalf));
+                    p.y > 0.5f ? 2.56f : 2.51f, p.z + KhPostHalf));
                 if (ground == null)
                     stones.Ball(V(p.x, -0.56f, p.z), V(0.3f, 0.14f, 0.3f), 6, 3);
                 else
                 {
                     // On uneven ground a post runs down to the ground where it is lower than the sill.
-                    float footY = ground(p.x, p.z) - KiGrassHi;
+                    float footY = ground(p.x, p.z) - 0.4f;
                     // A post is only run down where the ground is lower than the sill; the
                     // extension reaches from the ground up to -0.43.
                     if (footY < KhSillLo)
@@ -271,17 +271,17 @@ namespace CalvoTix
             // Sills, plates and door heads.
             foreach (float xe in new[] { frontIn, rearIn })
             {
-                trim.Timber(V(xe - SnLift, KhSillLo, -3.645f), V(xe + SnLift, KhSillHi, 3.645f));
-                trim.Timber(V(xe - SnLift, 2.54f, -3.645f), V(xe + SnLift, KhPlateHi, 3.645f));
+                trim.Timber(V(xe - 0.085f, KhSillLo, -3.645f), V(xe + 0.085f, KhSillHi, 3.645f));
+                trim.Timber(V(xe - 0.085f, 2.54f, -3.645f), V(xe + 0.085f, KhPlateHi, 3.645f));
                 trim.Timber(V(xe - 0.065f, 2f, flankIn), V(xe + 0.065f, 2.07f, backIn));
             }
-            trim.Timber(V(frontIn + 0.08f, -0.437f, backIn - SnLift), V(rearIn - 0.08f, -0.163f, backIn + SnLift));
-            trim.Timber(V(notchX - 0.105f, -0.437f, flankIn - SnLift), V(rearIn - 0.08f, -0.163f, flankIn + SnLift));
-            trim.Timber(V(frontIn + 0.08f, -0.437f, notchZ - SnLift), V(notchX + 0.105f, -0.163f, notchZ + SnLift));
-            trim.Timber(V(notchX - SnLift, KhSillLo, flankIn + 0.08f), V(notchX + SnLift, KhSillHi, notchZ - 0.08f));
+            trim.Timber(V(frontIn + 0.08f, -0.437f, backIn - 0.085f), V(rearIn - 0.08f, -0.163f, backIn + 0.085f));
+            trim.Timber(V(notchX - 0.105f, -0.437f, flankIn - 0.085f), V(rearIn - 0.08f, -0.163f, flankIn + 0.085f));
+            trim.Timber(V(frontIn + 0.08f, -0.437f, notchZ - 0.085f), V(notchX + 0.105f, -0.163f, notchZ + 0.085f));
+            trim.Timber(V(notchX - 0.085f, KhSillLo, flankIn + 0.08f), V(notchX + 0.085f, KhSillHi, notchZ - 0.08f));
             foreach (float ze in new[] { flankIn, backIn })
             {
-                trim.Timber(V(frontIn + 0.08f, 2.543f, ze - SnLift), V(rearIn - 0.08f, 2.737f, ze + SnLift));
+                trim.Timber(V(frontIn + 0.08f, 2.543f, ze - 0.085f), V(rearIn - 0.08f, 2.737f, ze + 0.085f));
                 trim.Timber(V(ze < 0f ? notchX : frontIn, 2.003f, ze - 0.065f), V(rearIn, 2.067f, ze + 0.065f));
             }
             trim.Timber(V(frontIn, 2.003f, notchZ - 0.065f), V(notchX, 2.067f, notchZ + 0.065f));
@@ -323,7 +323,7 @@ namespace CalvoTix
             foreach (float sd in new[] { -1f, 1f })
             {
                 Vector3 nrm = sd < 0f ? Vector3.left : Vector3.right;
-                float lx = sd * ChDoorY1;
+                float lx = sd * 3.63f;
                 plaster.Face(V(sd * KhHX, 2.73f, -3.6f), V(sd * KhHX, ceil(KhHX), -3.6f), V(sd * KhHX, ceil(KhHX), 3.6f),
                     V(sd * KhHX, 2.73f, 3.6f), nrm, Vector3.forward, up);
                 plaster.Face(V(lx, 2.54f, inZ0), V(lx, ceil(lx), inZ0), V(lx, ceil(lx), inZ1),
@@ -362,7 +362,7 @@ namespace CalvoTix
             };
             // Three rows. With porchZ -1.38, row one runs from -1.38 to 0.42 (1.8 deep), row two
             // from 0.42 to 1.32 (0.9 deep), and row three runs on to matZ3.
-            float matZ0 = porchZ, matZ3 = inZ1 - OasisFlameScale, matZ1 = matZ0 + 1.8f, matZ2 = matZ1 + 0.9f;
+            float matZ0 = porchZ, matZ3 = inZ1 - 0.36f, matZ1 = matZ0 + 1.8f, matZ2 = matZ1 + 0.9f;
             float matW = (inX1 - inX0) / 8f;
             for (int k = 0; k < 8; k++)
             {
@@ -380,7 +380,7 @@ namespace CalvoTix
             planksAcross.Box(V(leanX, -0.04f, inZ0), V(inX1, 0f, inZ0 + 0.3f));
 
             // THE CEILING, with the hatch to the loft left open.
-            float ceilX = LuN1, ceilZ = 3.55f;
+            float ceilX = 3.7f, ceilZ = 3.55f;
             // The three boxes leave the hatch open between x -0.3 and 2.2, from KhHatchZ0 to the
             // back; the colliders below match them.
             planks.Box(V(-ceilX, 2.5f, -ceilZ), V(ceilX, 2.54f, KhHatchZ0));
@@ -391,7 +391,7 @@ namespace CalvoTix
             BoxCol(t, "house ceiling", V(2.2f, 2.42f, KhHatchZ0), V(ceilX, 2.54f, ceilZ));
             for (int k = 0; k < 7; k++)
             {
-                float jz = FhS1X1 + k * 0.9f;
+                float jz = -2.85f + k * 0.9f;
                 trim.Timber(V(inX0 - 0.03f, 2.36f, jz - 0.05f), V(inX1 + 0.03f, 2.502f, jz + 0.05f));
             }
             foreach (float jx in new float[] { -0.35000002f, 2.25f })
@@ -408,7 +408,7 @@ namespace CalvoTix
             foreach (float sz in new float[] { 2.68f, 3.42f })
                 FeyBeam(cross, V(2.7199998f, -0.12f * stringerDrop - 0.1f, sz), V(-0.3f, 2.44f, sz), 0.04f, 0.24f);
             // One sloped collider walks the whole stair in place of colliders for each tread.
-            Ramp(t, "house loft stair", V(2.6f, 0.02f, 3.0500002f), V(-0.3f, ChStoreWinX, 3.0500002f), Vector3.forward, ChWinZ0, 0.1f);
+            Ramp(t, "house loft stair", V(2.6f, 0.02f, 3.0500002f), V(-0.3f, 2.56f, 3.0500002f), Vector3.forward, 0.78f, 0.1f);
             float railX = 2.2450001f, railZ = 2.585f;
             // The rail runs along the hatch edge at loft floor height.
             FeyRail(t, trim, V(-0.26000002f, 2.54f, railZ), V(railX, 2.54f, railZ), false);
@@ -422,41 +422,41 @@ namespace CalvoTix
             planks.Box(V(alcoveX + 0.02f, 0.002f, inZ0), V(inX1, 0.12f, alcoveZ));
             cross.Timber(V(alcoveX - 0.02f, 0.002f, inZ0), V(alcoveX + 0.02f, 0.125f, alcoveZ + 0.02f));
             BoxCol(t, "house alcove", V(alcoveX - 0.02f, 0f, inZ0), V(inX1, 0.12f, alcoveZ + 0.02f));
-            trim.Log(V(alcoveX, 0.002f, alcoveZ - 0.02f), V(alcoveX, 2.51f, alcoveZ - 0.02f), TkFloor, 8);
-            BoxCol(t, "house alcove post", V(alcoveX - TkFloor, 0f, alcoveZ - 0.08f), V(alcoveX + TkFloor, 2.5f, alcoveZ + 0.04f));
-            trim.Timber(V(alcoveX - 0.03f, KiLampZ, inZ0), V(alcoveX + 0.03f, 1.83f, alcoveZ - TkFloor));
-            plaster.Box(V(alcoveX - 0.018f, 1.83f, inZ0), V(alcoveX + 0.018f, 2.51f, alcoveZ - TkFloor));
-            BoxCol(t, "house alcove", V(alcoveX - 0.03f, KiLampZ, inZ0), V(alcoveX + 0.03f, 2.5f, alcoveZ - TkFloor));
+            trim.Log(V(alcoveX, 0.002f, alcoveZ - 0.02f), V(alcoveX, 2.51f, alcoveZ - 0.02f), 0.06f, 8);
+            BoxCol(t, "house alcove post", V(alcoveX - 0.06f, 0f, alcoveZ - 0.08f), V(alcoveX + 0.06f, 2.5f, alcoveZ + 0.04f));
+            trim.Timber(V(alcoveX - 0.03f, 1.75f, inZ0), V(alcoveX + 0.03f, 1.83f, alcoveZ - 0.06f));
+            plaster.Box(V(alcoveX - 0.018f, 1.83f, inZ0), V(alcoveX + 0.018f, 2.51f, alcoveZ - 0.06f));
+            BoxCol(t, "house alcove", V(alcoveX - 0.03f, 1.75f, inZ0), V(alcoveX + 0.03f, 2.5f, alcoveZ - 0.06f));
 
             // THE SHELVES.
-            float shelfZ = KhSidePosts[1] + FhPartT;
+            float shelfZ = KhSidePosts[1] + 0.15f;
             trim.Timber(V(inX1 - 0.3f, 1.15f, shelfZ), V(inX1 + 0.01f, 1.18f, shelfZ + 1f));
             BoxCol(t, "house shelf", V(inX1 - 0.3f, 1.15f, shelfZ), V(inX1, 1.18f, shelfZ + 1f));
-            trim.Timber(V(inX1 - 0.3f, GravelOut, shelfZ + 0.8f), V(inX1 + 0.01f, 0.88f, shelfZ + KiLampZ));
-            BoxCol(t, "house shelf", V(inX1 - 0.3f, GravelOut, shelfZ + 0.8f), V(inX1, 0.88f, shelfZ + KiLampZ));
+            trim.Timber(V(inX1 - 0.3f, 0.85f, shelfZ + 0.8f), V(inX1 + 0.01f, 0.88f, shelfZ + 1.75f));
+            BoxCol(t, "house shelf", V(inX1 - 0.3f, 0.85f, shelfZ + 0.8f), V(inX1, 0.88f, shelfZ + 1.75f));
             trim.Timber(V(inX1 - 0.17f, 0.875f, shelfZ + 0.885f), V(inX1 - 0.14f, 1.155f, shelfZ + 0.915f));
 
             // THE DOORS.
             float doorIn = 0.0375f, doorLift = 0.016f, doorH = 1.992f - doorLift;
             float frontW = KhFrontPosts[1] - KhFrontPosts[0] - 0.11f;
-            float frontZ = KhFrontPosts[0] + SnTread;
-            // The front door slides along z until its far edge meets inZ1 - TkFloor.
-            float frontSlide = inZ1 - TkFloor - (frontZ + frontW);
+            float frontZ = KhFrontPosts[0] + 0.055f;
+            // The front door slides along z until its far edge meets inZ1 - 0.06.
+            float frontSlide = inZ1 - 0.06f - (frontZ + frontW);
             // Only the front door is kept, because the sale board hangs on it.
             Transform frontDoor = KhSlidingDoor(t, "front sliding door", V(inX0 + doorIn, doorLift, frontZ), true, frontW, doorH,
                 V(0f, 0f, frontSlide), wlayer, fir, paper, oak, estate, "front door");
-            float backX = inX0 + TkFloor, backW = KhBackPosts[0] - SnTread - backX;
+            float backX = inX0 + 0.06f, backW = KhBackPosts[0] - 0.055f - backX;
             // The back door slides by its width plus 0.01, clearing the opening fully; the porch
             // door slides by exactly its width.
             KhSlidingDoor(t, "back sliding door", V(backX, doorLift, inZ1 - doorIn), false, backW, doorH,
                 V(backW + 0.01f, 0f, 0f), wlayer, fir, paper, oak, estate, "back door");
-            float porchX = inX0 + 0.018f, porchW = porchMid - SnTread - porchX;
+            float porchX = inX0 + 0.018f, porchW = porchMid - 0.055f - porchX;
             KhSlidingDoor(t, "porch sliding door", V(porchX, doorLift, porchZ + doorIn), false, porchW, doorH,
                 V(porchW, 0f, 0f), wlayer, fir, paper, oak, estate, "porch door");
             // The tracks, top and bottom.
             foreach (var track in new[] { new[] { 0f, 0.012f }, new[] { 1.995f, 2.06f } })
             {
-                cross.Timber(V(inX0 + 0.006f, track[0], KhFrontPosts[0]), V(inX0 + 0.07f, track[1], inZ1 - StripUp));
+                cross.Timber(V(inX0 + 0.006f, track[0], KhFrontPosts[0]), V(inX0 + 0.07f, track[1], inZ1 - 0.015f));
                 cross.Timber(V(backX - 0.01f, track[0] + 0.001f, inZ1 - 0.07f), V(KhBackPosts[1] - 0.1f, track[1] - 0.001f, inZ1 - 0.006f));
                 cross.Timber(V(inX0 + 0.001f, track[0] + 0.001f, porchZ + 0.006f), V(notchX, track[1] - 0.001f, porchZ + 0.07f));
             }
@@ -471,13 +471,13 @@ namespace CalvoTix
                 {
                     // The stones step down as they go out: the first top is at -0.2 and the second
                     // at -0.4, both bottoms at -0.75. Each is 0.33 further out than the last.
-                    var big = w.P(sa - 0.1f, -0.75f, KdTop - 0.33f * e);
-                    var low = w.P(sb + 0.1f, -0.2f * (e + 1), KdTop - 0.33f * (e + 1));
+                    var big = w.P(sa - 0.1f, -0.75f, -0.02f - 0.33f * e);
+                    var low = w.P(sb + 0.1f, -0.2f * (e + 1), -0.02f - 0.33f * (e + 1));
                     stones.Box(big, low);
                     BoxCol(t, "house step", big, low);
                 }
                 // One ramp over both stones lets a walker climb without catching on their edges.
-                Ramp(t, "house steps", w.P((sa + sb) * 0.5f, -0.6f, -0.77f), w.P((sa + sb) * 0.5f, 0f, KdTop),
+                Ramp(t, "house steps", w.P((sa + sb) * 0.5f, -0.6f, -0.77f), w.P((sa + sb) * 0.5f, 0f, -0.02f),
                     w.Along, sb - sa + 0.2f, 0.1f);
             };
             // Steps and stepping stones are laid only on flat ground.
@@ -486,8 +486,8 @@ namespace CalvoTix
                 steps(front, KhFrontPosts[0] + KhPostHalf, KhFrontPosts[1] - KhPostHalf);
                 steps(back, frontIn + KhPostHalf, KhBackPosts[0] - KhPostHalf);
                 steps(porch, frontIn + KhPostHalf, porchMid - KhPostHalf);
-                foreach (var sp in new[] { V(-2.9f, 0f, -2.75f), V(GatePostU, 0f, -3.45f), V(-2.75f, 0f, -4.2f) })
-                    stones.Ball(V(sp.x, -0.6f, sp.z), V(OasisFlameScale, 0.07f, 0.3f), 6, 3);
+                foreach (var sp in new[] { V(-2.9f, 0f, -2.75f), V(-2.55f, 0f, -3.45f), V(-2.75f, 0f, -4.2f) })
+                    stones.Ball(V(sp.x, -0.6f, sp.z), V(0.36f, 0.07f, 0.3f), 6, 3);
             }
 
             // THE ROOF: the main pitch, three sheets each side of the ridge.
@@ -501,7 +501,7 @@ namespace CalvoTix
                     float xa = 0f + nb * roofBreaks[nc], xb = 0f + nb * roofBreaks[nc + 1];
                     float ya = KhMainTop(xa), yb = KhMainTop(xb);
                     roofBoards.Sheet(V(xa, ya + 0.012f, -roofHalf), V(xa, ya + 0.012f, roofHalf),
-                        V(xb, yb + KhDeck, roofHalf), V(xb, yb + KhDeck, -roofHalf), KhDoorT);
+                        V(xb, yb + KhDeck, roofHalf), V(xb, yb + KhDeck, -roofHalf), 0.035f);
                     var slope = new Vector3(xb - xa, yb - ya, 0f).normalized;
                     var nrm = Vector3.Cross(slope, fwd).normalized;
                     // The cross product's sign depends on the side of the ridge; the flip makes
@@ -510,7 +510,7 @@ namespace CalvoTix
                     planks.Face(V(xa, ya - KhDeck, -roofHalf), V(xa, ya - KhDeck, roofHalf),
                         V(xb, yb - KhDeck, roofHalf), V(xb, yb - KhDeck, -roofHalf), nrm, slope, fwd);
                     foreach (float ox in new[] { -roofHalf + 0.02f, roofHalf - 0.02f })
-                        FeyBeam(trim, V(xa, ya - 0.03f, ox), V(xb, yb - 0.03f, ox), KhDoorT, FhPartT);
+                        FeyBeam(trim, V(xa, ya - 0.03f, ox), V(xb, yb - 0.03f, ox), 0.035f, 0.15f);
                     Ramp(t, "house roof", V(xb, yb, 0f), V(xa, ya, 0f), fwd, 2f * roofHalf, 0.12f);
                     var lo = V(xb, yb - KhDeck, 0f);
                     var hi = V(xa, ya - KhDeck, 0f);
@@ -518,13 +518,13 @@ namespace CalvoTix
                     // without a seam.
                     var pad = (hi - lo).normalized * 0.05f;
                     Ramp(t, "house roof (inside)", lo - pad, hi + pad, fwd, inZ1 - inZ0, 0.35f);
-                    float rafterA = nc == 0 ? xa + nb * SnLift : xa;
+                    float rafterA = nc == 0 ? xa + nb * 0.085f : xa;
                     float rafterB = nc == 2 ? nb * 3.66f : xb;
-                    foreach (float pl in new float[] { -2.4f, cTZ0, 0.8f, 2.4f })
-                        FeyBeam(trim, V(rafterA, ceil(rafterA) - TkFloor, pl), V(rafterB, ceil(rafterB) - TkFloor, pl), 0.08f, 0.12f);
+                    foreach (float pl in new float[] { -2.4f, -0.8f, 0.8f, 2.4f })
+                        FeyBeam(trim, V(rafterA, ceil(rafterA) - 0.06f, pl), V(rafterB, ceil(rafterB) - 0.06f, pl), 0.08f, 0.12f);
                 }
             }
-            trim.Timber(V(-0.09f, ceil(0f) - 0.29f, inZ0 - 0.03f), V(0.09f, ceil(0.09f) - LeafHingeIn, inZ1 + 0.03f));
+            trim.Timber(V(-0.09f, ceil(0f) - 0.29f, inZ0 - 0.03f), V(0.09f, ceil(0.09f) - 0.003f, inZ1 + 0.03f));
             {
                 // Moves the stops out from x 1.25 by the headroom over 1 m at x 1.25 (over the
                 // 2.54 loft floor), divided by 0.8. This is clamped between 1.25 and 3.48.
@@ -553,8 +553,8 @@ namespace CalvoTix
             };
             float[] eaveDs = { 0f, 1.3f, 1.8f };
             float eaveOut = 1.53f;
-            // On uneven ground the eave posts stop at KdTop; on flat ground they go down to -0.9.
-            float postFoot = ground != null ? KdTop : -0.90000004f;
+            // On uneven ground the eave posts stop at -0.02; on flat ground they go down to -0.9.
+            float postFoot = ground != null ? -0.02f : -0.90000004f;
             Vector3 sheetLift = up * 0.012f, deckLift = up * KhDeck, underLift = up * KhDeck, fasciaDrop = up * 0.11f;
             for (int pw = 0; pw < 4; pw++)
             {
@@ -597,7 +597,7 @@ namespace CalvoTix
                     // Rafters only at joins between segments; the corners are left to the hip
                     // beams.
                     if (qz > 0)
-                        FeyBeam(trim, eave(pw, rb * (px + 0.03f), 0.03f) - up * 0.095f, eave(pw, rb * (px + eaveOut), eaveOut) - up * 0.095f, TkFloor, 0.1f);
+                        FeyBeam(trim, eave(pw, rb * (px + 0.03f), 0.03f) - up * 0.095f, eave(pw, rb * (px + eaveOut), eaveOut) - up * 0.095f, 0.06f, 0.1f);
                 }
                 for (int st = 0; st < 3; st++)
                 {
@@ -610,13 +610,13 @@ namespace CalvoTix
                     // first span and the end of the last. This way no corner gets two posts.
                     if (st > 0 || pw < 2)
                     {
-                        trim.Timber(V(tb.x - SnTread, postFoot, tb.z - SnTread), V(tb.x + SnTread, tb.y, tb.z + SnTread));
-                        BoxCol(t, "house eave post", V(tb.x - SnTread, postFoot, tb.z - SnTread), V(tb.x + SnTread, tb.y, tb.z + SnTread));
+                        trim.Timber(V(tb.x - 0.055f, postFoot, tb.z - 0.055f), V(tb.x + 0.055f, tb.y, tb.z + 0.055f));
+                        BoxCol(t, "house eave post", V(tb.x - 0.055f, postFoot, tb.z - 0.055f), V(tb.x + 0.055f, tb.y, tb.z + 0.055f));
                     }
                     if (st == 2 && pw < 2)
                     {
-                        trim.Timber(V(tc.x - SnTread, postFoot, tc.z - SnTread), V(tc.x + SnTread, tc.y, tc.z + SnTread));
-                        BoxCol(t, "house eave post", V(tc.x - SnTread, postFoot, tc.z - SnTread), V(tc.x + SnTread, tc.y, tc.z + SnTread));
+                        trim.Timber(V(tc.x - 0.055f, postFoot, tc.z - 0.055f), V(tc.x + 0.055f, tc.y, tc.z + 0.055f));
+                        BoxCol(t, "house eave post", V(tc.x - 0.055f, postFoot, tc.z - 0.055f), V(tc.x + 0.055f, tc.y, tc.z + 0.055f));
                     }
                 }
                 // One walkable collider over each skirt, from 1.8 out back to the wall.
@@ -630,8 +630,8 @@ namespace CalvoTix
                     // skirts meet.
                     System.Func<float, float, Vector3> hip = (d, dy) =>
                         V(hx * (KhHX + d), KhSkirtTop(d) + KhEaveLift(KhHX + d, d, KhHX) + dy, hz * (3.6f + d));
-                    FeyBeam(trim, hip(0.02f, KhPostHalf), hip(1.3f, KhPostHalf), 0.1f, 0.04f);
-                    FeyBeam(trim, hip(1.3f, KhPostHalf), hip(1.8299999f, KhPostHalf), 0.1f, 0.04f);
+                    FeyBeam(trim, hip(0.02f, 0.075f), hip(1.3f, 0.075f), 0.1f, 0.04f);
+                    FeyBeam(trim, hip(1.3f, 0.075f), hip(1.8299999f, 0.075f), 0.1f, 0.04f);
                     FeyBeam(trim, hip(0.03f, -0.095f), hip(eaveOut, -0.095f), 0.07f, 0.1f);
                 }
             // The vent in the skirt roof over the flank wall.
@@ -646,7 +646,7 @@ namespace CalvoTix
                 {
                     float vx = Mathf.Lerp(ventX0, ventX1, k / 7f);
                     // Six slats dividing the vent into seven.
-                    FeyBeam(trim, vent(vx, ventD0 + 0.02f, FhPartT), vent(vx, ventD1 - 0.02f, FhPartT), 0.07f, 0.025f);
+                    FeyBeam(trim, vent(vx, ventD0 + 0.02f, 0.15f), vent(vx, ventD1 - 0.02f, 0.15f), 0.07f, 0.025f);
                 }
                 ridge.Face(vent(ventX0, ventD0, 0.07f), vent(ventX0, ventD1, 0.07f), vent(ventX1, ventD1, 0.07f), vent(ventX1, ventD0, 0.07f),
                     new Vector3(0f, 1f, -0.25f).normalized, Vector3.right, new Vector3(0f, 0.25f, 1f).normalized);
@@ -666,13 +666,13 @@ namespace CalvoTix
             mats.Make(t, "house straw mats", straw);
 
             // Three indoor zones: the main room, the lean-to, and the loft above its 2.54 floor.
-            // They are inset FhPartT from the walls.
-            Interior(t, "Kicia Bay house indoors", V(inX0 + FhPartT, 0f, porchZ + FhPartT),
-                V(inX1, ceil(0f), inZ1 - FhPartT));
+            // They are inset 0.15 from the walls.
+            Interior(t, "Kicia Bay house indoors", V(inX0 + 0.15f, 0f, porchZ + 0.15f),
+                V(inX1, ceil(0f), inZ1 - 0.15f));
             Interior(t, "Kicia Bay house lean-to indoors", V(leanX, 0f, inZ0),
-                V(inX1, 2.5f, porchZ + FhPartT + 0.05f));
+                V(inX1, 2.5f, porchZ + 0.15f + 0.05f));
             Interior(t, "Kicia Bay house loft indoors",
-                V(inX0, 2.6399999f, inZ0), V(inX1, ceil(0f), porchZ + FhPartT + 0.05f));
+                V(inX0, 2.6399999f, inZ0), V(inX1, ceil(0f), porchZ + 0.15f + 0.05f));
 
             // THE RAIN BOX.
             var rainStop = new GameObject("house rain stop") { layer = 2 };
@@ -680,7 +680,7 @@ namespace CalvoTix
             rainStop.transform.localPosition = V(0f, 2.6f, 0f);
             var rainBox = rainStop.AddComponent<BoxCollider>();
             rainBox.isTrigger = true;
-            rainBox.size = V(10.8f, KdDockRun, 10.499999f);
+            rainBox.size = V(10.8f, 6.5f, 10.499999f);
             _rainBoxes.Add(rainBox);
 
             if (estate != null)

@@ -25,7 +25,7 @@ namespace CalvoTix
         {
             if (Mathf.Abs(l.x) < 5.9500003f && Mathf.Abs(l.y) < 5.7999997f) return true;
             if (Mathf.Abs(l.x) < 1.4f && l.y > -13f && l.y < 12f) return true;
-            if (l.x > -(RowOff - 0.5f) && l.x < RowOff && l.y > 11.2f && l.y < 18.6f) return true;
+            if (l.x > -(4.8f - 0.5f) && l.x < 4.8f && l.y > 11.2f && l.y < 18.6f) return true;
             if ((l - new Vector2(KiTreeX, 10.9f)).magnitude < 1f) return true;
             return false;
         }
@@ -185,7 +185,7 @@ namespace CalvoTix
                         // weights stored on the terrain.
                         int sx = Mathf.Clamp(Mathf.FloorToInt((world.x - origin.x) / dx) - ax0, 0, aw - 1);
                         int sy = Mathf.Clamp(Mathf.FloorToInt((world.z - origin.z) / dz) - ay0, 0, ah - 1);
-                        if (am[sy, sx, sandL] < T) continue;
+                        if (am[sy, sx, sandL] < 0.55f) continue;
                         float h = terr.SampleHeight(world) + origin.y - fr.position.y;
                         if (h < 0.1f) continue;
                         // The hash uses absolute detail-cell coordinates, so every run picks the
@@ -294,7 +294,7 @@ namespace CalvoTix
             m.Face(e - hy - hx, e + hy - hx, e + hy + hx, e - hy + hx, d, y, x);
         }
         /// <summary>
-        /// The rim is 12 beams, each KeptGiveUp degrees long, and every odd beam is 0.006 wider.
+        /// The rim is 12 beams, each 30 degrees long, and every odd beam is 0.006 wider.
         /// Each spoke is a full diameter, starting at 15° and spaced 180/spokes apart. With 3
         /// spokes they sit at 15°, 75° and 135°.
         /// </summary>
@@ -303,7 +303,7 @@ namespace CalvoTix
             Func<float, float, Vector3> pt = (deg, rr) =>
                 new Vector3(Mathf.Cos(deg * Mathf.Deg2Rad) * rr, Mathf.Sin(deg * Mathf.Deg2Rad) * rr, z);
             for (int i = 0; i < 12; i++)
-                KBeam(m, pt(i * KeptGiveUp, r), pt(i * KeptGiveUp + KeptGiveUp, r), Vector3.forward, axial + (i % 2) * 0.006f, radial);
+                KBeam(m, pt(i * 30f, r), pt(i * 30f + 30f, r), Vector3.forward, axial + (i % 2) * 0.006f, radial);
             for (int i = 0; i < spokes; i++)
             {
                 float d = 15f + i * 180f / spokes;

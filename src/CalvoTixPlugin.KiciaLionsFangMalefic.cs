@@ -124,9 +124,9 @@ namespace CalvoTix
                 foreach (float px in new float[] { x0 + 0.04f, x1 - 0.04f - 0.07f })
                     foreach (float pz in new float[] { z0 + 0.04f, z1 - 0.04f - 0.07f })
                         timber.Timber(V(px, Mathf.Min(low, foot) - 0.05f, pz), V(px + 0.07f, foot + 0.35f, pz + 0.07f));
-                earth.Face(V(x0 + 0.04f, foot + ChStGo, z0 + 0.04f), V(x0 + 0.04f, foot + ChStGo, z1 - 0.04f), V(x1 - 0.04f, foot + ChStGo, z1 - 0.04f),
-                    V(x1 - 0.04f, foot + ChStGo, z0 + 0.04f), Vector3.up, Vector3.right, Vector3.forward);
-                BoxCol(beds, "garden bed", V(x0, foot - 0.2f, z0), V(x1, foot + ChStGo, z1));
+                earth.Face(V(x0 + 0.04f, foot + 0.27f, z0 + 0.04f), V(x0 + 0.04f, foot + 0.27f, z1 - 0.04f), V(x1 - 0.04f, foot + 0.27f, z1 - 0.04f),
+                    V(x1 - 0.04f, foot + 0.27f, z0 + 0.04f), Vector3.up, Vector3.right, Vector3.forward);
+                BoxCol(beds, "garden bed", V(x0, foot - 0.2f, z0), V(x1, foot + 0.27f, z1));
                 if (crop >= 0)
                 {
                     // The planting area lies 0.14 in from the planks, in the frame, where the
@@ -137,7 +137,7 @@ namespace CalvoTix
                         return new Vector2(local.x, local.z);
                     };
                     Vector2[] inner = { toFrame(x0 + 0.14f, z0 + 0.14f), toFrame(x0 + 0.14f, z1 - 0.14f), toFrame(x1 - 0.14f, z1 - 0.14f), toFrame(x1 - 0.14f, z0 + 0.14f) };
-                    float soilTop = foot + ChStGo + beds.position.y - fr.position.y;
+                    float soilTop = foot + 0.27f + beds.position.y - fr.position.y;
                     int rows;
                     // A fixed seed by crop and bed, so a bed looks the same each time it is laid.
                     plants += CropRows(field, inner, crop, (x, z) => soilTop, new System.Random(2700 + crop * 7 + bed * 101), out rows, null);
@@ -192,7 +192,7 @@ namespace CalvoTix
             {
                 Material stoneMat = Mat(_farmSh != null ? _farmSh : Shader.Find("Standard"), Mottled(64, new Color32(124, 120, 114, 255), 10f, 6, 2717, 0.02f));
                 Mb stones = new Mb(1f, false);
-                float porchMid = (-3.75f + TkFloor + KhNotchX + TkFloor) * 0.5f;
+                float porchMid = (-3.75f + 0.06f + KhNotchX + 0.06f) * 0.5f;
                 // A stair of stone blocks from a doorway's sill (at c on the wall, o outwards, t
                 // along it, half hw wide) down to the ground: one block a 0.18 m rise or less, 1 to
                 // 8 of them, the lowest the widest. It returns how far out it reaches.
@@ -218,8 +218,8 @@ namespace CalvoTix
                     return n * 0.3f + 0.15f;
                 };
                 stair(new Vector2(-3.75f, (KhFrontPosts[0] + KhFrontPosts[1]) * 0.5f), new Vector2(-1f, 0f), (KhFrontPosts[1] - KhFrontPosts[0]) * 0.5f - KhPostHalf);
-                stair(new Vector2((-3.75f + TkFloor + KhBackPosts[0]) * 0.5f, KhHZ), new Vector2(0f, 1f), (KhBackPosts[0] + 3.75f - TkFloor) * 0.5f - KhPostHalf);
-                porchRun = Mathf.Max(0.5f, stair(new Vector2((-3.75f + TkFloor + porchMid) * 0.5f, KhNotchZ), new Vector2(0f, -1f), (porchMid + 3.75f - TkFloor) * 0.5f - KhPostHalf));
+                stair(new Vector2((-3.75f + 0.06f + KhBackPosts[0]) * 0.5f, KhHZ), new Vector2(0f, 1f), (KhBackPosts[0] + 3.75f - 0.06f) * 0.5f - KhPostHalf);
+                porchRun = Mathf.Max(0.5f, stair(new Vector2((-3.75f + 0.06f + porchMid) * 0.5f, KhNotchZ), new Vector2(0f, -1f), (porchMid + 3.75f - 0.06f) * 0.5f - KhPostHalf));
                 stones.Make(h, "house steps", stoneMat);
             }
             // The yard's foot: yardX on past the porch's steps, in the frame.
@@ -473,7 +473,7 @@ namespace CalvoTix
             lamp.transform.localPosition = V(head - 1.6f + 0.25f, 0f, -LfDockArmSouth + 0.4f);
             Shader sh = shader != null ? shader : Shader.Find("Standard");
             Material iron = Mat(sh, Mottled(32, new Color32(44, 42, 40, 255), 6f, 4, 6111, 0.02f));
-            Material glass = new Material(sh) { name = "sailwind farming dock lantern glass", color = new Color(0.55f, 0.5f, KiGrassHi) };
+            Material glass = new Material(sh) { name = "sailwind farming dock lantern glass", color = new Color(0.55f, 0.5f, 0.4f) };
             Mb wood = new Mb(3.6f, 0.9f);
             // The post goes down through the boards; the bracket reaches out over the water side.
             wood.Timber(V(-0.06f, -0.25f, -0.06f), V(0.06f, 2.5f, 0.06f));

@@ -47,17 +47,17 @@ namespace CalvoTix
             // The world-button layer, so the saw can be used.
             frameGo.layer = WorldButtonLayer();
             Mb frm = Def();
-            frm.Timber(V(-0.08f, -0.3f, MainDoorHw), V(0.08f, PEave, 0.885f));
-            frm.Timber(V(-0.08f, -0.3f, -0.885f), V(0.08f, PEave, -0.725f));
+            frm.Timber(V(-0.08f, -0.3f, 0.725f), V(0.08f, 2.7f, 0.885f));
+            frm.Timber(V(-0.08f, -0.3f, -0.885f), V(0.08f, 2.7f, -0.725f));
             frm.Timber(V(-0.09f, 2.64f, -1f), V(0.09f, 2.8f, 1f));
-            KBeam(frm, V(-1f, -0.1f, 0.805f), V(KdTop, 1.7f, 0.805f), Vector3.forward, 0.1f, 0.1f);
-            KBeam(frm, V(-1f, -0.1f, -0.805f), V(KdTop, 1.7f, -0.805f), Vector3.forward, 0.1f, 0.1f);
+            KBeam(frm, V(-1f, -0.1f, 0.805f), V(-0.02f, 1.7f, 0.805f), Vector3.forward, 0.1f, 0.1f);
+            KBeam(frm, V(-1f, -0.1f, -0.805f), V(-0.02f, 1.7f, -0.805f), Vector3.forward, 0.1f, 0.1f);
             KBeam(frm, V(1f, -0.1f, 0.805f), V(0.02f, 1.7f, 0.805f), Vector3.forward, 0.1f, 0.1f);
             MeshFilter fmMf = frameGo.AddComponent<MeshFilter>(); fmMf.sharedMesh = frm.Mesh("kicia bay saw frame");
             MeshRenderer fmMr = frameGo.AddComponent<MeshRenderer>(); fmMr.sharedMaterial = oak;
             // The colliders go on the frame's object, so they share its world-button layer.
             System.Action<Vector3, Vector3> FmBox = (lo, hi) => { BoxCollider bc = frameGo.AddComponent<BoxCollider>(); bc.center = (lo + hi) * 0.5f; bc.size = hi - lo; };
-            FmBox(V(-0.15f, 0f, -0.9f), V(FhPartT, 2.8f, 0.9f));
+            FmBox(V(-0.15f, 0f, -0.9f), V(0.15f, 2.8f, 0.9f));
             FmBox(V(-2.64f, 0f, -0.66f), V(5.81f, 0.9f, 0.66f));
             FmBox(V(-0.6f, 0.9f, -0.22f), V(4.4f, 1.35f, 0.22f));
             FmBox(V(-2.9f, 0f, -1.7f), V(1.15f, 2.6f, -0.67f));
@@ -68,14 +68,14 @@ namespace CalvoTix
             float[] trx = new float[] { -2.4f, -0.7f, 1.3f, 3.3f, 5.5f };
             foreach (float x in trx)
             {
-                tbl.Timber(V(x - 0.05f, -0.3f, -0.6f), V(x + 0.05f, ChClX0, -0.5f));
-                tbl.Timber(V(x - 0.05f, -0.3f, 0.5f), V(x + 0.05f, ChClX0, 0.6f));
-                tbl.Timber(V(x - 0.04f, 0.3f, Pd2N1), V(x + 0.04f, KiGrassHi, 0.55f));
+                tbl.Timber(V(x - 0.05f, -0.3f, -0.6f), V(x + 0.05f, 0.74f, -0.5f));
+                tbl.Timber(V(x - 0.05f, -0.3f, 0.5f), V(x + 0.05f, 0.74f, 0.6f));
+                tbl.Timber(V(x - 0.04f, 0.3f, -0.55f), V(x + 0.04f, 0.4f, 0.55f));
             }
             tbl.Timber(V(-2.64f, 0.72f, -0.61f), V(5.81f, 0.86f, -0.49f));
             tbl.Timber(V(-2.64f, 0.72f, 0.49f), V(5.81f, 0.86f, 0.61f));
             foreach (float s in new float[] { -1f, 1f })
-                foreach (float[] z in new float[][] { new float[] { KhDeck, 0.24f }, new float[] { 0.245f, 0.445f }, new float[] { 0.45f, 0.65f } })
+                foreach (float[] z in new float[][] { new float[] { 0.045f, 0.24f }, new float[] { 0.245f, 0.445f }, new float[] { 0.45f, 0.65f } })
                     deck.Timber(V(-1.07f, 0.862f, s * z[0]), V(4.83f, 0.902f, s * z[1]));
             tbl.Make(h, "saw table (rails and trestles)", oak);
             deck.Make(h, "saw table (the track's boards)", deal);
@@ -94,17 +94,17 @@ namespace CalvoTix
             Mb sc = Def();
             sc.Timber(V(-0.04f, 0.5f, 0.66f), V(0.04f, 2.5f, 0.72f));
             sc.Timber(V(-0.04f, 0.5f, -0.72f), V(0.04f, 2.5f, -0.66f));
-            sc.Timber(V(-0.045f, 2.4f, -0.69f), V(KhDeck, 2.48f, 0.69f));
-            sc.Timber(V(-0.045f, 0.52f, -0.69f), V(KhDeck, 0.6f, 0.69f));
+            sc.Timber(V(-0.045f, 2.4f, -0.69f), V(0.045f, 2.48f, 0.69f));
+            sc.Timber(V(-0.045f, 0.52f, -0.69f), V(0.045f, 0.6f, 0.69f));
             KBeam(sc, V(0.32f, 1.24f, -0.625f), V(0.02f, 2.06f, -0.625f), Vector3.forward, 0.03f, 0.05f);
             sc.Make(sh, "sash timber", oak);
             Mb bl = new Mb(0.5f);
             // The blade is 0.008 thick. The teeth are drawn on both faces, at z ±0.004.
             bl.Box(V(-0.07f, 0.58f, -0.004f), V(0.05f, 2.42f, 0.004f));
-            // One triangular tooth per TkFloor step of height, on each face.
-            for (float yy = 0.66f; yy < 2.34f; yy += TkFloor)
+            // One triangular tooth per 0.06 step of height, on each face.
+            for (float yy = 0.66f; yy < 2.34f; yy += 0.06f)
                 foreach (float s in new float[] { -1f, 1f })
-                    bl.Poly(new Vector3[] { V(0.05f, yy, s * 0.004f), V(0.05f, yy + TkFloor, s * 0.004f), V(SnLift, yy + 0.012f, s * 0.004f) },
+                    bl.Poly(new Vector3[] { V(0.05f, yy, s * 0.004f), V(0.05f, yy + 0.06f, s * 0.004f), V(0.085f, yy + 0.012f, s * 0.004f) },
                             s > 0 ? Vector3.forward : Vector3.back, Vector3.right, Vector3.up);
             bl.Log(V(0.02f, 2.04f, -0.71f), V(0.02f, 2.04f, -0.6f), 0.02f, 6);
             bl.Make(sh, "blade", iron);
@@ -159,15 +159,15 @@ namespace CalvoTix
             stop.AddComponent<BoxCollider>().size = new Vector3(3.1f, 3.1f, 1.3f);
             Mb sft = Def();
             sft.Log(V(0f, 0f, -1f), V(0f, 0f, wLen + 0.3f), 0.11f, 10);
-            sft.Log(V(0f, 0f, Pd2N1), V(0f, 0f, 0.55f), 0.2f, 10);
+            sft.Log(V(0f, 0f, -0.55f), V(0f, 0f, 0.55f), 0.2f, 10);
             sft.Make(wh, "shaft", oak);
             // The water wheel and its paddles, then the fly wheel and its cogs.
             Mb fw = Def();
-            foreach (float xx in new float[] { KhSillLo, 0.44f })
-                KWheel(fw, xx, ChClX1, 0.07f, 0.13f, 3, 0.09f);
+            foreach (float xx in new float[] { -0.44f, 0.44f })
+                KWheel(fw, xx, 1.38f, 0.07f, 0.13f, 3, 0.09f);
             for (int i = 0; i < 12; i++)
             {
-                float a = (i * KeptGiveUp + 15f) * Mathf.Deg2Rad;
+                float a = (i * 30f + 15f) * Mathf.Deg2Rad;
                 Vector3 d = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
                 KBeam(fw, d * 1.34f - Vector3.forward * 0.5f, d * 1.34f + Vector3.forward * 0.5f, d, 0.32f, 0.03f);
             }
@@ -192,14 +192,14 @@ namespace CalvoTix
             KWheel(gg, 0f, 0.61f, 0.12f, 0.1f, 2, 0.08f);
             for (int i = 0; i < 15; i++)
             {
-                float a = (i + 0.5f) * SageTile * Mathf.Deg2Rad;
+                float a = (i + 0.5f) * 24f * Mathf.Deg2Rad;
                 Vector3 d = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
-                KBeam(gg, d * ChWinHole, d * ChClX0, Vector3.forward, 0.1f, 0.07f);
+                KBeam(gg, d * 0.63f, d * 0.74f, Vector3.forward, 0.1f, 0.07f);
             }
             gg.Make(gh, "gear", deal);
             Mb cr = Def();
-            cr.Log(V(0f, 0f, FhPartT), V(0f, 0f, -0.76f), TkFloor, 8);
-            cr.Log(V(0f, 0f, -0.7f), V(0f, 0f, -0.745f), FhPartT, 12);
+            cr.Log(V(0f, 0f, 0.15f), V(0f, 0f, -0.76f), 0.06f, 8);
+            cr.Log(V(0f, 0f, -0.7f), V(0f, 0f, -0.745f), 0.15f, 12);
             cr.Make(gh, "gear axle and crank", oak);
             Mb pin = new Mb(0.5f);
             pin.Log(V(0.05f, 0f, -0.745f), V(0.05f, 0f, -0.86f), 0.022f, 6);
@@ -217,9 +217,9 @@ namespace CalvoTix
                 float ground = FrameGround(terr, fr, c.x, c.z);
                 foreach (float e in new float[] { -1f, 1f })
                 {
-                    // Each post starts KiGrassHi under the ground and stands r + FhPartT to the
+                    // Each post starts 0.4 under the ground and stands r + 0.15 to the
                     // side of the shaft's centre.
-                    Vector3 jr = new Vector3(c.x, ground - KiGrassHi, c.z) + width * (e * (r + FhPartT));
+                    Vector3 jr = new Vector3(c.x, ground - 0.4f, c.z) + width * (e * (r + 0.15f));
                     KBeam(brg, jr, new Vector3(jr.x, c.y + r + 0.19f, jr.z), width, 0.12f, 0.12f);
                 }
                 foreach (float s in new float[] { -1f, 1f })
@@ -232,10 +232,10 @@ namespace CalvoTix
             };
             // Bearings stand at these distances along the shaft from the hub, the last two either
             // side of the fly wheel at wLen.
-            foreach (float pos in new float[] { cTZ0, 0.8f, GrcTurn, 11f, wLen - 0.45f, wLen + 0.22f })
+            foreach (float pos in new float[] { -0.8f, 0.8f, 6.9f, 11f, wLen - 0.45f, wLen + 0.22f })
                 Bear(hubOff + fore * pos, 0.11f);
             // The gear's axle gets a bearing of its own, with its own radius.
-            Bear(gh.localPosition + fore * -0.35f, TkFloor);
+            Bear(gh.localPosition + fore * -0.35f, 0.06f);
             brg.Make(m, "shaft bearings", oak);
 
             // Something to stand against: a solid at the wheel, and one along the shaft.
@@ -475,7 +475,7 @@ namespace CalvoTix
             _lfOn = Config.Bind("Lions Fang estate", "House grove and dock", true, "The house on Lion's Fang (a look-alike of the Oasis Trading Company house, with its roof terrace), the coconut grove that comes with it, the path and the dock. Read when the island is built: restart after changing it.");
             _lfSale = Config.Bind("Lions Fang estate", "House for sale", true, "The house on Lion's Fang can be bought like a house: a for sale board on its door, the door shut until it is paid; once yours, things left in it are saved there, and the coconut grove is yours. Off: its door opens to anyone (what was stored in it is kept).");
             // The price is held to 1..100000 gold, and is 400 by default.
-            _lfHouse = new MaleficEstate { name = "Sailwind Farming (Lion's Fang house)", what = "the house", place = "Lion's Fang", sale = _lfSale, y0 = 9f, y1 = TsSawN, price = Config.Bind("Lions Fang estate", "House price in gold", 400, new ConfigDescription("What the board on the house's door asks, in gold. The coconut grove comes with the house.", new AcceptableValueRange<int>(1, 100000))), number = SaveBlock.Adopted(Config, "Lions Fang estate", "House save number", 228, "house", "the Lion's Fang house"),
+            _lfHouse = new MaleficEstate { name = "Sailwind Farming (Lion's Fang house)", what = "the house", place = "Lion's Fang", sale = _lfSale, y0 = 9f, y1 = 17.5f, price = Config.Bind("Lions Fang estate", "House price in gold", 400, new ConfigDescription("What the board on the house's door asks, in gold. The coconut grove comes with the house.", new AcceptableValueRange<int>(1, 100000))), number = SaveBlock.Adopted(Config, "Lions Fang estate", "House save number", 228, "house", "the Lion's Fang house"),
                 volume = TurnedRect(LfHouseX, LfHouseZ, 0f, -4f, 3.6999998f, -3.6999998f, 3.6999998f) };
         }
     }

@@ -23,8 +23,8 @@ namespace CalvoTix
             Mb pull = new Mb(3.6f, 0.9f, false);
             KhShoji(frame, mesh, (s, y, a) => new Vector3(s, y, a),
                 Vector3.right, Vector3.forward,
-                0f, width, 0f, height, GateHalfPost);
-            pull.Timber(V(TkFloor, 0.9f, -0.0195f), V(SnLift, 1f, 0.0195f));
+                0f, width, 0f, height, 0.42f);
+            pull.Timber(V(0.06f, 0.9f, -0.0195f), V(0.085f, 1f, 0.0195f));
             g.AddComponent<MeshFilter>().sharedMesh = frame.Mesh(name);
             g.AddComponent<MeshRenderer>().sharedMaterial = wood;
             mesh.Make(g.transform, name + " paper", paperM);

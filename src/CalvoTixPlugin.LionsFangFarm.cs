@@ -144,7 +144,7 @@ namespace CalvoTix
             if (_lfHouseGo == null)
             {
                 if (!AlveLia.IslandLoad.Near(_lfFrame)) return;
-                if (!AlveLia.IslandLoad.Due(ref _lfHouseTry, ref _lfHouseSeen, 6, KeptGiveUp)) return;
+                if (!AlveLia.IslandLoad.Due(ref _lfHouseTry, ref _lfHouseSeen, 6, 30f)) return;
                 if (!AlveLia.IslandLoad.BuildTurn()) { _lfHouseTry = 0f; return; }
                 try
                 {
@@ -259,7 +259,7 @@ namespace CalvoTix
             float baseY = parent.position.y;
             Transform grove = new GameObject("Sailwind Farming (Lion's Fang palms)").transform;
             grove.SetParent(parent, false);
-            Mb trunks = new Mb(KiGrassHi, false);
+            Mb trunks = new Mb(0.4f, false);
             System.Random rng = new System.Random(6207);
             int done = 0, buried = 0;
             // LfPalms holds x,z pairs in frame space. An odd trailing value is ignored.
@@ -276,7 +276,7 @@ namespace CalvoTix
                 GameObject t = UnityEngine.Object.Instantiate(kind.gameObject);
                 t.name = "Sailwind Farming palm " + done;
                 t.transform.SetParent(grove, false);
-                t.transform.position = new Vector3(wp0.x, gy0 - FhPartT, wp0.z);
+                t.transform.position = new Vector3(wp0.x, gy0 - 0.15f, wp0.z);
                 // The kind's own yaw is removed and a random one applied, with its tilt kept. For
                 // example, a palm turned 30 degrees with a lean loses the 30 degrees and gets,
                 // say, 200 instead.
