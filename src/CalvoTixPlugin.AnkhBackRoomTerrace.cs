@@ -22,7 +22,7 @@ namespace CalvoTix
             var FrM = new Mb(1f, false);
             // Points at the hall's end in hall space, brought into the back room's space. bendJ
             // and bendK mark its two edges, and hallDoor marks its centre line.
-            Vector3 bendJ = brt.InverseTransformPoint(hall.TransformPoint(V(KhNotchX, 0f, AkHallEndZ(KhNotchX))));
+            Vector3 bendJ = brt.InverseTransformPoint(hall.TransformPoint(V(-1.3f, 0f, AkHallEndZ(-1.3f))));
             Vector3 bendK = brt.InverseTransformPoint(hall.TransformPoint(V(1.3f, 0f, AkHallEndZ(1.3f))));
             Vector3 hallDoor = brt.InverseTransformPoint(hall.TransformPoint(V(0f, 0f, AkHallEndZ(0f))));
             _akHallDoorX = hallDoor.x;
@@ -63,7 +63,7 @@ namespace CalvoTix
             AkFace(CeM, AkCeilP, V(0f, ceil, 0f), Vector3.forward, Vector3.right, Vector3.down, -half, half, -br, br, 10f, 10f, null);
             // The outer face stands a wall thickness out and reuses the far wall's holes, so the
             // door and windows pass through both faces.
-            AkFace(FrM, AkWallP, V(0f, 0f, half + th), Vector3.right, Vector3.up, Vector3.forward, FhS1Foot, 5.9f, 20.45f, AkFacadeTop, 80f, -20.45f, holes.ToArray());
+            AkFace(FrM, AkWallP, V(0f, 0f, half + th), Vector3.right, Vector3.up, Vector3.forward, -5.9f, 5.9f, 20.45f, AkFacadeTop, 80f, -20.45f, holes.ToArray());
             // The last flag is true only for the windows, whose rise is left at zero. The door's
             // rise is 0.545.
             foreach (AkHole h in holes)
@@ -73,7 +73,7 @@ namespace CalvoTix
             AkMake(brt, "back room ceiling", CeM, _akPlaster, true);
             AkMake(brt, "back room's front on the slope", FrM, _akPlaster, true);
             // Covers the 1.12 m door out, from 2 cm inside the room to past the outer face.
-            AkThreshold(brt, "door out's floor", -0.56f, 0.56f, half - 0.02f, half + th + TkFloor);
+            AkThreshold(brt, "door out's floor", -0.56f, 0.56f, half - 0.02f, half + th + 0.06f);
             string carved = "";
             // The carved rock is optional. A failure is logged and noted in the report, and the
             // room is still built.
@@ -116,7 +116,7 @@ namespace CalvoTix
         {
             // A trailing part-row of fewer than seven values is ignored.
             int count = rows.Length / 7;
-            float wallZ = PassLTop;
+            float wallZ = 5.3f;
             float[] depth = new float[count];
             Vector2[] uvA = new Vector2[count];
             Vector2[] uvB = new Vector2[count];
@@ -163,9 +163,9 @@ namespace CalvoTix
         private string AkBuildTerrace()
         {
             Transform brt = _akBRT;
-            // The deck runs 3 m out from PassLTop, and its top sits level with the back room floor
+            // The deck runs 3 m out from 5.3, and its top sits level with the back room floor
             // at AkFloor.
-            float z0 = PassLTop;
+            float z0 = 5.3f;
             float z1 = z0 + 3f;
             float hw = AkCutT;
             float top = AkFloor;
@@ -175,27 +175,27 @@ namespace CalvoTix
             var deck = new Mb(1.2f, 2.4f, false);
             deck.Box(V(-hw, under, z0), V(hw, top, z1));
             var frame = new Mb(3.6f, 0.9f, false);
-            frame.Timber(V(-hw, under - 0.25f, z1 - 0.3f), V(hw, under, z1 - TkFloor));
+            frame.Timber(V(-hw, under - 0.25f, z1 - 0.3f), V(hw, under, z1 - 0.06f));
             // AkPostGround holds (x, ground) pairs, and an odd trailing value is ignored.
             for (int k = 0; k + 1 < AkPostGround.Length; k += 2)
             {
                 // Clamped so the 0.2 m post stays inside the deck's width.
                 float x = Mathf.Clamp(AkPostGround[k], -hw + 0.1f, hw - 0.1f);
                 float ground = AkPostGround[k + 1];
-                // Each post starts KiGrassHi below the ground height and ends at the underside of
+                // Each post starts 0.4 m below the ground height and ends at the underside of
                 // the beam.
-                frame.Timber(V(x - 0.1f, ground - KiGrassHi, z1 - 0.28f), V(x + 0.1f, under - 0.25f, z1 - 0.08f));
+                frame.Timber(V(x - 0.1f, ground - 0.4f, z1 - 0.28f), V(x + 0.1f, under - 0.25f, z1 - 0.08f));
             }
             foreach (float x in new float[] { -hw + 0.05f, -hw * 0.6f, -hw * 0.2f, hw * 0.2f, hw * 0.6f, hw - 0.05f })
-                frame.Timber(V(x - KhDeck, top, z1 - 0.1f), V(x + KhDeck, top + SageLine, z1 - 0.01f));
+                frame.Timber(V(x - 0.045f, top, z1 - 0.1f), V(x + 0.045f, top + 1.05f, z1 - 0.01f));
             foreach (float x in new float[] { -hw + 0.05f, hw - 0.05f })
-                frame.Timber(V(x - KhDeck, top, z0 + 1.4f), V(x + KhDeck, top + SageLine, z0 + 1.49f));
-            frame.Timber(V(-hw, top + SageLine, z1 - 0.11f), V(hw, top + SageLine + 0.07f, z1));
+                frame.Timber(V(x - 0.045f, top, z0 + 1.4f), V(x + 0.045f, top + 1.05f, z0 + 1.49f));
+            frame.Timber(V(-hw, top + 1.05f, z1 - 0.11f), V(hw, top + 1.05f + 0.07f, z1));
             frame.Timber(V(-hw, top + 0.55f, z1 - 0.09f), V(hw, top + 0.55f + 0.05f, z1 - 0.02f));
             // Side rails run on both edges, 9 cm wide and inside the deck. The z0 side stays open.
             foreach (float x in new float[] { -hw, hw - 0.09f })
             {
-                frame.Timber(V(x, top + SageLine, z0), V(x + 0.09f, top + SageLine + 0.07f, z1));
+                frame.Timber(V(x, top + 1.05f, z0), V(x + 0.09f, top + 1.05f + 0.07f, z1));
                 frame.Timber(V(x + 0.01f, top + 0.55f, z0), V(x + 0.08f, top + 0.55f + 0.05f, z1));
             }
             AkMake(brt, "terrace deck", deck, deckMat, false);
@@ -223,7 +223,7 @@ namespace CalvoTix
             Material mat = FeyWood("oak_beam.jpg") ?? _farmTimber;
             float endZ = AkHallEndZ(0f);
             float beamY = 23.22f;
-            float ph = KhPostHalf;
+            float ph = 0.075f;
             float hx = 1.3f;
             float zStart = AkHallStartZ(hx) + 1f;
             float zEnd = AkHallEndZ(hx) - 1f;
@@ -249,11 +249,11 @@ namespace CalvoTix
                 foreach (float lz in lanterns)
                     nearest = Mathf.Min(nearest, Mathf.Abs(lz - z));
                 // The posts stick out 5 mm past the side walls, but their solids stop at ±hx.
-                mesh.Timber(V(-hx - 0.005f, AkFloor, z - ph), V(-hx + FhPartT, beamY, z + ph));
-                mesh.Timber(V(hx - FhPartT, AkFloor, z - ph), V(hx + 0.005f, beamY, z + ph));
+                mesh.Timber(V(-hx - 0.005f, AkFloor, z - ph), V(-hx + 0.15f, beamY, z + ph));
+                mesh.Timber(V(hx - 0.15f, AkFloor, z - ph), V(hx + 0.005f, beamY, z + ph));
                 mesh.Timber(V(-hx - 0.005f, beamY, z - ph), V(hx + 0.005f, 23.404999f, z + ph));
-                BoxCol(solids, "hall post", V(-hx, AkFloor, z - ph), V(-hx + FhPartT, beamY, z + ph));
-                BoxCol(solids, "hall post", V(hx - FhPartT, AkFloor, z - ph), V(hx, beamY, z + ph));
+                BoxCol(solids, "hall post", V(-hx, AkFloor, z - ph), V(-hx + 0.15f, beamY, z + ph));
+                BoxCol(solids, "hall post", V(hx - 0.15f, AkFloor, z - ph), V(hx, beamY, z + ph));
                 count++;
             }
             AkMake(sets, "hall timber sets", mesh, mat, true);
@@ -273,7 +273,7 @@ namespace CalvoTix
                     _akIron.SetFloat("_Glossiness", 0.3f);
                 if (_akIron.HasProperty("_Metallic"))
                     _akIron.SetFloat("_Metallic", 0.5f);
-                _akLampGlass = new Material(std) { name = "cliff home lantern glass", color = new Color(1f, GravelOut, 0.55f) };
+                _akLampGlass = new Material(std) { name = "cliff home lantern glass", color = new Color(1f, 0.85f, 0.55f) };
                 _akLampGlass.EnableKeyword("_EMISSION");
                 _akLampGlass.SetColor("_EmissionColor", new Color(1.3f, 0.9f, 0.45f));
             }
@@ -286,7 +286,7 @@ namespace CalvoTix
             float cage = -0.62f;
             iron.Box(V(-0.009f, -0.3f, -0.009f), V(0.009f, 0f, 0.009f));
             iron.Box(V(-0.12f, cage + 0.3f, -0.12f), V(0.12f, cage + 0.33f, 0.12f));
-            iron.Box(V(-0.06f, cage + 0.33f, -0.06f), V(TkFloor, -0.29f, TkFloor));
+            iron.Box(V(-0.06f, cage + 0.33f, -0.06f), V(0.06f, -0.29f, 0.06f));
             iron.Box(V(-0.11f, cage, -0.11f), V(0.11f, cage + 0.03f, 0.11f));
             foreach (float x in new float[] { -0.095f, 0.095f })
             {
@@ -299,7 +299,7 @@ namespace CalvoTix
             AkMake(lantern.transform, "lantern glass", glass, _akLampGlass, false);
             GameObject lightGo = new GameObject("lantern light");
             lightGo.transform.SetParent(lantern.transform, false);
-            lightGo.transform.localPosition = V(0f, cage + FhPartT, 0f);
+            lightGo.transform.localPosition = V(0f, cage + 0.15f, 0f);
             Light light = lightGo.AddComponent<Light>();
             light.type = LightType.Point;
             light.color = new Color(1f, 0.76f, 0.48f);

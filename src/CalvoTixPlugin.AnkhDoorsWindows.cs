@@ -55,7 +55,7 @@ namespace CalvoTix
             List<Vector2> profile = new List<Vector2> { new Vector2(-w, 0f), new Vector2(-w, spring) };
             for (int i = 1; i < 14; i++)
             {
-                float a = Mathf.PI * (1f - i / CiDockRun);
+                float a = Mathf.PI * (1f - i / 14f);
                 profile.Add(new Vector2(w * Mathf.Cos(a), spring + rise * Mathf.Sin(a)));
             }
             profile.Add(new Vector2(w, spring));
@@ -195,10 +195,10 @@ namespace CalvoTix
         {
             float zw = -depth * 0.5f;
             Mb tm = new Mb(3.6f, 0.9f);
-            tm.Timber(V(-hw, y0, zw - 0.04f), V(-hw + SnTread, y1, zw + 0.04f));
-            tm.Timber(V(hw - SnTread, y0, zw - 0.04f), V(hw, y1, zw + 0.04f));
-            tm.Timber(V(-hw + SnTread, y1 - SnTread, zw - 0.04f), V(hw - SnTread, y1, zw + 0.04f));
-            tm.Timber(V(-hw + SnTread, y0, zw - 0.04f), V(hw - SnTread, y0 + SnTread, zw + 0.04f));
+            tm.Timber(V(-hw, y0, zw - 0.04f), V(-hw + 0.055f, y1, zw + 0.04f));
+            tm.Timber(V(hw - 0.055f, y0, zw - 0.04f), V(hw, y1, zw + 0.04f));
+            tm.Timber(V(-hw + 0.055f, y1 - 0.055f, zw - 0.04f), V(hw - 0.055f, y1, zw + 0.04f));
+            tm.Timber(V(-hw + 0.055f, y0, zw - 0.04f), V(hw - 0.055f, y0 + 0.055f, zw + 0.04f));
             foreach (float s in new[] { 1f, -1f })   // the architrave: an edge out each way
             {
                 float pz0 = s > 0f ? 0f : -depth - 0.02f, pz1 = s > 0f ? 0.02f : -depth;
@@ -209,7 +209,7 @@ namespace CalvoTix
             tm.Timber(V(-hw - 0.05f, y0, -0.10f), V(hw + 0.05f, y0 + 0.025f, 0.05f));
             tm.Timber(V(-hw - 0.08f, y0 - 0.05f, -depth - 0.06f), V(hw + 0.08f, y0, -depth + 0.02f));
             AkMake(wt, "window wood", tm, wood, false);
-            float c = -hw + SnTread, d = hw - SnTread, e = y0 + SnTread, f = y1 - SnTread;
+            float c = -hw + 0.055f, d = hw - 0.055f, e = y0 + 0.055f, f = y1 - 0.055f;
             Material outside = _akGlassOuter ?? _akGlassRoom ?? AkGlass();
             Material inside = _akGlassRoom ?? AkGlass();
             bool seeThrough = _akGlassRoom != null;
@@ -237,7 +237,7 @@ namespace CalvoTix
             // The box is 40 mm larger all round and ends 4 mm behind the frame plane. As
             // ShadowsOnly, and receiving none, it blocks light through the opening while never
             // being seen.
-            m.Timber(V(-hw - 0.04f, y0 - 0.04f, KdTop), V(hw + 0.04f, y1 + 0.04f, -0.004f));
+            m.Timber(V(-hw - 0.04f, y0 - 0.04f, -0.02f), V(hw + 0.04f, y1 + 0.04f, -0.004f));
             if (m.Count == 0) { return; }
             GameObject go = new GameObject("window shadow stop");
             go.transform.SetParent(wt, false);
@@ -275,7 +275,7 @@ namespace CalvoTix
                 foreach (float s in new[] { -1f, 1f })
                 {
                     // Each ray is aimed at the middle of where that leaf rests when open. Any wall
-                    // face found between the hinge and 0.25 m moves the hinge out, to StripUp in
+                    // face found between the hinge and 0.25 m moves the hinge out, to 0.015 in
                     // front of the furthest hit, so the open leaf clears the wall.
                     if (Physics.Raycast(wt.TransformPoint(new Vector3(s * (hw + margin + b * 0.5f),
                             (bY0 + bY1) * 0.5f, 0.6f)), -wt.forward, out RaycastHit rh, 0.8f,
@@ -285,7 +285,7 @@ namespace CalvoTix
                         if (zz > hingeZ2 && zz < 0.25f) { hingeZ2 = zz; }
                     }
                 }
-                if (hingeZ2 > hingeZ - think) { hingeZ = hingeZ2 + StripUp; }
+                if (hingeZ2 > hingeZ - think) { hingeZ = hingeZ2 + 0.015f; }
             }
             catch (Exception) { }
             List<AkShutter> shutters = new List<AkShutter>();
@@ -316,7 +316,7 @@ namespace CalvoTix
                 foreach (float fy in new[] { bY0 + 0.16f, bY1 - 0.16f })
                 {
                     float xa = -s * 0.020f, xb = -s * (b - 0.020f);
-                    sb.Timber(V(Mathf.Min(xa, xb), fy - KhDoorT, 0.028f), V(Mathf.Max(xa, xb), fy + KhDoorT, 0.043f));
+                    sb.Timber(V(Mathf.Min(xa, xb), fy - 0.035f, 0.028f), V(Mathf.Max(xa, xb), fy + 0.035f, 0.043f));
                 }
                 if (headTop != null)
                 {
@@ -329,12 +329,12 @@ namespace CalvoTix
                     {
                         float x = (b - 0.020f) * i / 40f;
                         float top = hTop(-s * x);
-                        if (top - 0.05f >= latchY + KhDoorT) { at = x; break; }
+                        if (top - 0.05f >= latchY + 0.035f) { at = x; break; }
                     }
                     if (!float.IsNaN(at) && (b - 0.020f) - at > 0.06f)
                     {
                         float xa = -s * at, xb = -s * (b - 0.020f);
-                        sb.Timber(V(Mathf.Min(xa, xb), latchY - KhDoorT, 0.028f), V(Mathf.Max(xa, xb), latchY + KhDoorT, 0.043f));
+                        sb.Timber(V(Mathf.Min(xa, xb), latchY - 0.035f, 0.028f), V(Mathf.Max(xa, xb), latchY + 0.035f, 0.043f));
                     }
                 }
                 // An empty leaf keeps its hinge and leaf objects but gets no mesh, collider or

@@ -396,8 +396,8 @@ namespace CalvoTix
         private static AkSurround AkMeasureSurround(List<Vector2[]> stones, float w, float spring, float hw, float hSpring, float hRise)
         {
             Func<Vector2, bool> segOk = q =>
-                Mathf.Abs(q.x) <= hw - LeafHingeIn && q.y <= hSpring + hRise * Mathf.Sqrt(Mathf.Max(0f,
-                    1f - (q.x / hw) * (q.x / hw))) - LeafHingeIn;
+                Mathf.Abs(q.x) <= hw - 0.003f && q.y <= hSpring + hRise * Mathf.Sqrt(Mathf.Max(0f,
+                    1f - (q.x / hw) * (q.x / hw))) - 0.003f;
             var s = new AkSurround { stones = stones.Count };
             var ins = new List<Vector2>();
             var outs = new List<Vector2>();
@@ -421,13 +421,13 @@ namespace CalvoTix
                 Vector2 o = scan + dOut * 0.25f;
                 Vector2 d = -dOut;
                 float tS = float.MaxValue;
-                foreach (float off in new[] { KdTop, -0.01f, 0f, 0.01f, 0.02f })
+                foreach (float off in new[] { -0.02f, -0.01f, 0f, 0.01f, 0.02f })
                     foreach (Vector2[] poly in stones)
                     {
                         float t = AkRayIn(o + dScan * off, d, poly);
                         if (!float.IsNaN(t) && t < 0.6f && t < tS) tS = t;
                     }
-                Vector2 p = tS < 0.6f ? o + d * (tS - LeafHingeIn) : scan;
+                Vector2 p = tS < 0.6f ? o + d * (tS - 0.003f) : scan;
                 // The point is nudged into the opening by up to 6 cm until it lies within the leaf
                 // outline.
                 for (int k = 0; k < 60 && !segOk(p); k++) p += dOut * 0.001f;
@@ -435,7 +435,7 @@ namespace CalvoTix
                 // The probe first reaches the stone, at most 12 cm away, then runs to the end of
                 // the covered band. The band is that depth less 5 mm, and never under 4 mm.
                 for (; g < 0.12f && !AkCovered(p + d * g, stones); g += 0.002f) ;
-                for (; g < KiGrassHi && AkCovered(p + d * g, stones); g += 0.002f) ;
+                for (; g < 0.4f && AkCovered(p + d * g, stones); g += 0.002f) ;
                 s.inner.Add(p); s.normal.Add(dOut); dir.Add(d); gap.Add(Mathf.Max(0.004f, g - 0.005f));
                 s.movedMax = Mathf.Max(s.movedMax, (p - scan).magnitude);
             }

@@ -291,7 +291,7 @@ namespace CalvoTix {
         string AkBuildHallway() {
             Transform grp = _akHallT;
             // The x and y pairs are the two walls' start and end N values.
-            float x0 = AkHallStartZ(KhNotchX), x1 = AkHallEndZ(KhNotchX);            // the west notch
+            float x0 = AkHallStartZ(-1.3f), x1 = AkHallEndZ(-1.3f);            // the west notch
             float y0 = AkHallStartZ( 1.300f), y1 = AkHallEndZ( 1.300f);            // the east notch
             float hT = AkHallTop;
             float len = AkHallEndZ(0f);
@@ -299,7 +299,7 @@ namespace CalvoTix {
             var ms = new Mb(1, false); var mf = new Mb(1, false); var mc = new Mb(1, false);
             // An offset of x0 + 20 makes s equal N + 20, the same grid the floor and ceiling use
             // with their +20f. Wall and floor tiles therefore line up.
-            AkFace(ms, AkWallP, V(KhNotchX, AkFloor, x0), Vector3.forward, Vector3.up, Vector3.right, 0, x1 - x0, 0, hT - AkFloor, x0 + 20f, 0, null);
+            AkFace(ms, AkWallP, V(-1.3f, AkFloor, x0), Vector3.forward, Vector3.up, Vector3.right, 0, x1 - x0, 0, hT - AkFloor, x0 + 20f, 0, null);
             AkFace(ms, AkWallP, V( 1.300f, AkFloor, y0), Vector3.forward, Vector3.up, Vector3.left, 0, y1 - y0, 0, hT - AkFloor, y0 + 20f, 0, null);
             foreach (var msk in new[] { mf, mc }) {
                 var m = ReferenceEquals(msk, mf); float y = m ? AkFloor : hT; var p = m ? AkFloorP : AkCeilP;
@@ -311,7 +311,7 @@ namespace CalvoTix {
                     Func<float, float, float, float> c = (z, lo, hi) => Mathf.Clamp(z, lo, hi);
                     // Clamping to each wall's own range makes the strip a trapezoid where the two
                     // notches start or end at different N.
-                    Vector3 a0 = V(KhNotchX, y, c(s0, x0, x1)), a1 = V(1.300f, y, c(s0, y0, y1)), a2 = V(1.300f, y, c(s1, y0, y1)), a3 = V(KhNotchX, y, c(s1, x0, x1));
+                    Vector3 a0 = V(-1.3f, y, c(s0, x0, x1)), a1 = V(1.300f, y, c(s0, y0, y1)), a2 = V(1.300f, y, c(s1, y0, y1)), a3 = V(-1.3f, y, c(s1, x0, x1));
                     int k = Mathf.FloorToInt(((s0 + s1) * .5f + 20f) / p.ls);
                     Func<Vector3, Vector2> uv = q => { float fz = (q.z + 20f - k * p.ls) / p.ls; if ((k & 1) != 0) fz = 1 - fz; float fy = (q.x + 1.3f) / p.lt; return p.o + p.s * Mathf.Clamp01(fz) + p.t * Mathf.Clamp01(fy); };
                     msk.FaceUV(a0, a1, a2, a3, m ? Vector3.up : Vector3.down, uv(a0), uv(a1), uv(a2), uv(a3));
@@ -326,7 +326,7 @@ namespace CalvoTix {
             // The door's s range matches the gap left in the back wall's solid boxes.
             var door = new AkHole { s0 = 8.243f, s1 = 9.288f, t0 = 20.795f, t1 = 22.525f, rise = 0.545f };
             // A t offset of -AkFloor starts the tile rows at the floor.
-            AkFace(mr, AkWallP, V(0, 0, AkHallS), Vector3.right, Vector3.up, Vector3.forward, w0, w1, AkFloor, hT, KeptGiveUp, -AkFloor, new[] { door });
+            AkFace(mr, AkWallP, V(0, 0, AkHallS), Vector3.right, Vector3.up, Vector3.forward, w0, w1, AkFloor, hT, 30f, -AkFloor, new[] { door });
             // The reveal runs from the back wall's face at N -7.85 to the hallway's start at
             // AkHallS.
             AkReveal(mr, V(door.s0, door.t0, -7.85f), Vector3.right, Vector3.up, Vector3.forward, AkHallS + 7.85f, door, false);
@@ -335,9 +335,9 @@ namespace CalvoTix {
             Transform hs = new GameObject("hallway solids").transform; hs.SetParent(grp, false);
             // The floor and ceiling boxes overhang the walls by 0.3, and by 0.6 at the start, so
             // no gap opens at their edges.
-            BoxCol(hs, "floor", V(KhNotchX - .3f, 20.500f, Mathf.Min(x0, y0) - .6f), V(1.300f + .3f, AkFloor, Mathf.Max(x1, y1) + .3f));
-            BoxCol(hs, "ceiling", V(KhNotchX - .3f, hT, Mathf.Min(x0, y0) - .6f), V(1.300f + .3f, hT + .300f, Mathf.Max(x1, y1) + .3f));
-            BoxCol(hs, "west wall", V(KhNotchX - .3f, AkFloor, x0 - .3f), V(KhNotchX, hT, x1));
+            BoxCol(hs, "floor", V(-1.3f - .3f, 20.500f, Mathf.Min(x0, y0) - .6f), V(1.300f + .3f, AkFloor, Mathf.Max(x1, y1) + .3f));
+            BoxCol(hs, "ceiling", V(-1.3f - .3f, hT, Mathf.Min(x0, y0) - .6f), V(1.300f + .3f, hT + .300f, Mathf.Max(x1, y1) + .3f));
+            BoxCol(hs, "west wall", V(-1.3f - .3f, AkFloor, x0 - .3f), V(-1.3f, hT, x1));
             BoxCol(hs, "east wall", V(1.300f, AkFloor, y0 - .3f), V(1.300f + .3f, hT, y1));
             return "the hallway " + len.ToString("F1") + " m at " + AkHallBearing().ToString("F1") + " degrees";
         }

@@ -209,7 +209,7 @@ namespace CalvoTix
                 foreach (int j in new[] { leafTris[i], leafTris[i + 2], leafTris[i + 1] })
                 {
                     Vector3 p = pos(j);
-                    lf.Add(new Vector3(p.x, p.y, KhDeck)); ln.Add(Vector3.forward);
+                    lf.Add(new Vector3(p.x, p.y, 0.045f)); ln.Add(Vector3.forward);
                     lu.Add(uvs != null && uvs.Length == vs.Length ? uvs[j] : Vector2.zero);
                 }
                 lt.Add(q); lt.Add(q + 1); lt.Add(q + 2);
@@ -233,7 +233,7 @@ namespace CalvoTix
             {
                 Vector3 e0 = outline[i];
                 Vector3 e1 = outline[(i + 1) % outline.Count];
-                var depth = new Vector3(0f, 0f, KhDeck);
+                var depth = new Vector3(0f, 0f, 0.045f);
                 Vector3 en = Vector3.Cross(e1 - e0, Vector3.forward).normalized;
                 // The normal is turned to point away from a point 60% of the way up to the spring.
                 // That makes every edge face outward.
@@ -318,13 +318,13 @@ namespace CalvoTix
                 if (_akHouse != null && _akHouse.pb != null && MaleficLocked(_akHouse))
                 {
                     _akHouse.sign = MaleficSaleBoard(gotFr.parent, _akHouse,
-                        new Vector3(-leafHalf * AkFrontLeafSx, AkRW, -0.035f), Quaternion.identity, frameMat);
+                        new Vector3(-leafHalf * AkFrontLeafSx, 1.55f, -0.035f), Quaternion.identity, frameMat);
                     _akBoards.Add(_akHouse.sign);
                 }
                 // Each extra on a door sits in its own try, so one failed stop, lining or click
                 // box only adds a note. The other doors are still hung.
                 try { AkDoorStop(gotFr.parent.parent, "front door's stop", leafHalf * sSc.x,
-                        (leafH - leafHalf) * sSc.y, leafHalf * sSc.y, -0.048f, -0.003f, TkFloor, 0f, frameMat);
+                        (leafH - leafHalf) * sSc.y, leafHalf * sSc.y, -0.048f, -0.003f, 0.06f, 0f, frameMat);
                     det.Add("the front door's stop"); }
                 catch (System.Exception e) { det.Add("no stop at the front: " + e.Message); }
                 try { det.Add(AkClickProxy(gotFr, _akHouse, leafHalf, leafH, sSc, "front door")); }
@@ -354,7 +354,7 @@ namespace CalvoTix
                     catch (System.Exception e) { det.Add("no lining at the door out: " + e.Message); }
                 }
                 try { AkDoorStop(litDr.parent.parent, "door out's stop",
-                        leafHalf, leafH - leafHalf, leafHalf, -0.030f, -0.004f, TkFloor, 0f, frameMat);
+                        leafHalf, leafH - leafHalf, leafHalf, -0.030f, -0.004f, 0.06f, 0f, frameMat);
                     det.Add("the door out's stop"); }
                 catch (System.Exception e) { det.Add("no stop at the door out: " + e.Message); }
                 try { det.Add(AkClickProxy(litDr, _akHouse, leafHalf, leafH, Vector3.one, "door out")); }
@@ -443,7 +443,7 @@ namespace CalvoTix
             // These sizes are in the leaf's unscaled space, so the leaf's scale also stretches the
             // box.
             col.center = new Vector3(0f, leafH * 0.5f, 0.0225f);
-            col.size = new Vector3(2f * halfW, leafH, KhDeck);
+            col.size = new Vector3(2f * halfW, leafH, 0.045f);
             var ld = lf.AddComponent<MaleficDoor>();
             ld.hinge = hinge.transform;
             // This is the hinge's local turn when open. The sign picks which way the door swings.
@@ -462,19 +462,19 @@ namespace CalvoTix
             _akZones.Add(new AkZone { c = V((AkStep[0] + AkStep[1]) * 0.5f, 22.4f, -17.6f),
                 yaw = 0f, half = V((AkStep[1] - AkStep[0]) * 0.5f, 3.0f, 1.0f) });
             _akZones.Add(new AkZone { c = V(5.85f, 23.3f, -12.15f), yaw = 0f,
-                half = V(TableV, 3.8f, 4.95f) });
+                half = V(4.55f, 3.8f, 4.95f) });
             float hallA = AkHallBearing();
             float hallEnd = AkHallEndZ(0f);
             // The hall zone is centred halfway along the hall on its bearing. Its half length
             // reaches 1 m past each end.
             Vector3 ht = _akHallT.localPosition
                 + Quaternion.Euler(0f, hallA, 0f) * V(0f, 0f, hallEnd * 0.5f);
-            _akZones.Add(new AkZone { c = new Vector3(ht.x, TsSawE, ht.z), yaw = hallA,
+            _akZones.Add(new AkZone { c = new Vector3(ht.x, 22f, ht.z), yaw = hallA,
                 half = V(1.6999999f, 2.5f, hallEnd * 0.5f + 1f) });
             Vector3 br = _akBRT.localPosition
                 + Quaternion.Euler(0f, 45f, 0f) * V(0f, 0f, 1.6f);
             _akZones.Add(new AkZone { c = new Vector3(br.x, 22.2f, br.z), yaw = 45f,
-                half = V(5.85f, PEave, GrcTurn) });
+                half = V(5.85f, 2.7f, 6.9f) });
         }
 
         // Whether a world point lies in one of the zones, grown a little.
