@@ -87,7 +87,7 @@ namespace CalvoTix
                         || (s - new Vector2(-102.6f, 163f)).sqrMagnitude < 256f) return 0f;
                     // Grass weight from 0.6 to 0.9 maps to 0 to 1. For example, g = 0.75 gives
                     // 0.5, and 0.9 or more gives 1.
-                    return Mathf.Clamp01((g - .6f) / .3f); }, KhDeck, 0f, 3472);
+                    return Mathf.Clamp01((g - .6f) / .3f); }, 0.045f, 0f, 3472);
         }
 
         // ------------------------------------------------ the Oasis farm's barn
@@ -294,11 +294,11 @@ namespace CalvoTix
         {
             _barnDoorSign = new GameObject("for sale sign on the barn door");
             _barnDoorSign.transform.SetParent(door, false);
-            _barnDoorSign.transform.localPosition = new Vector3(0.47f, 1.5f, TkFloor);
+            _barnDoorSign.transform.localPosition = new Vector3(0.47f, 1.5f, 0.06f);
             _barnDoorSign.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
             Material mat = timber != null ? timber : _farmTimber;
             Mb mb = new Mb(1f, true);
-            mb.Box(V(-0.31f, -0.15f, -0.015f), V(0.31f, FhPartT, StripUp));
+            mb.Box(V(-0.31f, -0.15f, -0.015f), V(0.31f, 0.15f, 0.015f));
             GameObject board = new GameObject("board");
             board.transform.SetParent(_barnDoorSign.transform, false);
             board.AddComponent<MeshFilter>().sharedMesh = mb.Mesh("barn door sign board");
@@ -326,7 +326,7 @@ namespace CalvoTix
                 // The text gets the font's own material, so the glyphs use that font.
                 price.GetComponent<MeshRenderer>().sharedMaterial = TextMat(font);
             }
-            Frame(board.transform, mat, 0.62f, 0.3f, StripUp);
+            Frame(board.transform, mat, 0.62f, 0.3f, 0.015f);
             BarnSaleSign sign = board.AddComponent<BarnSaleSign>();
             sign.sale = _barnBuy;
             sign.description = "Buy the barn for " + _barnBuy.price + " gold";
@@ -486,7 +486,7 @@ namespace CalvoTix
             Farm(_oasisFarm, fr, terr, _farmSh, _farmTimber, _farmBoards);
             OnSite(_oasisFarm, delegate {
                 // The grass is cleared from the yard and around the pad.
-                int cleared = ClearGrassAround(terr, fr.TransformPoint(new Vector3(OasisYard[0], 0f, OasisYard[1])), KdDockRun);
+                int cleared = ClearGrassAround(terr, fr.TransformPoint(new Vector3(OasisYard[0], 0f, OasisYard[1])), 6.5f);
                 // The pad's clearing is centred 2.8 m east of the pad, 5.5 m round.
                 cleared += ClearGrassAround(terr, fr.TransformPoint(new Vector3(OasisPad[0] + 2.8f, 0f, OasisPad[1])), 5.5f);
                 FarmRunsOasisFields = true;

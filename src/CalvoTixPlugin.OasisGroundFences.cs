@@ -279,7 +279,7 @@ namespace CalvoTix
                 {
                     // The jitter is at most 0.35 m on each axis.
                     var p = b + fwd * d + right * off + new Vector2((float)rng.NextDouble() - 0.5f, (float)rng.NextDouble() - 0.5f) * 0.7f;
-                    if (!DryAt(terr, fr, p.x, p.y, KiGrassHi, 7)) continue; // not on low ground or near the water
+                    if (!DryAt(terr, fr, p.x, p.y, 0.4f, 7)) continue; // not on low ground or near the water
                     spots.Add(p);
                 }
             }

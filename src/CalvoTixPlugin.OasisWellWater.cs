@@ -54,7 +54,7 @@ namespace CalvoTix
 
             bool fresh2 = scen != _oasisWellScen;
             if (!fresh2 && Time.time < _wellCheck) return false;
-            _wellCheck = Time.time + KeptGiveUp;
+            _wellCheck = Time.time + 30f;
             _oasisWellScen = scen;
             // Recorded cuts belong to the previous scene's mesh filters, so they are dropped for a
             // new one.
@@ -120,8 +120,8 @@ namespace CalvoTix
             if (!bf || bb.size.x > 6f || bb.size.z > 6f || bb.size.y > 8f)
                 bb = new Bounds(best.position + Vector3.up, new Vector3(3.2f, 5f, 3.2f));
             // Bounds.Expand grows the size, so this is 0.15 m more on each side and half of
-            // KiGrassHi up and down.
-            bb.Expand(new Vector3(0.3f, KiGrassHi, 0.3f));
+            // 0.4 m up and down.
+            bb.Expand(new Vector3(0.3f, 0.4f, 0.3f));
 
             // The box below is turned with the well's parent and scaled by its x scale. It is not
             // centred on the pivot: x runs from -10.9 to 1.0.
@@ -440,7 +440,7 @@ namespace CalvoTix
             Material dkMat = Mat(_farmSh, Mottled(64, new Color32(128, 118, 104, 255), 10f, 6, 223, 0.02f));
             // A null return leaves _oasisDockRoot as it was.
             GameObject d = BuildDockAt(fr, "Sailwind Farming (Oasis dock)", OasisDockAt[0],
-                KiGrassHi, OasisDockAt[1], OasisDockAt[2], OasisDockAt[3],
+                0.4f, OasisDockAt[1], OasisDockAt[2], OasisDockAt[3],
                 terr, island.parent, _farmSh, _farmTimber, _farmBoards, dkMat,
                 island, true, null, 0, 0f, true, false,
                 11f, 0f, 0f, false);

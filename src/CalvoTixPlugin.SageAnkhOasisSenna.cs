@@ -633,7 +633,7 @@ namespace CalvoTix
             Transform fr = _oasisFrame;
             Transform grove = new GameObject("Sailwind Farming (Oasis palms)").transform;
             grove.SetParent(fr, false);
-            Mb nuts = new Mb(KiGrassHi, false);
+            Mb nuts = new Mb(0.4f, false);
             System.Random rng = new System.Random(6301);
             int one = 0, two = 0, barn = 0;
             List<Vector2> spots = new List<Vector2>();
@@ -650,7 +650,7 @@ namespace CalvoTix
                 t.name = "Sailwind Farming palm " + (k + 1);
                 StripCopiedOutlines(t);
                 t.transform.SetParent(grove, false);
-                t.transform.localPosition = new Vector3(q.x, gy - FhPartT, q.y);
+                t.transform.localPosition = new Vector3(q.x, gy - 0.15f, q.y);
                 // The kind's own turn is taken off and a new one put on, its lean kept.
                 t.transform.rotation = Quaternion.Euler(0f, (float)rng.NextDouble() * 360f, 0f)
                     * Quaternion.Inverse(Quaternion.Euler(0f, kind.eulerAngles.y, 0f)) * kind.rotation;
@@ -795,7 +795,7 @@ namespace CalvoTix
                         {
                             float d = Mathf.Abs(side - Mathf.Round(side / RowGap) * RowGap);
                             float w = 1f - Smooth(0.6f, 1.4f, d);
-                            if (w > 0.02f && FrameGround(terr, fr, q.x, q.y) >= KiGrassHi) { OasisLay(am, z, x, layers, grass, w); rowCells++; }
+                            if (w > 0.02f && FrameGround(terr, fr, q.x, q.y) >= 0.4f) { OasisLay(am, z, x, layers, grass, w); rowCells++; }
                         }
                     }
                     // The roads over all of it: full at RoadTop within their half width, fading out
@@ -1130,7 +1130,7 @@ namespace CalvoTix
             int rows = AkCarveStrips.Length / 11;
             if (rows < 2) throw new Exception("the carved band's strips are missing");
             // The band's middle is the door out's head; it stands AkCarvePush proud of the front.
-            Vector3 mid = new Vector3(0f, 22.525f, PassLTop + AkCarvePush);
+            Vector3 mid = new Vector3(0f, 22.525f, 5.3f + AkCarvePush);
             // The relief is smoothed over AkCarveK strips and scaled by AkCarveF.
             float[] relief = new float[rows];
             for (int r = 0; r < rows; r++)
@@ -1222,14 +1222,14 @@ namespace CalvoTix
                 float a = Vector2.Dot(rel, along);
                 return a > 0f && a < L && Mathf.Abs(Vector2.Dot(rel, across)) < SnHallHalf;
             };
-            // A point at a door: within half of its middle across it, -0.9 to KiGrassHi along it.
+            // A point at a door: within half of its middle across it, -0.9 to 0.4 along it.
             Func<Vector2, float, bool> atDoor = (q, half) =>
             {
                 foreach (SnDoorX d in doors)
                 {
                     if (d == null) continue;
                     Vector2 rel = q - d.o;
-                    if (Mathf.Abs(Vector2.Dot(rel, d.tan)) < half && Vector2.Dot(rel, d.n) > -0.9f && Vector2.Dot(rel, d.n) < KiGrassHi) return true;
+                    if (Mathf.Abs(Vector2.Dot(rel, d.tan)) < half && Vector2.Dot(rel, d.n) > -0.9f && Vector2.Dot(rel, d.n) < 0.4f) return true;
                 }
                 return false;
             };
@@ -1246,9 +1246,9 @@ namespace CalvoTix
                 // The ground inside both huts and the hall goes down to 0.03 under the floor.
                 Vector2 lo = new Vector2(Mathf.Min(si.A.c.x, si.B.c.x) - 6f, Mathf.Min(si.A.c.y, si.B.c.y) - 6f), hi = new Vector2(Mathf.Max(si.A.c.x, si.B.c.x) + 6f, Mathf.Max(si.A.c.y, si.B.c.y) + 6f);
                 flattened = SnLowerGround(t, frame, lo, hi,
-                    q => (q - si.A.c).magnitude < PEave + 0.45f || (q - si.B.c).magnitude < PEave + 0.45f || inHall(q), fl - 0.03f);
+                    q => (q - si.A.c).magnitude < 2.7f + 0.45f || (q - si.B.c).magnitude < 2.7f + 0.45f || inHall(q), fl - 0.03f);
                 foreach (Vector2 c in new[] { si.A.c, si.B.c, (si.A.c + si.B.c) * 0.5f })
-                    ClearGrassAround(t, frame.TransformPoint(new Vector3(c.x, fl, c.y)), PEave + 0.6f);
+                    ClearGrassAround(t, frame.TransformPoint(new Vector3(c.x, fl, c.y)), 2.7f + 0.6f);
             }
             catch (Exception ex) { Logger.LogWarning("Sailwind Farming: the ground under Sen'na's hut house - " + ex.Message); }
 
@@ -1268,12 +1268,12 @@ namespace CalvoTix
             var keep = new List<SnReg> { SnCyl(si.A.c, 2.89f, y - 0.5f, y + 0.5f), SnCyl(si.B.c, 2.89f, y - 0.5f, y + 0.5f),
                 SnProfile(si.A.c, along, across, new List<Vector3> { new Vector3(1f, 0f, -SnHallHalf), new Vector3(-1f, 0f, -SnHallHalf) }, 0f, L, y - 0.5f, y + 0.5f, SnHallHalf) };
             foreach (SnDoorX d in doors)
-                if (d != null) keep.Add(SnProfile(d.o, d.n, d.tan, new List<Vector3> { new Vector3(1f, 0f, -SnTunnelW), new Vector3(-1f, 0f, -SnTunnelW) }, -0.75f, SdTop, y - 0.5f, y + 0.5f, SnTunnelW));
+                if (d != null) keep.Add(SnProfile(d.o, d.n, d.tan, new List<Vector3> { new Vector3(1f, 0f, -SnTunnelW), new Vector3(-1f, 0f, -SnTunnelW) }, -0.75f, -0.012f, y - 0.5f, y + 0.5f, SnTunnelW));
             SnShow(room, "plank floor (the boardwalk's boards)",
                 SnPlankFloor("sen'na hut house floor", si.A.c, along, -3.9f, L + 3.9f, -3.36f, 3.36f, y, keep.ToArray()), plankMat);
 
             Mb floor = new Mb(1f, false), wbIns = new Mb(1f, false), glass = new Mb(1f, false);
-            float winY = y - StripUp;
+            float winY = y - 0.015f;
             // The dark ground under the planks: both rings, the hall and the doorways.
             foreach (SnHutX h in new[] { si.A, si.B })
             {
@@ -1286,8 +1286,8 @@ namespace CalvoTix
             foreach (SnDoorX d in doors)
             {
                 if (d == null) continue;
-                floor.Face(SnAt(SnDp(d, -SnTunnelW, -0.75f, 0f), winY), SnAt(SnDp(d, -SnTunnelW, SdTop, 0f), winY),
-                           SnAt(SnDp(d, SnTunnelW, SdTop, 0f), winY), SnAt(SnDp(d, SnTunnelW, -0.75f, 0f), winY),
+                floor.Face(SnAt(SnDp(d, -SnTunnelW, -0.75f, 0f), winY), SnAt(SnDp(d, -SnTunnelW, -0.012f, 0f), winY),
+                           SnAt(SnDp(d, SnTunnelW, -0.012f, 0f), winY), SnAt(SnDp(d, SnTunnelW, -0.75f, 0f), winY),
                            Vector3.up, Vector3.right, Vector3.forward);
                 SnTunnelTrim(floor, wbIns, d, hutOf(d).c, y);
             }
@@ -1303,8 +1303,8 @@ namespace CalvoTix
                 for (int g2 = 0; g2 < 8; g2++)
                 {
                     float a = 40.9f + g2 * 45f;
-                    Func<float, float> fy = r => hh.py + 3.167f - 0.4901f * (r - 0.804f) - KhDoorT;
-                    wbIns.Log(SnRP(h.c, a, 0.86f, fy(0.86f)), SnRP(h.c, a, 2.62f, fy(2.62f)), KhDoorT, 4);
+                    Func<float, float> fy = r => hh.py + 3.167f - 0.4901f * (r - 0.804f) - 0.035f;
+                    wbIns.Log(SnRP(h.c, a, 0.86f, fy(0.86f)), SnRP(h.c, a, 2.62f, fy(2.62f)), 0.035f, 4);
                     wbIns.Log(SnRP(h.c, a, 0.86f, fy(0.86f)), SnRP(h.c, a + 45f, 0.86f, fy(0.86f)), 0.03f, 4);
                 }
             }
@@ -1426,14 +1426,14 @@ namespace CalvoTix
             glass.Make(room, "window glass", SnGlassMat());
 
             // The solids: the floors, the huts' walls open to the doors and the hall, the hall's sides.
-            SnPuck(room, "hut floor", si.A.c, 2.93f, y, KiGrassHi);
-            SnPuck(room, "hut floor", si.B.c, 2.93f, y, KiGrassHi);
-            SnSolid(room, "hall floor", new[] { SnAt(hp(0f, -SnHallHalf), y), SnAt(hp(0f, SnHallHalf), y), SnAt(hp(L, SnHallHalf), y), SnAt(hp(L, -SnHallHalf), y) }, KiGrassHi);
+            SnPuck(room, "hut floor", si.A.c, 2.93f, y, 0.4f);
+            SnPuck(room, "hut floor", si.B.c, 2.93f, y, 0.4f);
+            SnSolid(room, "hall floor", new[] { SnAt(hp(0f, -SnHallHalf), y), SnAt(hp(0f, SnHallHalf), y), SnAt(hp(L, SnHallHalf), y), SnAt(hp(L, -SnHallHalf), y) }, 0.4f);
             int ring = 0;
             foreach (SnHutX h in new[] { si.A, si.B })
             {
                 SnHutX hh = h;
-                ring += SnRingWalls(room, "hut wall", h.c, SnWallR, y + 1.1f, 2.3f, 64, q => atDoor(q, KhDado) || toHall(hh, q, SnHallHalf));
+                ring += SnRingWalls(room, "hut wall", h.c, SnWallR, y + 1.1f, 2.3f, 64, q => atDoor(q, 0.68f) || toHall(hh, q, SnHallHalf));
             }
             if (L - 2f * hallIn > 0.2f)
                 foreach (float side in new[] { -1f, 1f })
@@ -1444,8 +1444,8 @@ namespace CalvoTix
                 }
             foreach (SnHutX h in new[] { si.A, si.B })
             {
-                Interior(room, "hut room", new Vector3(h.c.x - PEave, fl, h.c.y - 1.3f), new Vector3(h.c.x + PEave, fl + 2.4f, h.c.y + 1.3f));
-                Interior(room, "hut room", new Vector3(h.c.x - 1.3f, fl, h.c.y - PEave), new Vector3(h.c.x + 1.3f, fl + 2.4f, h.c.y + PEave));
+                Interior(room, "hut room", new Vector3(h.c.x - 2.7f, fl, h.c.y - 1.3f), new Vector3(h.c.x + 2.7f, fl + 2.4f, h.c.y + 1.3f));
+                Interior(room, "hut room", new Vector3(h.c.x - 1.3f, fl, h.c.y - 2.7f), new Vector3(h.c.x + 1.3f, fl + 2.4f, h.c.y + 2.7f));
                 Interior(room, "hut room", new Vector3(h.c.x - 1.95f, fl, h.c.y - 1.95f), new Vector3(h.c.x + 1.95f, fl + 2.4f, h.c.y + 1.95f));
             }
             // The hall's own, a box every 1.5 m down its line.
@@ -1479,9 +1479,9 @@ namespace CalvoTix
                     Vector3 lf = _snFrame.InverseTransformPoint(feet);
                     Vector2 q = new Vector2(lf.x, lf.z);
                     // Feet count as under the floor within the huts or the hall, from 4 below the
-                    // planks up to FhPartT below them.
-                    bool over = Vector2.Distance(q, si.A.c) < PEave || Vector2.Distance(q, si.B.c) < PEave || inHall(q);
-                    if (over && lf.y < y - FhPartT && lf.y > y - 4f) return "under the hut house's floor";
+                    // planks up to 0.15 below them.
+                    bool over = Vector2.Distance(q, si.A.c) < 2.7f || Vector2.Distance(q, si.B.c) < 2.7f || inHall(q);
+                    if (over && lf.y < y - 0.15f && lf.y > y - 4f) return "under the hut house's floor";
                     return null;
                 }, "the Sen'na hut house");
             }

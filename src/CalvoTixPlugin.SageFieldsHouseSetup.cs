@@ -115,12 +115,12 @@ namespace CalvoTix
             for (int k = 0; k < lobes; k++)
             {
                 float r = 0.16f + k * (kind == 10
-                    ? (h - KiGrassHi) / 6f : 0.2f * h / KiLampZ);
+                    ? (h - 0.4f) / 6f : 0.2f * h / 1.75f);
                 float a = turn + k * 2.2f;
                 float w = 0.72f - 0.05f * k;
                 var dir = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                 var butt = at + Vector3.up * r + dir * (w * 0.45f);
-                var up = (dir * 0.75f + Vector3.up * (SnWinR - 0.1f * k)).normalized;
+                var up = (dir * 0.75f + Vector3.up * (0.34f - 0.1f * k)).normalized;
                 var across = Vector3.Cross(up, Vector3.up).normalized;
                 broad.Card(butt, across, up, w * 0.55f, w);
             }
@@ -139,7 +139,7 @@ namespace CalvoTix
             }
             else
             {
-                float inner = 0.24f + TkFloor * h;
+                float inner = 0.24f + 0.06f * h;
                 for (int row = 0; row < 3; row++)
                 {
                     // lift is 0, 0.5 and 1 for the three rows.
@@ -152,7 +152,7 @@ namespace CalvoTix
                         float a = turn + 1.1f + row * 1.9f + k * Mathf.PI
                                   + ((float)rnd.NextDouble() - 0.5f) * 0.6f;
                         Fan(fan, at + Vector3.up * yb, a,
-                            Mathf.Lerp(0.58f, OasisFlameScale, lift),
+                            Mathf.Lerp(0.58f, 0.36f, lift),
                             0.30f - 0.45f * lift);
                     }
                 }
@@ -232,9 +232,9 @@ namespace CalvoTix
                     // The brace foot sits 0.25 m above the lower ground but no deeper than -3.05.
                     // It always starts at the lower post of the pair.
                     var lo = V(at[k], Mathf.Max(h0 + 0.25f, -3.05f), side);
-                    var hi = V(at[k + 1], FwOpenE, side);
+                    var hi = V(at[k + 1], -0.65f, side);
                     if (h1 < h0) { lo = V(at[k + 1], Mathf.Max(h1 + 0.25f, -3.05f), side);
-                        hi = V(at[k], FwOpenE, side); }
+                        hi = V(at[k], -0.65f, side); }
                     FeyBeam(mb, lo, hi, 0.07f, 0.1f);
                 }
             }
@@ -382,7 +382,7 @@ namespace CalvoTix
                 var p = h.InverseTransformPoint(t.position);
                 // The bushes are direct children of the town whose centres fall in that box in the
                 // house's frame.
-                if (p.x > KhNotchZ && p.x < 5.5f && p.z > 2.5f && p.z < 7.5f) hits.Add(t);
+                if (p.x > -1.5f && p.x < 5.5f && p.z > 2.5f && p.z < 7.5f) hits.Add(t);
             }
             if (hits.Count == 0) return 0;
             var mats = new List<string>();
@@ -523,18 +523,18 @@ namespace CalvoTix
             // The leaf runs from x = 0 at the hinge to wide, inset 0.01 m all round and 0.044 m
             // thick.
             lb.Box(V(0.01f, 0.01f, -0.022f), V(wide - 0.01f, tall - 0.01f, 0.022f));
-            // Two ledges on each face, at 0.28 m and at tall - KiGrassHi.
-            foreach (float lvl in new[] { 0.28f, tall - KiGrassHi })
+            // Two ledges on each face, at 0.28 m and at tall - 0.4 m.
+            foreach (float lvl in new[] { 0.28f, tall - 0.4f })
                 foreach (float side in new[] { -1f, 1f })
                     lb.Box(V(0.05f, lvl, side > 0f ? 0.022f : -0.045f),
-                        V(wide - 0.05f, lvl + 0.11f, side > 0f ? KhDeck : -0.022f));
+                        V(wide - 0.05f, lvl + 0.11f, side > 0f ? 0.045f : -0.022f));
             var lm = lb.Mesh("sage hills door leaf");
             leaf.AddComponent<MeshFilter>().sharedMesh = lm;
             leaf.AddComponent<MeshRenderer>().sharedMaterial = boards;
             var ir = new Mb(1f, false);
             // Straps lie on one face only, along the hinge end of each ledge.
-            foreach (float lvl in new[] { 0.28f, tall - KiGrassHi })
-                ir.Box(V(0.02f, lvl + 0.03f, KhDeck), V(0.5f, lvl + 0.08f, SnTread));
+            foreach (float lvl in new[] { 0.28f, tall - 0.4f })
+                ir.Box(V(0.02f, lvl + 0.03f, 0.045f), V(0.5f, lvl + 0.08f, 0.055f));
             // A handle on each face near the free edge, between 0.92 and 1.06 m up.
             foreach (float side in new[] { -1f, 1f })
                 ir.Box(V(wide - 0.14f, 0.92f, side > 0f ? 0.022f : -0.08f),

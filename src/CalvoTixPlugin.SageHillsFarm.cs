@@ -209,7 +209,7 @@ namespace CalvoTix
             // The notice keeps its world placement while parented; the world position and rotation
             // are then set directly.
             tt.SetParent(_sageFrame, true);
-            tt.position = house.TransformPoint(new Vector3(0f, 0f, GateHalfPost));   // just proud of the wall
+            tt.position = house.TransformPoint(new Vector3(0f, 0f, 0.42f));   // just proud of the wall
             tt.rotation = Quaternion.LookRotation(nrm, Vector3.up);      // local axes: +x across the house, +y up, +z out of the wall
 
             Material mat = Mat(_farmSh, Mottled(128, new Color32(200, 165, 110, 255), 9f, 7, 8803, 0.02f));
@@ -294,7 +294,7 @@ namespace CalvoTix
         private bool SageInKeepOut(float e, float n)                  // the measured keep-outs - the signs' posts, the kept-out box, the main house
         {
             for (int i = 0; i + 1 < SageTeaSigns.Length; i += 2)
-                if ((e - SageTeaSigns[i]) * (e - SageTeaSigns[i]) + (n - SageTeaSigns[i + 1]) * (n - SageTeaSigns[i + 1]) < (float)PlHE)
+                if ((e - SageTeaSigns[i]) * (e - SageTeaSigns[i]) + (n - SageTeaSigns[i + 1]) * (n - SageTeaSigns[i + 1]) < 1.44f)
                     return true;                                      // a sign's posts kept clear - nothing planted in them
             return e > SageKeepOut[0] && e < SageKeepOut[1] && n > SageKeepOut[2] && n < SageKeepOut[3]
                 || (e - SageHouseAt[0]) * (e - SageHouseAt[0]) + (n - SageHouseAt[1]) * (n - SageHouseAt[1]) < 8.5f * 8.5f;
@@ -410,7 +410,7 @@ namespace CalvoTix
                             // The step along the row comes before the skip below, so a skipped
                             // spot still moves t on. With the step after the skip, an odd row in
                             // thin ground would never end.
-                            t += room ? StairW : 1.5f;
+                            t += room ? 0.95f : 1.5f;
                             if (!room && (rank & 1) == 1) continue;   // the odd rows only in the thick ground
                             long key = ((long)Mathf.FloorToInt(q.x / SageTile) << 32) ^ (uint)Mathf.FloorToInt(q.y / SageTile);
                             Mb[] mbs;

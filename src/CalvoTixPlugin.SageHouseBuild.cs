@@ -21,8 +21,8 @@ namespace CalvoTix
         // the gap between the cut and the opening.
         float wx = w.x, wy = w.y + 0.1f, wz = w.z - 0.1f;
         float si = wx < 0f ? -3f : 2f;
-        float inn = wx < 0f ? MidIn0 : 1.92f;
-        float jp = Mathf.Min(si, inn), js = Mathf.Max(si, inn), o0 = wx < 0f ? (si - TkFloor) : (si + TkFloor);
+        float inn = wx < 0f ? -2.92f : 1.92f;
+        float jp = Mathf.Min(si, inn), js = Mathf.Max(si, inn), o0 = wx < 0f ? (si - 0.06f) : (si + 0.06f);
         // Orders a pair so each box gets its low corner first on either wall, since the outward
         // direction flips with the side.
         Func<float, float, Vector2> sp = (a, b) => new Vector2(Mathf.Min(a, b), Mathf.Max(a, b));
@@ -35,8 +35,8 @@ namespace CalvoTix
         tm.Timber(V(jp-0.005f, 0.62f, wy), V(js+0.005f, 0.64f, wz));
         tm.Timber(V(jp-0.005f, 0.62f, wy), V(js+0.005f, SwY1, wy+0.02f));
         tm.Timber(V(jp-0.005f, 0.62f, wz-0.02f), V(js+0.005f, SwY1, wz));
-        tm.Timber(V(lit.x, 0.56f, wy-TkFloor), V(lit.y, 1.64f, wy));
-        tm.Timber(V(lit.x, 0.56f, wz), V(lit.y, 1.64f, wz+TkFloor));
+        tm.Timber(V(lit.x, 0.56f, wy-0.06f), V(lit.y, 1.64f, wy));
+        tm.Timber(V(lit.x, 0.56f, wz), V(lit.y, 1.64f, wz+0.06f));
         tm.Timber(V(lit.x, SwY1, wy), V(lit.y, 1.64f, wz));
         tm.Timber(V(lit.x, 0.56f, wy), V(lit.y, 0.62f, wz));
         float mid = (si + inn) * 0.5f;
@@ -89,13 +89,13 @@ namespace CalvoTix
     Vector3 fwd = house.forward, down = -house.up;
     // The model's forward axis must point nearly straight up and its up axis must lie flat. The
     // message prints forward as "up" for that reason.
-    if (Mathf.Abs(fwd.y) < AkFrontLeafSx || Mathf.Abs(down.y) > 0.05f) throw new Exception("the house's model does not stand as it was measured (its up " + fwd.ToString("F2") + ")");
+    if (Mathf.Abs(fwd.y) < 0.99f || Mathf.Abs(down.y) > 0.05f) throw new Exception("the house's model does not stand as it was measured (its up " + fwd.ToString("F2") + ")");
     // Down is flattened and normalized so it serves as the new house's facing.
     down.y = 0f; down.Normalize();
     float sc = house.lossyScale.x;
     GameObject root = new GameObject("Sailwind Farming (Sage Hills house)");
     Transform nh = root.transform; nh.SetParent(fr, false);
-    nh.position = house.TransformPoint(new Vector3(0, 0, GateHalfPost));
+    nh.position = house.TransformPoint(new Vector3(0, 0, 0.42f));
     nh.rotation = Quaternion.LookRotation(down, Vector3.up); _sageHouseGo = root;
     // the house's frame checked against where it was measured, in the farm's own frame
     Vector3 fpos = fr.InverseTransformPoint(nh.position);
@@ -117,7 +117,7 @@ namespace CalvoTix
     {
         // On the negative side the cut runs 0.16 m either side of the wall at -3. Its z span is
         // drawn in by 0.1 m to match the frames.
-        tris = FeyCut(tris, p => p, V(w.x < 0f ? -3.16f : SnHallHalf, 0.62f, w.y + 0.1f), V(w.x < 0f ? -2.84f : 2.16f, SwY1, w.z - 0.1f), null, out float fa);
+        tris = FeyCut(tris, p => p, V(w.x < 0f ? -3.16f : 1.84f, 0.62f, w.y + 0.1f), V(w.x < 0f ? -2.84f : 2.16f, SwY1, w.z - 0.1f), null, out float fa);
         fnc += fa;
     }
     GameObject own = MeshOf(nh, "house (the game's model with its room)", tris, tim);
@@ -146,13 +146,13 @@ namespace CalvoTix
     Mb deck = new Mb(1.6f, true);
     Mb rails = new Mb(1.6f, false);
     // the front doorway's jambs, head and sill
-    tm.Box(V(-2.3899999f, 0f, KhGableWinY), V(SfX0, 1.86f, 4.04f));
-    tm.Box(V(SfX1, 0f, KhGableWinY), V(FwHallE, 1.86f, 4.04f));
-    tm.Box(V(-2.3899999f, SfTop, KhGableWinY), V(FwHallE, 1.86f, 4.04f));
+    tm.Box(V(-2.3899999f, 0f, 3.9f), V(SfX0, 1.86f, 4.04f));
+    tm.Box(V(SfX1, 0f, 3.9f), V(-1.05f, 1.86f, 4.04f));
+    tm.Box(V(-2.3899999f, SfTop, 3.9f), V(-1.05f, 1.86f, 4.04f));
     tm.Box(V(SfX0, -0.03f, 3.92f), V(SfX1, 0.006f, 4.02f));
-    BoxCol(nh, "front door jamb", V(-2.3899999f, 0f, KhGableWinY), V(SfX0, SfTop, 4.04f));
-    BoxCol(nh, "front door jamb", V(SfX1, 0f, KhGableWinY), V(FwHallE, SfTop, 4.04f));
-    BoxCol(nh, "front door head", V(-2.3899999f, SfTop, KhGableWinY), V(FwHallE, 2.9f, 4.04f));
+    BoxCol(nh, "front door jamb", V(-2.3899999f, 0f, 3.9f), V(SfX0, SfTop, 4.04f));
+    BoxCol(nh, "front door jamb", V(SfX1, 0f, 3.9f), V(-1.05f, SfTop, 4.04f));
+    BoxCol(nh, "front door head", V(-2.3899999f, SfTop, 3.9f), V(-1.05f, 2.9f, 4.04f));
     BoxCol(nh, "house floor", V(-3f, -0.42f, -4f), V(2f, -0.19f, 4f));
     // the deck round the house, open at the stair
     Action<float, float, float, float> fl = (x0, x1, z0, z1) =>
@@ -175,7 +175,7 @@ namespace CalvoTix
     tm.Box(V(-4.42f, joistLo, 5.17f), V(SsX0, joistHi, SdZ1));
     tm.Box(V(-0.6f, joistLo, 5.17f), V(3.42f, joistHi, SdZ1));
     tm.Box(V(-3.1f, joistLo, -5.4700003f), V(-3f, joistHi, 5.17f));
-    tm.Box(V(2f, joistLo, -5.4700003f), V(DoorH, joistHi, 5.17f));
+    tm.Box(V(2f, joistLo, -5.4700003f), V(2.1f, joistHi, 5.17f));
     // the ground's height below a deck point, in the house's frame
     Func<float, float, float> ground = (x, z) =>
     {
@@ -188,7 +188,7 @@ namespace CalvoTix
     List<Vector2> posts = new List<Vector2>();
     foreach (float px in new float[] { -4.46f, 3.46f })
         for (int i = 0; i < 5; i++) posts.Add(new Vector2(px, Mathf.Lerp(-5.51f, 5.21f, i / 4f)));
-    foreach (float px in new float[] { WellFloor, -0.5f, 0.9f, 2.2f }) posts.Add(new Vector2(px, -5.51f));
+    foreach (float px in new float[] { -1.9f, -0.5f, 0.9f, 2.2f }) posts.Add(new Vector2(px, -5.51f));
     foreach (float px in new float[] { -2.8799999f, -0.54f, 1.6f }) posts.Add(new Vector2(px, 5.21f));
     int nb = 0;
     float ltop = 0f;
@@ -199,8 +199,8 @@ namespace CalvoTix
         // Ground at -0.3 is skipped; ground at -1.0 gets a post.
         if (gy > joistLo - 0.1f) continue;
         // The drawn post sinks 0.45 m below the ground, but its collider starts at the ground.
-        tm.Box(V(pt.x - TkFloor, gy - 0.45f, pt.y - TkFloor), V(pt.x + TkFloor, joistLo, pt.y + TkFloor));
-        BoxCol(nh, "deck post", V(pt.x - TkFloor, gy, pt.y - TkFloor), V(pt.x + TkFloor, joistLo, pt.y + TkFloor));
+        tm.Box(V(pt.x - 0.06f, gy - 0.45f, pt.y - 0.06f), V(pt.x + 0.06f, joistLo, pt.y + 0.06f));
+        BoxCol(nh, "deck post", V(pt.x - 0.06f, gy, pt.y - 0.06f), V(pt.x + 0.06f, joistLo, pt.y + 0.06f));
         nb++;
         ltop = Mathf.Max(ltop, joistLo - gy);
     }
@@ -209,8 +209,8 @@ namespace CalvoTix
     Rail(nh, rails, V(-4.47f, SdTop, -5.52f), V(3.47f, SdTop, -5.52f), false);
     Rail(nh, rails, V(-4.47f, SdTop, 5.22f), V(SsX0, SdTop, 5.22f), false);
     Rail(nh, rails, V(-0.6f, SdTop, 5.22f), V(3.47f, SdTop, 5.22f), false);
-    Rail(nh, rails, V(SsX0, SdTop, AkBRt), V(SsX0, SdTop, 5.22f), false);
-    Rail(nh, rails, V(-0.6f, SdTop, AkBRt), V(-0.6f, SdTop, 5.22f), false);
+    Rail(nh, rails, V(SsX0, SdTop, 4.75f), V(SsX0, SdTop, 5.22f), false);
+    Rail(nh, rails, V(-0.6f, SdTop, 4.75f), V(-0.6f, SdTop, 5.22f), false);
     string say = "";
     // A failure in the windows does not stop the house; the message goes into the report.
     try
@@ -229,14 +229,14 @@ namespace CalvoTix
     int bl = WorldButtonLayer();
     Transform front = SageDoor(nh, "front door", V(SfX0, 0f, 3.97f), 0f, 1.1999999f, SfTop, 95f, bl, _sHouse, boards, iron, "front door");
     SageDoor(nh, "side door", V(1.95f, 0f, 0.6f), 90f, 1.2f, SfTop, 95f, bl, _sHouse, boards, iron, "side door");
-    Interior(nh, "Sage Hills house indoors", V(FhS1X1, -0.19f, -3.9f), V(SnStairRi, 2.8f, KhGableWinY));
+    Interior(nh, "Sage Hills house indoors", V(-2.85f, -0.19f, -3.9f), V(1.85f, 2.8f, 3.9f));
     // Layer 2 is Unity's Ignore Raycast layer.
     GameObject rain = new GameObject("house rain stop") { layer = 2 };
     rain.transform.SetParent(nh, false);
     rain.transform.localPosition = V(-0.5f, 1.2f, 0f);
     BoxCollider rb = rain.AddComponent<BoxCollider>();
     rb.isTrigger = true;
-    rb.size = V(4.9f, PatU1, 7.9f);
+    rb.size = V(4.9f, 3.4f, 7.9f);
     _rainBoxes.Add(rb);
     _sHouse.building = root;
     // The sale board hangs only when the house is locked and the front door was made.
@@ -259,7 +259,7 @@ namespace CalvoTix
         _sageHideAgain = Time.time + 4f;
         Logger.LogWarning("CalvoTix: taking the game's own house out of Sage Hills's town - " + e.Message + " - tried again in a moment.");
     }
-        return "the game's model with a room ('" + hm.name + "', " + body + " triangles; measured 248) set where the closed one stood, its box x " + hb.min.x.ToString("F2") + ".." + hb.max.x.ToString("F2") + ", y " + hb.min.y.ToString("F2") + ".." + hb.max.y.ToString("F2") + ", z " + hb.min.z.ToString("F2") + ".." + hb.max.z.ToString("F2") + " (measured -3.08..2.08, -3.35..2.95, -4.24..4.18); a front doorway cut at the head of the stair, " + fw.ToString("F2") + " m2 of wall (measured 4.29)" + (Mathf.Abs(fw-4.29f) > FhPartT ? " - NOT AS MEASURED" : "") + "; " + cpart + " of the game's own pieces kept as they were (its roof and stair" + (wins.Count>0 ? "; its four painted windows left out" : ", four windows") + "), " + ccol + " to stand against, its painted door left out; " + (wins.Count<=0 ? "NO windows cut (" + say + "); " : ("" + wins.Count + " window(s) cut through the long walls, " + fnc.ToString("F2") + " m2 of wall (" + say + "); ")) + nrack + " triangle(s) taken out of the town's merged meshes; the house's frame at " + fpos.ToString("F2") + " in the farm's (measured (-205.55, 42.84, -12.61)), turned " + fturn.ToString("F2") + " degrees from the measured; a deck round it at the sill's height on " + nb + " post(s), the tallest " + ltop.ToString("F1") + " m, railed, open at the stair; a front door and a side door, both opening in; " + (_sHouse.pb == null ? "not saved (its save number is taken)." : MaleficLocked(_sHouse) ? "for sale for " + _sHouse.pb.price.ToString() + " gold, the board on its front door." : _sHouse.Bought ? "yours." : "open to anyone (F1).");
+        return "the game's model with a room ('" + hm.name + "', " + body + " triangles; measured 248) set where the closed one stood, its box x " + hb.min.x.ToString("F2") + ".." + hb.max.x.ToString("F2") + ", y " + hb.min.y.ToString("F2") + ".." + hb.max.y.ToString("F2") + ", z " + hb.min.z.ToString("F2") + ".." + hb.max.z.ToString("F2") + " (measured -3.08..2.08, -3.35..2.95, -4.24..4.18); a front doorway cut at the head of the stair, " + fw.ToString("F2") + " m2 of wall (measured 4.29)" + (Mathf.Abs(fw-4.29f) > 0.15f ? " - NOT AS MEASURED" : "") + "; " + cpart + " of the game's own pieces kept as they were (its roof and stair" + (wins.Count>0 ? "; its four painted windows left out" : ", four windows") + "), " + ccol + " to stand against, its painted door left out; " + (wins.Count<=0 ? "NO windows cut (" + say + "); " : ("" + wins.Count + " window(s) cut through the long walls, " + fnc.ToString("F2") + " m2 of wall (" + say + "); ")) + nrack + " triangle(s) taken out of the town's merged meshes; the house's frame at " + fpos.ToString("F2") + " in the farm's (measured (-205.55, 42.84, -12.61)), turned " + fturn.ToString("F2") + " degrees from the measured; a deck round it at the sill's height on " + nb + " post(s), the tallest " + ltop.ToString("F1") + " m, railed, open at the stair; a front door and a side door, both opening in; " + (_sHouse.pb == null ? "not saved (its save number is taken)." : MaleficLocked(_sHouse) ? "for sale for " + _sHouse.pb.price.ToString() + " gold, the board on its front door." : _sHouse.Bought ? "yours." : "open to anyone (F1).");
         }
 
         private void SawLogsPatch(Harmony harmony)

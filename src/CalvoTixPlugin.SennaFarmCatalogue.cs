@@ -109,7 +109,7 @@ namespace CalvoTix
                 padText = "at the door of the little hut by the south lagoon"
             };
             foreach (int m in new int[] { FieldMushroomLine, 25, 11 }) site.native[m] = true;
-            site.seedBench = new float[] { GatePostU, -0.6f, -2.05f, 1.45f };
+            site.seedBench = new float[] { -2.55f, -0.6f, -2.05f, 1.45f };
             // The seed catalogue's own site (save key, book title), sharing the farm's pad.
             _catSite = new FarmSite(new Plot[0])
             {
@@ -322,38 +322,38 @@ namespace CalvoTix
             Random rnd = new Random(6301);
             Action<Vector3> flat = at =>
             {
-                tray.Box(at + V(-0.26f, 0f, -0.18f), at + V(PlCellB, 0.012f, PlOld));
-                tray.Box(at + V(-0.26f, 0f, -0.18f), at + V(PlCellB, 0.07f, -0.16800001f));
-                tray.Box(at + V(-0.26f, 0f, 0.16800001f), at + V(PlCellB, 0.07f, PlOld));
-                tray.Box(at + V(-0.26f, 0f, -0.18f), at + V(-0.248f, 0.07f, PlOld));
-                tray.Box(at + V(0.248f, 0f, -0.18f), at + V(PlCellB, 0.07f, PlOld));
-                soil.Box(at + V(-0.248f, 0.012f, -0.16800001f), at + V(0.248f, SnTread, 0.16800001f));
-                for (float sx = -0.19999999f; sx < 0.22999999f; sx += SnLift)
-                    for (float sz = -0.120000005f; sz < FhPartT; sz += SnLift)
+                tray.Box(at + V(-0.26f, 0f, -0.18f), at + V(0.26f, 0.012f, 0.18f));
+                tray.Box(at + V(-0.26f, 0f, -0.18f), at + V(0.26f, 0.07f, -0.16800001f));
+                tray.Box(at + V(-0.26f, 0f, 0.16800001f), at + V(0.26f, 0.07f, 0.18f));
+                tray.Box(at + V(-0.26f, 0f, -0.18f), at + V(-0.248f, 0.07f, 0.18f));
+                tray.Box(at + V(0.248f, 0f, -0.18f), at + V(0.26f, 0.07f, 0.18f));
+                soil.Box(at + V(-0.248f, 0.012f, -0.16800001f), at + V(0.248f, 0.055f, 0.16800001f));
+                for (float sx = -0.19999999f; sx < 0.22999999f; sx += 0.085f)
+                    for (float sz = -0.120000005f; sz < 0.15f; sz += 0.085f)
                     {
                         // Sprouts stand 0.05 to 0.09 m tall.
                         float height = 0.05f + 0.04f * (float)rnd.NextDouble();
                         float turn = (float)rnd.NextDouble() * 180f;
-                        Vector3 sprout = at + V(sx, SnTread + height * 0.5f, sz);
+                        Vector3 sprout = at + V(sx, 0.055f + height * 0.5f, sz);
                         // Two cards at right angles make each sprout look solid from every side.
                         foreach (float card in new float[] { 0f, 90f })
                             leaf.Card(sprout, Quaternion.AngleAxis(turn + card, Vector3.up) * Vector3.right, Vector3.up, 0.07f, height);
                     }
             };
-            flat(V(0.75f, 0.9f, FhPartT));
+            flat(V(0.75f, 0.9f, 0.15f));
             flat(V(-0.25f, 0.9f, 0.25f));
             foreach (Vector3 at in new Vector3[]
                      {
-                         V(KhNotchZ, ground(KhNotchZ, 0.3f), 0.3f),
-                         V(KhNotchZ, ground(KhNotchZ, 0.75f), 0.75f),
-                         V(AkRW, ground(AkRW, 0.5f), 0.5f)
+                         V(-1.5f, ground(-1.5f, 0.3f), 0.3f),
+                         V(-1.5f, ground(-1.5f, 0.75f), 0.75f),
+                         V(1.55f, ground(1.55f, 0.5f), 0.5f)
                      })
                 flat(at);
             tray.Make(yard, "seedling flats", _farmTimber);
             soil.Make(yard, "seedling soil", Mat(sh, Mottled(64, new Color32(52, (byte)KiFernShare, (byte)SnIsland, 255), 8f, 4, 6303, 0.05f)));
             leaf.Make(yard, "seedlings", CropMat("potato plants"));
-            BoxCol(yard, "seedling flats", V(-1.78f, -0.2f, 0.1f), V(-1.22f, 0.07f, StairW));
-            BoxCol(yard, "seedling flat", V(1.28f, -0.2f, 0.3f), V(ChClTop, 0.07f, 0.7f));
+            BoxCol(yard, "seedling flats", V(-1.78f, -0.2f, 0.1f), V(-1.22f, 0.07f, 0.95f));
+            BoxCol(yard, "seedling flat", V(1.28f, -0.2f, 0.3f), V(1.82f, 0.07f, 0.7f));
             try { PotSpawners(yard); }
             catch (Exception e) { Logger.LogWarning("Sailwind Farming: Sen'na's garden pots - " + e.Message); }
             try { PlanterSpawner(yard); }

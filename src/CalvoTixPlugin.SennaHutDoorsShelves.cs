@@ -12,7 +12,7 @@ namespace CalvoTix
         /// 32-sided ring into its flat-face distance. Height above the base is clamped to 0..2k, so
         /// the radius stops changing 2k up.
         /// </summary>
-        private static float SnLinAt(float zp, float k = 1f) { return k * 0.9745331f * (2.96f - StripUp * Mathf.Clamp(zp / k, 0f, 2f)) * Mathf.Cos(0.09817477f); }
+        private static float SnLinAt(float zp, float k = 1f) { return k * 0.9745331f * (2.96f - 0.015f * Mathf.Clamp(zp / k, 0f, 2f)) * Mathf.Cos(0.09817477f); }
         /// <summary>
         /// Solves |o + tan*s + n*t - c| = k for t and keeps the larger root, the crossing farther
         /// along n, which holds only if n is unit length. When the line misses the circle the
@@ -30,11 +30,11 @@ namespace CalvoTix
             Vector3 centre = c3 + U0 * outD;
             for (int i = 0; i < FieldMushroomLine; i++)
             {
-                float a0 = i * 2f * Mathf.PI / SageTile, a1 = (i + 1) * 2f * Mathf.PI / SageTile, am = 0.5f * (a0 + a1);
+                float a0 = i * 2f * Mathf.PI / 24f, a1 = (i + 1) * 2f * Mathf.PI / 24f, am = 0.5f * (a0 + a1);
                 Vector3 u0 = R0 * Mathf.Cos(a0) + N0 * Mathf.Sin(a0), u1 = R0 * Mathf.Cos(a1) + N0 * Mathf.Sin(a1), um = R0 * Mathf.Cos(am) + N0 * Mathf.Sin(am);
                 Vector3 gi = centre + u0 * Rw, gj = centre + u1 * Rw;
                 Vector3 a = onLin(c3 + u0 * R), b = onLin(c3 + u1 * R);
-                Vector3 po = onLin(c3 + u0 * (R + KhPostHalf)), pp = onLin(c3 + u1 * (R + KhPostHalf));
+                Vector3 po = onLin(c3 + u0 * (R + 0.075f)), pp = onLin(c3 + u1 * (R + 0.075f));
                 trim.Face(a, b, pp, po, -U0, R0, N0);                   // the halo ring
                 // The jamb runs from the lining edge around c3 to the glass, which sits outD along
                 // the normal.
@@ -67,13 +67,13 @@ namespace CalvoTix
                 Vector2 nd = (km.y <= cy + 1e-4f) ? new Vector2(-Mathf.Sign(km.x), 0f) : new Vector2(-km.x, -(km.y - cy)).normalized;
                 Vector3 outward = t3 * nd.x + Vector3.up * nd.y;
                 Vector3 A = SnLin(d.o, d.n, d.tan, a.x, a.y, hutC, jb), B = SnLin(d.o, d.n, d.tan, b.x, b.y, hutC, jb);
-                Vector3 Aw = SnDp(d, aw.x, SdTop), Bw = SnDp(d, bw.x, SdTop);
+                Vector3 Aw = SnDp(d, aw.x, -0.012f), Bw = SnDp(d, bw.x, -0.012f);
                 Aw.y = aw.y; Bw.y = bw.y;
                 dark.Face(A, B, Bw, Aw, outward, n3, Vector3.Cross(outward, n3));
                 Vector2 a2 = new Vector2(a.x * scale, a.y <= cy ? a.y : cy + (a.y - cy) * scale), b2 = new Vector2(b.x * scale, b.y <= cy ? b.y : cy + (b.y - cy) * scale);
                 light.Face(A, B, SnLin(d.o, d.n, d.tan, b2.x, b2.y, hutC, jb), SnLin(d.o, d.n, d.tan, a2.x, a2.y, hutC, jb), -n3, t3, Vector3.up);
             }
-            Vector3 p1 = SnDp(d, MudX1, -0.03f), p2 = SnDp(d, 0.52f, -0.03f), p3 = SnDp(d, 0.52f, 0.13f), p4 = SnDp(d, MudX1, 0.13f);
+            Vector3 p1 = SnDp(d, -0.52f, -0.03f), p2 = SnDp(d, 0.52f, -0.03f), p3 = SnDp(d, 0.52f, 0.13f), p4 = SnDp(d, -0.52f, 0.13f);
             // The strip is lifted 0.012 above the floor so it does not share the floor's plane.
             float sy = F + 0.012f; p1.y = p2.y = p3.y = p4.y = sy;
             dark.Face(p1, p2, p3, p4, Vector3.up, t3, n3);
@@ -145,7 +145,7 @@ namespace CalvoTix
             if (s.Tris > 0)
             { grail = s.Mesh("sen'na door leaf (the game's own)"); leaf.AddComponent<MeshRenderer>().sharedMaterial = paint; }
             else
-            { Mb fb = new Mb(1f, false); fb.Box(new Vector3(0f, 0.125f, KdTop), new Vector3(1f, 1.749f, 0.02f));
+            { Mb fb = new Mb(1f, false); fb.Box(new Vector3(0f, 0.125f, -0.02f), new Vector3(1f, 1.749f, 0.02f));
                 grail = fb.Mesh("sen'na door leaf (plain)"); leaf.AddComponent<MeshRenderer>().sharedMaterial = _snDarkWood ?? oak; }
             _snCut.Add(grail); leaf.AddComponent<MeshFilter>().sharedMesh = grail;
             // The leaf runs from the hinge at local x = 0 to x = 1, hence the collider centre at
@@ -155,7 +155,7 @@ namespace CalvoTix
             GameObject hang = null;
             // The board is made only for a locked estate with a pb. Otherwise null is returned.
             if (withBoard && est != null && MaleficLocked(est) && est.pb != null)   // a sale board hung on the locked door
-            { hang = MaleficSaleBoard(leaf.transform, est, new Vector3(0.5f, 1.18f, KhDoorT), Quaternion.Euler(0f, 180f, 0f), oak); _snDoorBoards.Add(hang); }
+            { hang = MaleficSaleBoard(leaf.transform, est, new Vector3(0.5f, 1.18f, 0.035f), Quaternion.Euler(0f, 180f, 0f), oak); _snDoorBoards.Add(hang); }
             return hang;
         }
 
@@ -281,8 +281,8 @@ namespace CalvoTix
                 : new Vector2(Mathf.Lerp(pr.xMin, pr.xMax, across), Mathf.Lerp(pr.yMin, pr.yMax, along));
             // Edge faces sample only a strip of the plank, so the thin sides do not squeeze the
             // whole texture.
-            Vector2 eA0 = cp(0.04f, GateHalfPost), eA1 = cp(0.96f, GateHalfPost), eA2 = cp(0.96f, 0.54f), eA3 = cp(0.04f, 0.54f);
-            Vector2 eB0 = cp(0.3f, GateHalfPost), eB1 = cp(0.7f, GateHalfPost), eB2 = cp(0.7f, 0.54f), eB3 = cp(0.3f, 0.54f);
+            Vector2 eA0 = cp(0.04f, 0.42f), eA1 = cp(0.96f, 0.42f), eA2 = cp(0.96f, 0.54f), eA3 = cp(0.04f, 0.54f);
+            Vector2 eB0 = cp(0.3f, 0.42f), eB1 = cp(0.7f, 0.42f), eB2 = cp(0.7f, 0.54f), eB3 = cp(0.3f, 0.54f);
             float ri = k * 2.62f, ro = k * 2.875f, ys = py + k * 1.819f + 0.012f, rl = k * 2.8f;
             Vector3 th = Vector3.up * 0.03f;
             for (int i = 0; i < 32; i++)
@@ -312,14 +312,14 @@ namespace CalvoTix
                 }
                 if (noLedger == null || !noLedger(am))
                 {
-                    float lt = ys - 0.03f, lb = lt - KhDeck;
+                    float lt = ys - 0.03f, lb = lt - 0.045f;
                     dark.Face(SnRP(c, a0, rl, lb), SnRP(c, a1, rl, lb), SnRP(c, a1, rl, lt), SnRP(c, a0, rl, lt), -rad, tng, Vector3.up);
                     dark.Face(SnRP(c, a0, rl, lb), SnRP(c, a1, rl, lb), SnRP(c, a1, ro, lb), SnRP(c, a0, ro, lb), Vector3.down, tng, rad);
                 }
                 // The collider spans the outer chord of the bay plus 0.02. With ro 2.875 that is
                 // 2*2.875*sin(π/32) + 0.02 ≈ 0.58. Its radius is the mid-depth times cos(π/32),
                 // which places it on the chord.
-                SnBoxAt(b, "wall shelf", SnRP(c, am, (ri + ro) * 0.5f * Mathf.Cos(0.09817477f), ys - StripUp), am, 2f * ro * Mathf.Sin(0.09817477f) + 0.02f, 0.03f, ro - ri);
+                SnBoxAt(b, "wall shelf", SnRP(c, am, (ri + ro) * 0.5f * Mathf.Cos(0.09817477f), ys - 0.015f), am, 2f * ro * Mathf.Sin(0.09817477f) + 0.02f, 0.03f, ro - ri);
                 n++;
             }
             return n;

@@ -23,21 +23,21 @@ namespace CalvoTix
             int made = 0;
             // The random calls run in a fixed order, so one seed always gives the same field.
             // Adding, removing or reordering a NextDouble call reshuffles every mushroom after it.
-            for (float t = FhPartT; t < len - 0.1f; t += 0.3f) {
+            for (float t = 0.15f; t < len - 0.1f; t += 0.3f) {
                 // clustered across the row, so it reads as a crop with walkways, not a wall.
                 Vector2 row = a + dir * (t + ((float)rnd.NextDouble() - 0.5f) * 0.12f) +
-                              side * (((float)rnd.NextDouble() - 0.5f) * PlOld);
+                              side * (((float)rnd.NextDouble() - 0.5f) * 0.18f);
                 // rnd.Next(4) gives 0 to 3, so each spot has 3 to 6 heads.
                 int heads = 3 + rnd.Next(4);
                 for (int h = 0; h < heads; h++) {
                     Vector2 p = row + new Vector2(((float)rnd.NextDouble() - 0.5f) * 0.14f,
                                                   ((float)rnd.NextDouble() - 0.5f) * 0.14f);
-                    float g = ground(p.x, p.y) + TkFloor;
+                    float g = ground(p.x, p.y) + 0.06f;
                     // Each one a stipe and a cap; the cave caps stand taller.
-                    float stipe = cave ? 0.05f + TkFloor * (float)rnd.NextDouble()
+                    float stipe = cave ? 0.05f + 0.06f * (float)rnd.NextDouble()
                                        : 0.03f + 0.04f * (float)rnd.NextDouble();
                     float radius = cave ? 0.022f + 0.02f * (float)rnd.NextDouble()
-                                        : KhDoorT + 0.03f * (float)rnd.NextDouble();
+                                        : 0.035f + 0.03f * (float)rnd.NextDouble();
                     Vector3 lean = new Vector3(((float)rnd.NextDouble() - 0.5f) * 0.02f, 0f,
                                                ((float)rnd.NextDouble() - 0.5f) * 0.02f);
                     // The stem starts 0.02 below the ground so no gap shows on uneven ground, and
@@ -65,7 +65,7 @@ namespace CalvoTix
                 + "things left in them are saved there. Off: their doors open to anyone.");
             _snHouse = new MaleficEstate {
                 name = SnTwinName, what = "the hut house", place = "Sen'na", sale = _snHouseSale,
-                y0 = -0.6f, y1 = ChStoreWinHallY,
+                y0 = -0.6f, y1 = 6.6f,
                 price = Config.Bind("Senna farm", "Hut house price in gold", 500,
                     new ConfigDescription("What the board on the twin hut's door asks, in gold.",
                     new AcceptableValueRange<int>(1, 100000))),
@@ -83,7 +83,7 @@ namespace CalvoTix
             };
             Vector2 hc = (SnH8 + SnH9) * 0.5f;
             _snHouse.volume = TurnedRect(hc.x, hc.y, 175.95f, -3.5f, 3.5f, -8.2f, 8.2f);
-            _snStore.volume = TurnedRect(SnH15.x, SnH15.y, 0f, PatU0, PatU1, PatU0, RoadSandBelow);
+            _snStore.volume = TurnedRect(SnH15.x, SnH15.y, 0f, -3.4f, 3.4f, -3.4f, 4.2f);
         }
 
         internal void EnsureSennaEstates()
@@ -185,7 +185,7 @@ namespace CalvoTix
             // Built once and cached. Every caller goes through GameGlass.Follow.
             if (_snGlassMat != null) return GameGlass.Follow(_snGlassMat);
             Material m = new Material(Shader.Find("Standard")) { name = "sen'na window glass",
-                color = new Color(0.55f, 0.66f, 0.72f, PlOld) };
+                color = new Color(0.55f, 0.66f, 0.72f, 0.18f) };
             // Setting _Mode alone doesn't change how Standard draws when done from script. The
             // blend factors, ZWrite, keywords and render queue have to match it by hand. One /
             // OneMinusSrcAlpha is premultiplied blending.
@@ -197,7 +197,7 @@ namespace CalvoTix
             m.DisableKeyword("_ALPHABLEND_ON");
             m.EnableKeyword("_ALPHAPREMULTIPLY_ON");
             m.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
-            if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", SnArchC);
+            if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", 0.92f);
             _snGlassMat = m;
             return GameGlass.Follow(m);
         }
@@ -579,7 +579,7 @@ namespace CalvoTix
         private void SnPuck(Transform parent, string name, Vector2 c, float r, float yTop, float thick)
         {
             Vector3[] top = new Vector3[FieldMushroomLine];
-            for (int i = 0; i < FieldMushroomLine; i++) top[i] = SnRP(c, i * 360f / SageTile, r, yTop);
+            for (int i = 0; i < FieldMushroomLine; i++) top[i] = SnRP(c, i * 360f / 24f, r, yTop);
             SnSolid(parent, name, top, thick);
         }
 

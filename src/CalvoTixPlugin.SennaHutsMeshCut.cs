@@ -122,14 +122,14 @@ namespace CalvoTix {
                 }
             }
 
-            SnReg cutA = SnCyl(site.A.c, 2.91f, liftFloor - 0.005f, floor + PatU1, 32);
-            SnReg cutB = SnCyl(site.B.c, 2.91f, site.B.fl + SnLift - 0.005f, site.B.fl + PatU1, 32);
-            SnReg ceilingCut = SnCyl(site.B.c, 2.619f, site.B.fl + 2f, site.B.fl + KdDockRun, 32);
+            SnReg cutA = SnCyl(site.A.c, 2.91f, liftFloor - 0.005f, floor + 3.4f, 32);
+            SnReg cutB = SnCyl(site.B.c, 2.91f, site.B.fl + SnLift - 0.005f, site.B.fl + 3.4f, 32);
+            SnReg ceilingCut = SnCyl(site.B.c, 2.619f, site.B.fl + 2f, site.B.fl + 6.5f, 32);
             SnReg loftCut = SnCyl(site.B.c, 2.619f, site.lpy + 0.02f, site.lpy + 3.2f, 32);
-            SnReg cutBarn = site.S != null ? SnCyl(site.S.c, 2.91f, site.S.fl + SnLift - 0.005f, site.S.fl + PatU1, 32) : null;
-            SnReg archA = SnProfile(site.A.c, along, across, SnCircleShape(1f, floor + SnArchC, liftFloor - 0.005f, 20), 2.55f, MidWinSill, liftFloor - 0.005f, floor + SnArchC + 1f + 0.01f, 1f);
+            SnReg cutBarn = site.S != null ? SnCyl(site.S.c, 2.91f, site.S.fl + SnLift - 0.005f, site.S.fl + 3.4f, 32) : null;
+            SnReg archA = SnProfile(site.A.c, along, across, SnCircleShape(1f, floor + SnArchC, liftFloor - 0.005f, 20), 2.55f, 3.62f, liftFloor - 0.005f, floor + SnArchC + 1f + 0.01f, 1f);
             // Hut B's arch is built mirrored so it opens toward hut A.
-            SnReg archB = SnProfile(site.B.c, -along, -across, SnCircleShape(1f, site.B.fl + SnArchC, site.B.fl + SnLift - 0.005f, 20), 2.55f, MidWinSill, site.B.fl + SnLift - 0.005f, site.B.fl + SnArchC + 1f + 0.01f, 1f);
+            SnReg archB = SnProfile(site.B.c, -along, -across, SnCircleShape(1f, site.B.fl + SnArchC, site.B.fl + SnLift - 0.005f, 20), 2.55f, 3.62f, site.B.fl + SnLift - 0.005f, site.B.fl + SnArchC + 1f + 0.01f, 1f);
 
             // The sweep is widened by 2 degrees before the stairs start and 0.5 degrees after they
             // end, then split into 8 equal wedges.
@@ -145,9 +145,9 @@ namespace CalvoTix {
                 site.wells[step] = SnWedge(site.B.c, stairFrom + (stairTo - stairFrom) * step / 8f, stairFrom + (stairTo - stairFrom) * (step + 1) / 8f, 1.8000001f / Mathf.Cos(halfStep), site.B.fl, site.B.fl + 9f);
             }
 
-            SnReg soffitA = SnCyl(site.A.c, 2.905f, site.A.py + 1.7f, site.A.py + PaveY, 32);
-            SnReg soffitB = SnCyl(site.B.c, 2.905f, site.B.py + 1.7f, site.B.py + PaveY, 32);
-            SnReg soffitBarn = site.S != null ? SnCyl(site.S.c, 2.905f, site.S.py + 1.7f, site.S.py + PaveY, 32) : null;
+            SnReg soffitA = SnCyl(site.A.c, 2.905f, site.A.py + 1.7f, site.A.py + 2.12f, 32);
+            SnReg soffitB = SnCyl(site.B.c, 2.905f, site.B.py + 1.7f, site.B.py + 2.12f, 32);
+            SnReg soffitBarn = site.S != null ? SnCyl(site.S.c, 2.905f, site.S.py + 1.7f, site.S.py + 2.12f, 32) : null;
             SnReg soffitLoft = SnCyl(site.B.c, 2.6144998f, site.lpy + 1.53f, site.lpy + 1.9079999f, 32);
             SnReg hallRoof = SnProfile(site.A.c, along, across, new List<Vector3> {
                 new Vector3(1f, 0f, -1.845f),
@@ -281,9 +281,9 @@ namespace CalvoTix {
                                 float highZ = Mathf.Max(l0.z, Mathf.Max(l1.z, l2.z));
                                 float outR = Mathf.Max(new Vector2(l0.x, l0.y).magnitude, Mathf.Max(new Vector2(l1.x, l1.y).magnitude, new Vector2(l2.x, l2.y).magnitude));
                                 // In the hut's local space, x and y give the radius and z gives
-                                // the height. Faces inside the 1.45 core between LuN1 and 4.65,
+                                // the height. Faces inside the 1.45 core between 3.7 and 4.65,
                                 // and shell faces, are left out.
-                                if (lowZ >= 2.19f && highZ > 2.52f && !(outR <= 1.45f && lowZ >= LuN1 && highZ <= 4.65f) && !SnMember(l0, l1, l2, SnShell)) {
+                                if (lowZ >= 2.19f && highZ > 2.52f && !(outR <= 1.45f && lowZ >= 3.7f && highZ <= 4.65f) && !SnMember(l0, l1, l2, SnShell)) {
                                     Vector3 u0 = site.U18.toLocal.MultiplyPoint3x4(p0);
                                     Vector3 u1 = site.U18.toLocal.MultiplyPoint3x4(p1);
                                     Vector3 u2 = site.U18.toLocal.MultiplyPoint3x4(p2);
@@ -404,7 +404,7 @@ namespace CalvoTix {
                                     Vector3 centreA = (a0 + a1 + a2) / 3f;
                                     float radiusA = new Vector2(centreA.x, centreA.y).magnitude;
                                     float bearing = Mathf.DeltaAngle(site.toB, SnAngle(site.A.c, new Vector2((p0.x + p1.x + p2.x) / 3f, (p0.z + p1.z + p2.z) / 3f)));
-                                    if (bearing > -144f && bearing < -40f && radiusA > 3.05f && radiusA < 3.5f && centreA.z > 0.6f && centreA.z < 1.5f && Mathf.Min(a0.z, Mathf.Min(a1.z, a2.z)) > 0.3f && Mathf.Max(a0.z, Mathf.Max(a1.z, a2.z)) < KiLampZ) {
+                                    if (bearing > -144f && bearing < -40f && radiusA > 3.05f && radiusA < 3.5f && centreA.z > 0.6f && centreA.z < 1.5f && Mathf.Min(a0.z, Mathf.Min(a1.z, a2.z)) > 0.3f && Mathf.Max(a0.z, Mathf.Max(a1.z, a2.z)) < 1.75f) {
                                         lightArea = area;
                                         lightUv = (uvs[tris[t]] + uvs[tris[t + 1]] + uvs[tris[t + 2]]) / 3f;
                                     }

@@ -42,11 +42,11 @@ namespace CalvoTix
             float approach;
             try
             {
-                // Only terrain points within PEave + 0.45 of the centre, inside a 12 by 12 box, go
+                // Only terrain points within 2.7 + 0.45 of the centre, inside a 12 by 12 box, go
                 // down to 0.03 below fl.
                 flattened = SnLowerGround(t, frame, c - new Vector2(6f, 6f), c + new Vector2(6f, 6f),
-                    q => (q - c).magnitude < PEave + 0.45f, fl - 0.03f);
-                ClearGrassAround(t, frame.TransformPoint(new UnityEngine.Vector3(c.x, fl, c.y)), PEave + 0.6f);
+                    q => (q - c).magnitude < 2.7f + 0.45f, fl - 0.03f);
+                ClearGrassAround(t, frame.TransformPoint(new UnityEngine.Vector3(c.x, fl, c.y)), 2.7f + 0.6f);
             }
             catch (Exception ex)
             {
@@ -64,13 +64,13 @@ namespace CalvoTix
             // inside the 2.9 ring used below.
             reg = new List<SnReg> { SnCyl(c, 2.89f, y - 0.5f, y + 0.5f) };   // the room's volume
             // The doorstep's box spans SnTunnelW either side of the door's middle, and along n
-            // from -0.75 to SdTop.
-            if (si.dS != null) { reg.Add(SnProfile(si.dS.o, si.dS.n, si.dS.tan, new List<UnityEngine.Vector3> { new UnityEngine.Vector3(1f, 0f, -SnTunnelW), new UnityEngine.Vector3(-1f, 0f, -SnTunnelW) }, -0.75f, SdTop, y - 0.5f, y + 0.5f, SnTunnelW)); }
+            // from -0.75 to -0.012.
+            if (si.dS != null) { reg.Add(SnProfile(si.dS.o, si.dS.n, si.dS.tan, new List<UnityEngine.Vector3> { new UnityEngine.Vector3(1f, 0f, -SnTunnelW), new UnityEngine.Vector3(-1f, 0f, -SnTunnelW) }, -0.75f, -0.012f, y - 0.5f, y + 0.5f, SnTunnelW)); }
             SnShow(room, "plank floor (the boardwalk's boards)",
-                SnPlankFloor("sen'na storage hut floor", c, o2, -3.9f, KhGableWinY, -3.36f, 3.36f, y, reg.ToArray()), plankMat);
+                SnPlankFloor("sen'na storage hut floor", c, o2, -3.9f, 3.9f, -3.36f, 3.36f, y, reg.ToArray()), plankMat);
             floor = new Mb(1f, false);
             wbIns = new Mb(1f, false);
-            float winY = y - StripUp;
+            float winY = y - 0.015f;
             UnityEngine.Vector3[] ins = new UnityEngine.Vector3[48];
             for (int i = 0; i < 48; i++) { ins[i] = SnRP(c, i * 7.5f, 2.9f, winY); }
             floor.Poly(ins, UnityEngine.Vector3.up, UnityEngine.Vector3.right, UnityEngine.Vector3.forward);
@@ -79,8 +79,8 @@ namespace CalvoTix
                 // Fills the doorway at the same height and over the same extent as the doorstep
                 // region.
                 floor.Face(SnAt(SnDp(si.dS, -SnTunnelW, -0.75f, 0f), winY),
-                           SnAt(SnDp(si.dS, -SnTunnelW, SdTop, 0f), winY),
-                           SnAt(SnDp(si.dS, +SnTunnelW, SdTop, 0f), winY),
+                           SnAt(SnDp(si.dS, -SnTunnelW, -0.012f, 0f), winY),
+                           SnAt(SnDp(si.dS, +SnTunnelW, -0.012f, 0f), winY),
                            SnAt(SnDp(si.dS, +SnTunnelW, -0.75f, 0f), winY),
                            UnityEngine.Vector3.up, UnityEngine.Vector3.right, UnityEngine.Vector3.forward);
             }
@@ -89,14 +89,14 @@ namespace CalvoTix
                 SnTunnelTrim(floor, wbIns, si.dS, c, y);
             }
             // A point is at the door when it lies within half of the door's middle across the door
-            // and between -0.9 and KiGrassHi along n. With no door, no point is, so the skirt,
+            // and between -0.9 and 0.4 along n. With no door, no point is, so the skirt,
             // shelf and walls run the whole circle.
             Func<Vector2, float, bool> atDoor = (q, half) =>
             {
                 if (si.dS == null) { return false; }
                 UnityEngine.Vector2 d = q - si.dS.o;
                 return Mathf.Abs(UnityEngine.Vector2.Dot(d, si.dS.tan)) < half
-                    && UnityEngine.Vector2.Dot(d, si.dS.n) > -0.9f && UnityEngine.Vector2.Dot(d, si.dS.n) < KiGrassHi;
+                    && UnityEngine.Vector2.Dot(d, si.dS.n) > -0.9f && UnityEngine.Vector2.Dot(d, si.dS.n) < 0.4f;
             };
             SnSkirt(floor, c, SnLinAt(0.2f, 1f), y, 64,
                 q => atDoor(q, SnTunnelW + 0.002f));
@@ -105,8 +105,8 @@ namespace CalvoTix
                 float a = 40.9f + g2 * 45f;
                 // Each rib falls 0.4901 per unit of radius, so from r = 0.86 to 2.62 it drops
                 // about 0.863.
-                Func<float, float> fy = r => si.S.py + 3.167f - 0.4901f * (r - 0.804f) - KhDoorT;
-                wbIns.Log(SnRP(c, a, 0.86f, fy(0.86f)), SnRP(c, a, 2.62f, fy(2.62f)), KhDoorT, 4);
+                Func<float, float> fy = r => si.S.py + 3.167f - 0.4901f * (r - 0.804f) - 0.035f;
+                wbIns.Log(SnRP(c, a, 0.86f, fy(0.86f)), SnRP(c, a, 2.62f, fy(2.62f)), 0.035f, 4);
                 wbIns.Log(SnRP(c, a, 0.86f, fy(0.86f)), SnRP(c, a + 45f, 0.86f, fy(0.86f)), 0.03f, 4);
             }
             try
@@ -119,13 +119,13 @@ namespace CalvoTix
             // This comes after SnTunnelTrim, SnSkirt and SnShelfRing, which all add to floor.
             floor.Make(room, "dark wood (reveals, skirting)", dark);
             wbIns.Make(room, "blonde wood (arch, ribs)", blond);
-            SnPuck(room, "hut floor", c, 2.93f, y, KiGrassHi);
+            SnPuck(room, "hut floor", c, 2.93f, y, 0.4f);
             ring = SnRingWalls(room, "hut wall", c, SnWallR,
-                y + 1.1f, 2.3f, 64, q => atDoor(q, KhDado));
+                y + 1.1f, 2.3f, 64, q => atDoor(q, 0.68f));
             // Two crossing rectangles and a square together cover the round room, 2.4 high from
             // fl.
-            Interior(room, "hut room", new UnityEngine.Vector3(c.x - PEave, fl, c.y - 1.3f), new UnityEngine.Vector3(c.x + PEave, fl + 2.4f, c.y + 1.3f));
-            Interior(room, "hut room", new UnityEngine.Vector3(c.x - 1.3f, fl, c.y - PEave), new UnityEngine.Vector3(c.x + 1.3f, fl + 2.4f, c.y + PEave));
+            Interior(room, "hut room", new UnityEngine.Vector3(c.x - 2.7f, fl, c.y - 1.3f), new UnityEngine.Vector3(c.x + 2.7f, fl + 2.4f, c.y + 1.3f));
+            Interior(room, "hut room", new UnityEngine.Vector3(c.x - 1.3f, fl, c.y - 2.7f), new UnityEngine.Vector3(c.x + 1.3f, fl + 2.4f, c.y + 2.7f));
             Interior(room, "hut room", new UnityEngine.Vector3(c.x - 1.95f, fl, c.y - 1.95f), new UnityEngine.Vector3(c.x + 1.95f, fl + 2.4f, c.y + 1.95f));
             est = _snStore;
             if (est != null) { est.building = back; }
@@ -147,8 +147,8 @@ namespace CalvoTix
                     if (keepGo == null || _snFrame == null) { return null; }
                     UnityEngine.Vector3 lf = _snFrame.InverseTransformPoint(feet);
                     // Feet are taken into frame space first. They count as under the floor within
-                    // PEave of the centre, from 4 below the plank top up to FhPartT below it.
-                    if (Vector2.Distance(new Vector2(lf.x, lf.z), c) < PEave && lf.y < y - FhPartT && lf.y > y - 4f) { return "under the hut's floor"; }
+                    // 2.7 of the centre, from 4 below the plank top up to 0.15 below it.
+                    if (Vector2.Distance(new Vector2(lf.x, lf.z), c) < 2.7f && lf.y < y - 0.15f && lf.y > y - 4f) { return "under the hut's floor"; }
                     return null;
                 }, "the Sen'na storage hut");
             }
@@ -378,7 +378,7 @@ namespace CalvoTix
             List<UnityEngine.Vector3> shape = new List<UnityEngine.Vector3>();
             for (int k = 0; k < FieldMushroomLine; k++)   // the cylinder's 24 faces, round
             {
-                float a = (k + 0.5f) * 2f * UnityEngine.Mathf.PI / SageTile;
+                float a = (k + 0.5f) * 2f * UnityEngine.Mathf.PI / 24f;
                 shape.Add(new UnityEngine.Vector3(UnityEngine.Mathf.Cos(a), UnityEngine.Mathf.Sin(a), -c3.y * UnityEngine.Mathf.Sin(a) - R));
             }
             float half = R / UnityEngine.Mathf.Cos(UnityEngine.Mathf.PI / 24f);
@@ -411,7 +411,7 @@ namespace CalvoTix
                 new UnityEngine.Vector4(-outr.x, 0f, -outr.y, rin * UnityEngine.Mathf.Cos(half) + o2.x * outr.x + o2.y * outr.y),
                 new UnityEngine.Vector4(0f, -1f, 0f, y0), new UnityEngine.Vector4(0f, 1f, 0f, -y1)
             };
-            return new SnReg { pl = p, lo = new UnityEngine.Vector3(c.x - PatU1, y0, c.y - PatU1), hi = new UnityEngine.Vector3(c.x + PatU1, y1, c.y + PatU1) };
+            return new SnReg { pl = p, lo = new UnityEngine.Vector3(c.x - 3.4f, y0, c.y - 3.4f), hi = new UnityEngine.Vector3(c.x + 3.4f, y1, c.y + 3.4f) };
         }
         private static List<SnPv> SnFlip(List<SnPv> poly)   // the same polygon with its face the other way round
         {
@@ -431,12 +431,12 @@ namespace CalvoTix
             return n;
         }
         /// <summary>
-        /// Points that round to the same multiples of 1/AnkhRowCap share a key. Two close points on
+        /// Points that round to the same multiples of 1/1000 share a key. Two close points on
         /// either side of a rounding step get different keys.
         /// </summary>
         private static string SnKey(UnityEngine.Vector3 v)
         {
-            return Mathf.RoundToInt(v.x * AnkhRowCap) + "," + Mathf.RoundToInt(v.y * AnkhRowCap) + "," + Mathf.RoundToInt(v.z * AnkhRowCap);
+            return Mathf.RoundToInt(v.x * 1000f) + "," + Mathf.RoundToInt(v.y * 1000f) + "," + Mathf.RoundToInt(v.z * 1000f);
         }
 
         // The game's window: its radius from the mesh's longest side, its
@@ -464,9 +464,9 @@ namespace CalvoTix
                 UnityEngine.Vector3 sz = Vector3.Scale(w.sharedMesh.bounds.size, w.transform.lossyScale);
                 sz = new Vector3(Mathf.Abs(sz.x), Mathf.Abs(sz.y), Mathf.Abs(sz.z));
                 // The depth is 0.3235 times the shortest side, so 0.066 matches a side of about
-                // 0.204. The result must stay below FhPartT.
+                // 0.204. The result must stay below 0.15.
                 float d = 0.3235f * Mathf.Min(sz.x, Mathf.Min(sz.y, sz.z));
-                return d > 0f && d < FhPartT ? d : 0.066f;
+                return d > 0f && d < 0.15f ? d : 0.066f;
             }
             catch (Exception) { return 0.066f; }
         }
@@ -512,7 +512,7 @@ namespace CalvoTix
             float fl2 = D.fl + SnLift;
             // The tunnel's floor plane sits 0.005 below the plank top, so faces at the plank top
             // fall inside it. Its top is the spring plus the semicircle's radius plus 0.01.
-            D.tunnel = SnProfile(D.o, D.n, D.tan, SnArchShape(SnTunnelW, D.fl + 1.25f, fl2 - 0.005f), -0.62f, SdTop, fl2 - 0.005f, D.fl + 1.25f + SnTunnelW + 0.01f, SnTunnelW);
+            D.tunnel = SnProfile(D.o, D.n, D.tan, SnArchShape(SnTunnelW, D.fl + 1.25f, fl2 - 0.005f), -0.62f, -0.012f, fl2 - 0.005f, D.fl + 1.25f + SnTunnelW + 0.01f, SnTunnelW);
             D.arch = SnProfile(D.o, D.n, D.tan, SnPointedShape(0.5f, D.fl + SnPostSpring, D.fl + SnPostApex, D.fl), -0.1f, 0.1f, D.fl, D.fl + 2f, 0.5f);
             return D;
         }
