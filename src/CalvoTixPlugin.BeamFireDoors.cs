@@ -296,12 +296,12 @@ namespace CalvoTix
                     const float hWin = 0.021f;
                     const float hWall = 0.065f;
                     for (int i = 0; i < 4; i++)
-                        shut.Box(new UnityEngine.Vector3(i * (leafW / 4) + LeafHingeIn, 0, sgn * hWin),
-                                 new UnityEngine.Vector3((i + 1) * (leafW / 4) - LeafHingeIn, leafH, sgn * hWall));
+                        shut.Box(new UnityEngine.Vector3(i * (leafW / 4) + 0.003f, 0, sgn * hWin),
+                                 new UnityEngine.Vector3((i + 1) * (leafW / 4) - 0.003f, leafH, sgn * hWall));
                     foreach (float yy in new float[] { 0.20f, 1.00f, 1.80f })
                     {
                         rails.Box(new UnityEngine.Vector3(0.02f, yy, sgn * 0.001f), new UnityEngine.Vector3(leafW - 0.02f, yy + 0.12f, sgn * hWin));
-                        rails.Box(new UnityEngine.Vector3(0.02f, yy, sgn * hWall), new UnityEngine.Vector3(leafW - 0.02f, yy + 0.12f, sgn * SnLift));
+                        rails.Box(new UnityEngine.Vector3(0.02f, yy, sgn * hWall), new UnityEngine.Vector3(leafW - 0.02f, yy + 0.12f, sgn * 0.085f));
                     }
                     // The leaf spans x from 0 to leafW, so this object's origin is the hinge and
                     // rotating it swings the door.
@@ -318,7 +318,7 @@ namespace CalvoTix
                     r.AddComponent<UnityEngine.MeshRenderer>().sharedMaterial = timber;
                     var bc = go.AddComponent<UnityEngine.BoxCollider>();
                     bc.center = new UnityEngine.Vector3(leafW * 0.5f, leafH * 0.5f, sgn * 0.0425f);
-                    bc.size = new UnityEngine.Vector3(leafW, leafH, SnLift);
+                    bc.size = new UnityEngine.Vector3(leafW, leafH, 0.085f);
                     var da = go.AddComponent<CalvoTixPlugin.OutpostDoor>();
                     // OutpostDoor turns the leaf between these two yaws, a quarter turn apart for
                     // every door made here.
@@ -337,7 +337,7 @@ namespace CalvoTix
                 float rt = _roofDoor[0] - _roofDoor[1] * 0.5f;
                 Make("roof door",
                     V(rt + 0.030f, _roofDoor[2] + 0.020f, TZ0 + 0.275f + 0.0425f),
-                    0, -90, _roofDoor[1] - TkFloor, _roofDoor[3] - _roofDoor[2] - 0.065f, true);
+                    0, -90, _roofDoor[1] - 0.06f, _roofDoor[3] - _roofDoor[2] - 0.065f, true);
             }
             if (_estate.Value)
             {

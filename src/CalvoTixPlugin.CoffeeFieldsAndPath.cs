@@ -134,7 +134,7 @@ namespace CalvoTix
                         if (weight <= 0.01f) continue;
                         // The mulch share of the painted weight ranges from 0.25 to 0.70 with
                         // Perlin noise, and is 0 when there is no mulch layer.
-                        float mulch = mulchLayer >= 0 ? Mathf.Clamp01(0.25f + 0.45f * Mathf.PerlinNoise(pt.x * 0.45f + 31f, pt.y * 0.45f + CiHeadLen)) : 0f;
+                        float mulch = mulchLayer >= 0 ? Mathf.Clamp01(0.25f + 0.45f * Mathf.PerlinNoise(pt.x * 0.45f + 31f, pt.y * 0.45f + 17f)) : 0f;
                         // Existing layers are scaled by (1 - weight), and weight is then split
                         // between soil and mulch, so each cell's layer total stays what it was.
                         // For example, weight 1 with mulch 0.4 gives 0.6 soil and 0.4 mulch.
@@ -379,10 +379,10 @@ namespace CalvoTix
                     }
                     // Weight is full within 0.6 m of the centre line and fades to 0 at 1.5 m,
                     // which gives the 1.2 m width in the report. For example, at 1.05 m the weight
-                    // is 0.5 before smoothing and GravelOut.
+                    // is 0.5 before smoothing and 0.85.
                     float weight = 1f - Mathf.Clamp01((dist - 0.6f) / 0.9f);
                     if (weight <= 0.02f) continue;
-                    weight = weight * weight * (3f - 2f * weight) * GravelOut;
+                    weight = weight * weight * (3f - 2f * weight) * 0.85f;
                     for (int k = 0; k < layerCount; k++)
                         maps[row, col, k] *= 1f - weight;
                     maps[row, col, pathLayer] += weight;

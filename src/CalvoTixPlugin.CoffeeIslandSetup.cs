@@ -94,7 +94,7 @@ namespace CalvoTix
             int n = 3 + rnd.Next(2);
             for (int i = 0; i < n; i++)
                 m.Ball(c + new Vector3(((float)rnd.NextDouble() - 0.5f) * 0.05f, ((float)rnd.NextDouble() - 0.5f) * 0.05f, ((float)rnd.NextDouble() - 0.5f) * 0.05f),
-                    new Vector3(0.014f, StripUp, 0.014f), 5, 3);
+                    new Vector3(0.014f, 0.015f, 0.014f), 5, 3);
         }
         static int CoffeeRow(Mb leaf, Mb berry, System.Random rnd, System.Func<float, float, float> ground, Vector2 a, Vector2 b)
         {
@@ -107,7 +107,7 @@ namespace CalvoTix
             // 2.0 m row that gives 3 bushes, at 0.3, 0.9 and 1.5.
             for (float d = 0.3f; d < len - 0.2f; d += 0.6f)
             {
-                Vector2 p = a + dir * (d + ((float)rnd.NextDouble() - 0.5f) * FhPartT);
+                Vector2 p = a + dir * (d + ((float)rnd.NextDouble() - 0.5f) * 0.15f);
                 float g = ground(p.x, p.y);
                 float h = 1.4f + 0.5f * (float)rnd.NextDouble();
                 float r = 1.1f + 0.4f * (float)rnd.NextDouble();

@@ -99,10 +99,10 @@ namespace CalvoTix
             // source, the farm material is used untinted.
             Material matTimber = timber != null ? new Material(timber) { name = "sailwind farming shrine timber", color = new Color(0.56f, 0.46f, 0.38f) } : _farmTimber;
             Material matFloor = boards != null ? new Material(boards) { name = "sailwind farming shrine floor", color = new Color(0.62f, 0.52f, 0.44f) } : _farmBoards;
-            Material matCeil = boards != null ? new Material(boards) { name = "sailwind farming shrine ceiling", color = new Color(0.5f, GateHalfPost, OasisFlameScale) } : _farmBoards;
-            Material matPlaster = Mat(sh2, Mottled(128, new Color32(226, 222, 210, 255), 4f, 6, 3101, LeafHingeIn));
+            Material matCeil = boards != null ? new Material(boards) { name = "sailwind farming shrine ceiling", color = new Color(0.5f, 0.42f, 0.36f) } : _farmBoards;
+            Material matPlaster = Mat(sh2, Mottled(128, new Color32(226, 222, 210, 255), 4f, 6, 3101, 0.003f));
             matPlaster.name = "sailwind farming shrine plaster";
-            Material matPaper = ShGlow(Mottled(64, new Color32(236, 230, 210, 255), 3f, 5, 3103, 0f), new Color(GateHalfPost, 0.38f, 0.3f), "sailwind farming shrine paper");
+            Material matPaper = ShGlow(Mottled(64, new Color32(236, 230, 210, 255), 3f, 5, 3103, 0f), new Color(0.42f, 0.38f, 0.3f), "sailwind farming shrine paper");
             Material matIron = Mat(sh2, Mottled(32, new Color32((byte)AbbeyIsland, (byte)AbbeyIsland, 36, 255), 4f, 4, 3105, 0f));
             matIron.name = "sailwind farming shrine iron";
             Material matInnerRope = Mat(sh2, Mottled(64, new Color32(184, 160, 102, 255), 10f, 8, 3107, 0.01f));
@@ -116,7 +116,7 @@ namespace CalvoTix
             if (matBronze.HasProperty("_Metallic"))   matBronze.SetFloat("_Metallic", 0.6f);
             Material matSakaki = Mat(sh2, Mottled(32, new Color32(56, 82, 44, 255), 10f, 6, 3113, 0f));
             matSakaki.name = "sailwind farming shrine sakaki";
-            Material matLantern = ShGlow(Mottled(64, new Color32(236, 194, 130, 255), 4f, 5, 3115, 0f), new Color(GravelOut, 0.6f, 0.3f), "sailwind farming shrine lantern");
+            Material matLantern = ShGlow(Mottled(64, new Color32(236, 194, 130, 255), 4f, 5, 3115, 0f), new Color(0.85f, 0.6f, 0.3f), "sailwind farming shrine lantern");
             Material matVermilion = Mat(sh2, Mottled(32, new Color32(122, (byte)AbbeyIsland, (byte)SnIsland, 255), 4f, 4, 3117, 0f));
             matVermilion.name = "sailwind farming shrine red";
             Material matWell = Mat(sh2, Mottled(64, new Color32(122, 118, 110, 255), 10f, 6, 3119, 0.02f));
@@ -150,7 +150,7 @@ namespace CalvoTix
             tim.Timber(ShP(7.7999997f, 7.9f, -1.43f), ShP(8.04f, 7.975f, ShDoorB));
 
             // posts along each wall, with an iron band on each; the front's two middle posts stand beside the doorway
-            float[] rafters = { -5f, KhNotchZ, 1.5f, 5f };
+            float[] rafters = { -5f, -1.5f, 1.5f, 5f };
             Action<float, float, bool> runner = (c, sgn, alongB) => {
                 foreach (float d in rafters)
                 {
@@ -158,16 +158,16 @@ namespace CalvoTix
                     // flank the doorway. For example, 1.5 becomes 1.58 and -5 stays -5. Only the
                     // wall at x = ShLine with sgn > 0 and alongB is affected.
                     float rl = alongB && sgn > 0f && Mathf.Abs(d) < 2f ? Mathf.Sign(d) * 1.5799999f : d;
-                    if (alongB) tim.Timber(ShP(c - sgn * FhPartT, ShFloor, rl - 0.14f), ShP(c, ShCeil, rl + 0.14f));
-                    else        tim.Timber(ShP(rl - 0.14f, ShFloor, c - sgn * FhPartT), ShP(rl + 0.14f, ShCeil, c));
+                    if (alongB) tim.Timber(ShP(c - sgn * 0.15f, ShFloor, rl - 0.14f), ShP(c, ShCeil, rl + 0.14f));
+                    else        tim.Timber(ShP(rl - 0.14f, ShFloor, c - sgn * 0.15f), ShP(rl + 0.14f, ShCeil, c));
                     float rR = 9.42f;
                     // This test is the exact negation of the shift test above, so only the two
                     // moved doorway posts go without an iron band. Every other post gets one at
                     // height 9.42.
                     if (!alongB || !(sgn > 0f) || !(Mathf.Abs(d) < 2f))
                     {
-                        if (alongB) irn.Box(ShP(c - sgn * ChStGo, rR - SnTread, rl - SnTread), ShP(c - sgn * 0.24f, rR + SnTread, rl + SnTread));
-                        else        irn.Box(ShP(rl - SnTread, rR - SnTread, c - sgn * ChStGo), ShP(rl + SnTread, rR + SnTread, c - sgn * 0.24f));
+                        if (alongB) irn.Box(ShP(c - sgn * 0.27f, rR - 0.055f, rl - 0.055f), ShP(c - sgn * 0.24f, rR + 0.055f, rl + 0.055f));
+                        else        irn.Box(ShP(rl - 0.055f, rR - 0.055f, c - sgn * 0.27f), ShP(rl + 0.055f, rR + 0.055f, c - sgn * 0.24f));
                     }
                 }
             };
@@ -194,7 +194,7 @@ namespace CalvoTix
                 tim.Timber(ShP(-7.85f, 10.42f, c - Mathf.Sign(c) * 0.12f), ShP(ShLine, ShCeil, c));
                 tim.Timber(ShP(-7.85f, ShFloor, c - Mathf.Sign(c) * 0.03f), ShP(ShLine, 8.06f, c));
             }
-            tim.Timber(ShP(-7.85f, 10.42f, -7.85f), ShP(AkInN, ShCeil, ShLine));
+            tim.Timber(ShP(-7.85f, 10.42f, -7.85f), ShP(-7.73f, ShCeil, ShLine));
             tim.Timber(ShP(7.73f, 10.42f, -7.85f), ShP(ShLine, ShCeil, ShLine));
             tim.Timber(ShP(-7.85f, ShFloor, -7.85f), ShP(-7.8199997f, 8.06f, ShLine));
             tim.Timber(ShP(7.8199997f, ShFloor, -7.85f), ShP(ShLine, 8.06f, -1.73f));
@@ -203,13 +203,13 @@ namespace CalvoTix
             // the lattice windows of lit paper
             Mb fti  = new Mb(3.6f, 0.9f, false);
             int lattices = 0;
-            KhShoji(fti, prs, new Func<float, float, float, Vector3>((s, y, d) => ShP(s, y, -7.81f + d)), Vector3.right, Vector3.forward, KhNotchX, 1.3f, 9.66f, 10.34f, 0f);
+            KhShoji(fti, prs, new Func<float, float, float, Vector3>((s, y, d) => ShP(s, y, -7.81f + d)), Vector3.right, Vector3.forward, -1.3f, 1.3f, 9.66f, 10.34f, 0f);
             lattices++;
-            KhShoji(fti, prs, new Func<float, float, float, Vector3>((s, y, d) => ShP(s, y, 7.81f + d)), Vector3.right, Vector3.back, KhNotchX, 1.3f, 9.66f, 10.34f, 0f);
+            KhShoji(fti, prs, new Func<float, float, float, Vector3>((s, y, d) => ShP(s, y, 7.81f + d)), Vector3.right, Vector3.back, -1.3f, 1.3f, 9.66f, 10.34f, 0f);
             lattices++;
             foreach (float sgn in new[] { -1f, 1f })
             {
-                float s0 = sgn < 0f ? -4.8f : 1.78f, s1 = sgn < 0f ? -1.78f : RowOff;
+                float s0 = sgn < 0f ? -4.8f : 1.78f, s1 = sgn < 0f ? -1.78f : 4.8f;
                 KhShoji(fti, prs, new Func<float, float, float, Vector3>((s, y, d) => ShP(7.81f + d, y, s)), Vector3.forward, Vector3.left, s0, s1, 9.66f, 10.34f, 0f);
                 lattices++;
             }
@@ -220,11 +220,11 @@ namespace CalvoTix
             Mb fGrac = new Mb(3.2f, 1.6f, false);
             fGrac.Timber(ShP(-7.85f, ShCeil, -7.85f), ShP(ShLine, 10.64f, ShLine));
             foreach (float r in rafters)
-                tim.Timber(ShP(r - FhPartT, 10.26f, -7.85f), ShP(r + FhPartT, ShCeil, ShLine));
+                tim.Timber(ShP(r - 0.15f, 10.26f, -7.85f), ShP(r + 0.15f, ShCeil, ShLine));
             // 0.9 m is added as a float, so the bound 7.21 keeps the last batten at 7.2. That
             // gives 17 battens from -7.2 to 7.2.
             for (float gx = -7.2f; gx <= 7.21f; gx += 0.9f)
-                tim.Timber(ShP(-7.85f, 10.46f, gx - TkFloor), ShP(ShLine, ShCeil, gx + TkFloor));
+                tim.Timber(ShP(-7.85f, 10.46f, gx - 0.06f), ShP(ShLine, ShCeil, gx + 0.06f));
 
             // the hall's free-standing posts, each on a plain foot
             List<Vector2> fCols = new List<Vector2>();
@@ -232,21 +232,21 @@ namespace CalvoTix
             // centre posts make 14 posts, and the same list places their colliders.
             foreach (float gz in new[] { -5f, 5f })
                 foreach (float gx in rafters) fCols.Add(new Vector2(gz, gx));
-            foreach (float gx in new[] { KhNotchZ, 1.5f })
+            foreach (float gx in new[] { -1.5f, 1.5f })
                 foreach (float gz in new[] { -5f, 5f }) fCols.Add(new Vector2(gx, gz));
-            fCols.Add(new Vector2(KhNotchZ, KhNotchZ));
-            fCols.Add(new Vector2(KhNotchZ, 1.5f));
+            fCols.Add(new Vector2(-1.5f, -1.5f));
+            fCols.Add(new Vector2(-1.5f, 1.5f));
             foreach (Vector2 col in fCols)
             {
-                tim.Timber(ShP(col.x - PlOld, ShFloor, col.y - PlOld), ShP(col.x + PlOld, 10.26f, col.y + PlOld));
+                tim.Timber(ShP(col.x - 0.18f, ShFloor, col.y - 0.18f), ShP(col.x + 0.18f, 10.26f, col.y + 0.18f));
                 gra.Timber(ShP(col.x - 0.24f, ShFloor, col.y - 0.24f), ShP(col.x + 0.24f, 8.08f, col.y + 0.24f));
             }
 
             // the heart pillar with its sacred rope and paper streamers
             Mb hpi = new Mb(1.2f, 2.4f, true);
-            ShPrism(hpi, ShP(0f, 0f, 0f), OasisFlameScale, ShFloor, 10.26f, 12, false);
+            ShPrism(hpi, ShP(0f, 0f, 0f), 0.36f, ShFloor, 10.26f, 12, false);
             Mb hpl = new Mb(0.5f, false);
-            ShTorus(hpl, ShP(0f, 9.55f, 0f), 0.44f, KhPostHalf, FieldMushroomLine, 6);
+            ShTorus(hpl, ShP(0f, 9.55f, 0f), 0.44f, 0.075f, FieldMushroomLine, 6);
             Mb hpp = new Mb(0.3f, false);
             for (int a = 0; a < 4; a++)
             {
@@ -254,40 +254,40 @@ namespace CalvoTix
                 // one faces along the ring.
                 float th = Mathf.PI * 0.5f * a + Mathf.PI * 0.25f;
                 Vector3 rad = new Vector3(Mathf.Cos(th), 0f, Mathf.Sin(th));
-                ShShide(hpp, ShP(0f, 9.47f, 0f) + rad * 0.52f, new Vector3(-rad.z, 0f, rad.x), TkFloor, OasisFlameScale);
+                ShShide(hpp, ShP(0f, 9.47f, 0f) + rad * 0.52f, new Vector3(-rad.z, 0f, rad.x), 0.06f, 0.36f);
             }
             notes.Add("the hall's frame (" + fCols.Count + " posts and the heart pillar with its rope), " + lattices + " lattice windows of lit paper");
 
             // the offering box
             float backN = 0.75f, backS = 1.35f, backTop = 8.58f;
-            tim.Timber(ShP(backN, ShFloor, cTZ0), ShP(backS, backTop - 0.1f, 0.8f));
+            tim.Timber(ShP(backN, ShFloor, -0.8f), ShP(backS, backTop - 0.1f, 0.8f));
             for (int i = 0; i < 6; i++)
             {
                 // i / 5 reaches both ends, so the six slats run from 0.79 to 1.31, about 0.104 m
                 // apart.
                 float s = Mathf.Lerp(backN + 0.04f, backS - 0.04f, i / 5f);
-                tim.Timber(ShP(s - 0.025f, backTop - 0.1f, -0.78f), ShP(s + 0.025f, backTop, ChWinZ0));
+                tim.Timber(ShP(s - 0.025f, backTop - 0.1f, -0.78f), ShP(s + 0.025f, backTop, 0.78f));
             }
             gra.Timber(ShP(backN - 0.03f, backTop - 0.03f, -0.83f), ShP(backS + 0.03f, backTop, -0.78f));
-            gra.Timber(ShP(backN - 0.03f, backTop - 0.03f, ChWinZ0), ShP(backS + 0.03f, backTop, 0.83f));
+            gra.Timber(ShP(backN - 0.03f, backTop - 0.03f, 0.78f), ShP(backS + 0.03f, backTop, 0.83f));
 
             // the bell and its rope
-            Mb ppl = new Mb(KiGrassHi, false);
-            ShPrism(ppl, ShP(SageLine, 0f, 0f), 0.13f, 9.8f, 10.02f, 10, true);
-            Mb pho = new Mb(KiGrassHi, false);
-            ShPrism(pho, ShP(SageLine, 0f, 0f), KhDoorT, 8.55f, 9.8f, 8, true);
-            ShPrism(irn, ShP(SageLine, 0f, 0f), 0.012f, 10.02f, 10.46f, 6, false);
+            Mb ppl = new Mb(0.4f, false);
+            ShPrism(ppl, ShP(1.05f, 0f, 0f), 0.13f, 9.8f, 10.02f, 10, true);
+            Mb pho = new Mb(0.4f, false);
+            ShPrism(pho, ShP(1.05f, 0f, 0f), 0.035f, 8.55f, 9.8f, 8, true);
+            ShPrism(irn, ShP(1.05f, 0f, 0f), 0.012f, 10.02f, 10.46f, 6, false);
 
             // the raised sanctuary, its steps and its fence
             Mb wlf = new Mb(3.2f, 1.6f, false);
-            wlf.Timber(ShP(-7.85f, 8.37f, -5f), ShP(KhNotchZ, ShSanct, 5f));
-            tim.Timber(ShP(-1.56f, ShFloor, -5f), ShP(KhNotchZ, ShSanct, 5f));
+            wlf.Timber(ShP(-7.85f, 8.37f, -5f), ShP(-1.5f, ShSanct, 5f));
+            tim.Timber(ShP(-1.56f, ShFloor, -5f), ShP(-1.5f, ShSanct, 5f));
             for (int a = 0; a < 2; a++)
             {
-                float px = KhNotchZ + 0.3f * a;
-                // Each step is FhPartT lower than the one behind it, stepping down from ShSanct
+                float px = -1.5f + 0.3f * a;
+                // Each step is 0.15 m lower than the one behind it, stepping down from ShSanct
                 // toward the hall.
-                float py = ShSanct - FhPartT * (a + 1);
+                float py = ShSanct - 0.15f * (a + 1);
                 wlf.Timber(ShP(px, ShFloor, -1.2f), ShP(px + 0.3f, py, 1.2f));
             }
             // The 0.01 slack keeps the 5 m baluster. Posts with |py| < 1.2 are skipped to leave
@@ -299,8 +299,8 @@ namespace CalvoTix
             }
             foreach (float cy in new[] { 8.809999f, 9.2699995f })  // the fence's rails
             {
-                tim.Timber(ShP(AkCarveYA, cy, -5f), ShP(-1.49f, cy + TkFloor, -1.25f));
-                tim.Timber(ShP(AkCarveYA, cy, 1.25f), ShP(-1.49f, cy + TkFloor, 5f));
+                tim.Timber(ShP(-1.55f, cy, -5f), ShP(-1.49f, cy + 0.06f, -1.25f));
+                tim.Timber(ShP(-1.55f, cy, 1.25f), ShP(-1.49f, cy + 0.06f, 5f));
             }
 
             // the sanctuary's rope swagged over its steps, with its streamers
@@ -312,40 +312,40 @@ namespace CalvoTix
                 // The sag sin(πt)·0.16 is zero at both ends and 0.16 m at the middle.
                 float t0 = i / 16f, t1 = (i + 1) / 16f;
                 float s0 = Mathf.Sin(t0 * Mathf.PI) * 0.16f, s1 = Mathf.Sin(t1 * Mathf.PI) * 0.16f;
-                ShTube(pwo, Vector3.Lerp(wlo, wef, t0) + Vector3.down * s0, Vector3.Lerp(wlo, wef, t1) + Vector3.down * s1, SnTread, 8);
+                ShTube(pwo, Vector3.Lerp(wlo, wef, t0) + Vector3.down * s0, Vector3.Lerp(wlo, wef, t1) + Vector3.down * s1, 0.055f, 8);
             }
             // These streamers hang at t = 1/4, 2/4 and 3/4 of the swag. Lerp(-1.32, 1.32, t) gives
             // z = -0.66, 0 and 0.66, and the same sine sag keeps each one 0.08 m under the rope.
             for (int i = 0; i < 3; i++)
-                ShShide(hpp, ShP(-1.4f, 9.02f - Mathf.Sin((i + 1) / 4f * Mathf.PI) * 0.16f, -0.66f + 0.66f * i), Vector3.forward, TkFloor, SnWinR);
+                ShShide(hpp, ShP(-1.4f, 9.02f - Mathf.Sin((i + 1) / 4f * Mathf.PI) * 0.16f, -0.66f + 0.66f * i), Vector3.forward, 0.06f, 0.34f);
 
             // the altar in three tiers, the mirror on its stand, and sakaki in two vases
             gra.Timber(ShP(-6.9f, ShSanct, -1.25f), ShP(-4.4f, 8.809999f, 1.25f));
             gra.Timber(ShP(-6.9f, 8.809999f, -1f), ShP(-5.2f, 9.21f, 1f));
             gra.Timber(ShP(-6.9f, 9.21f, -0.75f), ShP(-6f, 9.61f, 0.75f));
             float hiS = 9.61f;
-            tim.Timber(ShP(-6.12f, hiS, -0.22f), ShP(-6.02f, hiS + TkFloor, 0.22f));
-            tim.Timber(ShP(-6.1f, hiS, -0.04f), ShP(-6.04f, hiS + KiGrassHi, 0.04f));
+            tim.Timber(ShP(-6.12f, hiS, -0.22f), ShP(-6.02f, hiS + 0.06f, 0.22f));
+            tim.Timber(ShP(-6.1f, hiS, -0.04f), ShP(-6.04f, hiS + 0.4f, 0.04f));
             Mb pmi = new Mb(0.6f, false);
             // Two discs 0.02 m apart face opposite ways, so the mirror shows from both sides.
-            ShDisc(pmi, ShP(-6f, hiS + KiGrassHi, 0f), Vector3.forward, Vector3.up, Vector3.right, ChStGo, FieldMushroomLine);
-            ShDisc(pmi, ShP(-6.02f, hiS + KiGrassHi, 0f), Vector3.forward, Vector3.up, Vector3.left, ChStGo, FieldMushroomLine);
+            ShDisc(pmi, ShP(-6f, hiS + 0.4f, 0f), Vector3.forward, Vector3.up, Vector3.right, 0.27f, FieldMushroomLine);
+            ShDisc(pmi, ShP(-6.02f, hiS + 0.4f, 0f), Vector3.forward, Vector3.up, Vector3.left, 0.27f, FieldMushroomLine);
             Mb psa = new Mb(0.3f, false);
-            foreach (float b in new[] { GrcTableN, StairW })
+            foreach (float b in new[] { -0.95f, 0.95f })
             {
                 ShPrism(irn, ShP(-5.4f, 0f, b), 0.07f, 8.809999f, 9.03f, 8, true);
                 for (int a = 0; a < 6; a++)
                 {
-                    float th = a * SageLine;
+                    float th = a * 1.05f;
                     Vector3 rx = new Vector3(Mathf.Cos(th), 0f, Mathf.Sin(th));
                     // a % 3 staggers the leaf cards at 9.19, 9.24 and 9.29 m.
-                    psa.Card(ShP(-5.4f, 9.19f + 0.05f * (a % 3), b) + rx * TkFloor, rx, Vector3.up + rx * KiGrassHi, 0.1f, 0.22f);
+                    psa.Card(ShP(-5.4f, 9.19f + 0.05f * (a % 3), b) + rx * 0.06f, rx, Vector3.up + rx * 0.4f, 0.1f, 0.22f);
                 }
             }
 
             // two lamps on the sanctuary
             Mb pwl = new Mb(0.5f, false);
-            foreach (float wk in new[] { WellFloor, 1.9f })
+            foreach (float wk in new[] { -1.9f, 1.9f })
             {
                 ShPrism(tim, ShP(-4f, 0f, wk), 0.03f, ShSanct, 9.46f, 6, false);
                 ShPrism(pwl, ShP(-4f, 0f, wk), 0.16f, 9.46f, 9.86f, 6, true);
@@ -353,9 +353,9 @@ namespace CalvoTix
 
             // the inner shrine
             gra.Timber(ShP(-7.72f, ShSanct, -1f), ShP(-6.95f, 9.71f, 1f));
-            tim.Timber(ShP(-7.82f, 9.71f, SfX1), ShP(-6.85f, 9.79f, 1.12f));
+            tim.Timber(ShP(-7.82f, 9.71f, -1.12f), ShP(-6.85f, 9.79f, 1.12f));
             tim.Timber(ShP(-7.7f, 9.79f, -0.1f), ShP(-6.97f, 10.03f, 0.1f));
-            tim.Timber(ShP(-6.96f, 8.63f, -0.42f), ShP(-6.93f, 9.57f, GateHalfPost));
+            tim.Timber(ShP(-6.96f, 8.63f, -0.42f), ShP(-6.93f, 9.57f, 0.42f));
             notes.Add("the sanctuary raised to " + ShSanct.ToString("F2") + " m behind its fence and rope: the altar, the mirror, sakaki, two lamps, the inner shrine");
 
             // the two side rooms, each behind a wall and a sliding screen
@@ -366,9 +366,9 @@ namespace CalvoTix
                 float wz = side * 5f;
                 // One face is on each side of the partition, each facing away from it, so the wall
                 // shows from both rooms.
-                pla.Face(ShP(-7.85f, ShFloor, wz - side * TkFloor), ShP(KhNotchZ, ShFloor, wz - side * TkFloor), ShP(KhNotchZ, ShCeil, wz - side * TkFloor), ShP(-7.85f, ShCeil, wz - side * TkFloor), side > 0f ? Vector3.back : Vector3.forward, Vector3.right, Vector3.up);
-                pla.Face(ShP(-7.85f, ShFloor, wz + side * TkFloor), ShP(KhNotchZ, ShFloor, wz + side * TkFloor), ShP(KhNotchZ, ShCeil, wz + side * TkFloor), ShP(-7.85f, ShCeil, wz + side * TkFloor), side > 0f ? Vector3.forward : Vector3.back, Vector3.right, Vector3.up);
-                tim.Timber(ShP(-7.85f, ShNage0, wz - 0.08f), ShP(KhNotchZ, ShNage1, wz + 0.08f));
+                pla.Face(ShP(-7.85f, ShFloor, wz - side * 0.06f), ShP(-1.5f, ShFloor, wz - side * 0.06f), ShP(-1.5f, ShCeil, wz - side * 0.06f), ShP(-7.85f, ShCeil, wz - side * 0.06f), side > 0f ? Vector3.back : Vector3.forward, Vector3.right, Vector3.up);
+                pla.Face(ShP(-7.85f, ShFloor, wz + side * 0.06f), ShP(-1.5f, ShFloor, wz + side * 0.06f), ShP(-1.5f, ShCeil, wz + side * 0.06f), ShP(-7.85f, ShCeil, wz + side * 0.06f), side > 0f ? Vector3.forward : Vector3.back, Vector3.right, Vector3.up);
+                tim.Timber(ShP(-7.85f, ShNage0, wz - 0.08f), ShP(-1.5f, ShNage1, wz + 0.08f));
                 // The sign flips with side, and Min/Max keep lo below hi either way. Side -1 gives
                 // lo = -6.45 and hi = -5.2. Side 1 gives lo = 5.2 and hi = 6.45, a 1.25 m opening.
                 float d0 = side * 5.2f;
@@ -378,7 +378,7 @@ namespace CalvoTix
                 float doorTop = 9.96f;
                 foreach (float fx in new[] { -1.44f, -1.56f })
                 {
-                    Vector3 normal = fx > KhNotchZ ? Vector3.right : Vector3.left;
+                    Vector3 normal = fx > -1.5f ? Vector3.right : Vector3.left;
                     if (side > 0f)
                     {
                         pla.Face(ShP(fx, ShFloor, 5f), ShP(fx, ShFloor, lo), ShP(fx, ShCeil, lo), ShP(fx, ShCeil, 5f), normal, Vector3.forward, Vector3.up);
@@ -415,8 +415,8 @@ namespace CalvoTix
             Mb lanterns = new Mb(0.5f, false);
             int lit = 0;
             Vector2[] spots = {
-                new Vector2(-1f, FwS2Top), new Vector2(-1f, 3.25f), new Vector2(-3.2f, -3.3f),
-                new Vector2(-3.2f, 3.3f), new Vector2(6.4f, FwS2Top), new Vector2(6.4f, 3.25f) };
+                new Vector2(-1f, -3.25f), new Vector2(-1f, 3.25f), new Vector2(-3.2f, -3.3f),
+                new Vector2(-3.2f, 3.3f), new Vector2(6.4f, -3.25f), new Vector2(6.4f, 3.25f) };
             for (int i = 0; i < spots.Length; i++)
             {
                 Vector3 md = ShP(spots[i].x, 0f, spots[i].y);
@@ -447,12 +447,12 @@ namespace CalvoTix
             Mb stl = new Mb(0.5f, false);
             Vector2[] lampSpots = {
                 new Vector2(4.6f, -4.6f), new Vector2(4.6f, 4.6f),
-                new Vector2(FhPartZ, -4.6f), new Vector2(FhPartZ, 4.6f) };
+                new Vector2(-1.1f, -4.6f), new Vector2(-1.1f, 4.6f) };
             foreach (Vector2 p in lampSpots)
             {
-                foreach (float ox in new[] { KhSillHi, 0.16f })
+                foreach (float ox in new[] { -0.16f, 0.16f })
                 {
-                    foreach (float oz in new[] { KhSillHi, 0.16f })
+                    foreach (float oz in new[] { -0.16f, 0.16f })
                         tim.Timber(ShP(p.x + ox - 0.02f, ShFloor, p.y + oz - 0.02f), ShP(p.x + ox + 0.02f, 8.81f, p.y + oz + 0.02f));
                 }
                 ShPrism(stl, ShP(p.x, 0f, p.y), 0.2f, 8.31f, 8.76f, 4, true);
@@ -467,11 +467,11 @@ namespace CalvoTix
             dv.Timber(V(half - 0.09f, 0f, 0f), V(half, leafH, 0.05f));
             dv.Timber(V(-half + 0.09f, leafH - 0.1f, 0f), V(half - 0.09f, leafH, 0.05f));
             dv.Timber(V(-half + 0.09f, 0f, 0f), V(half - 0.09f, 0.22f, 0.05f));
-            dv.Timber(V(-half + 0.09f, StairW, 0f), V(half - 0.09f, SageLine, 0.05f));
-            dv.Timber(V(-half + 0.09f, 0.22f, StripUp), V(half - 0.09f, StairW, KhDoorT));
-            for (float x = -half + 0.13f; x < half - 0.12f; x += KhPostHalf)
-                dv.Timber(V(x - 0.013f, SageLine, 0.01f), V(x + 0.013f, leafH - 0.1f, 0.04f));
-            foreach (float ry in new[] { AkRW, 2.05f })
+            dv.Timber(V(-half + 0.09f, 0.95f, 0f), V(half - 0.09f, 1.05f, 0.05f));
+            dv.Timber(V(-half + 0.09f, 0.22f, 0.015f), V(half - 0.09f, 0.95f, 0.035f));
+            for (float x = -half + 0.13f; x < half - 0.12f; x += 0.075f)
+                dv.Timber(V(x - 0.013f, 1.05f, 0.01f), V(x + 0.013f, leafH - 0.1f, 0.04f));
+            foreach (float ry in new[] { 1.55f, 2.05f })
                 dv.Timber(V(-half + 0.09f, ry - 0.012f, 0.012f), V(half - 0.09f, ry + 0.012f, 0.038f));
             Mesh leaf = dv.Mesh("shrine door leaf");
             AkHang(sh, "shrine door (right)", ShP(7.95f, ShFloor, half), -90f, null, leaf, matTimber, half, leafH, Vector3.one, null, "the shrine's door", 86f, default(Vector3));
@@ -513,21 +513,21 @@ namespace CalvoTix
             solids.SetParent(sh, false);
             // These colliders mirror the visible shell. The front-wall boxes leave the same gap as
             // the doorway cut.
-            BoxCol(solids, "floor", ShP(-8.1f, ChCrossN, -8.1f), ShP(8.1f, ShFloor, 8.1f));
-            BoxCol(solids, "front wall left", ShP(ShLine, ChCrossN, -8.25f), ShP(8.25f, ShWallTop, -1.43f));
-            BoxCol(solids, "front wall right", ShP(ShLine, ChCrossN, ShDoorB), ShP(8.25f, ShWallTop, 8.25f));
+            BoxCol(solids, "floor", ShP(-8.1f, 7.3f, -8.1f), ShP(8.1f, ShFloor, 8.1f));
+            BoxCol(solids, "front wall left", ShP(ShLine, 7.3f, -8.25f), ShP(8.25f, ShWallTop, -1.43f));
+            BoxCol(solids, "front wall right", ShP(ShLine, 7.3f, ShDoorB), ShP(8.25f, ShWallTop, 8.25f));
             BoxCol(solids, "over the door", ShP(ShLine, ShDoorTop, -1.43f), ShP(8.25f, ShWallTop, ShDoorB));
-            BoxCol(solids, "back wall", ShP(-8.25f, ChCrossN, -8.25f), ShP(-7.85f, ShWallTop, 8.25f));
-            BoxCol(solids, "side wall", ShP(-8.25f, ChCrossN, -8.25f), ShP(8.25f, ShWallTop, -7.85f));
-            BoxCol(solids, "side wall", ShP(-8.25f, ChCrossN, ShLine), ShP(8.25f, ShWallTop, 8.25f));
+            BoxCol(solids, "back wall", ShP(-8.25f, 7.3f, -8.25f), ShP(-7.85f, ShWallTop, 8.25f));
+            BoxCol(solids, "side wall", ShP(-8.25f, 7.3f, -8.25f), ShP(8.25f, ShWallTop, -7.85f));
+            BoxCol(solids, "side wall", ShP(-8.25f, 7.3f, ShLine), ShP(8.25f, ShWallTop, 8.25f));
             BoxCol(solids, "ceiling", ShP(-8.25f, ShCeil, -8.25f), ShP(8.25f, ShWallTop, 8.25f));
-            BoxCol(solids, "the storeys over it", ShP(-8.23f, ShWallTop, -8.23f), ShP(RgU1, ShRoofTop, RgU1));
+            BoxCol(solids, "the storeys over it", ShP(-8.23f, ShWallTop, -8.23f), ShP(8.23f, ShRoofTop, 8.23f));
             foreach (Vector2 col in fCols)
-                BoxCol(solids, "post", ShP(col.x - PlOld, ShFloor, col.y - PlOld), ShP(col.x + PlOld, ShCeil, col.y + PlOld));
-            BoxCol(solids, "heart pillar", ShP(-0.36f, ShFloor, -0.36f), ShP(OasisFlameScale, ShCeil, OasisFlameScale));
-            BoxCol(solids, "offering box", ShP(backN, ShFloor, cTZ0), ShP(backS, backTop, 0.8f));
-            BoxCol(solids, "sanctuary", ShP(-7.85f, ShFloor, -5f), ShP(KhNotchZ, ShSanct, 5f));
-            BoxCol(solids, "sanctuary steps", ShP(KhNotchZ, ShFloor, -1.2f), ShP(-1.2f, 8.26f, 1.2f));
+                BoxCol(solids, "post", ShP(col.x - 0.18f, ShFloor, col.y - 0.18f), ShP(col.x + 0.18f, ShCeil, col.y + 0.18f));
+            BoxCol(solids, "heart pillar", ShP(-0.36f, ShFloor, -0.36f), ShP(0.36f, ShCeil, 0.36f));
+            BoxCol(solids, "offering box", ShP(backN, ShFloor, -0.8f), ShP(backS, backTop, 0.8f));
+            BoxCol(solids, "sanctuary", ShP(-7.85f, ShFloor, -5f), ShP(-1.5f, ShSanct, 5f));
+            BoxCol(solids, "sanctuary steps", ShP(-1.5f, ShFloor, -1.2f), ShP(-1.2f, 8.26f, 1.2f));
             BoxCol(solids, "sanctuary fence", ShP(-1.56f, ShFloor, -5f), ShP(-1.44f, ShNage0, 5f));
             foreach (float side in new[] { -1f, 1f })
             {
@@ -535,7 +535,7 @@ namespace CalvoTix
                 float d1 = side * 6.45f;
                 float lo = Mathf.Min(d0, d1);
                 float hi = Mathf.Max(d0, d1);
-                BoxCol(solids, "room wall", ShP(-7.85f, ShFloor, side * 5f - 0.07f), ShP(KhNotchZ, ShCeil, side * 5f + 0.07f));
+                BoxCol(solids, "room wall", ShP(-7.85f, ShFloor, side * 5f - 0.07f), ShP(-1.5f, ShCeil, side * 5f + 0.07f));
                 if (side > 0f)
                 {
                     BoxCol(solids, "room front", ShP(-1.57f, ShFloor, 5f), ShP(-1.43f, ShCeil, lo));
@@ -549,7 +549,7 @@ namespace CalvoTix
                 BoxCol(solids, "over the room door", ShP(-1.57f, 9.96f, lo), ShP(-1.43f, ShCeil, hi));
             }
             // This ramp lets a walker go from ShYard up to the floor over the stone step.
-            Ramp(solids, "the step", ShP(ShNage0, ShYard, 0f), ShP(8.01f, ShFloor, 0f), Vector3.forward, 2.86f, 0.12f);
+            Ramp(solids, "the step", ShP(9.3f, ShYard, 0f), ShP(8.01f, ShFloor, 0f), Vector3.forward, 2.86f, 0.12f);
             Interior(sh, "shrine indoors", ShP(-7.85f, ShFloor, -7.85f), ShP(7.6f, ShCeil, ShLine));
             // This runs after every Make and collider, so everything under sh exists by then.
             AkShadowsBothSides(sh);

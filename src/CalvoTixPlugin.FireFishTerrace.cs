@@ -39,7 +39,7 @@ namespace CalvoTix
             }
             // The read window is widened past the outline so the eased points outside it are
             // covered; points beyond the pad are never touched.
-            float pad = KdDockRun;
+            float pad = 6.5f;
             Vector3 lo = isl.position + new Vector3(minX - pad, 0f, minZ - pad);
             Vector3 hi = isl.position + new Vector3(maxX + pad, 0f, maxZ + pad);
             int x0 = Mathf.Clamp(Mathf.FloorToInt((lo.x - tp.x) / cellX), 0, res - 1);
@@ -182,8 +182,8 @@ namespace CalvoTix
                         float carried = 0f;
                         Func<Vector2, float> ground = q => terr.SampleHeight(isl.position + new Vector3(q.x, 0f, q.y)) + tpw.y - isl.position.y;
                         // Steps half a metre toward FfIsletTop until the ground is at least 0.5 m,
-                        // giving up after KeptGiveUp metres or within 1 m of the top.
-                        while (ground(aw) < 0.5f && carried < KeptGiveUp)
+                        // giving up after 30 metres or within 1 m of the top.
+                        while (ground(aw) < 0.5f && carried < 30f)
                         {
                             Vector2 dir = top - aw;
                             if (dir.magnitude <= 1f) break;

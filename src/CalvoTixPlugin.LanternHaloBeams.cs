@@ -15,7 +15,7 @@ namespace CalvoTix
         /// </summary>
         private float Lantern(Mb st, Mb up, Mb gl, Mb rf, Transform g, Shader sh, float cx, float cz, float doorAng, float y0)
         {
-            float baseTop = y0 + StairW;
+            float baseTop = y0 + 0.95f;
             float glassTop = y0 + 3.05f;
             float roofTop = y0 + 4.7f;
             Drum(st, g, "lantern base", cx, cz, 1.3f, y0, baseTop, PeaLine, 0.3f, 0f, -1f, true);
@@ -29,8 +29,8 @@ namespace CalvoTix
                 float pz = cz + 1.15f * Mathf.Sin(ang);
                 up.Log(V(px, baseTop, pz), V(px, glassTop, pz), 0.05f, 6);
             }
-            rf.Log(V(cx, glassTop, cz), V(cx, glassTop + 0.12f, cz), KiLampZ, PeaLine);
-            Cone(rf, cx, cz, KiLampZ, glassTop + 0.12f, roofTop, PeaLine, 0.1f);
+            rf.Log(V(cx, glassTop, cz), V(cx, glassTop + 0.12f, cz), 1.75f, PeaLine);
+            Cone(rf, cx, cz, 1.75f, glassTop + 0.12f, roofTop, PeaLine, 0.1f);
             // The collider covers the roof overhang. Its half-width is 1.3 + 0.45 = 1.75, so it is
             // 3.5 m square and 0.14 m tall.
             BoxCol(g, "lantern roof", V(cx - 1.3f - 0.45f, glassTop + 0.1f, cz - 1.3f - 0.45f), V(cx + 1.3f + 0.45f, glassTop + 0.24f, cz + 1.3f + 0.45f));
@@ -55,11 +55,11 @@ namespace CalvoTix
                 if (isFire)
                 {
                     st.Log(V(cx, y0, cz), V(cx, y0 + 0.75f, cz), 0.14f, 8);
-                    st.Log(V(cx, y0 + 0.75f, cz), V(cx, y0 + SageLine, cz), 0.38f, 12);
-                    _lampMat = new Material(standard) { name = "calvotix coals", color = new Color(0.9f, 0.45f, FhPartT) };
+                    st.Log(V(cx, y0 + 0.75f, cz), V(cx, y0 + 1.05f, cz), 0.38f, 12);
+                    _lampMat = new Material(standard) { name = "calvotix coals", color = new Color(0.9f, 0.45f, 0.15f) };
                     _lampMat.EnableKeyword("_EMISSION");
                     Mb coals = new Mb(1f, false);
-                    coals.Log(V(cx, y0 + SageLine, cz), V(cx, y0 + 1.12f, cz), 0.3f, 10);
+                    coals.Log(V(cx, y0 + 1.05f, cz), V(cx, y0 + 1.12f, cz), 0.3f, 10);
                     coals.Make(g, "coals", _lampMat);
                     _fire = MakeFire(g, V(cx, y0 + 1.1f, cz));
                     _flame = OasisFlame(g, V(cx, y0 + 1.45f, cz), OasisFlameScale);
@@ -69,8 +69,8 @@ namespace CalvoTix
                     _lampMat = new Material(standard) { name = "calvotix lamp", color = new Color(1f, 0.98f, 0.94f) };
                     _lampMat.EnableKeyword("_EMISSION");
                     Mb lamp = new Mb(1f, false);
-                    lamp.Log(V(cx, y0 + AkRW, cz), V(cx, y0 + 2.35f, cz), 0.28f, 10);
-                    lamp.Log(V(cx, y0 + 1.35f, cz), V(cx, y0 + AkRW, cz), 0.12f, 8);
+                    lamp.Log(V(cx, y0 + 1.55f, cz), V(cx, y0 + 2.35f, cz), 0.28f, 10);
+                    lamp.Log(V(cx, y0 + 1.35f, cz), V(cx, y0 + 1.55f, cz), 0.12f, 8);
                     lamp.Make(g, "lamp", _lampMat);
                     _beamPivot = Beams(g, V(cx, y0 + 1.95f, cz));
                 }
@@ -85,7 +85,7 @@ namespace CalvoTix
                 _lampLight.shadows = _lightShadows.Value ? LightShadows.Soft : LightShadows.None;
                 _lampLight.shadowStrength = 1f;
                 _lampLight.shadowBias = 0.05f;
-                _lampLight.shadowNormalBias = KiGrassHi;
+                _lampLight.shadowNormalBias = 0.4f;
                 _lampLight.renderMode = LightRenderMode.ForcePixel;
                 // These overrides come after the config values on purpose. For the lamp,
                 // _lightRange and _lightShadows have no effect: it always gets 20 m and no
@@ -138,7 +138,7 @@ namespace CalvoTix
         {
             float night = 1f;
             if (_nightOnly.Value && Sun.sun != null)
-                night = Mathf.Clamp01((Sun.sun.GetNightLerp() - 0.1f) / KiGrassHi);
+                night = Mathf.Clamp01((Sun.sun.GetNightLerp() - 0.1f) / 0.4f);
             bool isFire = _kind.Value == LanternKind.Fire;
             // The point light comes on once night exceeds 0.02, but the flames and halos only
             // above 0.05, so the light leads them slightly.
@@ -147,14 +147,14 @@ namespace CalvoTix
             // Two noise layers at different speeds give a slow sway and a quick tremble. The lamp
             // keeps a flicker of 1.
             if (isFire)
-                flicker = ChWinZ0 + 0.3f * Mathf.PerlinNoise(Time.time * 2.3f, 0.37f) + 0.14f * Mathf.PerlinNoise(Time.time * 9.1f, PassLTop);
+                flicker = 0.78f + 0.3f * Mathf.PerlinNoise(Time.time * 2.3f, 0.37f) + 0.14f * Mathf.PerlinNoise(Time.time * 9.1f, 5.3f);
             if (_lampLight != null)
             {
                 _lampLight.enabled = night > 0.02f;
                 _lampLight.intensity = LampStrength(isFire) * night * flicker;
             }
             if (_lampMat != null)
-                _lampMat.SetColor("_EmissionColor", (isFire ? new Color(1f, 0.45f, 0.1f) * 2f * flicker : new Color(1f, GardenTentScale, 0.9f) * 2.4f) * Mathf.Max(0.04f, night));
+                _lampMat.SetColor("_EmissionColor", (isFire ? new Color(1f, 0.45f, 0.1f) * 2f * flicker : new Color(1f, 0.97f, 0.9f) * 2.4f) * Mathf.Max(0.04f, night));
             if (_fire != null)
             {
                 // The emission module is a handle onto the particle system, so setting it through
@@ -233,7 +233,7 @@ namespace CalvoTix
             {
                 Renderer haloRenderer = halo.GetComponent<Renderer>();
                 if (haloRenderer != null)
-                    haloRenderer.material.SetColor("_EmissionColor", new Color(1.5f, AkRW, GrcFrontN0));
+                    haloRenderer.material.SetColor("_EmissionColor", new Color(1.5f, 1.55f, 1.65f));
             }
             _halo = halo;
             // The flash depends on _beamPivot, which Lantern sets only for the lamp.
@@ -280,7 +280,7 @@ namespace CalvoTix
             main.loop = true;
             main.startLifetime = 9f;
             main.startSpeed = 0f;
-            main.startSize = new ParticleSystem.MinMaxCurve(2.2f, ChStoreWinHallY);
+            main.startSize = new ParticleSystem.MinMaxCurve(2.2f, 6.6f);
             main.startColor = Color.white;
             main.startRotation = 0f;
             main.gravityModifier = -0.01f * scale;
@@ -367,9 +367,9 @@ namespace CalvoTix
             int height = cell * 4;
             Color32[] pixels = new Color32[width * height];
             Color tip = new Color(1f, 0.72f, 0.32f);
-            Color core = new Color(1f, StairW, ChWinZ0);
-            Color mid = new Color(GravelOut, 0.3f, TkFloor);
-            Color edge = new Color(0.35f, TkFloor, 0.02f);
+            Color core = new Color(1f, 0.95f, 0.78f);
+            Color mid = new Color(0.85f, 0.3f, 0.06f);
+            Color edge = new Color(0.35f, 0.06f, 0.02f);
             for (int frame = 0; frame < 32; frame++)
             {
                 int ox = frame % 8 * cell;
@@ -388,13 +388,13 @@ namespace CalvoTix
                     {
                         float u = (x + 0.5f) / cell * 2f - 1f;
                         float v = (y + 0.5f) / cell;
-                        float sway = (Mathf.PerlinNoise(v * 3.1f - cosPhase + ChCrossN, u * 1.3f + sinPhase + DoorH) - 0.5f) * 0.55f * v;
+                        float sway = (Mathf.PerlinNoise(v * 3.1f - cosPhase + 7.3f, u * 1.3f + sinPhase + 2.1f) - 0.5f) * 0.55f * v;
                         // The 0.02 floor keeps halfWidth above zero at the tip, where v is near 1,
                         // so the division below never divides by zero.
                         float halfWidth = 0.62f * Mathf.Pow(Mathf.Max(0f, 1f - v), 0.65f) * (0.75f + 0.25f * Mathf.Sin(v * 3.1f)) + 0.02f;
                         float across = (u + sway) / halfWidth;
                         float body = 1f - across * across;
-                        float noise = Mathf.PerlinNoise(u * PEave + cosPhase * 1.3f + 11f, v * RoadSandBelow - sinPhase * 1.3f + 4f);
+                        float noise = Mathf.PerlinNoise(u * 2.7f + cosPhase * 1.3f + 11f, v * 4.2f - sinPhase * 1.3f + 4f);
                         // Clamp01(v * 6) fades the flame in over the bottom sixth of each cell.
                         float alpha = Mathf.Clamp01(body) * Mathf.Clamp01(v * 6f) * Mathf.Clamp01(1.25f - v * v * (0.6f + noise));
                         alpha = Mathf.Clamp01(alpha * 1.35f);
@@ -404,7 +404,7 @@ namespace CalvoTix
                         Color color = alpha > 0.7f
                             ? Color.Lerp(tip, core, (alpha - 0.7f) / 0.3f)
                             : alpha > 0.3f
-                                ? Color.Lerp(mid, tip, (alpha - 0.3f) / KiGrassHi)
+                                ? Color.Lerp(mid, tip, (alpha - 0.3f) / 0.4f)
                                 : Color.Lerp(edge, mid, alpha / 0.3f);
                         pixels[(oy + y) * width + ox + x] = new Color32((byte)(color.r * 255f), (byte)(color.g * 255f), (byte)(color.b * 255f), (byte)(alpha * 255f));
                     }
@@ -463,7 +463,7 @@ namespace CalvoTix
             light.shadows = LightShadows.None;
             light.enabled = true;
             if (halo == null)
-                light.range = Yaw;
+                light.range = 28f;
             copy.SetActive(true);
             // In LightByTime, _haloLh decides whether the halo is toggled through the component or
             // driven as a plain light. It is null when the component was removed.
@@ -504,7 +504,7 @@ namespace CalvoTix
                 spot.shadows = _lightShadows.Value ? LightShadows.Hard : LightShadows.None;
                 spot.shadowStrength = 1f;
                 spot.shadowBias = 0.05f;
-                spot.shadowNormalBias = KiGrassHi;
+                spot.shadowNormalBias = 0.4f;
                 spot.renderMode = LightRenderMode.ForcePixel;
                 // The spots start dark.
                 spot.intensity = 0f;

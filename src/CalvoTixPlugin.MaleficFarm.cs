@@ -16,7 +16,7 @@ namespace CalvoTix
             sign.transform.localRotation = turn;
             Material mat = timber != null ? timber : _farmTimber;
             Mb b = new Mb(1f, true);
-            b.Box(V(-0.31f, -0.15f, -0.015f), V(0.31f, FhPartT, StripUp));
+            b.Box(V(-0.31f, -0.15f, -0.015f), V(0.31f, 0.15f, 0.015f));
             GameObject board = new GameObject("board");
             board.transform.SetParent(sign.transform, false);
             board.AddComponent<MeshFilter>().sharedMesh = b.Mesh("malefic sale board");
@@ -44,7 +44,7 @@ namespace CalvoTix
                 // TextMesh keeps its default font and material.
                 price.GetComponent<MeshRenderer>().sharedMaterial = TextMat(gf);
             }
-            Frame(board.transform, mat, 0.62f, 0.3f, StripUp);
+            Frame(board.transform, mat, 0.62f, 0.3f, 0.015f);
             MaleficSaleSign ss = board.AddComponent<MaleficSaleSign>();
             ss.estate = e;
             ss.description = "Buy " + e.what + " for " + e.pb.price + " gold";

@@ -102,7 +102,7 @@ namespace CalvoTix
                 var b = kv.Value;
                 // The first box of door-leaf shape wins; it must start within 0.25 of the floor
                 // and centre within 0.45 of the front plane.
-                if (b.size.y > 1.9f && b.size.y < 2.35f && b.size.x > StairW && b.size.x < AkRW && b.size.z < KiGrassHi
+                if (b.size.y > 1.9f && b.size.y < 2.35f && b.size.x > 0.95f && b.size.x < 1.55f && b.size.z < 0.4f
                     && b.min.y < 0.25f && Mathf.Abs(b.center.z + hd) < 0.45f) { doorLeaf = kv.Key; break; }
             }
             if (doorLeaf < 0) throw new Exception("house A's door leaf was not found");
@@ -136,7 +136,7 @@ namespace CalvoTix
                 if (doorParts.Contains(kv.Key)) continue;
                 bool outside = Mathf.Abs(b.center.z + hd) < 0.5f && b.size.z < 0.5f;
                 bool atBack = Mathf.Abs(b.center.z - hd) < 0.5f && b.size.z < 0.5f;
-                if ((!outside && !atBack) || b.size.x < SageLine || b.size.x > 1.45f || b.size.y < 0.9f || b.size.y > SnStairRi) continue;
+                if ((!outside && !atBack) || b.size.x < 1.05f || b.size.x > 1.45f || b.size.y < 0.9f || b.size.y > 1.85f) continue;
                 windows.Add(new Win { wall = outside ? 0 : 1, s0 = b.min.x, s1 = b.max.x, y0 = b.min.y, y1 = b.max.y, frame = kv.Key, box = b });
             }
             // Ordered by wall, then sill height, then left edge.
@@ -194,7 +194,7 @@ namespace CalvoTix
                 // as a flat panel when its area covers 45% of its x-y box; a 1.0 by 0.8 m box
                 // needs 0.36 m². It joins doorHouse, so the shell leaves it out and it is not
                 // flipped.
-                if (kv.Value <= 4 && b.size.z <= TkFloor && b.size.x >= 0.5f && b.size.y >= 0.5f && atticArea[kv.Key] >= 0.45f * b.size.x * b.size.y)
+                if (kv.Value <= 4 && b.size.z <= 0.06f && b.size.x >= 0.5f && b.size.y >= 0.5f && atticArea[kv.Key] >= 0.45f * b.size.x * b.size.y)
                 { doorHouse.Add(kv.Key); atticRoof.Remove(kv.Key); atticRoofs++; }
             }
             // A window frame's flat faces that stand off its outer face are taken out.
@@ -207,7 +207,7 @@ namespace CalvoTix
                 // Flat z-facing faces lying more than 1 cm off the frame's outer face are set to
                 // part -3, which drops them from every later list that takes only part >= 0.
                 foreach (var t in made)
-                    if (t.part == w.frame && Mathf.Abs(t.n.z) >= 0.98f && t.area >= FhPartT
+                    if (t.part == w.frame && Mathf.Abs(t.n.z) >= 0.98f && t.area >= 0.15f
                         && Mathf.Abs(t.a.z - t.b.z) <= 0.005f && Mathf.Abs(t.a.z - t.c.z) <= 0.005f
                         && Mathf.Abs(t.a.z - face) >= 0.01f) { t.part = -3; z++; }
                 if (z > 0) atticRoofs++;
@@ -215,7 +215,7 @@ namespace CalvoTix
             // The porch: what stands before the front door is mirrored over to
             // stand behind the back door too.
             var porchParts = new HashSet<int>();
-            var zone = new Bounds(new Vector3(doorWin.center.x, 0.6f, -hd - KiGrassHi), new Vector3(doorWin.size.x + 1.4f, 4.4f, 2.8f));
+            var zone = new Bounds(new Vector3(doorWin.center.x, 0.6f, -hd - 0.4f), new Vector3(doorWin.size.x + 1.4f, 4.4f, 2.8f));
             foreach (var kv in boxes)
                 if (!doorHouse.Contains(kv.Key) && zone.Contains(kv.Value.min) && zone.Contains(kv.Value.max)) porchParts.Add(kv.Key);
             // K turns the porch half round about x = pivot, z = 0, mirroring x about pivot and
@@ -280,7 +280,7 @@ namespace CalvoTix
                         // Converted to a height relative to fr, the parent the house is placed in.
                         floorY = Mathf.Max(floorY, terr.SampleHeight(w) + terr.transform.position.y - fr.position.y);
                     }
-                floorY += FhPartT;
+                floorY += 0.15f;
                 _maleficHouseFloor[terr.terrainData] = floorY;
             }
             t2.localPosition = new Vector3(MaleficHouseAt[0], floorY, MaleficHouseAt[1]);
@@ -334,7 +334,7 @@ namespace CalvoTix
                     ceil += 2;
                     Ramp(t2, "roof underside", V(0f, roofAt(r) + 0.2f, r), V(0f, roofAt(0f) + 0.2f, 0f), Vector3.right, 2f * hw, 0.2f);
                 }
-                mb.Make(t2, "farm house ceiling", new Material(floorMat0) { name = "sailwind farming ceiling planks", color = new Color(ChClX0, 0.64f, 0.54f) });
+                mb.Make(t2, "farm house ceiling", new Material(floorMat0) { name = "sailwind farming ceiling planks", color = new Color(0.74f, 0.64f, 0.54f) });
                 // The rafters: beams down both slopes, spaced evenly along the house.
                 var rm = new Mb(3.6f, 0.9f, false);
                 {
@@ -344,16 +344,16 @@ namespace CalvoTix
                     for (int i = 0; i <= beams; i++)
                     {
                         float x = Mathf.Lerp(-hp + 0.07f, hp + -0.07f, i / (float)beams);
-                        foreach (float c in new[] { -1f, 1f }) FeyBeam(rm, V(x, roofAt(rp + 0.05f) - 0.05f - 0.09f, c * (rp + 0.05f)), V(x, roofAt(0.08f) - 0.05f - 0.09f, c * 0.08f), 0.12f, PlOld);
+                        foreach (float c in new[] { -1f, 1f }) FeyBeam(rm, V(x, roofAt(rp + 0.05f) - 0.05f - 0.09f, c * (rp + 0.05f)), V(x, roofAt(0.08f) - 0.05f - 0.09f, c * 0.08f), 0.12f, 0.18f);
                     }
                 }
                 // Purlins along both slopes.
-                foreach (float depth in new[] { OasisFlameScale, 0.7f })
+                foreach (float depth in new[] { 0.36f, 0.7f })
                     foreach (float side in new[] { -1f, 1f })
                     {
                         // depth is the fraction of the way from the eave to the ridge.
                         float r = Mathf.Lerp(rp, 0f, depth);
-                        rm.Timber(V(-hp, roofAt(r) - 0.05f - FhPartT, side * r - 0.05f), V(hp, roofAt(r) - 0.05f - 0.02f, side * r + 0.05f));
+                        rm.Timber(V(-hp, roofAt(r) - 0.05f - 0.15f, side * r - 0.05f), V(hp, roofAt(r) - 0.05f - 0.02f, side * r + 0.05f));
                     }
                 {
                     // the ridge board, and a wall-plate along the top of each long wall
@@ -387,7 +387,7 @@ namespace CalvoTix
             for (int i = 0; i < 4; i++) faceTris[i] = new List<Rect>();
             foreach (var w in windows)
                 faceTris[w.wall].Add(w.balcony ? new Rect((w.s0 + w.s1) * 0.5f - 0.48f, 5.9f, 0.96f, 0.96f * 2f)
-                    : new Rect(w.s0 + 0.09f, w.y0 + 0.12f, w.s1 - w.s0 - PlOld, w.y1 - w.y0 - 0.21f));
+                    : new Rect(w.s0 + 0.09f, w.y0 + 0.12f, w.s1 - w.s0 - 0.18f, w.y1 - w.y0 - 0.21f));
             faceTris[0].Add(new Rect(doorWin.min.x - 0.01f, 0.02f, doorWin.size.x + 0.02f, doorWin.max.y + 0.01f - 0.02f));
             float b1 = 1.6f - doorWin.size.x * 0.5f;
             faceTris[1].Add(new Rect(b1 - 0.01f, 0.02f, doorWin.size.x + 0.02f, doorWin.max.y + 0.01f - 0.02f));  // the back doorway
@@ -408,8 +408,8 @@ namespace CalvoTix
                     // The heads over the front and the back doorways.
                     var tuck = faceTris[0][faceTris[0].Count - 1];
                     var edge = faceTris[1][faceTris[1].Count - 1];
-                    FeyArchHead(wallMb, true, -hd + TkFloor, -hd + 0.2f, tuck.xMin, tuck.xMax, tuck.yMax - OasisFlameScale, tuck.yMax);
-                    FeyArchHead(wallMb, true, hd - 0.2f, hd - TkFloor, edge.xMin, edge.xMax, edge.yMax - OasisFlameScale, edge.yMax);
+                    FeyArchHead(wallMb, true, -hd + 0.06f, -hd + 0.2f, tuck.xMin, tuck.xMax, tuck.yMax - 0.36f, tuck.yMax);
+                    FeyArchHead(wallMb, true, hd - 0.2f, hd - 0.06f, edge.xMin, edge.xMax, edge.yMax - 0.36f, edge.yMax);
                 }
             }
 
@@ -418,7 +418,7 @@ namespace CalvoTix
             foreach (var w in windows)
             {
                 if (w.balcony) continue;
-                var r = new Rect(w.s0 + 0.09f, w.y0 + 0.12f, w.s1 - w.s0 - PlOld, w.y1 - w.y0 - 0.21f);
+                var r = new Rect(w.s0 + 0.09f, w.y0 + 0.12f, w.s1 - w.s0 - 0.18f, w.y1 - w.y0 - 0.21f);
                 if (w.wall == 0) FeySill(sillMb, true, -hd + 0.2f, 1f, r);
                 else if (w.wall == 1) FeySill(sillMb, true, hd - 0.2f, -1f, r);
                 else if (w.wall == 2) FeySill(sillMb, false, -hw + 0.2f, 1f, r);
@@ -444,7 +444,7 @@ namespace CalvoTix
             wallMb.Make(t2, "farm house walls (inside)", spanned ? farmMat : ourPlaster);
             {
                 // The windows' clear glass.
-                var glass = Glass(_farmSh); glass.name = "sailwind farming clear glass"; glass.color = new Color(0.82f, 0.9f, StairW, 0.09f);
+                var glass = Glass(_farmSh); glass.name = "sailwind farming clear glass"; glass.color = new Color(0.82f, 0.9f, 0.95f, 0.09f);
                 glassMb.Make(t2, "farm house windows", glass);
             }
             // The rooms inside: with every wall mapped, their faces take the

@@ -47,11 +47,11 @@ namespace CalvoTix
                 var pts = new[] { tris[i].a, tris[i].b, tris[i].c };
                 for (int k = 0; k < 3; k++)
                 {
-                    // Corners are welded by rounding each coordinate times AnkhRowCap to an
+                    // Corners are welded by rounding each coordinate times 1000 to an
                     // integer, so corners that round to the same cell join even when they differ
                     // slightly.
-                    var key = new Vector3Int(Mathf.RoundToInt(pts[k].x * AnkhRowCap),
-                                             Mathf.RoundToInt(pts[k].y * AnkhRowCap), Mathf.RoundToInt(pts[k].z * AnkhRowCap));
+                    var key = new Vector3Int(Mathf.RoundToInt(pts[k].x * 1000f),
+                                             Mathf.RoundToInt(pts[k].y * 1000f), Mathf.RoundToInt(pts[k].z * 1000f));
                     if (!idx.TryGetValue(key, out int v)) { v = parent.Count; parent.Add(v); idx[key] = v; }
                     ring[i * 3 + k] = v;
                 }
@@ -186,13 +186,13 @@ namespace CalvoTix
                 outM.TriUV(Q(lo, topOuter, 0f), Q(mid, yHi, 0f), Q(hi, topOuter, 0f), outw, Face(lo, topOuter), Face(mid, yHi), Face(hi, topOuter));
                 if (ceil != null) inM.Poly(new[] { Q(lo + seam, topOuter, seam), Q(lo + seam, ceil(lo + seam) + 0.03f, seam), Q(mid, ceil(mid) + 0.03f, seam), Q(hi - seam, ceil(hi - seam) + 0.03f, seam), Q(hi - seam, topOuter, seam) },
                     -outw, alongX ? Vector3.right : Vector3.forward, Vector3.up);
-                else inM.Poly(new[] { Q(lo + seam, topOuter, seam), Q(mid, yHi - FhPartT, seam), Q(hi - seam, topOuter, seam) }, -outw, alongX ? Vector3.right : Vector3.forward, Vector3.up);
+                else inM.Poly(new[] { Q(lo + seam, topOuter, seam), Q(mid, yHi - 0.15f, seam), Q(hi - seam, topOuter, seam) }, -outw, alongX ? Vector3.right : Vector3.forward, Vector3.up);
             }
             else
             {
                 // The flat wall's inner skin rises to the ceiling at the wall's inner line, and
                 // always at least 0.02 above the eaves.
-                float cap = ceil != null ? Mathf.Max(topOuter + 0.02f, ceil(Mathf.Abs(plane) - seam) + 0.03f) : topOuter + FhPartT;
+                float cap = ceil != null ? Mathf.Max(topOuter + 0.02f, ceil(Mathf.Abs(plane) - seam) + 0.03f) : topOuter + 0.15f;
                 inM.Face(Q(lo + seam, topOuter, seam), Q(lo + seam, cap, seam), Q(hi - seam, cap, seam), Q(hi - seam, topOuter, seam),
                     -outw, alongX ? Vector3.right : Vector3.forward, Vector3.up);
             }
@@ -210,8 +210,8 @@ namespace CalvoTix
                     inM.Face(Q(hr.xMin, sTop, 0f), Q(hr.xMax, sTop, 0f), Q(hr.xMax, sTop, seam), Q(hr.xMin, sTop, seam),
                         Vector3.up, alongX ? Vector3.right : Vector3.forward, -outw);
                 // Glass only goes in openings that start at least 0.1 up and are no taller than
-                // SnStairRi.
-                if (sTop >= 0.1f && hr.height <= SnStairRi)  // a window: doorways from the floor or taller stay open
+                // 1.85 m.
+                if (sTop >= 0.1f && hr.height <= 1.85f)  // a window: doorways from the floor or taller stay open
                 {
                     // the glass faces both ways
                     glassM.Face(Q(hr.xMin, sTop, seam * 0.45f), Q(hr.xMin, sBot, seam * 0.45f), Q(hr.xMax, sBot, seam * 0.45f), Q(hr.xMax, sTop, seam * 0.45f),
@@ -282,7 +282,7 @@ namespace CalvoTix
                 BoxCol(h, "porch cheek", V(cx + sgn * halfW, -0.7f, lo), V(cx + sgn * (halfW + 0.2f), 1.71f, hi));
             // The first ramp climbs from the settled ground at -0.62 to -0.34, 1.03 m out; the
             // second reaches floor level 0 just inside the wall.
-            Ramp(h, "porch ramp", V(cx, -0.62f, wallZ + sign * AkRW), V(cx, -0.34f, wallZ + sign * 1.03f), Vector3.right, 2f * halfW, 0.1f);
+            Ramp(h, "porch ramp", V(cx, -0.62f, wallZ + sign * 1.55f), V(cx, -0.34f, wallZ + sign * 1.03f), Vector3.right, 2f * halfW, 0.1f);
             Ramp(h, "porch ramp", V(cx, -0.34f, wallZ + sign * 1.03f), V(cx, 0f, wallZ - sign * 0.05f), Vector3.right, 2f * halfW, 0.1f);
         }
 
@@ -338,18 +338,18 @@ namespace CalvoTix
             FeyBeam(secondS, rq2, Vector3.Lerp(rq2, rp2, 0.93f), 0.04f, 0.30f);
             // the pantry under stair two: shelves, a board partition and a plank door
             float prL = s2x0 - 0.02f, prN = z0 + 0.01f, prS = s2z1 - 0.01f, prTop = 4.94f;
-            foreach (float sf in new[] { KiGrassHi, 0.8f, 1.2f, 1.6f, 2.0f })
+            foreach (float sf in new[] { 0.4f, 0.8f, 1.2f, 1.6f, 2.0f })
             {
                 secondS.Timber(V(s2x0 + 0.08f, HF2 + sf, prN), V(x1, HF2 + sf + 0.03f, prS));
                 BoxCol(h, "pantry shelf", V(s2x0 + 0.08f, HF2 + sf, prN), V(x1, HF2 + sf + 0.03f, prS));
             }
             // The same quad is laid with opposite normals so the partition shows from both sides.
-            rail.Face(V(prL, 4.98f, z0), V(prL, GrcDeck, z0), V(prL, GrcDeck, s2z1), V(prL, 4.98f, s2z1), Vector3.left, Vector3.forward, Vector3.up);
-            rail.Face(V(prL, 4.98f, z0), V(prL, GrcDeck, z0), V(prL, GrcDeck, s2z1), V(prL, 4.98f, s2z1), Vector3.right, Vector3.forward, Vector3.up);
-            secondS.Timber(V(prL - 0.065f, HF2, prN - 0.008f), V(prL + 0.05f, prTop + 0.07f, prN + TkFloor));
-            secondS.Timber(V(prL - 0.065f, HF2, prS - TkFloor), V(prL + 0.05f, prTop + 0.07f, prS + 0.008f));
-            secondS.Timber(V(prL - 0.063f, prTop, prN + TkFloor), V(prL + 0.048f, prTop + 0.068f, prS - TkFloor));
-            FeyPlankDoor(h, "pantry door", V(prL - 0.01f, 2.96f, prN + TkFloor + 0.005f),
+            rail.Face(V(prL, 4.98f, z0), V(prL, 5.69f, z0), V(prL, 5.69f, s2z1), V(prL, 4.98f, s2z1), Vector3.left, Vector3.forward, Vector3.up);
+            rail.Face(V(prL, 4.98f, z0), V(prL, 5.69f, z0), V(prL, 5.69f, s2z1), V(prL, 4.98f, s2z1), Vector3.right, Vector3.forward, Vector3.up);
+            secondS.Timber(V(prL - 0.065f, HF2, prN - 0.008f), V(prL + 0.05f, prTop + 0.07f, prN + 0.06f));
+            secondS.Timber(V(prL - 0.065f, HF2, prS - 0.06f), V(prL + 0.05f, prTop + 0.07f, prS + 0.008f));
+            secondS.Timber(V(prL - 0.063f, prTop, prN + 0.06f), V(prL + 0.048f, prTop + 0.068f, prS - 0.06f));
+            FeyPlankDoor(h, "pantry door", V(prL - 0.01f, 2.96f, prN + 0.06f + 0.005f),
                 true, prS - prN - 0.12f - 0.01f, 1.975f, -92f, WorldButtonLayer(), joistsO, null, "pantry door");
             if (paintAt != null)
                 rail.MapUVTri((p, n, crs) => paintAt(p, n));

@@ -245,7 +245,7 @@ namespace CalvoTix
         }
 
         // The triangles of the town's merged meshes ('_mesh combiner' children) that lie fully
-        // inside the building's own bounds grown by TkFloor, on 'buildings_M_paint' materials,
+        // inside the building's own bounds grown by 0.06, on 'buildings_M_paint' materials,
         // turned and scaled as the building is. The first such material comes back as the paint.
         private static List<HTri> CopyFromMerged(Transform scen, Transform a, out Material paint)
         {
@@ -255,7 +255,7 @@ namespace CalvoTix
             // Without a mesh the list comes back empty and paint stays null.
             if (f == null || f.sharedMesh == null) return tris;
             var b = f.sharedMesh.bounds;
-            b.Expand(TkFloor);
+            b.Expand(0.06f);
             var w2f = a.worldToLocalMatrix;
             var turn = a.localRotation;
             var sc = a.localScale;

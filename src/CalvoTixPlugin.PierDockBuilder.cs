@@ -116,7 +116,7 @@ namespace CalvoTix
             // 0 = both arms; `armLen` is each arm's outboard tip (0 = half the head).
             float pierL = length, headL = Mathf.Max(6f, headLen),
                   armG = headSide != 0 && armLen > 0f ? armLen : headL * 0.5f,
-                  armLo = headSide > 0 ? KhNotchX : -armG,
+                  armLo = headSide > 0 ? -1.3f : -armG,
                   armHi = headSide < 0 ? 1.3f : armG;
             bool bothArms = (headSide == 0 && armNeg > 0f && armPos > 0f); // both arms out to `armNeg`/`armPos` each; `armLen` then sizes neither
             if (bothArms) { armLo = -armNeg; armHi = armPos; }
@@ -137,8 +137,8 @@ namespace CalvoTix
 
             // The pier deck ends 1.6 m short of pierL, where the 3.2 m-wide head deck begins. Each
             // collider reaches 0.1 m lower than the boards it lies under.
-            deckC(V(0, -0.12f, KhNotchX), V(pierL - 1.6f, 0, 1.3f), true);               // pier deck
-            BoxCol(d, "pier deck", V(0, -0.22f, KhNotchX), V(pierL, 0, 1.3f));
+            deckC(V(0, -0.12f, -1.3f), V(pierL - 1.6f, 0, 1.3f), true);               // pier deck
+            BoxCol(d, "pier deck", V(0, -0.22f, -1.3f), V(pierL, 0, 1.3f));
             deckC(V(pierL - 1.6f, -0.12f, armLo), V(pierL + 1.6f, 0, armHi), false);     // head deck
             BoxCol(d, "head deck", V(pierL - 1.6f, -0.22f, armLo), V(pierL + 1.6f, 0, armHi));
 
@@ -147,12 +147,12 @@ namespace CalvoTix
             // Samples every 1.5 m along both deck edges and the centreline, plus both arm tips.
             // `deepest` starts at 0, so the stops reach at least 0.6 m below the deck.
             for (float x = 0.5f; x <= pierL + 1.6f; x += 1.5f)
-                foreach (float z in new[] { KhNotchX, 0f, 1.3f })
+                foreach (float z in new[] { -1.3f, 0f, 1.3f })
                     deepest = Mathf.Min(deepest, ground(x, z));
             foreach (float z in new[] { armLo, armHi })
                 deepest = Mathf.Min(deepest, ground(pierL, z));
             // Clamped at 14 m below the deck. Ground at -3.1 gives stopLo -3.7.
-            float stopLo = Mathf.Max(deepest - 0.6f, -14f), stopHi = KdTop;
+            float stopLo = Mathf.Max(deepest - 0.6f, -14f), stopHi = -0.02f;
             BoxCol(d, "pier hull stop", V(0.3f, stopLo, -1.25f), V(pierL - 1.6f + 0.05f, stopHi, 1.25f));
             // Inset 0.05 from the arm tips so the stop stays inside the head deck. Its inner face
             // meets the pier stop's end at pierL - 1.6 + 0.05.
@@ -160,7 +160,7 @@ namespace CalvoTix
 
             foreach (float z in new[] { -1.15f, 1.15f })
                 gB(V(-0.2f, -0.4f, z - 0.12f), V(pierL, -0.12f, z + 0.12f));
-            foreach (float x in new[] { pierL - 1.6f + FhPartT, pierL + 1.6f - FhPartT })
+            foreach (float x in new[] { pierL - 1.6f + 0.15f, pierL + 1.6f - 0.15f })
                 gB(V(x - 0.12f, -0.4f, armLo), V(x + 0.12f, -0.12f, armHi));
 
             int pileCount = 0;
@@ -204,7 +204,7 @@ namespace CalvoTix
             if (beachSteps)
             {
                 for (int k = 1; k <= stepCount; k++)
-                    stepBoxes.Box(V(-(stepCount - k + 1) * 0.32f, footGround - 0.3f, KhNotchX), V(-(stepCount - k) * 0.32f + 0.01f, -(stepCount - k) * stepRise, 1.3f));
+                    stepBoxes.Box(V(-(stepCount - k + 1) * 0.32f, footGround - 0.3f, -1.3f), V(-(stepCount - k) * 0.32f + 0.01f, -(stepCount - k) * stepRise, 1.3f));
                 Ramp(d, "dock steps", V(-stepCount * 0.32f - 0.2f, footGround, 0f), V(0f, 0f, 0f), Vector3.forward, 2.6f, 0.3f);
             }
             else stepCount = 0;
@@ -257,7 +257,7 @@ namespace CalvoTix
                     + ", " + rends.Length.ToString() + " renderer(s), layer " + copied.gameObject.layer.ToString() + ", tag " + copied.tag + ").");
                 // The property checks are needed because the fallback shader may lack the Standard
                 // shader's gloss and metal properties.
-                var iron = new Material(Shader.Find("Standard") ?? sh) { name = "calvotix cleat iron", color = new Color(0.16f, FhPartT, 0.14f) };
+                var iron = new Material(Shader.Find("Standard") ?? sh) { name = "calvotix cleat iron", color = new Color(0.16f, 0.15f, 0.14f) };
                 if (iron.HasProperty("_Glossiness")) iron.SetFloat("_Glossiness", 0.35f);
                 if (iron.HasProperty("_Metallic")) iron.SetFloat("_Metallic", 0.6f);
 
@@ -326,10 +326,10 @@ namespace CalvoTix
                     var ironParts = new Mb(1f, false);
                     var block = new Mb(1f, true);
                     block.Box(V(-0.1f, -0.14f, -0.2f), V(0.1f, -0.1f, 0.2f));
-                    ironParts.Box(V(-0.06f, -0.1f, -0.12f), V(TkFloor, -0.08f, 0.12f));
+                    ironParts.Box(V(-0.06f, -0.1f, -0.12f), V(0.06f, -0.08f, 0.12f));
                     foreach (float z in new[] { -0.08f, 0.08f })
                         ironParts.Log(V(0f, -0.08f, z), V(0f, 0.005f, z), 0.028f, 6);
-                    ironParts.Log(V(0f, 0f, -0.26f), V(0f, 0f, PlCellB), 0.032f, 8);
+                    ironParts.Log(V(0f, 0f, -0.26f), V(0f, 0f, 0.26f), 0.032f, 8);
                     block.Make(cleat.transform, "cleat block", boards);
                     ironParts.Make(cleat.transform, "cleat", iron);
                     // The template may be the inactive fallback mooring, so the clone is switched
@@ -377,17 +377,17 @@ namespace CalvoTix
             }
             else
             {
-                foreach (float z in new[] { Mathf.Max(-HeadL * 0.5f, hz0 > -1000f ? hz0 : -HeadL * 0.5f) + 0.45f, Mathf.Min(HeadL * 0.5f, hz1 < AnkhRowCap ? hz1 : HeadL * 0.5f) - 0.45f })
+                foreach (float z in new[] { Mathf.Max(-HeadL * 0.5f, hz0 > -1000f ? hz0 : -HeadL * 0.5f) + 0.45f, Mathf.Min(HeadL * 0.5f, hz1 < 1000f ? hz1 : HeadL * 0.5f) - 0.45f })
                     spots.Add(new KeyValuePair<Vector3, float>(V(L, 0f, z), 0f));
                 float[] faceZ = headOnly
-                    ? (HeadL > CiDockRun ? new[] { -(HeadL * 0.5f - 1.3f), -1.6f, 1.6f, HeadL * 0.5f - 1.3f } : new[] { -(HeadL * 0.5f - 1.3f), HeadL * 0.5f - 1.3f })
-                    : new[] { PassRN0, 2.2f };
+                    ? (HeadL > 14f ? new[] { -(HeadL * 0.5f - 1.3f), -1.6f, 1.6f, HeadL * 0.5f - 1.3f } : new[] { -(HeadL * 0.5f - 1.3f), HeadL * 0.5f - 1.3f })
+                    : new[] { -2.2f, 2.2f };
                 foreach (float z in faceZ)
                     spots.Add(new KeyValuePair<Vector3, float>(V(L + HeadW * 0.5f - 0.35f, 0f, z), 90f));
                 foreach (float x in headOnly ? new float[0] : new[] { L - HeadW * 0.5f - 4f, L - HeadW * 0.5f - 12f })
                 {
-                    // Snaps each bay to a 2.5 m step, matching the pile spacing, offset by AkRW.
-                    float bay = AkRW + 2.5f * Mathf.Round((x - AkRW) / 2.5f);
+                    // Snaps each bay to a 2.5 m step, matching the pile spacing, offset by 1.55.
+                    float bay = 1.55f + 2.5f * Mathf.Round((x - 1.55f) / 2.5f);
                     foreach (float z in new[] { -W * 0.5f + 0.3f, W * 0.5f - 0.3f })
                         spots.Add(new KeyValuePair<Vector3, float>(V(bay, 0f, z), 0f));
                 }

@@ -177,8 +177,8 @@ namespace CalvoTix
             };
             foreach (float[] q in kd)
             {
-                // The visible floor top sits at KdTop, while its collider spans -0.3 to 0.08.
-                brick.Box(V(q[0], KdTop, q[1]), V(q[2], 0.08f, q[3]));
+                // The visible floor top sits at -0.02, while its collider spans -0.3 to 0.08.
+                brick.Box(V(q[0], -0.02f, q[1]), V(q[2], 0.08f, q[3]));
                 BoxCol(root, "ground floor",
                     V(q[0], -0.3f, q[1]), V(q[2], 0.08f, q[3]));
             }
@@ -257,8 +257,8 @@ namespace CalvoTix
                 List<float[]> cpz = new List<float[]>();
                 cpz.Add(new float[] { pzc, 1f, H, H + DoorH });
                 WallZ(adobe, root, "partition", NZ0 + 0.55f, NZ1 - 0.55f,
-                    pcol - FhPartT, pcol + FhPartT, H, RF - GateHalfPost, cpz);
-                FrameZ(stone, root, cpz[0], pcol - FhPartT, pcol + FhPartT, false);
+                    pcol - 0.15f, pcol + 0.15f, H, RF - 0.42f, cpz);
+                FrameZ(stone, root, cpz[0], pcol - 0.15f, pcol + 0.15f, false);
                 _partDoor = V(pcol + 0.0425f, H + 0.1f, pzc - 0.5f + 0.025f);
             }
 
@@ -268,7 +268,7 @@ namespace CalvoTix
             // the roof deck. Each gets its own seed, 300 + k.
             for (int k = 0; k < NS; k++)
                 Fireplace(palette, mortar, brick, stone, beams, root, AX - 0.55f, (AZ0 + AZ1) * 0.5f,
-                    k * H, k + 1 < NS ? (k + 1) * H - 0.12f : RF - GateHalfPost, 300 + k);
+                    k * H, k + 1 < NS ? (k + 1) * H - 0.12f : RF - 0.42f, 300 + k);
 
             // roof deck and its planks
             stone.Box(V(NX0, RF - 0.3f, NZ0), V(NX1, RF, TZ0));
@@ -279,17 +279,17 @@ namespace CalvoTix
             BoxCol(root, "roof deck", V(NX0, RF - 0.3f, NZ0), V(AX, RF, TZ0));
             BoxCol(root, "roof deck", V(TX1, RF - 0.3f, TZ0), V(AX, RF, NZ1));
             FloorBoards(planks, beams, root, RF - 0.3f, deckFp, false);
-            this.Cornice(stone, root, RF - 0.25f, RF - 0.05f, FhPartT);
+            this.Cornice(stone, root, RF - 0.25f, RF - 0.05f, 0.15f);
 
             // parapets round the roof deck
             List<float[]> gunSpots = new List<float[]>();
-            Parapet(stone, root, "parapet", NX0, NZ0, NX1, NZ0, RF, 0f, 1f, 1.45f, DoorH, 0.9f, gunSpots, 0.45f, 4);
-            Parapet(stone, root, "parapet", TX1, NZ1, NX1, NZ1, RF, 0f, -1f, 1.45f, DoorH, 0.9f, gunSpots, 0.45f, 4);
-            Parapet(stone, root, "parapet", NX0, TZ0, NX0, NZ0, RF, 1f, 0f, 1.45f, DoorH, 0.9f, gunSpots, 0.45f, 0);
-            Parapet(stone, root, "parapet", NX1, NZ0, AX, AZ0, RF, 0f, 1f, 1.45f, DoorH, 0.9f, gunSpots, 0.45f, 0);
+            Parapet(stone, root, "parapet", NX0, NZ0, NX1, NZ0, RF, 0f, 1f, 1.45f, 2.1f, 0.9f, gunSpots, 0.45f, 4);
+            Parapet(stone, root, "parapet", TX1, NZ1, NX1, NZ1, RF, 0f, -1f, 1.45f, 2.1f, 0.9f, gunSpots, 0.45f, 4);
+            Parapet(stone, root, "parapet", NX0, TZ0, NX0, NZ0, RF, 1f, 0f, 1.45f, 2.1f, 0.9f, gunSpots, 0.45f, 0);
+            Parapet(stone, root, "parapet", NX1, NZ0, AX, AZ0, RF, 0f, 1f, 1.45f, 2.1f, 0.9f, gunSpots, 0.45f, 0);
             // The apse end passes no list, so it yields no gun placements.
-            Parapet(stone, root, "parapet", AX, AZ0, AX, AZ1, RF, -1f, 0f, 1.45f, DoorH, 0.9f, null, 0.45f, 0);
-            Parapet(stone, root, "parapet", AX, AZ1, NX1, NZ1, RF, 0f, -1f, 1.45f, DoorH, 0.9f, gunSpots, 0.45f, 0);
+            Parapet(stone, root, "parapet", AX, AZ0, AX, AZ1, RF, -1f, 0f, 1.45f, 2.1f, 0.9f, null, 0.45f, 0);
+            Parapet(stone, root, "parapet", AX, AZ1, NX1, NZ1, RF, 0f, -1f, 1.45f, 2.1f, 0.9f, gunSpots, 0.45f, 0);
             // guns stays 0 when the battery option is off. It only feeds the final log.
             int guns = _battery.Value ? RoofBattery(stone, gunSpots) : 0;
 
@@ -299,7 +299,7 @@ namespace CalvoTix
             // windows and sign below are handled the same way.
             try
             {
-                FortFires(root, V(AX - 0.55f - KiGrassHi, RF + 2.4f + 0.5f, (AZ0 + AZ1) * 0.5f));
+                FortFires(root, V(AX - 0.55f - 0.4f, RF + 2.4f + 0.5f, (AZ0 + AZ1) * 0.5f));
             }
             catch (Exception ex)
             {
@@ -315,15 +315,15 @@ namespace CalvoTix
             // roof deck.
             roofDoors.Add(new float[] { tx1 - doorW * 0.5f, 0.9f, NS * H, NS * H + DoorH });
             _roofDoor = roofDoors[0];
-            float archX = tx1 - 0.1f - StairW;
+            float archX = tx1 - 0.1f - 0.95f;
             List<float[]> southOpenings = new List<float[]>(roofDoors);
             for (int k = 0; k < NS; k++)
-                southOpenings.Add(new float[] { archX, 1.9f, k * H, k * H + 1.4f + StairW + PlOld });
+                southOpenings.Add(new float[] { archX, 1.9f, k * H, k * H + 1.4f + 0.95f + 0.18f });
             List<float[]> southWins = new List<float[]>();
             if (NS <= 2)
             {
                 float sy = 3f * H + 1f;
-                if (sy + 1.2f < wallTop - KiGrassHi)
+                if (sy + 1.2f < wallTop - 0.4f)
                     southWins.Add(new float[] { (TX0 + TX1) * 0.5f, 0.8f, sy, sy + 1.2f });
             }
             southOpenings.AddRange(southWins);
@@ -331,7 +331,7 @@ namespace CalvoTix
             List<float[]> eastWins = new List<float[]>();
             List<float[]> westWins = new List<float[]>();
             List<float[]> northWins = new List<float[]>();
-            float eastZ = (NZ1 + FhPartT + (tz1 - FhPartT)) * 0.5f;
+            float eastZ = (NZ1 + 0.15f + (tz1 - 0.15f)) * 0.5f;
             TowerStair stair = TowerStairPlan(tx0, tx1, tz0, tz1, H);
             // This counts the storey-high levels up to the tower platform. Since TT is RF + 3H,
             // the result is NS + 3, e.g. 5 for two storeys, and never less than 1.
@@ -341,30 +341,30 @@ namespace CalvoTix
             {
                 float ly = lv * H + stair.lh + 0.65f;
                 float[] win = { eastZ, 0.8f, ly, ly + 1f };
-                // A window is skipped if it would come within KiGrassHi of the wall top, or if its
+                // A window is skipped if it would come within 0.4 m of the wall top, or if its
                 // frame would sit below the porch ridge plus 0.1 m.
-                if (ly + 1f >= wallTop - KiGrassHi || ly - 0.12f < PRidge + 0.1f) continue;
+                if (ly + 1f >= wallTop - 0.4f || ly - 0.12f < PRidge + 0.1f) continue;
                 // Windows that would cut into the stair are left out and named in the log below.
                 if (StairFrameClear(win, stair, tz0, tz1, H, levels)) eastWins.Add(win);
                 else leftOut.Add("the stair window over landing " + lv);
             }
             float topY = (levels - 1) * H + 1f;
             float[] topWin = { eastZ, 0.8f, topY, topY + 1.2f };
-            if (topY + 1.2f < wallTop - KiGrassHi)
+            if (topY + 1.2f < wallTop - 0.4f)
             {
                 bool clash = false;
                 // The top window is dropped if it overlaps an earlier east window both along the
-                // wall (with a KiGrassHi gap) and in height (each frame padded by PlCellB).
+                // wall (with a 0.4 m gap) and in height (each frame padded by 0.26 m).
                 foreach (float[] o in eastWins)
-                    if (Mathf.Abs(o[0] - topWin[0]) < (o[1] + topWin[1]) * 0.5f + KiGrassHi
-                        && topWin[2] - 0.12f < o[3] + PlCellB + 0.02f
-                        && topWin[3] + PlCellB > o[2] - 0.12f - 0.02f)
+                    if (Mathf.Abs(o[0] - topWin[0]) < (o[1] + topWin[1]) * 0.5f + 0.4f
+                        && topWin[2] - 0.12f < o[3] + 0.26f + 0.02f
+                        && topWin[3] + 0.26f > o[2] - 0.12f - 0.02f)
                         clash = true;
                 if (!clash && StairFrameClear(topWin, stair, tz0, tz1, H, levels)) eastWins.Add(topWin);
                 else leftOut.Add("the top room's east window");
             }
             // With two storeys RF is 2H, so this window starts 1 m above the roof deck.
-            if (NS <= 2 && 2f * H + 2.2f < wallTop - KiGrassHi)
+            if (NS <= 2 && 2f * H + 2.2f < wallTop - 0.4f)
             {
                 float[] lowWin = { tz0 + 0.6f, 0.8f, 2f * H + 1f, 2f * H + 2.2f };
                 if (StairFrameClear(lowWin, stair, tz0, tz1, H, levels)) eastWins.Add(lowWin);
@@ -373,8 +373,8 @@ namespace CalvoTix
             foreach (int lv in new int[] { 2, 4 })
             {
                 float wy = lv * H + 1f;
-                if (wy + 1.2f < wallTop - KiGrassHi)
-                    westWins.Add(new float[] { (tz0 + tz1) * 0.5f + (lv == 4 ? KiGrassHi : 0f), 0.8f, wy, wy + 1.2f });
+                if (wy + 1.2f < wallTop - 0.4f)
+                    westWins.Add(new float[] { (tz0 + tz1) * 0.5f + (lv == 4 ? 0.4f : 0f), 0.8f, wy, wy + 1.2f });
             }
 
             WallX(adobe, root, "tower wall", TX0, TX1, TZ0, TZ0 + 0.55f, 0f, wallTop, southOpenings);
@@ -385,7 +385,7 @@ namespace CalvoTix
                 _fortWins.Add(new FortWin { alongX = true, outer = TZ0, inSign = 1f, plane = 0.275f, o = o, @where = "tower south" });
             }
             for (int k = 0; k < NS; k++)
-                Arch(adobe, stone, root, archX, StairW, k * H, 1.4f, TZ0, TZ0 + 0.55f);
+                Arch(adobe, stone, root, archX, 0.95f, k * H, 1.4f, TZ0, TZ0 + 0.55f);
             WallX(adobe, root, "tower wall", TX0, TX1, TZ1 - 0.55f, TZ1, 0f, wallTop, northWins);
             foreach (float[] o in northWins) FrameX(stone, root, o, TZ1 - 0.55f, TZ1, true);
             // The front door is centred at z = 1.7, the same line the west steps and _westStart
@@ -474,7 +474,7 @@ namespace CalvoTix
             BoxCol(root, "beam", V(WX0 + colIn - 0.24f, 2.3f, PZ1 - colIn - 0.24f), V(PX1 + 0.2f, 2.6200001f, PZ1 - colIn + 0.24f));
 
             // the porch roof: rafters, ramps, tiles
-            float overhang = KiGrassHi;
+            float overhang = 0.4f;
             RoofGrid(tiles, beams, root, overhang);
             float eaveX = WX0 - overhang;
             float eaveZ = PZ1 + overhang;
@@ -488,20 +488,20 @@ namespace CalvoTix
                 // corner. In front of the tower they start at its face at TZ1.
                 float pz = px >= NX0 ? NZ1 : NZ1 + (NX0 - px) * (eaveZ - NZ1) / (NX0 - eaveX);
                 if (px > TX0 - 0.1f && px < TX1 + 0.1f) pz = Mathf.Max(pz, TZ1);
-                // Rafters shorter than KiGrassHi are skipped.
-                if (pz > eaveZ - KiGrassHi) continue;
-                float yTop = PRidge - (pz - NZ1) * sNE - PlCellB;
-                float yEnd = PRidge - (eaveZ + 0.2f - NZ1) * sNE - PlCellB;
+                // Rafters shorter than 0.4 m are skipped.
+                if (pz > eaveZ - 0.4f) continue;
+                float yTop = PRidge - (pz - NZ1) * sNE - 0.26f;
+                float yEnd = PRidge - (eaveZ + 0.2f - NZ1) * sNE - 0.26f;
                 beams.Sheet(V(px - 0.08f, yTop, pz), V(px - 0.08f, yEnd, eaveZ + 0.2f),
                     V(px + 0.08f, yEnd, eaveZ + 0.2f), V(px + 0.08f, yTop, pz), 0.2f);
             }
-            for (float pz = WZ0 + KiGrassHi; pz < eaveZ - KiGrassHi; pz += 1.2f)
+            for (float pz = WZ0 + 0.4f; pz < eaveZ - 0.4f; pz += 1.2f)
             {
                 float px = pz <= NZ1 ? NX0 : NX0 - (pz - NZ1) * (NX0 - eaveX) / (eaveZ - NZ1);
                 if (pz > TZ0 - 0.1f && pz < TZ1 + 0.1f) px = Mathf.Min(px, TX0);
-                if (px < eaveX + KiGrassHi) continue;
-                float yTop = PRidge - (NX0 - px) * sW - PlCellB;
-                float yEnd = PRidge - (NX0 - (eaveX - 0.2f)) * sW - PlCellB;
+                if (px < eaveX + 0.4f) continue;
+                float yTop = PRidge - (NX0 - px) * sW - 0.26f;
+                float yEnd = PRidge - (NX0 - (eaveX - 0.2f)) * sW - 0.26f;
                 beams.Sheet(V(px, yTop, pz - 0.08f), V(eaveX - 0.2f, yEnd, pz - 0.08f),
                     V(eaveX - 0.2f, yEnd, pz + 0.08f), V(px, yTop, pz + 0.08f), 0.2f);
             }
@@ -528,16 +528,16 @@ namespace CalvoTix
                 // NX0 starts at NZ1 + 3.
                 float lz = lx >= NX0 ? NZ1 : NZ1 + (NX0 - lx) * sW / sNE;
                 if (lx > TX0 - 0.05f && lx < TX1 + 0.05f) lz = Mathf.Max(lz, TZ1);
-                if (lz > eaveZ - FhPartT) continue;
+                if (lz > eaveZ - 0.15f) continue;
                 // Tile rows run from just above the roof surface down to the eave at 2.76 m.
-                tiles.Log(V(lx, roofH(lx, lz) + TkFloor, lz), V(lx, 2.76f, eaveZ), 0.07f, 6);
+                tiles.Log(V(lx, roofH(lx, lz) + 0.06f, lz), V(lx, 2.76f, eaveZ), 0.07f, 6);
             }
             for (float lz = WZ0 - overhang + 0.25f; lz < eaveZ; lz += 0.5f)
             {
                 float lx = lz <= NZ1 ? NX0 : NX0 - (lz - NZ1) * sNE / sW;
                 if (lz > TZ0 - 0.05f && lz < TZ1 + 0.05f) lx = Mathf.Min(lx, TX0);
-                if (lx < eaveX + FhPartT) continue;
-                tiles.Log(V(lx, roofH(lx, lz) + TkFloor, lz), V(eaveX, 2.76f, lz), 0.07f, 6);
+                if (lx < eaveX + 0.15f) continue;
+                tiles.Log(V(lx, roofH(lx, lz) + 0.06f, lz), V(eaveX, 2.76f, lz), 0.07f, 6);
             }
             Action<Vector2, Vector2> ridge = (from, to) =>
             {
@@ -548,7 +548,7 @@ namespace CalvoTix
                 {
                     Vector2 pa = Vector2.Lerp(from, to, (float)seg / nSeg);
                     Vector2 pb = Vector2.Lerp(from, to, (float)(seg + 1) / nSeg);
-                    tiles.Log(V(pa.x, roofH(pa.x, pa.y) + 0.08f, pa.y), V(pb.x, roofH(pb.x, pb.y) + 0.08f, pb.y), SnLift, 6);
+                    tiles.Log(V(pa.x, roofH(pa.x, pa.y) + 0.08f, pa.y), V(pb.x, roofH(pb.x, pb.y) + 0.08f, pb.y), 0.085f, 6);
                 }
             };
             ridge(new Vector2(TX1, NZ1 + 0.02f), new Vector2(PX1 + overhang, NZ1 + 0.02f));
@@ -571,7 +571,7 @@ namespace CalvoTix
             // are kept.
             for (int st = 1; st <= 40; st++)
             {
-                float gnd = Ground(-2f, PZ1 + br + st * 0.3f + FhPartT);
+                float gnd = Ground(-2f, PZ1 + br + st * 0.3f + 0.15f);
                 steps = st;
                 drop = -st * 0.19f;
                 if (drop <= gnd + 0.05f) break;
@@ -584,7 +584,7 @@ namespace CalvoTix
                 float rise = -drop / steps;
                 for (int st = 1; st <= steps; st++)
                     stone.Box(V(-2.9f, drop - 1.5f, PZ1 + br + (st - 1) * 0.3f - 0.01f),
-                        V(FhPartZ, -st * rise, PZ1 + br + st * 0.3f));
+                        V(-1.1f, -st * rise, PZ1 + br + st * 0.3f));
                 // One sloped collider covers the whole flight instead of a box per step.
                 Ramp(root, "steps", V(-2f, drop, PZ1 + br + steps * 0.3f + 0.25f), V(-2f, 0f, PZ1 + br),
                     Vector3.right, 1.8f, 0.3f);
@@ -600,7 +600,7 @@ namespace CalvoTix
             // door's centre line.
             for (int st = 1; st <= 40; st++)
             {
-                float gnd = Ground(westEdge - st * 0.3f - FhPartT, 1.7f);
+                float gnd = Ground(westEdge - st * 0.3f - 0.15f, 1.7f);
                 westSteps = st;
                 westDrop = -st * 0.19f;
                 if (westDrop <= gnd + 0.05f) break;

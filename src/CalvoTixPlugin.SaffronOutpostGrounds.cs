@@ -796,7 +796,7 @@ namespace CalvoTix
                 stems.Log(at, head, 0.02f + 0.004f * h, 4);
                 float turn = (float)rnd.NextDouble() * Mathf.PI * 2f;
                 // The cola at the head, a quarter of a metre and a little more on a tall plant.
-                float inner = 0.24f + TkFloor * h;
+                float inner = 0.24f + 0.06f * h;
                 for (int tier = 0; tier < 4; tier++)
                 {
                     // lift is 0, 1/3, 2/3 and 1 up the stalk; the fans shorten and droop less as
@@ -1211,7 +1211,7 @@ namespace CalvoTix
             st.clearHead = st.zHead - iz0;
             // The floor above is open over the first flight from where one walking up it would
             // no longer have Headroom under the floor's joists.
-            st.xOpen = Mathf.Clamp(st.xFoot + (h - GateHalfPost - Headroom) / st.r * st.g, st.xFoot, st.xLand);
+            st.xOpen = Mathf.Clamp(st.xFoot + (h - 0.42f - Headroom) / st.r * st.g, st.xFoot, st.xLand);
             return st;
         }
 
