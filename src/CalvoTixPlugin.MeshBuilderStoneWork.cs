@@ -294,9 +294,9 @@ namespace CalvoTix
                 // c is flattened so y0 and y1 are absolute heights.
                 c.y = 0f;
                 float s = from;
-                while (to - s > TkFloor)
+                while (to - s > 0.06f)
                 {
-                    float w = Rnd(PlOld, 0.55f);
+                    float w = Rnd(0.18f, 0.55f);
                     // About 12% of blocks are long ones, 0.55 to 0.8.
                     if (_r.NextDouble() < 0.12) w = Rnd(0.55f, 0.8f);
                     // A block that would leave less than 0.14 to the end is stretched to the end,

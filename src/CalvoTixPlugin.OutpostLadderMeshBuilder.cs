@@ -111,7 +111,7 @@ namespace CalvoTix
         // The upper sphere sits at h - r but never below the lower one, so a short capsule
         // collapses to a sphere.
         Vector3 top = foot + Vector3.up * Mathf.Max(r + 0.05f, h - r);
-        foreach (Collider c in Physics.OverlapCapsule(bottom, top, r * StairW, -1, QueryTriggerInteraction.Ignore))
+        foreach (Collider c in Physics.OverlapCapsule(bottom, top, r * 0.95f, -1, QueryTriggerInteraction.Ignore))
         {
           if (c == null || c == cc || c.transform.IsChildOf(cc.transform)) continue;
           if (Physics.GetIgnoreLayerCollision(cc.gameObject.layer, c.gameObject.layer)) continue;

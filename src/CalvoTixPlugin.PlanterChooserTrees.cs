@@ -342,8 +342,8 @@ namespace CalvoTix
         private static bool PlanterGameTreeReady(string game)
         {
             PlGame pattern;
-            // A pattern counts only with an object and a height above SnTunnelW.
-            return _plGame.TryGetValue(game, out pattern) && pattern != null && pattern.go != null && pattern.height > SnTunnelW;
+            // A pattern counts only with an object and a height above 0.51.
+            return _plGame.TryGetValue(game, out pattern) && pattern != null && pattern.go != null && pattern.height > 0.51f;
         }
 
         private static float PlanterTall(PlKind k)
@@ -357,7 +357,7 @@ namespace CalvoTix
             {
                 case 12: return 3.6f;
                 case 17: return 3.1f;
-                case 7: return PatU1;
+                case 7: return 3.4f;
                 case 6: return 3.3f;
                 case 5: return 3.6f;
                 default: return 3f;
@@ -423,7 +423,7 @@ namespace CalvoTix
                 }
                 // Instances under full size are skipped and counted per name, so the log can say
                 // how many were passed over.
-                if (PlanterTopOver(found, filter) <= SnTunnelW)
+                if (PlanterTopOver(found, filter) <= 0.51f)
                 {
                     int seen;
                     passedOver.TryGetValue(treeName, out seen);
@@ -498,7 +498,7 @@ namespace CalvoTix
                         height = Mathf.Max(height, _plGameHolder.transform.InverseTransformPoint(part.transform.TransformPoint(point)).y);
                     }
                 }
-                if (height <= SnTunnelW)
+                if (height <= 0.51f)
                 {
                     DestroyImmediate(copy);
                     int seen;
@@ -772,10 +772,10 @@ namespace CalvoTix
                     trunk = Mathf.Max(trunk, radii[Mathf.Min(radii.Count - 1, Mathf.FloorToInt(radii.Count * 0.9f))]);
                 }
             }
-            // With no readable trunk the radius falls back to FhPartT.
+            // With no readable trunk the radius falls back to 0.15.
             if (trunk <= 0f)
             {
-                trunk = FhPartT;
+                trunk = 0.15f;
             }
         }
     }

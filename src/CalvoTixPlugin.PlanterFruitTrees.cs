@@ -225,15 +225,15 @@ namespace CalvoTix
                 for (int i = 0; i < 5; i++)
                 {
                     float a = i / 5f * Mathf.PI * 2f + (float)R() * 0.5f;
-                    Vector3 out0 = basePot + new Vector3(Mathf.Cos(a) * OasisFlameScale * 0.55f,
-                        0.22f + 0.12f * (float)R(), Mathf.Sin(a) * OasisFlameScale * 0.55f);
+                    Vector3 out0 = basePot + new Vector3(Mathf.Cos(a) * 0.36f * 0.55f,
+                        0.22f + 0.12f * (float)R(), Mathf.Sin(a) * 0.36f * 0.55f);
                     woodM.Log(basePot, out0, 0.016f, 5);
                 }
-                leafPile(crownC, OasisFlameScale, 0.82f, 150, 0.13f, 0.17f);
+                leafPile(crownC, 0.36f, 0.82f, 150, 0.13f, 0.17f);
                 // Fruit spots from the volume just inside the crown's shell.
                 for (int i = 0; i < 18; i++)
                 {
-                    spots.Add(inSide(crownC, OasisFlameScale, 0.82f) + Vector3.down * 0.02f);
+                    spots.Add(inSide(crownC, 0.36f, 0.82f) + Vector3.down * 0.02f);
                     // spots and outs must stay the same length, because they are read by the same
                     // index when fruit is placed. A zero entry makes PutFruit pick a random
                     // rotation.
@@ -244,7 +244,7 @@ namespace CalvoTix
                 {
                     // The 1.05 factor sets blossoms slightly outside the shell the fruit spots
                     // come from.
-                    Vector3 sp = crownC + (inSide(crownC, OasisFlameScale, 0.82f) - crownC) * 1.05f;
+                    Vector3 sp = crownC + (inSide(crownC, 0.36f, 0.82f) - crownC) * 1.05f;
                     // Two cards crossed at 90° keep each blossom visible from any side.
                     foreach (float rot in new float[] { 0f, 90f })
                     {
@@ -264,7 +264,7 @@ namespace CalvoTix
                     woodM.Log(new Vector3(0f, 0.58f, 0f), crownC
                         + new Vector3(Mathf.Cos(a) * 0.14f, 0.05f, Mathf.Sin(a) * 0.14f), 0.012f, 5);
                 }
-                leafPile(crownC, 0.31f, 0.95f, 150, 0.14f, PlOld);
+                leafPile(crownC, 0.31f, 0.95f, 150, 0.14f, 0.18f);
                 for (int i = 0; i < 16; i++)
                 {
                     spots.Add(inSide(crownC, 0.31f, 0.95f) + Vector3.down * 0.02f);
@@ -314,7 +314,7 @@ namespace CalvoTix
                 float stalkA = (float)R() * Mathf.PI * 2f;
                 Vector3 stalkDir = new Vector3(Mathf.Cos(stalkA), 0f, Mathf.Sin(stalkA));
                 Vector3 stalkFrom = crownC + Vector3.up * 0.05f;
-                Vector3 bend = stalkFrom + stalkDir * PlOld + Vector3.down * 0.06f;
+                Vector3 bend = stalkFrom + stalkDir * 0.18f + Vector3.down * 0.06f;
                 Vector3 head = bend + stalkDir * 0.04f + Vector3.down * 0.3f;
                 woodM.Log(stalkFrom, bend, 0.014f, 5);
                 woodM.Log(bend, head, 0.012f, 5);
@@ -347,7 +347,7 @@ namespace CalvoTix
                     float a = i * Mathf.PI * 2f / 3f + (float)R() * 0.6f;
                     Vector3 dir = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                     Vector3 o = basePot + dir * 0.2f + Vector3.up * (0.22f + 0.08f * (float)R());
-                    Vector3 e = o + dir * PlOld + Vector3.up * (0.2f + 0.1f * (float)R());
+                    Vector3 e = o + dir * 0.18f + Vector3.up * (0.2f + 0.1f * (float)R());
                     woodM.Log(basePot, o, 0.017f, 5);
                     woodM.Log(o, e, 0.012f, 5);
                     limbEnds.Add(e);
@@ -356,7 +356,7 @@ namespace CalvoTix
                     woodM.Log(o, w1, 0.009f, 4);
                     limbEnds.Add(w1);
                     for (int g = 0; g < 4; g++)
-                        spots.Add(Vector3.Lerp(basePot, e, 0.35f + PlOld * g) + dir * 0.025f + Vector3.down * 0.02f);
+                        spots.Add(Vector3.Lerp(basePot, e, 0.35f + 0.18f * g) + dir * 0.025f + Vector3.down * 0.02f);
                 }
                 // Four leaf cards round every limb end and stem spring.
                 foreach (Vector3 le in limbEnds)
@@ -438,7 +438,7 @@ namespace CalvoTix
             // This runs only once a template exists. Without one, the method returns with nothing
             // built or logged.
             KeepPlanter(true);
-            Vector3 pp = V(2f, 0.02f, Pd2N0);
+            Vector3 pp = V(2f, 0.02f, -1.45f);
             GameObject spawner = new GameObject("tree planter place");
             spawner.transform.SetParent(f, false);
             spawner.transform.localPosition = pp;

@@ -115,7 +115,7 @@ namespace CalvoTix
                 _plOwnMats = new Material[]
                 {
                     Mat(sh, Mottled(64, new Color32(160,130,108,255), 9f, 5, 7541, 0.03f)),
-                    Mat(sh, Mottled(64, new Color32(70,54,40,255), 9f, 6, 7543, TkFloor))
+                    Mat(sh, Mottled(64, new Color32(70,54,40,255), 9f, 6, 7543, 0.06f))
                 };
             }
             return _plOwnMats;
@@ -125,7 +125,7 @@ namespace CalvoTix
         {
             // Sizes that round to the same key share one mesh. The game look's keys are offset by
             // 1000000 so the two looks never share a cache entry.
-            int key = Mathf.RoundToInt(s * AnkhRowCap) + (PlUseGame ? 1000000 : 0);
+            int key = Mathf.RoundToInt(s * 1000f) + (PlUseGame ? 1000000 : 0);
             // A cached mesh that Unity has destroyed compares equal to null and is rebuilt.
             Mesh hit; if (_plSized.TryGetValue(key, out hit) && hit != null) return hit;
             var unit = PlUseGame ? _plGameUnit : null;

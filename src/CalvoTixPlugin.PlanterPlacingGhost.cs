@@ -127,7 +127,7 @@ namespace CalvoTix
             // The ray reaches 5.5 m, but more than 3.5 m of level distance is refused.
             if (stepped > 3.5f) { r.why = "Too far - come closer."; return r; }
             // Only the normal's upward part is compared, so the test is on slope alone.
-            if (hit.Value.normal.y < GravelOut) { r.why = "Not level enough here."; return r; }
+            if (hit.Value.normal.y < 0.85f) { r.why = "Not level enough here."; return r; }
 
             UnityEngine.Collider ship = null;
             // If the private field can't be read, ship stays null and the spot is judged as a
@@ -407,11 +407,11 @@ namespace CalvoTix
             float halfHeight = UnityEngine.Mathf.Tan(cam.fieldOfView * 0.5f * UnityEngine.Mathf.Deg2Rad) * near;
             float halfWidth = halfHeight * UnityEngine.Mathf.Max(0.5f, cam.aspect);
             // 1.6 × the half height keeps the sheet within 80% of the view's height.
-            float height = UnityEngine.Mathf.Min(halfHeight * 1.6f, SnWinR * near / 0.5f);
-            float width = height * ChClX0;
+            float height = UnityEngine.Mathf.Min(halfHeight * 1.6f, 0.34f * near / 0.5f);
+            float width = height * 0.74f;
             // Pushed toward the right edge, but never left of centre.
             _plScroll.transform.localPosition = new UnityEngine.Vector3(
-                UnityEngine.Mathf.Max(0f, halfWidth - width * 0.5f - halfWidth * TkFloor), 0f, near);
+                UnityEngine.Mathf.Max(0f, halfWidth - width * 0.5f - halfWidth * 0.06f), 0f, near);
             _plScroll.transform.localRotation = UnityEngine.Quaternion.identity;
             _plScroll.transform.localScale = new UnityEngine.Vector3(width, height, 1f);
             if (_plScrollText != null)

@@ -199,7 +199,7 @@ namespace CalvoTix
                 foreach (Vector3 v in leaves) if (v.y <= cut) underside.Add(v);
             }
             // Seeded from the tree's position, so a tree gets the same strands on every load.
-            var rnd = new System.Random(Mathf.RoundToInt(tree.position.x * ChCrossN + tree.position.z * 3.1f));
+            var rnd = new System.Random(Mathf.RoundToInt(tree.position.x * 7.3f + tree.position.z * 3.1f));
             // One strand per 6 m² of crown footprint, clamped from 10 to FieldMushroomLine. A 12 m
             // by 10 m crown gives 20.
             int want = Mathf.Clamp(Mathf.RoundToInt(crown.size.x * crown.size.z / 6f), 10, FieldMushroomLine);
@@ -216,7 +216,7 @@ namespace CalvoTix
             {
                 Vector3 top;
                 if (branches.Count >= 6) top = branches[rnd.Next(branches.Count)] + Vector3.down * 0.05f;
-                else if (underside.Count >= 6) top = underside[rnd.Next(underside.Count)] + Vector3.down * FhPartT;
+                else if (underside.Count >= 6) top = underside[rnd.Next(underside.Count)] + Vector3.down * 0.15f;
                 else
                 {
                     double angle = rnd.NextDouble() * Math.PI * 2d;
@@ -302,7 +302,7 @@ namespace CalvoTix
                         px[y * w + xi] = new Color32(B(140 + vi), B(148 + vi), B(126f + vi * 0.8f), 255);
                     }
                     if (rnd.NextDouble() < 0.025 && len - j > RiceLine)  // a shed strand, thinner, shorter
-                        strand(x, y, (int)((len - j) * (KiGrassHi + KiGrassHi * (float)rnd.NextDouble())), Mathf.Max(0.5f, thick * 0.7f));
+                        strand(x, y, (int)((len - j) * (0.4f + 0.4f * (float)rnd.NextDouble())), Mathf.Max(0.5f, thick * 0.7f));
                     // Past 60% of its length a strand thins by 1.5% a row, never below 0.5 px.
                     if (j > len * 0.6f) thick = Mathf.Max(0.5f, thick * 0.985f);
                 }

@@ -16,8 +16,8 @@ namespace CalvoTix
             Transform so = new GameObject("sawmill (Kicia Bay's saw, copied)").transform;
             so.SetParent(camp, false);
             Func<TsMb> mb = () => new TsMb(0.5f, 2f, true);       // oak
-            Func<TsMb> mw = () => new TsMb(ChStoreWinX, RowOff, true);   // fir
-            float yf = TsCampGround(camp, TsSawE, TsSawN, KiGrassFar);
+            Func<TsMb> mw = () => new TsMb(2.56f, 4.8f, true);   // fir
+            float yf = TsCampGround(camp, TsSawE, TsSawN, 21f);
             GameObject saw = new GameObject("saw");
             Transform st = saw.transform;
             st.SetParent(so, false);
@@ -29,17 +29,17 @@ namespace CalvoTix
             frameGo.transform.SetParent(sl, false);
             frameGo.layer = WorldButtonLayer();
             TsMb mbFrame = mb();
-            mbFrame.Timber(V(-0.08f, -0.3f, MainDoorHw), V(0.08f, PEave, 0.885f));
-            mbFrame.Timber(V(-0.08f, -0.3f, -0.885f), V(0.08f, PEave, -0.725f));
+            mbFrame.Timber(V(-0.08f, -0.3f, 0.725f), V(0.08f, 2.7f, 0.885f));
+            mbFrame.Timber(V(-0.08f, -0.3f, -0.885f), V(0.08f, 2.7f, -0.725f));
             mbFrame.Timber(V(-0.09f, 2.64f, -1f), V(0.09f, 2.8f, 1f));
-            TsBeam(mbFrame, V(-1f, -0.1f, 0.805f), V(KdTop, 1.7f, 0.805f), Vector3.forward, 0.1f, 0.1f);
-            TsBeam(mbFrame, V(-1f, -0.1f, -0.805f), V(KdTop, 1.7f, -0.805f), Vector3.forward, 0.1f, 0.1f);
+            TsBeam(mbFrame, V(-1f, -0.1f, 0.805f), V(-0.02f, 1.7f, 0.805f), Vector3.forward, 0.1f, 0.1f);
+            TsBeam(mbFrame, V(-1f, -0.1f, -0.805f), V(-0.02f, 1.7f, -0.805f), Vector3.forward, 0.1f, 0.1f);
             TsBeam(mbFrame, V(1f, -0.1f, 0.805f), V(0.02f, 1.7f, 0.805f), Vector3.forward, 0.1f, 0.1f);
             // the frame's mesh and its colliders (frame, table, log, water side)
             frameGo.AddComponent<MeshFilter>().sharedMesh = mbFrame.Mesh("saw frame");
             frameGo.AddComponent<MeshRenderer>().sharedMaterial = _tsOak;
             Action<Vector3, Vector3> fcol = (Vector3 lo, Vector3 hi) => { BoxCollider c = frameGo.AddComponent<BoxCollider>(); c.center = (lo + hi) * 0.5f; c.size = hi - lo; };
-            fcol(V(-0.15f, 0f, -0.9f), V(FhPartT, 2.8f, 0.9f));
+            fcol(V(-0.15f, 0f, -0.9f), V(0.15f, 2.8f, 0.9f));
             fcol(V(-2.64f, 0f, -0.66f), V(5.81f, 0.9f, 0.66f));
             fcol(V(-0.6f, 0.9f, -0.22f), V(4.4f, 1.35f, 0.22f));
             fcol(V(-2.9f, 0f, 0.67f), V(1.15f, 2.6f, 1.7f));
@@ -49,15 +49,15 @@ namespace CalvoTix
             TsMb mbT = mb(), mbB = mw();
             foreach (float x in new float[]{-2.4f, -0.7f, 1.3f, 3.3f, 5.5f})
             {
-                mbT.Timber(V(x - 0.05f, -0.3f, -0.6f), V(x + 0.05f, ChClX0, -0.5f));
-                mbT.Timber(V(x - 0.05f, -0.3f, 0.5f), V(x + 0.05f, ChClX0, 0.6f));
-                mbT.Timber(V(x - 0.04f, 0.3f, Pd2N1), V(x + 0.04f, KiGrassHi, 0.55f));
+                mbT.Timber(V(x - 0.05f, -0.3f, -0.6f), V(x + 0.05f, 0.74f, -0.5f));
+                mbT.Timber(V(x - 0.05f, -0.3f, 0.5f), V(x + 0.05f, 0.74f, 0.6f));
+                mbT.Timber(V(x - 0.04f, 0.3f, -0.55f), V(x + 0.04f, 0.4f, 0.55f));
             }
             mbT.Timber(V(-2.64f, 0.72f, -0.61f), V(5.81f, 0.86f, -0.49f));
             mbT.Timber(V(-2.64f, 0.72f, 0.49f), V(5.81f, 0.86f, 0.61f));
             foreach (float z0 in new float[]{-1f, 1f})
             {
-                foreach (float[] zr in new float[][]{new float[]{KhDeck, 0.24f}, new float[]{0.245f, 0.445f}, new float[]{0.45f, 0.65f}})
+                foreach (float[] zr in new float[][]{new float[]{0.045f, 0.24f}, new float[]{0.245f, 0.445f}, new float[]{0.45f, 0.65f}})
                 {
                     mbB.Timber(V(-1.07f, 0.862f, z0 * zr[0]), V(4.83f, 0.902f, z0 * zr[1]));
                 }
@@ -65,7 +65,7 @@ namespace CalvoTix
             mbT.Make(sl, "saw table (rails and trestles)", _tsOak);
             mbB.Make(sl, "saw table (the track's boards)", _tsFir);
             TsMb mbL = TsBarkMb();
-            TsMb mbLe = new TsMb(KiGrassHi);
+            TsMb mbLe = new TsMb(0.4f);
             mbL.Log(V(-0.6f, 1.127f, 0f), V(4.4f, 1.127f, 0f), 0.22f, 12, mbLe);
             mbL.Make(sl, "log on the track", _tsBark);
             mbLe.Make(sl, "log on the track (ends)", _tsEnd);
@@ -76,20 +76,20 @@ namespace CalvoTix
             TsMb mbD = mb();
             mbD.Timber(V(-0.04f, 0.5f, 0.66f), V(0.04f, 2.5f, 0.72f));
             mbD.Timber(V(-0.04f, 0.5f, -0.72f), V(0.04f, 2.5f, -0.66f));
-            mbD.Timber(V(-0.045f, 2.4f, -0.69f), V(KhDeck, 2.48f, 0.69f));
-            mbD.Timber(V(-0.045f, 0.52f, -0.69f), V(KhDeck, 0.6f, 0.69f));
-            TsBeam(mbD, V(0.32f, 1.24f, ChLeafHigh), V(0.02f, 2.06f, ChLeafHigh), Vector3.forward, 0.03f, 0.05f);
+            mbD.Timber(V(-0.045f, 2.4f, -0.69f), V(0.045f, 2.48f, 0.69f));
+            mbD.Timber(V(-0.045f, 0.52f, -0.69f), V(0.045f, 0.6f, 0.69f));
+            TsBeam(mbD, V(0.32f, 1.24f, 0.625f), V(0.02f, 2.06f, 0.625f), Vector3.forward, 0.03f, 0.05f);
             mbD.Make(dt, "sash timber", _tsOak);
             TsMb mbBl = new TsMb(0.5f);
             mbBl.Box(V(-0.07f, 0.58f, -0.004f), V(0.05f, 2.42f, 0.004f));
-            // Teeth are TkFloor tall, stacked from 0.66 m up to 2.34 m.
-            for (float y = 0.66f; y < 2.34f; y += TkFloor)
+            // Teeth are 0.06 m tall, stacked from 0.66 m up to 2.34 m.
+            for (float y = 0.66f; y < 2.34f; y += 0.06f)
             {
                 foreach (float zs in new float[]{-1f, 1f})
                 {
                     // One tooth triangle on each face, 0.004 m either side of the blade's centre,
                     // facing out.
-                    mbBl.Poly(new Vector3[]{V(0.05f, y, zs * 0.004f), V(0.05f, y + TkFloor, zs * 0.004f), V(SnLift, y + 0.012f, zs * 0.004f)},
+                    mbBl.Poly(new Vector3[]{V(0.05f, y, zs * 0.004f), V(0.05f, y + 0.06f, zs * 0.004f), V(0.085f, y + 0.012f, zs * 0.004f)},
                         zs > 0f ? Vector3.forward : Vector3.back, Vector3.right, Vector3.up);
                 }
             }
@@ -100,9 +100,9 @@ namespace CalvoTix
             Vector3 hub = _tsPitOk ? new Vector3(_tsPit.x, fly.y, _tsPit.z) : new Vector3(fly.x, fly.y, 23.1f); // with no race found, stand across the old stream course
             // Without a race, the water is taken as 0.5 m under the saw's ground.
             float topWater = _tsPitOk ? _tsPit.y : yf - 0.5f;
-            // The wheel dips KiGrassHi - 0.12 m below the water's top, its radius held between
-            // ChClX1 and 2.6 m.
-            float radius = Mathf.Clamp(hub.y - topWater + KiGrassHi - 0.12f, ChClX1, 2.6f);
+            // The wheel dips 0.4 - 0.12 m below the water's top, its radius held between
+            // 1.38 and 2.6 m.
+            float radius = Mathf.Clamp(hub.y - topWater + 0.4f - 0.12f, 1.38f, 2.6f);
             float sLen = Vector3.Distance(hub, fly);
             Quaternion rot = Quaternion.LookRotation((fly - hub).normalized, Vector3.up); // the shaft's axis, from the wheel's hub to the fly wheel
             GameObject wheelGo = new GameObject("water wheel, shaft and fly wheel (turn)");
@@ -113,13 +113,13 @@ namespace CalvoTix
             Transform wl = wt;
             TsMb mbSh = mb(); // the shaft and its collar
             mbSh.Log(V(0f, 0f, -1f), V(0f, 0f, sLen + 0.3f), 0.11f, 10, null);
-            mbSh.Log(V(0f, 0f, Pd2N1), V(0f, 0f, 0.55f), 0.2f, 10, null);
+            mbSh.Log(V(0f, 0f, -0.55f), V(0f, 0f, 0.55f), 0.2f, 10, null);
             mbSh.Make(wl, "shaft", _tsOak);
             // the water wheel: two rims and its blades
             TsMb mbW = mw();
             // Blade count is rounded down to an even number and is never under 12.
-            int nb = Mathf.Max(12, Mathf.RoundToInt(radius * 9f / ChClX1) / 2 * 2);
-            foreach (float rb in new float[]{KhSillLo, 0.44f})
+            int nb = Mathf.Max(12, Mathf.RoundToInt(radius * 9f / 1.38f) / 2 * 2);
+            foreach (float rb in new float[]{-0.44f, 0.44f})
             {
                 TsWheel(mbW, rb, radius, 0.07f, 0.13f, 4, 0.09f);
             }
@@ -152,14 +152,14 @@ namespace CalvoTix
             TsWheel(mbG, 0f, 0.61f, 0.12f, 0.1f, 2, 0.08f);
             for (int e = 0; e < 15; e++)
             {
-                float a = (e + 0.5f) * SageTile * Mathf.Deg2Rad;
+                float a = (e + 0.5f) * 24f * Mathf.Deg2Rad;
                 Vector3 u = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
-                TsBeam(mbG, u * ChWinHole, u * ChClX0, Vector3.forward, 0.1f, 0.07f);
+                TsBeam(mbG, u * 0.63f, u * 0.74f, Vector3.forward, 0.1f, 0.07f);
             }
             mbG.Make(gt, "gear", _tsFir);
             TsMb mbGA = mb();
-            mbGA.Log(V(0f, 0f, -0.15f), V(0f, 0f, 0.76f), TkFloor, 8, null);
-            mbGA.Log(V(0f, 0f, 0.7f), V(0f, 0f, 0.745f), FhPartT, 12, null);
+            mbGA.Log(V(0f, 0f, -0.15f), V(0f, 0f, 0.76f), 0.06f, 8, null);
+            mbGA.Log(V(0f, 0f, 0.7f), V(0f, 0f, 0.745f), 0.15f, 12, null);
             mbGA.Make(gt, "gear axle and crank", _tsOak);
             TsMb mbCr = new TsMb(0.5f);
             mbCr.Log(V(0.05f, 0f, 0.745f), V(0.05f, 0f, 0.86f), 0.022f, 6, null);
@@ -177,9 +177,9 @@ namespace CalvoTix
                 float gr = TsCampGround(camp, c.x, c.z, c.y - 1f);
                 foreach (float xs in new float[]{-1f, 1f})
                 {
-                    // Posts stand either side of the shaft, clear of it by FhPartT, and sink
-                    // KiGrassHi into the ground.
-                    Vector3 f = new Vector3(c.x, gr - KiGrassHi, c.z) + xd * (xs * (r + FhPartT));
+                    // Posts stand either side of the shaft, clear of it by 0.15 m, and sink
+                    // 0.4 m into the ground.
+                    Vector3 f = new Vector3(c.x, gr - 0.4f, c.z) + xd * (xs * (r + 0.15f));
                     TsBeam(mbP, f, new Vector3(f.x, c.y + r + 0.19f, f.z), xd, 0.12f, 0.12f);
                 }
                 foreach (float ys in new float[]{-1f, 1f})
@@ -189,14 +189,14 @@ namespace CalvoTix
                 }
                 nbear++;
             };
-            foreach (float zc in new float[]{cTZ0, 0.8f, sLen - 0.45f, sLen + 0.22f})
+            foreach (float zc in new float[]{-0.8f, 0.8f, sLen - 0.45f, sLen + 0.22f})
             {
                 // The shaft ends at sLen + 0.3, so only a bearing placed past that end is skipped;
                 // the 0.8 m bearing drops out when the shaft is 0.5 m or shorter.
                 if (zc < sLen + 0.3f) bear(hub + zc * zd, 0.11f);
             }
             // The gear's bracket sits 0.35 m along the shaft from the gear, sized to its axle.
-            bear(gt.localPosition + zd * 0.35f, TkFloor); // the gear's bracket, under the axle
+            bear(gt.localPosition + zd * 0.35f, 0.06f); // the gear's bracket, under the axle
             mbP.Make(so, "shaft bearings", _tsOak);
             // the wheel's race, plank-lined, where one was found
             string pitTxt = "no race (no place for the wheel's pit was found)";
@@ -206,7 +206,7 @@ namespace CalvoTix
             if (_tsPitOk)
             {
                 TsMb mbPit = mw();
-                float pitDepth = _tsPit.y - GravelOut;
+                float pitDepth = _tsPit.y - 0.85f;
                 foreach (float yd in new float[]{-1f, 1f})
                 {
                     float wz = hub.z + yd * 0.62f;
@@ -215,10 +215,10 @@ namespace CalvoTix
                     mbPit.Timber(V(hub.x - wallTop, pitDepth, wz - 0.03f), V(hub.x + wallTop, wt2, wz + 0.03f));
                     foreach (float xw in new float[]{-wallTop + 0.1f, 0f, wallTop - 0.1f})
                     {
-                        mbPit.Timber(V(hub.x + xw - TkFloor, pitDepth, wz + yd * 0.03f), V(hub.x + xw + TkFloor, wt2, wz + yd * FhPartT));
+                        mbPit.Timber(V(hub.x + xw - 0.06f, pitDepth, wz + yd * 0.03f), V(hub.x + xw + 0.06f, wt2, wz + yd * 0.15f));
                     }
                 }
-                mbPit.Timber(V(hub.x - wallTop, pitDepth - TkFloor, hub.z - 0.62f), V(hub.x + wallTop, pitDepth, hub.z + 0.62f));
+                mbPit.Timber(V(hub.x - wallTop, pitDepth - 0.06f, hub.z - 0.62f), V(hub.x + wallTop, pitDepth, hub.z + 0.62f));
                 mbPit.Make(so, "the wheel's race (plank walls and floor)", _tsWeather);
                 pitTxt = "its race dug 0.85 m under the stream's water, plank-lined, " + (2f * wallTop).ToString("F1") + " m long";
             }
@@ -252,7 +252,7 @@ namespace CalvoTix
         private string TsBuildPad(Transform camp)
         {
             Vector2 c = TsClearSpot.center;
-            float y = TsCampGround(camp, c.x, c.y, KiGrassFar);
+            float y = TsCampGround(camp, c.x, c.y, 21f);
             _tsPad = TsFrame(camp, "the saw's lumber ground (kept clear)", c.x, y, c.y, 90f);
             return "the ground kept clear for the saw's lumber: " + TsClearSpot.width.ToString("F1") + " x " + TsClearSpot.height.ToString("F1") + " m at the saw's west end";
         }

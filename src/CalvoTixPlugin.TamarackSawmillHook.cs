@@ -288,7 +288,7 @@ namespace CalvoTix
             {
                 // Every other rim piece is 6 mm wider, so faces of neighbouring pieces never
                 // coincide.
-                TsBeam(m, at(i*KeptGiveUp, r), at(i*KeptGiveUp+KeptGiveUp, r), Vector3.forward, axial + 0.006f*(i%2), radial);
+                TsBeam(m, at(i*30f, r), at(i*30f+30f, r), Vector3.forward, axial + 0.006f*(i%2), radial);
             }
             for (int i = 0; i < spokes; i++)
             {

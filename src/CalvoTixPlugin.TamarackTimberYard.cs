@@ -32,8 +32,8 @@ namespace CalvoTix
                 // Distance is measured on the ground plane only. cA.y holds the centre's z.
                 float dist = new Vector2(mid.x - cA.x, mid.z - cA.y).magnitude;
                 // Kept: faces within about 25 degrees of straight up, 3.5 to 8 from the centre,
-                // from 0.5 below the floor to FhPartT above it.
-                if (normal.y < 0.9f || dist < 3.5f || dist > 8f || mid.y < fl - 0.5f || mid.y > fl + FhPartT) {
+                // from 0.5 below the floor to 0.15 above it.
+                if (normal.y < 0.9f || dist < 3.5f || dist > 8f || mid.y < fl - 0.5f || mid.y > fl + 0.15f) {
                     continue;
                 }
                 Vector3[] corners = { p0, p1, p2 };

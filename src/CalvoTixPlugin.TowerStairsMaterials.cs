@@ -14,12 +14,12 @@ namespace CalvoTix
         /// tower's stair on the storeys below the top.</summary>
         private static bool StairFrameClear(float[] o, TowerStair st, float iz0, float iz1, float h, int towerStoreys)
         {
-            // Grows the opening by PlOld on each z side, by 0.12 below and by PlCellB above, so
+            // Grows the opening by 0.18 on each z side, by 0.12 below and by 0.26 above, so
             // frame timber counts too. Example: o = {2, 1, 0.5, 2.5} gives yA = 0.38.
-            float zA = o[0] - o[1] * 0.5f - PlOld;
-            float zB = o[0] + o[1] * 0.5f + PlOld;
+            float zA = o[0] - o[1] * 0.5f - 0.18f;
+            float zB = o[0] + o[1] * 0.5f + 0.18f;
             float yA = o[2] - 0.12f;
-            float yB = o[3] + PlCellB;
+            float yB = o[3] + 0.26f;
             Func<float, float, float, float, bool> overlaps = (z0, z1, y0, y1) =>
                 zA < z1 + 0.02f && zB > z0 - 0.02f && yA < y1 + 0.02f && yB > y0 - 0.02f;
             // The top storey has a ladder instead of a stair, so only storeys 0..towerStoreys-2
@@ -42,8 +42,8 @@ namespace CalvoTix
                     }
                 }
                 // The strip from iz0 to zHead just under the floor above holds the opening's
-                // trimmers and the landing's middle joist, GateHalfPost deep.
-                if (overlaps(iz0, st.zHead, topY - GateHalfPost, topY))
+                // trimmers and the landing's middle joist, 0.42 deep.
+                if (overlaps(iz0, st.zHead, topY - 0.42f, topY))
                 {
                     return false;
                 }
@@ -89,9 +89,9 @@ namespace CalvoTix
                 try
                 {
                     // The handrail starts 1 m up the first flight, turns at the landing corner,
-                    // and stops FhPartT short of zHead on the floor above. It sits 0.07 inside the
+                    // and stops 0.15 short of zHead on the floor above. It sits 0.07 inside the
                     // stair edge.
-                    RailPath(lg, up, g, V(xFoot + 1f, floorY + 1f * slope, zLand + 0.07f), V(xLand + 0.07f, floorY + st.lh, zLand + 0.07f), V(xLand + 0.07f, topY - FhPartT * slope, zHead + FhPartT));
+                    RailPath(lg, up, g, V(xFoot + 1f, floorY + 1f * slope, zLand + 0.07f), V(xLand + 0.07f, floorY + st.lh, zLand + 0.07f), V(xLand + 0.07f, topY - 0.15f * slope, zHead + 0.15f));
                 }
                 catch (Exception e)
                 {
@@ -110,26 +110,26 @@ namespace CalvoTix
                     fl.Box(V(xLand, underY, iz0), V(ix1, topY, zHead));
                     BoxCol(g, "tower floor", V(xLand, underY, iz0), V(ix1, topY, zHead));
                     // Joists every 1.2 m. Those clear of the opening span the full depth; those
-                    // reaching past xOpen - PlOld stop at the trimmer on zLand - PlOld.
+                    // reaching past xOpen - 0.18 stop at the trimmer on zLand - 0.18.
                     for (float x = ix0 + 0.6f; x < xLand - 0.2f; x += 1.2f)
                     {
-                        if (x + 0.08f <= xOpen - PlOld)
+                        if (x + 0.08f <= xOpen - 0.18f)
                         {
-                            lg.Box(V(x - 0.08f, topY - GateHalfPost, iz0), V(x + 0.08f, underY, iz1));
+                            lg.Box(V(x - 0.08f, topY - 0.42f, iz0), V(x + 0.08f, underY, iz1));
                         }
                         else if (x + 0.08f <= xLand - 0.2f)
                         {
-                            lg.Box(V(x - 0.08f, topY - GateHalfPost, iz0), V(x + 0.08f, underY, zLand - PlOld));
+                            lg.Box(V(x - 0.08f, topY - 0.42f, iz0), V(x + 0.08f, underY, zLand - 0.18f));
                         }
                     }
-                    lg.Box(V(xOpen - PlOld, topY - GateHalfPost, zLand - PlOld), V(xLand - 0.02f, underY, zLand - 0.02f));
-                    lg.Box(V(xOpen - PlOld, topY - GateHalfPost, zLand - 0.02f), V(xOpen - 0.02f, underY, iz1));
-                    lg.Box(V(xLand - PlOld, topY - GateHalfPost, zHead - PlOld), V(xLand - 0.02f, underY, zLand - PlOld));
-                    lg.Box(V(xLand - 0.02f, topY - GateHalfPost, zHead - PlOld), V(ix1, underY, zHead - 0.02f));
+                    lg.Box(V(xOpen - 0.18f, topY - 0.42f, zLand - 0.18f), V(xLand - 0.02f, underY, zLand - 0.02f));
+                    lg.Box(V(xOpen - 0.18f, topY - 0.42f, zLand - 0.02f), V(xOpen - 0.02f, underY, iz1));
+                    lg.Box(V(xLand - 0.18f, topY - 0.42f, zHead - 0.18f), V(xLand - 0.02f, underY, zLand - 0.18f));
+                    lg.Box(V(xLand - 0.02f, topY - 0.42f, zHead - 0.18f), V(ix1, underY, zHead - 0.02f));
                     float midX = (xLand + ix1) * 0.5f;
                     // A joist down the middle of the landing bay, stopping at the trimmer on zHead
-                    // - PlOld.
-                    lg.Box(V(midX - TkFloor, topY - GateHalfPost, iz0), V(midX + TkFloor, underY, zHead - PlOld));
+                    // - 0.18.
+                    lg.Box(V(midX - 0.06f, topY - 0.42f, iz0), V(midX + 0.06f, underY, zHead - 0.18f));
                 }
                 catch (Exception e)
                 {
@@ -357,7 +357,7 @@ namespace CalvoTix
             }
             for (float x = ix0 + 1f + 0.5f; x < ix1 - 0.2f; x += 0.8f)
             {
-                lg.Box(V(x - TkFloor, y - 0.3f, iz0), V(x + TkFloor, y - 0.08f, iz1));
+                lg.Box(V(x - 0.06f, y - 0.3f, iz0), V(x + 0.06f, y - 0.08f, iz1));
             }
             lg.Box(V(ix0 + 1f, y - 0.3f, iz0), V(ix0 + 1f + 0.12f, y - 0.08f, iz1));
             lg.Box(V(ix0, y - 0.3f, iz0 + 1f), V(ix0 + 1f, y - 0.08f, iz0 + 1f + 0.12f));
@@ -368,7 +368,7 @@ namespace CalvoTix
                     float wallZ = side < 0f ? TZ0 : TZ1;
                     float edgeZ = side < 0f ? oz0 : oz1;
                     lg.Box(V(x - 0.1f, y - 0.3f, Mathf.Min(wallZ, edgeZ)), V(x + 0.1f, y - 0.08f, Mathf.Max(wallZ, edgeZ)));
-                    lg.Log(V(x, y - 1.3f, wallZ), V(x, y - 0.3f, edgeZ - side * FhPartT), 0.07f, 6);
+                    lg.Log(V(x, y - 1.3f, wallZ), V(x, y - 0.3f, edgeZ - side * 0.15f), 0.07f, 6);
                 }
             }
             for (float z = TZ0 + 0.3f; z < TZ1; z += 1.2f)
@@ -390,7 +390,7 @@ namespace CalvoTix
                     }
                     if (!keepClear)
                     {
-                        lg.Log(V(wallX, y - 1.3f, z), V(edgeX - side * FhPartT, y - 0.3f, z), 0.07f, 6);
+                        lg.Log(V(wallX, y - 1.3f, z), V(edgeX - side * 0.15f, y - 0.3f, z), 0.07f, 6);
                     }
                 }
             }
@@ -421,11 +421,11 @@ namespace CalvoTix
             {
                 Vector3 here = ring[p];
                 Vector3 next = ring[(p + 1) % ring.Count];
-                up.Box(V(here.x - TkFloor, y, here.z - TkFloor), V(here.x + TkFloor, y + SageLine + 0.05f, here.z + TkFloor));
-                lg.Log(V(here.x, y + SageLine, here.z), V(next.x, y + SageLine, next.z), KhDeck, 6);
-                lg.Log(V(here.x, y + 0.5f, here.z), V(next.x, y + 0.5f, next.z), KhDoorT, 6);
-                lg.Log(V(here.x, y + 0.12f, here.z), V(next.x, y + SageLine - 0.05f, next.z), 0.03f, 5);
-                lg.Log(V(here.x, y + SageLine - 0.05f, here.z), V(next.x, y + 0.12f, next.z), 0.03f, 5);
+                up.Box(V(here.x - 0.06f, y, here.z - 0.06f), V(here.x + 0.06f, y + 1.05f + 0.05f, here.z + 0.06f));
+                lg.Log(V(here.x, y + 1.05f, here.z), V(next.x, y + 1.05f, next.z), 0.045f, 6);
+                lg.Log(V(here.x, y + 0.5f, here.z), V(next.x, y + 0.5f, next.z), 0.035f, 6);
+                lg.Log(V(here.x, y + 0.12f, here.z), V(next.x, y + 1.05f - 0.05f, next.z), 0.03f, 5);
+                lg.Log(V(here.x, y + 1.05f - 0.05f, here.z), V(next.x, y + 0.12f, next.z), 0.03f, 5);
                 Vector3 mid = (here + next) * 0.5f;
                 Vector3 dir = next - here;
                 float length = dir.magnitude;
@@ -434,10 +434,10 @@ namespace CalvoTix
                 rail.transform.SetParent(g, false);
                 rail.transform.localPosition = V(mid.x, y + 0.525f, mid.z);
                 rail.transform.localRotation = Quaternion.LookRotation(dir, Vector3.up);
-                rail.AddComponent<BoxCollider>().size = new Vector3(0.12f, SageLine, length);
+                rail.AddComponent<BoxCollider>().size = new Vector3(0.12f, 1.05f, length);
             }
-            RailRun(lg, up, g, V(ix0 + 1f + TkFloor, y, iz0 + 0.1f), V(ix0 + 1f + TkFloor, y, iz0 + 1f + TkFloor));
-            RailRun(lg, up, g, V(ix0 + 0.1f, y, iz0 + 1f + TkFloor), V(ix0 + 1f - 0.05f, y, iz0 + 1f + TkFloor));
+            RailRun(lg, up, g, V(ix0 + 1f + 0.06f, y, iz0 + 0.1f), V(ix0 + 1f + 0.06f, y, iz0 + 1f + 0.06f));
+            RailRun(lg, up, g, V(ix0 + 0.1f, y, iz0 + 1f + 0.06f), V(ix0 + 1f - 0.05f, y, iz0 + 1f + 0.06f));
         }
 
         /// <summary>A four-sided roof rising to a point, with a box collider

@@ -261,7 +261,7 @@ namespace CalvoTix
                         }
                         catch (Exception) { }
                         if (settled) { _askAt = 0f; if (Instance != null) Instance.PlanterAsk(this); }
-                        else _askAt = Time.time + KiGrassHi;
+                        else _askAt = Time.time + 0.4f;
                     }
                 }
                 if (Fruiting && item.sold && item.held == null)
@@ -272,13 +272,13 @@ namespace CalvoTix
                         if (sun != null && !Sun.SunPaused() && !GameState.currentlyLoading && !Ready && Grown >= 0.5f && item.health >= 1f && InSeasonHere())
                         {
                             item.amount += Time.deltaTime * sun.timescale;
-                            // Each SageTile of game time that builds up uses one unit of water and
+                            // Each 24 hours of game time that builds up uses one unit of water and
                             // counts one ripe day. It stops when the planter runs dry or the fruit
                             // is ready.
-                            while (item.amount >= SageTile && item.health >= 1f && !Ready) { item.amount -= SageTile; item.health = Mathf.Max(0f, item.health - 1f); ripe++; }
+                            while (item.amount >= 24f && item.health >= 1f && !Ready) { item.amount -= 24f; item.health = Mathf.Max(0f, item.health - 1f); ripe++; }
                             // If the loop stopped with a full step still banked, amount is held at
                             // 23.99 so it cannot keep growing.
-                            if (item.amount >= SageTile) item.amount = 23.99f;
+                            if (item.amount >= 24f) item.amount = 23.99f;
                         }
                     }
                     catch (Exception) { }
@@ -414,13 +414,13 @@ namespace CalvoTix
                 if (place != 0 && _fit < 0f)
                 {
                     float roof = PlanterRoof(base.transform, _tree.position + Vector3.up * 0.05f);
-                    _fit = roof < float.MaxValue ? Mathf.Clamp((roof - FhPartT) / _treeH, 0.3f, 1f) : 1f;
+                    _fit = roof < float.MaxValue ? Mathf.Clamp((roof - 0.15f) / _treeH, 0.3f, 1f) : 1f;
                 }
                 float gr = Grown;
                 float fit = place != 0 ? _fit : 1f;
                 // For example, with place nonzero, a fit of 0.8 and Grown at 0.5, scale is
                 // Lerp(0.3, 1, 0.5) × 0.8 = 0.52.
-                float scale = Mathf.Lerp(place != 0 ? 0.3f : FhPartT, 1f, gr) * Mathf.Max(0.1f, fit);
+                float scale = Mathf.Lerp(place != 0 ? 0.3f : 0.15f, 1f, gr) * Mathf.Max(0.1f, fit);
                 if (Mathf.Abs(scale - _shownScale) > 0.002f)
                 {
                     _shownScale = scale;
