@@ -20,7 +20,7 @@ namespace CalvoTix
             for (int y = 0; y < h; y++) for (int x = 0; x < w; x++)
             {
                 float t = (float)y / h;                  // 0 tip .. 1 base (v=0 is the bottom row)
-                float ht = w * 0.46f * Mathf.Sin(Mathf.Pow(t, 0.6f) * Mathf.PI * 0.5f) * (t > GravelOut ? (1f - t) / FhPartT + 0.3f : 1f);
+                float ht = w * 0.46f * Mathf.Sin(Mathf.Pow(t, 0.6f) * Mathf.PI * 0.5f) * (t > 0.85f ? (1f - t) / 0.15f + 0.3f : 1f);
                 float d = x - cx;
                 // Skipped pixels keep the array default, with all channels including alpha at
                 // zero, so they are transparent.
@@ -87,7 +87,7 @@ namespace CalvoTix
             for (int y = 0; y < h; y++) for (int x = 0; x < w; x++)
             {
                 float t = (float)y / h;
-                float ht = w * 0.47f * Mathf.Sin(Mathf.Clamp01(t) * Mathf.PI) * (t < FhPartT ? 0.5f + t / 0.3f : 1f);
+                float ht = w * 0.47f * Mathf.Sin(Mathf.Clamp01(t) * Mathf.PI) * (t < 0.15f ? 0.5f + t / 0.3f : 1f);
                 float d = x - cx;
                 if (Mathf.Abs(d) > ht) continue;
                 float lift = 1f - 0.1f * Mathf.Abs(d) / Mathf.Max(1f, ht);
@@ -104,11 +104,11 @@ namespace CalvoTix
         static Texture2D PalmateLeafTex(int size, Color32 dark, Color32 light, int leaflets)
         {
             var px = new Color32[size * size];
-            Vector2 c = new Vector2(size * 0.5f, size * TkFloor);    // base of the leaf, by the bottom
+            Vector2 c = new Vector2(size * 0.5f, size * 0.06f);    // base of the leaf, by the bottom
             // Integer division makes an even count draw one more leaflet than asked. For example,
             // 4 gives half 2 and five leaflets, k = -2..2.
             int half = leaflets / 2;
-            float span = leaflets > 5 ? KSawYaw : 38f;                // degrees between neighbouring leaflets
+            float span = leaflets > 5 ? 26f : 38f;                // degrees between neighbouring leaflets
             for (int y = 0; y < size; y++) for (int x = 0; x < size; x++)
             {
                 Vector2 d = new Vector2(x, y) - c;
@@ -133,11 +133,11 @@ namespace CalvoTix
                     float f = r / reach;
                     if (f > 1f || f < 0.04f) continue;
                     // Half width along the leaflet: a lens, with a rib (the leaflet's midrib).
-                    float halfw = size * SnTread * Mathf.Sin(Mathf.Clamp01(f) * Mathf.PI) * (f < 0.2f ? KiGrassHi + 3f * f : 1f);
+                    float halfw = size * 0.055f * Mathf.Sin(Mathf.Clamp01(f) * Mathf.PI) * (f < 0.2f ? 0.4f + 3f * f : 1f);
                     float gap = Mathf.Abs(Mathf.Sin(off * Mathf.Deg2Rad) * r);
                     // The wave runs with distance from the base (f * reach = r). At 0.9 radians a
                     // pixel, one wave is about 7 px long.
-                    float wobble = 1f + PlOld * Mathf.Sin(f * reach * 0.9f);   // the waved edge
+                    float wobble = 1f + 0.18f * Mathf.Sin(f * reach * 0.9f);   // the waved edge
                     if (gap <= halfw * wobble)
                     {
                         inLeaf = true;
@@ -145,7 +145,7 @@ namespace CalvoTix
                         // toward zero.
                         shade = 1f - 0.25f * gap / Mathf.Max(0.5f, halfw);     // darker toward the edge
                         if (gap < 0.9f) shade *= 1.25f;                         // highlighted midrib
-                        shade *= GravelOut + 0.3f * f;                          // darker towards the base
+                        shade *= 0.85f + 0.3f * f;                          // darker towards the base
                     }
                 }
                 if (!inLeaf) continue;
@@ -169,7 +169,7 @@ namespace CalvoTix
             // An irregular bud: its outline wanders with angle; a few hairs lie over it; and
             // frost flecks it.
             float[] reach = new float[12];
-            for (int i = 0; i < 12; i++) reach[i] = ChWinZ0 + 0.2f * (float)rnd.NextDouble();
+            for (int i = 0; i < 12; i++) reach[i] = 0.78f + 0.2f * (float)rnd.NextDouble();
             for (int y = 0; y < size; y++) for (int x = 0; x < size; x++)
             {
                 Vector2 d = new Vector2(x, y) - c;
@@ -231,7 +231,7 @@ namespace CalvoTix
                 // spine.
                 float lift = 1f - Mathf.Abs(d) / Mathf.Max(1f, ht);
                 Color32 col = Color32.Lerp(deep, mid, Mathf.Clamp01(lift * 1.3f));
-                if (t < PlOld) col = Color32.Lerp(green, col, t / PlOld);
+                if (t < 0.18f) col = Color32.Lerp(green, col, t / 0.18f);
                 px[y * w + x] = col;
             }
             // Leaves: small leaflets scattered over the head.
@@ -242,14 +242,14 @@ namespace CalvoTix
                 float ht = half(y);
                 // This skips rows where the head is under 2 px wide.
                 if (ht < 2f) continue;
-                float x0 = cx + ((float)rnd.NextDouble() * 2f - 1f) * ht * StairW;
+                float x0 = cx + ((float)rnd.NextDouble() * 2f - 1f) * ht * 0.95f;
                 float row = y * h;
                 // dx leans each leaf outward from the spine, left on the left and right on the
                 // right, while s climbs toward the tip.
                 float dx = (x0 - cx) / Mathf.Max(1f, ht);
                 // Next(4) gives 0..3, so leaves are 3..6 px long.
                 int len = 3 + rnd.Next(4);
-                Color32 lc = Color32.Lerp(mid, pale, KiGrassHi + 0.6f * (float)rnd.NextDouble());
+                Color32 lc = Color32.Lerp(mid, pale, 0.4f + 0.6f * (float)rnd.NextDouble());
                 for (int s = 0; s < len; s++)
                 {
                     int x = Mathf.RoundToInt(x0 + dx * s * 0.6f), y2 = Mathf.RoundToInt(row + s);
@@ -307,7 +307,7 @@ namespace CalvoTix
                 if (d > 1) continue;
                 // (-dx + dy) / r is largest toward the top-left, about 1.41 on that diagonal's
                 // rim, adding about 0.35 there.
-                float light = 1f + 0.25f * ((-dx + dy) / r) - FhPartT * d;  // light top-left
+                float light = 1f + 0.25f * ((-dx + dy) / r) - 0.15f * d;  // light top-left
                 // The outer 20% of the radius is the dark rim.
                 Color32 c = d > 0.8f ? dark : col;
                 px[y * size + x] = new Color32(B(c.r * light), B(c.g * light), B(c.b * light), 255);
@@ -340,7 +340,7 @@ namespace CalvoTix
                 s => Logger.LogInfo("Sailwind Farming: " + s), "Sailwind Farming", false);
             _size = Config.Bind("Size", "Size of the building (share of the church)", 0.75f,
                 new ConfigDescription("The footprint and the tower, as a share of the Hernialde church's size. Doors, stairs, floors and parapets stay at the character's size whatever this is. The fort is rebuilt when it changes.",
-                    new AcceptableValueRange<float>(KiGrassHi, 1f)));
+                    new AcceptableValueRange<float>(0.4f, 1f)));
             _storey = Config.Bind("Size", "Storey height (m)", 3f,
                 new ConfigDescription("Floor to floor. The fort is rebuilt when it changes.",
                     new AcceptableValueRange<float>(2.6f, 4.0f)));
@@ -376,7 +376,7 @@ namespace CalvoTix
                     new AcceptableValueRange<float>(0f, 10f)));
             _beamFog = Config.Bind("Fittings", "Lamp beam seen from fog density", 0.006f,
                 new ConfigDescription("A beam is only seen where there is something in the air to light: in clear air you see just the lamp, flashing as the beam sweeps past you. The beam shows once the game's fog is this thick, and is at full strength at three times this. The log notes the fog density at the lighthouse every minute, to tune by.",
-                    new AcceptableValueRange<float>(0f, TkFloor)));
+                    new AcceptableValueRange<float>(0f, 0.06f)));
             _battery = Config.Bind("Fittings", "Gun placements on the fortress roof", true,
                 "A curved stone track behind each embrasure of the roof's seaward parapets, for a cannon's carriage (none are supplied: Dangerous Waters places the guns).");
             _dock = Config.Bind("Grounds", "Dock", true,

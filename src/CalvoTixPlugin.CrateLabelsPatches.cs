@@ -81,7 +81,7 @@ namespace CalvoTix
             // The card runs along the longer horizontal side, at 76% of that side's length.
             bool along = box.size.x >= box.size.z;
             float length = (along ? box.size.x : box.size.z) * 0.76f;
-            float width = (along ? box.size.z : box.size.x) * KhDado;
+            float width = (along ? box.size.z : box.size.x) * 0.68f;
             float top = box.max.y;
             Mb card = new Mb(1f, false);
             if (along)
@@ -126,8 +126,8 @@ namespace CalvoTix
             tm.fontSize = 44;
             // The size is worked out once to fit the longest row into the length and once to fit
             // the row count into the width, and the smaller one is used.
-            tm.characterSize = Mathf.Min(GravelOut * length / (longest * 0.6f * 4.4f),
-                GravelOut * width / (rows.Length * 1.15f * 4.4f));
+            tm.characterSize = Mathf.Min(0.85f * length / (longest * 0.6f * 4.4f),
+                0.85f * width / (rows.Length * 1.15f * 4.4f));
             tm.color = new Color(0.02f, 0.02f, 0.02f);
             Font seedHandwriting = GameFont("IMMORTAL");
             if (seedHandwriting != null)
@@ -144,7 +144,7 @@ namespace CalvoTix
             // The cover reaches 2 mm past each edge of the label strip, so no printed edge shows
             // round it.
             float u0 = CandleLabel[0] - 0.002f, u1 = CandleLabel[1] + 0.002f, z0 = CandleLabel[2] - 0.002f, z1 = CandleLabel[3] + 0.002f;
-            float yTop = CandleLabel[4] + LeafHingeIn;
+            float yTop = CandleLabel[4] + 0.003f;
             float yDado = CandleLabel[4] - 0.0005f;
             float au0 = CandleLabelUV[0], au1 = CandleLabelUV[1], av0 = CandleLabelUV[2], av1 = CandleLabelUV[3];
             // The side walls all sample the one UV point at the centre of the label's UV
@@ -401,7 +401,7 @@ namespace CalvoTix
                 SaveablePrefab sp = it.GetComponent<SaveablePrefab>();
                 return sp != null && sp.prefabIndex == FoodCrate() && SailwindProvisions.Provisions.FoodProto(food) != null ? food : -1;
             }
-            if (h < AnkhRowCap || h >= SeedHealthMark)
+            if (h < 1000f || h >= SeedHealthMark)
             {
                 return -1; // not a food crate (seed rows live above SeedHealthMark)
             }
@@ -482,7 +482,7 @@ namespace CalvoTix
                     }
                     return;
                 }
-                if (data.itemHealth < AnkhRowCap || data.itemHealth >= SeedHealthMark)
+                if (data.itemHealth < 1000f || data.itemHealth >= SeedHealthMark)
                 {
                     return;
                 }

@@ -97,7 +97,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 
 					// Every cell inside the bed is overwritten, so cells away from the rows lose
 					// any crocus they had.
-					int density = nearest < FhPartT ? 2 : nearest < ChStGo ? 1 : 0;
+					int density = nearest < 0.15f ? 2 : nearest < 0.27f ? 1 : 0;
 
 					if (density > 0 && rng.NextDouble() < 0.12)
 					{
@@ -278,7 +278,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 	// ivy-like foliage with a few white, yellow-hearted flowers
 	private static Texture2D PotatoTex(int size)
 	{
-		Color32[] px = IvyTex(size, 77, new Color32(44, 96, 36, 255), new Color32(96, 150, 56, 255), FireFishIsland, 0.12f, PlOld).GetPixels32();
+		Color32[] px = IvyTex(size, 77, new Color32(44, 96, 36, 255), new Color32(96, 150, 56, 255), FireFishIsland, 0.12f, 0.18f).GetPixels32();
 		System.Random rng = new System.Random(79);
 
 		for (int flower = 0; flower < 5; flower++)
@@ -286,7 +286,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 			// Flowers are kept to the upper half, between 45% and 95% of the height, and are
 			// painted over the foliage.
 			Vector2 center = new Vector2((float)rng.NextDouble() * size, size * (0.45f + 0.5f * (float)rng.NextDouble()));
-			float radius = size * KhDoorT;
+			float radius = size * 0.035f;
 
 			for (int y = Mathf.FloorToInt(center.y - radius); y <= center.y + radius; y++)
 			{
@@ -325,7 +325,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 		for (int leaf = 0; leaf < 7; leaf++)
 		{
 			Vector2 center = mid + new Vector2(((float)rng.NextDouble() - 0.5f) * size * 0.7f, ((float)rng.NextDouble() - 0.5f) * size * 0.7f);
-			float radius = size * (0.14f + TkFloor * (float)rng.NextDouble());
+			float radius = size * (0.14f + 0.06f * (float)rng.NextDouble());
 			Color32 col = Color32.Lerp(new Color32(50, 100, 36, 255), new Color32(AbGrassCols, 156, 58, 255), (float)rng.NextDouble());
 
 			for (int y = Mathf.FloorToInt(center.y - radius); y <= center.y + radius; y++)
@@ -343,7 +343,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 
 						if (!(d > 1f))
 						{
-							float shade = d > GravelOut ? 0.72f : 1f - 0.1f * d;
+							float shade = d > 0.85f ? 0.72f : 1f - 0.1f * d;
 
 							// Pixels in line with the leaf centre, on either axis, are brightened
 							// to form a pale cross of veins.
@@ -364,7 +364,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 		for (int flower = 0; flower < 4; flower++)
 		{
 			Vector2 center = mid + new Vector2(((float)rng.NextDouble() - 0.5f) * size * 0.8f, ((float)rng.NextDouble() - 0.5f) * size * 0.8f);
-			float radius = size * KhDoorT;
+			float radius = size * 0.035f;
 
 			for (int y = Mathf.FloorToInt(center.y - radius); y <= center.y + radius; y++)
 			{
@@ -396,7 +396,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 		float cx = size * 0.5f;
 		float cy = size * 0.56f;
 		float rx = size * 0.46f;
-		float ry = size * ChWinHalf;
+		float ry = size * 0.43f;
 
 		for (int y = 0; y < size; y++)
 		{
@@ -406,10 +406,10 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 				float v = (y + 0.5f - cy) / ry;
 				float angle = Mathf.Atan2(v, u);
 				float dist = Mathf.Sqrt(u * u + v * v);
-				float edge = 1f - TkFloor * Mathf.Sin(angle * 9f) - 0.03f * Mathf.Sin(angle * 23f + 1f);
+				float edge = 1f - 0.06f * Mathf.Sin(angle * 9f) - 0.03f * Mathf.Sin(angle * 23f + 1f);
 				// The stem covers the bottom 16% of the height. Its half-width grows by 0.02 *
 				// size from the base to the top.
-				bool stem = y < size * 0.16f && Mathf.Abs(x + 0.5f - cx) < size * (KhDoorT + 0.02f * y / (size * 0.16f));
+				bool stem = y < size * 0.16f && Mathf.Abs(x + 0.5f - cx) < size * (0.035f + 0.02f * y / (size * 0.16f));
 
 				if (!(dist > edge) || stem)
 				{
@@ -432,7 +432,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 						// climb 0.75 pixel per pixel away from the midrib.
 						float ribY = size * (0.12f + 0.17f * rib);
 
-						if (Mathf.Abs(y + 0.5f - (ribY + off * 0.75f)) < 0.8f && off < rx * GravelOut)
+						if (Mathf.Abs(y + 0.5f - (ribY + off * 0.75f)) < 0.8f && off < rx * 0.85f)
 						{
 							vein = true;
 						}
@@ -443,7 +443,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 						col = Color.Lerp(col, new Color(196f, 210f, 176f), 0.75f);
 					}
 
-					if (dist > edge * SnArchC)
+					if (dist > edge * 0.92f)
 					{
 						col *= 0.88f;
 					}
@@ -542,12 +542,12 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 
 						for (int step = 0; step < PeaLine; step++)
 						{
-							float podX = vineX + dir * (3f + step * FhPartT);
+							float podX = vineX + dir * (3f + step * 0.15f);
 							// The quadratic term makes the pod sag back as it extends. Its ends
 							// get the smaller 1.2 radius.
 							float podY = along - step + 0.04f * step * step;
 
-							dot(podX, podY, step < 2 || step > 13 ? 1.2f : DoorH,
+							dot(podX, podY, step < 2 || step > 13 ? 1.2f : 2.1f,
 								step % 4 == 1 ? new Color32(132, 178, 86, 255) : new Color32(112, 160, 74, 255));
 						}
 					}
@@ -589,8 +589,8 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 			Color32 col = Color32.Lerp(new Color32(56, 110, 44, 255), new Color32(110, 165, 66, 255), (float)rng.NextDouble());
 			// Two lobe circles sit behind the centre and a tapering tip points along dir, giving a
 			// heart shape.
-			Vector2 lobeA = center + side * radius * 0.45f - dir * radius * FhPartT;
-			Vector2 lobeB = center - side * radius * 0.45f - dir * radius * FhPartT;
+			Vector2 lobeA = center + side * radius * 0.45f - dir * radius * 0.15f;
+			Vector2 lobeB = center - side * radius * 0.45f - dir * radius * 0.15f;
 
 			// The box is widened to 1.3 radius because the lobes and tip reach past the plain
 			// radius.
@@ -606,8 +606,8 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 						float lateral = Mathf.Abs(Vector2.Dot(p - center, side));
 						// The tip's half-width shrinks to zero where forward reaches 1.05 *
 						// radius.
-						bool inTip = forward > -radius * 0.2f && forward < radius * SageLine
-							&& lateral < radius * StairW * (1f - (forward + radius * 0.2f) / (radius * 1.25f));
+						bool inTip = forward > -radius * 0.2f && forward < radius * 1.05f
+							&& lateral < radius * 0.95f * (1f - (forward + radius * 0.2f) / (radius * 1.25f));
 
 						if (inLobe || inTip)
 						{
@@ -616,7 +616,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 
 							if (vein)
 							{
-								shade *= SnArchC;
+								shade *= 0.92f;
 							}
 
 							Color32 tint = vein ? new Color32(96, 70, 120, 255) : col;
@@ -631,7 +631,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 		for (int flower = 0; flower < 3; flower++)
 		{
 			Vector2 center = mid + new Vector2(((float)rng.NextDouble() - 0.5f) * size * 0.8f, ((float)rng.NextDouble() - 0.5f) * size * 0.8f);
-			float radius = size * SnTread;
+			float radius = size * 0.055f;
 
 			for (int y = Mathf.FloorToInt(center.y - radius); y <= center.y + radius; y++)
 			{
@@ -671,7 +671,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 		for (int tear = 0; tear < 6; tear++)
 		{
 			// Each tear holds its row, its side (-1 or 1), and how deep it cuts in from that edge.
-			tears.Add(new float[] { (float)rng.NextDouble() * h, (float)rng.NextDouble() < 0.5f ? -1f : 1f, w * (FhPartT + 0.3f * (float)rng.NextDouble()) });
+			tears.Add(new float[] { (float)rng.NextDouble() * h, (float)rng.NextDouble() < 0.5f ? -1f : 1f, w * (0.15f + 0.3f * (float)rng.NextDouble()) });
 		}
 
 		for (int y = 0; y < h; y++)
@@ -681,7 +681,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 				float t = (float)y / (float)h;
 				// The width ramps up from zero over the first 10% of the height and tapers again
 				// toward the tip.
-				float half = w * 0.48f * (t < 0.1f ? t / 0.1f : t > GravelOut ? (1f - t) / FhPartT : 1f);
+				float half = w * 0.48f * (t < 0.1f ? t / 0.1f : t > 0.85f ? (1f - t) / 0.15f : 1f);
 				float off = x - mid;
 
 				if (!(Mathf.Abs(off) > half))
@@ -740,8 +740,8 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 			// Eight fingers evenly fan from -1.25 to 1.25 radians, each with up to ±0.05 jitter.
 			float spread = Mathf.Lerp(-1.25f, 1.25f, finger / 7f) + ((float)rng.NextDouble() - 0.5f) * 0.1f;
 			// Outer fingers are up to 0.12 * h shorter than the middle ones.
-			float length = h * (ChWinZ0 - 0.12f * Mathf.Abs(spread) / 1.25f);
-			float radius = w * SnTread;
+			float length = h * (0.78f - 0.12f * Mathf.Abs(spread) / 1.25f);
+			float radius = w * 0.055f;
 			Color32 col = Color32.Lerp(new Color32(158, 184, 72, 255), new Color32(224, 206, 84, 255), (float)rng.NextDouble());
 
 			for (float s = 0f; s <= length; s++)
@@ -767,7 +767,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 								shade *= 0.7f;
 							}
 
-							px[y * w + x] = new Color32(B(col.r * shade), B(col.g * shade), B(col.b * StairW * shade), 255);
+							px[y * w + x] = new Color32(B(col.r * shade), B(col.g * shade), B(col.b * 0.95f * shade), 255);
 						}
 					}
 				}

@@ -17,7 +17,7 @@ namespace CalvoTix
             // large cabbage and pea beds get wider rows
             bool salad = (crop == 15 || crop == PeaLine) &&
                          (segs != null || Vector2.Distance(q[0], q[1]) * Vector2.Distance(q[0], q[3]) > 2000f);
-            if (salad) pitch = crop == 15 ? StairW : 1.5f;
+            if (salad) pitch = crop == 15 ? 0.95f : 1.5f;
             // E.g. q[0]–q[1] of 10 with pitch 1.5 gives floor(6.67) = 6 rows, and never fewer than
             // one.
             rows = segs != null ? segs.Count : Mathf.Max(1, Mathf.FloorToInt(Vector2.Distance(q[0], q[1]) / pitch));
@@ -51,13 +51,13 @@ namespace CalvoTix
                     case 3: Ridge(frame, ground, A, B, 0.62f, 0.24f); N += PotatoRow(leaf, rnd, ground, A, B); break;
                     // Crop 4 lays ridges only; it adds no plants to N and no leaf mesh is made for
                     // it.
-                    case 4: Ridge(frame, ground, A, B, 0.55f, TkFloor); break;
+                    case 4: Ridge(frame, ground, A, B, 0.55f, 0.06f); break;
                     case 9: N += HempRow(stems, leaf, fruit, stakes, rnd, ground, A, B, 1.7f, 0.6f, 0.75f, 0.11f); break;
                     case 10: N += TobaccoRow(stems, leaf, fruit, rnd, ground, A, B); break;
                     case 11: N += HempRow(stems, leaf, fruit, stakes, rnd, ground, A, B, 1.3f, 0.6f, 0.9f, 0.13f); break;
                     case 13: N += WheatRow(leaf, rnd, ground, A, B); break;
                     case 15: N += CabbageRow(fruit, leaf, rnd, ground, A, B, salad ? 0.75f : 0.55f); break;
-                    case 16: N += PeaRow(leaf, stakes, rnd, ground, A, B, salad ? GateHalfPost : 0.3f); break;
+                    case 16: N += PeaRow(leaf, stakes, rnd, ground, A, B, salad ? 0.42f : 0.3f); break;
                     case 18: case 22: case 23: N += TeaRow(leaf, rnd, ground, A, B); break;
                     case 20: N += WheatRow(leaf, rnd, ground, A, B); break; // rice
                     case 21: Ridge(frame, ground, A, B, 0.9f, 0.05f); N += CoffeeRow(leaf, fruit, rnd, ground, A, B); break;
@@ -92,7 +92,7 @@ namespace CalvoTix
         static int TeaRow(Mb leaf, System.Random rnd, Func<float, float, float> ground, Vector2 a, Vector2 b)
         {
             float len = Vector2.Distance(a, b);
-            if (len < KiGrassHi) return 0;
+            if (len < 0.4f) return 0;
             Vector2 dir = (b - a) / len;
             int N = 0;
             // One bush a metre, jittered ±0.1: len 3 gives bushes at 0.5, 1.5 and 2.5.
@@ -101,7 +101,7 @@ namespace CalvoTix
                 Vector2 at = a + dir * (u + ((float)rnd.NextDouble() - 0.5f) * 0.2f);
                 float h = ground.Invoke(at.x, at.y);
                 float tall = 0.75f + 0.25f * (float)rnd.NextDouble();
-                float wide = StairW + 0.25f * (float)rnd.NextDouble();
+                float wide = 0.95f + 0.25f * (float)rnd.NextDouble();
                 // 0–180° covers every heading, since a card turned 180° lies in the same plane;
                 // the three cards 60° apart form a six-armed star from above.
                 float rot = (float)rnd.NextDouble() * 180f;
@@ -125,7 +125,7 @@ namespace CalvoTix
             for (float u = 0.1f; u < len - 0.1f; u += 0.12f)
             {
                 Vector2 at = a + dir * u + new Vector2(dir.y, -dir.x) * (((float)rnd.NextDouble() - 0.5f) * 0.08f);
-                float tall = GravelOut + 0.25f * (float)rnd.NextDouble();
+                float tall = 0.85f + 0.25f * (float)rnd.NextDouble();
                 Vector3 c = new Vector3(at.x, ground.Invoke(at.x, at.y) - 0.02f + tall * 0.5f, at.y);
                 float rot = (float)rnd.NextDouble() * 180f;
                 foreach (float turn in new[] { 0f, 90f })
@@ -149,9 +149,8 @@ namespace CalvoTix
             {
                 float x0 = w * 0.5f + ((float)r.NextDouble() - 0.5f) * w * 0.3f;
                 float lean = ((float)r.NextDouble() - 0.5f) * 0.35f;
-                // If PlOld exceeds 0.2, top can pass h; the bounds checks below then skip those
-                // pixels and the stalk is cut at the edge.
-                float top = h * (0.8f + PlOld * (float)r.NextDouble());
+                // 0.8 + 0.18 is under 1, so top stays under h.
+                float top = h * (0.8f + 0.18f * (float)r.NextDouble());
                 Color32 straw = Color32.Lerp(new Color32(176, 150, 82, 255), new Color32(212, 186, 112, 255), (float)r.NextDouble());
                 for (float y = 0f; y < top; y += 0.5f)
                 {
@@ -282,7 +281,7 @@ namespace CalvoTix
             float len = Vector2.Distance(a, b);
             Vector2 dir = (b - a) / len;
             int N = 0;
-            for (float u = 0.3f; u < len - 0.3f; u += GateHalfPost)
+            for (float u = 0.3f; u < len - 0.3f; u += 0.42f)
             {
                 Vector2 at = a + dir * (u + ((float)rnd.NextDouble() - 0.5f) * 0.1f);
                 // Likewise 0.24 is the potato ridge height set in CropRows; keep the two in step.
@@ -292,7 +291,7 @@ namespace CalvoTix
                 foreach (float turn in new[] { 0f, 90f })
                 {
                     Vector3 side = Quaternion.AngleAxis(rot + turn, Vector3.up) * Vector3.right;
-                    potato.Card(c, side, Vector3.up, GateHalfPost + 0.08f * (float)rnd.NextDouble(), OasisFlameScale);
+                    potato.Card(c, side, Vector3.up, 0.42f + 0.08f * (float)rnd.NextDouble(), 0.36f);
                 }
                 N++;
             }
@@ -314,7 +313,7 @@ namespace CalvoTix
             {
                 Vector2 at = a + dir * u;
                 Vector3 foot = new Vector3(at.x, ground.Invoke(at.x, at.y), at.y);
-                Vector3 top = foot + Vector3.up * AkRW;
+                Vector3 top = foot + Vector3.up * 1.55f;
                 stakes.Log(foot - Vector3.up * 0.25f, top, 0.02f, 5);
                 if (!first) stakes.Log(prevTop - Vector3.up * 0.05f, top - Vector3.up * 0.05f, 0.006f, 4);
                 prevTop = top;
@@ -356,24 +355,24 @@ namespace CalvoTix
             int N = 0;
             for (float u = 0.3f; u < len - 0.3f; u += step)
             {
-                Vector2 at = a + dir * (u + ((float)rnd.NextDouble() - 0.5f) * 0.08f) + new Vector2(dir.y, -dir.x) * (((float)rnd.NextDouble() - 0.5f) * TkFloor);
+                Vector2 at = a + dir * (u + ((float)rnd.NextDouble() - 0.5f) * 0.08f) + new Vector2(dir.y, -dir.x) * (((float)rnd.NextDouble() - 0.5f) * 0.06f);
                 Vector3 foot = new Vector3(at.x, ground.Invoke(at.x, at.y) - 0.02f, at.y);
                 float r = 0.1f + 0.03f * (float)rnd.NextDouble();
-                // The head is squashed to 0.88 of its radius vertically and raised by r*GravelOut.
-                heads.Ball(foot + Vector3.up * (r * GravelOut), new Vector3(r, r * 0.88f, r), 6, 3);
+                // The head is squashed to 0.88 of its radius vertically and raised by r*0.85.
+                heads.Ball(foot + Vector3.up * (r * 0.85f), new Vector3(r, r * 0.88f, r), 6, 3);
                 // Next(2) returns 0 or 1, so each head gets 5 or 6 leaves.
                 int nl = 5 + rnd.Next(2);
                 float az0 = (float)rnd.NextDouble() * Mathf.PI * 2f;
                 for (int i = 0; i < nl; i++)
                 {
-                    float az = az0 + i * Mathf.PI * 2f / nl + ((float)rnd.NextDouble() - 0.5f) * KiGrassHi;
+                    float az = az0 + i * Mathf.PI * 2f / nl + ((float)rnd.NextDouble() - 0.5f) * 0.4f;
                     // Tilt is an angle in degrees above horizontal, converted for Cos and Sin.
-                    float tilt = (TsSawE + KSawYaw * (float)rnd.NextDouble()) * Mathf.Deg2Rad;
+                    float tilt = (22f + 26f * (float)rnd.NextDouble()) * Mathf.Deg2Rad;
                     Vector3 pan = new Vector3(Mathf.Cos(az), 0f, Mathf.Sin(az));
                     Vector3 up = (pan * Mathf.Cos(tilt) + Vector3.up * Mathf.Sin(tilt)).normalized;
                     Vector3 across = Vector3.Cross(Vector3.up, pan).normalized;
-                    float l = SnWinR + 0.08f * (float)rnd.NextDouble();
-                    float w = 0.3f + TkFloor * (float)rnd.NextDouble();
+                    float l = 0.34f + 0.08f * (float)rnd.NextDouble();
+                    float w = 0.3f + 0.06f * (float)rnd.NextDouble();
                     // The centre is pushed out along the leaf by half its length plus a quarter of
                     // the head radius, so the leaf base starts at the head's edge, not inside it.
                     leaves.Card(foot + Vector3.up * 0.05f + up * (l * 0.5f + r * 0.25f), across, up, w, l);
@@ -410,7 +409,7 @@ namespace CalvoTix
             {
                 Vector2 at = a + dir * (u + ((float)rnd.NextDouble() - 0.5f) * 0.1f);
                 Vector3 foot = new Vector3(at.x, ground.Invoke(at.x, at.y), at.y);
-                foreach (float lift in new[] { 0.28f, KhDado, SageLine })
+                foreach (float lift in new[] { 0.28f, 0.68f, 1.05f })
                 {
                     // Any vine layer above 0.9 is dropped about 30% of the time.
                     if (lift > 0.9f && rnd.NextDouble() < 0.3) continue;
@@ -430,9 +429,9 @@ namespace CalvoTix
             float len = Vector2.Distance(a, b);
             Vector2 dir = (b - a) / len;
             int N = 0;
-            for (float u = 0.25f; u < len - 0.25f; u += KiGrassHi)
+            for (float u = 0.25f; u < len - 0.25f; u += 0.4f)
             {
-                Vector2 at = a + dir * (u + ((float)rnd.NextDouble() - 0.5f) * FhPartT);
+                Vector2 at = a + dir * (u + ((float)rnd.NextDouble() - 0.5f) * 0.15f);
                 Vector3 foot = new Vector3(at.x, ground.Invoke(at.x, at.y), at.y);
                 float rot = (float)rnd.NextDouble() * 180f;
                 for (int k = 0; k < 2; k++)
@@ -440,7 +439,7 @@ namespace CalvoTix
                     Vector3 side = Quaternion.AngleAxis(rot + k * 80f, Vector3.up) * Vector3.right;
                     // Turning -65° about the card's own side axis tips it well off upright so the
                     // vines lie low.
-                    Vector3 up = Quaternion.AngleAxis(-65f + ((float)rnd.NextDouble() - 0.5f) * SageTile, side) * Vector3.up;
+                    Vector3 up = Quaternion.AngleAxis(-65f + ((float)rnd.NextDouble() - 0.5f) * 24f, side) * Vector3.up;
                     sweet.Card(foot + Vector3.up * 0.16f + side * 0.08f, side, up, 0.7f, 0.62f);
                 }
                 N++;

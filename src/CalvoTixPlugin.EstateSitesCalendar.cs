@@ -105,7 +105,7 @@ namespace CalvoTix
                 DockZ - x * Mathf.Sin(grb) + z * Mathf.Cos(grb));
             // The dock's corners go round the same way as the fort's (low-z side first, toward
             // +x), which is the order VolumeMesh needs for outward sides.
-            HouseVolume(go, "dock volume", new[] { ga(-1f, -5.8f), ga(21.9f, -5.8f), ga(21.9f, ChFloorY), ga(-1f, ChFloorY) }, 0.5f, 3f);
+            HouseVolume(go, "dock volume", new[] { ga(-1f, -5.8f), ga(21.9f, -5.8f), ga(21.9f, 5.8f), ga(-1f, 5.8f) }, 0.5f, 3f);
             // And the farmyard's own plot: shore and the slope between it and the fort, high enough to hold a
             // thing standing on it.
             HouseVolume(go, "farmyard volume",
@@ -239,7 +239,7 @@ namespace CalvoTix
             Camera cam = Camera.main;
             if (cam == null) return;
             // Put back only with the player near the estate.
-            if (Vector3.Distance(cam.transform.position, _root.position) > MarketYaw) return;
+            if (Vector3.Distance(cam.transform.position, _root.position) > 350f) return;
             if (!KeptStands(_estateItems, _group, () => _dockGroup == null || _dockGroup.activeInHierarchy)) return; // welded, or no wharf
             try { Physics.SyncTransforms(); } // the wharf's weld must be real before anything is cast down to its deck
             catch (Exception) { }
@@ -306,7 +306,7 @@ namespace CalvoTix
         private void BuildSign(Transform g, Shader sh, Material timber, Material boards)
         {
             if (_estateSale == null || _estateSale.isPurchased()) return; // a year opened at a port already bought
-            Vector3 sp = V(_westStart.x + KiGrassHi, 0f, _westStart.z - 1.6f);
+            Vector3 sp = V(_westStart.x + 0.4f, 0f, _westStart.z - 1.6f);
             sp.y = Ground(sp.x, sp.z);
             _sign = new GameObject("for sale sign");
             _sign.transform.SetParent(g, false);
@@ -322,7 +322,7 @@ namespace CalvoTix
             bm.Box(V(-0.50f, -0.30f, -0.03f), V(0.50f, 0.30f, 0.03f));
             board.AddComponent<MeshFilter>().sharedMesh = bm.Mesh("sign board");
             board.AddComponent<MeshRenderer>().sharedMaterial = timber;
-            board.AddComponent<BoxCollider>().size = new Vector3(1f, 0.6f, TkFloor);
+            board.AddComponent<BoxCollider>().size = new Vector3(1f, 0.6f, 0.06f);
             int wb = WorldButtonLayer();
             board.layer = wb; // the config screen's world-button sweep looks here
             GameObject pr = new GameObject("price");
@@ -360,7 +360,7 @@ namespace CalvoTix
             _doorSign.transform.localPosition = new Vector3(leafW * 0.5f, 1.5f, 0.08f);
             _doorSign.transform.localRotation = Quaternion.Euler(0f, 180f, 0f); // outward, facing back into the fort
             Mb bm = new Mb(1f, true);
-            bm.Box(V(-.31f, -.15f, -.015f), V(.31f, FhPartT, StripUp));
+            bm.Box(V(-.31f, -.15f, -.015f), V(.31f, 0.15f, 0.015f));
             GameObject board = new GameObject("board");
             board.transform.SetParent(_doorSign.transform, false);
             board.AddComponent<MeshFilter>().sharedMesh = bm.Mesh("door sign board");
@@ -380,7 +380,7 @@ namespace CalvoTix
             tm.color = new Color(.05f, .04f, .03f);
             Font cfont = GameFont("IMMORTAL");
             if (cfont != null) { tm.font = cfont; pr.GetComponent<MeshRenderer>().sharedMaterial = TextMat(cfont); }
-            Frame(board.transform, timber, .62f, .3f, StripUp);
+            Frame(board.transform, timber, .62f, .3f, 0.015f);
             OutpostSaleSign os = board.AddComponent<OutpostSaleSign>();
             os.sale = _estateSale;
             // The door board's description carries the price as well, read at build time just like

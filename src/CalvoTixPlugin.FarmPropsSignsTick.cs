@@ -38,22 +38,22 @@ namespace CalvoTix
                           W(s * 0.28f, 0.6f, -0.78f),
                           0.026f, 6);   // shaft
                 heavy.Log(W(s * 0.28f, 0.6f, -0.78f),
-                          W(s * 0.29f, 0.62f, GrcTableN),
+                          W(s * 0.29f, 0.62f, -0.95f),
                           0.032f, 6);    // grip
                 heavy.Log(W(s * 0.21f, 0.44f, -0.3f),
-                          W(s * 0.22f, KdTop, -0.36f),
+                          W(s * 0.22f, -0.02f, -0.36f),
                           0.022f, 5);     // leg
             }
             heavy.Sheet(W(-0.22f, 0.44f, -0.3f), W(-0.22f, 0.44f, 0.3f), W(0.22f, 0.44f, 0.3f),
                         W(0.22f, 0.44f, -0.3f), 0.02f);
-            heavy.Sheet(W(-0.22f, 0.44f, -0.3f), W(-0.34f, KhDado, -0.4f),
-                        W(-0.34f, KhDado, KiGrassHi), W(-0.22f, 0.44f, 0.3f), 0.02f);
+            heavy.Sheet(W(-0.22f, 0.44f, -0.3f), W(-0.34f, 0.68f, -0.4f),
+                        W(-0.34f, 0.68f, 0.4f), W(-0.22f, 0.44f, 0.3f), 0.02f);
             heavy.Sheet(W(0.22f, 0.44f, -0.3f), W(0.22f, 0.44f, 0.3f),
-                        W(SnWinR, KhDado, KiGrassHi), W(SnWinR, KhDado, -0.4f), 0.02f);
-            heavy.Sheet(W(-0.22f, 0.44f, 0.3f), W(-0.34f, KhDado, 0.52f),
-                        W(SnWinR, KhDado, 0.52f), W(0.22f, 0.44f, 0.3f), 0.02f);
+                        W(0.34f, 0.68f, 0.4f), W(0.34f, 0.68f, -0.4f), 0.02f);
+            heavy.Sheet(W(-0.22f, 0.44f, 0.3f), W(-0.34f, 0.68f, 0.52f),
+                        W(0.34f, 0.68f, 0.52f), W(0.22f, 0.44f, 0.3f), 0.02f);
             heavy.Sheet(W(-0.22f, 0.44f, -0.3f), W(0.22f, 0.44f, -0.3f),
-                        W(SnWinR, KhDado, -0.4f), W(-0.34f, KhDado, -0.4f), 0.02f);
+                        W(0.34f, 0.68f, -0.4f), W(-0.34f, 0.68f, -0.4f), 0.02f);
             Vector3 malH = W(0f, 0.45f, 0.02f);
             Cone(grass, malH.x, malH.z, 0.24f, malH.y, malH.y + 0.17f, 7, 0.02f);
             GameObject barrow = new GameObject("wheelbarrow");
@@ -63,25 +63,25 @@ namespace CalvoTix
             // The collider sits on the barrow object, which has the same spot and turn, so its
             // corners are in barrow-local units.
             BoxCol(barrow.transform, "wheelbarrow",
-                   V(-0.34f, 0f, -0.5f), V(SnWinR, KhDado, 0.8f));   // wheel too, or you walk into the wheel
+                   V(-0.34f, 0f, -0.5f), V(0.34f, 0.68f, 0.8f));   // wheel too, or you walk into the wheel
 
             // A canvas sack, tied at the neck.
-            float kx = HF2, kz = 1.25f, kg = ground(kx, kz);
+            float kx = 2.95f, kz = 1.25f, kg = ground(kx, kz);
             sack.Log(V(kx, kg - 0.02f, kz), V(kx, kg + 0.3f, kz), 0.2f, 8);
-            sack.Log(V(kx, kg + 0.3f, kz), V(kx + 0.01f, kg + GateHalfPost, kz), FhPartT, 8);
-            Cone(sack, kx + 0.01f, kz, FhPartT, kg + GateHalfPost, kg + 0.5f, 8, 0.01f);
-            dark.Log(V(kx + 0.01f, kg + 0.47f, kz), V(kx + 0.01f, kg + 0.5f, kz), TkFloor, 6);
+            sack.Log(V(kx, kg + 0.3f, kz), V(kx + 0.01f, kg + 0.42f, kz), 0.15f, 8);
+            Cone(sack, kx + 0.01f, kz, 0.15f, kg + 0.42f, kg + 0.5f, 8, 0.01f);
+            dark.Log(V(kx + 0.01f, kg + 0.47f, kz), V(kx + 0.01f, kg + 0.5f, kz), 0.06f, 6);
             Cone(sack, kx + 0.02f, kz, 0.05f, kg + 0.5f, kg + 0.58f, 6, 0.01f);
             BoxCol(f, "canvas sack", V(kx - 0.2f, kg, kz - 0.2f), V(kx + 0.2f, kg + 0.5f, kz + 0.2f));
 
             // Compost heap, with a spade stuck in it.
-            float hx = 4.15f, hz = KhNotchX, hg = ground(hx, hz);
-            Cone(grass, hx, hz, 0.75f, hg - TkFloor, hg + 0.46f, 9, 0.02f);
-            Cone(grass, hx + 0.32f, hz + 0.22f, GateHalfPost, hg - 0.04f, hg + 0.33f, 7, 0.02f);
-            Cone(grass, hx - 0.28f, hz - PlCellB, 0.38f, hg - 0.04f, hg + 0.28f, 7, 0.02f);
+            float hx = 4.15f, hz = -1.3f, hg = ground(hx, hz);
+            Cone(grass, hx, hz, 0.75f, hg - 0.06f, hg + 0.46f, 9, 0.02f);
+            Cone(grass, hx + 0.32f, hz + 0.22f, 0.42f, hg - 0.04f, hg + 0.33f, 7, 0.02f);
+            Cone(grass, hx - 0.28f, hz - 0.26f, 0.38f, hg - 0.04f, hg + 0.28f, 7, 0.02f);
             BoxCol(f, "compost heap", V(hx - 0.55f, hg - 0.1f, hz - 0.55f), V(hx + 0.55f, hg + 0.3f, hz + 0.55f));
-            Vector3 blade = V(hx - FhPartT, hg + PlCellB, hz + 0.05f);
-            Vector3 grip = V(hx - GateHalfPost, hg + 1.22f, hz + 0.28f);
+            Vector3 blade = V(hx - 0.15f, hg + 0.26f, hz + 0.05f);
+            Vector3 grip = V(hx - 0.42f, hg + 1.22f, hz + 0.28f);
             // The spade's own axes: up runs blade to grip, across is level and square to it.
             Vector3 up = (grip - blade).normalized;
             Vector3 across = Vector3.Cross(up, Vector3.up).normalized;
@@ -96,7 +96,7 @@ namespace CalvoTix
             Vector3 from = V(2f, 0f, 2f);
             float rg = ground(2.5f, 2.25f);
             Vector3 foot = V(2.52f, rg - 0.02f, 2.26f);
-            Vector3 head = V(DoorH, rg + 1.62f, 2.07f);
+            Vector3 head = V(2.1f, rg + 1.62f, 2.07f);
             Vector3 along = (head - foot).normalized;
             Vector3 side = Vector3.Cross(along, Vector3.up).normalized;
             // A level direction from the point (2, 0, 2) out to the rake head, so the teeth point
@@ -222,7 +222,7 @@ namespace CalvoTix
                 float cx = Mathf.Clamp(x, x0 + r, x1 - r), cy = Mathf.Clamp(y, y0 + r, y1 - r);
                 float rect = r - Vector2.Distance(new Vector2(x, y), new Vector2(cx, cy));
                 // the pointed tail, along the bottom
-                Vector2 tl = new Vector2(w * 0.24f, y0 + 2), tr = new Vector2(w * OasisFlameScale, y0 + 2), tip = new Vector2(w * 0.2f, 2);
+                Vector2 tl = new Vector2(w * 0.24f, y0 + 2), tr = new Vector2(w * 0.36f, y0 + 2), tip = new Vector2(w * 0.2f, 2);
                 float d1 = (tr.x - tl.x) * (y - tl.y) - (tr.y - tl.y) * (x - tl.x);
                 float d2 = (tip.x - tr.x) * (y - tr.y) - (tip.y - tr.y) * (x - tr.x);
                 float d3 = (tl.x - tip.x) * (y - tip.y) - (tl.y - tip.y) * (x - tip.x);
@@ -313,7 +313,7 @@ namespace CalvoTix
             // Starts at 1 so empty text doesn't divide by zero.
             int longest = 1;
             foreach (string l in text.Split('\n')) longest = Mathf.Max(longest, l.Length);
-            return Mathf.Clamp(OasisFlameScale / longest, 0.028f, 0.042f);      // long lines keep to the board
+            return Mathf.Clamp(0.36f / longest, 0.028f, 0.042f);      // long lines keep to the board
         }
 
         /// <summary>Text size for the bigger boards: fits both the longest line and the number
@@ -323,7 +323,7 @@ namespace CalvoTix
             string[] lines = text.Split('\n');
             int longest = 1; foreach (string l in lines) longest = Mathf.Max(longest, l.Length);
             // Also limited by the line count, so a tall stack of words fits the board's height.
-            return Mathf.Clamp(Mathf.Min(OasisFlameScale / longest, 0.54f / (lines.Length * FwDeck)), 0.028f, KhPostHalf);
+            return Mathf.Clamp(Mathf.Min(0.36f / longest, 0.54f / (lines.Length * 5.06f)), 0.028f, 0.075f);
         }
 
         private Material PaleBoard()
@@ -388,7 +388,7 @@ namespace CalvoTix
             // The board rises 0.6 for each unit of scale: scale 1.5 puts it at 1.75.
             float boardH = 1.45f + (scale - 1f) * 0.6f, postHalf = bigBoard ? 0.08f : 0.05f;
             Mb posts = new Mb(1.6f, false);
-            posts.Box(V(-postHalf, -0.4f, 0.04f * scale), V(postHalf, boardH + 0.3f * scale + FhPartT, 0.04f * scale + (bigBoard ? 0.16f : 0.1f)));
+            posts.Box(V(-postHalf, -0.4f, 0.04f * scale), V(postHalf, boardH + 0.3f * scale + 0.15f, 0.04f * scale + (bigBoard ? 0.16f : 0.1f)));
             posts.Make(go.transform, "post", timber);
 
             GameObject board = new GameObject("board");
@@ -399,7 +399,7 @@ namespace CalvoTix
             plank.Box(V(-0.5f, -0.3f, -0.03f), V(0.5f, 0.3f, 0.03f));
             board.AddComponent<MeshFilter>().sharedMesh = plank.Mesh("sign board");
             board.AddComponent<MeshRenderer>().sharedMaterial = boards;
-            board.AddComponent<BoxCollider>().size = new Vector3(1f, 0.6f, TkFloor);
+            board.AddComponent<BoxCollider>().size = new Vector3(1f, 0.6f, 0.06f);
             // The board is a child of the post, so it needs the click layer set on it directly.
             int wantLayer = WorldButtonLayer(); board.layer = wantLayer;   // a child, so it needs its own click layer chosen
 
@@ -447,7 +447,7 @@ namespace CalvoTix
             // A click target over the shopkeeper: asking him turns his words over.
             GameObject pt = new GameObject("ask the manager");
             pt.transform.SetParent(g.transform, false);
-            pt.transform.localPosition = V(0f, StairW, 0f);
+            pt.transform.localPosition = V(0f, 0.95f, 0f);
             pt.AddComponent<MeshFilter>();
             pt.AddComponent<MeshRenderer>().enabled = false;
             // The click target is a child object, so it gets the click layer set on it directly.

@@ -30,14 +30,14 @@ namespace CalvoTix
                 {
                     centre,
                     centre + along * radius * 0.8f,
-                    centre + across * radius * GravelOut - along * radius * 0.05f,
-                    centre - across * radius * GravelOut - along * radius * 0.05f,
+                    centre + across * radius * 0.85f - along * radius * 0.05f,
+                    centre - across * radius * 0.85f - along * radius * 0.05f,
                     centre + across * radius * 0.5f - along * radius * 0.65f,
                     centre - across * radius * 0.5f - along * radius * 0.65f,
                 };
-                float[] lobeRadii = { radius * 0.72f, radius * 0.5f, radius * 0.55f, radius * 0.55f, radius * GateHalfPost, radius * GateHalfPost };
+                float[] lobeRadii = { radius * 0.72f, radius * 0.5f, radius * 0.55f, radius * 0.55f, radius * 0.42f, radius * 0.42f };
                 Vector2 stemFrom = centre - along * radius * 0.7f;
-                Vector2 stemTo = centre + along * radius * GravelOut;
+                Vector2 stemTo = centre + along * radius * 0.85f;
                 int x0 = Mathf.FloorToInt(cx - 2f * radius);
                 int x1 = Mathf.CeilToInt(cx + 2f * radius);
                 int z0 = Mathf.FloorToInt(cz - 2f * radius);
@@ -61,7 +61,7 @@ namespace CalvoTix
                         // size 64 gives -3 % 64 = -3, then 61.
                         int wx = (x % size + size) % size;
                         int wz = (z % size + size) % size;
-                        float shade = best > 0.84f ? KhDado : 1f - 0.12f * best;
+                        float shade = best > 0.84f ? 0.68f : 1f - 0.12f * best;
                         // A slight brightness slope across the leaf, higher towards lower x and z.
                         shade += 0.1f * ((-(x - cx) - (z - cz)) / radius) * 0.5f;
                         // Projects the pixel onto the stem segment, clamped to its ends; pixels
@@ -117,7 +117,7 @@ namespace CalvoTix
                         if (x < 0 || y < 0 || x >= w || y >= h) continue;
                         float d = Vector2.Distance(new Vector2(x, y), new Vector2(cx, cy)) / radius;
                         if (d > 1f) continue;
-                        float shade = d > 0.75f ? ChWinZ0 : 1f;
+                        float shade = d > 0.75f ? 0.78f : 1f;
                         pixels[y * w + x] = new Color32(B(tint.r * shade), B(tint.g * shade), B(tint.b * shade), 255);
                     }
                 }
@@ -147,7 +147,7 @@ namespace CalvoTix
                 _crocusProto = new GameObject("calvotix crocus 3");
                 _crocusProto.SetActive(false);
                 _crocusProto.transform.SetParent(transform, false);
-                _crocusProto.AddComponent<MeshFilter>().sharedMesh = CrocusMesh(SnWinR, 0.3f);
+                _crocusProto.AddComponent<MeshFilter>().sharedMesh = CrocusMesh(0.34f, 0.3f);
                 Texture2D tex = CrocusTex(128);
                 Material mat = null;
                 // Copies the material of an existing grass prototype so the crocus gets the same
@@ -240,17 +240,17 @@ namespace CalvoTix
             float height = size;
             for (int n = 0; n < GreenTeaLine; n++)
             {
-                float x0 = width * (PlOld + 0.64f * (float)rng.NextDouble());
+                float x0 = width * (0.18f + 0.64f * (float)rng.NextDouble());
                 float lean = ((float)rng.NextDouble() - 0.5f) * 0.7f;
                 float bend = ((float)rng.NextDouble() - 0.5f) * 0.004f;
-                float length = height * (0.55f + GateHalfPost * (float)rng.NextDouble());
+                float length = height * (0.55f + 0.42f * (float)rng.NextDouble());
                 Color32 green = Color32.Lerp(new Color32(58, 96, (byte)AnkhIsland, 255), new Color32(108, 146, 66, 255), (float)rng.NextDouble());
                 for (float y = 0f; y < length; y += 0.5f)
                 {
                     float x = x0 + lean * y + bend * y * y;
                     float t = y / length;
                     int row = Mathf.RoundToInt(y);
-                    int half = t < GravelOut ? 1 : 0;
+                    int half = t < 0.85f ? 1 : 0;
                     Color32 col = Color32.Lerp(Color32.Lerp(green, new Color32((byte)AbbeyIsland, 58, (byte)SnIsland, 255), 0.5f * (1f - t)), green, t);
                     for (int dx = -half; dx <= half; dx++)
                     {
@@ -282,7 +282,7 @@ namespace CalvoTix
                         float u = (x - fx) / radius;
                         float v = (y - fy) / (radius * 1.3f);
                         float edge = 1f - 0.25f * Mathf.Abs(Mathf.Sin(Mathf.Atan2(v, u) * 3f));
-                        if (u * u + v * v > edge * edge || v > StairW) continue;
+                        if (u * u + v * v > edge * edge || v > 0.95f) continue;
                         Color32 petal = Color32.Lerp(new Color32(146, 106, 182, 255), new Color32(204, 178, 224, 255), 0.5f + 0.5f * v);
                         if (Mathf.Abs(u) < 0.12f) petal = Color32.Lerp(petal, new Color32(110, 70, 146, 255), 0.5f);
                         pixels[y * size + x] = petal;
@@ -454,7 +454,7 @@ namespace CalvoTix
             _road = Config.Bind("Grounds", "Road to the village", true, "Lanes painted into the island's ground, in memory: sand down by the beach and the village, gravel wheel-tracks with grass between them up on the hump and round the fields. From the front door up the hump, round the fields to the village, with a lane between the fields, one north between the far fields and one to the shore; and Edric's lanes west to the tobacco fields, past the fig orchard to the banana grove, past the farmyard, and from the north lane to the village green.");
             _vineyard = Config.Bind("Grounds", "Vineyard", true, "Rows of vines on timber posts and wires either side of the road up the hump, the ground under them worked soil.");
             _fences = Config.Bind("Grounds", "Fences round the fields", true, "The open ends of the island's fields closed with copies of its own fence pieces (Edric's orange lines).");
-            _grassReach = Config.Bind("Grounds", "Grass and crocus draw distance (m)", 400f, new ConfigDescription("How far the island's grass and the saffron crocus are drawn while you are on Saffron (16 Oct: the game's own is 250 m; the old setting lowered it). Never set below the game's own; it goes back as you sail away. Higher costs a little speed.", new AcceptableValueRange<float>(80f, AnkhRowCap)));
+            _grassReach = Config.Bind("Grounds", "Grass and crocus draw distance (m)", 400f, new ConfigDescription("How far the island's grass and the saffron crocus are drawn while you are on Saffron (16 Oct: the game's own is 250 m; the old setting lowered it). Never set below the game's own; it goes back as you sail away. Higher costs a little speed.", new AcceptableValueRange<float>(80f, 1000f)));
         }
 
         private void GrassReach()

@@ -45,22 +45,22 @@ namespace CalvoTix
                 Vector2 b = leaf[(i + 1) % leaf.Count];
                 Vector2 edge = (b - a).normalized;
                 Vector2 n = new Vector2(-edge.y, edge.x);
-                // The normal is turned toward the middle, so the frame band of width KhDoorT runs
+                // The normal is turned toward the middle, so the frame band of width 0.035 m runs
                 // inward from the outline.
                 if (Vector2.Dot(n, hc - (a + b) * 0.5f) < 0f)
                     n = -n;
-                Vector2 a2 = a + n * KhDoorT, b2 = b + n * KhDoorT;
+                Vector2 a2 = a + n * 0.035f, b2 = b + n * 0.035f;
                 for (int f = 0; f < 2; f++)
                 {
                     // The two faces of the frame band; a face at negative z faces back, otherwise
                     // forward.
-                    float z = f == 0 ? KdTop : 0.02f;
+                    float z = f == 0 ? -0.02f : 0.02f;
                     lw.Poly(new[] { V(a.x, a.y, z), V(b.x, b.y, z), V(b2.x, b2.y, z), V(a2.x, a2.y, z) },
                         z < 0f ? Vector3.back : Vector3.forward, new Vector3(edge.x, edge.y, 0f), Vector3.Cross(z < 0f ? Vector3.back : Vector3.forward, new Vector3(edge.x, edge.y, 0f)));
                 }
                 // The outer and inner walls of the band between the two faces.
-                lw.Face(V(a.x, a.y, KdTop), V(b.x, b.y, KdTop), V(b.x, b.y, 0.02f), V(a.x, a.y, 0.02f), new Vector3(-n.x, -n.y, 0f), new Vector3(edge.x, edge.y, 0f), Vector3.forward);
-                lw.Face(V(a2.x, a2.y, KdTop), V(b2.x, b2.y, KdTop), V(b2.x, b2.y, 0.02f), V(a2.x, a2.y, 0.02f), new Vector3(n.x, n.y, 0f), new Vector3(edge.x, edge.y, 0f), Vector3.forward);
+                lw.Face(V(a.x, a.y, -0.02f), V(b.x, b.y, -0.02f), V(b.x, b.y, 0.02f), V(a.x, a.y, 0.02f), new Vector3(-n.x, -n.y, 0f), new Vector3(edge.x, edge.y, 0f), Vector3.forward);
+                lw.Face(V(a2.x, a2.y, -0.02f), V(b2.x, b2.y, -0.02f), V(b2.x, b2.y, 0.02f), V(a2.x, a2.y, 0.02f), new Vector3(n.x, n.y, 0f), new Vector3(edge.x, edge.y, 0f), Vector3.forward);
             }
             Vector3[] lhv = new Vector3[leaf.Count], lgv = new Vector3[leaf.Count];
             for (int i = 0; i < leaf.Count; i++)
@@ -77,7 +77,7 @@ namespace CalvoTix
             for (int i = 0; i < leaf.Count; i++)
             {
                 lge[i] = V(leaf[i].x, leaf[i].y, 0.02f);
-                lgi[i] = V(leaf[i].x, leaf[i].y, KdTop);
+                lgi[i] = V(leaf[i].x, leaf[i].y, -0.02f);
             }
             // Two caps at the frame's two faces; as a convex collider they make one solid slab
             // covering the whole leaf to click on.
@@ -570,9 +570,9 @@ namespace CalvoTix
                 // SampleHeight is relative to the terrain, so adding tp.y gives world height;
                 // taking dh away gives the ground as it was.
                 float tHere = c.terr.SampleHeight(at) + tp.y - dh;
-                // Only things whose lowest point lay from 1 m under the old ground to KiGrassHi
+                // Only things whose lowest point lay from 1 m under the old ground to 0.4 m
                 // above it are moved; the rest are counted as left.
-                if (at.y > tHere + KiGrassHi || at.y < tHere - 1f)
+                if (at.y > tHere + 0.4f || at.y < tHere - 1f)
                 {
                     left++;
                     continue;

@@ -451,7 +451,7 @@ namespace CalvoTix
             if (Vector2.Dot(inward, middle - foot) < 0f) { inward = -inward; }
             // Points already on the room's side of the edge are not in the wall.
             if (Vector2.Dot(inward, p - foot) > 0f) { return false; }
-            into = foot + inward * FhPartT;
+            into = foot + inward * 0.15f;
             return true;
         }
 

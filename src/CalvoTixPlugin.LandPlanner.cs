@@ -378,9 +378,9 @@ namespace CalvoTix
             tab.transform.localPosition = pos;
             tab.transform.localRotation = log.transform.localRotation;
             Vector3 scale = log.transform.localScale;
-            // Our width is Inventory's width times GravelOut, converted through the Log mesh
+            // Our width is Inventory's width times 0.85, converted through the Log mesh
             // because the clone carries Log's mesh.
-            scale[axis] *= GravelOut * (logWide > 0f ? invWide / logWide : 1f);
+            scale[axis] *= 0.85f * (logWide > 0f ? invWide / logWide : 1f);
             tab.transform.localScale = scale;
             // Two passes, because Unity refuses to destroy a component that another one still
             // requires until that other one is gone. The cloned Log tab scripts must all go, so
@@ -411,9 +411,9 @@ namespace CalvoTix
                 words.characterSize *= Mathf.Clamp(Mathf.Max(1, was.Length) / 11f, 0.55f, 1f);
                 words.lineSpacing = 0.9f;
                 Vector3 wordScale = words.transform.localScale;
-                // Undoes the GravelOut stretch on the words alone, so only the button body is
+                // Undoes the 0.85 stretch on the words alone, so only the button body is
                 // widened or narrowed, not the text.
-                wordScale[axis] /= GravelOut;
+                wordScale[axis] /= 0.85f;
                 words.transform.localScale = wordScale;
             }
             OutpostButton button = tab.AddComponent<OutpostButton>();
@@ -452,7 +452,7 @@ namespace CalvoTix
                 + "' (at " + invPos[axis].ToString("F4") + " along " + "xyz"[axis]
                 + "), the mirror of Vittles' tab past Log: set " + gap.ToString("F4")
                 + " past it, at " + pos[axis].ToString("F4")
-                + " (the tab " + invWide.ToString("F4") + " wide, ours " + GravelOut.ToString("F2") + " of it); "
+                + " (the tab " + invWide.ToString("F4") + " wide, ours " + 0.85f.ToString("F2") + " of it); "
                 + cartNote + "; its words "
                 + (words != null ? "'" + words.name + "' (were \"" + was + "\")" : "NOT found")
                 + ".");

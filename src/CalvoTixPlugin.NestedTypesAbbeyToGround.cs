@@ -282,11 +282,11 @@ namespace CalvoTix
                         // is not counted at all.
                         var dt = Time.deltaTime * sun.timescale;
                         if (si.health >= 1f) si.amount += dt;
-                        // Each full SageTile of growth time costs one point of water and adds one
+                        // Each full 24 hours of growth time costs one point of water and adds one
                         // day. A long frame can add several days at once.
-                        while (si.amount >= SageTile && si.health >= 1f)
+                        while (si.amount >= 24f && si.health >= 1f)
                         {
-                            si.amount -= SageTile;
+                            si.amount -= 24f;
                             si.health = Mathf.Max(0f, si.health - 1f);
                             days++;
                             if (Stage == 2)
@@ -303,7 +303,7 @@ namespace CalvoTix
                         }
                         // Leftover growth time can only stay this high when the pot ran dry
                         // mid-loop. It is capped so the time banked while dry stays bounded.
-                        if (si.amount >= SageTile) si.amount = 23.99f;
+                        if (si.amount >= 24f) si.amount = 23.99f;
                     }
                 }
                 catch (Exception) { }

@@ -260,15 +260,15 @@ namespace CalvoTix
                 if (glass != null)
                 {
                     glass.color = night
-                        ? new Color(1f, GravelOut, 0.55f)
-                        : new Color(0.55f, 0.5f, KiGrassHi);
+                        ? new Color(1f, 0.85f, 0.55f)
+                        : new Color(0.55f, 0.5f, 0.4f);
                     // Materials without an emission property only get their colour changed.
                     if (glass.HasProperty("_EmissionColor"))
                     {
                         if (night)
                         {
                             glass.EnableKeyword("_EMISSION");
-                            glass.SetColor("_EmissionColor", new Color(1.4f, StairW, 0.5f));
+                            glass.SetColor("_EmissionColor", new Color(1.4f, 0.95f, 0.5f));
                         }
                         else
                         {

@@ -17,7 +17,7 @@ namespace CalvoTix
         // 'mission history' and 'Loan', narrowed to fit.
         bool BuildPlannerLogTab()
         {
-            var pos = new Vector3(-0.34f, SdTop, KhPostHalf);
+            var pos = new Vector3(-0.34f, -0.012f, 0.075f);
             var mgr = MissionListUI.instance;
             if (mgr == null) return false;
             var logModes = Traverse.Create(mgr).Field<GPButtonLogMode[]>("logModeButtons").Value;
@@ -64,8 +64,8 @@ namespace CalvoTix
             // exactly on fpClear: h = (fpClear - fpSlots*a)/(3*fpSlots+1). With fpSlots 1, a 0.05
             // and fpClear 0.19, h is 0.035. It is never wider than the original tab.
             float fpHalfShrink = Mathf.Min(fpAHalf, (fpClear - fpSlots * fpAHalf) / (3f * fpSlots + 1f));
-            var fpNoRoom = fpHalfShrink < fpAHalf * KiGrassHi; // narrower than allowed: the bookmark crowds the others a little, rather than refuse
-            if (fpNoRoom) fpHalfShrink = fpAHalf * KiGrassHi;
+            var fpNoRoom = fpHalfShrink < fpAHalf * 0.4f; // narrower than allowed: the bookmark crowds the others a little, rather than refuse
+            if (fpNoRoom) fpHalfShrink = fpAHalf * 0.4f;
             var fpShrink = fpHalfShrink / fpAHalf;
             float fpStripSpan = fpSlots * (fpAHalf + fpHalfShrink);
             // Slot 1's centre lies one packed step past 'mission history', and slot 2's lies one

@@ -205,7 +205,7 @@ namespace CalvoTix
             // The holder is parented only after it is complete, and it keeps its local
             // coordinates.
             holder.transform.SetParent(p.transform, false);
-            holder.transform.localPosition = new Vector3(0f, PlCellB, 0f);
+            holder.transform.localPosition = new Vector3(0f, 0.26f, 0f);
             p.SetPlant(holder);
         }
 
@@ -245,9 +245,9 @@ namespace CalvoTix
                 for (int i = 0; i < 3; i++)
                 {
                     // The three fruit sit 2.1 radians apart, a quarter of the leaf width out, and
-                    // climb by FhPartT of the height each.
+                    // climb by 0.15 of the height each.
                     float a = i * 2.1f;
-                    var at = new Vector3(Mathf.Cos(a) * disk * 0.25f, h * (0.35f + FhPartT * i), Mathf.Sin(a) * disk * 0.25f);
+                    var at = new Vector3(Mathf.Cos(a) * disk * 0.25f, h * (0.35f + 0.15f * i), Mathf.Sin(a) * disk * 0.25f);
                     m.Log(at + Vector3.up * 0.025f, at - Vector3.up * 0.025f, 0.022f, 6);
                 }
                 m.Make(g.transform, "ready", Mat(_fieldShader, Mottled(16, fc, 6f, 2, 6609 + p.crop, 0.02f)));
@@ -266,7 +266,7 @@ namespace CalvoTix
             KeepPot(true);
             int n = 0;
             // Two spots, mirrored across the stall's centre line.
-            var spots = new[] { V(cTZ0, 0.05f, -0.68f), V(-cTZ0, 0.05f, -0.68f) };
+            var spots = new[] { V(-0.8f, 0.05f, -0.68f), V(0.8f, 0.05f, -0.68f) };
             foreach (var at in spots)
             {
                 var go = new GameObject("garden pot place");

@@ -452,7 +452,7 @@ namespace CalvoTix
 
         // One fan leaf of the tobacco: a card of the leaf's picture set out from the stalk at 'at' towards
         // a (radians), size long and wide, its tip raised by rise (lowered when it is negative). The
-        // picture's leaf grows from the middle of its foot, TkFloor up, so the card starts that far behind
+        // picture's leaf grows from the middle of its foot, 0.06 up, so the card starts that far behind
         // the stalk. Both faces are drawn.
         private static void Fan(Mb m, Vector3 at, float a, float size, float rise)
         {
@@ -460,7 +460,7 @@ namespace CalvoTix
             Vector3 along = (dir * size + Vector3.up * rise).normalized;
             Vector3 across = new Vector3(-dir.z, 0f, dir.x);
             Vector3 n = Vector3.Cross(across, along).normalized;
-            Vector3 b = at - along * (size * TkFloor);
+            Vector3 b = at - along * (size * 0.06f);
             Vector3 tip = b + along * size;
             Vector3 h = across * (size * 0.5f);
             m.FaceUV(b - h, tip - h, tip + h, b + h, n, new Vector2(0f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(1f, 0f));

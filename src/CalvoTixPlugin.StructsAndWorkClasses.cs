@@ -51,11 +51,11 @@ namespace CalvoTix
             public void Board(Vector3 lo, Vector3 hi)
             {
                 int num = bn % pick.Length;
-                // The offset is vmin[num] + ((bn * 0.071f) % PlOld), because % binds as tightly as
-                // *. Each board therefore shifts 0.071 further and wraps at PlOld: board 3 adds
-                // 0.213 % PlOld. pick must not be empty, or bn % pick.Length throws, and vmin
+                // The offset is vmin[num] + ((bn * 0.071f) % 0.18f), because % binds as tightly as
+                // *. Each board therefore shifts 0.071 further and wraps at 0.18: board 3 adds
+                // 0.213 % 0.18. pick must not be empty, or bn % pick.Length throws, and vmin
                 // needs at least as many entries as pick.
-                FeyFloorBoard(bd, lo, hi, pick[num], vmin[num] + bn * 0.071f % PlOld);
+                FeyFloorBoard(bd, lo, hi, pick[num], vmin[num] + bn * 0.071f % 0.18f);
                 bn++;
             }
 
@@ -97,9 +97,9 @@ namespace CalvoTix
 
             public Vector2 ArchUv(Vector3 q)
             {
-                // u stays inside column col of eight, starting 0.04 in and spreading SnArchC
+                // u stays inside column col of eight, starting 0.04 in and spreading 0.92
                 // across px0..xb. xb must differ from px0. v repeats every 2.4 of height.
-                return new Vector2(((float)col + 0.04f + SnArchC * Mathf.Clamp01((q.x - px0) / (xb - px0))) / 8f,
+                return new Vector2(((float)col + 0.04f + 0.92f * Mathf.Clamp01((q.x - px0) / (xb - px0))) / 8f,
                     (off + q.y - py0) / 2.4f);
             }
         }
@@ -115,7 +115,7 @@ namespace CalvoTix
 
             public Vector2 PlasterUv(Vector3 p)
             {
-                return ChUvPl(p.y - 6f + p.x * 0.3f, p.z - z0 + KiGrassHi);
+                return ChUvPl(p.y - 6f + p.x * 0.3f, p.z - z0 + 0.4f);
             }
         }
         private sealed partial class mh
@@ -128,7 +128,7 @@ namespace CalvoTix
             {
                 GameObject go = new GameObject("ink");
                 go.transform.SetParent(n, false);
-                go.transform.localPosition = V(SfX1, y, 3.924f);
+                go.transform.localPosition = V(-1.12f, y, 3.924f);
                 go.transform.localRotation = Quaternion.identity;
                 TextMesh text = go.AddComponent<TextMesh>();
                 text.text = txt;
@@ -250,11 +250,11 @@ namespace CalvoTix
 
             public void WallAtX(float xw, float ya, float yb)
             {
-                // One face sits TkFloor to each side of the wall line with an outward normal, so
-                // the wall is 2 * TkFloor thick and its top follows the roof.
+                // One face sits 0.06 to each side of the wall line with an outward normal, so
+                // the wall is 2 * 0.06 thick and its top follows the roof.
                 foreach (float s in new float[] { -1f, 1f })
                 {
-                    float x = xw + s * TkFloor;
+                    float x = xw + s * 0.06f;
                     float top = ChRoofIn(x, ChNLx);
                     ChFace(part, new Vector3(s, 0f, 0f), pl, new Vector3[] { new Vector3(x, ya, ChUp), new Vector3(x, yb, ChUp), new Vector3(x, yb, top), new Vector3(x, ya, top) });
                 }
@@ -264,7 +264,7 @@ namespace CalvoTix
             {
                 foreach (float s in new float[] { -1f, 1f })
                 {
-                    float y = yw + s * TkFloor;
+                    float y = yw + s * 0.06f;
                     // The top is taken at each end separately, so it slopes with the roof between
                     // xa and xb.
                     ChFace(part, new Vector3(0f, s, 0f), pl, new Vector3[] { new Vector3(xa, y, ChUp), new Vector3(xb, y, ChUp), new Vector3(xb, y, ChRoofIn(xb, ChNLx)), new Vector3(xa, y, ChRoofIn(xa, ChNLx)) });
@@ -285,11 +285,11 @@ namespace CalvoTix
                 sorted.Sort();
                 foreach (float door in sorted)
                 {
-                    Col(nT, "store room wall", new Vector3(xw - TkFloor, from, ChUp), new Vector3(xw + TkFloor, door - 0.62f, 5.9f));
-                    Col(nT, "store room wall (over a door)", new Vector3(xw - TkFloor, door - 0.62f, 4.86f), new Vector3(xw + TkFloor, door + 0.62f, 5.9f));
+                    Col(nT, "store room wall", new Vector3(xw - 0.06f, from, ChUp), new Vector3(xw + 0.06f, door - 0.62f, 5.9f));
+                    Col(nT, "store room wall (over a door)", new Vector3(xw - 0.06f, door - 0.62f, 4.86f), new Vector3(xw + 0.06f, door + 0.62f, 5.9f));
                     from = door + 0.62f;
                 }
-                Col(nT, "store room wall", new Vector3(xw - TkFloor, from, ChUp), new Vector3(xw + TkFloor, yb, 5.9f));
+                Col(nT, "store room wall", new Vector3(xw - 0.06f, from, ChUp), new Vector3(xw + 0.06f, yb, 5.9f));
             }
         }
         private class FeyHouseWork
@@ -358,7 +358,7 @@ namespace CalvoTix
 
             public float UnderRoof(float x)
             {
-                return roofAt(x) - KhDoorT;
+                return roofAt(x) - 0.035f;
             }
 
             public List<Rect> WindowRects(float s0, float s1)
@@ -402,11 +402,11 @@ namespace CalvoTix
                 // the straight distance to each corner so the bank rounds off there.
                 float edges = Mathf.Max(bank(w, 1.9f, 0.5f), Mathf.Max(bank(s, 1.9f, 0.5f), Mathf.Max(bank(n, 1.9f, 0.5f), bank(e, 0.55f, 0.09f))));
                 float nearCorners = Mathf.Max(bank(Mathf.Sqrt(w * w + s * s), 3f, 0.62f), bank(Mathf.Sqrt(w * w + n * n), 3f, 0.62f));
-                float farCorners = Mathf.Max(bank(Mathf.Sqrt(e * e + s * s), 1.8f, OasisFlameScale), bank(Mathf.Sqrt(e * e + n * n), 1.8f, OasisFlameScale));
+                float farCorners = Mathf.Max(bank(Mathf.Sqrt(e * e + s * s), 1.8f, 0.36f), bank(Mathf.Sqrt(e * e + n * n), 1.8f, 0.36f));
                 // PerlinNoise scales the bank by roughly 0.55 to 1.45, and two smaller noise terms
                 // add up to about 0.05 of unevenness on top.
                 float height = Mathf.Max(Mathf.Max(edges, nearCorners), farCorners) * (0.55f + 0.9f * Mathf.PerlinNoise(x * 0.83f + 11.3f, z * 0.83f + 4.7f))
-                    + (0.04f * Mathf.Clamp01((Mathf.PerlinNoise(x * ChClX0 + 31.1f, z * ChClX0 + ChBedNV1) - 0.5f) / 0.22f) + 0.012f * Mathf.PerlinNoise(x * 3.1f, z * 3.1f));
+                    + (0.04f * Mathf.Clamp01((Mathf.PerlinNoise(x * 0.74f + 31.1f, z * 0.74f + 17.9f) - 0.5f) / 0.22f) + 0.012f * Mathf.PerlinNoise(x * 3.1f, z * 3.1f));
                 // cellarDoor's x range is read as a z range here. The bank fades to zero within
                 // 0.7 of the door opening, widened by 0.25 each side, and within 0.9 of the east
                 // edge. Right at the door the result is -0.02.
@@ -456,14 +456,14 @@ namespace CalvoTix
                 // each storey reuses the same band. Faces whose normal runs mostly along x are
                 // mapped by z, the others by x.
                 float floor = c.y < 2.9f ? 0f : 3f;
-                return at(Mathf.Abs(n.x) >= Mathf.Abs(n.z) ? (p.z - 0.48f) * 0.55f : p.x * 0.7f, TkFloor + Mathf.Clamp(p.y - floor, -0.05f, 3.48f) * 0.7f);
+                return at(Mathf.Abs(n.x) >= Mathf.Abs(n.z) ? (p.z - 0.48f) * 0.55f : p.x * 0.7f, 0.06f + Mathf.Clamp(p.y - floor, -0.05f, 3.48f) * 0.7f);
             }
 
             public Vector2 UpperUv(Vector3 p, Vector3 n, Vector3 c)
             {
                 float floor = c.y < 3.2f ? 0f : c.y < 5.6f ? 3.3f : 7.6f;
                 // The 2.98 shift matches StuccoSide, so side walls line up across both mappings.
-                return at(Mathf.Abs(n.x) >= Mathf.Abs(n.z) ? (p.z + 2.98f) * 0.7f : p.x * 0.7f, TkFloor + Mathf.Clamp(p.y - floor, -0.05f, 3.48f) * 0.7f);
+                return at(Mathf.Abs(n.x) >= Mathf.Abs(n.z) ? (p.z + 2.98f) * 0.7f : p.x * 0.7f, 0.06f + Mathf.Clamp(p.y - floor, -0.05f, 3.48f) * 0.7f);
             }
         }
         private class MedianWork
