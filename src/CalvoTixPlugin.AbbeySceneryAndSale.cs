@@ -79,7 +79,7 @@ namespace CalvoTix
                 // degrees apart. The first free spot wins. For example, r = 2.5 and k = 6 give 90
                 // degrees, so the spot is here + (0, 2.5).
                 for (float r = 2f; r <= 10f && !found; r += 0.5f)
-                    for (int k = 0; k < FieldMushroomLine && !found; k++)
+                    for (int k = 0; k < 24 && !found; k++)
                     {
                         float a = k * 15f * Mathf.Deg2Rad;
                         Vector2 c = here + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * r;
@@ -211,7 +211,7 @@ namespace CalvoTix
                 what = "the old church",
                 place = "Aestra Abbey",
                 sale = _abSale,
-                price = Config.Bind("Aestra Abbey", "Church price in gold", CrateHealthMark,
+                price = Config.Bind("Aestra Abbey", "Church price in gold", 1000,
                     new ConfigDescription("What the board by the church's door asks, in gold. The vineyards and the garden beds come"
                         + " with it (their first crops planted free).", new AcceptableValueRange<int>(1, 100000))),
                 number = AlveLia.SaveBlock.Adopted(Config, "Aestra Abbey", "Church save number", 221,
@@ -340,7 +340,7 @@ namespace CalvoTix
         private string[] AbMonkBlurbs()
         {
             // Falls back to the price setting's default when the setting is not bound.
-            int price = _abHouse != null && _abHouse.price != null ? _abHouse.price.Value : CrateHealthMark;
+            int price = _abHouse != null && _abHouse.price != null ? _abHouse.price.Value : 1000;
             return new string[]
             {
                 "Peace be with you. I am a brother of Aestra Abbey. Talk to me and I will tell you about this"

@@ -153,7 +153,7 @@ namespace CalvoTix
             int baredSpots = AnkhSetBushes(terr, poly, onBushes);
             if (onBushes)
             {
-                if (_ankhNotes < FieldMushroomLine)
+                if (_ankhNotes < 24)
                     Logger.LogInfo("Sailwind Farming: Old Ankh, " + Plots[i].name + " - " + Lines[crop].name.ToLower() +
                                    " on the game's own bushes (" + baredSpots + " spot(s) of them, as the game has them).");
                 return;
@@ -175,7 +175,7 @@ namespace CalvoTix
                 Mb b = new Mb(1.3f, false);
                 foreach (Vector2[] r in rows) Ridge(b, frg, r[0], r[1], 0.5f, 0.14f);
                 b.Make(root.transform, "dug rows", CropMat("ridges"));
-                if (_ankhNotes < FieldMushroomLine)
+                if (_ankhNotes < 24)
                     Logger.LogInfo("Sailwind Farming: Old Ankh, " + Plots[i].name + " - dug and waiting for " + Lines[crop].name.ToLower() +
                                    " (" + rows.Count + " rows " + pitch.ToString("F2") + " m apart; " + baredSpots + " spot(s) of bushes cut back).");
                 return;
@@ -183,7 +183,7 @@ namespace CalvoTix
             // The seed depends only on the field and the crop, so a redraw gives the same layout.
             // Field 2 with crop 3 gives 6700 + 74 + 21 = 6795.
             int plants = CropRows(root.transform, null, crop, frg, new System.Random(6700 + i * 37 + crop * 7), out int nRows, rows);
-            if (_ankhNotes < FieldMushroomLine)
+            if (_ankhNotes < 24)
                 Logger.LogInfo("Sailwind Farming: Old Ankh, " + Plots[i].name + " - " + Lines[crop].name.ToLower() + " (" + plants + " plants in " +
                     nRows + " rows " + pitch.ToString("F2") + " m apart, " + rowLen.ToString("F0") + " m of row; " + baredSpots + " spot(s) of bushes cut back).");
         }

@@ -30,7 +30,7 @@ namespace CalvoTix
                 float u = 1f - Mathf.Abs(d) / Mathf.Max(1f, ht);   // 1 at the spine
                 Color32 c = Color32.Lerp(new Color32(74, 30, 66, 255), new Color32(132, 58, 110, 255), u);
                 // A faint herringbone of deeper lines across the blade.
-                if ((y + (int)(Mathf.Abs(d) * 0.5f)) % 9 == 0) c = Color32.Lerp(c, new Color32((byte)AnkhIsland, 18, 36, 255), 0.6f);
+                if ((y + (int)(Mathf.Abs(d) * 0.5f)) % 9 == 0) c = Color32.Lerp(c, new Color32((byte)40, 18, 36, 255), 0.6f);
                 // Row 0 is the bottom of the texture in SetPixels32.
                 px[y * w + x] = c;
             }
@@ -69,7 +69,7 @@ namespace CalvoTix
                 float lift = 1f - 0.14f * Mathf.Abs(d) / ht;
                 // And the fibres: shifting light across them.
                 if ((y + (int)(Mathf.Abs(d) * 0.6f)) % 7 == 0) lift *= 0.93f;
-                Color32 c = Mathf.Abs(d) < 1.5f ? new Color32(172, 190, (byte)NoClimateYear, 255) : new Color32(76, 138, 50, 255);
+                Color32 c = Mathf.Abs(d) < 1.5f ? new Color32(172, 190, (byte)92, 255) : new Color32(76, 138, 50, 255);
                 // lift never exceeds 1 here, so these pixels only darken. The least is 0.86 × 0.93
                 // ≈ 0.80.
                 px[y * w + x] = new Color32(B(c.r * lift), B(c.g * lift), B(c.b * lift), 255);

@@ -307,8 +307,8 @@ namespace CalvoTix
             bool log = _slotFor == LogLine;
             // Crates go to the tent pad when there is one. Logs always go to the stacking ground.
             if (!log && _chTentPad != null)
-                return ChTentFree(KiciaCrateSize, used, CrateHealthMark, 0.7f, out pos);
-            return ChFree(log ? _kLogSize : KiciaCrateSize, used, log ? 0 : CrateHealthMark, log ? _kLogLift : 0.7f, null, out pos);
+                return ChTentFree(KiciaCrateSize, used, 1000, 0.7f, out pos);
+            return ChFree(log ? _kLogSize : KiciaCrateSize, used, log ? 0 : 1000, log ? _kLogLift : 0.7f, null, out pos);
         }
 
         // A free slot on the stacking ground for a box of the given size; slots are numbered from
@@ -343,7 +343,7 @@ namespace CalvoTix
             }
 
             // Slots are keyed key + slot in one shared set, so logs (key 0) and crates
-            // (CrateHealthMark) draw on separate key ranges.
+            // (1000) draw on separate key ranges.
             for (int slot = 0; slot < rows * cols; slot++)
             {
                 if (used.Contains(key + slot))

@@ -812,7 +812,7 @@ namespace CalvoTix
                 commonTilesT.gameObject.AddComponent<MeshCollider>().sharedMesh = commonTilesT.GetComponent<MeshFilter>().sharedMesh;
                 AbbeyStone(commonTilesT.gameObject);
             }
-            firebox.Make(nT, "firebox (sooted)", Mat(shader, Mottled(64, new Color32((byte)KiFernShare, (byte)AbbeyIsland, 31, 255), 7f, 5, 8841, 0.03f)));
+            firebox.Make(nT, "firebox (sooted)", Mat(shader, Mottled(64, new Color32((byte)38, (byte)34, 31, 255), 7f, 5, 8841, 0.03f)));
             hearth.Make(nT, "hearth and surround (stone)", Mat(shader, Mottled(128, new Color32(146, 138, 124, 255), 9f, 7, 8843, 0.03f)));
             mantel.Make(nT, "mantel", oak);
             cap.Make(nT, "chimney cap", Mat(shader, Mottled(64, new Color32(150, 84, 58, 255), 6f, 5, 8803, 0.02f)));

@@ -278,7 +278,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 	// ivy-like foliage with a few white, yellow-hearted flowers
 	private static Texture2D PotatoTex(int size)
 	{
-		Color32[] px = IvyTex(size, 77, new Color32(44, 96, 36, 255), new Color32(96, 150, 56, 255), FireFishIsland, 0.12f, 0.18f).GetPixels32();
+		Color32[] px = IvyTex(size, 77, new Color32(44, 96, 36, 255), new Color32(96, 150, 56, 255), 26, 0.12f, 0.18f).GetPixels32();
 		System.Random rng = new System.Random(79);
 
 		for (int flower = 0; flower < 5; flower++)
@@ -326,7 +326,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 		{
 			Vector2 center = mid + new Vector2(((float)rng.NextDouble() - 0.5f) * size * 0.7f, ((float)rng.NextDouble() - 0.5f) * size * 0.7f);
 			float radius = size * (0.14f + 0.06f * (float)rng.NextDouble());
-			Color32 col = Color32.Lerp(new Color32(50, 100, 36, 255), new Color32(AbGrassCols, 156, 58, 255), (float)rng.NextDouble());
+			Color32 col = Color32.Lerp(new Color32(50, 100, 36, 255), new Color32(104, 156, 58, 255), (float)rng.NextDouble());
 
 			for (int y = Mathf.FloorToInt(center.y - radius); y <= center.y + radius; y++)
 			{
@@ -494,13 +494,13 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 			{
 				float vineX = baseX + Mathf.Sin(along * 0.08f + phase) * 5f;
 
-				dot(vineX, along, 0.8f, new Color32(132, 168, NoClimateYear, 255));
+				dot(vineX, along, 0.8f, new Color32(132, 168, 92, 255));
 
 				// Only true on whole values of along with along % 14 == 7, that is at 7, 21, 35
 				// and so on: one node every 14 pixels.
 				if ((int)along % 14 == 7 && along - (int)along < 0.01f)
 				{
-					Color32 leaf = Color32.Lerp(new Color32(76, 120, 70, 255), new Color32(112, 154, NoClimateYear, 255), (float)rng.NextDouble());
+					Color32 leaf = Color32.Lerp(new Color32(76, 120, 70, 255), new Color32(112, 154, 92, 255), (float)rng.NextDouble());
 
 					foreach (int side in new int[] { -1, 1 })
 					{
@@ -540,7 +540,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 					{
 						float dir = rng.NextDouble() < 0.5 ? -1f : 1f;
 
-						for (int step = 0; step < PeaLine; step++)
+						for (int step = 0; step < 16; step++)
 						{
 							float podX = vineX + dir * (3f + step * 0.15f);
 							// The quadratic term makes the pod sag back as it extends. Its ends
@@ -643,7 +643,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
 
 						if (!(d > 1f))
 						{
-							px[y * size + x] = d < 0.3f ? new Color32(150, AnkhIsland, 130, 255) : new Color32(222, 150, 210, 255);
+							px[y * size + x] = d < 0.3f ? new Color32(150, 40, 130, 255) : new Color32(222, 150, 210, 255);
 						}
 					}
 				}

@@ -399,7 +399,7 @@ namespace CalvoTix
             // _site.
             foreach (int n in new[] { 1, 2, 3, 4, 8, 15, PeaLine }) _saffronFarm.native[n] = true;
             _oasisFarm = new FarmSite(OasisPlots) { name = "Oasis", key = OasisFarmKey, goName = OasisFarmName, sceneryName = OasisSceneryName,
-                island = RiceLine, yardX = OasisYard[0], yardZ = OasisYard[1], yardYaw = OasisYard[2], blurbs = OasisBlurbs,
+                island = 20, yardX = OasisYard[0], yardZ = OasisYard[1], yardYaw = OasisYard[2], blurbs = OasisBlurbs,
                 padApart = true, padX = OasisPad[0], padZ = OasisPad[1], padYaw = OasisPad[2], padText = "on the crate ground beside the yard" };
             foreach (int n in new[] { 0, 13, 14, 17 }) _oasisFarm.native[n] = true; // crops it carries
             _gardenFarm = MakeGardenSite();
@@ -500,9 +500,9 @@ namespace CalvoTix
             _fertFee = Config.Bind("Trade", "Fertilizer per level (local coins)", 50,
                 new ConfigDescription("What a level of fertilizer costs a small plot, in the farm island's own coin. A big field or plantation pays its size times this.", new AcceptableValueRange<int>(1, 10000)));
             _keepDays = Config.Bind("Trade", "Days a harvest keeps", 60,
-                new ConfigDescription("How long a harvest keeps in the farm's storage before it spoils.", new AcceptableValueRange<int>(1, CrateHealthMark)));
+                new ConfigDescription("How long a harvest keeps in the farm's storage before it spoils.", new AcceptableValueRange<int>(1, 1000)));
             _seedPrice = Config.Bind("Trade", "Seed crate worth", 15,
-                new ConfigDescription("What a crate of seed is worth on the farm manager's table, in the game's own measure: his shop asks it in the island's own coin at the day's rate, as the game's shops do (not in Gold Lions).", new AcceptableValueRange<int>(1, CrateHealthMark)));
+                new ConfigDescription("What a crate of seed is worth on the farm manager's table, in the game's own measure: his shop asks it in the island's own coin at the day's rate, as the game's shops do (not in Gold Lions).", new AcceptableValueRange<int>(1, 1000)));
             _seedChanges = Config.Bind("Trade", "Field changes a seed crate gives", 2,
                 new ConfigDescription("A crate of seed from another island's farm, handed to this farm's manager, lets you change this many fields to that crop.", new AcceptableValueRange<int>(1, 10)));
             _seasonBonus = Config.Bind("Trade", "Extra crates for planting in season", 2,
@@ -614,7 +614,7 @@ namespace CalvoTix
                 if (day >= 355 || day <= 80) { s = 0; k = day < 355 ? day + 11 : day - 354; return; }
                 // Spring is days 81..171, counted 1..91.
                 if (day <= 171) { s = 1; k = day - 80; return; }
-                if (day <= 263) { s = 2; k = day - 171; of = NoClimateYear; return; }
+                if (day <= 263) { s = 2; k = day - 171; of = 92; return; }
                 // Autumn is days 264..354, counted 1..91.
                 s = 3;
                 k = day - 263;

@@ -483,10 +483,9 @@ namespace CalvoTix
                 if (reports != null && port < reports.Length && reports[port] != null) return;
                 if (reports == null || port >= reports.Length)
                 {
-                    // The new length is the largest of port + 1, AbbeyIsland and the old length.
-                    // For example, if AbbeyIsland is smaller, a length-4 array with port 6 grows
-                    // to length 7. The old entries are copied over.
-                    PriceReport[] grown = new PriceReport[Mathf.Max(port + 1, Mathf.Max(AbbeyIsland, reports != null ? reports.Length : 0))];
+                    // The new length is the largest of port + 1, 34 and the old length. The old
+                    // entries are copied over.
+                    PriceReport[] grown = new PriceReport[Mathf.Max(port + 1, Mathf.Max(34, reports != null ? reports.Length : 0))];
                     if (reports != null) Array.Copy(reports, grown, reports.Length);
                     __instance.knownPrices = grown;
                     reports = grown;

@@ -111,8 +111,8 @@ namespace CalvoTix
                 iron.Log(o, o + outward * 0.1f - along * 0.03f, 0.007f, 4);
             }
             heavy.Make(f, "yard tools wood", timber);
-            dark.Make(f, "yard tools dark wood", Mat(sh, Mottled(32, new Color32(74, 54, (byte)KiFernShare, 255), 6f, 3, 221, 0.02f)));
-            iron.Make(f, "yard tools iron", Mat(sh, Mottled(PeaLine, new Color32((byte)NoClimateYear, 94, 96, 255), 8f, 3, 223, 0.03f)));
+            dark.Make(f, "yard tools dark wood", Mat(sh, Mottled(32, new Color32(74, 54, (byte)38, 255), 6f, 3, 221, 0.02f)));
+            iron.Make(f, "yard tools iron", Mat(sh, Mottled(16, new Color32((byte)92, 94, 96, 255), 8f, 3, 223, 0.03f)));
             sack.Make(f, "canvas sack", Mat(sh, Mottled(32, new Color32(170, 142, 102, 255), 9f, 4, 225, 0.04f)));
             grass.Make(f, "compost", Mat(sh, Mottled(32, new Color32(64, 46, 32, 255), 12f, 5, 227, 0.08f)));
         }
@@ -155,7 +155,7 @@ namespace CalvoTix
             TextMesh tm = words.AddComponent<TextMesh>();
             tm.anchor = TextAnchor.MiddleCenter;
             tm.alignment = TextAlignment.Center;
-            tm.fontSize = AnkhIsland;
+            tm.fontSize = 40;
             tm.characterSize = 0.024f;                   // high-res text so it isn't scaled up
             tm.color = new Color(0.05f, 0.04f, 0.03f);   // dark - the card behind it is pale
             Font f = GameFont("IMMORTAL");
@@ -331,7 +331,7 @@ namespace CalvoTix
             // Built on first use and shared after that. Without the farm shader it uses Standard.
             if (_paleBoard == null)
                 _paleBoard = Mat(_farmSh != null ? _farmSh : Shader.Find("Standard"),
-                    Mottled(128, new Color32(218, (byte)FortHouseIndex, 170, 255), 6f, 7, 9321, 0.01f));
+                    Mottled(128, new Color32(218, (byte)203, 170, 255), 6f, 7, 9321, 0.01f));
             return _paleBoard;
         }
 
@@ -359,7 +359,7 @@ namespace CalvoTix
             m.Box(V(x - 0.025f, -y, zIn), V(x, y, zOut));     // right
             // The frame gets its own mottled material on the board's shader.
             m.Make(board, "frame", Mat(wood.shader,
-                Mottled(8, new Color32((byte)RiceLine, 18, (byte)PeaLine, 255), 3f, 1, 179, 0f)));
+                Mottled(8, new Color32((byte)20, 18, (byte)16, 255), 3f, 1, 179, 0f)));
         }
 
         private static string PathUnder(Transform root, Transform child)

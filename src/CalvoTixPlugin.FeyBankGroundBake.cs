@@ -175,7 +175,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin {
         foreach (var kv in groups) {
             var layer = (layers != null && kv.Key < layers.Length) ? layers[kv.Key] : null;
             var diff = layer != null ? layer.diffuseTexture : null;
-            var bankMat = diff != null ? Mat(farmSh, diff) : Mat(farmSh, Mottled(64, new Color32(132, 140, (byte)NoClimateYear, 255), 8f, 4, 77, 0f));
+            var bankMat = diff != null ? Mat(farmSh, diff) : Mat(farmSh, Mottled(64, new Color32(132, 140, (byte)92, 255), 8f, 4, 77, 0f));
             string bankName = "bank (" + (layer != null ? layer.name : "ground") + ")";
             kv.Value.Make(root.transform, bankName, bankMat);
             var part = root.transform.Find(bankName);
@@ -197,8 +197,8 @@ public partial class CalvoTixPlugin : BaseUnityPlugin {
         if (layers == null || layers.Length == 0 || amRes < 2) { said = "the ground has no paints"; return null; }
         // The picture uses 96 points per metre, clamped to at most 2048. A 4.4 m span gives
         // ceil(422.4) = 423.
-        int pw = Mathf.Clamp(Mathf.CeilToInt(gw * 96f), PeaLine, 2048);
-        int ph = Mathf.Clamp(Mathf.CeilToInt(gh * 96f), PeaLine, 2048);
+        int pw = Mathf.Clamp(Mathf.CeilToInt(gw * 96f), 16, 2048);
+        int ph = Mathf.Clamp(Mathf.CeilToInt(gh * 96f), 16, 2048);
         // The fetched block has a one-texel margin on each side so bilinear reads near the
         // rectangle's edge have neighbours.
         int ax0 = Mathf.Clamp(Mathf.FloorToInt(gx0 / size.x * amRes) - 1, 0, amRes - 1);

@@ -103,7 +103,7 @@ namespace CalvoTix
             Material matPlaster = Mat(sh2, Mottled(128, new Color32(226, 222, 210, 255), 4f, 6, 3101, 0.003f));
             matPlaster.name = "sailwind farming shrine plaster";
             Material matPaper = ShGlow(Mottled(64, new Color32(236, 230, 210, 255), 3f, 5, 3103, 0f), new Color(0.42f, 0.38f, 0.3f), "sailwind farming shrine paper");
-            Material matIron = Mat(sh2, Mottled(32, new Color32((byte)AbbeyIsland, (byte)AbbeyIsland, 36, 255), 4f, 4, 3105, 0f));
+            Material matIron = Mat(sh2, Mottled(32, new Color32((byte)34, (byte)34, 36, 255), 4f, 4, 3105, 0f));
             matIron.name = "sailwind farming shrine iron";
             Material matInnerRope = Mat(sh2, Mottled(64, new Color32(184, 160, 102, 255), 10f, 8, 3107, 0.01f));
             matInnerRope.name = "sailwind farming shrine rope";
@@ -117,7 +117,7 @@ namespace CalvoTix
             Material matSakaki = Mat(sh2, Mottled(32, new Color32(56, 82, 44, 255), 10f, 6, 3113, 0f));
             matSakaki.name = "sailwind farming shrine sakaki";
             Material matLantern = ShGlow(Mottled(64, new Color32(236, 194, 130, 255), 4f, 5, 3115, 0f), new Color(0.85f, 0.6f, 0.3f), "sailwind farming shrine lantern");
-            Material matVermilion = Mat(sh2, Mottled(32, new Color32(122, (byte)AbbeyIsland, (byte)SnIsland, 255), 4f, 4, 3117, 0f));
+            Material matVermilion = Mat(sh2, Mottled(32, new Color32(122, (byte)34, (byte)28, 255), 4f, 4, 3117, 0f));
             matVermilion.name = "sailwind farming shrine red";
             Material matWell = Mat(sh2, Mottled(64, new Color32(122, 118, 110, 255), 10f, 6, 3119, 0.02f));
             matWell.name = "sailwind farming shrine stone";
@@ -246,7 +246,7 @@ namespace CalvoTix
             Mb hpi = new Mb(1.2f, 2.4f, true);
             ShPrism(hpi, ShP(0f, 0f, 0f), 0.36f, ShFloor, 10.26f, 12, false);
             Mb hpl = new Mb(0.5f, false);
-            ShTorus(hpl, ShP(0f, 9.55f, 0f), 0.44f, 0.075f, FieldMushroomLine, 6);
+            ShTorus(hpl, ShP(0f, 9.55f, 0f), 0.44f, 0.075f, 24, 6);
             Mb hpp = new Mb(0.3f, false);
             for (int a = 0; a < 4; a++)
             {
@@ -306,7 +306,7 @@ namespace CalvoTix
             // the sanctuary's rope swagged over its steps, with its streamers
             Mb pwo = new Mb(0.5f, false);
             Vector3 wlo = ShP(-1.42f, 9.1f, -1.32f), wef = ShP(-1.42f, 9.1f, 1.32f);
-            for (int i = 0; i < PeaLine; i++)
+            for (int i = 0; i < 16; i++)
             {
                 // Each step divides by 16, so the rope runs from wlo to wef across 16 segments.
                 // The sag sin(πt)·0.16 is zero at both ends and 0.16 m at the middle.
@@ -328,8 +328,8 @@ namespace CalvoTix
             tim.Timber(ShP(-6.1f, hiS, -0.04f), ShP(-6.04f, hiS + 0.4f, 0.04f));
             Mb pmi = new Mb(0.6f, false);
             // Two discs 0.02 m apart face opposite ways, so the mirror shows from both sides.
-            ShDisc(pmi, ShP(-6f, hiS + 0.4f, 0f), Vector3.forward, Vector3.up, Vector3.right, 0.27f, FieldMushroomLine);
-            ShDisc(pmi, ShP(-6.02f, hiS + 0.4f, 0f), Vector3.forward, Vector3.up, Vector3.left, 0.27f, FieldMushroomLine);
+            ShDisc(pmi, ShP(-6f, hiS + 0.4f, 0f), Vector3.forward, Vector3.up, Vector3.right, 0.27f, 24);
+            ShDisc(pmi, ShP(-6.02f, hiS + 0.4f, 0f), Vector3.forward, Vector3.up, Vector3.left, 0.27f, 24);
             Mb psa = new Mb(0.3f, false);
             foreach (float b in new[] { -0.95f, 0.95f })
             {

@@ -17,7 +17,7 @@ namespace CalvoTix
             float[] stones = { 0f, 4.2f, 6.6f, 9.6f, 12f };
             float[] lift = { 0f, 2.4f, 6f, 8.4f, 11.4f };
             System.Random rng = new System.Random(seed + 2);
-            float[] blotch = Blotch(size, 7, seed), slab = Blotch(size, PlainCrate, seed + 1);
+            float[] blotch = Blotch(size, 7, seed), slab = Blotch(size, 29, seed + 1);
             // One tone offset per stone cell, a stones × lift grid, read at gLine * stones.Length
             // + gCell. Each offset lies within ±4.5.
             float[] lineJit = new float[stones.Length * lift.Length];
@@ -238,7 +238,7 @@ namespace CalvoTix
         // A square slab texture: per x per blocks, each with its own tone, a blotch and grain stir, a dark joint ringing every block with a soft falloff inside it, and a rare dark speckle.
         private static UnityEngine.Texture2D SlabTex(int size, int per, int seed)
         {
-            float[] blotch = Blotch(size, 5, seed), grain = Blotch(size, WhiteTeaLine, seed + 1), wash = Blotch(size, 41, seed + 3);
+            float[] blotch = Blotch(size, 5, seed), grain = Blotch(size, 23, seed + 1), wash = Blotch(size, 41, seed + 3);
             System.Random rng = new System.Random(seed + 2);
             float[] tone = new float[per * per];
             for (int q = 0; q < tone.Length; q++) {
@@ -265,7 +265,7 @@ namespace CalvoTix
                         float k = 1f - (edge - 3) / fade;
                         lum -= 34f * k * k;
                     }
-                    if (edge < AnkhIsland) {
+                    if (edge < 40) {
                         lum -= 6f * (1f - edge / 40f);
                     }
                     if (rng.NextDouble() < 0.004) {

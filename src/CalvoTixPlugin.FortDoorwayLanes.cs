@@ -554,7 +554,7 @@ namespace CalvoTix
                         continue;
 
                     float top = TopY(place);
-                    float[] reach = new float[PeaLine];
+                    float[] reach = new float[16];
                     float widest = 0f;
                     bool met = false;
                     for (int s = 0; s < reach.Length; s++)
@@ -620,7 +620,7 @@ namespace CalvoTix
                     CapsuleCollider capsule = prefab != null ? prefab.GetComponentInChildren<CapsuleCollider>() : null;
                     // The width scale is floored at 0.2, so a tiny instance still gets some room.
                     float width = (capsule != null ? capsule.radius : 0.4f) * Mathf.Max(0.2f, inst.widthScale);
-                    float[] reach = new float[PeaLine];
+                    float[] reach = new float[16];
                     for (int k = 0; k < reach.Length; k++)
                         reach[k] = width;
                     treeCount++;

@@ -238,20 +238,20 @@ namespace CalvoTix
             var rng = new System.Random(37);
             float width = size;
             float height = size;
-            for (int n = 0; n < GreenTeaLine; n++)
+            for (int n = 0; n < 22; n++)
             {
                 float x0 = width * (0.18f + 0.64f * (float)rng.NextDouble());
                 float lean = ((float)rng.NextDouble() - 0.5f) * 0.7f;
                 float bend = ((float)rng.NextDouble() - 0.5f) * 0.004f;
                 float length = height * (0.55f + 0.42f * (float)rng.NextDouble());
-                Color32 green = Color32.Lerp(new Color32(58, 96, (byte)AnkhIsland, 255), new Color32(108, 146, 66, 255), (float)rng.NextDouble());
+                Color32 green = Color32.Lerp(new Color32(58, 96, (byte)40, 255), new Color32(108, 146, 66, 255), (float)rng.NextDouble());
                 for (float y = 0f; y < length; y += 0.5f)
                 {
                     float x = x0 + lean * y + bend * y * y;
                     float t = y / length;
                     int row = Mathf.RoundToInt(y);
                     int half = t < 0.85f ? 1 : 0;
-                    Color32 col = Color32.Lerp(Color32.Lerp(green, new Color32((byte)AbbeyIsland, 58, (byte)SnIsland, 255), 0.5f * (1f - t)), green, t);
+                    Color32 col = Color32.Lerp(Color32.Lerp(green, new Color32((byte)34, 58, (byte)28, 255), 0.5f * (1f - t)), green, t);
                     for (int dx = -half; dx <= half; dx++)
                     {
                         int column = Mathf.RoundToInt(x) + dx;
@@ -302,7 +302,7 @@ namespace CalvoTix
             {
                 // Empty texels keep alpha 0 but get a green colour, so bilinear filtering at
                 // cutout edges blends towards green rather than black.
-                if (pixels[i].a == 0) pixels[i] = new Color32(62, (byte)NoClimateYear, 46, 0);
+                if (pixels[i].a == 0) pixels[i] = new Color32(62, (byte)92, 46, 0);
             }
             var tex = new Texture2D(size, size, TextureFormat.RGBA32, true) { name = "calvotix crocus 3" };
             tex.wrapMode = TextureWrapMode.Clamp;
@@ -525,7 +525,7 @@ namespace CalvoTix
             // bits are then mapped onto [0, 1].
             int h = x * 374761393 + z * 668265263;
             h = (h ^ (h >> 13)) * 1274126177;
-            return ((h ^ (h >> PeaLine)) & 65535) / 65535f;
+            return ((h ^ (h >> 16)) & 65535) / 65535f;
         }
 
         /// <summary>

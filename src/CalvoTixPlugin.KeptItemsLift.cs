@@ -220,10 +220,10 @@ namespace CalvoTix
         {
             string was;
             // A house's wait is logged only when its reason changes, and all such notes together
-            // stop after AnkhIsland.
+            // stop after 40.
             if (_keptWaitSaid.TryGetValue(what, out was) && was == why) { return; }
             _keptWaitSaid[what] = why;
-            if (_keptNotes++ < AnkhIsland) { Logger.LogInfo("Sailwind Farming: the " + count + " thing(s) kept in " + what + " wait to be put back - " + why + " - so none falls through a floor that is not there yet."); }
+            if (_keptNotes++ < 40) { Logger.LogInfo("Sailwind Farming: the " + count + " thing(s) kept in " + what + " wait to be put back - " + why + " - so none falls through a floor that is not there yet."); }
         }
 
         // True once the building has stood, in play, for two seconds in a row.
@@ -327,7 +327,7 @@ namespace CalvoTix
             try { Instance.KeptRepair(__state); }
             catch (Exception e)
             {
-                if (Instance._keptNotes++ < AnkhIsland) { Instance.Logger.LogWarning("Sailwind Farming: looking over the things put back in " + __state.what + " - " + e.Message + "\n" + e.StackTrace); }
+                if (Instance._keptNotes++ < 40) { Instance.Logger.LogWarning("Sailwind Farming: looking over the things put back in " + __state.what + " - " + e.Message + "\n" + e.StackTrace); }
             }
         }
 
@@ -360,14 +360,14 @@ namespace CalvoTix
                 try { said = st.fort ? FortKeptLift(item) : KeptLift(item, st.floors); }
                 catch (Exception e)
                 {
-                    if (_keptNotes++ < AnkhIsland) { Logger.LogWarning("Sailwind Farming: looking at '" + item.name + "' in " + st.what + " - " + e.Message); }
+                    if (_keptNotes++ < 40) { Logger.LogWarning("Sailwind Farming: looking at '" + item.name + "' in " + st.what + " - " + e.Message); }
                 }
                 if (said != null)
                 {
                     lifted++;
-                    // Only the first AnkhIsland lifts are described, but all of them are counted
+                    // Only the first 40 lifts are described, but all of them are counted
                     // in the summary.
-                    if (lifted <= AnkhIsland) { Logger.LogInfo("Sailwind Farming: kept in " + st.what + " - " + said); }
+                    if (lifted <= 40) { Logger.LogInfo("Sailwind Farming: kept in " + st.what + " - " + said); }
                 }
             }
             Logger.LogInfo("Sailwind Farming: " + spawned.Count + " thing(s) put back in " + st.what + " - " + (lifted == 0 ? "none under its floor or the ground." : lifted + " of them were under its floor or the ground and are set back on it (each said above)."));

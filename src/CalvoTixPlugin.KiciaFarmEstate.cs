@@ -343,9 +343,9 @@ namespace CalvoTix
             }
             _kiciaFarm.padText = KiciaYardText;
             bool logs = _slotFor == LogLine;
-            // Logs and crates share one used set, so crate slots are offset by CrateHealthMark to
+            // Logs and crates share one used set, so crate slots are offset by 1000 to
             // keep their keys apart from the log slots, which start at 0.
-            return KiciaFree(logs ? _kLogSize : KiciaCrateSize, used, logs ? 0 : CrateHealthMark, logs ? _kLogLift : 0.7f, null, out pos);
+            return KiciaFree(logs ? _kLogSize : KiciaCrateSize, used, logs ? 0 : 1000, logs ? _kLogLift : 0.7f, null, out pos);
         }
 
         // A free slot on the stacking ground: a grid of the item's size over the pad, skipping slots taken or blocked by items.

@@ -99,7 +99,7 @@ namespace CalvoTix
             System.Action<KhWall, float, float, float> RoundGrate = (w, cs, cy, r) =>
             {
                 var c = w.P(cs, cy, t4);
-                for (int a = 0; a < PeaLine; a++)
+                for (int a = 0; a < 16; a++)
                 {
                     float t0 = a * 2f * Mathf.PI / 16f, t1 = (a + 1) * 2f * Mathf.PI / 16f;
                     var p0 = w.P(cs + r * Mathf.Cos(t0), cy + r * Mathf.Sin(t0), 0f);
@@ -188,8 +188,8 @@ namespace CalvoTix
                     float zm = (ca + cb) * 0.5f;
                     // Built from the post centres ca and cb; this is the same midpoint as za and
                     // zb, because both are moved in by the same amount.
-                    KhRoundHole(plaster, w, 0f, w.Out, za, zb, floor - 0.01f, 2.01f, zm, 1.45f, 0.5f, PeaLine);
-                    KhRoundHole(plaster, w, 0.12f, -w.Out, za, zb, floor - 0.01f, 2.01f, zm, 1.45f, 0.5f, PeaLine);
+                    KhRoundHole(plaster, w, 0f, w.Out, za, zb, floor - 0.01f, 2.01f, zm, 1.45f, 0.5f, 16);
+                    KhRoundHole(plaster, w, 0.12f, -w.Out, za, zb, floor - 0.01f, 2.01f, zm, 1.45f, 0.5f, 16);
                     RoundGrate(w, zm, 1.45f, 0.5f);
                     return;
                 }
@@ -305,7 +305,7 @@ namespace CalvoTix
                     Vector3 nrm = e == 0 ? gw.Out : -gw.Out;
                     // The gable is split at 1.25 and 2.5, the same breaks as the roof sheets, so
                     // each panel's top edge lies along one sheet.
-                    KhRoundHole(plaster, gw, depth, nrm, -1.25f, 1.25f, foot, ceil(1.25f), 0f, KhGableWinY, 0.45f, PeaLine);
+                    KhRoundHole(plaster, gw, depth, nrm, -1.25f, 1.25f, foot, ceil(1.25f), 0f, KhGableWinY, 0.45f, 16);
                     plaster.Poly(new[] { gw.P(-1.25f, ceil(1.25f), depth), gw.P(0f, ceil(0f), depth),
                         gw.P(1.25f, ceil(1.25f), depth) }, nrm, Vector3.right, up);
                     foreach (float sg in new[] { -1f, 1f })

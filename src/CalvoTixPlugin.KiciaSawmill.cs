@@ -173,7 +173,7 @@ namespace CalvoTix
             }
 
             KWheel(fw, wLen, 1.1400001f, 0.14f, 0.12f, 3, 0.1f);
-            for (int i = 0; i < FieldMushroomLine; i++)
+            for (int i = 0; i < 24; i++)
             {
                 float a = i * 15f * Mathf.Deg2Rad;
                 Vector3 d = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
@@ -382,7 +382,7 @@ namespace CalvoTix
             for (int i = 0; i < wanted; i++)
             {
                 Vector3 spot;
-                if (!KiciaFree(_kLumSize, used, SeedHealthMark, _kLumLift, held2, out spot)) break;
+                if (!KiciaFree(_kLumSize, used, 2000, _kLumLift, held2, out spot)) break;
                 spots.Add(spot);
             }
             // All or nothing: if fewer spots are free than bundles wanted, nothing is made and

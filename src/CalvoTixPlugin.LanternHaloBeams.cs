@@ -18,19 +18,19 @@ namespace CalvoTix
             float baseTop = y0 + 0.95f;
             float glassTop = y0 + 3.05f;
             float roofTop = y0 + 4.7f;
-            Drum(st, g, "lantern base", cx, cz, 1.3f, y0, baseTop, PeaLine, 0.3f, 0f, -1f, true);
-            Drum(gl, g, "", cx, cz, 1.15f, baseTop + 0.08f, glassTop - 0.1f, PeaLine, 0.04f, 0f, -1f, false);
-            up.Log(V(cx, baseTop, cz), V(cx, baseTop + 0.08f, cz), 1.1999999f, PeaLine);
-            up.Log(V(cx, glassTop - 0.1f, cz), V(cx, glassTop, cz), 1.1999999f, PeaLine);
-            for (int i = 0; i < PeaLine; i++)
+            Drum(st, g, "lantern base", cx, cz, 1.3f, y0, baseTop, 16, 0.3f, 0f, -1f, true);
+            Drum(gl, g, "", cx, cz, 1.15f, baseTop + 0.08f, glassTop - 0.1f, 16, 0.04f, 0f, -1f, false);
+            up.Log(V(cx, baseTop, cz), V(cx, baseTop + 0.08f, cz), 1.1999999f, 16);
+            up.Log(V(cx, glassTop - 0.1f, cz), V(cx, glassTop, cz), 1.1999999f, 16);
+            for (int i = 0; i < 16; i++)
             {
                 float ang = i * 2f * 3.1415927f / 16f;
                 float px = cx + 1.15f * Mathf.Cos(ang);
                 float pz = cz + 1.15f * Mathf.Sin(ang);
                 up.Log(V(px, baseTop, pz), V(px, glassTop, pz), 0.05f, 6);
             }
-            rf.Log(V(cx, glassTop, cz), V(cx, glassTop + 0.12f, cz), 1.75f, PeaLine);
-            Cone(rf, cx, cz, 1.75f, glassTop + 0.12f, roofTop, PeaLine, 0.1f);
+            rf.Log(V(cx, glassTop, cz), V(cx, glassTop + 0.12f, cz), 1.75f, 16);
+            Cone(rf, cx, cz, 1.75f, glassTop + 0.12f, roofTop, 16, 0.1f);
             // The collider covers the roof overhang. Its half-width is 1.3 + 0.45 = 1.75, so it is
             // 3.5 m square and 0.14 m tall.
             BoxCol(g, "lantern roof", V(cx - 1.3f - 0.45f, glassTop + 0.1f, cz - 1.3f - 0.45f), V(cx + 1.3f + 0.45f, glassTop + 0.24f, cz + 1.3f + 0.45f));

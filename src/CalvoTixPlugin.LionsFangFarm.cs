@@ -289,7 +289,7 @@ namespace CalvoTix
                 done++;
                 HangCoconuts(t, parent, trunks, rng);
             }
-            trunks.Make(parent, "Sailwind Farming coconuts (Lion's Fang)", Mat(_farmSh, Mottled(PeaLine, new Color32(96, 70, 40, 255), 8f, 2, 311, 0.03f)));
+            trunks.Make(parent, "Sailwind Farming coconuts (Lion's Fang)", Mat(_farmSh, Mottled(16, new Color32(96, 70, 40, 255), 8f, 2, 311, 0.03f)));
             Logger.LogInfo("Sailwind Farming: Lion's Fang's coconut grove - " + done + " of the island's palms copied to Tam's dots (" + kinds.Count + " kinds), coconuts under their crowns" +
                 (buried > 0 ? ", " + buried + " dot(s) on beach or sea left out" : "") + ".");
         }

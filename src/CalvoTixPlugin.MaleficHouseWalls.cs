@@ -320,12 +320,12 @@ namespace CalvoTix
             Mb secondJ = boards(), secondS = boards();
             Floor(h, secondM, secondJ, HF2, x0, x1, z0, z1, new Rect(s1x0, s1z0, StairW, 4f), "second floor", true, false, default(Rect));
             Floor(h, secondM, secondJ, 5.9f, x0, x1, z0, z1, new Rect(s2x0, s2z1, StairW, 4f), "third floor", true, true, default(Rect));
-            FeyStairZ(h, secondS, s1x0, s1x1, s1z0, s1z1, 0f, HF2, PeaLine, "stair one");
-            FeyStairZ(h, secondS, s2x0, s2x1, s2z0, s2z1, HF2, 5.9f, PeaLine, "stair two");
+            FeyStairZ(h, secondS, s1x0, s1x1, s1z0, s1z1, 0f, HF2, 16, "stair one");
+            FeyStairZ(h, secondS, s2x0, s2x1, s2z0, s2z1, HF2, 5.9f, 16, "stair two");
             // the stair sides under each flight, with a beam along the top
             Mb rail = new Mb(1.6f, false);
             // The rise per step; the stair sides stop one rise under the floor they reach.
-            float rt = HF2 / PeaLine, rt3 = (5.9f - HF2) / PeaLine;
+            float rt = HF2 / 16, rt3 = (5.9f - HF2) / 16;
             float e1x = s1x1 + 0.02f, e2x = s2x0 - 0.02f;
             rail.Poly(new[] { V(e1x, 0f, s1z0), V(e1x, HF2 - rt, s1z1), V(e1x, 0f, s1z1) }, Vector3.right, Vector3.forward, Vector3.up);
             rail.Face(V(x0, 0f, s1z1), V(x0, HF2 - rt, s1z1), V(e1x, HF2 - rt, s1z1), V(e1x, 0f, s1z1), Vector3.forward, Vector3.right, Vector3.up);

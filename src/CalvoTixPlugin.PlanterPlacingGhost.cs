@@ -416,7 +416,7 @@ namespace CalvoTix
             _plScroll.transform.localScale = new UnityEngine.Vector3(width, height, 1f);
             if (_plScrollText != null)
             {
-                string words = Wrap(PlanterScrollWords(), AnkhIsland);
+                string words = Wrap(PlanterScrollWords(), 40);
                 // The text is only assigned when it changes, so the TextMesh is not rebuilt every
                 // frame.
                 if (_plScrollText.text != ("THE TREE PLANTER\n\n" + words))

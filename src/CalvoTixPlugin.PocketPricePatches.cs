@@ -38,13 +38,13 @@ namespace CalvoTix
                 it.transform.SetParent(root, true);
                 // One counter caps notes and warnings from both pocket patches together. It rises
                 // on every attempt, even when nothing is logged.
-                if (_pocketNotes++ < AnkhIsland)
+                if (_pocketNotes++ < 40)
                     Instance.Logger.LogInfo("Merchant Landholdings: '" + ThingName(it) + "' in your pocket let go from house " + home
                         + " ('" + o.name + "') - yours to carry, as a thing carried out of it is.");
             }
             catch (Exception e)
             {
-                if (Instance != null && _pocketNotes++ < AnkhIsland)
+                if (Instance != null && _pocketNotes++ < 40)
                     Instance.Logger.LogWarning("Merchant Landholdings: the pocket guard - " + e.Message);
             }
         }
@@ -63,7 +63,7 @@ namespace CalvoTix
                 ShipItem cur = __instance.currentItem;
                 if (cur == null || cur == item) return true;
                 string note = Instance.SetDownBesidePocket(item);
-                if (_pocketNotes++ < AnkhIsland)
+                if (_pocketNotes++ < 40)
                     Instance.Logger.LogInfo("Merchant Landholdings: '" + ThingName(item)
                         + "' was saved in pocket " + __instance.slotIndex + ", which holds '"
                         + ThingName(cur) + "' now - " + note
@@ -72,7 +72,7 @@ namespace CalvoTix
             }
             catch (Exception e)
             {
-                if (Instance != null && _pocketNotes++ < AnkhIsland)
+                if (Instance != null && _pocketNotes++ < 40)
                     Instance.Logger.LogWarning("Merchant Landholdings: the pocket guard (a full pocket) - " + e.Message);
                 return true;
             }
@@ -226,7 +226,7 @@ namespace CalvoTix
             if (list.Value < 1)
             {
                 MovePrice(_sHouse != null ? _sHouse.price : null, 600, "the Sage Hills house", moved);
-                MovePrice(_fHouse != null ? _fHouse.price : null, CrateHealthMark, "the Fey Valley house", moved);
+                MovePrice(_fHouse != null ? _fHouse.price : null, 1000, "the Fey Valley house", moved);
                 MovePrice(_chHouse != null ? _chHouse.price : null, 900, "the Chronos house", moved);
             }
             MovePrice(_akPrice, 900, "the Old Ankh cliff home", moved);

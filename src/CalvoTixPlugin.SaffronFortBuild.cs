@@ -95,7 +95,7 @@ namespace CalvoTix
             Material MadeStone = Mat(sh, Mottled(128, new Color32(128, 105, 87, 255), 11f, 9, 23, 0.02f));
             Material MadeBrick = Mat(sh, Brick(256, 4, 8, 37));
             Material MadeTiles = Mat(sh, Tiles(256, new Color32(166, 108, 84, 255), 3, 83));
-            Color32 boardC = new Color32((byte)AbGrassCols, 66, 46, 255);
+            Color32 boardC = new Color32((byte)104, 66, 46, 255);
             Color32 timbC = new Color32(96, 61, 42, 255);
             Material MadeBoards = Mat(sh, Planks(256, boardC, 8, 71, 12f));
             Material MadeTimber = Mat(sh, Planks(256, timbC, 1, 73, 0f));

@@ -663,7 +663,7 @@ namespace CalvoTix
                 if (group[k] > 0) one++; else two++;
                 HangCoconuts(t, fr, nuts, rng);
             }
-            nuts.Make(grove, "Sailwind Farming coconuts (Oasis)", Mat(_farmSh, Mottled(PeaLine, new Color32(96, 70, 40, 255), 8f, 2, 313, 0.03f)));
+            nuts.Make(grove, "Sailwind Farming coconuts (Oasis)", Mat(_farmSh, Mottled(16, new Color32(96, 70, 40, 255), 8f, 2, 313, 0.03f)));
             Logger.LogInfo("CalvoTix: Oasis's coconut plantations - " + one + " palms in plantation one and " + two + " in plantation two, in rows "
                 + PalmStep + " m apart either side of the plantation road, " + barn + " round the barn; copies of the island's own palms ("
                 + kinds.Count + " kinds), coconuts under the plantations' crowns.");

@@ -139,8 +139,8 @@ namespace CalvoTix
         // A collider is added only where the game's piece had one.
         if (cf.GetComponent<Collider>() != null) { g.AddComponent<MeshCollider>().sharedMesh = g.GetComponent<MeshFilter>().sharedMesh; ccol++; }
     }
-    Material timber = Mat(_farmSh, Mottled(128, new Color32(70, 46, (byte)AnkhIsland, 255), 7f, 10, 6113, 0.01f));
-    Material boards = Mat(_farmSh, Planks(256, new Color32((byte)NoClimateYear, 62, 52, 255), 4, 6127, 0.02f));
+    Material timber = Mat(_farmSh, Mottled(128, new Color32(70, 46, (byte)40, 255), 7f, 10, 6113, 0.01f));
+    Material boards = Mat(_farmSh, Planks(256, new Color32((byte)92, 62, 52, 255), 4, 6127, 0.02f));
     Material iron = Mat(_farmSh, Mottled(64, new Color32(46, 44, 42, 255), 6f, 6, 571, 0.02f));
     Mb tm = new Mb(1.6f, false);
     Mb deck = new Mb(1.6f, true);

@@ -179,7 +179,7 @@ public partial class CalvoTixPlugin : BaseUnityPlugin
         if (b.StartsWith("Mind the seasons")) return "There are no seasons to mind here: a crop does as well whenever it is planted. My book shows the day.";
         if (b.Contains("Tend them in season and the harvest is bigger"))
             return "The orange orchards keep their trees. They bear as well whenever they are tended.";
-        return b.Replace("Ten crates a season", "Ten crates every " + Mathf.Max(1, WhiteTeaLine) + " days");
+        return b.Replace("Ten crates a season", "Ten crates every " + Mathf.Max(1, 23) + " days");
     }
 
     private int Yield(int plot) { PlotState s = _plots[plot]; return YieldOf(s.crop, s.season, s.fert, Mult(plot)); }

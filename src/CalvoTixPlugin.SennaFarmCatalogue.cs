@@ -350,7 +350,7 @@ namespace CalvoTix
                      })
                 flat(at);
             tray.Make(yard, "seedling flats", _farmTimber);
-            soil.Make(yard, "seedling soil", Mat(sh, Mottled(64, new Color32(52, (byte)KiFernShare, (byte)SnIsland, 255), 8f, 4, 6303, 0.05f)));
+            soil.Make(yard, "seedling soil", Mat(sh, Mottled(64, new Color32(52, (byte)38, (byte)28, 255), 8f, 4, 6303, 0.05f)));
             leaf.Make(yard, "seedlings", CropMat("potato plants"));
             BoxCol(yard, "seedling flats", V(-1.78f, -0.2f, 0.1f), V(-1.22f, 0.07f, 0.95f));
             BoxCol(yard, "seedling flat", V(1.28f, -0.2f, 0.3f), V(1.82f, 0.07f, 0.7f));
@@ -472,7 +472,7 @@ namespace CalvoTix
                 // The seed comes from the plot and the crop, so the same field always lays out the
                 // same plants. For plot 2 with crop 11 it is 6400 + 74 + 77 = 6551.
                 int placed = CropRows(field.transform, null, crop, lh, new Random(6400 + i * 37 + crop * 7), out int nrows, rows);
-                if (_snNotes++ < RiceLine) Logger.LogInfo("Sailwind Farming: Sen'na, " + Plots[i].name + " - " +
+                if (_snNotes++ < 20) Logger.LogInfo("Sailwind Farming: Sen'na, " + Plots[i].name + " - " +
                                                           Lines[crop].name.ToLower() + " (" + placed + " plants in " + nrows + " rows).");
             }
         }

@@ -28,7 +28,7 @@ namespace CalvoTix
             // A glass radius of zero or less, or one larger than R, falls back to R.
             if (Rw <= 0f || Rw > R) Rw = R;
             Vector3 centre = c3 + U0 * outD;
-            for (int i = 0; i < FieldMushroomLine; i++)
+            for (int i = 0; i < 24; i++)
             {
                 float a0 = i * 2f * Mathf.PI / 24f, a1 = (i + 1) * 2f * Mathf.PI / 24f, am = 0.5f * (a0 + a1);
                 Vector3 u0 = R0 * Mathf.Cos(a0) + N0 * Mathf.Sin(a0), u1 = R0 * Mathf.Cos(a1) + N0 * Mathf.Sin(a1), um = R0 * Mathf.Cos(am) + N0 * Mathf.Sin(am);
@@ -52,7 +52,7 @@ namespace CalvoTix
             // c and e are paired index by index below, so every point added to one must be added
             // to the other. At t = 0.5 the reveal point is forced to x = 0 to close the pointed
             // apex.
-            for (int i = 1; i < PeaLine; i++) { float t = i / (float)16; c.Add(new Vector2(-hw * Mathf.Cos(Mathf.PI * t), cy + hw * Mathf.Sin(Mathf.PI * t))); float sm = d.fl + SnPostSpring + 0.64f * Mathf.Sin(Mathf.PI * t); float hm = SnPointedHalf(0.49f, sm - d.fl, SnRevealApex); e.Add(new Vector2(t < 0.5f ? -hm : (t > 0.5f ? hm : 0f), sm)); }
+            for (int i = 1; i < 16; i++) { float t = i / (float)16; c.Add(new Vector2(-hw * Mathf.Cos(Mathf.PI * t), cy + hw * Mathf.Sin(Mathf.PI * t))); float sm = d.fl + SnPostSpring + 0.64f * Mathf.Sin(Mathf.PI * t); float hm = SnPointedHalf(0.49f, sm - d.fl, SnRevealApex); e.Add(new Vector2(t < 0.5f ? -hm : (t > 0.5f ? hm : 0f), sm)); }
             c.Add(new Vector2(hw, cy)); c.Add(new Vector2(hw, F)); e.Add(new Vector2(0.49f, d.fl + SnPostSpring)); e.Add(new Vector2(0.49f, F));
             Vector3 n3 = new Vector3(d.n.x, 0f, d.n.y), t3 = new Vector3(d.tan.x, 0f, d.tan.y);
             // scale widens the outer profile by 0.09. Posts scale only in x and the arch scales
@@ -86,7 +86,7 @@ namespace CalvoTix
         { float cy = fl + SnArchC, cyl = 1.11f;
             Vector3 N3 = new Vector3(n.x, 0f, n.y), T3 = new Vector3(tan.x, 0f, tan.y);
             Func<float, float, float, Vector3> R = (s, y, rr) => { float q = Mathf.Sqrt(Mathf.Max(0f, rr * rr - s * s)); Vector2 p = c + tan * s + n * q; return new Vector3(p.x, y, p.y); };
-            for (int i = 0; i < RiceLine; i++)
+            for (int i = 0; i < 20; i++)
             { float a0 = 2f * Mathf.PI * i / 20, a1 = 2f * Mathf.PI * (i + 1) / 20, am = 0.5f * (a0 + a1);
                 Vector2 p0 = new Vector2(Mathf.Cos(a0), cy + Mathf.Sin(a0)), p1 = new Vector2(Mathf.Cos(a1), cy + Mathf.Sin(a1));
                 // Segments wholly below the floor F are skipped, and those crossing it are clipped

@@ -578,8 +578,8 @@ namespace CalvoTix
         // A round solid of radius r about (c), its top at yTop.
         private void SnPuck(Transform parent, string name, Vector2 c, float r, float yTop, float thick)
         {
-            Vector3[] top = new Vector3[FieldMushroomLine];
-            for (int i = 0; i < FieldMushroomLine; i++) top[i] = SnRP(c, i * 360f / 24f, r, yTop);
+            Vector3[] top = new Vector3[24];
+            for (int i = 0; i < 24; i++) top[i] = SnRP(c, i * 360f / 24f, r, yTop);
             SnSolid(parent, name, top, thick);
         }
 

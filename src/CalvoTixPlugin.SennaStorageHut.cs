@@ -376,7 +376,7 @@ namespace CalvoTix
         {
             UnityEngine.Vector2 tn = new UnityEngine.Vector2(n2.y, -n2.x);
             List<UnityEngine.Vector3> shape = new List<UnityEngine.Vector3>();
-            for (int k = 0; k < FieldMushroomLine; k++)   // the cylinder's 24 faces, round
+            for (int k = 0; k < 24; k++)   // the cylinder's 24 faces, round
             {
                 float a = (k + 0.5f) * 2f * UnityEngine.Mathf.PI / 24f;
                 shape.Add(new UnityEngine.Vector3(UnityEngine.Mathf.Cos(a), UnityEngine.Mathf.Sin(a), -c3.y * UnityEngine.Mathf.Sin(a) - R));

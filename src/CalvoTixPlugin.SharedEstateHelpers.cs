@@ -95,7 +95,7 @@ namespace CalvoTix
                 p.SetParentObject(index);
                 // true keeps the crate where it lies while it changes parent.
                 it.transform.SetParent(house.transform, true);
-                if (_keptCrateNotes++ < AnkhIsland)
+                if (_keptCrateNotes++ < 40)
                     Logger.LogInfo("CalvoTix: '" + it.name + "' set out in '" + house.name + "' (save number " + index + ") - kept there from now on.");
             }
         }

@@ -48,7 +48,7 @@ namespace CalvoTix
             foreach (MaleficEstate e in KeptEstates()) if (e != null && e.building != null && e.building.activeInHierarchy)
                 { yield return BuildingPlace(e.building, out _); }
             if (SaveLoadManager.instance != null)
-                for (int i = GrcHouseIndex; i <= 206; i++)
+                for (int i = 201; i <= 206; i++)
                 { SaveableObject so = null; try { so = SaveLoadManager.instance.GetObject(i); } catch (Exception) { }
                   if (so != null && so.CompareTag("House")) yield return HousePlace(so, out var _); }
         }
@@ -200,9 +200,9 @@ namespace CalvoTix
             }
             // Seeded from the tree's position, so a tree gets the same strands on every load.
             var rnd = new System.Random(Mathf.RoundToInt(tree.position.x * 7.3f + tree.position.z * 3.1f));
-            // One strand per 6 m² of crown footprint, clamped from 10 to FieldMushroomLine. A 12 m
+            // One strand per 6 m² of crown footprint, clamped from 10 to 24. A 12 m
             // by 10 m crown gives 20.
-            int want = Mathf.Clamp(Mathf.RoundToInt(crown.size.x * crown.size.z / 6f), 10, FieldMushroomLine);
+            int want = Mathf.Clamp(Mathf.RoundToInt(crown.size.x * crown.size.z / 6f), 10, 24);
             // The holder is parented before any strand is made, so even a tree that ends with no
             // strands keeps its marker.
             Transform holder = new GameObject(MossName).transform;
@@ -301,7 +301,7 @@ namespace CalvoTix
                         if (xi < 0 || xi >= w || Mathf.Abs(k) > thick) continue;
                         px[y * w + xi] = new Color32(B(140 + vi), B(148 + vi), B(126f + vi * 0.8f), 255);
                     }
-                    if (rnd.NextDouble() < 0.025 && len - j > RiceLine)  // a shed strand, thinner, shorter
+                    if (rnd.NextDouble() < 0.025 && len - j > 20)  // a shed strand, thinner, shorter
                         strand(x, y, (int)((len - j) * (0.4f + 0.4f * (float)rnd.NextDouble())), Mathf.Max(0.5f, thick * 0.7f));
                     // Past 60% of its length a strand thins by 1.5% a row, never below 0.5 px.
                     if (j > len * 0.6f) thick = Mathf.Max(0.5f, thick * 0.985f);

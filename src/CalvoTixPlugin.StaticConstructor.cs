@@ -338,7 +338,7 @@ namespace CalvoTix
             LaneEnds = new LaneEnd[]
             {
                 new LaneEnd { a = 14, b = 15, dir = new Vector2(0.26f, 0.97f), name = "north-east to the quay" },
-                new LaneEnd { a = FeyIsland, b = 36, dir = new Vector2(0.42f, 0.91f), name = "north to the quay" },
+                new LaneEnd { a = 35, b = 36, dir = new Vector2(0.42f, 0.91f), name = "north to the quay" },
                 new LaneEnd { a = 45, b = 46, dir = new Vector2(-0.9f, 0.43f), name = "north-west to the quay" },
                 new LaneEnd { a = 58, b = 59, dir = new Vector2(-0.52f, -0.86f), name = "south-west to the merchants' courtyard" }
             };
@@ -1132,7 +1132,7 @@ namespace CalvoTix
                 new Line { name = "Peas", crate = PlainCrate, single = 3001, amount = 12, @field = true, clim = 2 },
                 new Line { name = "Limes", crate = PlainCrate, single = 3002, amount = 12, clim = 1 },
                 new Line { name = "Black tea", crate = 5, single = -1, @field = true, clim = 1, claimFood = 388 },
-                new Line { name = "Logs", crate = LogItem, single = -1, clim = 2, days = 90, fixedCrates = 1, unit = "bundle", fee = SeedHealthMark, keeps = true },
+                new Line { name = "Logs", crate = LogItem, single = -1, clim = 2, days = 90, fixedCrates = 1, unit = "bundle", fee = 2000, keeps = true },
                 new Line { name = "Rice", crate = 212, single = -1, @field = true, homeOnly = true, clim = 1 },
                 new Line { name = "Coffee", crate = 232, single = -1, @field = true, clim = 3, claimFood = 373 },
                 new Line { name = "Green tea", crate = 5, single = -1, @field = true, clim = 1, claimFood = 389 },
@@ -1492,7 +1492,7 @@ namespace CalvoTix
                 new PlKind { id = 101, name = "Leaning palm", game = "palm_tree_1", tall = 6.5f, about = "The game's own leaning palm. For show: no fruit, no water." },
                 new PlKind { id = 102, name = "Tall palm", game = "palm_tree_2", tall = 7.5f, about = "The game's own tall slender palm. For show: no fruit, no water." },
                 new PlKind { id = 103, name = "Young palm", game = "palm_tree_small_2", tall = 3.4f, about = "The game's own young palm, low and bushy. For show: no fruit, no water." },
-                new PlKind { id = AbGrassCols, name = "Swamp tree", game = "tree_swamp", tall = 6f, about = "The game's own swamp tree of the lagoons. For show: no fruit, no water." },
+                new PlKind { id = 104, name = "Swamp tree", game = "tree_swamp", tall = 6f, about = "The game's own swamp tree of the lagoons. For show: no fruit, no water." },
                 new PlKind { id = 105, name = "Cypress", game = "tree_cypress", tall = 6f, about = "The game's own cypress of the Aestrin seas. For show: no fruit, no water." },
                 new PlKind { id = 106, name = "Bamboo", game = "bamboo", tall = 4f, about = "The game's own bamboo. For show: no fruit, no water." },
                 new PlKind { id = 107, name = "Tropical shrub", game = "trop_shrub_05", tall = 1.2f, about = "The game's own flowering shrub. For show: no fruit, no water." }

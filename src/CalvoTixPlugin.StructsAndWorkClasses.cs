@@ -118,7 +118,7 @@ namespace CalvoTix
                 return ChUvPl(p.y - 6f + p.x * 0.3f, p.z - z0 + 0.4f);
             }
         }
-        private sealed partial class mh
+        private sealed partial class NoticeInk
         {
             public Transform n;
             public Color ink;

@@ -133,7 +133,7 @@ namespace CalvoTix
             }
             // the fly wheel, same parts, with its teeth on the outside of the rim
             TsWheel(mbW, sLen, 1.14f, 0.14f, 0.12f, 3, 0.1f);
-            for (int e = 0; e < FieldMushroomLine; e++)
+            for (int e = 0; e < 24; e++)
             {
                 // Teeth stand 15 degrees apart on the fly wheel's rim, from 1.17 to 1.27 m out.
                 float a = e * 15f * Mathf.Deg2Rad;

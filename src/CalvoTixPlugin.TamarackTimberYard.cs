@@ -420,8 +420,8 @@ namespace CalvoTix
         private bool TkPlace(HashSet<int> used, out Vector3 pos) {
             bool isLog = _slotFor == LogLine;
             // Logs and crates use different sizes and lifts. Their slot numbers are offset by
-            // different keys (0 and CrateHealthMark) so both kinds can share one `used` set.
-            return TkFree(isLog ? _kLogSize : KiciaCrateSize, used, isLog ? 0 : CrateHealthMark, isLog ? _kLogLift : 0.7f, null, out pos);
+            // different keys (0 and 1000) so both kinds can share one `used` set.
+            return TkFree(isLog ? _kLogSize : KiciaCrateSize, used, isLog ? 0 : 1000, isLog ? _kLogLift : 0.7f, null, out pos);
         }
 
         private bool TkFree(Vector3 size, HashSet<int> used, int key, float lift, ShipItem ignore, out Vector3 pos) {
