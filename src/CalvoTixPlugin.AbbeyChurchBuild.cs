@@ -47,11 +47,11 @@ namespace CalvoTix
                     float h = td.GetInterpolatedHeight(gu, gv) + yoff;
                     // Height ramp relative to the frame's y: 0.75 m gives 0, 1 m gives 0.5, and
                     // 1.25 m and above gives full.
-                    s *= Mathf.Clamp01((h - 1f) / 0.5f + 0.5f);
+                    s *= Mathf.Clamp01((h - AbGrassLow) / AbGrassFadeH + 0.5f);
                     if (s <= 0f) continue;
                     // Full strength up to 25 degrees of steepness, fading to nothing at 33
                     // degrees.
-                    s *= 1f - Mathf.Clamp01((td.GetSteepness(gu, gv) - 25f) / 8f);
+                    s *= 1f - Mathf.Clamp01((td.GetSteepness(gu, gv) - AbGrassSlope) / AbGrassSlopeFade);
                     if (s <= 0f) continue;
                     // Smoothstep, so the edges ease in instead of ending on a hard line.
                     s = s * s * (3f - s * 2f);
@@ -74,7 +74,7 @@ namespace CalvoTix
             // Pairs the untouched copy with its corner cell, so this window's original paint stays
             // on record.
             _abWasA.Add(new KeyValuePair<Vector2Int, float[,,]>(new Vector2Int(c0, r0), before));
-            return "painted the ground's own '" + td.terrainLayers[li].name + "' where Hal's corrected map is green, on its gentle ground (" + 25f.ToString("F0") + " degrees or less) from " + 1f.ToString("F1")
+            return "painted the ground's own '" + td.terrainLayers[li].name + "' where Hal's corrected map is green, on its gentle ground (" + AbGrassSlope.ToString("F0") + " degrees or less) from " + AbGrassLow.ToString("F1")
                 + " m over the sea (E " + eLo.ToString("F0") + "-" + eHi.ToString("F0") + ", N " + nLo.ToString("F0") + "-" + nHi.ToString("F0") + "): " + painted + " paint cell(s) of " + dx.ToString("F2") + " m, " + full + " of them full grass. In memory only.";
         }
         private string AbbeyPath(Terrain terr)
@@ -313,7 +313,7 @@ namespace CalvoTix
                 // An earlier dock is destroyed first, so rebuilding never leaves two.
                 if (_abDock != null) { Destroy(_abDock); _abDock = null; }
                 Material dec = Mat(sh, Mottled(64, new Color32(0x80, 0x76, 0x68, 255), 10f, 6, 223, 0.02f));
-                _abDock = BuildDockAt(_abFrame, "Sailwind Farming (Aestra Abbey dock)", AbDockE, 2f, AbDockN, 90f, AbDockLen, terr, isl.parent, sh, _farmTimber, _farmBoards, dec, isl, false, isl, 0, 0f, true, false, 23f, 0f, 0f, false);
+                _abDock = BuildDockAt(_abFrame, "Sailwind Farming (Aestra Abbey dock)", AbDockE, AbDockDeck, AbDockN, 90f, AbDockLen, terr, isl.parent, sh, _farmTimber, _farmBoards, dec, isl, false, isl, 0, 0f, true, false, 23f, 0f, 0f, false);
                 Logger.LogInfo("Sailwind Farming: the Aestra Abbey dock built - its foot at E " + AbDockE + ", N " + AbDockN + " (the ground there " + FrameGround(terr, _abFrame, AbDockE, AbDockN).ToString("F2")
                     + " m), " + AbDockLen + " m north to a " + 23f + " m head over " + (-FrameGround(terr, _abFrame, AbDockE, AbDockN + AbDockLen)).ToString("F1") + " m of water.");
             }

@@ -87,7 +87,7 @@ namespace CalvoTix
             {
                 var go = new GameObject(name);
                 go.transform.SetParent(holder, false);
-                go.layer = 12;
+                go.layer = AbPlayerOnlyLayer;
                 // The corners may be given in any order. Min and max keep the box size positive,
                 // which matters for the −z side where the signs flip.
                 Vector3 min = Vector3.Min(lo, hi), max = Vector3.Max(lo, hi);
@@ -503,7 +503,7 @@ namespace CalvoTix
             float baseI = tp.y - fp.y;
             // Ground distances are divided by the size because they are measured in unscaled
             // church coordinates. At size 0.9 the 9.5 m reach becomes 10.56 model metres.
-            float eveledge = (1.5f + 8f) / k, wall = 1.5f / k; // in church coordinates: the grid window's reach (the 1.5 m ring and the 8 m ease) and the ring
+            float eveledge = (AbPad + AbEase) / k, wall = AbPad / k; // in church coordinates: the grid window's reach (the 1.5 m ring and the 8 m ease) and the ring
             // the window of points (frame east/north to the terrain's grid)
             float mnE = float.MaxValue, mxE = float.MinValue, mnN = float.MaxValue, mxN = float.MinValue;
             // The four corners of the grown, turned rectangle. Their east/north bounds give the
@@ -558,7 +558,7 @@ namespace CalvoTix
                     // f is 1 inside the 1.5 m ring and falls to 0 at 8 m beyond it. After the
                     // smoothstep below, a point 2 m out gets f = 0.75 → 0.84 of the way to the
                     // level, and a point 4 m out gets 0.5 → 0.5.
-                    float f = 1f - Mathf.Clamp01(r / 8f);
+                    float f = 1f - Mathf.Clamp01(r / AbEase);
                     if (f > 0f)
                     {
                         f = f * f * (3f - 2f * f);

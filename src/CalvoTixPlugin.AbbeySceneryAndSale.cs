@@ -555,13 +555,13 @@ namespace CalvoTix
             {
                 name = "Chronos", key = ChFarmKey,
                 goName = ChFarmName, sceneryName = ChSceneryName,
-                island = 25, yardX = ChYard[0], yardZ = ChYard[1], yardYaw = ChYard[2],
+                island = ChIsland, yardX = ChYard[0], yardZ = ChYard[1], yardYaw = ChYard[2],
                 blurbs = ChBlurbs, bookName = "Chronos work book", plain = true,
                 padApart = true, padX = ChPad[0], padZ = ChPad[1], padYaw = ChPad[2], padText = "on the stacking ground by the saw"
             };
             // Lines marked native need no seed on this island.
             s.native[LogLine] = true;
-            foreach (int line in new int[] { 2, 3, 15, PeaLine }) s.native[line] = true;
+            foreach (int line in new int[] { 2, 3, CabbageLine, PeaLine }) s.native[line] = true;
             s.place = new PlaceFinder(ChPlace);
             return s;
         }
@@ -591,7 +591,7 @@ namespace CalvoTix
                    + " the dock is three beds. Carrots, potatoes, cabbages and peas are Chronos's own crops and"
                    + " need no seed there: open a crop's seed page and sow a bed, or choose Change crop on a"
                    + " bed's page. A crop from another island needs its seed: buy a crate from that island's"
-                   + " farm manager, sail it here and carry it within " + Mathf.RoundToInt(10f) + " m of the"
+                   + " farm manager, sail it here and carry it within " + Mathf.RoundToInt(HandInReach) + " m of the"
                    + " timber yard's man by the dock. He takes it, and the garden's book gets "
                    + Mathf.Max(1, _seedChanges.Value) + " field changes to that crop. The seed on his table"
                    + " (about " + LocalPrice(_seedPrice.Value) + " " + LocalName + " a crate) is Chronos seed,"
@@ -606,8 +606,8 @@ namespace CalvoTix
             if (g != null) return g.transform;
             try
             {
-                if (Refs.islands != null && 25 < Refs.islands.Length && Refs.islands[25] != null
-                    && Refs.islands[25].name.IndexOf("chronos", StringComparison.OrdinalIgnoreCase) >= 0) return Refs.islands[25];
+                if (Refs.islands != null && ChIsland < Refs.islands.Length && Refs.islands[ChIsland] != null
+                    && Refs.islands[ChIsland].name.IndexOf("chronos", StringComparison.OrdinalIgnoreCase) >= 0) return Refs.islands[25];
             }
             catch (Exception) { }
             return null;

@@ -29,7 +29,7 @@ namespace CalvoTix
                         continue;
                     IslandSceneryScene scenery = root.GetComponent<IslandSceneryScene>();
                     // A root without IslandSceneryScene still passes.
-                    if (scenery != null && scenery.parentIslandIndex != 25)
+                    if (scenery != null && scenery.parentIslandIndex != ChIsland)
                         continue;
                     Vector3 off = root.transform.position - isl.position;
                     // Only the horizontal distance counts; height is ignored.
@@ -47,7 +47,7 @@ namespace CalvoTix
 
             if (_chFarm.farmGo == null)
             {
-                if (!AlveLia.IslandLoad.Due(ref _chBuildTry, ref _chBuildSeen, 25, 10f))
+                if (!AlveLia.IslandLoad.Due(ref _chBuildTry, ref _chBuildSeen, ChIsland, 10f))
                     return;
                 Transform island = ChIslandObject();
                 if (island == null)
@@ -79,7 +79,7 @@ namespace CalvoTix
 
             if (!_chSawTried)
             {
-                if (!AlveLia.IslandLoad.Near(25) || !AlveLia.IslandLoad.BuildTurn())
+                if (!AlveLia.IslandLoad.Near(ChIsland) || !AlveLia.IslandLoad.BuildTurn())
                     return;
                 // Marked before building, so a saw that throws is not rebuilt every tick.
                 _chSawTried = true;
@@ -419,7 +419,7 @@ namespace CalvoTix
             GameObject sawGo = new GameObject("Sailwind Farming (Chronos saw)");
             sawGo.transform.SetParent(fr, false);
             // The saw never sits lower than 5.2 in the frame, whatever the ground.
-            float ground = Mathf.Max(FrameGround(terr, fr, ChSawAt[0], ChSawAt[1]), 5.2f);
+            float ground = Mathf.Max(FrameGround(terr, fr, ChSawAt[0], ChSawAt[1]), ChSawDeck);
             Transform saw = sawGo.transform;
             saw.localPosition = new Vector3(ChSawAt[0], ground, ChSawAt[1]);
             saw.localRotation = Quaternion.Euler(0f, ChSawAt[2], 0f);

@@ -107,7 +107,7 @@ namespace CalvoTix
             etLeaf.AddRange(ChTakeBox(fortHouse, new Vector3(-0.5f, -1.13f, 0.73f), new Vector3(-0.27f, -1f, 0.98f)));
             // The second house is narrowed to 90 % in x only after its door leaf was taken out.
             // The leaf stays full width and is narrowed again at 164.
-            Matrix4x4 narrow = Matrix4x4.Scale(new Vector3(0.9f, 1f, 1f));
+            Matrix4x4 narrow = Matrix4x4.Scale(new Vector3(ChNeighWide, 1f, 1f));
             ChMove(fortHouse, fortT * narrow);
             made.Add("the second house's own door leaf (" + netLeaf + " + " + (etLeaf.Count - netLeaf) + " faces; measured 38 and 106)");
             // Where the second house stands in the first, the first house's faces are cut away
@@ -155,7 +155,7 @@ namespace CalvoTix
             // The far gable's two store-room windows cut where they stand in the second
             List<List<SnPv>> storeWays = new List<List<SnPv>>();
             foreach (float xc in new[] { -ChStoreWinX, ChStoreWinX })
-                SnCarveAll(fortHouse, ChRegIn(ChBoxReg(new Vector3(xc - 0.3f, 12.71f, 3.85f), new Vector3(xc + 0.3f, 13.21f, ChStoreWinZ1)), fortT), storeWays);
+                SnCarveAll(fortHouse, ChRegIn(ChBoxReg(new Vector3(xc - ChStoreWinHalf, 12.71f, ChStoreWinZ0), new Vector3(xc + ChStoreWinHalf, 13.21f, ChStoreWinZ1)), fortT), storeWays);
             made.Add(storeWays.Count + " face(s) of the far gable cut for the two store rooms' windows");
             if (storeWays.Count < 2) wary.Add("the far gable was met by only " + storeWays.Count + " of the two store-room windows' cuts");
             ChShow(house, "both houses' shells (the town's own faces, cut)", ChMeshOf("chronos house shells", new List<List<SnPv>>[] { houseWalls, fortHouse }), paint, true);
@@ -181,7 +181,7 @@ namespace CalvoTix
             // This path relies on ChHang naming the leaf child "leaf". If it is not found, the
             // back leaf silently stays full width.
             var etLeafT = fortHouseT.Find("Chronos house back door/leaf");
-            if (etLeafT != null) etLeafT.localScale = new Vector3(0.9f, 1f, 1f);
+            if (etLeafT != null) etLeafT.localScale = new Vector3(ChNeighWide, 1f, 1f);
             made.Add("the front door, the back door and the two doors through the party wall hung (" + (_chHouse != null && MaleficLocked(_chHouse) ? "shut, for sale for " + _chHouse.pb.price + " gold, the board on the front door" : "open to their owner") + ")");
             // The wall plants: the first house's cut where the second stands, else copied whole
             int nPl = 0;
@@ -212,7 +212,7 @@ namespace CalvoTix
             Transform plT = new GameObject("second house at 90 % (its plants)").transform;
             plT.SetParent(fortHouseT, false);
             // The plants are scaled to match the second house, which was narrowed to 90 % in x.
-            plT.localScale = new Vector3(0.9f, 1f, 1f);
+            plT.localScale = new Vector3(ChNeighWide, 1f, 1f);
             Transform phC = fortOuter.Find("ita_building_1");
             if (phC != null && ChPlantCopy(phC, plT) != null) nPl++;
             made.Add(nPl + " wall plant piece(s) copied");
@@ -314,7 +314,7 @@ namespace CalvoTix
             var gMats = new List<string>();
             foreach (object[] s in new object[][]
             {
-                new object[] { "tree", ChFTree, new Vector2(ChFTree.x, ChFTree.y - 12f), "moved " + 12f + " m south" },
+                new object[] { "tree", ChFTree, new Vector2(ChFTree.x, ChFTree.y - ChTreeSouth), "moved " + ChTreeSouth + " m south" },
                 new object[] { "bush", ChFBush, ChGd(5.5f, 24.95f), "moved out of the back door's way, north of the yard's wall" },
             })
             {

@@ -78,7 +78,7 @@ namespace CalvoTix
                     float zLo = (upper ? 3.52f : 0.52f) - 0.005f;
                     float zHi = (upper ? 4.67f : 2.17f) + 0.005f;
                     float sill = upper ? ChWinUpZ0 : ChWinZ0;
-                    float head = upper ? ChWinUpZ1 : 1.99f;
+                    float head = upper ? ChWinUpZ1 : ChWinZ1;
                     ChUv uv = wx > 0f ? (ChUv)ChUvW : ChUvE;
                     Vector3 nrm = new Vector3(-wx, 0f, 0f);
                     ChFace(firstOwn, nrm, uv, new[] { new Vector3(wallX, wy - ChWinHole, zLo), new Vector3(wallX, wy + ChWinHole, zLo), new Vector3(wallX, wy + ChWinHole, sill), new Vector3(wallX, wy - ChWinHole, sill) });
@@ -290,7 +290,7 @@ namespace CalvoTix
                     ChFace(reveal, revealN, p => ChUvPl(p.y - 6f + p.x * 0.3f, p.z - z0 + 0.4f), new[] { a0, a1, a1 + up * 1f, a0 + up * 1f });
                 }
                 var stoneFaces = new List<List<SnPv>>();
-                float sillZ = z0 + 0.02f;
+                float sillZ = z0 + ChSillUp;
                 float sillX0 = -3.4505f;
                 float sillX1 = -2.1834998f;
                 ChUv stone = q => stoneUv;
@@ -321,7 +321,7 @@ namespace CalvoTix
                 ChFace(thresholds, liningN, stone, new[] { new Vector3(sillX0, liningY(sillX0), z0 - 0.01f), new Vector3(sillX1, liningY(sillX1), z0 - 0.01f), new Vector3(sillX1, liningY(sillX1), sillZ), new Vector3(sillX0, liningY(sillX0), sillZ) });
                 ChFace(thresholds, -up, stone, new[] { new Vector3(sillX0, wayY - 0.004f, z0 - 0.01f), new Vector3(sillX1, wayY - 0.004f, z0 - 0.01f), new Vector3(sillX1, wayY - 0.004f, sillZ), new Vector3(sillX0, wayY - 0.004f, sillZ) });
                 Col(hT, "way through (floor)", new Vector3(-3.517f, 8.58f, z0 - 0.2f), new Vector3(-2.1169999f, 9.2300005f, z0 + 0.003f));
-                Col(hT, "way through (stone threshold)", new Vector3(-3.4505f, wayY, z0), new Vector3(-2.1834998f, 9.08f, z0 + 0.02f));
+                Col(hT, "way through (stone threshold)", new Vector3(-3.4505f, wayY, z0), new Vector3(-2.1834998f, 9.08f, z0 + ChSillUp));
                 foreach (float side in new[] { -1f, 1f })
                 {
                     Col(hT, "way through (side)", new Vector3(ChDoorX + side * ChLeafHalf, ChPartY, z0), new Vector3(ChDoorX + side * 0.8f, 9.18f, z0 + 2.3f));
@@ -330,7 +330,7 @@ namespace CalvoTix
             }
 
             // Second house: the four plastered walls.
-            Func<Vector3, Vector3> unsquash = p => new Vector3(p.x / 0.9f, p.y, p.z);
+            Func<Vector3, Vector3> unsquash = p => new Vector3(p.x / ChNeighWide, p.y, p.z);
             var westWall = new List<List<SnPv>>();
             // u runs 0 to 1 along the wall's 13.82 m. The east wall uses 1 − u, so its pattern is
             // mirrored.
@@ -348,12 +348,12 @@ namespace CalvoTix
             var backWall = new List<List<SnPv>>();
             ChFace(backWall, -up, p => ChUvN(unsquash(p)), new[] { new Vector3(-3.56f, ChNLy1, 0f), new Vector3(ChNLx, ChNLy1, 0f), new Vector3(ChNLx, ChNLy1, 5f), new Vector3(0f, ChNLy1, ChRidgeIn), new Vector3(-3.56f, ChNLy1, 5f) });
             // The front door region is laid out unsqueezed, then scaled by 0.9 in x to match.
-            SnCarveAll(frontWall, ChRegIn(ChDoorReg(new Vector3(-0.0065f, 0f, 0f), Vector3.right, Vector3.up, 0f, -1.22f, -0.62f, -0.003f), Matrix4x4.Scale(new Vector3(0.9f, 1f, 1f))), null);
+            SnCarveAll(frontWall, ChRegIn(ChDoorReg(new Vector3(-0.0065f, 0f, 0f), Vector3.right, Vector3.up, 0f, -1.22f, -0.62f, -0.003f), Matrix4x4.Scale(new Vector3(ChNeighWide, 1f, 1f))), null);
             for (int seg = 0; seg + 1 < doorSx.Length; seg++)
             {
                 float backDoorX = -0.00585f;
-                Vector3 b0 = new Vector3(backDoorX + doorSx[seg] * 0.9f, ChNLy0, doorSz[seg]);
-                Vector3 b1 = new Vector3(backDoorX + doorSx[seg + 1] * 0.9f, ChNLy0, doorSz[seg + 1]);
+                Vector3 b0 = new Vector3(backDoorX + doorSx[seg] * ChNeighWide, ChNLy0, doorSz[seg]);
+                Vector3 b1 = new Vector3(backDoorX + doorSx[seg + 1] * ChNeighWide, ChNLy0, doorSz[seg + 1]);
                 Vector3 bIn = new Vector3(backDoorX, ChNLy0, 1f);
                 Vector3 bN = Vector3.Cross(b1 - b0, up).normalized;
                 if (Vector3.Dot(bN, bIn - b0) < 0f)
@@ -374,7 +374,7 @@ namespace CalvoTix
                     foreach (bool upper in new[] { false, true })
                     {
                         float winZ0 = upper ? ChWinUpZ0 : ChWinZ0;
-                        float winZ1 = upper ? ChWinUpZ1 : 1.99f;
+                        float winZ1 = upper ? ChWinUpZ1 : ChWinZ1;
                         float wallY = front ? ChNLy0 : ChNLy1;
                         float outY = front ? 1f : -1f;
                         // Each window hole is 0.774 wide and reaches 0.3 either side of the wall,
@@ -393,8 +393,8 @@ namespace CalvoTix
             Action<Vector3, Vector3, Vector3, float> storePane = (c, along, into, depth) =>
             {
                 Vector3 mid = c - into * depth;
-                float half = 0.3f;
-                float paneZ0 = 3.85f;
+                float half = ChStoreWinHalf;
+                float paneZ0 = ChStoreWinZ0;
                 float paneZ1 = ChStoreWinZ1;
                 float barZ = (paneZ0 + paneZ1) * 0.5f;
                 Vector3 c0 = mid - along * half + fwd * paneZ0;
@@ -408,10 +408,10 @@ namespace CalvoTix
             };
             foreach (float storeX in new[] { -2.56f, ChStoreWinX })
             {
-                SnCarveAll(backWall, ChBoxReg(new Vector3(storeX - 0.3f, 12.599999f, 3.85f), new Vector3(storeX + 0.3f, 13.2f, ChStoreWinZ1)), null);
+                SnCarveAll(backWall, ChBoxReg(new Vector3(storeX - ChStoreWinHalf, 12.599999f, ChStoreWinZ0), new Vector3(storeX + ChStoreWinHalf, 13.2f, ChStoreWinZ1)), null);
                 float paneDepth = 0.06000042f;
-                ChWindowWood(secondOak, new Vector3(storeX, ChNLy1, 0f), right, -up, 0.3f, 3.85f, ChStoreWinZ1, paneDepth);
-                ChWindowWood(secondOak, new Vector3(storeX, ChNy1, 0f), right, up, 0.3f, 3.85f, ChStoreWinZ1, 0f);
+                ChWindowWood(secondOak, new Vector3(storeX, ChNLy1, 0f), right, -up, ChStoreWinHalf, ChStoreWinZ0, ChStoreWinZ1, paneDepth);
+                ChWindowWood(secondOak, new Vector3(storeX, ChNy1, 0f), right, up, ChStoreWinHalf, ChStoreWinZ0, ChStoreWinZ1, 0f);
                 // The pane sits half way through the reveal, 0.03 in from the wall's face.
                 storePane(new Vector3(storeX, ChNLy1, 0f), right, -up, paneDepth * 0.5f);
                 windows++;
@@ -453,8 +453,8 @@ namespace CalvoTix
             var firstTiles = new Mb(darkScale, false);
             // The tiles are laid 6 mm above z 0, clear of the faces that start at that height.
             firstTiles.Face(new Vector3(-3.96f, -0.94f, 0.006f), new Vector3(3.95f, -0.94f, 0.006f), new Vector3(3.95f, ChPartY, 0.006f), new Vector3(-3.96f, ChPartY, 0.006f), fwd, right, up);
-            ChJoists(secondOak, 0.9f, ChNLy0, ChNLy1, Vector4.zero);
-            ChRoofBeams(secondBeams, 0.9f, ChNLy0, ChNLy1, new float[] { -0.87f, 1.13f, 3.13f, 5.13f, 7.13f, 9.13f, 11.13f, 12.83f }, true);
+            ChJoists(secondOak, ChNeighWide, ChNLy0, ChNLy1, Vector4.zero);
+            ChRoofBeams(secondBeams, ChNeighWide, ChNLy0, ChNLy1, new float[] { -0.87f, 1.13f, 3.13f, 5.13f, 7.13f, 9.13f, 11.13f, 12.83f }, true);
 
             // Upstairs partitions: hall, lobby and store rooms.
             var partitions = new List<List<SnPv>>();
@@ -481,7 +481,7 @@ namespace CalvoTix
                 }
             };
             wallAlongY(-1.5f, ChNLy0, ChNLy1);
-            wallAlongY(1.5f, 2.39f, ChNLy1);
+            wallAlongY(ChHallX, 2.39f, ChNLy1);
             wallAlongX(ChLobbyY, 1.44f, ChNLx);
             wallAlongX(ChCrossN, -3.56f, -1.44f);
             wallAlongX(ChCrossS, 1.44f, ChNLx);
@@ -493,7 +493,7 @@ namespace CalvoTix
             {
                 foreach (float doorY in north ? ChRoomDoorN : ChRoomDoorS)
                 {
-                    float partX = north ? -1.5f : 1.5f;
+                    float partX = north ? -1.5f : ChHallX;
                     float dir = north ? 1f : -1f;
                     Vector3 swing = new Vector3(dir, 0f, 0f);
                     SnReg doorReg = ChDoorReg(new Vector3(0f, doorY, 0f), up, right, 2.683f, partX - 0.3f, partX + 0.3f, -0.003f);
@@ -539,11 +539,11 @@ namespace CalvoTix
             }
 
             // The hall window through the partition.
-            float hallX = 1.5f;
+            float hallX = ChHallX;
             float hallY = ChStoreWinHallY;
-            SnCarveAll(partitions, ChBoxReg(new Vector3(hallX - 0.3f, hallY - 0.3f, 3.85f), new Vector3(hallX + 0.3f, hallY + 0.3f, ChStoreWinZ1)), null);
-            ChWindowWood(secondOak, new Vector3(hallX + 0.06f, hallY, 0f), up, right, 0.3f, 3.85f, ChStoreWinZ1, 0.06f);
-            ChWindowWood(secondOak, new Vector3(hallX - 0.06f, hallY, 0f), up, -right, 0.3f, 3.85f, ChStoreWinZ1, 0.06f);
+            SnCarveAll(partitions, ChBoxReg(new Vector3(hallX - 0.3f, hallY - ChStoreWinHalf, ChStoreWinZ0), new Vector3(hallX + 0.3f, hallY + ChStoreWinHalf, ChStoreWinZ1)), null);
+            ChWindowWood(secondOak, new Vector3(hallX + 0.06f, hallY, 0f), up, right, ChStoreWinHalf, ChStoreWinZ0, ChStoreWinZ1, 0.06f);
+            ChWindowWood(secondOak, new Vector3(hallX - 0.06f, hallY, 0f), up, -right, ChStoreWinHalf, ChStoreWinZ0, ChStoreWinZ1, 0.06f);
             storePane(new Vector3(hallX + 0.06f, hallY, 0f), up, right, 0.06f);
             windows++;
             secondOwn.AddRange(partitions);
@@ -573,7 +573,7 @@ namespace CalvoTix
                 // normal points at the segment's middle angle, and its distance from the centre (y
                 // 6, z archCz) is archR × cos(half a segment), about 0.853. The firebox's arch
                 // faces use the same chords, so the carved hole meets them.
-                opening.Add(new Vector4(0f, Mathf.Sin(ang), Mathf.Cos(ang), -(Mathf.Sin(ang) * 6f + Mathf.Cos(ang) * archCz) - archR * Mathf.Cos(archHalf * 0.125f)));
+                opening.Add(new Vector4(0f, Mathf.Sin(ang), Mathf.Cos(ang), -(Mathf.Sin(ang) * ChFireY + Mathf.Cos(ang) * archCz) - archR * Mathf.Cos(archHalf * 0.125f)));
             }
             SnCarveAll(breast, ChReg(opening.ToArray()), null);
             secondOwn.AddRange(breast);
@@ -598,8 +598,8 @@ namespace CalvoTix
                 float angA = archHalf * (-1f + seg * 0.25f);
                 float angB = archHalf * (-1f + (seg + 1) * 0.25f);
                 float angMid = (angA + angB) * 0.5f;
-                Vector3 archA = new Vector3(ChBreastX, 6f + Mathf.Sin(angA) * archR, archCz + Mathf.Cos(angA) * archR);
-                Vector3 archB = new Vector3(ChBreastX, 6f + Mathf.Sin(angB) * archR, archCz + Mathf.Cos(angB) * archR);
+                Vector3 archA = new Vector3(ChBreastX, ChFireY + Mathf.Sin(angA) * archR, archCz + Mathf.Cos(angA) * archR);
+                Vector3 archB = new Vector3(ChBreastX, ChFireY + Mathf.Sin(angB) * archR, archCz + Mathf.Cos(angB) * archR);
                 Vector3 archDepth = new Vector3(-0.16f, 0f, 0f);
                 firebox.Face(archA, archB, archB + archDepth, archA + archDepth, new Vector3(0f, -Mathf.Sin(angMid), -Mathf.Cos(angMid)), up, right);
             }
@@ -613,11 +613,11 @@ namespace CalvoTix
                     // course sits flush on the hearth at 0.1.
                     float cz0 = 0.1f + course * 0.95f / 6f + (course == 0 ? 0f : 0.004f);
                     float cz1 = 0.1f + (course + 1) * 0.95f / 6f - 0.004f;
-                    hearth.Box(new Vector3(ChBreastX, 6f + side * 0.55f, cz0), new Vector3(-2.625f, 6f + side * 0.71f, cz1));
+                    hearth.Box(new Vector3(ChBreastX, ChFireY + side * 0.55f, cz0), new Vector3(-2.625f, ChFireY + side * 0.71f, cz1));
                 }
-                Vector3 s0 = new Vector3(-2.625f, 6f + side * 0.555f, 1.055f);
-                Vector3 s1 = new Vector3(-2.625f, 6f + side * 0.71f, 1.055f);
-                Vector3 s2 = new Vector3(-2.625f, 6f + side * Mathf.Sin(archHalf) * (archR + 0.155f), archCz + Mathf.Cos(archHalf) * (archR + 0.155f) - 0.004f);
+                Vector3 s0 = new Vector3(-2.625f, ChFireY + side * 0.555f, 1.055f);
+                Vector3 s1 = new Vector3(-2.625f, ChFireY + side * 0.71f, 1.055f);
+                Vector3 s2 = new Vector3(-2.625f, ChFireY + side * Mathf.Sin(archHalf) * (archR + 0.155f), archCz + Mathf.Cos(archHalf) * (archR + 0.155f) - 0.004f);
                 hearth.Poly(new[] { s0, s1, s2 }, right, up, fwd);
                 Vector3 spandrelDepth = new Vector3(-0.035f, 0f, 0f);
                 Vector3[] tri = { s0, s1, s2 };
@@ -652,12 +652,12 @@ namespace CalvoTix
                 grate.Box(new Vector3(grateX + rail - 0.011f, 5.66f, grateZ - 0.038f), new Vector3(grateX + rail + 0.011f, 6.34f, grateZ - 0.016f));
                 foreach (float leg in new[] { -0.32f, 0.32f })
                 {
-                    grate.Box(new Vector3(grateX + rail - 0.011f, 6f + leg - 0.011f, 0.1f), new Vector3(grateX + rail + 0.011f, 6f + leg + 0.011f, grateZ - 0.038f));
+                    grate.Box(new Vector3(grateX + rail - 0.011f, ChFireY + leg - 0.011f, 0.1f), new Vector3(grateX + rail + 0.011f, ChFireY + leg + 0.011f, grateZ - 0.038f));
                 }
             }
             foreach (float upright in new[] { -0.33f, 0.33f })
             {
-                grate.Box(new Vector3(grateX + 0.2f, 6f + upright - 0.009f, grateZ), new Vector3(grateX + 0.218f, 6f + upright + 0.009f, grateZ + 0.075f));
+                grate.Box(new Vector3(grateX + 0.2f, ChFireY + upright - 0.009f, grateZ), new Vector3(grateX + 0.218f, ChFireY + upright + 0.009f, grateZ + 0.075f));
             }
             grate.Box(new Vector3(grateX + 0.2f, 5.66f, grateZ + 0.057f), new Vector3(grateX + 0.218f, 6.34f, grateZ + 0.075f));
             grate.Make(nT, "fireplace grate (iron)", Mat(shader, Mottled(32, new Color32(46, 44, 43, 255), 6f, 3, 8847, 0.02f)));
@@ -671,14 +671,14 @@ namespace CalvoTix
                 float angA = archHalf * (-1f + v * 2f / 7f);
                 float angB = archHalf * (-1f + (v + 1) * 2f / 7f);
                 float gap = 0.006f / voussoirR;
-                Vector3 vA = new Vector3(-2.6425002f, 6f + Mathf.Sin(angA + gap) * voussoirR, archCz + Mathf.Cos(angA + gap) * voussoirR);
-                Vector3 vB = new Vector3(-2.6425002f, 6f + Mathf.Sin(angB - gap) * voussoirR, archCz + Mathf.Cos(angB - gap) * voussoirR);
+                Vector3 vA = new Vector3(-2.6425002f, ChFireY + Mathf.Sin(angA + gap) * voussoirR, archCz + Mathf.Cos(angA + gap) * voussoirR);
+                Vector3 vB = new Vector3(-2.6425002f, ChFireY + Mathf.Sin(angB - gap) * voussoirR, archCz + Mathf.Cos(angB - gap) * voussoirR);
                 ChBar(hearth, vA, vB, right, 0.0175f, 0.08f);
             }
             mantel.Timber(new Vector3(ChBreastX, 4.9900002f, 1.58f), new Vector3(-2.46f, 7.0099998f, 1.7f));
             foreach (float side in new[] { -1f, 1f })
             {
-                mantel.Timber(new Vector3(ChBreastX, 6f + side * 0.8f - 0.05f, 1.44f), new Vector3(-2.52f, 6f + side * 0.8f + 0.05f, 1.58f));
+                mantel.Timber(new Vector3(ChBreastX, ChFireY + side * 0.8f - 0.05f, 1.44f), new Vector3(-2.52f, ChFireY + side * 0.8f + 0.05f, 1.58f));
             }
 
             // Chimney over the roof with its cap and pots.
@@ -701,7 +701,7 @@ namespace CalvoTix
 
             var fireplace = new GameObject("fireplace");
             fireplace.transform.SetParent(nT, false);
-            fireplace.transform.localPosition = new Vector3(-3.14f, 6f, 0.1f);
+            fireplace.transform.localPosition = new Vector3(-3.14f, ChFireY, 0.1f);
             fireplace.transform.localRotation = Quaternion.LookRotation(right, fwd);
             var chimneyTop = new GameObject("chimney top");
             chimneyTop.transform.SetParent(nT, false);
@@ -761,10 +761,10 @@ namespace CalvoTix
                 Col(nT, "store room wall", new Vector3(xw - 0.06f, start, ChUp), new Vector3(xw + 0.06f, yb, 5.9f));
             };
             storeWall(-1.5f, ChNLy0, ChNLy1, ChRoomDoorN);
-            storeWall(1.5f, ChLobbyY, ChNLy1, ChRoomDoorS);
-            Col(nT, "store room wall", new Vector3(1.5f, 2.39f, ChUp), new Vector3(ChNLx, 2.51f, 5.9f));
+            storeWall(ChHallX, ChLobbyY, ChNLy1, ChRoomDoorS);
+            Col(nT, "store room wall", new Vector3(ChHallX, 2.39f, ChUp), new Vector3(ChNLx, 2.51f, 5.9f));
             Col(nT, "store room wall", new Vector3(-3.56f, 7.2400002f, ChUp), new Vector3(-1.5f, 7.36f, 5.9f));
-            Col(nT, "store room wall", new Vector3(1.5f, 7.59f, ChUp), new Vector3(ChNLx, 7.71f, 5.9f));
+            Col(nT, "store room wall", new Vector3(ChHallX, 7.59f, ChUp), new Vector3(ChNLx, 7.71f, 5.9f));
             Interior(nT, "second house", new Vector3(-3.56f, ChNLy0, 0f), new Vector3(ChNLx, ChNLy1, 6.2f));
 
             // Lamps for the common room and the hall.

@@ -257,7 +257,7 @@ namespace CalvoTix
             {
                 // Light tiles are muted to 0.8 of the dark tiles' factor and get a little less
                 // gloss.
-                mat = Mat(shader, AbbeyMutedTex(tiles, AbbeyColourK * (dark ? 1f : 0.8f)));
+                mat = Mat(shader, AbbeyMutedTex(tiles, AbbeyColourK * (dark ? ChTileDarkColour : ChTileColour)));
                 mat.name = "chronos house " + tiles.name;
                 if (mat.HasProperty("_Glossiness"))
                     mat.SetFloat("_Glossiness", dark ? 0.55f : 0.42f);
@@ -280,7 +280,7 @@ namespace CalvoTix
             if (_chFrame == null || scen == null || _chFarm == null || _chFarm.terr == null)
                 return;
             // Nothing is done unless the island is near.
-            if (!AlveLia.IslandLoad.Near(25))
+            if (!AlveLia.IslandLoad.Near(ChIsland))
                 return;
 
             // level the yard once per terrain data
@@ -305,7 +305,7 @@ namespace CalvoTix
             {
                 // Due paces the attempts. When it is not this piece's build turn, the timer is
                 // cleared so the next tick asks again.
-                if (!AlveLia.IslandLoad.Due(ref _chHomeTry, ref _chHomeSeen, 25, 20f))
+                if (!AlveLia.IslandLoad.Due(ref _chHomeTry, ref _chHomeSeen, ChIsland, 20f))
                     return;
                 if (!AlveLia.IslandLoad.BuildTurn())
                 {

@@ -195,7 +195,7 @@ namespace CalvoTix
                 {
                     float u0 = ChBedU(bed, false);
                     float u1 = ChBedU(bed, true);
-                    float v0 = far ? 10.9f : 1.1f;
+                    float v0 = far ? ChBedNV0 : 1.1f;
                     float v1 = far ? ChBedNV1 : ChBedV1;
                     Strip(earth, ground, u0 + 0.02f, v0 + 0.02f, u1 - 0.02f, v1 - 0.02f, 0.012f, null);
                     // All four edging boards of a bed sit at one height, sampled at the bed's
@@ -485,7 +485,7 @@ namespace CalvoTix
                     {
                         float u0 = ChBedU(bed, false);
                         float u1 = ChBedU(bed, true);
-                        float v0 = far ? 10.9f : 1.1f;
+                        float v0 = far ? ChBedNV0 : 1.1f;
                         float v1 = far ? ChBedNV1 : ChBedV1;
                         Vector2[] corners =
                         {
