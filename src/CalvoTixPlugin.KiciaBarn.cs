@@ -109,7 +109,7 @@ namespace CalvoTix
         private static bool SurelyUnder(ShipItem it, float under, bool exact, float surface) {
             // Sinking of 0.025 m or less never counts. A box from exact colliders counts past
             // that. A rougher box needs more than 0.15, or the item's pivot below the surface.
-            if (under <= 0.025f) return false;
+            if (under <= KeptUnder) return false;
             return exact || under > 0.15f || it.transform.position.y < surface;
         }
         private static void Corners(Transform t, Bounds lb, ref Bounds b, ref bool any) {
@@ -368,7 +368,7 @@ namespace CalvoTix
         }
         private FarmSite MakeKiciaSite() {
             FarmSite site = new FarmSite(KiciaPlots) {
-                name = "Kicia Bay", key = KiciaFarmKey, goName = KiciaFarmName, sceneryName = KiciaSceneryName, island = 27,
+                name = "Kicia Bay", key = KiciaFarmKey, goName = KiciaFarmName, sceneryName = KiciaSceneryName, island = KiciaIsland,
                 yardX = KiciaYard[0], yardZ = KiciaYard[1], yardYaw = KiciaYard[2], blurbs = KiciaBlurbs, bookName = "Kicia Bay work book",
                 plain = true, padApart = true, padX = KiciaPad[0], padZ = KiciaPad[1], padYaw = KiciaPad[2], padText = KiciaYardText,
                 signScale = 2f, signPale = true

@@ -29,7 +29,7 @@ namespace CalvoTix
             case 5:
                 return "What a plot gives comes into the yard's store. The store holds 2 harvests a plot; with that many waiting the plot waits too. Logs never spoil in the store. Oranges keep " + _keepDays.Value.ToString() + " days and then spoil. Claimed logs are set out on the stacking ground south of the awnings; claimed oranges before the barn by the orange grove. The barn is for sale: things left in it are kept for you.";
             case 6:
-                return "The woods and the orchards keep their trees: no seed is sown in them. The house garden on the small island is a field. Sweet potatoes, Kicia Bay's own crop, need no seed there: open their seed page and sow the garden, or choose Change crop on the garden's page. A crop from another island needs its seed: buy a crate from that island's farm manager, sail it here and carry it within " + Mathf.RoundToInt(10f).ToString() + " m of the man with the work book in the lumber yard. He takes it, and this book gets " + Mathf.Max(1, _seedChanges.Value).ToString() + " field changes to that crop for the house garden. The sweet potato seed on his table (about " + LocalPrice(_seedPrice.Value).ToString() + " " + LocalName + " a crate) is Kicia Bay seed, for farms on other islands. THE SAW stands under the middle awning. Carry a bundle of logs to it, hold it and use it on the saw. The water wheel turns, the blade works, and " + Mathf.Clamp(_kiciaLumber.Value, 1, 4).ToString() + " bundles of lumber are set out on the stacking ground south of the awnings. Logs claimed from this book are sawn free: their fees are paid. Any other bundle of logs costs " + Mathf.Max(0, _kiciaSawFee.Value).ToString() + " " + LocalName + " to saw.";
+                return "The woods and the orchards keep their trees: no seed is sown in them. The house garden on the small island is a field. Sweet potatoes, Kicia Bay's own crop, need no seed there: open their seed page and sow the garden, or choose Change crop on the garden's page. A crop from another island needs its seed: buy a crate from that island's farm manager, sail it here and carry it within " + Mathf.RoundToInt(HandInReach).ToString() + " m of the man with the work book in the lumber yard. He takes it, and this book gets " + Mathf.Max(1, _seedChanges.Value).ToString() + " field changes to that crop for the house garden. The sweet potato seed on his table (about " + LocalPrice(_seedPrice.Value).ToString() + " " + LocalName + " a crate) is Kicia Bay seed, for farms on other islands. THE SAW stands under the middle awning. Carry a bundle of logs to it, hold it and use it on the saw. The water wheel turns, the blade works, and " + Mathf.Clamp(_kiciaLumber.Value, 1, 4).ToString() + " bundles of lumber are set out on the stacking ground south of the awnings. Logs claimed from this book are sawn free: their fees are paid. Any other bundle of logs costs " + Mathf.Max(0, _kiciaSawFee.Value).ToString() + " " + LocalName + " to saw.";
             default:
                 return null;
             }
@@ -41,9 +41,9 @@ namespace CalvoTix
             // The fallback takes island 27 only when its name contains "shipyard"; any error while
             // reading the list is swallowed and counts as not found.
             try {
-                if (Refs.islands != null && 27 < Refs.islands.Length && Refs.islands[27] != null
-                    && Refs.islands[27].name.IndexOf("shipyard", StringComparison.OrdinalIgnoreCase) >= 0)
-                    return Refs.islands[27];
+                if (Refs.islands != null && KiciaIsland < Refs.islands.Length && Refs.islands[KiciaIsland] != null
+                    && Refs.islands[KiciaIsland].name.IndexOf("shipyard", StringComparison.OrdinalIgnoreCase) >= 0)
+                    return Refs.islands[KiciaIsland];
             } catch (Exception) {
             }
             return null;
@@ -60,7 +60,7 @@ namespace CalvoTix
                     IslandSceneryScene marker = root.GetComponent<IslandSceneryScene>();
                     // A root with no marker is still taken on its name and distance; a marker only
                     // rules a root out when it names another island.
-                    if (marker != null && marker.parentIslandIndex != 27) continue;
+                    if (marker != null && marker.parentIslandIndex != KiciaIsland) continue;
                     Vector3 off = root.transform.position - isl.position;
                     // The distance is measured flat, x and z only, so the scenery's height does
                     // not matter.
@@ -73,7 +73,7 @@ namespace CalvoTix
         private void KiciaFarmTick() {
             if (!_farm.Value || _kiciaFarm == null) return;
             if (_kiciaFarm.farmGo == null) {
-                if (!AlveLia.IslandLoad.Due(ref _kiciaBuildTry, ref _kiciaBuildSeen, 27, 10f)) return;
+                if (!AlveLia.IslandLoad.Due(ref _kiciaBuildTry, ref _kiciaBuildSeen, KiciaIsland, 10f)) return;
                 Transform island = KiciaIslandObject();
                 if (island == null) return;
                 if (!AlveLia.IslandLoad.Near(island)) return;

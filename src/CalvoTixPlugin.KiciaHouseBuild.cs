@@ -72,8 +72,8 @@ namespace CalvoTix
             var rear = new KhWall(false, KhHX, 1f, 2.55f, KhPlateHi);
             var back = new KhWall(true, 3.6f, 1f, 2.55f, KhPlateHi);
             var flank = new KhWall(true, -3.6f, -1f, 2.55f, KhPlateHi);
-            var porch = new KhWall(true, KhNotchZ, -1f, 2.52f, 2.5f);
-            var notch = new KhWall(false, KhNotchX, -1f, 2.52f, 2.5f);
+            var porch = new KhWall(true, KhNotchZ, -1f, 2.52f, KhCeil);
+            var notch = new KhWall(false, KhNotchX, -1f, 2.52f, KhCeil);
             // The inner faces sit t4 in from each wall line, toward the centre; this is added on
             // the negative sides and subtracted on the positive ones.
             float frontIn = -3.75f + t4, rearIn = KhHX - t4, backIn = 3.6f - t4, flankIn = -3.6f + t4;
@@ -87,7 +87,7 @@ namespace CalvoTix
                 // The outer face is at depth 0, facing out. The inner face is at depth 0.12,
                 // facing in, so the wall is 0.12 thick.
                 m.Face(w.P(sa, y0, 0f), w.P(sa, y1, 0f), w.P(sb, y1, 0f), w.P(sb, y0, 0f), w.Out, w.Along, up);
-                m.Face(w.P(sa, y0, 0.12f), w.P(sa, y1, 0.12f), w.P(sb, y1, 0.12f), w.P(sb, y0, 0.12f), -w.Out, w.Along, up);
+                m.Face(w.P(sa, y0, KhWT), w.P(sa, y1, KhWT), w.P(sb, y1, KhWT), w.P(sb, y0, KhWT), -w.Out, w.Along, up);
             };
             // A rail in the middle of the wall; hf is its half-depth out of the wall.
             System.Action<KhWall, float, float, float, float, float> Rail = (w, sa, sb, y0, y1, hf) =>
@@ -104,8 +104,8 @@ namespace CalvoTix
                     float t0 = a * 2f * Mathf.PI / 16f, t1 = (a + 1) * 2f * Mathf.PI / 16f;
                     var p0 = w.P(cs + r * Mathf.Cos(t0), cy + r * Mathf.Sin(t0), 0f);
                     var p1 = w.P(cs + r * Mathf.Cos(t1), cy + r * Mathf.Sin(t1), 0f);
-                    var p2 = w.P(cs + r * Mathf.Cos(t0), cy + r * Mathf.Sin(t0), 0.12f);
-                    var p3 = w.P(cs + r * Mathf.Cos(t1), cy + r * Mathf.Sin(t1), 0.12f);
+                    var p2 = w.P(cs + r * Mathf.Cos(t0), cy + r * Mathf.Sin(t0), KhWT);
+                    var p3 = w.P(cs + r * Mathf.Cos(t1), cy + r * Mathf.Sin(t1), KhWT);
                     // The normal points at the centre, so the lining faces into the hole.
                     var nl = (c - (p0 + p1 + p2 + p3) * 0.25f).normalized;
                     plaster.Face(p0, p1, p3, p2, nl, w.Out, Vector3.Cross(nl, w.Out));
@@ -134,15 +134,15 @@ namespace CalvoTix
                 Skin(w, plaster, za, zb, 2.06f, w.top);
                 if (kind == Doorway)
                 {
-                    trim.Timber(w.P(za, -0.035f, -0.012f), w.P(zb, 0.004f, 0.12f));
+                    trim.Timber(w.P(za, -0.035f, -0.012f), w.P(zb, 0.004f, KhWT));
                     // A doorway's collider starts at 2, leaving the opening free; the sliding door
                     // is what closes it.
-                    BoxCol(t, "house wall", w.P(ca, 2f, 0f), w.P(cb, w.solidTop, 0.12f));
+                    BoxCol(t, "house wall", w.P(ca, KhHead, 0f), w.P(cb, w.solidTop, KhWT));
                     return;
                 }
                 // Every other bay gets one solid collider from sill to top, so windows and shoji
                 // can't be walked or reached through.
-                BoxCol(t, "house wall", w.P(ca, KhSillLo, 0f), w.P(cb, w.solidTop, 0.12f));
+                BoxCol(t, "house wall", w.P(ca, KhSillLo, 0f), w.P(cb, w.solidTop, KhWT));
                 Rail(w, za, zb, 0f, 0.07f, 0.065f);
                 // floor tracks the top of the last rail, where the next skin starts; each skin
                 // starts 0.01 lower to tuck under that rail.
@@ -163,7 +163,7 @@ namespace CalvoTix
                 if (kind == Slatted || kind == SlattedDado)
                 {
                     Skin(w, plaster, za, zb, floor - 0.01f, 0.95f);
-                    Rail(w, za, zb, 0.94f, 1f, 0.085f);
+                    Rail(w, za, zb, 0.94f, KhWinSill, 0.085f);
                     // At least three slats, even in narrow bays. The slats are centred in n equal
                     // parts of the bay.
                     int n = Mathf.Max(3, Mathf.RoundToInt((zb - za) / 0.15f));
@@ -180,7 +180,7 @@ namespace CalvoTix
                 if (kind == ShojiPair)
                 {
                     KhShoji(trim, shoji, (s, yy, ph) => w.P(s, yy, t4 - ph), w.Along, w.Out,
-                        za, zb, floor, 2f, 0f);
+                        za, zb, floor, KhHead, 0f);
                     return;
                 }
                 if (kind == RoundWin)
@@ -188,9 +188,9 @@ namespace CalvoTix
                     float zm = (ca + cb) * 0.5f;
                     // Built from the post centres ca and cb; this is the same midpoint as za and
                     // zb, because both are moved in by the same amount.
-                    KhRoundHole(plaster, w, 0f, w.Out, za, zb, floor - 0.01f, 2.01f, zm, 1.45f, 0.5f, 16);
-                    KhRoundHole(plaster, w, 0.12f, -w.Out, za, zb, floor - 0.01f, 2.01f, zm, 1.45f, 0.5f, 16);
-                    RoundGrate(w, zm, 1.45f, 0.5f);
+                    KhRoundHole(plaster, w, 0f, w.Out, za, zb, floor - 0.01f, 2.01f, zm, KhRoundY, KhRoundR, 16);
+                    KhRoundHole(plaster, w, KhWT, -w.Out, za, zb, floor - 0.01f, 2.01f, zm, KhRoundY, KhRoundR, 16);
+                    RoundGrate(w, zm, KhRoundY, KhRoundR);
                     return;
                 }
                 if (kind == SquareWin)
@@ -203,13 +203,13 @@ namespace CalvoTix
                     Skin(w, plaster, wx0, wx1, floor - 0.01f, wy0);
                     Skin(w, plaster, wx0, wx1, wy1, 2.01f);
                     // The returns at the jambs and the head.
-                    plaster.Face(w.P(wx0, wy0, 0f), w.P(wx0, wy1, 0f), w.P(wx0, wy1, 0.12f), w.P(wx0, wy0, 0.12f),
+                    plaster.Face(w.P(wx0, wy0, 0f), w.P(wx0, wy1, 0f), w.P(wx0, wy1, KhWT), w.P(wx0, wy0, KhWT),
                         w.Along, w.Out, up);
-                    plaster.Face(w.P(wx1, wy0, 0f), w.P(wx1, wy1, 0f), w.P(wx1, wy1, 0.12f), w.P(wx1, wy0, 0.12f),
+                    plaster.Face(w.P(wx1, wy0, 0f), w.P(wx1, wy1, 0f), w.P(wx1, wy1, KhWT), w.P(wx1, wy0, KhWT),
                         -w.Along, w.Out, up);
                     // Only the jambs and the head get returns; the sill timber below covers the
                     // bottom.
-                    plaster.Face(w.P(wx0, wy1, 0f), w.P(wx1, wy1, 0f), w.P(wx1, wy1, 0.12f), w.P(wx0, wy1, 0.12f),
+                    plaster.Face(w.P(wx0, wy1, 0f), w.P(wx1, wy1, 0f), w.P(wx1, wy1, KhWT), w.P(wx0, wy1, KhWT),
                         Vector3.down, w.Along, w.Out);
                     // The sill.
                     trim.Timber(w.P(wx0 - 0.03f, wy0 - 0.04f, -0.02f), w.P(wx1 + 0.03f, wy0 + 0.002f, 0.17f));
@@ -236,8 +236,8 @@ namespace CalvoTix
             build(rear, flankIn, KhSidePosts[0], PlainDado);
             build(rear, KhSidePosts[0], KhSidePosts[1], SlattedDado);
             build(rear, KhSidePosts[1], backIn, PlainDado);
-            build(flank, notchX, 1.2f, Slatted);
-            build(flank, 1.2f, rearIn, SquareWin);
+            build(flank, notchX, KhLeanPost, Slatted);
+            build(flank, KhLeanPost, rearIn, SquareWin);
             build(porch, frontIn, porchMid, Doorway);
             build(porch, porchMid, notchX, ShojiPair);
             build(notch, flankIn, notchZ, Slatted);
@@ -248,7 +248,7 @@ namespace CalvoTix
                 V(frontIn, 1f, flankIn), V(frontIn, 1f, notchZ), V(frontIn, 1f, KhFrontPosts[0]), V(frontIn, 1f, KhFrontPosts[1]),
                 V(frontIn, 1f, backIn), V(KhBackPosts[0], 1f, backIn), V(KhBackPosts[1], 1f, backIn), V(KhBackPosts[2], 1f, backIn),
                 V(rearIn, 1f, backIn), V(rearIn, 1f, KhSidePosts[1]), V(rearIn, 1f, KhSidePosts[0]), V(rearIn, 1f, flankIn),
-                V(1.2f, 1f, flankIn), V(notchX, 1f, flankIn), V(notchX, 0f, notchZ), V(porchMid, 0f, notchZ)
+                V(KhLeanPost, 1f, flankIn), V(notchX, 1f, flankIn), V(notchX, 0f, notchZ), V(porchMid, 0f, notchZ)
             };
             foreach (var p in posts)
             {
@@ -272,8 +272,8 @@ namespace CalvoTix
             foreach (float xe in new[] { frontIn, rearIn })
             {
                 trim.Timber(V(xe - 0.085f, KhSillLo, -3.645f), V(xe + 0.085f, KhSillHi, 3.645f));
-                trim.Timber(V(xe - 0.085f, 2.54f, -3.645f), V(xe + 0.085f, KhPlateHi, 3.645f));
-                trim.Timber(V(xe - 0.065f, 2f, flankIn), V(xe + 0.065f, 2.07f, backIn));
+                trim.Timber(V(xe - 0.085f, KhPlateLo, -3.645f), V(xe + 0.085f, KhPlateHi, 3.645f));
+                trim.Timber(V(xe - 0.065f, KhHead, flankIn), V(xe + 0.065f, 2.07f, backIn));
             }
             trim.Timber(V(frontIn + 0.08f, -0.437f, backIn - 0.085f), V(rearIn - 0.08f, -0.163f, backIn + 0.085f));
             trim.Timber(V(notchX - 0.105f, -0.437f, flankIn - 0.085f), V(rearIn - 0.08f, -0.163f, flankIn + 0.085f));
@@ -285,7 +285,7 @@ namespace CalvoTix
                 trim.Timber(V(ze < 0f ? notchX : frontIn, 2.003f, ze - 0.065f), V(rearIn, 2.067f, ze + 0.065f));
             }
             trim.Timber(V(frontIn, 2.003f, notchZ - 0.065f), V(notchX, 2.067f, notchZ + 0.065f));
-            trim.Timber(V(notchX - 0.065f, 2f, flankIn), V(notchX + 0.065f, 2.07f, notchZ));
+            trim.Timber(V(notchX - 0.065f, KhHead, flankIn), V(notchX + 0.065f, 2.07f, notchZ));
 
             // The underside of the main roof at x, used for the gable tops, the colliders and the
             // loft zone.
@@ -299,13 +299,13 @@ namespace CalvoTix
                 // 2.54, and reaches only to inX1.
                 for (int e = 0; e < 2; e++)
                 {
-                    float depth = e == 0 ? 0f : 0.12f;
+                    float depth = e == 0 ? 0f : KhWT;
                     float foot = e == 0 ? 2.73f : 2.54f;
                     float reach = e == 0 ? KhHX : inX1;
                     Vector3 nrm = e == 0 ? gw.Out : -gw.Out;
                     // The gable is split at 1.25 and 2.5, the same breaks as the roof sheets, so
                     // each panel's top edge lies along one sheet.
-                    KhRoundHole(plaster, gw, depth, nrm, -1.25f, 1.25f, foot, ceil(1.25f), 0f, KhGableWinY, 0.45f, 16);
+                    KhRoundHole(plaster, gw, depth, nrm, -1.25f, 1.25f, foot, ceil(1.25f), 0f, KhGableWinY, KhGableWinR, 16);
                     plaster.Poly(new[] { gw.P(-1.25f, ceil(1.25f), depth), gw.P(0f, ceil(0f), depth),
                         gw.P(1.25f, ceil(1.25f), depth) }, nrm, Vector3.right, up);
                     foreach (float sg in new[] { -1f, 1f })
@@ -317,7 +317,7 @@ namespace CalvoTix
                     }
                 }
                 // One grate for each gable, shared by both faces.
-                RoundGrate(gw, 0f, KhGableWinY, 0.45f);
+                RoundGrate(gw, 0f, KhGableWinY, KhGableWinR);
             }
             // The end walls above the plate.
             foreach (float sd in new[] { -1f, 1f })
@@ -383,12 +383,12 @@ namespace CalvoTix
             float ceilX = 3.7f, ceilZ = 3.55f;
             // The three boxes leave the hatch open between x -0.3 and 2.2, from KhHatchZ0 to the
             // back; the colliders below match them.
-            planks.Box(V(-ceilX, 2.5f, -ceilZ), V(ceilX, 2.54f, KhHatchZ0));
-            planks.Box(V(-ceilX, 2.5f, KhHatchZ0), V(-0.3f, 2.54f, ceilZ));
-            planks.Box(V(2.2f, 2.5f, KhHatchZ0), V(ceilX, 2.54f, ceilZ));
+            planks.Box(V(-ceilX, KhCeil, -ceilZ), V(ceilX, 2.54f, KhHatchZ0));
+            planks.Box(V(-ceilX, KhCeil, KhHatchZ0), V(KhHatchX0, 2.54f, ceilZ));
+            planks.Box(V(KhHatchX1, KhCeil, KhHatchZ0), V(ceilX, 2.54f, ceilZ));
             BoxCol(t, "house ceiling", V(-ceilX, 2.42f, -ceilZ), V(ceilX, 2.54f, KhHatchZ0));
-            BoxCol(t, "house ceiling", V(-ceilX, 2.42f, KhHatchZ0), V(-0.3f, 2.54f, ceilZ));
-            BoxCol(t, "house ceiling", V(2.2f, 2.42f, KhHatchZ0), V(ceilX, 2.54f, ceilZ));
+            BoxCol(t, "house ceiling", V(-ceilX, 2.42f, KhHatchZ0), V(KhHatchX0, 2.54f, ceilZ));
+            BoxCol(t, "house ceiling", V(KhHatchX1, 2.42f, KhHatchZ0), V(ceilX, 2.54f, ceilZ));
             for (int k = 0; k < 7; k++)
             {
                 float jz = -2.85f + k * 0.9f;
@@ -400,15 +400,15 @@ namespace CalvoTix
 
             // THE LOFT STAIR and its rail.
             float stepRise = 0.21166666f, stepRun = 0.24166666f, stringerDrop = 0.8758621f;
-            for (int k = 1; k < 12; k++)
+            for (int k = 1; k < KhStairRisers; k++)
             {
-                float sx = 2.6f - k * stepRun, sy = k * stepRise;
+                float sx = KhStairFootX - k * stepRun, sy = k * stepRise;
                 cross.Timber(V(sx - 0.13f, sy - 0.04f, 2.6950002f), V(sx + 0.11f, sy, 3.405f));
             }
             foreach (float sz in new float[] { 2.68f, 3.42f })
-                FeyBeam(cross, V(2.7199998f, -0.12f * stringerDrop - 0.1f, sz), V(-0.3f, 2.44f, sz), 0.04f, 0.24f);
+                FeyBeam(cross, V(2.7199998f, -0.12f * stringerDrop - 0.1f, sz), V(KhStairTopX, 2.44f, sz), 0.04f, 0.24f);
             // One sloped collider walks the whole stair in place of colliders for each tread.
-            Ramp(t, "house loft stair", V(2.6f, 0.02f, 3.0500002f), V(-0.3f, 2.56f, 3.0500002f), Vector3.forward, 0.78f, 0.1f);
+            Ramp(t, "house loft stair", V(KhStairFootX, 0.02f, 3.0500002f), V(KhStairTopX, 2.56f, 3.0500002f), Vector3.forward, 0.78f, 0.1f);
             float railX = 2.2450001f, railZ = 2.585f;
             // The rail runs along the hatch edge at loft floor height.
             FeyRail(t, trim, V(-0.26000002f, 2.54f, railZ), V(railX, 2.54f, railZ), false);
@@ -423,10 +423,10 @@ namespace CalvoTix
             cross.Timber(V(alcoveX - 0.02f, 0.002f, inZ0), V(alcoveX + 0.02f, 0.125f, alcoveZ + 0.02f));
             BoxCol(t, "house alcove", V(alcoveX - 0.02f, 0f, inZ0), V(inX1, 0.12f, alcoveZ + 0.02f));
             trim.Log(V(alcoveX, 0.002f, alcoveZ - 0.02f), V(alcoveX, 2.51f, alcoveZ - 0.02f), 0.06f, 8);
-            BoxCol(t, "house alcove post", V(alcoveX - 0.06f, 0f, alcoveZ - 0.08f), V(alcoveX + 0.06f, 2.5f, alcoveZ + 0.04f));
+            BoxCol(t, "house alcove post", V(alcoveX - 0.06f, 0f, alcoveZ - 0.08f), V(alcoveX + 0.06f, KhCeil, alcoveZ + 0.04f));
             trim.Timber(V(alcoveX - 0.03f, 1.75f, inZ0), V(alcoveX + 0.03f, 1.83f, alcoveZ - 0.06f));
             plaster.Box(V(alcoveX - 0.018f, 1.83f, inZ0), V(alcoveX + 0.018f, 2.51f, alcoveZ - 0.06f));
-            BoxCol(t, "house alcove", V(alcoveX - 0.03f, 1.75f, inZ0), V(alcoveX + 0.03f, 2.5f, alcoveZ - 0.06f));
+            BoxCol(t, "house alcove", V(alcoveX - 0.03f, 1.75f, inZ0), V(alcoveX + 0.03f, KhCeil, alcoveZ - 0.06f));
 
             // THE SHELVES.
             float shelfZ = KhSidePosts[1] + 0.15f;
@@ -528,7 +528,7 @@ namespace CalvoTix
             {
                 // Moves the stops out from x 1.25 by the headroom over 1 m at x 1.25 (over the
                 // 2.54 loft floor), divided by 0.8. This is clamped between 1.25 and 3.48.
-                float pr = Mathf.Clamp(1.25f + (KhMainTop(1.25f) - KhDeck - 2.54f - 1f) / 0.8f, 1.25f, 3.48f);
+                float pr = Mathf.Clamp(1.25f + (KhMainTop(1.25f) - KhDeck - 2.54f - KhLoftLow) / 0.8f, 1.25f, 3.48f);
                 foreach (var ps in new[] { -1f, 1f })
                     BoxCol(t, "house loft low stop", V(0f + ps * pr, 2.54f, inZ0), V(0f + ps * (pr + 0.1f), 3.59f, inZ1));
             }
@@ -670,7 +670,7 @@ namespace CalvoTix
             Interior(t, "Kicia Bay house indoors", V(inX0 + 0.15f, 0f, porchZ + 0.15f),
                 V(inX1, ceil(0f), inZ1 - 0.15f));
             Interior(t, "Kicia Bay house lean-to indoors", V(leanX, 0f, inZ0),
-                V(inX1, 2.5f, porchZ + 0.15f + 0.05f));
+                V(inX1, KhCeil, porchZ + 0.15f + 0.05f));
             Interior(t, "Kicia Bay house loft indoors",
                 V(inX0, 2.6399999f, inZ0), V(inX1, ceil(0f), porchZ + 0.15f + 0.05f));
 
@@ -700,7 +700,7 @@ namespace CalvoTix
             // The sizes in this message are fixed numbers and don't follow changes to the geometry
             // above.
             Logger.LogInfo("CalvoTix: the Kicia Bay house built - " + 7.5f + " by " + 7.2f
-                + " m, its floor " + 0.6f + " m over the ground, the ceiling at " + 2.5f + " m, the ridge at " + KhRidgeY
+                + " m, its floor " + 0.6f + " m over the ground, the ceiling at " + KhCeil + " m, the ridge at " + KhRidgeY
                 + " m; " + tri + " triangles; woods " + (FeyWood("fir_trim.jpg") != null ? "from the DLL" : "NOT read - the old ones")
                 + "; " + (estate == null ? "no sale given: its doors open to anyone."
                     : estate.pb == null ? "not saved (its save number is taken)."

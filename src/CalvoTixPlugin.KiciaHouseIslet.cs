@@ -26,7 +26,7 @@ namespace CalvoTix
             if (Mathf.Abs(l.x) < 5.9500003f && Mathf.Abs(l.y) < 5.7999997f) return true;
             if (Mathf.Abs(l.x) < 1.4f && l.y > -13f && l.y < 12f) return true;
             if (l.x > -(4.8f - 0.5f) && l.x < 4.8f && l.y > 11.2f && l.y < 18.6f) return true;
-            if ((l - new Vector2(KiTreeX, 10.9f)).magnitude < 1f) return true;
+            if ((l - new Vector2(KiTreeX, KiTreeZ)).magnitude < 1f) return true;
             return false;
         }
         void KiciaIsletTick()
@@ -47,7 +47,7 @@ namespace CalvoTix
             // active. Their fields stay null until a copy is made, so a null result leads to
             // another try.
             if (_kiciaTreeGo == null && _kiciaScenery != null && _kiciaScenery.activeInHierarchy
-                && IslandLoad.Due(ref _kiciaTreeTry, ref _kiciaTreeSeen, 27, 20f))
+                && IslandLoad.Due(ref _kiciaTreeTry, ref _kiciaTreeSeen, KiciaIsland, 20f))
             {
                 try
                 {
@@ -57,7 +57,7 @@ namespace CalvoTix
                 catch (Exception e) { if (_kiciaIsletNotes++ < 3) Logger.LogWarning("CalvoTix: the swamp tree by Kicia Bay's house - " + e.Message + "\n" + e.StackTrace); }
             }
             if (_kiciaLampGo == null && _kiciaScenery != null && _kiciaScenery.activeInHierarchy
-                && IslandLoad.Due(ref _kiciaLampTry, ref _kiciaLampSeen, 27, 20f))
+                && IslandLoad.Due(ref _kiciaLampTry, ref _kiciaLampSeen, KiciaIsland, 20f))
             {
                 try
                 {
@@ -139,7 +139,7 @@ namespace CalvoTix
                     Vector2 hl = KiciaHouseLocal(fL.x, fL.z);
                     // wH rises from 0 at frame height 0 to 1 at KiGrassHi. wD stays 1 up to
                     // KiGrassFar behind the house and reaches 0 at KiGrassFar + 3.5.
-                    float wH = Mathf.Clamp01((h - 0f) / KiGrassHi), wD = 1f - Mathf.Clamp01((hl.y - KiGrassFar) / 3.5f);
+                    float wH = Mathf.Clamp01((h - KiGrassLo) / KiGrassHi), wD = 1f - Mathf.Clamp01((hl.y - KiGrassFar) / KiGrassFade);
                     // This is smoothstep: 0.5 stays 0.5 and 0.25 becomes 0.16.
                     wH = wH * wH * (3f - 2f * wH); wD = wD * wD * (3f - 2f * wD);
                     float w = wH * wD;
@@ -192,14 +192,14 @@ namespace CalvoTix
                         // same cells, about 38% of those that qualify.
                         int hash = ((dcx0 + bx) * 73856093) ^ ((dcz0 + by) * 19349663);
                         uint hv = (uint)(hash ^ (int)((uint)hash >> 13)) * 1540483477; hv = hv ^ (hv >> 15);
-                        if (hv % 100 >= (uint)38) continue;
+                        if (hv % 100 >= (uint)KiFernShare) continue;
                         // Ferns already present are kept and are not counted in span.
                         if (layer[by, bx] != 0) continue;
                         layer[by, bx] = 1; span++;
                     }
                 td.SetDetailLayer(dcx0, dcz0, ferns, layer);
             }
-            return turned + " paint cell(s) of sand turned to the ground's own '" + td.terrainLayers[sandL].name + "' (from " + 0f + " m over the farm frame's origin, full at " + KiGrassHi + " m; none past " + (KiGrassFar + 3.5f) + " m behind the house), "
+            return turned + " paint cell(s) of sand turned to the ground's own '" + td.terrainLayers[sandL].name + "' (from " + KiGrassLo + " m over the farm frame's origin, full at " + KiGrassHi + " m; none past " + (KiGrassFar + KiGrassFade) + " m behind the house), "
                 + (ferns < 0 ? "no fern ('LGW_d43') among this ground's plants: none sown." : span + " fern(s) ('LGW_d43', ground plant " + ferns + ") sown on its grass, none in the garden or under the house and walks.")
                 + " In memory only.";
         }
@@ -217,14 +217,14 @@ namespace CalvoTix
             // The 0.01 floor avoids dividing by zero. f scales the copy to a height of 1, so a
             // scale of (2, 2.5, 2) becomes (0.8, 1, 0.8).
             float tH = Mathf.Max(0.01f, scale.y);
-            float f = 1f / tH;
+            float f = KiTreeScale / tH;
             float groundY = terr.SampleHeight(tree.position) + terr.transform.position.y;
             // The source tree's height above its ground, shrunk by the same factor f.
             float ownOver = (tree.position.y - groundY) * f;
             float tl = 135f * Mathf.Deg2Rad;
             // This is the inverse of KiciaHouseLocal. The tree lands at house-local (KiTreeX,
             // 10.9), the fern-free disc in KiciaNoFern.
-            Vector3 at = new Vector3(KiciaHouseX + KiTreeX * Mathf.Cos(tl) + 10.9f * Mathf.Sin(tl), 0f, KiciaHouseZ - KiTreeX * Mathf.Sin(tl) + 10.9f * Mathf.Cos(tl));
+            Vector3 at = new Vector3(KiciaHouseX + KiTreeX * Mathf.Cos(tl) + KiTreeZ * Mathf.Sin(tl), 0f, KiciaHouseZ - KiTreeX * Mathf.Sin(tl) + KiTreeZ * Mathf.Cos(tl));
             float gy = FrameGround(terr, fr, at.x, at.z);
             GameObject holder = new GameObject("Sailwind Farming (Kicia Bay house tree)");
             holder.transform.SetParent(fr, false);
@@ -252,7 +252,7 @@ namespace CalvoTix
             {
                 Vector3 vs = vines.lossyScale;
                 // Each strand copy is scaled to a height of 1.5.
-                float vf = 1.5f / Mathf.Max(0.01f, vs.y);
+                float vf = KiMossScale / Mathf.Max(0.01f, vs.y);
                 // Each entry holds a bearing in degrees, a distance from the trunk and a height
                 // over the ground.
                 foreach (float[] st in KiMoss)
@@ -270,10 +270,10 @@ namespace CalvoTix
                     vn++;
                 }
             }
-            return "a swamp tree planted by the house: a copy of the game's '" + tree.name + "' (its size " + tH.ToString("F2") + ", ours " + 1f + "; "
+            return "a swamp tree planted by the house: a copy of the game's '" + tree.name + "' (its size " + tH.ToString("F2") + ", ours " + KiTreeScale + "; "
                 + rn + " renderer(s), " + cn + " collider(s)) at (" + at.x.ToString("F1") + ", " + at.z.ToString("F1") + ") in the farm's frame, the ground there " + gy.ToString("F2")
                 + " m, its own place " + ownOver.ToString("F2") + " m over it as the town's stands; "
-                + (vines == null ? "no hanging strands ('hanging vines') in the scenery to copy." : vn + " hanging strand(s) in its crown, copies of '" + vines.name + "' at size " + 1.5f + ".");
+                + (vines == null ? "no hanging strands ('hanging vines') in the scenery to copy." : vn + " hanging strand(s) in its crown, copies of '" + vines.name + "' at size " + KiMossScale + ".");
         }
         /// <summary>
         /// Builds a six-faced box from s to e. Its width follows side with the axis part removed,

@@ -23,7 +23,7 @@ namespace CalvoTix
             if (!IslandLoad.Near(fr)) return;
             if (_kiciaHouseGo == null)
             {
-                if (!IslandLoad.Due(ref _kiciaHouseTry, ref _kiciaHouseSeen, 27, 30f)) return;
+                if (!IslandLoad.Due(ref _kiciaHouseTry, ref _kiciaHouseSeen, KiciaIsland, 30f)) return;
                 if (!IslandLoad.BuildTurn()) { _kiciaHouseTry = 0f; return; }
                 try
                 {

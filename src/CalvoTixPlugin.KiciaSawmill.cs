@@ -463,7 +463,7 @@ namespace CalvoTix
             FarmSite f = new FarmSite(LfPlots) { name = "Lion's Fang", key = LfFarmKey, goName = LfFarmName, island = 6,
                 blurbs = new string[0], bookName = "Lion's Fang grove book",
                 padText = "on the ground beside the house's door", noFlowers = true, noSeed = true };
-            f.native[14] = true;
+            f.native[CoconutLine] = true;
             return f;
         }
 

@@ -38,7 +38,7 @@ namespace CalvoTix
             // The root itself slides, carrying the collider, paper and pull children with it.
             anim.panel = g.transform;
             anim.slide = slide;
-            anim.speed = 1f;
+            anim.speed = KhSlideSpeed;
             anim.estate = estate;
             anim.description = says;
             return g.transform;

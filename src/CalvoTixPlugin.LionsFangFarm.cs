@@ -193,7 +193,7 @@ namespace CalvoTix
                     // The crop is set only on an untouched plot, meaning nothing planted and no
                     // day history. An already tended plot keeps its state but is still marked
                     // owned.
-                    if (x.planted < 0 && x.day.Count == 0) { x.crop = 14; x.pick = -1; x.planted = Day; x.fert = 0; x.season = SeasonMark(InSeason(x.crop, Day)); set = true; }
+                    if (x.planted < 0 && x.day.Count == 0) { x.crop = CoconutLine; x.pick = -1; x.planted = Day; x.fert = 0; x.season = SeasonMark(InSeason(x.crop, Day)); set = true; }
                     FarmPack();
                     Logger.LogInfo("Sailwind Farming: Lion's Fang's coconut grove - " + (set ? "its first rotation tended with the house, free." : "it was tended already: left as it is."));
                 });

@@ -18,7 +18,7 @@ namespace CalvoTix
             // samples ending on 3.1; x takes 13 samples from -3.8 to 3.4.
             for (float f10 = -3.8f; f10 <= 3.81f; f10 += 0.6f)
             {
-                for (float f11 = -3.1f; f11 <= 3.11f; f11 += 0.62f)
+                for (float f11 = -LfHZ; f11 <= 3.11f; f11 += 0.62f)
                 {
                     float b = g(f10, f11);
                     q = Mathf.Max(q, b);
@@ -60,13 +60,13 @@ namespace CalvoTix
             Mb mb6 = new Mb(2f);
             // The footing goes 0.35 below the lowest corner reading and always at least 0.5 below
             // the floor.
-            float num2 = Mathf.Min(groundAt(-2.6f, -3.1f), Mathf.Min(groundAt(2.6f, -3.1f), Mathf.Min(groundAt(-2.6f, 3.1f), groundAt(2.6f, 3.1f)))) - 0.35f;
+            float num2 = Mathf.Min(groundAt(-LfHX, -LfHZ), Mathf.Min(groundAt(LfHX, -LfHZ), Mathf.Min(groundAt(-LfHX, LfHZ), groundAt(LfHX, LfHZ)))) - 0.35f;
             num2 = Mathf.Min(num2, -0.5f);
             mb.Box(V(-2.7199998f, num2, -3.2199998f), V(2.7199998f, -0.04f, 3.2199998f));
-            mb.Box(V(2.6f, -0.04f, -3.2199998f), V(2.7199998f, 0.1f, 3.2199998f));
-            mb.Box(V(-2.7199998f, -0.04f, -3.2199998f), V(-2.6f, 0.1f, 3.2199998f));
-            mb.Box(V(-2.6f, -0.04f, 3.1f), V(2.6f, 0.1f, 3.2199998f));
-            mb.Box(V(-2.6f, -0.04f, -3.2199998f), V(2.6f, 0.1f, -3.1f));
+            mb.Box(V(LfHX, -0.04f, -3.2199998f), V(2.7199998f, 0.1f, 3.2199998f));
+            mb.Box(V(-2.7199998f, -0.04f, -3.2199998f), V(-LfHX, 0.1f, 3.2199998f));
+            mb.Box(V(-LfHX, -0.04f, LfHZ), V(LfHX, 0.1f, 3.2199998f));
+            mb.Box(V(-LfHX, -0.04f, -3.2199998f), V(LfHX, 0.1f, -LfHZ));
             BoxCol(transform2, "house footing", V(-2.7199998f, num2, -3.2199998f), V(2.7199998f, 0f, 3.2199998f));
             mb3.Box(V(-2.3f, -0.04f, -2.8f), V(2.3f, 0f, 2.8f));
             // Each wall goes through here so its mesh and its collider always match.
@@ -77,10 +77,10 @@ namespace CalvoTix
             };
             float num3 = -1.1f;
             float num4 = -0.100000024f;
-            w2(V(2.3f, 0f, -2.8f), V(2.6f, 3.3f, num3));
-            w2(V(2.3f, 0f, num4), V(2.6f, 3.3f, 2.8f));
-            w2(V(2.3f, 2.05f, num3), V(2.6f, 3.3f, num4));
-            w2(V(-2.6f, 0f, -2.8f), V(-2.3f, 3.3f, 2.8f));
+            w2(V(2.3f, 0f, -2.8f), V(LfHX, 3.3f, num3));
+            w2(V(2.3f, 0f, num4), V(LfHX, 3.3f, 2.8f));
+            w2(V(2.3f, LfDoorH, num3), V(LfHX, 3.3f, num4));
+            w2(V(-LfHX, 0f, -2.8f), V(-2.3f, 3.3f, 2.8f));
             float[] array = new float[2]
             {
                     0.2f,
@@ -91,27 +91,27 @@ namespace CalvoTix
             // 1.85. The wall is built in four pieces around it.
             for (int num5 = 0; num5 <= 1; num5++)
             {
-                float num6 = ((num5 != 0) ? (-3.1f) : 2.8f);
-                float num7 = ((num5 != 0) ? (-2.8f) : 3.1f);
+                float num6 = ((num5 != 0) ? (-LfHZ) : 2.8f);
+                float num7 = ((num5 != 0) ? (-2.8f) : LfHZ);
                 float num8 = array[num5];
-                w2(V(-2.6f, 0f, num6), V(num8 - 0.5f, 3.3f, num7));
-                w2(V(num8 + 0.5f, 0f, num6), V(2.6f, 3.3f, num7));
+                w2(V(-LfHX, 0f, num6), V(num8 - 0.5f, 3.3f, num7));
+                w2(V(num8 + 0.5f, 0f, num6), V(LfHX, 3.3f, num7));
                 w2(V(num8 - 0.5f, 0f, num6), V(num8 + 0.5f, 0.95f, num7));
                 w2(V(num8 - 0.5f, 1.85f, num6), V(num8 + 0.5f, 3.3f, num7));
-                LfWindow(mb5, mb2, num8, (num5 == 0) ? 3.1f : (-3.1f), (num5 == 0) ? 1f : (-1f), 1f, 0.95f, 1.85f);
+                LfWindow(mb5, mb2, num8, (num5 == 0) ? LfHZ : (-LfHZ), (num5 == 0) ? 1f : (-1f), 1f, 0.95f, 1.85f);
             }
-            w2(V(-2.6f, 3.3f, 2.8f), V(2.6f, 3.85f, 3.1f));
-            w2(V(-2.6f, 3.3f, 1.6999999f), V(-2.3f, 3.85f, 2.8f));
-            w2(V(2.3f, 3.3f, 1.6999999f), V(2.6f, 3.85f, 2.8f));
+            w2(V(-LfHX, 3.3f, 2.8f), V(LfHX, 3.85f, LfHZ));
+            w2(V(-LfHX, 3.3f, 1.6999999f), V(-2.3f, 3.85f, 2.8f));
+            w2(V(2.3f, 3.3f, 1.6999999f), V(LfHX, 3.85f, 2.8f));
             mb.Box(V(-2.6299999f, 3.3f, -3.1299999f), V(2.6299999f, 3.35f, -2.77f));
             mb.Box(V(-2.6299999f, 3.3f, -2.8f), V(-2.27f, 3.35f, 1.6999999f));
             mb.Box(V(2.27f, 3.3f, -2.8f), V(2.6299999f, 3.35f, 1.6999999f));
             mb.Box(V(-2.6299999f, 3.85f, 1.67f), V(2.6299999f, 3.8999999f, 3.1299999f));
-            BoxCol(transform2, "north parapet table", V(-2.6f, 3.83f, 1.67f), V(2.6f, 3.8999999f, 3.1f));
+            BoxCol(transform2, "north parapet table", V(-LfHX, 3.83f, 1.67f), V(LfHX, 3.8999999f, LfHZ));
             // The deck underside at 2.62 is the ceiling height used for the interior volume below.
             wall.Box(V(-2.3f, 2.62f, -2.8f), V(2.3f, 2.7199998f, 2.8f));
-            mb4.Box(V(-2.3f, 2.7199998f, -2.8f), V(2.3f, 2.82f, 2.8f));
-            BoxCol(transform2, "roof deck", V(-2.3f, 2.62f, -2.8f), V(2.3f, 2.82f, 2.8f));
+            mb4.Box(V(-2.3f, 2.7199998f, -2.8f), V(2.3f, LfDeck, 2.8f));
+            BoxCol(transform2, "roof deck", V(-2.3f, 2.62f, -2.8f), V(2.3f, LfDeck, 2.8f));
             int num9 = 0;
             // Logs at z -2.2, -1.15, -0.1, 0.95 and 2.0 make five. They run out to x 2.9, past the
             // east wall.
@@ -160,11 +160,11 @@ namespace CalvoTix
             maleficDoor.description = "house door";
             mb5.Timber(V(2.28f, 2.042f, num3 - 0.18f), V(2.6599998f, 2.21f, num4 + 0.18f));
             float num13 = 2.4759998f;
-            mb5.Timber(V(num13, 0f, num3), V(num13 + 0.025f, 2.05f, num3 + 0.045f));
-            mb5.Timber(V(num13, 0f, num4 - 0.045f), V(num13 + 0.025f, 2.05f, num4));
-            mb5.Timber(V(num13, 2.0049999f, num3), V(num13 + 0.025f, 2.05f, num4));
+            mb5.Timber(V(num13, 0f, num3), V(num13 + 0.025f, LfDoorH, num3 + 0.045f));
+            mb5.Timber(V(num13, 0f, num4 - 0.045f), V(num13 + 0.025f, LfDoorH, num4));
+            mb5.Timber(V(num13, 2.0049999f, num3), V(num13 + 0.025f, LfDoorH, num4));
             // Ground outside the door centre. The opening's mid z is -0.6.
-            float num14 = groundAt(3.3999999f, -0.6f);
+            float num14 = groundAt(3.3999999f, LfDoorZ);
             // A door step is built only if the ground outside the door is more than 0.12 below the
             // floor. The count is ground depth / 0.18 rounded up and held to 1..8. At -0.7 this
             // gives 4 steps of 0.175.
@@ -179,7 +179,7 @@ namespace CalvoTix
                     // ground level and the floor is one rise above the last.
                     mb.Box(V(2.7199998f, num14 - 0.3f, num3 - 0.25f), V(2.7199998f + (float)(num15 - num17 + 1) * 0.3f, num14 + (float)num17 * num16 - num16, num4 + 0.25f));
                 }
-                Ramp(transform2, "house door steps", V(2.7199998f + (float)num15 * 0.3f + 0.15f, num14, -0.6f), V(2.7199998f, 0f, -0.6f), Vector3.forward, 1.5f, 0.25f);
+                Ramp(transform2, "house door steps", V(2.7199998f + (float)num15 * 0.3f + 0.15f, num14, LfDoorZ), V(2.7199998f, 0f, LfDoorZ), Vector3.forward, 1.5f, 0.25f);
             }
             float num18 = -3.6f;
             float num19 = -2.6f;
@@ -216,10 +216,10 @@ namespace CalvoTix
             // The landing collider reaches x -2.3, over the west wall, so the landing joins the
             // roof.
             BoxCol(transform2, "stair landing", V(num18, 2.9199998f, -3.1f), V(-2.3f, 3.32f, num21));
-            mb.Box(V(-2.3f, 2.82f, -2.8f), V(-2f, 3.07f, num21));
+            mb.Box(V(-2.3f, LfDeck, -2.8f), V(-2f, 3.07f, num21));
             // Stair landing at 3.32 down to the roof deck top at 2.82, starting over the block
             // laid just before.
-            Ramp(transform2, "steps down to the roof", V(-1.6999999f, 2.82f, (-2.8f + num21) * 0.5f), V(-2.3f, 3.32f, (-2.8f + num21) * 0.5f), Vector3.forward, num21 + 3.1f - 0.3f, 0.12f);
+            Ramp(transform2, "steps down to the roof", V(-1.6999999f, LfDeck, (-2.8f + num21) * 0.5f), V(-2.3f, 3.32f, (-2.8f + num21) * 0.5f), Vector3.forward, num21 + LfHZ - LfT, 0.12f);
             Mb mb10 = new Mb(1.2f);
             float x = num18 + 0.06f;
             int num32 = 0;
@@ -256,13 +256,13 @@ namespace CalvoTix
                 {
                     // South posts (negative z) stand higher than north ones, following the canvas
                     // slope.
-                    float num44 = 2.82f + ((f3 < 0f) ? 2.45f : 2.15f);
-                    mb10.Log(V(pp, 2.82f, f3), V(pp, num44 + 0.05f, f3), 0.05f, 8);
+                    float num44 = LfDeck + ((f3 < 0f) ? 2.45f : 2.15f);
+                    mb10.Log(V(pp, LfDeck, f3), V(pp, num44 + 0.05f, f3), 0.05f, 8);
                 }
             }
             foreach (float num45 in new float[2] { num42, num43 })
             {
-                float pa = 2.82f + ((num45 < 0f) ? 2.45f : 2.15f);
+                float pa = LfDeck + ((num45 < 0f) ? 2.45f : 2.15f);
                 mb10.Log(V(num40 - 0.1f, pa, num45), V(num41 + 0.1f, pa, num45), 0.045f, 8);
             }
             mb6.Sheet(V(num40 - 0.25f, 5.3199997f, num42 - 0.25f), V(num41 + 0.25f, 5.3199997f, num42 - 0.25f), V(num41 + 0.25f, 5.02f, 2.7f), V(num40 - 0.25f, 5.02f, 2.7f), 0.01f);
@@ -333,7 +333,7 @@ namespace CalvoTix
             try
             {
                 GameObject keep = gameObject;
-                AlveLia.PlayerLoadGuard.BuildingStands(gameObject, transform2.TransformPoint(new Vector3(1.6999999f, 0.05f, -0.6f)), delegate (Vector3 feet)
+                AlveLia.PlayerLoadGuard.BuildingStands(gameObject, transform2.TransformPoint(new Vector3(1.6999999f, 0.05f, LfDoorZ)), delegate (Vector3 feet)
                 {
                     // The house may have been destroyed by the time this runs.
                     if (keep == null)
