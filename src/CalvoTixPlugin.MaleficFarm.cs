@@ -74,7 +74,7 @@ namespace CalvoTix
             s.yardYaw = MaleficYard[2];
             s.blurbs = MaleficBlurbs;
             // Crop 13 is the crop ShowMaleficField draws with the game's wheat.
-            s.native[13] = true;
+            s.native[WheatLine] = true;
             return s;
         }
 
@@ -450,7 +450,7 @@ namespace CalvoTix
                 _maleficFieldGo[i] = null;
             }
             // Crop 13 is drawn with the game's own wheat detail plants instead of built plants.
-            bool game = !bare && crop == 13;
+            bool game = !bare && crop == WheatLine;
             if (game)
             {
                 if (_maleficWheatLayer < 0 || _maleficWheat == null)

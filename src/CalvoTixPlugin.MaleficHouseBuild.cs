@@ -222,7 +222,7 @@ namespace CalvoTix
             // z about the house's middle, which always carries the door's centre onto x = 1.6, where
             // the back door, back doorway and back porch are placed; e.g. a door centred at -0.4
             // gives pivot 0.6 and lands at 1.6.
-            float pivot = (doorWin.center.x + 1.6f) * 0.5f;
+            float pivot = (doorWin.center.x + BackDoorX) * 0.5f;
             var h = Quaternion.Euler(0f, 180f, 0f);
             Func<Vector3, Vector3> K = p => new Vector3(2f * pivot - p.x, p.y, -p.z);
             var moved = new List<HTri>();
@@ -243,7 +243,7 @@ namespace CalvoTix
                 foreach (var o in windows) if (o.wall == 0 && !o.balcony && Mathf.Abs(o.y0 - w.y0) < 0.3f && o.s0 < w.s0 - 0.1f) first = false;
                 if (!first) continue;
                 var gz = w.box; gz.Expand(new Vector3(0.3f, 0.5f, 1.4f)); gz.min = new Vector3(gz.min.x, w.y0 - 0.5f, gz.min.z);
-                float xc = (w.s0 + w.s1) * 0.5f, xTo = 2.6f;
+                float xc = (w.s0 + w.s1) * 0.5f, xTo = SideWindowZ;
                 var rh = Quaternion.Euler(0f, -90f, 0f);
                 // The copies are moved so the window's centre on the front wall sits at the
                 // origin, then turned -90° about y, which carries a front-facing normal (0,0,-1)
@@ -313,7 +313,7 @@ namespace CalvoTix
             Func<float, float> roofAt = null;
             if (peaked)
             {
-                float hp = hw - 0.2f, rp = hd - 0.2f;
+                float hp = hw - HWall, rp = hd - HWall;
                 // Linear from eaveY at |r| = rp up to peakY at r = 0; with eaves 4, ridge 6 and rp
                 // 3, roofAt(1.5) is 5.
                 roofAt = r => eaveY + (peakY - eaveY) * (1f - Mathf.Abs(r) / rp);
@@ -389,7 +389,7 @@ namespace CalvoTix
                 faceTris[w.wall].Add(w.balcony ? new Rect((w.s0 + w.s1) * 0.5f - 0.48f, 5.9f, 0.96f, 0.96f * 2f)
                     : new Rect(w.s0 + 0.09f, w.y0 + 0.12f, w.s1 - w.s0 - 0.18f, w.y1 - w.y0 - 0.21f));
             faceTris[0].Add(new Rect(doorWin.min.x - 0.01f, 0.02f, doorWin.size.x + 0.02f, doorWin.max.y + 0.01f - 0.02f));
-            float b1 = 1.6f - doorWin.size.x * 0.5f;
+            float b1 = BackDoorX - doorWin.size.x * 0.5f;
             faceTris[1].Add(new Rect(b1 - 0.01f, 0.02f, doorWin.size.x + 0.02f, doorWin.max.y + 0.01f - 0.02f));  // the back doorway
             var ourPlaster = Mat(_farmSh, Mottled(128, new Color32(214, 202, 182, 255), 6f, 6, 1301, 0.01f));
 
@@ -408,8 +408,8 @@ namespace CalvoTix
                     // The heads over the front and the back doorways.
                     var tuck = faceTris[0][faceTris[0].Count - 1];
                     var edge = faceTris[1][faceTris[1].Count - 1];
-                    FeyArchHead(wallMb, true, -hd + 0.06f, -hd + 0.2f, tuck.xMin, tuck.xMax, tuck.yMax - 0.36f, tuck.yMax);
-                    FeyArchHead(wallMb, true, hd - 0.2f, hd - 0.06f, edge.xMin, edge.xMax, edge.yMax - 0.36f, edge.yMax);
+                    FeyArchHead(wallMb, true, -hd + 0.06f, -hd + HWall, tuck.xMin, tuck.xMax, tuck.yMax - 0.36f, tuck.yMax);
+                    FeyArchHead(wallMb, true, hd - HWall, hd - 0.06f, edge.xMin, edge.xMax, edge.yMax - 0.36f, edge.yMax);
                 }
             }
 
@@ -419,14 +419,14 @@ namespace CalvoTix
             {
                 if (w.balcony) continue;
                 var r = new Rect(w.s0 + 0.09f, w.y0 + 0.12f, w.s1 - w.s0 - 0.18f, w.y1 - w.y0 - 0.21f);
-                if (w.wall == 0) FeySill(sillMb, true, -hd + 0.2f, 1f, r);
-                else if (w.wall == 1) FeySill(sillMb, true, hd - 0.2f, -1f, r);
-                else if (w.wall == 2) FeySill(sillMb, false, -hw + 0.2f, 1f, r);
-                else FeySill(sillMb, false, hw - 0.2f, -1f, r);
-                if (w.wall == 0) WindowCasing(sillMb, true, -hd + 0.2f, 1f, r);
-                else if (w.wall == 1) WindowCasing(sillMb, true, hd - 0.2f, -1f, r);
-                else if (w.wall == 2) WindowCasing(sillMb, false, -hw + 0.2f, 1f, r);
-                else WindowCasing(sillMb, false, hw - 0.2f, -1f, r);
+                if (w.wall == 0) FeySill(sillMb, true, -hd + HWall, 1f, r);
+                else if (w.wall == 1) FeySill(sillMb, true, hd - HWall, -1f, r);
+                else if (w.wall == 2) FeySill(sillMb, false, -hw + HWall, 1f, r);
+                else FeySill(sillMb, false, hw - HWall, -1f, r);
+                if (w.wall == 0) WindowCasing(sillMb, true, -hd + HWall, 1f, r);
+                else if (w.wall == 1) WindowCasing(sillMb, true, hd - HWall, -1f, r);
+                else if (w.wall == 2) WindowCasing(sillMb, false, -hw + HWall, 1f, r);
+                else WindowCasing(sillMb, false, hw - HWall, -1f, r);
             }
             sillMb.Make(t2, "farm house window sills", beamMat);
 
@@ -436,8 +436,8 @@ namespace CalvoTix
             {
                 // Every wall was mapped: the inside faces are laid in the outside's
                 // texture, at the plaster's depth.
-                float zi = hd - 0.2f - 0.002f;
-                float xi = hw - 0.2f - 0.002f;
+                float zi = hd - HWall - 0.002f;
+                float xi = hw - HWall - 0.002f;
                 wallMb.MapUVTri((p0, p1, p2) => CavityUV(p0, p1, p2, zi, xi, wallUV));
             }
             MakeMesh(t2, "farm house walls (outside)", caseMb, farmMat);
@@ -467,9 +467,9 @@ namespace CalvoTix
             string plasterLog = HouseInside(t2, hw, hd, farmMat, inside, ourPlaster, new[] { doorWin.min.x - 0.01f, doorWin.max.x + 0.01f, b1 - 0.01f, b1 + doorWin.size.x + 0.01f });
             int frameLayer = WorldButtonLayer();
             var leaf = HangLeaf(t2, "front door", doorFrame, doorWin, false, -hd, frameLayer, _mHouse, farmMat);
-            HangLeaf(t2, "back door", doorFrame, doorWin, true, hd, frameLayer, _mHouse, farmMat, 1.6f);
+            HangLeaf(t2, "back door", doorFrame, doorWin, true, hd, frameLayer, _mHouse, farmMat, BackDoorX);
             Porch(t2, doorWin.center.x, doorWin.size.x * 0.5f, -hd, -1f, false);
-            Porch(t2, 1.6f, doorWin.size.x * 0.5f, hd, 1f, false);
+            Porch(t2, BackDoorX, doorWin.size.x * 0.5f, hd, 1f, false);
             foreach (var part in porchParts)                        // the porch's low pieces, and their mirrored copies
             {
                 // Only pieces under 0.8 m tall get colliders, at both the original and the
@@ -480,7 +480,7 @@ namespace CalvoTix
             int balconies = 0;
             foreach (var w in new[] { porchWin, tall })
                 if (w != null) { Balcony(t2, w.wall == 0 ? -hd : hd, w.wall == 0 ? -1f : 1f, (w.s0 + w.s1) * 0.5f, frameLayer); balconies++; }
-            Interior(t2, "farm house indoors", V(-hw + 0.2f, 0f, -hd + 0.2f), V(hw - 0.2f, 7.8f, hd - 0.2f));
+            Interior(t2, "farm house indoors", V(-hw + HWall, 0f, -hd + HWall), V(hw - HWall, 7.8f, hd - HWall));
             {
                 // A trigger filling the house, kept with the others that stop the rain.
                 var stop = new GameObject("farm house rain stop") { layer = 2 };   // Ignore Raycast

@@ -143,7 +143,7 @@ namespace CalvoTix
             }
             // It counts as a gable only if the peak is more than 0.3 above the eaves.
             bool gable = yHi > topOuter + 0.3f;
-            float seam = 0.2f;
+            float seam = HWall;
             int opened = 0;
             var prodBrief = new GameObject("wall " + k + " colliders").transform; prodBrief.SetParent(h, false);
             // Rows are cut at every hole's top and bottom, clamped to the wall, so each row has a
@@ -233,7 +233,7 @@ namespace CalvoTix
             float w = size.x / (res - 1), z = size.z / (res - 1);
             float portL = door.min.x - 1.0f, portR = door.max.x + 1.0f, portN = -wz - 2.4f, portS = -wz;
             // The back patch is centred on x 1.6 and reaches 1 m past the door each side.
-            float apL = 1.6f - door.size.x * 0.5f - 1f, apR = 1.6f + door.size.x * 0.5f + 1f;
+            float apL = BackDoorX - door.size.x * 0.5f - 1f, apR = BackDoorX + door.size.x * 0.5f + 1f;
             float apN = wz, apS = wz + 2.4f;
             // This radius covers the house plus 4 m at any rotation.
             float maxD = Mathf.Sqrt((wx + 4) * (wx + 4) + (wz + 4) * (wz + 4));
@@ -290,7 +290,7 @@ namespace CalvoTix
             Func<Vector3, Vector3, Vector2> paintAt = null, Material plasterM = null, float[] doorways = null)
         {
             // The 0.2 inset is the walls' thickness, so the floor meets their inner skins.
-            float x0 = -wx + 0.2f, x1 = wx - 0.2f, z0 = -wz + 0.2f, z1 = wz - 0.2f;
+            float x0 = -wx + HWall, x1 = wx - HWall, z0 = -wz + HWall, z1 = wz - HWall;
             Mb floor = new Mb(2.4f, false);
             floor.Face(V(x0, 0.006f, z0), V(x0, 0.006f, z1), V(x1, 0.006f, z1), V(x1, 0.006f, z0),
                 Vector3.up, Vector3.right, Vector3.forward);
@@ -307,9 +307,9 @@ namespace CalvoTix
             floor.Make(h, "farm house tiles", outerS);
             BoxCol(h, "farm house ground floor", V(-wx, -0.5f, -wz), V(wx, 0f, wz));
             // upper floors notch for the stairs
-            float s1x0 = x0, s1x1 = x0 + StairW, s1z0 = -2.6f, s1z1 = s1z0 + 4f;
+            float s1x0 = x0, s1x1 = x0 + StairW, s1z0 = -2.6f, s1z1 = s1z0 + StairRun;
             // Stair two starts where stair one ends and runs back to z -2.6 on the right side.
-            float s2x0 = x1 - StairW, s2x1 = x1, s2z0 = s1z1, s2z1 = s2z0 - 4f;
+            float s2x0 = x1 - StairW, s2x1 = x1, s2z0 = s1z1, s2z1 = s2z0 - StairRun;
             var woodsO = FeyWood("fir_floor.jpg") ?? _farmBoards;
             var trimO = FeyWood("fir_trim.jpg") ?? _farmTimber;
             var joistsO = FeyWood("oak_beam.jpg") ?? _farmTimber;
@@ -318,8 +318,8 @@ namespace CalvoTix
             Func<Mb> boards = () => new Mb(3.6f, 0.9f, false);
             Mb secondM = realWoodOn ? new Mb(1.2f, 2.4f, false) : new Mb(1.6f, true);
             Mb secondJ = boards(), secondS = boards();
-            Floor(h, secondM, secondJ, HF2, x0, x1, z0, z1, new Rect(s1x0, s1z0, StairW, 4f), "second floor", true, false, default(Rect));
-            Floor(h, secondM, secondJ, 5.9f, x0, x1, z0, z1, new Rect(s2x0, s2z1, StairW, 4f), "third floor", true, true, default(Rect));
+            Floor(h, secondM, secondJ, HF2, x0, x1, z0, z1, new Rect(s1x0, s1z0, StairW, StairRun), "second floor", true, false, default(Rect));
+            Floor(h, secondM, secondJ, 5.9f, x0, x1, z0, z1, new Rect(s2x0, s2z1, StairW, StairRun), "third floor", true, true, default(Rect));
             FeyStairZ(h, secondS, s1x0, s1x1, s1z0, s1z1, 0f, HF2, 16, "stair one");
             FeyStairZ(h, secondS, s2x0, s2x1, s2z0, s2z1, HF2, 5.9f, 16, "stair two");
             // the stair sides under each flight, with a beam along the top

@@ -24,9 +24,9 @@ namespace CalvoTix
                 new Way { name = "barn to dock", half = 1.3f,
                     pts = new[] { BarnAt(4f, -2f), BarnAt(4f, +2f), new Vector2(-480.4f, 352.4f), HouseAt(-4.8f, -2f) } },
                 new Way { name = "back door to dock", half = 1.2f,
-                    pts = new[] { HouseAt(1.6f, 5.6f), HouseAt(-3.6f, 5.6f), HouseAt(-5.6f, 5.0f) } },
+                    pts = new[] { HouseAt(BackDoorX, 5.6f), HouseAt(-3.6f, 5.6f), HouseAt(-5.6f, 5.0f) } },
                 new Way { name = "front door to the town square", half = 1.2f,
-                    pts = new[] { HouseAt(1.99f, -5.6f), new Vector2(-465.5f, 345f), new Vector2(-461.8f, 336.9f),
+                    pts = new[] { HouseAt(MaleficFrontDoorX, -5.6f), new Vector2(-465.5f, 345f), new Vector2(-461.8f, 336.9f),
                         new Vector2(-459.0f, 330.2f), new Vector2(-454.5f, 326.5f), new Vector2(-446.0f, 324.0f),
                         new Vector2(-428.0f, 325.5f), new Vector2(-413.0f, 330.5f) } },
             };
@@ -54,7 +54,7 @@ namespace CalvoTix
             on = false;
             // No way paints inside a field or within 0.3 m of its edge.
             foreach (var fld in fields)
-                if (Inside(fld, f) || EdgeDistance(fld, f) < 0.3f) return 0f;
+                if (Inside(fld, f) || EdgeDistance(fld, f) < WayFieldClear) return 0f;
             float w = 0f;
             for (int k = 0; k < ways.Length; k++)
             {
@@ -62,7 +62,7 @@ namespace CalvoTix
                 if (d <= ways[k].half) { on = true; return 1f; }
                 // The skirt falls off linearly over 0.8 m past the core. With half 1.2 and d 1.6,
                 // the weight is 1 - 0.4/0.8 = 0.5. The strongest way wins.
-                w = Mathf.Max(w, 1f - Mathf.Clamp01((d - ways[k].half) / 0.8f));
+                w = Mathf.Max(w, 1f - Mathf.Clamp01((d - ways[k].half) / WayFeather));
             }
             return w;
         }
@@ -96,7 +96,7 @@ namespace CalvoTix
                     z0 = Mathf.Min(z0, p.y - w.half); z1 = Mathf.Max(z1, p.y + w.half);
                 }
             // The box is grown by the skirt width so the tapered cells at its rim are sampled too.
-            x0 -= 0.8f; x1 += 0.8f; z0 -= 0.8f; z1 += 0.8f;
+            x0 -= WayFeather; x1 += WayFeather; z0 -= WayFeather; z1 += WayFeather;
             var wLo = _maleficFrame.TransformPoint(new Vector3(x0, 0, z0));
             var wHi = _maleficFrame.TransformPoint(new Vector3(x1, 0, z1));
             var to = ter.transform.position;

@@ -306,7 +306,7 @@ namespace CalvoTix
                 if (plot.tree || plot.quad == null) continue;
                 fields++;
                 // Each edge pushed 0.8 m inside (parallel to the one beside it), the sign's edge left open for the gate.
-                var inner = InsetEdges(PlotQuad(plot), 0.8f);
+                var inner = InsetEdges(PlotQuad(plot), FenceIn);
                 var sign = new Vector2(plot.signs[0], plot.signs[1]);
                 int gap = 0; float best = float.MaxValue; Vector2 open = inner[0];
                 for (int e = 0; e < 4; e++) // the inner edge nearest the sign, and the point on it nearest the sign
@@ -371,7 +371,7 @@ namespace CalvoTix
             }
             // Posts and rails are each built as one mesh only after every field is laid out.
             posts.Make(_oasisFences.transform, "fence posts", darkWood); rails.Make(_oasisFences.transform, "fence rails", darkWood);
-            Logger.LogInfo("CalvoTix: Oasis's " + fields + " big fields fenced each on its own, " + 0.8f + " m inside its corners, a gate by each sign: " + postN + " posts, " + bayN + " bays of two rails.");
+            Logger.LogInfo("CalvoTix: Oasis's " + fields + " big fields fenced each on its own, " + FenceIn + " m inside its corners, a gate by each sign: " + postN + " posts, " + bayN + " bays of two rails.");
         }
     }
 }

@@ -309,13 +309,13 @@ namespace CalvoTix
                 {
                     // The grid step is 0.675 * ws, so with ws = 1 the samples reach 1.35 m from
                     // the centre each way.
-                    Vector3 p = cen + (rr * i + fw * j) * (1.5f * ws * 0.45f);
+                    Vector3 p = cen + (rr * i + fw * j) * (WellOpen * ws * 0.45f);
                     high = Mathf.Max(high, terr.SampleHeight(p)
                         + terr.transform.position.y);
                 }
 
             // capped below the shaft's own curb
-            float curb = cen.y + 0.8f * ws;
+            float curb = cen.y + WellCurb * ws;
 
             // Worked numbers: ws = 1, pivot y 10, ground 10.2 gives 10.23, under the cap of 10.55.
             float surf = Mathf.Min(high + 0.03f, curb - 0.25f);
@@ -323,11 +323,11 @@ namespace CalvoTix
             // never below the model's own shaft floor
             float floor = cen.y + WellFloor * ws;
             // Water below 0.35 * ws over the shaft floor is raised to that height.
-            bool toFloor = surf < floor + 0.35f * ws;
+            bool toFloor = surf < floor + WellOverFloor * ws;
 
             if (toFloor)
             {
-                surf = floor + 0.35f * ws;
+                surf = floor + WellOverFloor * ws;
             }
 
             var wz = new GameObject(WellWaterName);
@@ -335,7 +335,7 @@ namespace CalvoTix
             wz.transform.rotation = nat;
 
             // lip is the half-width, so the quad is 2 * lip across.
-            float lip = 1.8f * ws;
+            float lip = WellTuck * ws;
             var mf = new Mesh { name = "well water" };
             mf.vertices = new[] {
                 new Vector3(-lip, 0, -lip), new Vector3(-lip, 0, lip),
@@ -375,13 +375,13 @@ namespace CalvoTix
             // The water keeps its world placement when parented to the well.
             wz.transform.SetParent(parent, true);
             // Grass is cleared out to 1.875 * ws from the centre.
-            ClearGrassAround(terr, cen, 1.5f * ws * 1.25f);
+            ClearGrassAround(terr, cen, WellOpen * ws * 1.25f);
             Logger.LogInfo("CalvoTix: water laid in the well '" + well.name + "' - "
                 + (3f * ws).ToString("F2") + " m across, " + (curb - surf).ToString("F2")
                 + " m under the curb (the ground inside at " + (high - cen.y).ToString("F2")
                 + " from the well's pivot, the model's own shaft floor at "
                 + (WellFloor * ws).ToString("F2")
-                + (toFloor ? ": the water laid " + (0.35f * ws).ToString("F2")
+                + (toFloor ? ": the water laid " + (WellOverFloor * ws).ToString("F2")
                     + " m over that floor, the ground being under it" : ": the ground is over it")
                 + "); no collider on the water.");
         }

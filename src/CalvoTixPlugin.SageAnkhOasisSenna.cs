@@ -220,7 +220,7 @@ namespace CalvoTix
                         + " days and yield " + _yield.Value + " crates, more or fewer by the season it was tended in. While a field bears you can pay ahead for the next rotation; it starts by itself when this one comes in, even while you are away at sea.";
                 case 6:
                     return "The coffee fields stand on the game's own old bushes. While a field grows coffee they stand as you see them; sow another crop there and they are cut back for it, sow coffee again and they come back. "
-                        + "Coffee is Old Ankh's own crop and needs no seed here. A crop from another island needs its seed: buy a crate from that island's farm manager, sail it here and carry it within " + Mathf.RoundToInt(10f)
+                        + "Coffee is Old Ankh's own crop and needs no seed here. A crop from another island needs its seed: buy a crate from that island's farm manager, sail it here and carry it within " + Mathf.RoundToInt(HandInReach)
                         + " m of the manager by the dock. He takes it, and this book gets " + Mathf.Max(1, _seedChanges.Value) + " field changes to that crop. The seed on his table (about "
                         + LocalPrice(_seedPrice.Value) + " " + LocalName + " a crate) is Old Ankh seed, for farms on other islands.";
                 default:
@@ -535,7 +535,7 @@ namespace CalvoTix
             // The crop stands GrainIn inside the field's edges, clear of the fence 0.8 m in.
             Vector2[] ground = InsetEdges(PlotQuad(Plots[i]), GrainIn);
             // Crop 13 is drawn with the game's own wheat plants instead of built plants.
-            bool game = !bare && crop == 13;
+            bool game = !bare && crop == WheatLine;
             if (game && (_oasisWheatLayer < 0 || _wheatTemplate == null))
             {
                 // Counted as shown, so the missing wheat is told once a field and not every tick.
@@ -1212,7 +1212,7 @@ namespace CalvoTix
             bool loft = si.loft != null && si.wells != null;
             // The upper storey's own floor was left out with its discs; its planks lie where that
             // floor was.
-            float loftY = si.lpy - 0.025f + SnLift;
+            float loftY = si.lpy - SnPiv + SnLift;
             SnDoorX[] doors = new[] { si.dA, si.dB };
             // Each door belongs to the hut its doorway is nearer.
             Func<SnDoorX, SnHutX> hutOf = d => (d.o - si.A.c).sqrMagnitude <= (d.o - si.B.c).sqrMagnitude ? si.A : si.B;

@@ -434,9 +434,9 @@ namespace CalvoTix
                 h.localRotation = Quaternion.Euler(0f, SageHouseYaw, 0f);
                 // Three boxes, each 0.31 m thick with their tops 0.19 m below the house origin,
                 // together make up the held floor. They are split at z = 4.
-                BoxCol(h, "held floor", V(SdX0, -0.5f, SdZ0), V(SdX1, -0.19f, 4f));
-                BoxCol(h, "held floor", V(SdX0, -0.5f, 4f), V(SsX0, -0.19f, SdZ1));
-                BoxCol(h, "held floor", V(-0.6f, -0.5f, 4f), V(SdX1, -0.19f, SdZ1));
+                BoxCol(h, "held floor", V(SdX0, -0.5f, SdZ0), V(SdX1, -0.19f, ShZ));
+                BoxCol(h, "held floor", V(SdX0, -0.5f, ShZ), V(SsX0, -0.19f, SdZ1));
+                BoxCol(h, "held floor", V(SsX1, -0.5f, ShZ), V(SdX1, -0.19f, SdZ1));
                 _sageHoldGo = root;
                 // Logged at most twice.
                 if (_sageHoldSaid++ < 2) Logger.LogInfo(

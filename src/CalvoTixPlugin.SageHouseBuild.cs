@@ -19,8 +19,8 @@ namespace CalvoTix
     {
         // The span is drawn in by 0.1 m at each end, as in the wall cut, so the frame timbers fill
         // the gap between the cut and the opening.
-        float wx = w.x, wy = w.y + 0.1f, wz = w.z - 0.1f;
-        float si = wx < 0f ? -3f : 2f;
+        float wx = w.x, wy = w.y + SwInset, wz = w.z - SwInset;
+        float si = wx < 0f ? ShX0 : ShX1;
         float inn = wx < 0f ? -2.92f : 1.92f;
         float jp = Mathf.Min(si, inn), js = Mathf.Max(si, inn), o0 = wx < 0f ? (si - 0.06f) : (si + 0.06f);
         // Orders a pair so each box gets its low corner first on either wall, since the outward
@@ -30,15 +30,15 @@ namespace CalvoTix
         tm.Timber(V(wall.x, 0.52f, wy - 0.1f), V(wall.y, 1.6800001f, wy));
         tm.Timber(V(wall.x, 0.52f, wz), V(wall.y, 1.6800001f, wz + 0.1f));
         tm.Timber(V(wall.x, SwY1, wy), V(wall.y, 1.6800001f, wz));
-        tm.Timber(V(jamb.x, 0.52f, wy - 0.1f), V(jamb.y, 0.62f, wz + 0.1f));
+        tm.Timber(V(jamb.x, 0.52f, wy - 0.1f), V(jamb.y, SwY0, wz + 0.1f));
         tm.Timber(V(jp-0.005f, 1.5600001f, wy), V(js+0.005f, SwY1, wz));
-        tm.Timber(V(jp-0.005f, 0.62f, wy), V(js+0.005f, 0.64f, wz));
-        tm.Timber(V(jp-0.005f, 0.62f, wy), V(js+0.005f, SwY1, wy+0.02f));
-        tm.Timber(V(jp-0.005f, 0.62f, wz-0.02f), V(js+0.005f, SwY1, wz));
+        tm.Timber(V(jp-0.005f, SwY0, wy), V(js+0.005f, 0.64f, wz));
+        tm.Timber(V(jp-0.005f, SwY0, wy), V(js+0.005f, SwY1, wy+0.02f));
+        tm.Timber(V(jp-0.005f, SwY0, wz-0.02f), V(js+0.005f, SwY1, wz));
         tm.Timber(V(lit.x, 0.56f, wy-0.06f), V(lit.y, 1.64f, wy));
         tm.Timber(V(lit.x, 0.56f, wz), V(lit.y, 1.64f, wz+0.06f));
         tm.Timber(V(lit.x, SwY1, wy), V(lit.y, 1.64f, wz));
-        tm.Timber(V(lit.x, 0.56f, wy), V(lit.y, 0.62f, wz));
+        tm.Timber(V(lit.x, 0.56f, wy), V(lit.y, SwY0, wz));
         float mid = (si + inn) * 0.5f;
         // Bars sit about 0.16 m apart, and there are at least 2 divisions, so at least one bar. An
         // opening 0.8 m wide gives 5 divisions and 4 bars, none on the jambs.
@@ -46,14 +46,14 @@ namespace CalvoTix
         for (int i = 1; i < bars; i++)
         {
             float by = Mathf.Lerp(wy, wz, i/(float)bars);
-            tm.Timber(V(mid-0.0175f, 0.62f, by-0.0175f), V(mid+0.0175f, SwY1, by+0.0175f));
+            tm.Timber(V(mid-0.0175f, SwY0, by-0.0175f), V(mid+0.0175f, SwY1, by+0.0175f));
             nbrs++;
         }
         // One collider covers the whole barred opening, not each bar.
-        BoxCol(h, "window bars", V(jp, 0.62f, wy), V(js, SwY1, wz));
+        BoxCol(h, "window bars", V(jp, SwY0, wy), V(js, SwY1, wz));
         // The shutters hang inside the opening, on hinges cloned off the game's own window.
         Transform hold = AkWindowFrame(h, "window shutters", V(inn, 0f, (wy + wz) * 0.5f), Quaternion.LookRotation(new Vector3(-wx, 0f, 0f), Vector3.up));
-        AkShutters(hold, (wz - wy) * 0.5f, 0.62f, SwY1, 0.04f, 0.03f, boards, default(AkHole));
+        AkShutters(hold, (wz - wy) * 0.5f, SwY0, SwY1, 0.04f, 0.03f, boards, default(AkHole));
         // Leaves on the outer half of the window stand open on their hinges.
         foreach (AkShutter sh0 in hold.GetComponentsInChildren<AkShutter>(true))
         {
@@ -69,7 +69,7 @@ namespace CalvoTix
             sh0.hinge.localRotation = sh0.open;
         }
     }
-    return wins.Count + " barred window(s), " + nbrs + " bars, " + nshl + " shutter leaves inside, the openings " + 0.62f.ToString("F2") + " to " + SwY1.ToString("F2") + " m over the sill";
+    return wins.Count + " barred window(s), " + nbrs + " bars, " + nshl + " shutter leaves inside, the openings " + SwY0.ToString("F2") + " to " + SwY1.ToString("F2") + " m over the sill";
 }
 
         // The game's own house with a room in it, set where the closed one stood: its doorway and windows
@@ -117,7 +117,7 @@ namespace CalvoTix
     {
         // On the negative side the cut runs 0.16 m either side of the wall at -3. Its z span is
         // drawn in by 0.1 m to match the frames.
-        tris = FeyCut(tris, p => p, V(w.x < 0f ? -3.16f : 1.84f, 0.62f, w.y + 0.1f), V(w.x < 0f ? -2.84f : 2.16f, SwY1, w.z - 0.1f), null, out float fa);
+        tris = FeyCut(tris, p => p, V(w.x < 0f ? -3.16f : 1.84f, SwY0, w.y + SwInset), V(w.x < 0f ? -2.84f : 2.16f, SwY1, w.z - SwInset), null, out float fa);
         fnc += fa;
     }
     GameObject own = MeshOf(nh, "house (the game's model with its room)", tris, tim);
@@ -153,7 +153,7 @@ namespace CalvoTix
     BoxCol(nh, "front door jamb", V(-2.3899999f, 0f, 3.9f), V(SfX0, SfTop, 4.04f));
     BoxCol(nh, "front door jamb", V(SfX1, 0f, 3.9f), V(-1.05f, SfTop, 4.04f));
     BoxCol(nh, "front door head", V(-2.3899999f, SfTop, 3.9f), V(-1.05f, 2.9f, 4.04f));
-    BoxCol(nh, "house floor", V(-3f, -0.42f, -4f), V(2f, -0.19f, 4f));
+    BoxCol(nh, "house floor", V(ShX0, -0.42f, -ShZ), V(ShX1, -0.19f, ShZ));
     // the deck round the house, open at the stair
     Action<float, float, float, float> fl = (x0, x1, z0, z1) =>
     {
@@ -161,21 +161,21 @@ namespace CalvoTix
         deck.Box(V(x0, -0.072f, z0), V(x1, SdTop, z1));
         BoxCol(nh, "deck", V(x0, -0.312f, z0), V(x1, SdTop, z1));
     };
-    fl(SdX0, -3f, SdZ0, SdZ1);
-    fl(2f, SdX1, SdZ0, SdZ1);
-    fl(-3f, 2f, SdZ0, -4f);
+    fl(SdX0, ShX0, SdZ0, SdZ1);
+    fl(ShX1, SdX1, SdZ0, SdZ1);
+    fl(ShX0, ShX1, SdZ0, -ShZ);
     // The gap from SsX0 to -0.6 on the front side is the stair opening; the two rails below run
     // along its sides.
-    fl(-3f, SsX0, 4f, SdZ1);
-    fl(-0.6f, 2f, 4f, SdZ1);
+    fl(ShX0, SsX0, ShZ, SdZ1);
+    fl(SsX1, ShX1, ShZ, SdZ1);
     float joistLo = -0.252f, joistHi = -0.072f;
     tm.Box(V(SdX0, joistLo, SdZ0), V(-4.42f, joistHi, SdZ1));
     tm.Box(V(3.42f, joistLo, SdZ0), V(SdX1, joistHi, SdZ1));
     tm.Box(V(-4.42f, joistLo, SdZ0), V(3.42f, joistHi, -5.4700003f));
     tm.Box(V(-4.42f, joistLo, 5.17f), V(SsX0, joistHi, SdZ1));
-    tm.Box(V(-0.6f, joistLo, 5.17f), V(3.42f, joistHi, SdZ1));
-    tm.Box(V(-3.1f, joistLo, -5.4700003f), V(-3f, joistHi, 5.17f));
-    tm.Box(V(2f, joistLo, -5.4700003f), V(2.1f, joistHi, 5.17f));
+    tm.Box(V(SsX1, joistLo, 5.17f), V(3.42f, joistHi, SdZ1));
+    tm.Box(V(-3.1f, joistLo, -5.4700003f), V(ShX0, joistHi, 5.17f));
+    tm.Box(V(ShX1, joistLo, -5.4700003f), V(2.1f, joistHi, 5.17f));
     // the ground's height below a deck point, in the house's frame
     Func<float, float, float> ground = (x, z) =>
     {
@@ -208,9 +208,9 @@ namespace CalvoTix
     Rail(nh, rails, V(3.47f, SdTop, -5.52f), V(3.47f, SdTop, 5.22f), false);
     Rail(nh, rails, V(-4.47f, SdTop, -5.52f), V(3.47f, SdTop, -5.52f), false);
     Rail(nh, rails, V(-4.47f, SdTop, 5.22f), V(SsX0, SdTop, 5.22f), false);
-    Rail(nh, rails, V(-0.6f, SdTop, 5.22f), V(3.47f, SdTop, 5.22f), false);
+    Rail(nh, rails, V(SsX1, SdTop, 5.22f), V(3.47f, SdTop, 5.22f), false);
     Rail(nh, rails, V(SsX0, SdTop, 4.75f), V(SsX0, SdTop, 5.22f), false);
-    Rail(nh, rails, V(-0.6f, SdTop, 4.75f), V(-0.6f, SdTop, 5.22f), false);
+    Rail(nh, rails, V(SsX1, SdTop, 4.75f), V(SsX1, SdTop, 5.22f), false);
     string say = "";
     // A failure in the windows does not stop the house; the message goes into the report.
     try
