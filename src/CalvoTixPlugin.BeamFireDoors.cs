@@ -353,7 +353,7 @@ namespace CalvoTix
             UnityEngine.Transform oasis = null;
             // If the lookup fails, oasis stays null and the dock is still built.
             try { var o = UnityEngine.GameObject.Find(OasisIslandPath); if (o != null) oasis = o.transform; } catch (System.Exception) { }
-            _dockGroup = BuildDockAt(island, DockName, DockX, 0.8f, DockZ, DockHeading, 20.0f, _terr,
+            _dockGroup = BuildDockAt(island, DockName, DockX, DockDeck, DockZ, DockHeading, 20.0f, _terr,
                 island.parent, sh, timber, boards, stone, null, false,
                 oasis, 0, 0f, true, false,
                 11.0f,

@@ -39,9 +39,9 @@ namespace CalvoTix
                         lum += lineJit[gLine * stones.Length + gCell];
                         float adx = PerDist(wx, 0f), adz = PerDist(wz, 0f);
                         float crossD;
-                        if (adx < 0.175f || adz < 0.175f) {
+                        if (adx < StripHalf || adz < StripHalf) {
                             lum += 4f;
-                            crossD = Mathf.Min(adx < 0.175f ? 0.175f - adx : 9f, adz < 0.175f ? 0.175f - adz : 9f);
+                            crossD = Mathf.Min(adx < StripHalf ? StripHalf - adx : 9f, adz < StripHalf ? StripHalf - adz : 9f);
                         } else {
                             crossD = Mathf.Min(across, along);
                         }
@@ -92,7 +92,7 @@ namespace CalvoTix
                 if (i == 0 && strip0) {
                     // With strip0 the line at 0 becomes a 0.35 m band. Distance is taken from the
                     // band's edge and is 0 inside it.
-                    d = Mathf.Max(0f, d - 0.175f);
+                    d = Mathf.Max(0f, d - StripHalf);
                 }
                 best = Mathf.Min(best, d);
             }
@@ -384,7 +384,7 @@ namespace CalvoTix
                 // The tangent length of a 1.4 m arc is r·tan(turn / 2); a 90° turn cuts 1.4 m off
                 // each leg. Each leg must be longer than the cuts at its two ends, and a
                 // near-reversal makes the cut unbounded.
-                float cut = 1.4f * Mathf.Tan(turn * 0.5f);
+                float cut = GravelBend * Mathf.Tan(turn * 0.5f);
                 // A positive cross product is a left turn, and the centre then sits on the left
                 // normal.
                 float side = Mathf.Sign(inDir.x * outDir.y - inDir.y * outDir.x);
@@ -393,15 +393,15 @@ namespace CalvoTix
                 }
                 UnityEngine.Vector2 arcIn = corner - inDir * cut;
                 UnityEngine.Vector2 arcOut = corner + outDir * cut;
-                UnityEngine.Vector2 centre = arcIn + new UnityEngine.Vector2(-inDir.y, inDir.x) * side * 1.4f;
+                UnityEngine.Vector2 centre = arcIn + new UnityEngine.Vector2(-inDir.y, inDir.x) * side * GravelBend;
                 straight(start, arcIn);
                 float ang0 = Mathf.Atan2(arcIn.y - centre.y, arcIn.x - centre.x);
                 // About one point per 0.2 m of arc. For a 90° turn, 1.4 × 1.571 / 0.2 gives 11.
                 // arcOut itself is left to the next straight.
-                int segs = Mathf.Max(2, Mathf.CeilToInt(1.4f * turn / 0.2f));
+                int segs = Mathf.Max(2, Mathf.CeilToInt(GravelBend * turn / 0.2f));
                 for (int k = 0; k < segs; k++) {
                     float ang = ang0 + side * turn * k / segs;
-                    pts.Add(centre + new UnityEngine.Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * 1.4f);
+                    pts.Add(centre + new UnityEngine.Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * GravelBend);
                 }
                 start = arcOut;
             }
@@ -450,7 +450,7 @@ namespace CalvoTix
                 return;
             }
             int steps = n - 1, across = 8;
-            const float land = 0.025f; // 2.5 cm over the ground
+            const float land = GravelUp; // 2.5 cm over the ground
             var verts = new System.Collections.Generic.List<UnityEngine.Vector3>();
             var normals = new System.Collections.Generic.List<UnityEngine.Vector3>();
             var uvs = new System.Collections.Generic.List<UnityEngine.Vector2>();
@@ -516,7 +516,7 @@ namespace CalvoTix
             rend.sharedMaterial = gmat;
             rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             rend.receiveShadows = true;
-            Logger.LogInfo("CalvoTix: the gravel laid from the square's edge through the gate (a " + 1.4f.ToString("F1") + " m bend there) to the Fort house's front door - " + total.ToString("F2") + " m, " + 1.1f.ToString("F1") + " m of it close-laid, stones scattered out to " + width.ToString("F1") + " m, " + (land * 100f).ToString("F1") + " cm on the ground (" + _gravelShader + ").");
+            Logger.LogInfo("CalvoTix: the gravel laid from the square's edge through the gate (a " + GravelBend.ToString("F1") + " m bend there) to the Fort house's front door - " + total.ToString("F2") + " m, " + 1.1f.ToString("F1") + " m of it close-laid, stones scattered out to " + width.ToString("F1") + " m, " + (land * 100f).ToString("F1") + " cm on the ground (" + _gravelShader + ").");
         }
         // The gravel's material: a transparent-cutout Standard, else a legacy cutout shader.
         private UnityEngine.Material GravelMat(float len, float wide)

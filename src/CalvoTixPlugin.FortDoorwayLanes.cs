@@ -286,7 +286,7 @@ namespace CalvoTix
         {
             if (!PathZone(p))
                 return 0.14f;
-            return 0.05f;
+            return PathFlush;
         }
 
         private Vector2[] CourtyardOutline()
@@ -301,7 +301,7 @@ namespace CalvoTix
 
         private bool CourtStrip(Vector2 f)
         {
-            return !CourtFilled(f) && QuadDistance(CourtyardOutline(), f) < 1.6f;
+            return !CourtFilled(f) && QuadDistance(CourtyardOutline(), f) < StripWide;
         }
 
         /// <summary>
@@ -311,7 +311,7 @@ namespace CalvoTix
         private float TopY(Vector2 p)
         {
             float top = PaveY;
-            float best = 8f;
+            float best = BlendRun;
             foreach (Join join in _joins)
             {
                 float dist = SegDist(p, join.a, join.b);
@@ -320,7 +320,7 @@ namespace CalvoTix
                     best = dist;
                     // The weight runs from 0 at 8 m to 1 on the join. For example, at 2 m Smooth
                     // is given 0.75.
-                    top = Mathf.Lerp(PaveY, join.y, Smooth(0f, 1f, 1f - dist / 8f));
+                    top = Mathf.Lerp(PaveY, join.y, Smooth(0f, 1f, 1f - dist / BlendRun));
                 }
             }
             return top;
@@ -398,8 +398,8 @@ namespace CalvoTix
                     outline[lane.a] += shift;
                     outline[lane.b] += shift;
                     // The lane's end lies 2.5 cm under the lowest paving surface found.
-                    ends.Add(new KeyValuePair<LaneEnd, float>(lane, lowest - 0.025f));
-                    Logger.LogInfo("CalvoTix: the courtyard's lane " + lane.name + " carried " + reachLen.ToString("F1") + " m on to the town's paving, whose surface there is " + lowest.ToString("F2") + " m at its lowest - the lane's end laid " + 2.5f.ToString("F1") + " cm under it, at " + (lowest - 0.025f).ToString("F2") + " m.");
+                    ends.Add(new KeyValuePair<LaneEnd, float>(lane, lowest - LaneEndBelow));
+                    Logger.LogInfo("CalvoTix: the courtyard's lane " + lane.name + " carried " + reachLen.ToString("F1") + " m on to the town's paving, whose surface there is " + lowest.ToString("F2") + " m at its lowest - the lane's end laid " + 2.5f.ToString("F1") + " cm under it, at " + (lowest - LaneEndBelow).ToString("F2") + " m.");
                 }
                 else
                 {
@@ -413,7 +413,7 @@ namespace CalvoTix
 
             try
             {
-                WallSide(fr, outline, 59, 60, "lane south-west's side along house (19)");
+                WallSide(fr, outline, WallSideA, 60, "lane south-west's side along house (19)");
             }
             catch (Exception ex)
             {
@@ -485,7 +485,7 @@ namespace CalvoTix
                         sector += radii.Length;
                     int lo = Mathf.FloorToInt(sector) % radii.Length;
                     int hi = (lo + 1) % radii.Length;
-                    return Mathf.Lerp(radii[lo], radii[hi], sector - Mathf.Floor(sector)) + 0.1f;
+                    return Mathf.Lerp(radii[lo], radii[hi], sector - Mathf.Floor(sector)) + TrunkRoom;
                 };
                 if (gap >= 0.120000005f)
                 {
@@ -511,7 +511,7 @@ namespace CalvoTix
                     // An edge passing within the trunk plus 10 cm is split into pieces about
                     // 0.15 long, at least 2 of them. Split points inside the room are pushed
                     // out as well.
-                    if (SegDist(centre, outline[k], next) < trunk + 0.1f)
+                    if (SegDist(centre, outline[k], next) < trunk + TrunkRoom)
                     {
                         int steps = Mathf.Max(2, Mathf.CeilToInt((next - outline[k]).magnitude / 0.15f));
                         for (int s = 1; s < steps; s++)

@@ -447,14 +447,14 @@ namespace CalvoTix
             int posts = 0, k2 = 0;
             foreach (float[] col in new float[][]
             {
-                new float[]{6f,0f}, new float[]{12f,0f}, new float[]{12f,6.425f}, new float[]{12f,GardenV1},
+                new float[]{6f,0f}, new float[]{GardenU1,0f}, new float[]{GardenU1,6.425f}, new float[]{GardenU1,GardenV1},
                 new float[]{6f,GardenV1}, new float[]{GatePostU,GardenV1}})
                 if (CopyPost(postO, scen, WP(col[0], col[1]), "Sailwind Farming garden post " + (k2++), terr) != null) posts++;
             var runs = new Vector3[][]
             {
-                new Vector3[]{WP(0f,0f), WP(6f,0f)}, new Vector3[]{WP(6f,0f), WP(12f,0f)},
-                new Vector3[]{WP(12f,0f), WP(12f,6.425f)}, new Vector3[]{WP(12f,6.425f), WP(12f,GardenV1)},
-                new Vector3[]{WP(12f,GardenV1), WP(6f,GardenV1)},
+                new Vector3[]{WP(0f,0f), WP(6f,0f)}, new Vector3[]{WP(6f,0f), WP(GardenU1,0f)},
+                new Vector3[]{WP(GardenU1,0f), WP(GardenU1,6.425f)}, new Vector3[]{WP(GardenU1,6.425f), WP(GardenU1,GardenV1)},
+                new Vector3[]{WP(GardenU1,GardenV1), WP(6f,GardenV1)},
                 new Vector3[]{WP(6f,GardenV1), WP(cornerL.x, GardenV1)},
                 new Vector3[]{WP(GatePostU,GardenV1), WP(-5.77f,GardenV1)},
             };

@@ -182,9 +182,9 @@ namespace CalvoTix
             {
                 // Index 15 is used only when the array is long enough. Any failure falls back to
                 // the lookup by path.
-                if (Refs.islands != null && 15 < Refs.islands.Length)
+                if (Refs.islands != null && FortIsland < Refs.islands.Length)
                 {
-                    island = Refs.islands[15];
+                    island = Refs.islands[FortIsland];
                 }
             }
             catch (Exception) { }
@@ -286,7 +286,7 @@ namespace CalvoTix
         float islY = this._fortFrame.position.y;
         // Heights are stored as 0..1 of size.y above the terrain's base. For example, with islY 0,
         // a base at -10 and a size.y of 100, 1.4 m becomes 0.114.
-        float picnicV = (islY + 1.4f - to.y) / size.y;
+        float picnicV = (islY + GardenLevel - to.y) / size.y;
         float houseV = (islY + 1.5f - 0.16f - to.y) / size.y;
         float tentV = (islY + 1.5f - 0.05f - to.y) / size.y;
         Vector2[] yard = this.CourtyardOutline();
@@ -311,9 +311,9 @@ namespace CalvoTix
                 });
                 float gz = Mathf.Max(0f, gl.z - 12.85f);
                 float dist = Mathf.Sqrt(gx * gx + gz * gz);
-                if (dist < 2f && gl.z >= -0.1f)
+                if (dist < GardenFeather && gl.z >= -0.1f)
                 {
-                    float w2 = 1f - CalvoTixPlugin.Smooth(0f, 2f, dist);
+                    float w2 = 1f - CalvoTixPlugin.Smooth(0f, GardenFeather, dist);
                     h[i, k] = Mathf.Lerp(h[i, k], picnicV, w2);
                     picnicPts++;
                 }
@@ -365,7 +365,7 @@ namespace CalvoTix
             }
         }
         CalvoTixPlugin.SetHeightsKeeping(terr, c0, r0, h, "the Fort's ground (house 203, its garden, the courtyard)");
-        base.Logger.LogInfo("CalvoTix: the Fort's ground - " + floorPts + " point(s) in and round house 203's ground floor cut under it (the most by " + deepest.ToString("F2") + " m), " + picnicPts + " point(s) of the new garden laid level at " + 1.4f.ToString("F2") + " m, " + yardPts + " point(s) under and round the courtyard's slabs brought to " + 1.9799999f.ToString("F2") + " m. In memory only.");
+        base.Logger.LogInfo("CalvoTix: the Fort's ground - " + floorPts + " point(s) in and round house 203's ground floor cut under it (the most by " + deepest.ToString("F2") + " m), " + picnicPts + " point(s) of the new garden laid level at " + GardenLevel.ToString("F2") + " m, " + yardPts + " point(s) under and round the courtyard's slabs brought to " + 1.9799999f.ToString("F2") + " m. In memory only.");
         try
         {
             // A failure in painting leaves the new heights in place.

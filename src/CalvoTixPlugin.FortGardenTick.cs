@@ -27,7 +27,7 @@ namespace CalvoTix
                 for(int side=0;side<2;side++)
                 {
                     float m=x/Cx;
-                    Edge[x*2+side]=0.55f+(Mathf.PerlinNoise(m*1.7f+13f+side*40f,side*9f+2f)-.5f)*.22f+(Mathf.PerlinNoise(m*6f+3f+side*17f,5f)-.5f)*.08f;
+                    Edge[x*2+side]=GravelCore+(Mathf.PerlinNoise(m*1.7f+13f+side*40f,side*9f+2f)-.5f)*.22f+(Mathf.PerlinNoise(m*6f+3f+side*17f,5f)-.5f)*.08f;
                 }
             for(int z=0;z<h;z++)
                 for(int x=0;x<w;x++)
@@ -211,7 +211,7 @@ namespace CalvoTix
                     if(cc!=null&&cc.enabled&&!cc.isTrigger)minY=Mathf.Min(minY,cc.bounds.min.y);
                 // The item must have at least one enabled solid collider, and its lowest bound
                 // must be within 12 cm of the floor.
-                if(minY==float.MaxValue||Mathf.Abs(minY-floorY)>.12f)continue;
+                if(minY==float.MaxValue||Mathf.Abs(minY-floorY)>FloorOnIt)continue;
                 var body=irb.GetBody();
                 if(body==null)continue;
                 hit.Add(irb);
@@ -227,7 +227,7 @@ namespace CalvoTix
                 bool still=body.isKinematic||(body.velocity.sqrMagnitude<.0025f&&body.angularVelocity.sqrMagnitude<.01f);
                 if(!still)h.stillSince=-1f;
                 else if(h.stillSince<0f)h.stillSince=Time.time;
-                else if(Time.time-h.stillSince>=1.5f)
+                else if(Time.time-h.stillSince>=FloorStillFor)
                 {
                     irb.debugForceKinematic=true;
                     h.holding=true;
@@ -256,9 +256,9 @@ namespace CalvoTix
         FarmSite MakeGardenSite()
         {
             var site=new FarmSite(GardenPlots){name="Fort Aestrin",key=GardenKey,goName=GardenName,sceneryName=FortSceneryName,
-                island=15,blurbs=new string[0],garden=true,feeScale=.5f,slots=GardenSlots,
+                island=FortIsland,blurbs=new string[0],garden=true,feeScale=.5f,slots=GardenSlots,
                 bookName="garden book",padText="under the tent"};
-            foreach(int d in new[]{2,3,15,PeaLine})
+            foreach(int d in new[]{2,3,CabbageLine,PeaLine})
                 site.native[d]=true;
             return site;
         }
@@ -301,9 +301,9 @@ namespace CalvoTix
             if(!_farm.Value||_gardenFarm==null)return;
             if(_gardenFarm.farmGo==null)
             {
-                if(!IslandLoad.Due(ref _fortBuildTry,ref _fortBuildSeen,15,10f))return;
+                if(!IslandLoad.Due(ref _fortBuildTry,ref _fortBuildSeen,FortIsland,10f))return;
                 Transform found=null;
-                try{if(Refs.islands!=null&&15<Refs.islands.Length)found=Refs.islands[15];}catch(Exception){}
+                try{if(Refs.islands!=null&&FortIsland<Refs.islands.Length)found=Refs.islands[FortIsland];}catch(Exception){}
                 if(found==null){var found2=GameObject.Find(FortIslandPath);if(found2!=null)found=found2.transform;}
                 // One counter covers both wait notices, so only the first of them is ever logged.
                 if(found==null){if(_fortTickNotes++<1)Logger.LogInfo("CalvoTix: the Fort garden waits for island 15.");return;}
@@ -320,7 +320,7 @@ namespace CalvoTix
                 return;
             }
             if(_gardenFarm.terr!=null&&_fortFrame!=null&&_gardenFarm.terr.terrainData!=_fortGroundDone
-                &&IslandLoad.Near(15))
+                &&IslandLoad.Near(FortIsland))
             {
                 try{FortGround(_gardenFarm.terr);ClearFortGrass(_gardenFarm.terr);}
                 catch(Exception ex){_fortGroundDone=_gardenFarm.terr.terrainData;Logger.LogWarning("CalvoTix: the Fort's ground - "+ex.Message);}

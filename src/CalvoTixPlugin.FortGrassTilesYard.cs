@@ -309,7 +309,7 @@ namespace CalvoTix
                     Vector2 p2 = new Vector2(vector4.x, vector4.z);
                     // Margins: 0.4 around the house floor and 0.6 around the courtyard. The plots
                     // and paths below use 0.25.
-                    bool flag = QuadDistance(HouseFloor, p) < 0.4f || QuadDistance(CourtyardOutline(), p) < 0.6f || Inside(poly, p2) || Inside(YardOutline, p);
+                    bool flag = QuadDistance(HouseFloor, p) < 0.4f || QuadDistance(CourtyardOutline(), p) < CourtGrassClear || Inside(poly, p2) || Inside(YardOutline, p);
                     if (!flag)
                     {
                         Plot[] gardenPlots = GardenPlots;

@@ -292,8 +292,8 @@ namespace CalvoTix
         // optionally records each embrasure as a bay
         static void Parapet(Mb st, Transform g, string name, float ax, float az, float bx, float bz,
                             float y, float inX, float inZ,
-                            float height = 1.6f, float merlon = 1.2f, float embr = 0.9f,
-                            List<float[]> bays = null, float baseH = 0.8f, int bayCount = 0)
+                            float height = Para, float merlon = Merlon, float embr = Embr,
+                            List<float[]> bays = null, float baseH = ParaBase, int bayCount = 0)
         {
             Vector2 a = new Vector2(ax, az), b = new Vector2(bx, bz);
             Vector2 dn = (b - a).normalized; float len = Vector2.Distance(a, b);

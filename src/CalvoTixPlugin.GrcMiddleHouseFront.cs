@@ -168,7 +168,7 @@ using TamarackIsland;
                 for (int i = 0; i < ring.Length; i++) {
                     ring[i] = new Vector2(MidWinRing[2 * i], MidWinSill + MidWinRing[2 * i + 1]);
                 }
-                holes.Add(new GrcHole { c = 0.175f + step * MidWinStep, hw = 0.333f, y0 = MidWinSill, y1 = 5.1349998f, ring = ring, depth = 0f });
+                holes.Add(new GrcHole { c = MidWinC0 + step * MidWinStep, hw = 0.333f, y0 = MidWinSill, y1 = 5.1349998f, ring = ring, depth = 0f });
             }
             return holes;
         }
@@ -310,10 +310,10 @@ using TamarackIsland;
                     Func<float, float, float> NAt = GrcNPlane(face);
                     // The plaster source repeats every 0.6 across and every PlCellB up, measured
                     // from the panel's own corner.
-                    Func<float, float, Vector2> uv = (float u, float y) => src(GrcPp((u - u0) / 0.6f), GrcPp((y - y0) / PlCellB));
+                    Func<float, float, Vector2> uv = (float u, float y) => src(GrcPp((u - u0) / PlCellA), GrcPp((y - y0) / PlCellB));
                     int pieces = GrcPanel(m, u0, u1, y0, y1, holes,
                         new Func<float, float, Vector3>((float u, float y) => GP(u, y, NAt(u, y) + 0.004f * toward)),
-                        uv, face.n.normalized, 0.6f, PlCellB);
+                        uv, face.n.normalized, PlCellA, PlCellB);
                     said.Add(what + " (" + pieces.ToString() + " piece" + (pieces == 1 ? "" : "s") + ")");
                 } catch (Exception ex) {
                     said.Add(what + " NOT covered (" + ex.Message + ")");

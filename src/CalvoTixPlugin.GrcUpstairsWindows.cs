@@ -123,7 +123,7 @@ namespace CalvoTix
                 // is not counted.
                 for (int i = 0; i < GrcBedU.Length && i < _grcSigns.Length; i++) try { _grcSigns[i] = PlotSign(gardenT, GP(GrcBedU[i] + 0.87f, 5.95f, -1.73f), Cap(GrcPlots[i].name), _farmTimber, _farmBoards); if (_grcSigns[i] != null) { _grcSigns[i].transform.parent.parent.localRotation = Quaternion.identity; bedSigns++; } } catch (Exception) { _grcSigns[i] = null; }
                 // the garden tools, against the right-hand building's wall
-                try { Transform tools = new GameObject("garden tools").transform; tools.SetParent(f, false); tools.localPosition = GP(GrcToolsU, GrcDeck, 0.45f); tools.localRotation = Quaternion.Euler(0, 90, 0); GardenTools(tools, (x, z) => 0f, sh); toolsWhere = "the tools against the right building's wall"; } catch (Exception e) { Logger.LogWarning("Sailwind Farming: the Gold Rock City garden tools - " + e.Message); }
+                try { Transform tools = new GameObject("garden tools").transform; tools.SetParent(f, false); tools.localPosition = GP(GrcToolsU, GrcDeck, GrcToolsN); tools.localRotation = Quaternion.Euler(0, 90, 0); GardenTools(tools, (x, z) => 0f, sh); toolsWhere = "the tools against the right building's wall"; } catch (Exception e) { Logger.LogWarning("Sailwind Farming: the Gold Rock City garden tools - " + e.Message); }
                 // stepping stones in the gaps between the beds: 7-sided irregular stones, each with its own wobbling radius
                 try { Mb fs = new Mb(0.6f, false); System.Random rg = new System.Random(4421);
                     // um is the middle of the gap between the far end of bed i (GrcBedU + GrcBedW)
@@ -149,7 +149,7 @@ namespace CalvoTix
                 // The edge poles at 7.808 with a 3 cm radius top out at 7.838, just under the
                 // cloth at 7.842.
                 fme.Timber(GP(-3.74f, 7.62f, -0.07f), GP(3.61f, ShadeY - 0.01f, 0.07f));
-                foreach (float z in new float[] { -2f, 2f })
+                foreach (float z in new float[] { -ShadeHalf, ShadeHalf })
                     fme.Log(GP(-3.74f, 7.808f, z), GP(3.61f, 7.808f, z), 0.03f, 8);
                 fme.Make(f, "shade beam and edge poles", wood);
 
@@ -198,7 +198,7 @@ namespace CalvoTix
                 }
                 catch (Exception e) { Logger.LogWarning("Sailwind Farming: the Gold Rock City garden plots - " + e.Message); }
                 // (2 * 2f) is the shade's width: poles at ±2 m, giving 4.0 m.
-                return "upstairs: " + done + " of the 12 windows made to work, each cut to the game's own outline (two glazed leaves each opening inward together, a fitted casing round each, " + shuttered + " with shutters shaped to their heads, " + tight + " shutter leaves opening square to the wall where the windows stand too close to fold both), the patio's rail, the shade cloth (" + (_grcShade != null ? _grcShade.Value.ToLower() : "canvas") + ", " + (2 * 2f).ToString("F1") + " m wide over the walk and the beds' inner parts) on its middle beam and two edge poles at " + ShadeY.ToString("F2") + " m; the roof garden as Marlow's: " + beds + " beds of earth in plank edging (two to a plot: sweet potatoes, saffron, brown tobacco to start), each " + GrcBedW.ToString("F2") + " m long, the back ones " + 1.02f.ToString("F2") + " and the front " + 0.97f.ToString("F2") + " m deep, " + bedSigns + " plot signs in a line, " + tableWhere + ", " + toolsWhere + ", " + lots + " stepping stones in the gaps; no gates (the patio has no openings but its two doors).";
+                return "upstairs: " + done + " of the 12 windows made to work, each cut to the game's own outline (two glazed leaves each opening inward together, a fitted casing round each, " + shuttered + " with shutters shaped to their heads, " + tight + " shutter leaves opening square to the wall where the windows stand too close to fold both), the patio's rail, the shade cloth (" + (_grcShade != null ? _grcShade.Value.ToLower() : "canvas") + ", " + (2 * ShadeHalf).ToString("F1") + " m wide over the walk and the beds' inner parts) on its middle beam and two edge poles at " + ShadeY.ToString("F2") + " m; the roof garden as Marlow's: " + beds + " beds of earth in plank edging (two to a plot: sweet potatoes, saffron, brown tobacco to start), each " + GrcBedW.ToString("F2") + " m long, the back ones " + 1.02f.ToString("F2") + " and the front " + 0.97f.ToString("F2") + " m deep, " + bedSigns + " plot signs in a line, " + tableWhere + ", " + toolsWhere + ", " + lots + " stepping stones in the gaps; no gates (the patio has no openings but its two doors).";
             }
         }
 

@@ -153,7 +153,7 @@ namespace CalvoTix
         private UnityEngine.Transform FortIslandT()
         {
             UnityEngine.Transform t = null;
-            try { if (Refs.islands != null && 15 < Refs.islands.Length) { t = Refs.islands[15]; } } catch (Exception) { }
+            try { if (Refs.islands != null && FortIsland < Refs.islands.Length) { t = Refs.islands[FortIsland]; } } catch (Exception) { }
             // If the island array is short or throws, the island is looked up by its scene path.
             if (t == null) { UnityEngine.GameObject f = UnityEngine.GameObject.Find("_shifting world/island 15 M (Fort)"); if (f != null) { t = f.transform; } }
             return t;
@@ -243,7 +243,7 @@ namespace CalvoTix
             // The first call that sees the building standing only starts the clock and returns
             // false.
             if (!_keptStood.TryGetValue(li, out since)) { _keptStood[li] = Time.time; return false; }
-            return Time.time - since >= 2f;
+            return Time.time - since >= KeptSettle;
         }
 
         private MaleficEstate[] KeptEstates()
@@ -444,7 +444,7 @@ namespace CalvoTix
             Vector2 foot = a + edge * t;
             // Example: with corners (0,0) and (4,0) and p=(1,-0.3), t=0.25 and the foot is (1,0),
             // 0.3 m away, which is within the 0.45 m wall.
-            if (Vector2.Distance(p, foot) > 0.45f) { return false; }
+            if (Vector2.Distance(p, foot) > FortWallBand) { return false; }
             Vector2 middle = (HouseFloor[0] + HouseFloor[1] + HouseFloor[2] + HouseFloor[3]) * 0.25f;
             Vector2 inward = new Vector2(-edge.y, edge.x).normalized;
             // The normal is turned toward the mean of the four corners so it points into the room.

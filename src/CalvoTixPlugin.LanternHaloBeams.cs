@@ -92,7 +92,7 @@ namespace CalvoTix
                 // shadows.
                 if (!isFire)
                 {
-                    _lampLight.range = 20f;
+                    _lampLight.range = LampNearReach;
                     _lampLight.shadows = LightShadows.None;
                 }
                 _haloLight = HaloLight(g, V(cx, y0 + 2f, cz), isFire ? new Color(1f, 0.81f, 0.57f) : Color.white);
@@ -112,7 +112,7 @@ namespace CalvoTix
         private float LampStrength(bool fire)
         {
             if (!fire)
-                return 0.35f;
+                return LampNear;
             return 2.2f * _lightStrength.Value;
         }
 
@@ -498,7 +498,7 @@ namespace CalvoTix
                 spotObject.transform.localRotation = Quaternion.LookRotation(new Vector3(0f, -Mathf.Sin(0.06981317f), side * Mathf.Cos(0.06981317f)));
                 Light spot = spotObject.AddComponent<Light>();
                 spot.type = LightType.Spot;
-                spot.spotAngle = 12f;
+                spot.spotAngle = SpotAngle;
                 spot.range = _spotReach.Value;
                 spot.color = new Color(0.93f, 0.96f, 1f);
                 spot.shadows = _lightShadows.Value ? LightShadows.Hard : LightShadows.None;

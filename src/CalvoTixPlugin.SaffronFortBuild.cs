@@ -390,7 +390,7 @@ namespace CalvoTix
             foreach (float[] o in northWins) FrameX(stone, root, o, TZ1 - 0.55f, TZ1, true);
             // The front door is centred at z = 1.7, the same line the west steps and _westStart
             // use.
-            float[] frontDoor = { 1.7f, 1f, 0f, DoorH };
+            float[] frontDoor = { FrontDoorZ, 1f, 0f, DoorH };
             List<float[]> westOpenings = new List<float[]>(westWins) { frontDoor };
             WallZ(adobe, root, "tower wall", TZ0 + 0.55f, TZ1 - 0.55f, TX0, TX0 + 0.55f, 0f, wallTop, westOpenings);
             foreach (float[] o in westWins) FrameZ(stone, root, o, TX0, TX0 + 0.55f, true);
@@ -443,7 +443,7 @@ namespace CalvoTix
             // passed to TowerTop.
             foreach (float[] o in eastWins) if (o[2] > TT - H) topWinZ.Add(o[0]);
             foreach (float[] o in westWins) if (o[2] > TT - H) topWinZ.Add(o[0]);
-            TowerTop(planks, beams, timber, root, TT, 1.3f, tx0, tx1, tz0, tz1, topWinZ);
+            TowerTop(planks, beams, timber, root, TT, Overhang, tx0, tx1, tz0, tz1, topWinZ);
 
             float lanX = (tx0 + tx1) * 0.5f + 0.2f;
             float lanZ = (tz0 + tz1) * 0.5f;
@@ -600,22 +600,22 @@ namespace CalvoTix
             // door's centre line.
             for (int st = 1; st <= 40; st++)
             {
-                float gnd = Ground(westEdge - st * 0.3f - 0.15f, 1.7f);
+                float gnd = Ground(westEdge - st * 0.3f - 0.15f, FrontDoorZ);
                 westSteps = st;
                 westDrop = -st * 0.19f;
                 if (westDrop <= gnd + 0.05f) break;
             }
-            if (westSteps > 0 && Ground(westEdge - 0.45f, 1.7f) < -0.25f)
+            if (westSteps > 0 && Ground(westEdge - 0.45f, FrontDoorZ) < -0.25f)
             {
                 float rise = -westDrop / westSteps;
                 for (int st = 1; st <= westSteps; st++)
                     stone.Box(V(westEdge - st * 0.3f, westDrop - 1.5f, 0.8000001f),
                         V(westEdge - (st - 1) * 0.3f + 0.01f, -st * rise, 2.6f));
-                Ramp(root, "west steps", V(westEdge - westSteps * 0.3f - 0.25f, westDrop, 1.7f), V(westEdge, 0f, 1.7f),
+                Ramp(root, "west steps", V(westEdge - westSteps * 0.3f - 0.25f, westDrop, FrontDoorZ), V(westEdge, 0f, FrontDoorZ),
                     Vector3.forward, 1.8f, 0.3f);
             }
             else westSteps = 0;
-            _westStart = V(westEdge - westSteps * 0.3f - 0.6f, 0f, 1.7f);
+            _westStart = V(westEdge - westSteps * 0.3f - 0.6f, 0f, FrontDoorZ);
 
             PorchWall(stone, root, br, steps > 0);
             try
