@@ -129,7 +129,7 @@ namespace CalvoTix
                         // line smooths it. For example, a cell 0.4 m in gets 0.5, and smoothing
                         // leaves it at 0.5; a cell 0.2 m in gets 0.25, which smooths to about
                         // 0.16.
-                        float weight = Mathf.Clamp01(EdgeDistance(poly, pt) / 0.8f);
+                        float weight = Mathf.Clamp01(EdgeDistance(poly, pt) / FfSoilFeather);
                         weight = weight * weight * (3f - 2f * weight);
                         if (weight <= 0.01f) continue;
                         // The mulch share of the painted weight ranges from 0.25 to 0.70 with
@@ -278,7 +278,7 @@ namespace CalvoTix
                 Mb berries = new Mb(1f, false);
                 // There is one try per 2.5 square metres of the inset's bounding box, so 10 by 5 m
                 // gives 20. Rejected points still use up a try, so clusters never exceed tries.
-                int tries = Mathf.RoundToInt((maxX - minX) * (maxZ - minZ) / 2.5f);
+                int tries = Mathf.RoundToInt((maxX - minX) * (maxZ - minZ) / FfCherryEvery);
                 for (int n = 0; n < tries; n++)
                 {
                     Vector2 pt = new Vector2(Mathf.Lerp(minX, maxX, (float)rng.NextDouble()), Mathf.Lerp(minZ, maxZ, (float)rng.NextDouble()));
@@ -303,7 +303,7 @@ namespace CalvoTix
                 + ", " + cleared.ToString() + " other ground plant spot(s) taken out of the plots, " + clusters.ToString()
                 + " cluster(s) of cherries (" + triangles.ToString() + " triangles, three meshes, no colliders); the plots' ground "
                 + painted.ToString() + " paint cell(s) of tilled soil (" + soilFrom + ") with darker mulch through it, feathered "
-                + 0.8f.ToString() + " m inside the outlines. In memory only.";
+                + FfSoilFeather.ToString() + " m inside the outlines. In memory only.";
         }
 
         string CoffeeIslandPath(Transform fr, Terrain terr)
@@ -321,7 +321,7 @@ namespace CalvoTix
             // The ring therefore widens unevenly rather than running at a fixed distance from the
             // edges.
             foreach (Vector2 corner in plot)
-                ring.Add(corner + (corner - centre).normalized * 1.4f);
+                ring.Add(corner + (corner - centre).normalized * CiPathOut);
             // The first point is added again, so the loop below also makes the closing edge.
             ring.Add(ring[0]);
             Vector2 foot = _ciStepsFoot;
@@ -380,7 +380,7 @@ namespace CalvoTix
                     // Weight is full within 0.6 m of the centre line and fades to 0 at 1.5 m,
                     // which gives the 1.2 m width in the report. For example, at 1.05 m the weight
                     // is 0.5 before smoothing and 0.85.
-                    float weight = 1f - Mathf.Clamp01((dist - 0.6f) / 0.9f);
+                    float weight = 1f - Mathf.Clamp01((dist - CiPathHalf) / CiPathFeather);
                     if (weight <= 0.02f) continue;
                     weight = weight * weight * (3f - 2f * weight) * 0.85f;
                     for (int k = 0; k < layerCount; k++)

@@ -70,7 +70,7 @@ namespace CalvoTix
         }
         static bool IsTea(int crop)
         {
-            return crop == 18 || crop == 22 || crop == 23;
+            return crop == 18 || crop == GreenTeaLine || crop == WhiteTeaLine;
         }
         bool IsCoffeePlot(int plot)
         {
@@ -175,10 +175,10 @@ namespace CalvoTix
         }
         static int DrinkCrateCount(int line)
         {
-            if (line == 23) return 18;
-            if (line == 22) return 30;
-            if (line == 18) return 30;
-            if (line == CoffeeLine) return 14;
+            if (line == WhiteTeaLine) return WhiteTeaBoxes;
+            if (line == GreenTeaLine) return GreenTeaBoxes;
+            if (line == 18) return BlackTeaBoxes;
+            if (line == CoffeeLine) return CoffeeBoxes;
             // 0 for any line that is neither tea nor coffee.
             return 0;
         }
@@ -198,7 +198,7 @@ namespace CalvoTix
             _cHouse = new MaleficEstate { name = "Sailwind Farming (Coffee Island house)", what = "the house", place = CiPlace, sale = _coffeeSale, y0 = 1.0f, y1 = 13f, price = Config.Bind("Fire Fish farm", "Coffee Island house price in gold", 300, new ConfigDescription("What the board on the house's door asks, in gold.", new AcceptableValueRange<int>(1, 100000))), number = SaveBlock.Adopted(Config, "Fire Fish farm", "Coffee Island house save number", 234, "house", "the Coffee Island house") };
             _cBarn = new MaleficEstate { name = "Sailwind Farming (Coffee Island barn)", what = "the barn", place = CiPlace, sale = _coffeeSale, y0 = 0.5f, y1 = 9.0f, price = Config.Bind("Fire Fish farm", "Coffee Island barn price in gold", 150, new ConfigDescription("What the board on the barn's door asks, in gold.", new AcceptableValueRange<int>(1, 100000))), number = SaveBlock.Adopted(Config, "Fire Fish farm", "Coffee Island barn save number", 233, "barn", "the Coffee Island barn") };
             // The rectangle is turned 90 degrees and spans 11.3 by 11.
-            _cHouse.volume = TurnedRect(CiHouseX, CiHouseZ, 90f, -5.65f, 5.65f, -5.5f, 5.5f);
+            _cHouse.volume = TurnedRect(CiHouseX, CiHouseZ, CiHouseYaw, -5.65f, 5.65f, -5.5f, 5.5f);
             // The barn's box gets 0.5 extra on every side but one, which gets 1.2. For a width of
             // 10 it runs from -5.5 to 6.2.
             _cBarn.volume = TurnedRect(CiBarnAt[0], CiBarnAt[1], CiBarnAt[2], -CiBarnAt[3] * 0.5f - 0.5f, CiBarnAt[3] * 0.5f + 1.2f, -CiBarnAt[4] * 0.5f - 0.5f, CiBarnAt[4] * 0.5f + 0.5f);

@@ -21,8 +21,8 @@ namespace CalvoTix
                 if (!AlveLia.IslandLoad.BuildTurn()) { _ciTry = 0f; return; }
                 try
                 {
-                    string how = BuildJapHome(fr, terr, CiHouseX, CiHouseZ, 90f, _cHouse,
-                        CiDockName, 39.59999f, CiDockRun, 2.6f, 1f, _fireFishFarm, out GameObject go,
+                    string how = BuildJapHome(fr, terr, CiHouseX, CiHouseZ, CiHouseYaw, _cHouse,
+                        CiDockName, 39.59999f, CiDockRun, CiWalkX, CiYardX, _fireFishFarm, out GameObject go,
                         out Transform dock, true, true);
                     _ciStepsFoot = _japYardFoot;
                     _ciHouseGo = go;

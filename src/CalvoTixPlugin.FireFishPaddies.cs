@@ -333,7 +333,7 @@ namespace CalvoTix
                 // Points above the sea are counted for the area in the note.
                 if (wy > 0) moved++;
                 // ground above 0.3 m is brought down, smoothly, to half its height over that.
-                const float room = 1.5f, step = 0.3f;
+                const float room = FfBlend, step = FfBeach;
                 float over = wy - step, lifted = wy;
                 if (over > 0f)
                 {
@@ -341,7 +341,7 @@ namespace CalvoTix
                     // no kink. At 7.9 m: over 7.6, t 1, lifted 0.3 + 3.8 = 4.1 m. At 1.05 m: over
                     // 0.75, t 0.5, lifted 0.3 + 0.75 × 0.75 ≈ 0.86 m.
                     float t = Mathf.Clamp01(over / room); t = t * t * (3f - 2f * t);
-                    lifted = step + over * (1f - 0.5f * t);
+                    lifted = step + over * (1f - FfHill * t);
                     // This turns the world height back into the terrain's 0..1 height by taking
                     // off the terrain's own level and dividing by its world height.
                     heights[z, x] = (lifted - baseHY) / wsize.y;   // the game's way back into its own heights
@@ -370,7 +370,7 @@ namespace CalvoTix
             string grass = FireFishIsletGrass(isl, terr);
             return "its hill brought from " + topWas.ToString("F2") + " to " + topNow.ToString("F2") + " m over the island's origin (" +
                 edited + " height point(s) of " + (w * h) + ", each " + sx.ToString("F2") + " by " + sz.ToString("F2") + " m; nothing under " +
-                0.3f.ToString() + " m moved; " + (moved * sx * sz).ToString("F0") + " m2 over the sea); " +
+                FfBeach.ToString() + " m moved; " + (moved * sx * sz).ToString("F0") + " m2 over the sea); " +
                 (keeps * sx * sz).ToString("F0") + " m2 stand more than " + 0.6f.ToString("F1") + " m up, of which " +
                 (steep * sx * sz).ToString("F0") + " m2 fall less than 1 in 8; " + grass + " In memory only.";
         }
@@ -399,7 +399,7 @@ namespace CalvoTix
                 string nm = d.prototypeTexture != null ? d.prototypeTexture.name : (d.prototype != null ? d.prototype.name : "?");
                 var block = td.GetDetailLayer(x0, z0, w, h, k);
                 int n = 0; foreach (var c in block) if (c > 0) n++;
-                if (nm != "LGW_d25" || d.maxHeight <= 0f || nm.EndsWith("(islet)"))
+                if (nm != "LGW_d25" || d.maxHeight <= FfTallOver || nm.EndsWith("(islet)"))
                 {
                     if (n > 0) left += (left.Length > 0 ? ", " : "") + "'" + nm + "' (plant " + k + ", " + d.minHeight.ToString("F1") + " to " + d.maxHeight.ToString("F1") + " m tall, " + n + " spot(s))";
                     continue;

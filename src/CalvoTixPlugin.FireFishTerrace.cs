@@ -78,7 +78,7 @@ namespace CalvoTix
                     weight = weight * weight * (3f - 2f * weight);
                     // Target height is 4 m on the middle line, changing 0.025 m per metre north (1
                     // in 40): 20 m south of FfTerraceMidN the target is 4 - 0.5 = 3.5 m.
-                    float now = Mathf.Lerp(was, 4f + (at.y - FfTerraceMidN) * 0.025f, weight);
+                    float now = Mathf.Lerp(was, FfTerraceY + (at.y - FfTerraceMidN) * FfTerraceFall, weight);
                     if (at.y > FfTerraceRockN && now < was) continue;   // the rock is never lowered
                     // Back to the terrain's 0..1 height.
                     hts[zi, xi] = (now - yOff) / size.y;
@@ -93,8 +93,8 @@ namespace CalvoTix
             SetHeightsKeeping(terr, x0, z0, hts, "the Fire Fish terrace");
             // Area is the inside point count times one cell's area.
             return "terraced inside Tobin's outline: " + (inside * cellX * cellZ).ToString("F0") + " m2 that ran from " + low.ToString("F2") + " to " + high.ToString("F2") +
-                   " m now lie at " + 4f.ToString() + " m at the middle line (N " + FfTerraceMidN.ToString() + "), falling 1 in " + 40f.ToString("F0") + " to the south (" +
-                   (4f + (maxZ - FfTerraceMidN) * 0.025f).ToString("F2") + " m at its north edge, " + (4f + (minZ - FfTerraceMidN) * 0.025f).ToString("F2") +
+                   " m now lie at " + FfTerraceY.ToString() + " m at the middle line (N " + FfTerraceMidN.ToString() + "), falling 1 in " + 40f.ToString("F0") + " to the south (" +
+                   (FfTerraceY + (maxZ - FfTerraceMidN) * FfTerraceFall).ToString("F2") + " m at its north edge, " + (FfTerraceY + (minZ - FfTerraceMidN) * FfTerraceFall).ToString("F2") +
                    " at its south); eased back to the old ground over " + FfTerraceEase.ToString() + " m outside; " + moved.ToString() + " height point(s) moved, the most by " +
                    most.ToString("F2") + " m; never lowered north of N " + FfTerraceRockN.ToString() + " (the rock). In memory only.";
         }
@@ -183,7 +183,7 @@ namespace CalvoTix
                         Func<Vector2, float> ground = q => terr.SampleHeight(isl.position + new Vector3(q.x, 0f, q.y)) + tpw.y - isl.position.y;
                         // Steps half a metre toward FfIsletTop until the ground is at least 0.5 m,
                         // giving up after 30 metres or within 1 m of the top.
-                        while (ground(aw) < 0.5f && carried < 30f)
+                        while (ground(aw) < FfTreeDry && carried < 30f)
                         {
                             Vector2 dir = top - aw;
                             if (dir.magnitude <= 1f) break;

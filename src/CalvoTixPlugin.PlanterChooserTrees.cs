@@ -47,13 +47,13 @@ namespace CalvoTix
         private static string PlanterRoomAt(Vector3 pos, Quaternion rot, float s, ShipItem it)
         {
             Transform own = it.transform;
-            float height = 2.07f * s;
+            float height = PlHH * s;
             // The box sits 0.05 above the base. Example: s = 1 gives a 2.07 high box centred 1.085
             // up with a half-height of 0.995, spanning about 0.09 to 2.08.
             Vector3 centre = pos + rot * Vector3.up * (height * 0.5f + 0.05f);
             // The half-width of 2.5 * s makes the box 5 * s wide, the width given in the planter's
             // room message.
-            Vector3 half = new Vector3(2.5f * s, Mathf.Max(0.02f, height * 0.5f - 0.04f), PlHZ * s);
+            Vector3 half = new Vector3(PlHX * s, Mathf.Max(0.02f, height * 0.5f - 0.04f), PlHZ * s);
             foreach (Collider col in Physics.OverlapBox(centre, half, rot, -1, QueryTriggerInteraction.Ignore))
             {
                 // Ground, the player's controller and the planter's own parts never block.
@@ -294,7 +294,7 @@ namespace CalvoTix
             // Small planters have a fixed size; outdoor ones scale with the measured trunk,
             // clamped to PlMin..PlMax. Example: a trunk of 0.15 m gives (0.15 + 0.25) / 1.6 =
             // 0.25, times PlGrow.
-            float size = place != 0 ? PlSmall : Mathf.Clamp((trunk + 0.25f) / 1.6f * PlGrow, PlMin, PlMax);
+            float size = place != 0 ? PlSmall : Mathf.Clamp((trunk + PlClear) / PlHIn * PlGrow, PlMin, PlMax);
             // Room is checked only after the tree is built, because the outdoor size depends on
             // its trunk; the tree is thrown away if anything is in the way.
             string blocker = PlanterRoom(item, size);
@@ -322,7 +322,7 @@ namespace CalvoTix
             {
             }
             // Full growth takes a quarter of the year, at least one day.
-            Logger.LogInfo("Merchant Landholdings: a tree planter planted with a " + k.name.ToLower() + " on day " + Day.ToString() + " (" + where + "); its planter " + (5f * size).ToString("F2") + " x " + (7.36f * size).ToString("F2") + " x " + (2.07f * size).ToString("F2") + " m (the trunk reaching " + trunk.ToString("F2") + " m from its middle), full grown (" + tall.ToString("F1") + " m) in " + Mathf.Max(1, YearLen() / 4).ToString() + " days.");
+            Logger.LogInfo("Merchant Landholdings: a tree planter planted with a " + k.name.ToLower() + " on day " + Day.ToString() + " (" + where + "); its planter " + (5f * size).ToString("F2") + " x " + (7.36f * size).ToString("F2") + " x " + (PlHH * size).ToString("F2") + " m (the trunk reaching " + trunk.ToString("F2") + " m from its middle), full grown (" + tall.ToString("F1") + " m) in " + Mathf.Max(1, YearLen() / 4).ToString() + " days.");
             planter.Refresh();
             return "A " + k.name.ToLower() + " is planted. It grows to its full size in a season." + (place == 0 ? " The planter stays where it stands now, for good." : "") + (k.line >= 0 ? " Water it from a bottle." : "");
         }
@@ -678,7 +678,7 @@ namespace CalvoTix
                     copy.transform.localScale = pattern.go.transform.localScale * scale;
                     tall = PlanterTall(k);
                     trunk = pattern.radius * scale;
-                    if (k.line == 14)
+                    if (k.line == CoconutLine)
                     {
                         PlanterCoconuts(fruit.transform, copy.transform, rng);
                     }

@@ -77,7 +77,7 @@ namespace CalvoTix
             Mesh cm;
             Material[] cms;
             float cLen;
-            bool cLoaded = FruitMesh(14, out cm, out cms, out cLen);
+            bool cLoaded = FruitMesh(CoconutLine, out cm, out cms, out cLen);
             MeshFilter pf = palm.GetComponent<MeshFilter>();
             Vector3 hang = Vector3.up * 4f;
             // An unreadable or missing palm mesh keeps the default hang point 4 units up, since

@@ -378,7 +378,7 @@ namespace CalvoTix
                 return;
             }
             // For example, a planter at 12 and a bottle at 5 pour 3, leaving 2 in the bottle.
-            float poured = Mathf.Min(b.health, 15f - it.health);
+            float poured = Mathf.Min(b.health, PlWater - it.health);
             b.health -= poured;
             it.health += poured;
             // A remainder of 0.001 or less empties the bottle.
@@ -450,14 +450,14 @@ namespace CalvoTix
             float sizeR = p.Size;
             // 2.5 is the built-in base's half width; capping at PlHZ and scaling with size, then
             // adding 0.2, puts the fruit just past the wall.
-            float reach = Mathf.Min(2.5f, PlHZ) * sizeR + 0.2f;
+            float reach = Mathf.Min(PlHX, PlHZ) * sizeR + 0.2f;
             Vector3 side = Vector3.Cross(Vector3.up, flat);
             for (int i = 0; i < n; i++)
             {
                 // Fruit are spread 0.14 m apart and centred. For n = 3, the offsets are -0.14, 0
                 // and 0.14. The height is the rim at 2.07 times size, plus 0.25.
                 Vector3 at = it.transform.position + flat * reach
-                    + side * ((i - (n - 1) * 0.5f) * 0.14f) + Vector3.up * (2.07f * sizeR + 0.25f);
+                    + side * ((i - (n - 1) * 0.5f) * 0.14f) + Vector3.up * (PlHH * sizeR + 0.25f);
                 GameObject go = (GameObject)UnityEngine.Object.Instantiate(proto, at, Quaternion.identity);
                 ShipItem si = go.GetComponent<ShipItem>();
                 // A prefab without a ShipItem is destroyed and does not count toward the fruit
@@ -515,7 +515,7 @@ namespace CalvoTix
             if (!PlanterOwnPlace(it, out os))
             {
                 where = "Set the tree planter down on your own property to plant it: in a house of yours, aboard a ship of yours, or out of doors within "
-                    + 25f.ToString("F0") + " m of a house of yours.";
+                    + PlReach.ToString("F0") + " m of a house of yours.";
                 return false;
             }
             // A roof is found when PlanterRoof returns anything below float.MaxValue. A planter
@@ -552,7 +552,7 @@ namespace CalvoTix
                 if (gd < best) { best = gd; near = so; }
             }
             // Exactly 25 m still counts.
-            if (near == null || best > 25f) return false;
+            if (near == null || best > PlReach) return false;
             where = best.ToString("F0") + " m from house " + near.sceneIndex + " ('" + near.name + "')";
             return true;
         }

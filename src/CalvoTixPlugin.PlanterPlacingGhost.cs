@@ -125,7 +125,7 @@ namespace CalvoTix
             r.pos = hit.Value.point;
             r.rot = UnityEngine.Quaternion.LookRotation(face, UnityEngine.Vector3.up);
             // The ray reaches 5.5 m, but more than 3.5 m of level distance is refused.
-            if (stepped > 3.5f) { r.why = "Too far - come closer."; return r; }
+            if (stepped > PlPlaceReach) { r.why = "Too far - come closer."; return r; }
             // Only the normal's upward part is compared, so the test is on slope alone.
             if (hit.Value.normal.y < 0.85f) { r.why = "Not level enough here."; return r; }
 
@@ -179,7 +179,7 @@ namespace CalvoTix
                     {
                         // ((int)25f).ToString("F0") gives "25".
                         r.why = "Not your property: a house of yours, a ship of yours, or within "
-                            + ((int)25f).ToString("F0") + " m of a house of yours.";
+                            + ((int)PlReach).ToString("F0") + " m of a house of yours.";
                         return r;
                     }
                     // The roof probe starts 0.337937 m above the spot. Any result below
@@ -381,7 +381,7 @@ namespace CalvoTix
             int outf = _plOutFruit != null ? _plOutFruit.Value : (int)3;
             int infr = _plInFruit != null ? _plInFruit.Value : (int)1;
             return "Set it down where its tree will grow: in a house of yours, aboard a ship of yours, or out"
-                + " of doors within " + ((int)25f).ToString("F0") + " m of a house of yours. Green, it can stand there; red, it cannot."
+                + " of doors within " + ((int)PlReach).ToString("F0") + " m of a house of yours. Green, it can stand there; red, it cannot."
                 + "\n\nOUT OF DOORS: once its tree is planted the planter can NEVER be moved again. Any fruit tree -"
                 + " lime, fig, banana, orange, apple, coconut palm - or one of the game's own trees for show."
                 + "\n\nINDOORS OR ABOARD: a small lime, fig, banana or orange, about half size, lower under a low"

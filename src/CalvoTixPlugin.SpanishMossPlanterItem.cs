@@ -25,7 +25,7 @@ namespace CalvoTix
                 // Houses whose nearest port is in region 2 get no moss. -1, no ports at all, still
                 // does.
                 if (RegionNear(h) == 2) continue;
-                foreach (Collider c in Physics.OverlapSphere(h, 40f, -1, QueryTriggerInteraction.Ignore))
+                foreach (Collider c in Physics.OverlapSphere(h, MossReach, -1, QueryTriggerInteraction.Ignore))
                 {
                     Transform tree = MossTreeOf(c);
                     // A direct child named MossName marks a tree as handled. A house can come
@@ -228,13 +228,13 @@ namespace CalvoTix
                                       crown.center.z + (float)(Math.Sin(angle) * radius) * crown.extents.z);
                 }
                 // Strands are 1.28 m to 4.8 m long.
-                float length = (0.8f + (float)rnd.NextDouble() * 2.2f) * 1.6f;
+                float length = (0.8f + (float)rnd.NextDouble() * 2.2f) * MossLonger;
                 float ground = MossBelow(tree, top);
                 if (ground < float.MaxValue)
                 {
                     // 2.4 m of headroom is kept above the ground. Top at 6 m over ground at 0 caps
                     // the length at 3.6 m. Under 0.5 m of room, the strand is dropped.
-                    float room = top.y - ground - 2.4f;
+                    float room = top.y - ground - MossClear;
                     if (room < 0.5f) continue;
                     length = Mathf.Min(length, room);
                 }
@@ -549,8 +549,8 @@ namespace CalvoTix
         {
             // The centre is raised by half the height, so the box's bottom sits at the pivot. At s
             // = 1 the box is 5 by 2.07 by 7.36, centred 1.035 up.
-            bc.center = new Vector3(0f, 2.07f * s * 0.5f, 0f);
-            bc.size = new Vector3(5f * s, 2.07f * s, 7.36f * s);
+            bc.center = new Vector3(0f, PlHH * s * 0.5f, 0f);
+            bc.size = new Vector3(5f * s, PlHH * s, 7.36f * s);
         }
     }
 }

@@ -321,7 +321,7 @@ namespace CalvoTix
                 string grew = (g >= 0.999f ? "A " : "A young ") + k.name.ToLower() + (g >= 0.999f ? ", full grown" : ", " + Mathf.FloorToInt(g * 100f) + "% grown") + (place != 0 ? ", kept small." : ".");
                 if (k.line < 0) return grew + "\nFor show: it needs no water.";
                 ShipItem item = Item;
-                string wet = "Water: " + (item != null ? item.health : 0f).ToString("0") + " / " + 15f.ToString("0") + "\n";
+                string wet = "Water: " + (item != null ? item.health : 0f).ToString("0") + " / " + PlWater.ToString("0") + "\n";
                 // This order sets which message wins: ready, then too young, then out of season,
                 // then dry.
                 if (Ready) return wet + grew + "\nFruit ready (use with an empty hand to pick).";
