@@ -55,7 +55,7 @@ namespace CalvoTix
             var holes = new List<AkHole>();
             holes.Add(new AkHole { s0 = -0.5225f, s1 = 0.5225f, t0 = 20.795f, t1 = 22.525f, rise = 0.545f });
             foreach (float wx in AkWindows)
-                holes.Add(new AkHole { s0 = wx - 0.275f, s1 = wx + 0.275f, t0 = AkWinSill, t1 = 23f });
+                holes.Add(new AkHole { s0 = wx - 0.275f, s1 = wx + 0.275f, t0 = AkWinSill, t1 = AkWinHead });
             AkFace(W, AkWallP, V(0f, 0f, half), Vector3.right, Vector3.up, Vector3.back, -br, br, AkFloor, ceil, 50f, -20.805f, holes.ToArray());
             AkFace(W, AkWallP, V(-br, 0f, 0f), Vector3.forward, Vector3.up, Vector3.right, -half, half, AkFloor, ceil, 60f, -20.805f, null);
             AkFace(W, AkWallP, V(br, 0f, 0f), Vector3.forward, Vector3.up, Vector3.left, -half, half, AkFloor, ceil, 70f, -20.805f, null);
@@ -63,7 +63,7 @@ namespace CalvoTix
             AkFace(CeM, AkCeilP, V(0f, ceil, 0f), Vector3.forward, Vector3.right, Vector3.down, -half, half, -br, br, 10f, 10f, null);
             // The outer face stands a wall thickness out and reuses the far wall's holes, so the
             // door and windows pass through both faces.
-            AkFace(FrM, AkWallP, V(0f, 0f, half + th), Vector3.right, Vector3.up, Vector3.forward, -5.9f, 5.9f, 20.45f, AkFacadeTop, 80f, -20.45f, holes.ToArray());
+            AkFace(FrM, AkWallP, V(0f, 0f, half + th), Vector3.right, Vector3.up, Vector3.forward, -AkFacadeHalf, AkFacadeHalf, 20.45f, AkFacadeTop, 80f, -20.45f, holes.ToArray());
             // The last flag is true only for the windows, whose rise is left at zero. The door's
             // rise is 0.545.
             foreach (AkHole h in holes)
@@ -166,7 +166,7 @@ namespace CalvoTix
             // The deck runs 3 m out from 5.3, and its top sits level with the back room floor
             // at AkFloor.
             float z0 = 5.3f;
-            float z1 = z0 + 3f;
+            float z1 = z0 + AkDeckOut;
             float hw = AkCutT;
             float top = AkFloor;
             float under = 20.455f;
@@ -207,7 +207,7 @@ namespace CalvoTix
             BoxCol(solids, "rail", V(-hw, top, z1 - 0.12f), V(hw, top + 1.2f, z1));
             BoxCol(solids, "rail", V(-hw, top, z0), V(-hw + 0.1f, top + 1.2f, z1));
             BoxCol(solids, "rail", V(hw - 0.1f, top, z0), V(hw, top + 1.2f, z1));
-            return "a terrace " + (2f * hw).ToString("F1") + " by " + 3f.ToString("F1") + " m on posts down the slope, railed";
+            return "a terrace " + (2f * hw).ToString("F1") + " by " + AkDeckOut.ToString("F1") + " m on posts down the slope, railed";
         }
 
         private string AkLanterns()

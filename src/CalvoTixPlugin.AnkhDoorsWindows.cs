@@ -427,10 +427,10 @@ namespace CalvoTix
             {
                 Transform wt = AkWindowFrame(r, "back room window " + (++n), V(x, 0f, 5f),
                     Quaternion.Euler(0f, 180f, 0f));
-                AkWindowWood(wt, 0.275f, AkWinSill, 23f, 0.3f,
+                AkWindowWood(wt, 0.275f, AkWinSill, AkWinHead, 0.3f,
                     n % 2 == 1 ? AkPaneA : AkPaneB, oak);
-                AkShutters(wt, 0.275f, AkWinSill, 23f, 0.08f, 0.03f, oak);
-                AkShadowStop(wt, 0.275f, AkWinSill, 23f);
+                AkShutters(wt, 0.275f, AkWinSill, AkWinHead, 0.08f, 0.03f, oak);
+                AkShadowStop(wt, 0.275f, AkWinSill, AkWinHead);
             }
             foreach (float[] wpiece in AkFrontWins)
             {

@@ -195,7 +195,7 @@ namespace CalvoTix {
             {
                 Transform fn = new GameObject("front wall (along its face)").transform; fn.SetParent(grp, false);
                 // The front face is turned by atan(0.02573), about 1.47 degrees, from north.
-                Vector3 f = new Vector3(-0.02573f, 0f, 1f).normalized; Quaternion fr = Quaternion.LookRotation(f, Vector3.up);
+                Vector3 f = new Vector3(-AkUpperSlope, 0f, 1f).normalized; Quaternion fr = Quaternion.LookRotation(f, Vector3.up);
                 fn.localPosition = AkUpperO; fn.localRotation = fr;
                 // This converts an east coordinate on the line N -16.7 into x in the turned frame,
                 // so the boxes end where the straight walls do.

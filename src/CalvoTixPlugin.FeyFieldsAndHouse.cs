@@ -14,7 +14,7 @@ namespace CalvoTix
         {
             Terrain terr = _feyFarm.terr;
             // The garden is inset less than the open fields.
-            float inset = i == 0 ? 0.25f : 0.8f;
+            float inset = i == 0 ? FeyGardenIn : FeyGrainIn;
             Vector2[] edge = InsetEdges(PolyOf(Plots[i].poly), inset);
             if (_feyFieldGo[i] != null)
             {
@@ -28,7 +28,7 @@ namespace CalvoTix
             // Wheat as a ground plant is used only for crop 13 outside the garden. It also needs
             // the wheat layer and the copied pattern to exist; otherwise the crop is drawn in
             // rows.
-            bool wheat = !bare && crop == 13 && _feyWheatLayer >= 0 && _feyWheat != null && i != 0;
+            bool wheat = !bare && crop == WheatLine && _feyWheatLayer >= 0 && _feyWheat != null && i != 0;
             // This runs for every field, wheat or not, so leftover wheat tufts are cleared when a
             // field changes crop or is ploughed.
             int tufts = FeySetGround(terr, edge, wheat);

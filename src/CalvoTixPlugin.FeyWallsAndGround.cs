@@ -236,7 +236,7 @@ namespace CalvoTix
 
             int raised = 0;
             float maxRaise = 0f;
-            float gardenLevel = (h.position.y + 2.6f - origin.y) / size.y;
+            float gardenLevel = (h.position.y + FeyGardenTop - origin.y) / size.y;
             for (int r = 0; r < rows; r++)
             {
                 for (int c = 0; c < cols; c++)
@@ -248,9 +248,9 @@ namespace CalvoTix
                     float dx = Mathf.Max(0f, Mathf.Max(FeyGardenH[0] - p.x, p.x - FeyGardenH[1]));
                     float dz = Mathf.Max(0f, Mathf.Max(FeyGardenH[2] - p.z, p.z - FeyGardenH[3]));
                     float dist = Mathf.Sqrt(dx * dx + dz * dz);
-                    if (dist >= 1.8f) continue;
+                    if (dist >= FeyGardenEase) continue;
 
-                    float blend = 1f - dist / 1.8f;
+                    float blend = 1f - dist / FeyGardenEase;
                     blend = blend * blend * (3f - 2f * blend);
                     float target = Mathf.Lerp(heights[r, c], gardenLevel, blend);
                     float moved = Mathf.Abs(target - heights[r, c]) * size.y;

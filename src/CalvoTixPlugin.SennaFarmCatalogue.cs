@@ -108,7 +108,7 @@ namespace CalvoTix
                 padX = SnPad[0], padZ = SnPad[1], padYaw = SnPad[2],
                 padText = "at the door of the little hut by the south lagoon"
             };
-            foreach (int m in new int[] { FieldMushroomLine, 25, 11 }) site.native[m] = true;
+            foreach (int m in new int[] { FieldMushroomLine, CaveMushroomLine, BlueTobaccoLine }) site.native[m] = true;
             site.seedBench = new float[] { -2.55f, -0.6f, -2.05f, 1.45f };
             // The seed catalogue's own site (save key, book title), sharing the farm's pad.
             _catSite = new FarmSite(new Plot[0])
@@ -404,7 +404,7 @@ namespace CalvoTix
                                 : food >= 0 ? "a plain crate of a dozen '" + dir[food].name + "' (item " + food + ")"
                                 : "NOTHING FOUND - a plain empty crate") + " (" + what + ").");
             };
-            resolve(25, caveCrate, caveFood, "cave");
+            resolve(CaveMushroomLine, caveCrate, caveFood, "cave");
             resolve(FieldMushroomLine, fieldCrate, fieldFood, "field");
         }
 
@@ -459,7 +459,7 @@ namespace CalvoTix
             _snFieldGo[i] = field;
             Func<float, float, float> lh = (x, z) => FrameGround(terr, fr, x, z);
             // Crop 11 gets rows 0.9 m apart, every other crop 0.6 m.
-            float pitch = crop == 11 ? 0.9f : 0.6f;
+            float pitch = crop == BlueTobaccoLine ? 0.9f : 0.6f;
             List<Vector2[]> rows = PolyRows(edges, pitch);
             if (bare)
             {

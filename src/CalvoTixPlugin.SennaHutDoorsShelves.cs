@@ -46,7 +46,7 @@ namespace CalvoTix
         }
         private static void SnTunnelTrim(Mb dark, Mb light, SnDoorX d, Vector2 hutC, float F)
         {
-            float hw = SnTunnelW; float cy = d.fl + 1.25f;
+            float hw = SnTunnelW; float cy = d.fl + SnSpring;
             var c = new System.Collections.Generic.List<Vector2> { new Vector2(-hw, F), new Vector2(-hw, cy) };
             var e = new System.Collections.Generic.List<Vector2> { new Vector2(-0.49f, F), new Vector2(-0.49f, d.fl + SnPostSpring) };
             // c and e are paired index by index below, so every point added to one must be added
@@ -58,7 +58,7 @@ namespace CalvoTix
             // scale widens the outer profile by 0.09. Posts scale only in x and the arch scales
             // about its centre, so the band keeps one width. jb is the base height SnLin measures
             // from.
-            float scale = (hw + 0.09f) / hw, jb = d.fl + 0.025f;
+            float scale = (hw + 0.09f) / hw, jb = d.fl + SnPiv;
             for (int k = 0; k + 1 < c.Count; k++)
             {
                 Vector2 a = c[k], b = c[k + 1], aw = e[k], bw = e[k + 1], km = 0.5f * (a + b);
@@ -95,7 +95,7 @@ namespace CalvoTix
                 Vector2 q0 = new Vector2(p0.x * cyl, Mathf.Max(F, cy + (p0.y - cy) * cyl)), q1 = new Vector2(p1.x * cyl, Mathf.Max(F, cy + (p1.y - cy) * cyl));
                 p0.y = Mathf.Max(p0.y, F); p1.y = Mathf.Max(p1.y, F);
                 Vector3 OUT = -(T3 * Mathf.Cos(am) + Vector3.up * Mathf.Sin(am));
-                float jb = fl + 0.025f;
+                float jb = fl + SnPiv;
                 Vector3 A = SnLin(c, n, tan, p0.x, p0.y, c, jb), B = SnLin(c, n, tan, p1.x, p1.y, c, jb);
                 Vector3 Aw = R(p0.x, p0.y, 3.100f), Bw = R(p1.x, p1.y, 3.100f);
                 dark.Face(A, B, Bw, Aw, OUT, N3, Vector3.Cross(OUT, N3));
@@ -166,7 +166,7 @@ namespace CalvoTix
             float yaw = Mathf.Atan2(d.n.x, d.n.y) * Mathf.Rad2Deg;
             // This is the depth from the doorway plane to the lining at lateral s, plus 0.02, so
             // the wall columns reach into the lining.
-            Func<float, float> half = s => { Vector3 lw = SnLin(d.o, d.n, d.tan, s, d.fl + 1f, hutC, d.fl + 0.025f); return Vector2.Dot(new Vector2(lw.x, lw.z) - d.o, d.n) + 0.02f; };
+            Func<float, float> half = s => { Vector3 lw = SnLin(d.o, d.n, d.tan, s, d.fl + 1f, hutC, d.fl + SnPiv); return Vector2.Dot(new Vector2(lw.x, lw.z) - d.o, d.n) + 0.02f; };
             SnOpeningCols(b, "hut doorway wall", h => SnPointedHalf(0.49f, h - d.fl, SnRevealApex), F, F + 2.25f, 1f, yaw,
                 half, 0.1f, (s, dd) => SnDp(d, s, dd));
             SnSolid(b, "hut doorway floor", new[] { SnAt(SnDp(d, -0.56f, -0.72f), F), SnAt(SnDp(d, -0.56f, 0.05f), F), SnAt(SnDp(d, 0.56f, 0.05f), F), SnAt(SnDp(d, 0.56f, -0.72f), F) }, 0.35f);

@@ -122,11 +122,11 @@ namespace CalvoTix {
                 }
             }
 
-            SnReg cutA = SnCyl(site.A.c, 2.91f, liftFloor - 0.005f, floor + 3.4f, 32);
-            SnReg cutB = SnCyl(site.B.c, 2.91f, site.B.fl + SnLift - 0.005f, site.B.fl + 3.4f, 32);
+            SnReg cutA = SnCyl(site.A.c, SnRoomR, liftFloor - 0.005f, floor + 3.4f, 32);
+            SnReg cutB = SnCyl(site.B.c, SnRoomR, site.B.fl + SnLift - 0.005f, site.B.fl + 3.4f, 32);
             SnReg ceilingCut = SnCyl(site.B.c, 2.619f, site.B.fl + 2f, site.B.fl + 6.5f, 32);
             SnReg loftCut = SnCyl(site.B.c, 2.619f, site.lpy + 0.02f, site.lpy + 3.2f, 32);
-            SnReg cutBarn = site.S != null ? SnCyl(site.S.c, 2.91f, site.S.fl + SnLift - 0.005f, site.S.fl + 3.4f, 32) : null;
+            SnReg cutBarn = site.S != null ? SnCyl(site.S.c, SnRoomR, site.S.fl + SnLift - 0.005f, site.S.fl + 3.4f, 32) : null;
             SnReg archA = SnProfile(site.A.c, along, across, SnCircleShape(1f, floor + SnArchC, liftFloor - 0.005f, 20), 2.55f, 3.62f, liftFloor - 0.005f, floor + SnArchC + 1f + 0.01f, 1f);
             // Hut B's arch is built mirrored so it opens toward hut A.
             SnReg archB = SnProfile(site.B.c, -along, -across, SnCircleShape(1f, site.B.fl + SnArchC, site.B.fl + SnLift - 0.005f, 20), 2.55f, 3.62f, site.B.fl + SnLift - 0.005f, site.B.fl + SnArchC + 1f + 0.01f, 1f);

@@ -497,7 +497,7 @@ namespace CalvoTix
             UnityEngine.Vector3 lp = _snFrame.InverseTransformPoint(t.position);
             // toLocal maps frame-local points into the hut's own space. The floor level is 0.025
             // below the hut's pivot.
-            return new SnHutX { t = t, toLocal = t.worldToLocalMatrix * _snFrame.localToWorldMatrix, c = new Vector2(lp.x, lp.z), py = lp.y, fl = lp.y - 0.025f };
+            return new SnHutX { t = t, toLocal = t.worldToLocalMatrix * _snFrame.localToWorldMatrix, c = new Vector2(lp.x, lp.z), py = lp.y, fl = lp.y - SnPiv };
         }
         private SnDoorX SnDoor(Transform t)
         {
@@ -508,11 +508,11 @@ namespace CalvoTix
             // axis gives tan.
             UnityEngine.Vector3 axU = fromL.MultiplyVector(new UnityEngine.Vector3(0f, -1f, 0f));
             UnityEngine.Vector3 axT = fromL.MultiplyVector(UnityEngine.Vector3.right);
-            SnDoorX D = new SnDoorX { t = t, o = new Vector2(o3.x, o3.z), n = new Vector2(axU.x, axU.z).normalized, tan = new Vector2(axT.x, axT.z).normalized, fl = o3.y - 0.025f };
+            SnDoorX D = new SnDoorX { t = t, o = new Vector2(o3.x, o3.z), n = new Vector2(axU.x, axU.z).normalized, tan = new Vector2(axT.x, axT.z).normalized, fl = o3.y - SnPiv };
             float fl2 = D.fl + SnLift;
             // The tunnel's floor plane sits 0.005 below the plank top, so faces at the plank top
             // fall inside it. Its top is the spring plus the semicircle's radius plus 0.01.
-            D.tunnel = SnProfile(D.o, D.n, D.tan, SnArchShape(SnTunnelW, D.fl + 1.25f, fl2 - 0.005f), -0.62f, -0.012f, fl2 - 0.005f, D.fl + 1.25f + SnTunnelW + 0.01f, SnTunnelW);
+            D.tunnel = SnProfile(D.o, D.n, D.tan, SnArchShape(SnTunnelW, D.fl + SnSpring, fl2 - 0.005f), -0.62f, -0.012f, fl2 - 0.005f, D.fl + SnSpring + SnTunnelW + 0.01f, SnTunnelW);
             D.arch = SnProfile(D.o, D.n, D.tan, SnPointedShape(0.5f, D.fl + SnPostSpring, D.fl + SnPostApex, D.fl), -0.1f, 0.1f, D.fl, D.fl + 2f, 0.5f);
             return D;
         }

@@ -213,7 +213,7 @@ namespace CalvoTix
             Quaternion officeTurn = Quaternion.Inverse(frame.rotation) * office.rotation;
             // The table point lies 2.9 along the office's back (-z) at TkFloor, in the office's
             // own space, so the office's scale applies to it.
-            Vector3 table = frame.InverseTransformPoint(office.TransformPoint(new Vector3(0f, TkFloor, -2.9f)));
+            Vector3 table = frame.InverseTransformPoint(office.TransformPoint(new Vector3(0f, TkFloor, TkTableZ)));
             _tkFarm.yardX = table.x;
             _tkFarm.yardZ = table.z;
             // The manager faces opposite the office's yaw, wrapped into [0, 360): an office at 270
