@@ -279,7 +279,7 @@ namespace CalvoTix
                     continue;
                 }
                 // within four metres of the hand-in spot or the garden, ten of a manager
-                if (Vector3.Distance(held.transform.position, table.position) > (_site.garden || _manager == null ? 4f : 10f))
+                if (Vector3.Distance(held.transform.position, table.position) > (_site.garden || _manager == null ? 4f : HandInReach))
                 {
                     continue;
                 }
@@ -374,7 +374,7 @@ namespace CalvoTix
                     return;
                 }
                 // a crate holds 30 of the food
-                __instance.value = Mathf.Max(1, SailwindProvisions.Provisions.FoodValue(item) * 30);
+                __instance.value = Mathf.Max(1, SailwindProvisions.Provisions.FoodValue(item) * FoodCount);
             }
             catch (Exception) { }
         }

@@ -15,9 +15,9 @@ namespace CalvoTix
             int N = 0;
             float pitch = CropPitch(crop);
             // large cabbage and pea beds get wider rows
-            bool salad = (crop == 15 || crop == PeaLine) &&
+            bool salad = (crop == CabbageLine || crop == PeaLine) &&
                          (segs != null || Vector2.Distance(q[0], q[1]) * Vector2.Distance(q[0], q[3]) > 2000f);
-            if (salad) pitch = crop == 15 ? 0.95f : 1.5f;
+            if (salad) pitch = crop == CabbageLine ? 0.95f : 1.5f;
             // E.g. q[0]–q[1] of 10 with pitch 1.5 gives floor(6.67) = 6 rows, and never fewer than
             // one.
             rows = segs != null ? segs.Count : Mathf.Max(1, Mathf.FloorToInt(Vector2.Distance(q[0], q[1]) / pitch));

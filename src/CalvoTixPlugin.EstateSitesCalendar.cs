@@ -397,11 +397,11 @@ namespace CalvoTix
                 island = 42, yardX = YardAt[0], yardZ = YardAt[1], yardYaw = YardYaw, blurbs = SaffronBlurbs };
             // These are the Lines indices Saffron carries natively; Native() reads them through
             // _site.
-            foreach (int n in new[] { 1, 2, 3, 4, 8, 15, PeaLine }) _saffronFarm.native[n] = true;
+            foreach (int n in new[] { 1, 2, 3, 4, 8, CabbageLine, PeaLine }) _saffronFarm.native[n] = true;
             _oasisFarm = new FarmSite(OasisPlots) { name = "Oasis", key = OasisFarmKey, goName = OasisFarmName, sceneryName = OasisSceneryName,
                 island = 20, yardX = OasisYard[0], yardZ = OasisYard[1], yardYaw = OasisYard[2], blurbs = OasisBlurbs,
                 padApart = true, padX = OasisPad[0], padZ = OasisPad[1], padYaw = OasisPad[2], padText = "on the crate ground beside the yard" };
-            foreach (int n in new[] { 0, 13, 14, 17 }) _oasisFarm.native[n] = true; // crops it carries
+            foreach (int n in new[] { 0, WheatLine, CoconutLine, LimeLine }) _oasisFarm.native[n] = true; // crops it carries
             _gardenFarm = MakeGardenSite();
             _maleficFarm = MakeMaleficSite();
             _feyFarm = MakeFeySite();
@@ -483,7 +483,7 @@ namespace CalvoTix
             return false;
         }
         // Whether the plot is Saffron's vine plot.
-        private bool IsVine(int plot) { return _site == _saffronFarm && plot == 15; }
+        private bool IsVine(int plot) { return _site == _saffronFarm && plot == VinePlot; }
 
         private void BindFarm()
         {

@@ -209,18 +209,18 @@ namespace CalvoTix
             // Cached materials belong to the previous shader and field root, so they are dropped
             // and rebuilt on demand.
             _cropMats.Clear();
-            for (int i = 0; i < 11; i++) {
+            for (int i = 0; i < FieldCount; i++) {
                 _fieldGo[i] = null;
                 // A crop of -1 matches no crop, so the stored state never equals a real field
                 // before PlantField sets it.
                 _fieldCrop[i] = -1;
             }
             List<Vector2[]> quads = new List<Vector2[]>();
-            for (int i = 0; i < 11; i++) quads.Add(FieldQuad(i));
+            for (int i = 0; i < FieldCount; i++) quads.Add(FieldQuad(i));
             string painted = PaintPlots(quads, o.parent);
             int plants = 0;
             StringBuilder names = new StringBuilder();
-            for (int i = 0; i < 11; i++) {
+            for (int i = 0; i < FieldCount; i++) {
                 plants += PlantField(i);
                 // Every field is named from its current crop, even when that field is planted
                 // bare.
@@ -270,7 +270,7 @@ namespace CalvoTix
         {
             // This does nothing before Crops has set the root, or for an index outside the eleven
             // fields.
-            if (plot < 0 || plot >= 11 || _fieldsRoot == null) return;
+            if (plot < 0 || plot >= FieldCount || _fieldsRoot == null) return;
             int plants = PlantField(plot);
             Logger.LogInfo("CalvoTix: " + Plots[plot].name + (FieldBare(plot) ? " is ploughed and empty." : " now grows " + Lines[_plots[plot].crop].name.ToLower() + " (" + plants + " plants)."));
         }
@@ -288,7 +288,7 @@ namespace CalvoTix
             if (ReferenceEquals(_site, _fireFishFarm)) { FireFishFields(); return; }
             if (ReferenceEquals(_site, _abbeyFarm)) { AbbeyFields(); return; }
             if (!ReferenceEquals(_site, _saffronFarm) || _fieldsRoot == null) return;
-            for (int i = 0; i < 11; i++) {
+            for (int i = 0; i < FieldCount; i++) {
                 // Only fields already built are compared, and a field is rebuilt only when its
                 // crop or its bare state differs from what was built.
                 if (_fieldGo[i] == null) continue;

@@ -140,10 +140,10 @@ namespace CalvoTix
         /// The field arrays hold eleven slots each, indices 0 to 10. _fieldCrop starts all 0 and
         /// _fieldBare all false.
         /// </summary>
-        private readonly GameObject[] _fieldGo = new GameObject[11];
-        private readonly int[] _fieldCrop = new int[11];
+        private readonly GameObject[] _fieldGo = new GameObject[FieldCount];
+        private readonly int[] _fieldCrop = new int[FieldCount];
         private readonly Dictionary<string, Material> _cropMats = new Dictionary<string, Material>();
-        private readonly bool[] _fieldBare = new bool[11];
+        private readonly bool[] _fieldBare = new bool[FieldCount];
         private float _beamLit = -1f;
         private readonly List<Transform> _trees = new List<Transform>();
         private readonly List<Vector3> _treeTargets = new List<Vector3>();

@@ -29,7 +29,7 @@ namespace CalvoTix
                 // A zero price falls back: a single-food line is worth its food value times 30,
                 // and anything else is worth the prefab's own value.
                 if (worth <= 0)
-                    worth = entry.single >= 0 ? Provisions.FoodValue(entry.single) * 30 : prefab.GetComponent<ShipItem>().value;
+                    worth = entry.single >= 0 ? Provisions.FoodValue(entry.single) * FoodCount : prefab.GetComponent<ShipItem>().value;
             }
             catch (Exception)
             {
@@ -742,7 +742,7 @@ namespace CalvoTix
             // Zero or a negative count means a standard crate of 30; the value is the per-item
             // food value times the count, so a food value of 3 gives 90.
             if (count <= 0)
-                count = 30;
+                count = FoodCount;
             item.amount = count;
             item.value = Mathf.Max(1, Provisions.FoodValue(food) * count);
             item.health = CrateMarkOf(food);

@@ -520,7 +520,7 @@ namespace CalvoTix
             KhFrontPosts = new float[] { 0.7f, 2.15f };
             KhBackPosts = new float[] { -2.495f, KhNotchX, 1.2f };
             KhSidePosts = new float[] { KhNotchZ, 0.6f };
-            KhSquareWin = new float[] { 1.78f, 2.73f, 1f, 1.95f };
+            KhSquareWin = new float[] { 1.78f, 2.73f, KhWinSill, 1.95f };
             KhVent = new float[] { 0.8f, 1.85f, 0.25f, 1.15f };
             KiMoss = new float[][]
             {
@@ -1213,7 +1213,7 @@ namespace CalvoTix
             // 150 to 153 are the same numbers as the single values of Carrots, Cucumbers, Potatoes
             // and Sweet potatoes in Lines.
             TableWest = new int[] { 150, 150, 150, 152, 152, 152, 153, 153, 151, 151, 43, 43, 52, 52, 53, 55, 55, 55 };
-            TableEast = new int[] { 149, 149, 149, 147, 147, 147, 44, 44, 42, 42, 59, 59 };
+            TableEast = new int[] { 149, 149, 149, 147, 147, 147, 44, 44, 42, 42, WineBottle, WineBottle };
             // Pairs of coordinates, 36 floats, 18 trees, in columns at 124.2, 134 and 144.5.
             // Oranges has 16 trees, Figs 11 and Bananas 21; each list must keep an even length.
             Apples = new float[] { 124.2f, 213.5f, 134f, 213.5f, 144.5f, 213.5f, 124.2f, 203.4f, 134f, 203.4f, 144.5f, 203.4f, 124.2f, 193.3f, 134f, 193.3f, 124.2f, 183f, 134f, 183f, 124.2f, 173.1f, 134f, 173.1f, 124.2f, 163f, 134f, 163f, 124.2f, 154f, 134f, 154f, 124.2f, 144f, 134f, 144f };
@@ -1413,12 +1413,12 @@ namespace CalvoTix
             SnB2 = new float[] { -96.4f, -139.4f, -77f, -161f, -105.4f, -184.4f, -125.8f, -161f };
             SnPlots = new Plot[]
             {
-                new Plot { name = "mushroom plot one", crop = 25, poly = SnM1, signs = new float[] { -147.6f, -97f, 330f } },
+                new Plot { name = "mushroom plot one", crop = CaveMushroomLine, poly = SnM1, signs = new float[] { -147.6f, -97f, 330f } },
                 new Plot { name = "mushroom plot two", crop = FieldMushroomLine, poly = SnM2, signs = new float[] { -33.8f, -140.3f, 0f } },
-                new Plot { name = "mushroom plot three", crop = 25, poly = SnM3, signs = new float[] { -32.4f, -105.8f, 315f } },
+                new Plot { name = "mushroom plot three", crop = CaveMushroomLine, poly = SnM3, signs = new float[] { -32.4f, -105.8f, 315f } },
                 new Plot { name = "mushroom plot four", crop = FieldMushroomLine, poly = SnM4, signs = new float[] { -74f, 80.5f, 0f } },
-                new Plot { name = "blue tobacco field one", crop = 11, poly = SnB1, signs = new float[] { -82.5f, 40.2f, 0f } },
-                new Plot { name = "blue tobacco field two", crop = 11, poly = SnB2, signs = new float[] { -96.4f, -137.2f, 0f } }
+                new Plot { name = "blue tobacco field one", crop = BlueTobaccoLine, poly = SnB1, signs = new float[] { -82.5f, 40.2f, 0f } },
+                new Plot { name = "blue tobacco field two", crop = BlueTobaccoLine, poly = SnB2, signs = new float[] { -96.4f, -137.2f, 0f } }
             };
             // Four mushroom plots and two blue tobacco fields, matching SnPlots. Plots one and
             // three use crop 25 (Cave mushrooms) and the others FieldMushroomLine.

@@ -231,8 +231,8 @@ namespace CalvoTix
             public void Window(Vector3 c, Vector3 along, Vector3 into, float depth)
             {
                 Vector3 foot = c - into * depth;
-                float half = 0.3f;
-                float y0 = 3.85f;
+                float half = ChStoreWinHalf;
+                float y0 = ChStoreWinZ0;
                 float y1 = ChStoreWinZ1;
                 float mid = (y0 + y1) * 0.5f;
                 Vector3 p0 = foot - along * half + Z * y0;

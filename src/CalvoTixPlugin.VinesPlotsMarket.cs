@@ -573,7 +573,7 @@ namespace CalvoTix
                 }
                 places += Places(stall, "west", -1.65f, TableWest);
                 places += Places(stall, "east", 1.65f, eastStock.ToArray());
-                if (Spawner(stall, "market barrel place", V(3.8f, 0.15f, 0.2f), 13, 1f))
+                if (Spawner(stall, "market barrel place", V(3.8f, 0.15f, 0.2f), WineBarrel, 1f))
                 {
                     places++;
                 }
