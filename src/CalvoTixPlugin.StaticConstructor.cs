@@ -128,8 +128,8 @@ namespace CalvoTix
             FeyBarnAt = new float[] { 8.5f, 253.5f, 0f, 6f, 4.6f };
             FeyBarnWas = new float[] { 17f, 253.5f, 0f, 6f, 4.6f };
             // A quad is not always the poly's corners. The south-west grain quad drops the
-            // 118, 214 vertex. The south-east grain
-            // quad uses four points that are not in its poly at all.
+            // 118, 214 vertex. The south-east grain quad uses four points that are not in its
+            // poly at all.
             FeyPlots = new Plot[]
             {
                 new Plot
@@ -1442,10 +1442,10 @@ namespace CalvoTix
 
             // ---------------- Tamarack ----------------
             TkPadAt = new float[] { 45.5f, 17.5f, 90f };
-            // Every point here sits on a 10-unit grid, and edges run only along the axes. Stretches
-            // of this outline and TkL2 retrace
-            // the same zigzag between 20 and 30. TkL2 begins at -10, -60, which is also a
-            // TkL3 point. Move shared points in every wood that holds them.
+            // Every point here sits on a 10-unit grid, and edges run only along the axes.
+            // Stretches of this outline and TkL2 retrace the same zigzag between 20 and 30. TkL2
+            // begins at -10, -60, which is also a TkL3 point. Move shared points in every wood
+            // that holds them.
             TkL1 = new float[] { -20f, 150f, -20f, 130f, -50f, 130f, -50f, 120f, -90f, 120f, -90f, 110f, -110f, 110f, -110f, 100f, -120f, 100f, -120f, 80f, -100f, 80f, -100f, 50f, -110f, 50f, -110f, 40f, -120f, 40f, -120f, 30f, -90f, 30f, -90f, 20f, -80f, 20f, -80f, 30f, -60f, 30f, -60f, 20f, -50f, 20f, -50f, 30f, -40f, 30f, -40f, 20f, -30f, 20f, -30f, 30f, -10f, 30f, -10f, 50f, 0f, 50f, 0f, 40f, 10f, 40f, 10f, 50f, 20f, 50f, 20f, 60f, 60f, 60f, 60f, 70f, 70f, 70f, 70f, 180f, 30f, 180f, 30f, 170f, -40f, 170f, -40f, 150f, -50f, 150f, -50f, 140f, -30f, 140f, -30f, 150f };
             TkL2 = new float[] { -10f, -60f, -10f, -50f, -20f, -50f, -20f, -40f, -10f, -40f, -10f, -20f, -20f, -20f, -20f, -10f, -30f, -10f, -30f, 10f, -20f, 10f, -20f, 30f, -30f, 30f, -30f, 20f, -40f, 20f, -40f, 30f, -50f, 30f, -50f, 20f, -60f, 20f, -60f, 30f, -80f, 30f, -80f, 20f, -90f, 20f, -90f, 30f, -100f, 30f, -100f, 20f, -110f, 20f, -110f, 0f, -120f, 0f, -120f, -10f, -130f, -10f, -130f, -20f, -140f, -20f, -140f, -30f, -160f, -30f, -160f, -40f, -170f, -40f, -170f, -60f };
             // Starts at -10, -120, a point TkL4 also holds, and passes through -10, -60 where TkL2

@@ -83,8 +83,8 @@ namespace CalvoTix
         /// </summary>
         float TsGround(float E, float N, float fallback) { float g = TkApi.Ground(E, N); return float.IsNaN(g) ? fallback : g; }
 
-        /// <summary>The same at (x, z) of the camp's own space, which the camp's ground query does not take as it is.</summary>
-        float TsCampGround(Transform camp, float x, float z, float fallback) { Vector3 r = _tsRoot.InverseTransformPoint(camp.TransformPoint(new Vector3(x, 0f, z))); return TsGround(r.x, r.z, fallback); }
+        /// <summary>The same at (x, z) of the camp's own space, or of a frame in it, taken into the root's space that the ground query reads.</summary>
+        float TsCampGround(Transform frame, float x, float z, float fallback) { Vector3 r = _tsRoot.InverseTransformPoint(frame.TransformPoint(new Vector3(x, 0f, z))); return TsGround(r.x, r.z, fallback); }
 
         // ─── The saw: built once, on the turn the camp it was handed stands ───
         string BuildTamarackSaw(Transform camp, Transform root)
@@ -193,7 +193,6 @@ namespace CalvoTix
         // then the board roof and the ridge boards.
         string TsBuildPavilion(Transform camp, float g)
         {
-            Transform root = _tsRoot;
             float mx = TsMillBox[0], mz = TsMillBox[1], mw = TsMillBox[2], md = TsMillBox[3], myaw = TsMillBox[4];
             Transform P = TsFrame(camp, "sawmill's log pavilion", mx, g, mz, myaw);
             float halfW = mw * 0.5f, halfD = md * 0.5f;
@@ -208,12 +207,9 @@ namespace CalvoTix
             {
                 foreach (float z in new float[] { -halfD, halfD })
                 {
-                    // Ground is sampled in root-local coordinates, so the post foot is taken from
-                    // pavilion space into root space.
-                    Vector3 local = root.InverseTransformPoint(P.TransformPoint(new Vector3(x, 0f, z)));
                     // Foot height relative to the pavilion base. The log starts 0.3 m below it,
                     // sunk into the ground.
-                    float foot = TsGround(local.x, local.z, g) - g;
+                    float foot = TsCampGround(P, x, z, g) - g;
                     logs.Log(V(x, foot - 0.3f, z), V(x, eaves + 0.12f, z), 0.14f, 10, ends);
                     TsCol(P, "post", V(x - 0.14f, foot - 0.3f, z - 0.14f), V(x + 0.14f, eaves, z + 0.14f));
                     posts++;

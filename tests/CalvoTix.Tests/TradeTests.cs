@@ -246,9 +246,7 @@ namespace CalvoTix.Tests
                 _game.Frames(30);
                 GameObject pad = GameObject.Find("Sailwind load guard pad");
                 Assert.NotNull(pad);
-                CharacterController body = Refs.charController;
-                Vector3 feet = body.transform.TransformPoint(body.center) - Vector3.up * body.height * 0.5f;
-                Assert.True(Vector3.Distance(pad.transform.position + Vector3.up * 0.2f, feet) < 0.01f, "the pad is not under the player's feet");
+                Assert.True(Vector3.Distance(pad.transform.position + Vector3.up * 0.2f, Feet()) < 0.01f, "the pad is not under the player's feet");
                 _game.Frames(1800);
                 Assert.True(pad == null, "the pad is still there after a minute of play");
             }
@@ -291,6 +289,7 @@ namespace CalvoTix.Tests
             }
         }
 
+        // The player's feet, as the load guard measures them.
         private static Vector3 Feet()
         {
             CharacterController body = Refs.charController;
